@@ -1,0 +1,7 @@
+namespace DravaLix.PkgTextEdit
+{
+    /// <summary>
+    /// Handler for program start selection
+    /// <summary>
+    public delegate void RequestSetStartHandler(string fileName, uint number);
+}

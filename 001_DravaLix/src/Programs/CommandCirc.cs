@@ -1,0 +1,214 @@
+using System;
+using System.IO;
+using System.Xml;
+using System.Globalization;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace Programs
+{
+    /// <summary>
+    /// circular move command
+    /// </summary>
+    public class CommandCirc : Command
+    {
+        /// <summary>
+        /// logging
+        /// </summary>
+        public static readonly log4net.ILog log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        public DataTypes.RobotState startPoint;
+        public DataTypes.RobotState endPoint;
+        public DataTypes.RobotState auxPoint;
+        public bool flagCoordValid = false;
+        bool writtenFlag = false;
+        /// <summary>
+        /// target position during reproduction
+        /// </summary>
+        public DataTypes.RobotState targetPos;
+
+        bool flagFirstTime = true;
+        public double velmms = 100;
+
+        public List<DataTypes.Vector3> wayPoints = new List<DataTypes.Vector3>();
+
+        public CommandCirc()
+        {
+            // initially disconnect from remaining program so that nothing gets deleted
+            Successor = -2;
+            Successor2 = -2;
+            Successor3 = -2;
+        }
+
+        public CommandCirc(XmlTextReader reader, bool silent)
+        {
+            ReadXML(reader, silent);
+        }
+
+        public override void Init(ReplayMode mode)
+        {
+        }
+
+        /// <summary>
+        /// Move with constant cartesian velocity using two targets
+        /// </summary>
+        /// <param name="dt">time span</param>
+        /// <param name="ovr">current override</param>
+        /// <param name="cp">current position</param>
+        /// <param name="mode">current replay mode</param>
+        /// <returns></returns>
+        public override Int32 Interpolate(TimeSpan dt, double ovr, ref DataTypes.RobotState cp, ReplayMode mode)
+        {
+            // The current pose is captured as start on the first call only. The flag is never
+            // reset here, so a later run keeps the first start.
+            if (flagFirstTime)
+            {
+                startPoint = new DataTypes.RobotState(cp);
+                flagFirstTime = false;
+                wayPoints.Clear();
+                wayPoints.Add(cp.mat.GetColumnVector(3));
+            }
+
+            DataTypes.Vector3 cur = new DataTypes.Vector3(cp.mat[0, 3], cp.mat[1, 3], cp.mat[2, 3]);
+
+            // determine direction vector
+            DataTypes.Vector3 direct = new DataTypes.Vector3(new DataTypes.Vector3() - cur);
+            // Remaining distance to the target, used for the stop test below.
+            double dist = DataTypes.Vector3.Magnitude(direct);
+
+            // The step length is velocity in mm/s times the elapsed seconds times the override.
+            // For example, 100 mm/s over 20 ms at override 0.5 gives a 1 mm step.
+            double ds = velmms * dt.TotalMilliseconds / 1000.0;
+            ds *= ovr;
+            DataTypes.Vector3.Normalize(ref direct);
+
+            // The move counts as arrived within 0.2 mm, which avoids ending up just short of the
+            // target.
+            double allowedDist = 0.2;
+            if (dist > allowedDist)
+            {
+                // The step is limited to the remaining distance, so the point never goes past the
+                // target.
+                double di = Math.Min(ds, dist);
+                cur += di * direct;
+                cp.mat.SetColumnVector(3, cur);
+
+                // -1 means the move is still running. On arrival Successor2, not Successor, is
+                // returned.
+                return -1;
+            }
+            else
+            {
+                wayPoints.Add(new DataTypes.Vector3(cp.mat.GetColumnVector(3)));
+                return Successor2;
+            }
+        }
+        /// <summary>
+        /// add a reference for inter/extrapolation
+        /// </summary>
+        /// <param name="nr"></param>
+        /// <param name="pos"></param>
+        public void AddReference(int nr, CommandLinear pos)
+        {
+            // Reference 0 is the aux point and 1 is the end point. Other numbers are only logged.
+            // Both are copied from the linear command's target.
+            if (nr == 0) auxPoint = new DataTypes.RobotState(pos.targetPos);
+            if (nr == 1) endPoint = new DataTypes.RobotState(pos.targetPos);
+            log.DebugFormat("Circ: adding reference {0}: {1}", nr, pos.targetPos.mat.GetColumnVector(3).ToString());
+        }
+
+        public override void ReadXML(XmlTextReader reader, bool silent)
+        {
+            valid = false;
+            Description = "";
+            try
+            {
+                cmdNr = Int32.Parse(reader.GetAttribute("nr"), CultureInfo.InvariantCulture);
+                double vel = Double.Parse(reader.GetAttribute("vel"), CultureInfo.InvariantCulture);
+                velmms = vel;
+
+                valid = true;
+                Description = reader.GetAttribute("descr");
+                if (!silent)
+                    log.InfoFormat("line {0} - Circ: Vel {1}, Descr {2}",
+                                   reader.LineNumber, velmms, Description);
+            }
+            catch
+            {
+                string msg = "Could not read Circ command correctly (line ";
+                // The line reported is 4 less than the reader's current line.
+                msg += (reader.LineNumber - 4).ToString();
+                msg += ")";
+                log.ErrorFormat(msg);
+                throw new Exception(msg);
+            }
+            if (Description == null) Description = "";
+        }
+
+        public override bool WriteToXml(XmlTextWriter writer)
+        {
+            try
+            {
+                // No element is started here, so the caller must have opened one. Attribute names
+                // Nr and Descr differ from the lower-case nr and descr that ReadXML expects.
+                writer.WriteAttributeString("Nr", cmdNr.ToString(CultureInfo.InvariantCulture));
+                writer.WriteAttributeString("vel", velmms.ToString(CultureInfo.InvariantCulture));
+                writer.WriteAttributeString("Descr", Description);
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        public override Int32 WriteXML(List<Command> cmdList, StreamWriter sw)
+        {
+            Int32[] subCounter = new Int32[2];
+            string tmp;
+            Int32 Counter = 0;
+            // writtenFlag prevents writing the same circ twice if the successor chain leads back
+            // to it during this call. It is cleared before returning.
+            if (writtenFlag == false)
+            {
+                writtenFlag = true;
+                tmp = "\t<Circ nr=\"" + cmdNr.ToString() + "\" vel=\"" + velmms.ToString("0.#")
+                + "\" descr=\"" + Description + "\"";
+                if (flagDebugSuccessor)
+                {
+                    tmp = tmp + " Successor=\"" + @Successor.ToString() + " " + Successor2.ToString() + " " +
+                        Successor3.ToString() + "\"";
+                }
+                tmp += "/>";
+                sw.WriteLine(tmp);
+                // The aux and end points are written as linear moves with fixed orientation,
+                // velocity and acceleration. Both must be set by AddReference, or this throws.
+                WriteLin(auxPoint.mat.GetColumnVector(3), sw);
+                WriteLin(endPoint.mat.GetColumnVector(3), sw);
+                tmp = "\t<CircEnd />";
+                sw.WriteLine(tmp);
+                if (Successor > 0)
+                {
+                    subCounter[1] = cmdList[Successor].WriteXML(
+                        cmdList, sw);
+                }
+                // The count includes this command and the successors. subCounter[0] is never
+                // filled, so it adds 0.
+                Counter = 1 + subCounter[0] + subCounter[1];
+            }
+            writtenFlag = false;
+            return Counter;
+        }
+
+        private void WriteLin(DataTypes.Vector3 p, StreamWriter sw)
+        {
+            // Coordinates are written with the current culture, so a comma decimal separator can
+            // appear in the output.
+            string s = "\t<Linear Nr=\"01\" x=\"" + p.x.ToString("0.00") + "\" y=\"" + p.y.ToString("0.00") + "\" z=\"" + p.z.ToString("0.00") +
+                "\" a=\"180\" b=\"0\" c=\"180\" e1=\"0\" e2=\"0\" e3=\"0\" vel=\"100\" acc=\"40\" smooth=\"true\" Descr=\"\" />";
+            sw.WriteLine(s);
+        }
+
+    }
+}

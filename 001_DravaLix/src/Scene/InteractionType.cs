@@ -1,0 +1,7 @@
+namespace Scene
+{
+    /// <summary>
+    /// Interaction type for mouse selection
+    /// </summary>
+    public enum InteractionType { Select, Pan, Rotate };
+}
