@@ -3,8 +3,8 @@ namespace BooleanLogicParser
     /// <summary>
     /// Class for inequality token
     /// </summary>
-    public class NotEqualToken : Token
-        , ComparatorToken
+    public class NotEqualToken
+        : ComparatorToken
     {
         /// <summary>
         /// Ctor for inequality token in Boolean expression

@@ -10,10 +10,6 @@ namespace BooleanLogicParser
         public string varName = "";
     }
 
-    public class OperandToken : Token
-    {
-    }
-
     public class OrToken : OperandToken
     {
     }

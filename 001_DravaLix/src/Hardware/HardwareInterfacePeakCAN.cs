@@ -35,7 +35,7 @@ namespace Hardware
                     // ReadLoop can index msgBuffer by the received ID without resizing.
                     for (int i = 0; i < 2048; i++)
                     {
-                        msgBuffer[i] = new msg();
+                        msgBuffer[i] = new CanMessage();
                         msgBuffer[i].data = new byte[8];
                     }
                 }

@@ -178,7 +178,7 @@ namespace Hardware
                                 // joint slots, then one slot, then up to five module slots. That
                                 // is 6 more than nrOfJoints. The I/O module code below indexes
                                 // past nrOfJoints and relies on this size.
-                                joints = new jointData[nrOfJoints + 1 + 5]; // joints + io + max iomodules
+                                joints = new JointData[nrOfJoints + 1 + 5]; // joints + io + max iomodules
                                 gearRatio = new float[nrOfJoints];
                                 gearZero = new int[nrOfJoints];
                             }
@@ -276,7 +276,7 @@ namespace Hardware
             // The new module goes into the first slot after the joints, gripper joints and any
             // modules already added. nrOfAllModules has already been raised, so that slot is
             // nrOfAllModules - 1.
-            joints[nrOfAllModules - 1].typeOfJoint = jointTypes.digitalInOut;
+            joints[nrOfAllModules - 1].typeOfJoint = JointTypes.digitalInOut;
             joints[nrOfAllModules - 1].messageID = (byte)id;
             idToArrayMapping[id] = nrOfAllModules - 1;
 
@@ -327,7 +327,7 @@ namespace Hardware
             // but it is not counted as a module. At most 5 entries are taken.
             for (int i = 0; i < ids.Length && i < 5; i++)
             {
-                joints[arrayPos + i].typeOfJoint = jointTypes.digitalInOut;
+                joints[arrayPos + i].typeOfJoint = JointTypes.digitalInOut;
                 joints[arrayPos + i].messageID = (byte)ids[i];
                 idToArrayMapping[ids[i]] = arrayPos + i;
                 if (ids[i] == 0)

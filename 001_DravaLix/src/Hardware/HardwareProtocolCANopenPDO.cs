@@ -64,7 +64,7 @@ namespace Hardware
         /// Only 6-byte frames are decoded; any other length leaves the joint unchanged. Bytes 0-1
         /// hold the status word and bytes 2-5 the position, both little-endian.
         /// </summary>
-        public void ParsePosPDO(ref jointData joint, int CANid, int length, byte[] data, long time)
+        public void ParsePosPDO(ref JointData joint, int CANid, int length, byte[] data, long time)
         {
 
             if (length == 6)

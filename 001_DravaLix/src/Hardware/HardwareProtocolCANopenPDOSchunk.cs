@@ -41,7 +41,7 @@ namespace Hardware {
              HardwareInterface.Instance.WriteCAN(id, data, 8, false);
         }
         
-        public void ParsePosPDO(ref jointData joint, int CANid, int length, byte[] data, long time) 
+        public void ParsePosPDO(ref JointData joint, int CANid, int length, byte[] data, long time) 
         {
             // Frames of any other length are ignored, leaving the joint unchanged.
             if (length == 8) 
@@ -82,11 +82,11 @@ namespace Hardware {
         }
 
         
-        public void ParseDIOPDO(ref jointData joint, int CANid, int length, byte[] data, long time) 
+        public void ParseDIOPDO(ref JointData joint, int CANid, int length, byte[] data, long time) 
         {
         }
 
-        private string ParseStatusWord(ref jointData joint, uint ec) 
+        private string ParseStatusWord(ref JointData joint, uint ec) 
         {
             string status = "start_up";
             if ((ec & 0x6f) == 0x21)

@@ -72,7 +72,7 @@ namespace Hardware
         /// without checking length. Byte 0 is the SDO command byte, bytes 1..2 the index, byte 3
         /// the subindex, and bytes 4..7 the payload.
         /// </summary>
-        public string ParseSDOAnswer(ref jointData joint, int CANid, int length, byte[] data, long time)
+        public string ParseSDOAnswer(ref JointData joint, int CANid, int length, byte[] data, long time)
         {
             string msg = "n/a";
             int tmp = 0;
@@ -515,7 +515,7 @@ namespace Hardware
         /// the first, so the fault bit 3 always wins. After that come quick stop (bit 5 clear) and
         /// switch-on disabled (bit 6).
         /// </summary>
-        private string ParseStatusWord(ref jointData joint, uint ec)
+        private string ParseStatusWord(ref JointData joint, uint ec)
         {
             // Stays "start_up" only when no pattern matches and bit 5 is set, bit 3 is clear and
             // bit 6 is clear.

@@ -25,7 +25,7 @@ namespace Hardware
         private string RobotType;
 
         // Joint variables
-        public jointData[] joints;
+        public JointData[] joints;
         private int nrOfJoints; // init to 0
         private int nrOfGripperJoints;
         private int nrOfDIOModules;
@@ -173,9 +173,9 @@ namespace Hardware
             switch (messageType)
             {
                 case CANopenMessageType.PDOREC:
-                    if (joints[arrayid].typeOfJoint == jointTypes.servoDrive)
+                    if (joints[arrayid].typeOfJoint == JointTypes.servoDrive)
                         pdo.ParsePosPDO(ref joints[arrayid], canid, length, data, time);
-                    else if (joints[arrayid].typeOfJoint == jointTypes.digitalInOut)
+                    else if (joints[arrayid].typeOfJoint == JointTypes.digitalInOut)
                         pdo.ParseDIOPDO(ref joints[arrayid], canid, length, data, time);
                     break;
 
@@ -266,7 +266,7 @@ namespace Hardware
 
                             // create variables on heap - one more joint for later inits here...
 
-                            joints = new jointData[nrOfJoints + 1 + 5];
+                            joints = new JointData[nrOfJoints + 1 + 5];
                             jointFilter = new FilterAverage[nrOfJoints + 1 + 5];
                         }
 
@@ -300,7 +300,7 @@ namespace Hardware
                             string jointNodeName = "Joint" + i.ToString();
                             if (reader.Name == jointNodeName)
                             {
-                                joints[i].typeOfJoint = jointTypes.servoDrive;
+                                joints[i].typeOfJoint = JointTypes.servoDrive;
 
                                 string id = reader.GetAttribute("ID");
                                 joints[i].messageID = (byte)Int32.Parse(id);
@@ -344,7 +344,7 @@ namespace Hardware
                 nrOfAllModules = nrOfJoints + nrOfGripperJoints + nrOfDIOModules;
 
                 // create variables on heap - one more joint for later inits here...
-                joints = new jointData[nrOfJoints + 1 + 5];
+                joints = new JointData[nrOfJoints + 1 + 5];
                 jointFilter = new FilterAverage[nrOfJoints + 1 + 5];
 
                 jointFilter[0] = new FilterAverage(50);
@@ -399,7 +399,7 @@ namespace Hardware
                 // slot 6.
                 int index = nrOfJoints + nrOfGripperJoints - 1;
 
-                joints[index].typeOfJoint = jointTypes.servoDrive;
+                joints[index].typeOfJoint = JointTypes.servoDrive;
 
                 joints[index].GearScale = toolLink.gearScale;
                 joints[index].GearZero = toolLink.gearZero;
@@ -451,7 +451,7 @@ namespace Hardware
 
             // With 6 joints, a gripper and the first DIO module, nrOfAllModules is 8, so the
             // module goes in slot 7.
-            joints[nrOfAllModules - 1].typeOfJoint = jointTypes.digitalInOut;
+            joints[nrOfAllModules - 1].typeOfJoint = JointTypes.digitalInOut;
             joints[nrOfAllModules - 1].messageID = (byte)id;
             idToArrayMapping[id] = nrOfAllModules - 1;
 

@@ -251,7 +251,7 @@ namespace Hardware
                                 nrOfJoints = int.Parse(reader.GetAttribute("NrOfJoints"));
                                 // Allocates nine slots beyond the configured joints. Only the
                                 // first nrOfJoints get IDs from the file.
-                                joints = new jointData[nrOfJoints + 1 + 5 + 3];
+                                joints = new JointData[nrOfJoints + 1 + 5 + 3];
                             }
 
                             // Runs for every element, so a JointN element is only matched after

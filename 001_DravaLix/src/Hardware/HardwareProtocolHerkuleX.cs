@@ -55,7 +55,7 @@ namespace Hardware
             string com;
             int baud;
             // One default joint in case the file has no Joints element.
-            joints = new jointData[nrOfJoints];
+            joints = new JointData[nrOfJoints];
 
 
             try
@@ -77,7 +77,7 @@ namespace Hardware
                             if (reader.Name == "Joints")
                             {
                                 nrOfJoints = int.Parse(reader.GetAttribute("NrOfJoints"));
-                                joints = new jointData[nrOfJoints];
+                                joints = new JointData[nrOfJoints];
                             }
                             // Only matches JointN elements after Joints has set nrOfJoints; joint
                             // IDs above the count are ignored.

@@ -96,14 +96,14 @@ namespace Hardware
                                 nrOfAllModules = nrOfJoints + nrOfGripperJoints + nrOfDIOModules;
                                 // Six slots beyond the configured joints, so InitTool can place
                                 // the gripper at index nrOfJoints.
-                                joints = new jointData[nrOfJoints + 1 + 5];
+                                joints = new JointData[nrOfJoints + 1 + 5];
                             }
                             for (int cnt = 0; cnt < nrOfJoints; cnt++)
                             {
                                 string n = "Joint" + cnt.ToString();
                                 if (reader.Name == n)
                                 {
-                                    joints[cnt].typeOfJoint = jointTypes.servoDrive;
+                                    joints[cnt].typeOfJoint = JointTypes.servoDrive;
                                     string s = reader.GetAttribute("ID");
                                     joints[cnt].messageID = (byte)(int.Parse(s));
                                     // No culture given, so the machine locale decides the decimal
@@ -138,7 +138,7 @@ namespace Hardware
                 cycleTime = (int)queryInterval;
                 // Fallback of one joint; this array has no spare slot for a gripper.
                 nrOfJoints = 1;
-                joints = new jointData[nrOfJoints];
+                joints = new JointData[nrOfJoints];
                 gearRatio = new float[nrOfJoints];
                 gearZero = new int[nrOfJoints];
 
@@ -169,7 +169,7 @@ namespace Hardware
                 nrOfAllModules = nrOfJoints + nrOfGripperJoints + nrOfDIOModules;
                 // Index of the gripper joint, right after the arm joints.
                 int jn = nrOfJoints + nrOfGripperJoints - 1;
-                joints[jn].typeOfJoint = jointTypes.servoDrive;
+                joints[jn].typeOfJoint = JointTypes.servoDrive;
                 joints[jn].GearScale = ToolLink.gearScale;
                 joints[jn].GearZero = ToolLink.gearZero;
                 joints[jn].CurrentScale = ToolLink.currentScale;

@@ -73,7 +73,7 @@ namespace Hardware
 							{
 								nrOfJoints = int.Parse(reader.GetAttribute("NrOfJoints"));
 								nrOfAllModules = nrOfJoints + nrOfGripperJoints + nrOfDIOModules; 
-								joints = new jointData[nrOfJoints + 1 + 5];
+								joints = new JointData[nrOfJoints + 1 + 5];
                                 jointFilter = new FilterAverage[nrOfJoints + 1 + 5];
                                 for (int i = 0; i < nrOfJoints + 1 + 5; i++)
                                     jointFilter[i] = new FilterAverage(3);
@@ -84,7 +84,7 @@ namespace Hardware
 								string curjoint = "Joint" + nbr;
 								if (reader.Name == curjoint)
 								{
-										joints[nbr].typeOfJoint = jointTypes.servoDrive;
+										joints[nbr].typeOfJoint = JointTypes.servoDrive;
 
 										string messageID = reader.GetAttribute("ID");
 										joints[nbr].messageID = (byte)int.Parse(messageID);
@@ -110,7 +110,7 @@ namespace Hardware
 				cycleTime = 100;
 
 				nrOfJoints = 1;
-				joints = new jointData[nrOfJoints];
+				joints = new JointData[nrOfJoints];
 				gearRatio = new float[nrOfJoints];
 				gearZero = new int[nrOfJoints];
 
@@ -146,7 +146,7 @@ namespace Hardware
 				nrOfAllModules = nrOfJoints + nrOfGripperJoints + nrOfDIOModules; 
 				int g = nrOfJoints + nrOfGripperJoints - 1;
 
-				joints[g].typeOfJoint = jointTypes.servoDrive;
+				joints[g].typeOfJoint = JointTypes.servoDrive;
 				joints[g].GearScale = ToolLink.gearScale;
 				joints[g].GearZero = ToolLink.gearZero;
 				joints[g].CurrentScale = ToolLink.currentScale;
@@ -175,7 +175,7 @@ namespace Hardware
 		    nrOfDIOModules++;
 		    nrOfAllModules = nrOfJoints + nrOfGripperJoints + nrOfDIOModules; 
 
-		    joints[nrOfAllModules-1].typeOfJoint = jointTypes.digitalInOut;
+		    joints[nrOfAllModules-1].typeOfJoint = JointTypes.digitalInOut;
 		    joints[nrOfAllModules-1].messageID = (byte)id;
 		    log.InfoFormat("Added DIO module nr. {0} on ID {1}", nrOfDIOModules, id);
 		}
@@ -199,7 +199,7 @@ namespace Hardware
 
 		    for (int i = 0; (i < ids.Length) && (i < 5); ++i)
 		    {
-                joints[index + i].typeOfJoint = jointTypes.digitalInOut;
+                joints[index + i].typeOfJoint = JointTypes.digitalInOut;
                 joints[index + i].messageID = ids[i];
                 if (ids[i] == 0)
                     break;

@@ -45,7 +45,7 @@ namespace Programs
         private double wpDistMax = 5;//<<< in mm
         private double wpDist = 0;
 
-        public BooleanLogicParser.BoleanLogicParserFrontend booleanParser;
+        public BooleanLogicParser.BooleanLogicParserFrontend booleanParser;
 
         public static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
@@ -79,7 +79,7 @@ namespace Programs
             wayPoints = new List<Vector3>();
             wpDist = 0;
 
-            booleanParser = new BooleanLogicParser.BoleanLogicParserFrontend();
+            booleanParser = new BooleanLogicParser.BooleanLogicParserFrontend();
         }
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace Programs
             wayPoints = new List<Vector3>();
             wpDist = 0;
 
-            booleanParser = new BooleanLogicParser.BoleanLogicParserFrontend();
+            booleanParser = new BooleanLogicParser.BooleanLogicParserFrontend();
         }
 
 
@@ -118,7 +118,7 @@ namespace Programs
         {
             cmdType = CommandType.cmdTypeMotionJoint;
 
-            booleanParser = new BooleanLogicParser.BoleanLogicParserFrontend();
+            booleanParser = new BooleanLogicParser.BooleanLogicParserFrontend();
 
             // ReadXML runs before the velocity table is filled, so it must not rely on
             // jointMaxVelocities.

@@ -36,7 +36,7 @@ namespace Programs
         /// </summary>
         double[] stepJoints = new double[3];
 
-        public BooleanLogicParser.BoleanLogicParserFrontend booleanParser;
+        public BooleanLogicParser.BooleanLogicParserFrontend booleanParser;
 
 
         private bool flagFirstStep;
@@ -68,7 +68,7 @@ namespace Programs
 
             flagFirstStep = true;
 
-            booleanParser = new BooleanLogicParser.BoleanLogicParserFrontend();
+            booleanParser = new BooleanLogicParser.BooleanLogicParserFrontend();
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace Programs
         {
             cmdType = CommandType.cmdTypeMotionCartesian;
 
-            booleanParser = new BooleanLogicParser.BoleanLogicParserFrontend();
+            booleanParser = new BooleanLogicParser.BooleanLogicParserFrontend();
 
             ReadXML(reader, silent);
             flagFirstStep = true;

@@ -30,7 +30,7 @@ namespace Programs
 		/// Parses the "DIn" condition; it is built in both constructors because ReadXML calls
 		/// SetExpression on it.
 		/// </summary>
-		public BooleanLogicParser.BoleanLogicParserFrontend booleanParser = null;
+		public BooleanLogicParser.BooleanLogicParserFrontend booleanParser = null;
 
 		public CommandLoop()
 			: base()    // constructor
@@ -43,12 +43,12 @@ namespace Programs
             Successor2 = -2;
             Successor3 = -2;
             flagFirstStep = true;
-            booleanParser = new BooleanLogicParser.BoleanLogicParserFrontend();
+            booleanParser = new BooleanLogicParser.BooleanLogicParserFrontend();
         }
 
         public CommandLoop(XmlTextReader reader, bool silent) : base()   // constructor
         {
-            booleanParser = new BooleanLogicParser.BoleanLogicParserFrontend();
+            booleanParser = new BooleanLogicParser.BooleanLogicParserFrontend();
             ReadXML(reader, silent);
         }
 

@@ -50,7 +50,7 @@ namespace Programs
 		/// early. "false" never aborts.
 		/// </summary>
 		public string abortCondition = "false";	// when can we abbort this motion command?
-		public BoleanLogicParserFrontend booleanParser;
+		public BooleanLogicParserFrontend booleanParser;
 
 		//log4net logger
 		public static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
@@ -74,7 +74,7 @@ namespace Programs
 			jointMaxVelocities[6] = 500.0;
 			jointMaxVelocities[7] = 90.0;
 			jointMaxVelocities[8] = 90.0;
-			booleanParser = new BoleanLogicParserFrontend();
+			booleanParser = new BooleanLogicParserFrontend();
 		}
         public CommandRelative(RobotState dp,  double vel)	// used by navigation command 
 		{	
@@ -93,7 +93,7 @@ namespace Programs
 			jointMaxVelocities[6] = 500.0;
 			jointMaxVelocities[7] = 90.0;
 			jointMaxVelocities[8] = 90.0;
-            booleanParser = new BoleanLogicParserFrontend();
+            booleanParser = new BooleanLogicParserFrontend();
         }
         /// <summary>
         /// The limits are assigned after ReadXML. This is harmless because ReadXML does not use
@@ -104,7 +104,7 @@ namespace Programs
 			cmdType = CommandType.cmdTypeMotionCartesian;
 			firstTime = true;
 			deltaPos = new RobotState();
-            booleanParser = new BoleanLogicParserFrontend();
+            booleanParser = new BooleanLogicParserFrontend();
             ReadXML(reader, silent);
 			jointMaxVelocities = new double[NRAxis];
 			jointMaxVelocities[0] = 90.0;

@@ -22,7 +22,7 @@ namespace Programs
         public int type;
         public long waitTime;
         public long currentPeriod;
-        public BoleanLogicParserFrontend booleanParser;
+        public BooleanLogicParserFrontend booleanParser;
 
         /// <summary>
         /// DateTime.MinValue marks that no timed wait is running; the first Interpolate call after
@@ -35,12 +35,12 @@ namespace Programs
         public CommandWait()
         {
             cmdType = CommandType.cmdTypeLogic;
-            booleanParser = new BoleanLogicParserFrontend();
+            booleanParser = new BooleanLogicParserFrontend();
         }
         public CommandWait(int ms)
         {
             cmdType = CommandType.cmdTypeLogic;
-            booleanParser = new BoleanLogicParserFrontend();
+            booleanParser = new BooleanLogicParserFrontend();
             currentPeriod = 0;
             waitTime = ms;
             valid = true;
@@ -48,7 +48,7 @@ namespace Programs
         public CommandWait(XmlTextReader reader, bool silent)
         {
             cmdType = CommandType.cmdTypeLogic;
-            booleanParser = new BoleanLogicParserFrontend();
+            booleanParser = new BooleanLogicParserFrontend();
             currentPeriod = 0;
             waitTime = 0;
             ReadXML(reader, silent);

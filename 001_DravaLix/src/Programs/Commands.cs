@@ -493,7 +493,7 @@ namespace Programs
     public class CommandIf : Command
     {
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-        public BooleanLogicParser.BoleanLogicParserFrontend booleanParser;
+        public BooleanLogicParser.BooleanLogicParserFrontend booleanParser;
 
         /// <summary>
         /// Set after the first write, so a later WriteXML call adds only this command to the count
@@ -503,14 +503,14 @@ namespace Programs
         public string expression = "";
         private bool firstTime = true;
         public CommandIf()
-        { Successor = -2; Successor2 = -2; Successor3 = -2; valid = false; booleanParser = new BooleanLogicParser.BoleanLogicParserFrontend(); }
+        { Successor = -2; Successor2 = -2; Successor3 = -2; valid = false; booleanParser = new BooleanLogicParser.BooleanLogicParserFrontend(); }
 
         public CommandIf(XmlTextReader reader, bool silent)
         {
             Successor = -2;
             Successor2 = -2;
             Successor3 = -2;
-            booleanParser = new BooleanLogicParser.BoleanLogicParserFrontend();
+            booleanParser = new BooleanLogicParser.BooleanLogicParserFrontend();
             ReadXML(reader, silent);
         }
         /// <summary>

@@ -1,5 +1,5 @@
-using DravaLix.DataTypes;
-using DravaLix.Kinematic;
+using DataTypes;
+using Kinematic;
 using DravaLix.Utils;
 using log4net;
 using System.Timers;

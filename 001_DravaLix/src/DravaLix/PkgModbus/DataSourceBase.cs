@@ -3,7 +3,7 @@ using System.Text;
 using NModbus;
 using log4net;
 using System.Windows.Controls;
-using DravaLix.Programs;
+using Programs;
 
 namespace DravaLix.PkgModbus
 {

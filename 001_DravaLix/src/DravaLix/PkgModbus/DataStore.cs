@@ -1,6 +1,6 @@
 using NModbus;
 using System.Windows;
-using DravaLix.Programs;
+using Programs;
 using System.Windows.Threading;
 
 namespace DravaLix.PkgModbus

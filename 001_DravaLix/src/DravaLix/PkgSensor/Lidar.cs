@@ -6,8 +6,8 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Xml;
 using log4net;
-using DravaLix.DataTypes;
-using DravaLix.Navigation;
+using DataTypes;
+using Navigation;
 
 namespace DravaLix.PkgSensor
 {

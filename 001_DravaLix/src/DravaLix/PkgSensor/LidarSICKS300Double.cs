@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Text;
 using System.Xml;
 
-using DravaLix.DataTypes;
+using DataTypes;
 using log4net;
 
 namespace DravaLix.PkgSensor

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Threading;
 using System.Xml;
-using DravaLix.DataTypes;
+using DataTypes;
 using log4net;
 
 namespace DravaLix.PkgSensor

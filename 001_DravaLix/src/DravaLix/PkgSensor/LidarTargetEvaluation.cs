@@ -1,6 +1,6 @@
 using System;
 using System.Reflection;
-using DravaLix.DataTypes;
+using DataTypes;
 using log4net;
 
 namespace DravaLix.PkgSensor

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
-using DravaLix.DataTypes;
-using DravaLix.Kinematic;
+using DataTypes;
+using Kinematic;
 
 namespace DravaLix.PkgSensor
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using DravaLix.DataTypes;
+using DataTypes;
 using System.Xml;
 
 namespace DravaLix.PkgSensor

@@ -1,5 +1,5 @@
 using System;
-using DravaLix.DataTypes;
+using DataTypes;
 
 namespace DravaLix.PkgSensor
 {

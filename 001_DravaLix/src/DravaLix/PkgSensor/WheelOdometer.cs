@@ -1,5 +1,5 @@
-using DravaLix.DataTypes;
-using DravaLix.Kinematic;
+using DataTypes;
+using Kinematic;
 
 namespace DravaLix.PkgSensor
 {

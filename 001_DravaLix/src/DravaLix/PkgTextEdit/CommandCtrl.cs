@@ -4,7 +4,8 @@ using System.Windows;
 using System.Xml;
 using System.IO;
 
-using DravaLix.Programs;
+using Programs;
+using DataTypes;
 
 namespace DravaLix.PkgTextEdit
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
 using System.Windows;
-using DravaLix.Programs;
+using Programs;
 using DataTypes;
 using DravaLix.PkgHardware.Camera;
 using System.Reflection;

@@ -4,10 +4,10 @@ using System.Windows;
 using System.Windows.Controls;
 
 using DravaLix;
-using DravaLix.Kinematic;
-using DravaLix.DataTypes;
+using Kinematic;
+using DataTypes;
 using DravaLix.PkgUserInterface;
-using DravaLix.Programs;
+using Programs;
 
 namespace DravaLix.PkgTextEdit
 {

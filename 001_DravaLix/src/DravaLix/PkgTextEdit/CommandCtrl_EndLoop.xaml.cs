@@ -1,5 +1,5 @@
 using System.Windows.Controls;
-using DravaLix.Programs;
+using Programs;
 
 namespace DravaLix.PkgTextEdit
 {

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using DravaLix.DataTypes;
-using DravaLix.Kinematic;
-using DravaLix.Programs;
+using DataTypes;
+using Kinematic;
+using Programs;
 
 namespace DravaLix.PkgTextEdit
 {

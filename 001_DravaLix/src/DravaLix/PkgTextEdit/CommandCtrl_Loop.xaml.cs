@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using DravaLix.Programs;
+using Programs;
 using System.Windows;
 using System.Windows.Controls;
 using DravaLix.Action;

@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using DravaLix.Programs;
+using Programs;
 using DravaLix.Action;
 using DravaLix.Dialogs;
 

@@ -1,4 +1,4 @@
-using DravaLix.Programs;
+using Programs;
 using System;
 using System.Collections.Generic;
 using System.Windows;

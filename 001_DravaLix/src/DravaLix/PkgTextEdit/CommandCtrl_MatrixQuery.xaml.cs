@@ -1,4 +1,4 @@
-using DravaLix.Programs;
+using Programs;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,4 @@
-using DravaLix.Kinematic;
+using Kinematic;
 using Programs;
 using System;
 using System.Windows;

@@ -1,5 +1,5 @@
 using Kinematic;
-using DravaLix.Programs;
+using Programs;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,4 +1,4 @@
-using DravaLix.Programs;
+using Programs;
 using System.IO;
 
 namespace DravaLix.PkgTextEdit

@@ -1,9 +1,9 @@
 using System;
 using System.Windows.Controls;
-using DravaLix.Programs;
-using DravaLix.DataTypes;
-using ActiveKinematic = DravaLix.Kinematic.KinematicsManager;
-using DravaLix.Kinematic;
+using Programs;
+using DataTypes;
+using ActiveKinematic = Kinematic.KinematicsManager;
+using Kinematic;
 
 namespace DravaLix.PkgTextEdit
 {

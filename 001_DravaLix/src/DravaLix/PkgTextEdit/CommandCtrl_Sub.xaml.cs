@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using Microsoft.Win32;
 using System.IO;
-using DravaLix.Programs;
+using Programs;
 
 
 namespace DravaLix.PkgTextEdit

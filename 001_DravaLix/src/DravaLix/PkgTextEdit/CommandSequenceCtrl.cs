@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Xml;
 using System.IO;
-using DravaLix.Programs;
+using Programs;
 
 namespace DravaLix.PkgTextEdit
 {

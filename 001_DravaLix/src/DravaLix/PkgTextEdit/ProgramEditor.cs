@@ -1,4 +1,4 @@
-using DravaLix.Programs;
+using Programs;
 using DravaLix.Properties;
 using DataTypes;
 using System;

@@ -1,6 +1,6 @@
-using DravaLix.DataTypes;
-using DravaLix.Kinematic;
-using DravaLix.Scene;
+using DataTypes;
+using Kinematic;
+using Scene;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-using DravaLix.DataTypes;
+using DataTypes;
 
 
 namespace DravaLix.PkgUserInterface

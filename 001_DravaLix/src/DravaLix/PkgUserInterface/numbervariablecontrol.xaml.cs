@@ -1,5 +1,5 @@
-using DravaLix.DataTypes;
-using DravaLix.Kinematic;
+using DataTypes;
+using Kinematic;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -3,8 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Xml;
-using DravaLix.DataTypes;
-using DravaLix.Kinematic;
+using DataTypes;
+using Kinematic;
 
 namespace DravaLix.PkgHardware.Camera
 {

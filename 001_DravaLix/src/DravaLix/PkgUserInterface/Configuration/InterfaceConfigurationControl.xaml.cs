@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.IO;
 using System.Reflection;
-using DravaLix.fenneto;
+using fenneto;
 using DataTypes;
 using Hardware;
 using Kinematic;

@@ -7,11 +7,11 @@ using System.Reflection;
 using System.IO;
 using log4net;
 
-using DravaLix.DataTypes;
-using DravaLix.Kinematic;
-using DravaLix.Scene;
-using DravaLix.Programs;
-using DravaLix.Hardware;
+using DataTypes;
+using Kinematic;
+using Scene;
+using Programs;
+using Hardware;
 
 namespace DravaLix.PkgUserInterface.Configuration
 {

@@ -2,9 +2,9 @@ using System;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
-using DravaLix.DataTypes;
-using DravaLix.Hardware;
-using DravaLix.Kinematic;
+using DataTypes;
+using Hardware;
+using Kinematic;
 using System.Windows.Controls.Primitives;
 
 namespace DravaLix.PkgUserInterface.Configuration
