@@ -1,5 +1,5 @@
 using Kinematic;
-using static DataTypes;
+using DataTypes;
 
 namespace Programs
 {

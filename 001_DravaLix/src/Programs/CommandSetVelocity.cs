@@ -4,7 +4,7 @@ using System;
 using System.Globalization;
 using System.Reflection;
 using System.Xml;
-using static DataTypes;
+using DataTypes;
 
 namespace Programs
 {

@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace DravaLix.PkgHardware
 {
-    using axis = DataTypes.RobotState.axis;
+    using axis = DataTypes.RobotState.Axis;
 
     /// <summary>
     /// The ExternalAxis class contains all additional external axis parameters.

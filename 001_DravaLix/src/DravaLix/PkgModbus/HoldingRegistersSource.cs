@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace DravaLix.PkgModbus
 {
-    using axis = DataTypes.RobotState.axis;
+    using axis = DataTypes.RobotState.Axis;
 
     /// <summary>
     /// Provides access to the holding register table for NModbus. Interfaces with the rest of DravaLix program using the shared ModbusData objcet.
