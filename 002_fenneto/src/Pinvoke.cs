@@ -21,12 +21,6 @@ namespace fenneto
 
 	public class Camera : IDisposable
     {
-		[StructLayout(LayoutKind.Sequential)]
-		struct InstanceHandle
-		{
-			public Camera Instance;
-		}
-
 		Mutex m_Mutex = new Mutex(false);
 		IntPtr m_UnmanagedInstance;
 		IntPtr m_HandleBuffer;
@@ -64,17 +58,15 @@ namespace fenneto
 		
 		private void Callback_OnFrameGrabbed_Raw(IntPtr clientData, uint width, uint height, IntPtr pBuffer, uint length)
 		{
-			// clientData is the m_HandleBuffer passed to Camera_ctr; it is read back to find the
-			// owning Camera.
-			InstanceHandle handle = (InstanceHandle)Marshal.PtrToStructure(clientData, typeof(InstanceHandle));
-			Camera cameraInstance = handle.Instance;
-			cameraInstance.OnFrameGrabbed_Raw(width, height, pBuffer, length);
+			// clientData is the m_HandleBuffer passed to Camera_ctr: a GCHandle of the owning
+			// Camera, read back to find it.
+			Camera cameraInstance = (Camera)GCHandle.FromIntPtr(clientData).Target;
+			cameraInstance?.OnFrameGrabbed_Raw(width, height, pBuffer, length);
 		}
 		private void Callback_OnFrameGrabbed_Compressed(IntPtr clientData, IntPtr pBuffer, uint length)
 		{
-			InstanceHandle handle = (InstanceHandle)Marshal.PtrToStructure(clientData, typeof(InstanceHandle));
-			Camera cameraInstance = handle.Instance;
-			cameraInstance.OnFrameGrabbed_Compressed(pBuffer, length);
+			Camera cameraInstance = (Camera)GCHandle.FromIntPtr(clientData).Target;
+			cameraInstance?.OnFrameGrabbed_Compressed(pBuffer, length);
 		}
 		private void OnFrameGrabbed_Compressed(IntPtr pBuffer, uint length)
 		{
@@ -156,12 +148,10 @@ namespace fenneto
 			CompressionType compressionType = CompressionType.JPEG,
 			int compressionQuality = -1)
         {
-			// Written to CoTaskMem so native code holds a fixed pointer to hand back on each
-			// callback.
-			InstanceHandle handle = new InstanceHandle();
-			handle.Instance = this;
-			m_HandleBuffer = Marshal.AllocCoTaskMem(Marshal.SizeOf(handle));
-			Marshal.StructureToPtr(handle, m_HandleBuffer, false);
+			// A weak GCHandle of this Camera gives native code a fixed pointer to hand back on each
+			// callback (a struct holding a class reference cannot be marshalled), without keeping
+			// the Camera alive.
+			m_HandleBuffer = GCHandle.ToIntPtr(GCHandle.Alloc(this, GCHandleType.Weak));
 
 			m_Client = client;
 			m_ReceiveImageCallback = receiveImageCallback;
@@ -193,8 +183,11 @@ namespace fenneto
                 // The native instance was given m_HandleBuffer and the callback pointers, so it is
                 // destroyed before that buffer is freed; it runs on the finalizer path too because
                 // both are unmanaged.
-                Camera_dtr(m_UnmanagedInstance);
-                Marshal.FreeCoTaskMem(m_HandleBuffer);
+                // Without the native library (DllNotFoundException in the constructor) there is no
+                // native instance to destroy.
+                if (m_UnmanagedInstance != IntPtr.Zero)
+                    Camera_dtr(m_UnmanagedInstance);
+                GCHandle.FromIntPtr(m_HandleBuffer).Free();
 				
                 if (disposing)
                 {

@@ -113,12 +113,17 @@ namespace BooleanLogicParser
             }
         }
 
-        public void Simulate()
+        /// <summary>
+        /// Checks that the expression evaluates; throws BooleanLogicException if not and returns
+        /// the result for all inputs false and unknown variables 0.
+        /// </summary>
+        public bool Simulate()
         {
             Kinematic.RobotMaster rm = Kinematic.KinematicsManager.Instance.GetActiveRobot();
             // Dummy memory, zeroed inputs and a fresh robot state are used only to check that the
-            // expression evaluates.
-            GetCurrentResult(new ProgramMemory(0, rm.kinematicSimulation), new bool[Kinematic.RobotMaster.InputPortCount],
+            // expression evaluates; without an active robot there is no kinematic to hand on.
+            ProgramMemory mem = (Memory != null) ? Memory : new ProgramMemory(0, rm?.kinematicSimulation);
+            return GetCurrentResult(mem, new bool[Kinematic.RobotMaster.InputPortCount],
                 new bool[100], new RobotState(), true);
         }
 

@@ -44,9 +44,12 @@ namespace BooleanLogicParser
         /// <param name="memory">ein kopie des aktuellen Programmspeichers</param>
         /// <param name="digitalIn">ein Array mit den aktuellen Digitaleingängen</param>
         /// <param name="globalSignals">ein Array mit den aktuellen globalen Signalen</param>
+        /// <param name="simulate">nur Pruefung: unbekannte Variablen und Kanaele ergeben 0 bzw. false</param>
         /// <returns>die modifizierten Tokens, is an IEnumerable</returns>
-        public IEnumerable<Token> ReplaceVariable(ProgramMemory memory, bool[] digitalIn, bool[] globalSignals, RobotState rs)
+        public IEnumerable<Token> ReplaceVariable(ProgramMemory memory, bool[] digitalIn, bool[] globalSignals, RobotState rs, bool simulate = false)
         {
+            // The variable getters read Memory; the memory handed in serves when none is set.
+            if (Memory == null) Memory = memory;
             List<Token> replaced = new List<Token>();
             // Reset only works if the token source's enumerator supports it. Enumerators built
             // from iterator blocks throw NotSupportedException.
@@ -69,7 +72,11 @@ namespace BooleanLogicParser
                         // past the array length throws, and a non-numeric suffix makes int.Parse
                         // throw FormatException.
                         int dinNr = int.Parse(varName);
-                        if (digitalIn[dinNr - 1])
+                        if (simulate && (dinNr < 1 || dinNr > digitalIn.Length))
+                        {
+                            replaced.Add(new FalseToken());
+                        }
+                        else if (digitalIn[dinNr - 1])
                         {
                             replaced.Add(new TrueToken());
                         }
@@ -83,7 +90,11 @@ namespace BooleanLogicParser
                         varName = varName.Substring(4);
                         // Uses the same one-based rule as din: "gsig1" reads globalSignals[0].
                         int gsigNr = int.Parse(varName);
-                        if (globalSignals[gsigNr - 1])
+                        if (simulate && (gsigNr < 1 || gsigNr > globalSignals.Length))
+                        {
+                            replaced.Add(new FalseToken());
+                        }
+                        else if (globalSignals[gsigNr - 1])
                         {
                             replaced.Add(new TrueToken());
                         }
@@ -98,16 +109,25 @@ namespace BooleanLogicParser
                         // "P1.x" gives position "P1" and element "x". With more than one dot, only
                         // the first two parts are used.
                         string[] split = varName.Split(new char[] { '.' });
-                        if (split.Length == 1)
+                        try
                         {
-                            n.numberValue = (float)GetVariableNumberValue(varName);
-                            replaced.Add(n);
+                            if (split.Length == 1)
+                            {
+                                n.numberValue = (float)GetVariableNumberValue(varName);
+                            }
+                            else
+                            {
+                                n.numberValue = GetVariablePositionElement(split[0], split[1]);
+                            }
                         }
-                        else
+                        catch (Exception)
                         {
-                            n.numberValue = GetVariablePositionElement(split[0], split[1]);
-                            replaced.Add(n);
+                            // When only checking the expression, variables that do not exist yet
+                            // stand for 0.
+                            if (!simulate) throw;
+                            n.numberValue = 0;
                         }
+                        replaced.Add(n);
                     }
                     #endregion
                     
@@ -215,6 +235,17 @@ namespace BooleanLogicParser
                     else if (token1 is SmallerEqualToken)
                     {
                         if (token0.numberValue <= token2.numberValue)
+                        {
+                            evaluated.Add(new TrueToken());
+                        }
+                        else
+                        {
+                            evaluated.Add(new FalseToken());
+                        }
+                    }
+                    else if (token1 is NotEqualToken)
+                    {
+                        if (token0.numberValue != token2.numberValue)
                         {
                             evaluated.Add(new TrueToken());
                         }

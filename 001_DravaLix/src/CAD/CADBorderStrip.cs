@@ -7,6 +7,7 @@ using System.Windows.Media.Media3D;
 using CollisionDetection;
 using OpenTK.Graphics.OpenGL;
 using Visualization;
+using Line = Visualization.Line;
 
 namespace CAD
 {

@@ -156,7 +156,7 @@ namespace CollisionDetection
 								m.partnerOne=primitives[j].name;
 								m.partnerTwo=co.primitives[i].name;
                             
-								Blackboard.instance.AddCollisionMessage(m);
+								Blackboard.Instance.AddCollisionMessage(m);
 							}
 						}
 					}

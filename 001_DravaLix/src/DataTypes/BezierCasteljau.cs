@@ -73,5 +73,81 @@ namespace DataTypes
 
             return returnFloats;
         }
+
+        /// <summary>
+        /// Moves t forward along the curve until the point has travelled the distance arc (over all
+        /// dimensions), to within eps, and returns that point. When the curve ends first, t becomes
+        /// 1 and arc is cut to the distance actually covered.
+        /// </summary>
+        public float[] ProceedCart(ref double t, ref double arc, double eps)
+        {
+            float[] last = Interpolate((float)t);
+            if (arc <= 0 || t >= 1.0)
+            {
+                arc = 0;
+                return last;
+            }
+
+            // Walk in small parameter steps, summing the chords, until the step that passes arc.
+            const double step = 0.001;
+            double covered = 0;
+            double tl = t;
+            while (tl < 1.0)
+            {
+                double tn = Math.Min(1.0, tl + step);
+                float[] next = Interpolate((float)tn);
+                double d = Distance(last, next);
+                if (covered + d >= arc)
+                {
+                    // bisection inside this step for the point at the remaining distance
+                    double lo = tl, hi = tn;
+                    float[] found = next;
+                    double dist = d;
+                    while (hi - lo > 1e-9)
+                    {
+                        double tm = 0.5 * (lo + hi);
+                        float[] pm = Interpolate((float)tm);
+                        double dm = Distance(last, pm);
+                        if (Math.Abs(covered + dm - arc) <= eps)
+                        {
+                            hi = tm;
+                            found = pm;
+                            dist = dm;
+                            break;
+                        }
+                        if (covered + dm < arc)
+                            lo = tm;
+                        else
+                        {
+                            hi = tm;
+                            found = pm;
+                            dist = dm;
+                        }
+                    }
+                    t = hi;
+                    arc = covered + dist;
+                    return found;
+                }
+                covered += d;
+                last = next;
+                tl = tn;
+            }
+
+            // end of the curve reached before arc was covered
+            t = 1.0;
+            arc = covered;
+            return last;
+        }
+
+        private float Distance(float[] a, float[] b)
+        {
+            double sum = 0;
+            for (int j = 0; j < dimensions; j++)
+            {
+                double d = b[j] - a[j];
+                sum += d * d;
+            }
+            return (float)Math.Sqrt(sum);
+        }
     }
 }

@@ -33,6 +33,33 @@ namespace DataTypes
                 return m_Instance;
             }
         }
+
+        /// <summary>
+        /// Older spelling of Instance.
+        /// </summary>
+        public static GlobalSignalsSingleton instance
+        {
+            get
+            {
+                return m_Instance;
+            }
+        }
+
+        /// <summary>
+        /// Older form of GetSignalState.
+        /// </summary>
+        public bool GetSignal(int channel)
+        {
+            return GetSignalState(channel);
+        }
+
+        /// <summary>
+        /// Older form of SetSignalState; the sender id is not used.
+        /// </summary>
+        public void SetSignal(int channel, bool value, int id)
+        {
+            SetSignalState(channel, value);
+        }
         /// <summary>
         /// Returns the live array, so writing through it changes states without raising
         /// SignalStatesChanged.

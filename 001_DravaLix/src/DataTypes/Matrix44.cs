@@ -409,6 +409,42 @@ namespace DataTypes
         }
 
         /// <summary>
+        /// Euler angles A, B, C in degrees, as MatrixToABC gives them.
+        /// </summary>
+        public void GetABCDeg(out float A, out float B, out float C)
+        {
+            A = 0; B = 0; C = 0;
+            MatrixToABC(ref A, ref B, ref C);
+        }
+
+        public void GetABCDeg(out double A, out double B, out double C)
+        {
+            A = 0; B = 0; C = 0;
+            MatrixToABC(ref A, ref B, ref C);
+        }
+
+        /// <summary>
+        /// The position, column 3.
+        /// </summary>
+        public Vector3 GetTranslation()
+        {
+            return GetColumnVector(3);
+        }
+
+        /// <summary>
+        /// The inverse of this matrix; this matrix is not changed.
+        /// </summary>
+        public Matrix44 Inverse()
+        {
+            return inverse(this);
+        }
+
+        public void SetRotationDeg(Axis axis, double ang)
+        {
+            SetRotationDeg(axis == Axis.X ? "x" : axis == Axis.Y ? "y" : "z", ang);
+        }
+
+        /// <summary>
         /// Set rotation Euler angle / degs
         /// </summary>
         /// <param name="axis"></param>
@@ -508,6 +544,15 @@ namespace DataTypes
                 for (int j = 0; j < 3; j++)
                     this[i, j] = A[i, j];
             }
+        }
+
+        /// <summary>
+        /// set rotation with Euler angles a,b,c (degrees) in closed form (ABCToMatrix), the rotation
+        /// that MatrixToABC/GetABCDeg read back; the translation is kept
+        /// </summary>
+        public void SetRotationABCDeg2(double a, double b, double c)
+        {
+            ABCToMatrix((float)a, (float)b, (float)c);
         }
 
         /// <summary>

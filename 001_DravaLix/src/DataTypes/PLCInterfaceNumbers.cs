@@ -46,6 +46,27 @@ namespace DataTypes
         public int OutRobotIsReferenced;
 
         /// <summary>
+        /// input numbers for the PLC pause, alternative start and stop, shutdown, platform mission
+        /// start and add-joint/add-linear-command signals
+        /// <summary>
+        public int InPause;
+        public int InAltStart;
+        public int InAltStop;
+        public int InShutdown;
+        public int InStartPlatformMission;
+        public int InAddJointCommand;
+        public int InAddLinearCommand;
+
+        /// <summary>
+        /// output numbers for the PLC error, program running, program not running and platform
+        /// mission running messages
+        /// <summary>
+        public int OutError;
+        public int OutProgramRunning;
+        public int OutProgramNotRunning;
+        public int OutPlatformMissionRunning;
+
+        /// <summary>
         /// Sequence for the refernce cycle
         /// <summary>
         public int[] RefSequence;

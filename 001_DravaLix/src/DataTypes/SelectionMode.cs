@@ -5,5 +5,5 @@ namespace DataTypes
     /// <summary>
     /// Parameters for selection mode
     /// <summary>
-	public enum SelectionMode { Object, Surface, Border, Intersection };
+	public enum SelectionMode { Object, Surface, Border, Intersection, None };
 }

@@ -37,6 +37,16 @@ namespace DataTypes
         }
 
         /// <summary>
+        /// The first three entries give x, y and z.
+        /// </summary>
+        public Vector3(float[] v)
+        {
+            x = v[0];
+            y = v[1];
+            z = v[2];
+        }
+
+        /// <summary>
         /// Index 0, 1 and 2 map to x, y and z. Any other index reads as 0, and writing to it is
         /// ignored.
         /// </summary>
@@ -119,6 +129,10 @@ namespace DataTypes
         {
             return (float)Math.Sqrt(V.x * V.x + V.y * V.y + V.z * V.z);
         }
+        public float Magnitude()
+        {
+            return Magnitude(this);
+        }
         public static float MagnitudeQ(Vector3 V)
         {
             return V.x * V.x + V.y * V.y + V.z * V.z;
@@ -136,6 +150,14 @@ namespace DataTypes
                 V.y /= len;
                 V.z /= len;
             }
+        }
+        /// <summary>
+        /// Scales this vector to unit length; a zero-length vector is left unchanged.
+        /// </summary>
+        public void Normalize()
+        {
+            Vector3 v = this;
+            Normalize(ref v);
         }
         /// <summary>
         /// Unit direction halfway between v1 and v2. The inputs are copied first, because Normalize

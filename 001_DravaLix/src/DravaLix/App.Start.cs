@@ -49,7 +49,7 @@ namespace DravaLix
 
             Application application = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
             AddResources(application.Resources);
-            application.Exit += (sender, e) => KinematicsManager.StopMainLoop();
+            application.Exit += (sender, e) => KinematicsManager.Instance.StopMainLoop();
 
             MainWindow.Instance.UpdateCulture();
             application.MainWindow = MainWindow.Instance;

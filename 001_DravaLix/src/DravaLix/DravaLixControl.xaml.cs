@@ -13,7 +13,6 @@ using System.Xml;
 using Scene;
 using DravaLix.PkgTextEdit;
 using DataTypes;
-using Shapes;
 using Hardware;
 using Microsoft.Win32;
 using DravaLix.PkgUserInterface;
@@ -1433,7 +1432,7 @@ namespace DravaLix
                     MainWindow.ShowErrorMessage(App.LoadString("GamePadNotFoundError"), App.LoadString("ErrorMsgBoxTitle"));
                     SetErrorStatus(App.LoadString("GamePadConnectionErrorMsg"));
                 }
-                else
+                else if (m_Joystick.Connected2Joystick)
                 {
                     SetSuccessStatus(App.LoadString("GamePadConnectedMsg"));
                 }
@@ -1521,6 +1520,10 @@ namespace DravaLix
                     ov = 0;
                 }
                 KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).SetOverride(ov);
+                if (KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsRemoteController())
+                {
+                    ((HardwareProtocolCRIClient)(KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface)).SetOverride((float)ov);
+                }
 
                 int overrideValue = (int)Math.Round(ov);
                 SetInformationStatus(App.LoadString("SetOverrideMsg", overrideValue.ToString()));
@@ -1804,7 +1807,7 @@ namespace DravaLix
         {
             var dialogEx = sender as Microsoft.Win32.FileDialog;
 
-            var parentUri = new Uri(Path.Combine(Blackboard.Instance.DataDirectory, "Projects"));
+            var parentUri = new Uri(Path.Combine(Blackboard.Instance.DataDirectory, "Projects") + Path.DirectorySeparatorChar);
             var childUri = new Uri(dialogEx.FileName);
             if (!parentUri.IsBaseOf(childUri))
             {

@@ -212,7 +212,7 @@ namespace DravaLix
         /// </summary>
         /// <param name="message"></param>
         /// <param name="caption"></param>
-        public static void ShowInfoMessage(string message, string caption = "Error")
+        public static void ShowInfoMessage(string message, string caption = "Info")
         {
             if (!m_Instance.Dispatcher.CheckAccess())
             {

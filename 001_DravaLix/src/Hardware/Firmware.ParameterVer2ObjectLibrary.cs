@@ -17,7 +17,7 @@ namespace Hardware
 	/// One firmware setting addressed by Index.SubIndex, holding its value, unit text and whether
 	/// it was set since the last read from the controller.
 	/// </summary>
-	public class fwParameterV2
+	public class FwParameterV2
     {
         public uint Index { get; set; }
         public uint SubIndex { get; set; }
@@ -31,11 +31,11 @@ namespace Hardware
         public bool flagChanged { get; set; }
 
 
-        public fwParameterV2()
+        public FwParameterV2()
         {
         }
 
-        public fwParameterV2(uint Index, uint SubIndex, string Name, long value, string Einheit = "")
+        public FwParameterV2(uint Index, uint SubIndex, string Name, long value, string Einheit = "")
         {
             this.Index = Index;
             this.SubIndex = SubIndex;
@@ -45,7 +45,7 @@ namespace Hardware
             this.flagChanged = false;
         }
 
-        public fwParameterV2(fwParameterV2 fwp)
+        public FwParameterV2(FwParameterV2 fwp)
         {
             this.Index = fwp.Index;
             this.SubIndex = fwp.SubIndex;
@@ -56,9 +56,9 @@ namespace Hardware
         }
 
         /// <summary>
-        /// Constructor that creats fwParameterV2 from XmlReader
+        /// Constructor that creats FwParameterV2 from XmlReader
         /// </summary>
-        public fwParameterV2(XmlTextReader reader)
+        public FwParameterV2(XmlTextReader reader)
         {
             // Throws if an attribute is missing or not a number; ReadParameterFile does not catch
             // this, so one bad entry aborts the whole load.
@@ -73,7 +73,7 @@ namespace Hardware
             this.flagChanged = true;
         }
         /// <summary>
-        /// ToString Methode to print content of fwParameterV2
+        /// ToString Methode to print content of FwParameterV2
         /// </summary>
         public override string ToString()
         {
@@ -81,7 +81,7 @@ namespace Hardware
         }
 
         /// <summary>
-        /// ToString Methode to print Content of fwParameterV2 in XML Format
+        /// ToString Methode to print Content of FwParameterV2 in XML Format
         /// </summary>
         public string ToStringXML()
         {
@@ -124,12 +124,12 @@ namespace Hardware
         }
 
 
-    } // public class fwParameterV2 
+    } // public class FwParameterV2 
 
     
 
     /// <summary>
-    /// Reads, writes, saves and loads the per-joint setting lists held in ampParameter.objLibary.
+    /// Reads, writes, saves and loads the per-joint setting lists held in AmpParameterSet.objLibary.
     /// </summary>
     class ParameterVer2ObjectLibrary
 	{
@@ -141,7 +141,7 @@ namespace Hardware
 		/// the defaults from InitParamList, so the list always has the same entries in the same
 		/// order.
 		/// </summary>
-		public static bool ReadDataFromFW(HardwareProtocol protocol, int joint, ref ampParameter par)
+		public static bool ReadDataFromFW(HardwareProtocol protocol, int joint, ref AmpParameterSet par)
 		{
 			bool success = true;
 			int canId = par.id;
@@ -196,7 +196,7 @@ namespace Hardware
 		/// Writes every entry of every joint in par order, using the array position as the joint
 		/// number, then asks each joint to apply its settings.
 		/// </summary>
-		public static void SetParameterToFW(HardwareProtocol protocol, ampParameter[] par)
+		public static void SetParameterToFW(HardwareProtocol protocol, AmpParameterSet[] par)
 		{
 			try
 			{
@@ -255,91 +255,91 @@ namespace Hardware
 		/// up from 0 within each Index group, so adding an entry in the middle of a group moves the
 		/// addresses of the entries after it.
 		/// </summary>
-		static int InitParamList(ref List<fwParameterV2> paramListV2)
+		static int InitParamList(ref List<FwParameterV2> paramListV2)
 		{
-			paramListV2 = new List<fwParameterV2>();
+			paramListV2 = new List<FwParameterV2>();
 			uint Index = 0;
 			uint SubIndex = 0;
 
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Serialno.", 1));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Firmwareversion", 0));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Hardwareno.", 0));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "min. supply Voltage", 20000, "mV"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "max. Boardtemp", 70000, "m°C"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Serialno.", 1));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Firmwareversion", 0));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Hardwareno.", 0));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "min. supply Voltage", 20000, "mV"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "max. Boardtemp", 70000, "m°C"));
 
 			Index = 1;
 			SubIndex = 0;
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Encoder Tics", 7424, "1/Rev"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "no. of pole pairs", 11));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Winding resistance", 50, "mOhm"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Winding inductance", 30, "mH"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "maxRPM", 1200, "RPM"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "max. Motortemp.", 0, "m°C"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "max. current", 8000, "mA"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "StartUpMethod", 1));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Encoder Tics", 7424, "1/Rev"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "no. of pole pairs", 11));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Winding resistance", 50, "mOhm"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Winding inductance", 30, "mH"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "maxRPM", 1200, "RPM"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "max. Motortemp.", 0, "m°C"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "max. current", 8000, "mA"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "StartUpMethod", 1));
 
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Rotor offset", 0, "Tics"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Encoder inverted", 0, "bool"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Motor inverted", 0, "bool"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "OpenLoopCurrent", 2000, "mA"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "OpenLoopCurrent Standstill", 50, "mA"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "OpenLoopCurrent Calibration", 5000, "mA"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "CalibrationTime", 50, "ms"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "RotorCalibrated", 0, "bool"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "ThirdHarmonicActive", 1, "bool"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Rotor offset", 0, "Tics"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Encoder inverted", 0, "bool"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Motor inverted", 0, "bool"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "OpenLoopCurrent", 2000, "mA"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "OpenLoopCurrent Standstill", 50, "mA"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "OpenLoopCurrent Calibration", 5000, "mA"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "CalibrationTime", 50, "ms"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "RotorCalibrated", 0, "bool"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "ThirdHarmonicActive", 1, "bool"));
 
 			Index = 2;
 			SubIndex = 0;
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Controltype", 0));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Referencing type", 4));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Referencing Offset", 0, "Tics"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Controltype", 0));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Referencing type", 4));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Referencing Offset", 0, "Tics"));
 
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Referencing speed", 30, "RPM"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Referencing speed slow", 10, "RPM"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Referencing switch type", 1));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "max. positionlag", 10000, "Tics"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Enable Break", 2, "bool"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Break PWM high", 75, "%"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Break PWM low", 75, "%"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "IPO Position", 20000, "Tics"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "IPO Velocity", 200, "Tics/10ms"));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Axis inverted", 1, "bool"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Referencing speed", 30, "RPM"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Referencing speed slow", 10, "RPM"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Referencing switch type", 1));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "max. positionlag", 10000, "Tics"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Enable Break", 2, "bool"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Break PWM high", 75, "%"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Break PWM low", 75, "%"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "IPO Position", 20000, "Tics"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "IPO Velocity", 200, "Tics/10ms"));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Axis inverted", 1, "bool"));
 
 			Index = 3;
 			SubIndex = 0;
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Position P", 60));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Position I", 0));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Position D", 0));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Position AntiWindUp", 0));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Position min", -800));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Position max", 800));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Position sensor", 0));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Velocity P", 350));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Velocity I", 20));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Velocity D", 30));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Velocity AntiWindUp", 409600));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Velocity min", -2048));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Velocity max", 2048));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "Velocity sensor", 0));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "DQ P", 20));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "DQ I", 2));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "DQ D", 0));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "DQ AntiWindUp", 102400));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "DQ min", -1024));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "DQ max", 1024));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "OpenLoop current P", 20));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "OpenLoop current I", 2));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "OpenLoop current D", 2));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "OpenLoop current AntiWindUp", 40000));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "OpenLoop current min", 10));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "OpenLoop current max", 1024));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Position P", 60));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Position I", 0));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Position D", 0));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Position AntiWindUp", 0));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Position min", -800));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Position max", 800));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Position sensor", 0));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Velocity P", 350));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Velocity I", 20));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Velocity D", 30));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Velocity AntiWindUp", 409600));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Velocity min", -2048));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Velocity max", 2048));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "Velocity sensor", 0));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "DQ P", 20));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "DQ I", 2));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "DQ D", 0));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "DQ AntiWindUp", 102400));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "DQ min", -1024));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "DQ max", 1024));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "OpenLoop current P", 20));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "OpenLoop current I", 2));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "OpenLoop current D", 2));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "OpenLoop current AntiWindUp", 40000));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "OpenLoop current min", 10));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "OpenLoop current max", 1024));
 
 			Index = 4;
 			SubIndex = 0;
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "CAN max. missed coms", 1000));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "CAN ID Source", 1));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "CAN ID", 32));
-			paramListV2.Add(new fwParameterV2(Index, SubIndex++, "SPI Active", 1));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "CAN max. missed coms", 1000));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "CAN ID Source", 1));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "CAN ID", 32));
+			paramListV2.Add(new FwParameterV2(Index, SubIndex++, "SPI Active", 1));
 
 			return paramListV2.Count;
 		} // void InitParamList()
@@ -348,7 +348,7 @@ namespace Hardware
 
 
 		/// <returns>number of parameter sets written</returns>
-		public static int WriteDataToFile(ref string filename, ref ampParameter[] par, bool failed)
+		public static int WriteDataToFile(ref string filename, ref AmpParameterSet[] par, bool failed)
 		{
 			int n = 0;
 			StreamWriter stream;
@@ -431,7 +431,7 @@ namespace Hardware
 		/// Writes one line per entry. Errors are logged and swallowed, so WriteDataToFile still
 		/// counts this set as written.
 		/// </summary>
-		private static void WriteParameterSet(int nrOfSet, List<fwParameterV2> paramList, StreamWriter stream)
+		private static void WriteParameterSet(int nrOfSet, List<FwParameterV2> paramList, StreamWriter stream)
 		{
 			try
 			{
@@ -452,7 +452,7 @@ namespace Hardware
 		/// Loads the joint lists from a file made by WriteDataToFile and returns the joint count
 		/// from its Configuration element. Parse errors and a wrong ModuleType throw to the caller.
 		/// </summary>
-		public static int ReadParameterFile(string filename, ref ampParameter[] par)
+		public static int ReadParameterFile(string filename, ref AmpParameterSet[] par)
 		{
 			int readCounter = 0;
 			string moduleType = "ObjectLibrary";
@@ -475,11 +475,11 @@ namespace Hardware
 
 					// par is replaced only when a Configuration element is seen; without one, no
 					// joints are read and 0 is returned.
-					par = new ampParameter[readCounter];
+					par = new AmpParameterSet[readCounter];
 					for (int i = 0; i < readCounter; i++)
 					{
-						par[i] = new ampParameter();
-						par[i].objLibary = new List<fwParameterV2>();
+						par[i] = new AmpParameterSet();
+						par[i].objLibary = new List<FwParameterV2>();
 					}
 				}
 
@@ -497,7 +497,7 @@ namespace Hardware
 						{
 							do
 							{
-								par[i].objLibary.Add(new fwParameterV2(reader));
+								par[i].objLibary.Add(new FwParameterV2(reader));
 							}
 							while (reader.ReadToNextSibling("FWParameter"));
 						}

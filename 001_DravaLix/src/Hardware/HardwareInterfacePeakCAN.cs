@@ -155,10 +155,9 @@ namespace Hardware
                 if (RetVal != Peak.Can.Basic.TPCANStatus.PCAN_ERROR_OK)
                 {
                     connected = false;
-                    // Error code 0 is passed here, so the text describes the no-error code rather
-                    // than RetVal; it is logged only when it is not the German or English "no
+                    // The text of RetVal is logged only when it is not the German or English "no
                     // error" wording.
-                    Peak.Can.Basic.PCANBasic.GetErrorText(0, 0, sb);
+                    Peak.Can.Basic.PCANBasic.GetErrorText(RetVal, 0, sb);
                     string s = sb.ToString();
                    if (!(s.Equals("Kein Fehler")   
                         || s.Equals("No Error")))  
@@ -279,8 +278,7 @@ namespace Hardware
             {
                
                 System.Text.StringBuilder sb = new System.Text.StringBuilder(256);
-                // As in Connect, the text is looked up for code 0, not for RetVal.
-                Peak.Can.Basic.PCANBasic.GetErrorText(0, 0, sb);
+                Peak.Can.Basic.PCANBasic.GetErrorText(RetVal, 0, sb);
 
                 string s = sb.ToString();
                 if (!(s.Equals("Kein Fehler")

@@ -1,4 +1,5 @@
 using log4net;
+using System;
 using System.Reflection;
 
 namespace Hardware
@@ -42,27 +43,35 @@ namespace Hardware
             Disconnect();
         }
 
-        public override bool Connect()
+        public override void Connect()
         {
             log.InfoFormat("Connecting RawHID, vendorID: 0x{0:X}, productID: 0x{1:X}, usage page: 0x{2:X}, usage: 0x{3:X}", vendorID, productID, usagePage, usage);
 
-            // The device object and its event handler are created only once, so calling Connect
-            // again after a failed attempt does not add the handler twice.
-            if (rawHID == null)
+            try
             {
-                rawHID = new RawHID(vendorID, productID, usagePage, usage);
-                rawHID.DataReceived += OnDataReceived;
-            }
+                // The device object and its event handler are created only once, so calling Connect
+                // again after a failed attempt does not add the handler twice.
+                if (rawHID == null)
+                {
+                    rawHID = new RawHID(vendorID, productID, usagePage, usage);
+                    rawHID.DataReceived += OnDataReceived;
+                }
 
-            rawHID.Connect();
-            connected = rawHID.IsConnected;
+                rawHID.Connect();
+                connected = rawHID.IsConnected;
+            }
+            catch (Exception ex)
+            {
+                // Without the native RawHID library there is no device to open.
+                rawHID = null;
+                connected = false;
+                log.Error(ex.Message);
+            }
 
             if (connected)
                 log.Info("RawHID connected");
             else
                 log.Info("Could not connect RawHID");
-
-            return connected;
         }
 
         public override void Disconnect()

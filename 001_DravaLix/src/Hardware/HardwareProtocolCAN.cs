@@ -741,7 +741,7 @@ namespace Hardware
                     // The set point is recorded before the backlash offset is added, so the offset
                     // appears only in the value sent on the bus.
                     joints[i].SetPointPosition = continousUsedValue;
-                    joints[i].Mode = 4;
+                    joints[i].Mode = JointMode.Position;
                     continousUsedValue += joints[i].GearPlayCurrent;
 
                     id = joints[i].messageID;
@@ -974,7 +974,7 @@ namespace Hardware
                     }
 
                     joints[i].SetPointVelocity = continousUsedValue;
-                    joints[i].Mode = 2;
+                    joints[i].Mode = JointMode.Velocity;
 
                     id = joints[i].messageID;
 
@@ -1109,7 +1109,7 @@ namespace Hardware
                 return;
             }
 
-            if (joint > nrOfJoints)
+            if (joint >= nrOfJoints)
             {
                 return;
             }

@@ -1,11 +1,8 @@
 using System;
 using log4net;
 using System.Windows;
-using System.Management;
-using Phidget22;
 
 using System.Windows.Controls;
-using static Hardware.Joystick;
 using System.Windows.Threading;
 using DravaLix;
 namespace Hardware

@@ -1,7 +1,6 @@
 using System.Reflection;
 using log4net;
 using System.IO.Ports;
-using RobotInterface.CANopen;
 using System;
 using System.Windows;
 

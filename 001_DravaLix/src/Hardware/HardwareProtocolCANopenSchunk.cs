@@ -4,7 +4,6 @@ using System.Xml;
 using System.Windows.Forms;
 
 using log4net;
-using Multimedia;
 
 using DataTypes;
 
@@ -24,12 +23,7 @@ namespace Hardware
         private string RobotName;
         private string RobotType;
 
-        // Joint variables
-        public JointData[] joints;
-        private int nrOfJoints; // init to 0
-        private int nrOfGripperJoints;
-        private int nrOfDIOModules;
-        private int nrOfAllModules;
+        // Joint variables: joints and the nrOf* counts are the base class fields.
 
         // variables for enabling the joints
         private bool flagAllMotorsEnabled = false; // init to false
@@ -370,7 +364,7 @@ namespace Hardware
                     hwInterface = new HardwareInterfacePeakCAN();
                     // The receive callback is hooked before Connect, so the replies to the device
                     // requests sent there get parsed.
-                    HardwareInterface.ReceiveCallback rc = new HardwareInterface.ReceiveCallback(CallbackDataReceived);
+                    HardwareInterface.ReceiveCallbackHandler rc = new HardwareInterface.ReceiveCallbackHandler(CallbackDataReceived);
                     hwInterface.myReceiveCallback = rc;
 
                     HardwareInterface.instance.SetBaudRate(baudrateStr);
@@ -390,7 +384,7 @@ namespace Hardware
         {
             if (toolLink == null) return;
 
-            if (toolLink.protocol == "bus") // CANopen Schunk module!
+            if (toolLink.Protocol == "bus") // CANopen Schunk module!
             {
                 nrOfGripperJoints = 1;
                 nrOfAllModules = nrOfJoints + nrOfGripperJoints + nrOfDIOModules;
@@ -412,8 +406,8 @@ namespace Hardware
                 joints[index].Min = toolLink.motionMin;
                 joints[index].Max = toolLink.motionMax;
 
-                joints[index].Position = toolLink.currentState;
-                joints[index].SetPointPosition = toolLink.setPointState;
+                joints[index].Position = toolLink.CurrentState;
+                joints[index].SetPointPosition = toolLink.DesiredState;
 
                 // Replaced in Connect by a filter with filterStagesCount stages.
                 jointFilter[index] = new FilterAverage(50);
@@ -514,7 +508,7 @@ namespace Hardware
             }
         }
 
-        public override void Disconnect()
+        public override void Disconnect(bool bJoin)
         {
             if (HardwareInterface.Instance != null)
                 HardwareInterface.Instance.Disconnect();
@@ -1637,7 +1631,7 @@ namespace Hardware
                     {
                         txt2 = "Excess temperature device";
                     }
-                    if (ecode0 == 0x10)
+                    if (ecode0 == 0x20)
                     {
                         txt2 = "Too low temperature device";
                     }

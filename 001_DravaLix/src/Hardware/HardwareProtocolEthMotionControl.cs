@@ -1,5 +1,4 @@
 using DravaLix;
-using HelpersStd;
 using log4net;
 using System;
 using System.Net.Sockets;
@@ -63,9 +62,12 @@ namespace Hardware
 
         public override void SetJoints(DataTypes.RobotState rs)
         {
-            // The joint values in this message are fixed. The comma-to-point replacement keeps
-            // numbers readable by the controller under locales that use a decimal comma.
-            string message = "JointValues 1 2 3 4 5 6";
+            // The comma-to-point replacement keeps numbers readable by the controller under
+            // locales that use a decimal comma.
+            string message = "JointValues";
+            int n = nrOfJoints > 0 ? nrOfJoints : 6;
+            for (int i = 0; i < n && i < rs.axis.Length; i++)
+                message += " " + rs.axis[i].ToString("0.000");
             SendCommand(message.Replace(",", "."));
         }
 

@@ -304,7 +304,7 @@ namespace Hardware
             bool pingReply = false;
             try
             {
-                rServices.Ping(false);
+                pingReply = rServices.Ping(false);
             }
             catch (PingException ex)
             {

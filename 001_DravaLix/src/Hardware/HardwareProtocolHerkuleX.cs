@@ -42,6 +42,10 @@ namespace Hardware
             frequency = 0.0;
         }
 
+        // serial port from the BusConfiguration of the robot file
+        private string comPort = "COM38";
+        private int baudRate = 57600;
+
         public override void Init(string name, string type, string filename)
         {
             RobotName = name;
@@ -69,10 +73,11 @@ namespace Hardware
                         {
                             if ((reader.Name == "BusConfiguration") && (protocol == "HerkuleX"))
                             {
-                                // These locals are never used afterwards; Connect uses its own
-                                // fixed port and baud rate.
+                                // Connect opens this port at this baud rate.
                                 com = reader.GetAttribute("ComPort");
                                 baud = int.Parse(reader.GetAttribute("BaudRate"));
+                                comPort = com;
+                                baudRate = baud;
                             }
                             if (reader.Name == "Joints")
                             {
@@ -123,8 +128,8 @@ namespace Hardware
         public override void Connect()
         {
             flagAllMotorsEnabled = false;
-            string com = "COM38";
-            int baud = 57600;
+            string com = comPort;
+            int baud = baudRate;
 
             try
             {

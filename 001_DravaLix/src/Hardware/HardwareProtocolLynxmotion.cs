@@ -124,7 +124,7 @@ namespace Hardware
                 if (protocol == "RS232")
                 {
                     hwInterface = new HardwareInterfaceSerial();
-                    hwInterface.myReceiveCallback = new HardwareInterface.ReceiveCallback(this.CallbackDataReceived);
+                    hwInterface.myReceiveCallback = new HardwareInterface.ReceiveCallbackHandler(this.CallbackDataReceived);
                     ((HardwareInterfaceSerial)hwInterface).Init(com, 9600);
                 }
 

@@ -81,7 +81,7 @@ namespace Hardware
 
 		public override void Disconnect( bool bJoin )
 		{
-			clientSocket.Close();
+			clientSocket?.Close();
 		}
 
 		public override string GetErrorShort()

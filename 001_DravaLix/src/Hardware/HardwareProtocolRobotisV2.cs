@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Reflection;
 using log4net;
 using DataTypes;
-using Utilities;
 using dynamixel_sdk;
 
 using System.Runtime.InteropServices;

@@ -49,7 +49,7 @@ namespace Hardware
 			flagAllMotorsEnabled = false;
 			flagStopTransmittsion = false;
 
-			string busType = "CPRbridge";
+			string busType = "BELBEFENBridge";
 			try
 			{
 				using (XmlTextReader reader = new XmlTextReader(filename))
@@ -125,13 +125,13 @@ namespace Hardware
 				joints[0].motorEnabled = 0;
 			}
 
-			if (busType.ToLower() == "cprbridge")
+			if (busType.ToLower() == "belbefenbridge")
 			{
 				hwInterface = new HardwareInterfaceBELBEFENBridge();
 				cycleTimeInTics = 5 * cycleTime * 10000;
 
 				// lees de callback in
-				HardwareInterface.ReceiveCallback cb = new HardwareInterface.ReceiveCallback(CallbackDataReceived);
+				HardwareInterface.ReceiveCallbackHandler cb = new HardwareInterface.ReceiveCallbackHandler(CallbackDataReceived);
 				hwInterface.myReceiveCallback = cb;
 			}
 		}

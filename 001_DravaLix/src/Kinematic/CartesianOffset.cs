@@ -44,7 +44,8 @@ namespace Kinematic
             scale = 0.0;
             
 			try{
-				XmlTextReader textReader = new XmlTextReader("..\\..\\Data\\Robots\\BELBEFEN_Delta\\CartOffset.xml");
+				// the deviation grid CartOffset.xml lies beside the robot file
+				XmlTextReader textReader = new XmlTextReader(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(filename), "CartOffset.xml"));
 
 		        textReader.MoveToContent();
 		        

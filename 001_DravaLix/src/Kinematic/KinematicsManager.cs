@@ -67,11 +67,33 @@ namespace Kinematic
         public event DataTypes.ChangedHandler RobotListChanged;
 
         /// <summary>
+        ///     A robot's remote controller reported new operation information (uptimes, program starts)
+        /// </summary>
+        public event RobotChangedHandler RemoteOperationInfoChanged;
+
+        /// <summary>
         ///     Gets the robot with the given number
         /// </summary>
         public RobotMaster Robot(int robotNr)
         {
             return m_Robots[robotNr];
+        }
+
+        /// <summary>
+        ///     Gets the robot selected on the blackboard, or null when no valid robot is selected
+        /// </summary>
+        public RobotMaster GetActiveRobot()
+        {
+            int robotNr = DataTypes.Blackboard.Instance.ActiveRobot;
+            return IsValidRobotNr(robotNr) ? m_Robots[robotNr] : null;
+        }
+
+        /// <summary>
+        ///     Raises RemoteOperationInfoChanged for the given robot
+        /// </summary>
+        public void OnRemoteOperationInfoChanged(int robotNr)
+        {
+            RemoteOperationInfoChanged?.Invoke(robotNr);
         }
 
         /// <summary>
@@ -130,11 +152,10 @@ namespace Kinematic
             var robot = new RobotMaster();
             string robType = type;
             // The definition file is named after the last path segment of the type, e.g. type
-            // "Brand\\Model6" gives "..\\..\\Data\\Robots\\Brand\\Model6\\Model6.xml", resolved
-            // against the current working directory.
-            string robFileName = type.Split('\\').Last();
-            string fileName = "..\\..\\Data\\Robots\\";
-            fileName = fileName + robType + "\\" + robFileName + ".xml";
+            // "Brand\\Model6" gives DataDirectory/Robots/Brand/Model6/Model6.xml, the same file
+            // the program editor reads for the robot.
+            string robFileName = type.Split('\\', '/').Last();
+            string fileName = Path.Combine(DataTypes.Blackboard.Instance.DataDirectory ?? Path.Combine("..", "..", "Data"), "Robots", robType, robFileName + ".xml");
             // The file check happens before taking the lock, so a missing file returns false
             // without touching the list or raising RobotListChanged.
             if (!File.Exists(fileName))
@@ -459,7 +480,7 @@ namespace Kinematic
             // selection does nothing rather than throwing.
             if (IsValidRobotNr(DataTypes.Blackboard.Instance.ActiveRobot))
             {
-                if (Robot(DataTypes.Blackboard.Instance.ActiveRobot).Ipo.RunState != RunStates.STOPPED)
+                if (Robot(DataTypes.Blackboard.Instance.ActiveRobot).Ipo.RunState != Programs.RunState.NotRunning)
                 {
                     m_Log.Info("Stopping program...");
                     // A remote controller gets a "Stop" text command through its hardware
@@ -520,8 +541,7 @@ namespace Kinematic
             //set new actual position as actual position
             var robotPose = new DataTypes.RobotState();
             // The pose and offset for this robot are stored at index robotNr * 2 on the
-            // blackboard, e.g. robot 1 uses slot 2; GeneratePathFromCurve reads the slot robotNr
-            // instead.
+            // blackboard, e.g. robot 1 uses slot 2.
             BlackboardNDT.Instance.GetPose(robotNr * 2, ref robotPose);
 
             var posOffset = new DataTypes.Vector3();
@@ -564,7 +584,7 @@ namespace Kinematic
             var st = new DataTypes.RobotState();
             // The pose is reused for every point, so with NotProvided each point keeps the
             // orientation of this starting pose, or the one set for the previous point.
-            BlackboardNDT.Instance.GetPose(robotNr, ref st);
+            BlackboardNDT.Instance.GetPose(robotNr * 2, ref st);
 
             //incorporate robot on marker offset
             var offset = new DataTypes.Vector3(BlackboardNDT.Instance.robotOnMarkerOffset);
@@ -572,7 +592,7 @@ namespace Kinematic
             //get transformation from real world to brand
             var posOffset = new DataTypes.Vector3();
             var ABCOffset = new DataTypes.Vector3();
-            BlackboardNDT.Instance.GetOffset(robotNr, ref posOffset, ref ABCOffset);
+            BlackboardNDT.Instance.GetOffset(robotNr * 2, ref posOffset, ref ABCOffset);
 
             var ProgGenMode = BlackboardNDT.Instance.programGenerationOri;
 
@@ -663,8 +683,7 @@ namespace Kinematic
 
         public void KeyPressedShift(int robotNr)
         {
-            // Only the upper bound is checked; a negative robotNr throws.
-            if (robotNr >= m_Robots.Count)
+            if (!IsValidRobotNr(robotNr))
             {
                 return;
             }

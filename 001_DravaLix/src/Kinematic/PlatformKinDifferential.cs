@@ -542,7 +542,7 @@ namespace Kinematic
                 return true;
             }
 
-            if (motionType == seqType.GoPos || motionType == seqType.MovePosOri)
+            if (motionType == seqType.MovePos || motionType == seqType.MovePosOri)
             {
                 // A pending position update holds the sequence without sending new velocities.
                 if (flagRequestPosUpdate > 0)
@@ -589,9 +589,9 @@ namespace Kinematic
                 }
                 else
                 {
-                    // GoPos ends after the drive phase. MovePosOri continues and turns to the
+                    // MovePos ends after the drive phase. MovePosOri continues and turns to the
                     // target heading.
-                    if(motionType == seqType.GoPos)
+                    if(motionType == seqType.MovePos)
                     {
                         if (debugOutput)
                             log.InfoFormat("... sequencer.Pos done...");

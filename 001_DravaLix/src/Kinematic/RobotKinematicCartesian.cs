@@ -164,8 +164,7 @@ namespace Kinematic
                             }
                             else if (myXmlTextReader.Name == "JointAccelerations")
                             {
-                                // jointMaxAccelerations is never allocated in this class; it must
-                                // exist before Init reaches this element.
+                                // jointMaxAccelerations is allocated by RobotKinematic with nine entries.
                                 this.jointMaxAccelerations[0] = float.Parse(myXmlTextReader.GetAttribute("A1"));
                                 this.jointMaxAccelerations[1] = float.Parse(myXmlTextReader.GetAttribute("A2"));
                                 this.jointMaxAccelerations[2] = float.Parse(myXmlTextReader.GetAttribute("A3"));
@@ -203,7 +202,7 @@ namespace Kinematic
 
                 log.ErrorFormat("Could not read robot ini file - Line {0} - using standard values ({1})",lastLine,e.Message);
 
-                System.Windows.Forms.MessageBox.Show(BELBEFEN.Form1.TopLevelWindow, ErrorStr, "Error in Ini File");
+                System.Windows.Forms.MessageBox.Show(ErrorStr, "Error in Ini File");
 
                 // Fallback only touches lengths and the first three limits; values read before the
                 // failure stay in place.

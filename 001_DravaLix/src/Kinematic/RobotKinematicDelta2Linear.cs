@@ -2,7 +2,6 @@ using DravaLix;
 using DataTypes;
 using Kinematic.Error;
 using log4net;
-using ManipulatorViewWpf;
 using System;
 using System.Xml;
 using static DataTypes.Matrix44;

@@ -1,6 +1,5 @@
 using log4net;
 using DataTypes;
-using PluginFrame;
 using System;
 using System.Linq;
 using System.Xml;

@@ -206,7 +206,7 @@ namespace Kinematic
 							    // element is never read, the inverse stays at the value from its
 							    // field initializer and SetPosition does not use the configured
 							    // directions.
-							    dirMatrixInv = dirMatrix.Inverse();
+							    dirMatrixInv = Matrix44.inverse(dirMatrix);
 
 							    flagFourthAxis = false;
 							    nrOfRobotAxis = 3;

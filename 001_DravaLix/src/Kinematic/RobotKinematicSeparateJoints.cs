@@ -6,7 +6,6 @@ using System.Xml;
 using log4net;
 
 using DravaLix;
-using RobotFrameworkServices;
 
 #nullable enable
 

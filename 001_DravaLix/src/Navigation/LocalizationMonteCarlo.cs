@@ -68,13 +68,13 @@ namespace Navigation
         }
 
         /// <summary>
-        /// Reads the platform file Data\MobilePlatforms\&lt;path&gt;\&lt;path&gt;.xml under the
-        /// blackboard root; a bad attribute is logged and the default kept.
+        /// Reads the platform file MobilePlatforms\&lt;path&gt;\&lt;path&gt;.xml under the data
+        /// directory, the file NavigationMaster reads; a bad attribute is logged and the default kept.
         /// </summary>
         public void Init(string path)
         {
-            string fn = DataTypes.Blackboard.Instance.RootDirectory + "\\Data\\MobilePlatforms\\"+path;
-            fn = fn + "\\" + path + ".xml";
+            string fn = System.IO.Path.Combine(System.IO.Path.Combine(DataTypes.Blackboard.Instance.DataDirectory, "MobilePlatforms"), path);
+            fn = System.IO.Path.ChangeExtension(System.IO.Path.Combine(fn, System.IO.Path.GetFileNameWithoutExtension(path)), ".xml");
             using(XmlTextReader textReader = new XmlTextReader(fn))
             {
                 textReader.MoveToContent();

@@ -483,6 +483,10 @@ namespace Navigation
 
                 public string File = "";
                 private double Scale = 1.0;
+                /// <summary>
+                /// The edge length of one cell in metres, for drawing the grid in world coordinates.
+                /// </summary>
+                public double CellSize { get { return Scale; } }
                 private double origin_x, origin_y;
                 private gridCell[] cells = new gridCell[0];
 
@@ -1088,8 +1092,8 @@ namespace Navigation
 
                 /// <summary>
                 /// Each cell is stored as the single digit occ_state + 1 (0, 1 or 2), so LoadGrid
-                /// can subtract 1 again. Numbers are written in the invariant culture with one
-                /// decimal place.
+                /// can subtract 1 again. Each GridRow holds one y row of Width cells. Numbers are
+                /// written in the invariant culture with one to four decimal places.
                 /// </summary>
                 public void SaveGrid(string fn)
                 {
@@ -1102,7 +1106,7 @@ namespace Navigation
 
                         string zeile;
 
-                        zeile = "   <Info Scale=\"" + Scale.ToString("0.0", CultureInfo.InvariantCulture) + "\" SizeX=\"" + Width.ToString("0", CultureInfo.InvariantCulture) + "\" SizeY=\"" + Height.ToString("0", CultureInfo.InvariantCulture) + "\" maxDist=\"" + max_occ_dist.ToString("0.0", CultureInfo.InvariantCulture) + "\"  />";
+                        zeile = "   <Info Scale=\"" + Scale.ToString("0.0###", CultureInfo.InvariantCulture) + "\" SizeX=\"" + Width.ToString("0", CultureInfo.InvariantCulture) + "\" SizeY=\"" + Height.ToString("0", CultureInfo.InvariantCulture) + "\" maxDist=\"" + max_occ_dist.ToString("0.0###", CultureInfo.InvariantCulture) + "\"  />";
                         file.WriteLine(zeile);
 
                         for (int i = 0; i < Height; i++)
@@ -1110,7 +1114,7 @@ namespace Navigation
                                 zeile = "   <GridRow Cells=\"";
                                 for (int j = 0; j < Width; j++)
                                 {
-                                        zeile = zeile + (cells[Index(i, j)].occ_state + 1).ToString();
+                                        zeile = zeile + (cells[Index(j, i)].occ_state + 1).ToString();
                                 }
                                 zeile = zeile + "\" />";
                                 file.WriteLine(zeile);
@@ -1220,10 +1224,11 @@ namespace Navigation
                                                                                 {
                                                                                         state--;
                                                                                 }
-                                                                                int idx = Index(heightCounter, x);
+                                                                                int idx = Index(x, heightCounter);
                                                                                 if (idx < cells.Length)
                                                                                 {
                                                                                         cells[idx].occ_state = state;
+                                                                                        cnt++;
                                                                                 }
                                                                         }
                                                                 }

@@ -259,12 +259,12 @@ namespace PkgHardware
                     status = "position lag";
                     status_s = "Position Lag";
                 }
-                else if ((errorCode & 17) != 0)
+                else if ((errorCode & 32) != 0)
                 {
                     status = "encoder error";
                     status_s = "Encoder Error";
                 }
-                else if ((errorCode & 18) != 0)
+                else if ((errorCode & 64) != 0)
                 {
                     status = "over current";
                     status_s = "Over Current";
@@ -389,9 +389,7 @@ namespace PkgHardware
                 // Message is terminated with a space and carriage return.
                 data[length] = 32;
                 data[length + 1] = 13;
-                // The length passed is length + 1, so the trailing byte is not included in the
-                // count given to WriteCAN.
-                hwInterface.WriteCAN(0, data, length + 1, false);
+                hwInterface.WriteCAN(0, data, length + 2, false);
             }
         }
         public override void GetJoints(ref double[] jointValues)

@@ -24,6 +24,16 @@ namespace Programs
         public bool valid;
 
         /// <summary>
+        /// Number of axes a position holds: a1 to a6 plus e1 to e3.
+        /// </summary>
+        public const int NRAxis = 9;
+
+        /// <summary>
+        /// The interpolator that loaded this command; set by the interpreter's loader.
+        /// </summary>
+        public Interpolator pIPO = null;
+
+        /// <summary>
         /// When true, the stream writers append a Successor attribute listing all three successor
         /// indices.
         /// </summary>
@@ -176,6 +186,16 @@ namespace Programs
                 return new FakeCommandElse(reader, false);
             else if (reader.Name == "EndIf")
                 return new FakeCommandEndIf(reader, false);
+            else if (reader.Name == "Circular")
+                return new CommandCircular(reader, false);
+            else if (reader.Name == "Circ")
+                return CommandCirc.FromXMLWithReferences(reader);
+            else if (reader.Name == "SetVel")
+                return new CommandSetVelocity(reader, false);
+            else if (reader.Name == "MatrixDefinition")
+                return new CommandMatrixDefinition(reader, false);
+            else if (reader.Name == "MatrixQuery")
+                return new CommandMatrixQuery(reader, false);
             else throw new NotImplementedException(reader.Name);
         }
 
@@ -278,6 +298,47 @@ namespace Programs
         {
             // There is no null check here, unlike the getters above.
             Memory.Store(mp);
+        }
+
+        /// <summary>
+        /// Escapes a text for use inside an XML attribute written by string concatenation, so
+        /// conditions such as "a &lt; 3" give valid XML.
+        /// </summary>
+        public static string EscapeXml(string text)
+        {
+            if (text == null) return "";
+            return System.Security.SecurityElement.Escape(text);
+        }
+
+        /// <summary>
+        /// Target position of a motion command, starting from the current position, together with
+        /// its velocities, acceleration and smoothness. The base keeps the current position.
+        /// </summary>
+        public virtual void GetTargetPosition(DataTypes.RobotState currentPosition, ref DataTypes.RobotState targetPosition, ref float velMms, ref float velPercent, ref float acc, ref float smooth)
+        {
+            targetPosition = new DataTypes.RobotState(currentPosition);
+            velMms = (float)this.velMms;
+            velPercent = (float)this.velPercent;
+            acc = accelerationPercent;
+            smooth = smoothness;
+        }
+
+        /// <summary>
+        /// Zeroes the axes this robot does not have: robot axes from nrOfJoints up to a6 and every
+        /// external axis e1 to e3 the active robot lacks.
+        /// </summary>
+        public void EliminateNonexistentJoints(ref DataTypes.RobotState position)
+        {
+            Kinematic.RobotMaster robot = Kinematic.KinematicsManager.Instance.GetActiveRobot();
+            for (int j = 0; j < NRAxis; j++)
+            {
+                bool exists;
+                if (robot != null)
+                    exists = robot.HasJoint(j);
+                else
+                    exists = j < nrOfJoints;
+                if (!exists) position.axis[j] = 0;
+            }
         }
 
         public virtual void Init(ReplayMode mode)

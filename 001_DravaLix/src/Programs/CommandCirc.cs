@@ -48,6 +48,43 @@ namespace Programs
 
         public override void Init(ReplayMode mode)
         {
+            // every run captures its own start point
+            flagFirstTime = true;
+        }
+
+        /// <summary>
+        /// circle through start, aux and end point, and the angle reached on it so far
+        /// </summary>
+        CircleParameters circle;
+        double currentAngle;
+
+        /// <summary>
+        /// Reads a Circ element for the editor together with its two reference points: the Linear
+        /// elements that follow it (as children or as siblings) become the aux and the end point,
+        /// and the closing CircEnd is consumed.
+        /// </summary>
+        public static CommandCirc FromXMLWithReferences(XmlTextReader reader)
+        {
+            CommandCirc circ = new CommandCirc(reader, false);
+            int refNr = 0;
+            while (reader.Read())
+            {
+                if (reader.NodeType != XmlNodeType.Element) continue;
+                if (reader.Name == "Linear" && refNr < 2)
+                {
+                    circ.AddReference(refNr, new CommandLinear(reader, true));
+                    refNr++;
+                }
+                else if (reader.Name == "CircEnd")
+                {
+                    break;
+                }
+                else
+                {
+                    throw new Exception("Circ: unexpected element " + reader.Name + " before CircEnd");
+                }
+            }
+            return circ;
         }
 
         /// <summary>
@@ -64,24 +101,28 @@ namespace Programs
             // reset here, so a later run keeps the first start.
             if (flagFirstTime)
             {
+                if (auxPoint == null || endPoint == null)
+                {
+                    throw new Exception("Circ " + cmdNr.ToString() + ": aux or end point missing");
+                }
                 startPoint = new DataTypes.RobotState(cp);
                 flagFirstTime = false;
                 wayPoints.Clear();
                 wayPoints.Add(cp.mat.GetColumnVector(3));
+                // The arc runs from the current position through the aux point to the end point.
+                circle = new CircleParameters(cp.mat.GetColumnVector(3), auxPoint.mat.GetColumnVector(3), endPoint.mat.GetColumnVector(3));
+                currentAngle = 0;
             }
 
             DataTypes.Vector3 cur = new DataTypes.Vector3(cp.mat[0, 3], cp.mat[1, 3], cp.mat[2, 3]);
 
-            // determine direction vector
-            DataTypes.Vector3 direct = new DataTypes.Vector3(new DataTypes.Vector3() - cur);
-            // Remaining distance to the target, used for the stop test below.
-            double dist = DataTypes.Vector3.Magnitude(direct);
+            // Remaining distance along the arc, used for the stop test below.
+            double dist = (circle.TargetAngle - currentAngle) * circle.CircleRadius;
 
             // The step length is velocity in mm/s times the elapsed seconds times the override.
             // For example, 100 mm/s over 20 ms at override 0.5 gives a 1 mm step.
             double ds = velmms * dt.TotalMilliseconds / 1000.0;
             ds *= ovr;
-            DataTypes.Vector3.Normalize(ref direct);
 
             // The move counts as arrived within 0.2 mm, which avoids ending up just short of the
             // target.
@@ -91,17 +132,19 @@ namespace Programs
                 // The step is limited to the remaining distance, so the point never goes past the
                 // target.
                 double di = Math.Min(ds, dist);
-                cur += di * direct;
+                currentAngle += di / circle.CircleRadius;
+                cur = circle.CalculatePosition(currentAngle);
                 cp.mat.SetColumnVector(3, cur);
 
-                // -1 means the move is still running. On arrival Successor2, not Successor, is
-                // returned.
+                // -1 means the move is still running.
                 return -1;
             }
             else
             {
+                cp.mat.SetColumnVector(3, circle.CalculatePosition(circle.TargetAngle));
                 wayPoints.Add(new DataTypes.Vector3(cp.mat.GetColumnVector(3)));
-                return Successor2;
+                flagFirstTime = true;
+                return Successor;
             }
         }
         /// <summary>
@@ -124,12 +167,13 @@ namespace Programs
             Description = "";
             try
             {
-                cmdNr = Int32.Parse(reader.GetAttribute("nr"), CultureInfo.InvariantCulture);
+                // The program writer uses nr/descr, older editor output Nr/Descr.
+                cmdNr = Int32.Parse(reader.GetAttribute("nr") ?? reader.GetAttribute("Nr"), CultureInfo.InvariantCulture);
                 double vel = Double.Parse(reader.GetAttribute("vel"), CultureInfo.InvariantCulture);
                 velmms = vel;
 
                 valid = true;
-                Description = reader.GetAttribute("descr");
+                Description = reader.GetAttribute("descr") ?? reader.GetAttribute("Descr");
                 if (!silent)
                     log.InfoFormat("line {0} - Circ: Vel {1}, Descr {2}",
                                    reader.LineNumber, velmms, Description);
@@ -150,11 +194,17 @@ namespace Programs
         {
             try
             {
-                // No element is started here, so the caller must have opened one. Attribute names
-                // Nr and Descr differ from the lower-case nr and descr that ReadXML expects.
-                writer.WriteAttributeString("Nr", cmdNr.ToString(CultureInfo.InvariantCulture));
+                // The Circ element holds its aux and end point as two Linear children followed by
+                // CircEnd, the same sequence of elements that the program file has.
+                writer.WriteStartElement("Circ");
+                writer.WriteAttributeString("nr", cmdNr.ToString(CultureInfo.InvariantCulture));
                 writer.WriteAttributeString("vel", velmms.ToString(CultureInfo.InvariantCulture));
-                writer.WriteAttributeString("Descr", Description);
+                writer.WriteAttributeString("descr", Description);
+                WriteLinXml(auxPoint, writer);
+                WriteLinXml(endPoint, writer);
+                writer.WriteStartElement("CircEnd");
+                writer.WriteEndElement();
+                writer.WriteEndElement();
                 return true;
             }
             catch
@@ -173,7 +223,7 @@ namespace Programs
             if (writtenFlag == false)
             {
                 writtenFlag = true;
-                tmp = "\t<Circ nr=\"" + cmdNr.ToString() + "\" vel=\"" + velmms.ToString("0.#")
+                tmp = "\t<Circ nr=\"" + cmdNr.ToString() + "\" vel=\"" + velmms.ToString("0.#", CultureInfo.InvariantCulture)
                 + "\" descr=\"" + Description + "\"";
                 if (flagDebugSuccessor)
                 {
@@ -203,11 +253,31 @@ namespace Programs
 
         private void WriteLin(DataTypes.Vector3 p, StreamWriter sw)
         {
-            // Coordinates are written with the current culture, so a comma decimal separator can
-            // appear in the output.
-            string s = "\t<Linear Nr=\"01\" x=\"" + p.x.ToString("0.00") + "\" y=\"" + p.y.ToString("0.00") + "\" z=\"" + p.z.ToString("0.00") +
-                "\" a=\"180\" b=\"0\" c=\"180\" e1=\"0\" e2=\"0\" e3=\"0\" vel=\"100\" acc=\"40\" smooth=\"true\" Descr=\"\" />";
+            // Invariant culture and a numeric smoothness, so CommandLinear reads the points back.
+            string s = "\t<Linear Nr=\"01\" x=\"" + p.x.ToString("0.00", CultureInfo.InvariantCulture) + "\" y=\"" + p.y.ToString("0.00", CultureInfo.InvariantCulture) + "\" z=\"" + p.z.ToString("0.00", CultureInfo.InvariantCulture) +
+                "\" a=\"180\" b=\"0\" c=\"180\" e1=\"0\" e2=\"0\" e3=\"0\" vel=\"100\" acc=\"40\" smooth=\"0\" Descr=\"\" />";
             sw.WriteLine(s);
+        }
+
+        private void WriteLinXml(DataTypes.RobotState p, XmlTextWriter writer)
+        {
+            DataTypes.Vector3 v = (p != null) ? p.mat.GetColumnVector(3) : new DataTypes.Vector3();
+            writer.WriteStartElement("Linear");
+            writer.WriteAttributeString("Nr", "1");
+            writer.WriteAttributeString("x", v.x.ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("y", v.y.ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("z", v.z.ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("a", (p != null ? p.A : 180).ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("b", (p != null ? p.B : 0).ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("c", (p != null ? p.C : 180).ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("e1", (p != null ? p.axis[6] : 0).ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("e2", (p != null ? p.axis[7] : 0).ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("e3", (p != null ? p.axis[8] : 0).ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("vel", velmms.ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("acc", "40");
+            writer.WriteAttributeString("smooth", "0");
+            writer.WriteAttributeString("Descr", "");
+            writer.WriteEndElement();
         }
 
     }

@@ -207,7 +207,7 @@ namespace Programs
         Matrix44 tmp = inverse * tmpOri;
         // OriAxis and OriAngle describe the remaining rotation; each tick rotates by StepOri about
         // this fixed axis.
-        tmp.GetAxisAngle(out OriAxis, out double OriAngle);
+        OriAxis = new Vector3(); double OriAngle = 0; tmp.GetAxisAngle(ref OriAxis, ref OriAngle);
         double stepCountOri = OriAngle / velDegree;
 
         double stepCountExt = 0;
@@ -424,7 +424,7 @@ namespace Programs
     /// </summary>
     public override int WriteXML(List<Command> cmdList, StreamWriter sw)
     {
-      string str = "\t<Circular Nr=\"" + this.cmdNr.ToString() + "\"  vel=\"" + this.velMms.ToString("0.#") + "\" acc=\"" + this.accelerationPercent.ToString("0.#") + "\" smooth=\"" + this.smoothness.ToString("0.#") + "\" AbortCondition=\"" + this.AbortCondition + "\" Descr=\"" + this.Description + "\"";
+      string str = "\t<Circular Nr=\"" + this.cmdNr.ToString() + "\"  vel=\"" + this.velMms.ToString("0.#") + "\" acc=\"" + this.accelerationPercent.ToString("0.#") + "\" smooth=\"" + this.smoothness.ToString("0.#") + "\" AbortCondition=\"" + EscapeXml(this.AbortCondition) + "\" Descr=\"" + this.Description + "\"";
       if (FromVariable)
       {
         str += " Source=\"Variable\" VariableHelperName=\"" + VariableHelperName + "\" VariableEndName=\"" + VariableEndName + "\"";

@@ -17,6 +17,15 @@ namespace Programs
         /// </summary>
         public static readonly log4net.ILog log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
+        /// <summary>
+        /// The comment text; a comment keeps it in its description.
+        /// </summary>
+        public string comment
+        {
+            get { return Description; }
+            set { Description = value; }
+        }
+
 
         /// <summary>
         /// Construct a new comment command

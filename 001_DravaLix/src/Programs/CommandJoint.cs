@@ -469,7 +469,7 @@ namespace Programs
                 // the values do not parse back with InvariantCulture in ReadXML. Text values are
                 // not XML-escaped.
                 wStream += " Source=\"" + coordSource + "\" VariableName=\"" + varName + "\" velPercent=\"" + velPercent.ToString("0.#") +
-                                    "\" acc=\"" + accelerationPercent.ToString("0.#") + "\" smooth=\"" + smoothness.ToString("0.#") + "\" AbortCondition=\"" + abortCondition + "\" Descr=\"" + Description + "\"";
+                                    "\" acc=\"" + accelerationPercent.ToString("0.#") + "\" smooth=\"" + smoothness.ToString("0.#") + "\" AbortCondition=\"" + EscapeXml(abortCondition) + "\" Descr=\"" + Description + "\"";
                 if (flagDebugSuccessor)
                 {
                     wStream += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
@@ -497,7 +497,7 @@ namespace Programs
                 wStream += " velPercent=\"" + velPercent.ToString("0.#") +
                                     "\" acc=\"" + accelerationPercent.ToString("0.#") +
                                     "\" smooth=\"" + smoothness.ToString("0.#") +
-                                    "\" AbortCondition=\"" + abortCondition +
+                                    "\" AbortCondition=\"" + EscapeXml(abortCondition) +
                                     "\" Descr=\"" + Description;
                 if (flagDebugSuccessor)
                 {

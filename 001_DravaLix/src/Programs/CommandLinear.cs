@@ -400,7 +400,7 @@ namespace Programs
                 // Numbers use the current culture and text is not escaped, unlike WriteToXml.
                 wStream += " Source=\"" + coordSource + "\" VariableName=\"" + varName + "\" vel=\"" + velMms.ToString("0.#") +
                                     "\" acc=\"" + accelerationPercent.ToString("0.#") + "\" smooth=\"" + smoothness.ToString("0.#") +
-                                    "\" AbortCondition=\"" + abortCondition + "\" Descr=\"" + Description + "\"";
+                                    "\" AbortCondition=\"" + EscapeXml(abortCondition) + "\" Descr=\"" + Description + "\"";
                 if (flagDebugSuccessor)
                 {
                     wStream += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
@@ -426,7 +426,7 @@ namespace Programs
                 wStream += " vel=\"" + velMms.ToString("0.#") + "\"" +
                            " acc=\"" + accelerationPercent.ToString("0.#") + "\"" +
                            " smooth=\"" + smoothness.ToString("0.#") + "\"" +
-                           " AbortCondition=\"" + abortCondition + "\"" +
+                           " AbortCondition=\"" + EscapeXml(abortCondition) + "\"" +
                            " Descr=\"" + Description + "\"";
                 if (flagDebugSuccessor)
                 {

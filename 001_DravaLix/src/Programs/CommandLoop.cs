@@ -222,7 +222,7 @@ namespace Programs
 					s = "<Loop Nr=\"";
 					s += cmdNr.ToString() + "\"";
 					s += " Mode=\"DIn\"";
-					s += " Condition=\"" + this.expression + "\"";
+					s += " Condition=\"" + EscapeXml(this.expression) + "\"";
 					s += " Descr=\"" + Description + "\"";
 					if (flagDebugSuccessor == true)
 					{

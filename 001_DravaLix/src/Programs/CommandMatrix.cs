@@ -50,6 +50,15 @@ namespace Programs
 
         bool writtenFlag = false;
 
+        /// <summary>
+        /// velocity in mm/s (the base's velMms)
+        /// </summary>
+        public double velmms
+        {
+            get { return velMms; }
+            set { velMms = value; }
+        }
+
         public CommandMatrix() : base()    // constructor
         {
             cmdType = CommandType.cmdTypeLogic;

@@ -436,7 +436,7 @@ namespace Programs
 							"\" z=\"" + this.deltaPos.mat[2, 3].ToString("0.##") +
 							"\" vel=\"" + this.velMms.ToString("0.#") +
 							"\" acc=\"" + this.accelerationPercent.ToString("0.#") + "\" smooth=\"" + this.smoothness.ToString("0.#") +
-							"\" AbortCondition=\"" + this.abortCondition +
+							"\" AbortCondition=\"" + EscapeXml(this.abortCondition) +
 							"\" Descr=\"" + Description + "\"";
 					if (flagDebugSuccessor)
 						text = text + " Successor=\"" + this.Successor.ToString() + " " + this.Successor2.ToString() + " " + this.Successor3.ToString() + "\"";
@@ -450,7 +450,7 @@ namespace Programs
 							"\" z=\"" + this.deltaPos.mat[2, 3].ToString("0.##") +
 							"\" vel=\"" + this.velMms.ToString("0.#") +
 							"\" acc=\"" + this.accelerationPercent.ToString("0.#") + "\" smooth=\"" + this.smoothness.ToString("0.#") +
-							"\" AbortCondition=\"" + this.abortCondition +
+							"\" AbortCondition=\"" + EscapeXml(this.abortCondition) +
 							"\" Descr=\"" + Description + "\"";
 					if (flagDebugSuccessor)
 						text = text + " Successor=\"" + this.Successor.ToString() + " " + this.Successor2.ToString() + " " + this.Successor3.ToString() + "\"";
@@ -475,11 +475,10 @@ namespace Programs
 					if (this.nrOfJoints >= 9)
 						text = text + "\" e3=\"" + this.deltaPos.axis[8].ToString("0.##");
 
-					// This element writes the joint speed as vel, while ReadXML reads velPercent
-					// for joint mode.
-					text = text + "\" vel=\"" + this.velPercent.ToString("0.#") +
+					// Joint mode writes the joint speed as velPercent, which ReadXML reads for it.
+					text = text + "\" velPercent=\"" + this.velPercent.ToString("0.#", CultureInfo.InvariantCulture) +
 							"\" acc=\"" + this.accelerationPercent.ToString("0.#") + "\" smooth=\"" + this.smoothness.ToString("0.#") +
-							"\" AbortCondition=\"" + this.abortCondition +
+							"\" AbortCondition=\"" + EscapeXml(this.abortCondition) +
 							"\" Descr=\"" + Description + "\"";
 
 					if (flagDebugSuccessor)

@@ -53,6 +53,7 @@ namespace Programs
 				// Boolean.Parse accepts "True" or "False" in any letter case. Anything else fails
 				// the read.
 				this.state = Boolean.Parse(reader.GetAttribute("State"));
+				this.Description = reader.GetAttribute("Descr");
 				if (!silent) log.InfoFormat("line {0} - Sensor {1}", reader.LineNumber, this.state);
 				valid = true;
 			}

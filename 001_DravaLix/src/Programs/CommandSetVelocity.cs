@@ -1,6 +1,8 @@
 using Kinematic;
 using log4net;
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Globalization;
 using System.Reflection;
 using System.Xml;
@@ -121,6 +123,28 @@ namespace Programs
             return false;
         }
 
+
+        /// <summary>
+        /// Writes this command to the program file, then the successor chain; returns the number
+        /// of commands written.
+        /// </summary>
+        public override int WriteXML(List<Command> cmdList, StreamWriter sw)
+        {
+            int nrWritten = 0;
+            string line = "\t<SetVel Nr=\"" + cmdNr.ToString(CultureInfo.InvariantCulture) + "\"" +
+                " Joint=\"" + joint.ToString(CultureInfo.InvariantCulture) + "\"" +
+                " Vel=\"" + velSetPoint.ToString(CultureInfo.InvariantCulture) + "\"" +
+                " Acc=\"" + accelerationPercent.ToString(CultureInfo.InvariantCulture) + "\"" +
+                " Descr=\"" + Description + "\"";
+            if (flagDebugSuccessor)
+                line += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
+            line += "/>";
+            sw.WriteLine(line);
+            if (Successor > 0)
+                nrWritten = cmdList[Successor].WriteXML(cmdList, sw);
+            nrWritten++;
+            return nrWritten;
+        }
 
         public override string ToString()
         {

@@ -182,7 +182,7 @@ namespace Programs
             else if (type == 1)
             {
                 s = s + " Type=\"Conditional\"";
-                s = s + " Condition=\"" + expression + "\"";
+                s = s + " Condition=\"" + EscapeXml(expression) + "\"";
                 s = s + " Descr=\"" + Description + "\"";
             }
 

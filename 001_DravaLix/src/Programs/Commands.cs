@@ -599,7 +599,7 @@ namespace Programs
             if (!writtenFlag)
             {
                 writtenFlag = true;
-                s = "<If Nr=\"" + cmdNr.ToString() + "\" Condition=\"" + expression + "\" Descr=\"" + Description + "\"";
+                s = "<If Nr=\"" + cmdNr.ToString() + "\" Condition=\"" + EscapeXml(expression) + "\" Descr=\"" + Description + "\"";
                 if (flagDebugSuccessor) s = s + " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
                 s += "/>";
                 sw.WriteLine(s);
@@ -613,6 +613,10 @@ namespace Programs
                 s = "<EndIf/>";
                 sw.WriteLine(s);
                 if (Successor > 0) cnt[2] = cmdList[Successor].WriteXML(cmdList, sw);
+                // Cleared again once the block is written, so the next save writes it too. Only
+                // this outer call clears it: both branches lead back to the If, and those nested
+                // calls must keep skipping it.
+                writtenFlag = false;
             }
             // The count is this command plus the commands written in each branch and after the
             // block.

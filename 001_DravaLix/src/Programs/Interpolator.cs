@@ -28,6 +28,73 @@ namespace Programs
 
 		List<RobotProgram> m_Programs;
 
+		/// <summary>
+		/// Kind of interpolator: Motion runs the robot program (Ipo), Logic the logic program
+		/// (Ipo2) and Single the single moves requested from Modbus (Ipo3).
+		/// </summary>
+		public enum IpoType
+		{
+			Motion,
+			Logic,
+			Single
+		}
+
+		/// <summary>
+		/// kind of this interpolator, set by the robot that owns it
+		/// </summary>
+		public IpoType Type = IpoType.Motion;
+
+		/// <summary>
+		/// why the last run ended
+		/// </summary>
+		public StopReason LastStopReason { get; private set; } = StopReason.USER;
+
+		/// <summary>
+		/// duration of the last completed run of the main program
+		/// </summary>
+		public TimeSpan LastProgramDuration { get; private set; } = TimeSpan.Zero;
+
+		/// <summary>
+		/// number of loaded programs without the empty placeholder program
+		/// </summary>
+		public int CountProgramsNoDummy
+		{
+			get
+			{
+				int cnt = 0;
+				for (int i = 0; i < m_Programs.Count; i++)
+				{
+					if (m_Programs[i].fileName != "n/a" || m_Programs[i].CountCommands > 0) cnt++;
+				}
+				return cnt;
+			}
+		}
+
+		/// <summary>
+		/// true when the main program holds commands
+		/// </summary>
+		public bool IsProgramLoaded
+		{
+			get { return m_Programs.Count > 0 && m_Programs[0].CountCommands > 0; }
+		}
+
+		/// <summary>
+		/// file name (without folder) of the main program, "" when none was loaded from a file
+		/// </summary>
+		public string MainProgramName
+		{
+			get { return (m_Programs.Count > 0 && m_Programs[0].programName != null) ? m_Programs[0].programName : ""; }
+		}
+
+		/// <summary>
+		/// replay mode; setting it is the same as SetReplayMode
+		/// </summary>
+		public ReplayMode ReplayMode
+		{
+			get { return playMode; }
+			set { SetReplayMode(value); }
+		}
+
 		public RobotProgram Program(int programNr)
 		{
 			return m_Programs[programNr];
@@ -48,6 +115,25 @@ namespace Programs
 					}
 				}
 			}
+		}
+
+		/// <summary>
+		/// The program running flag, the status LED and the program start count belong to the
+		/// robot program; the logic and single move interpolators leave them alone.
+		/// </summary>
+		void SetProgramRunningFlag(bool running)
+		{
+			if (Type == IpoType.Motion) DataTypes.Blackboard.Instance.flagProgramRunning = running;
+		}
+
+		void SetStatusLED(DataTypes.LEDState state)
+		{
+			if (Type == IpoType.Motion) DataTypes.ComCentral.Instance.StatusLED = state;
+		}
+
+		void CountProgramStart()
+		{
+			if (Type == IpoType.Motion) DataTypes.Blackboard.Instance.IncreaseSystemVariables(4, 1);
 		}
 
 		public int CountPrograms
@@ -382,8 +468,9 @@ namespace Programs
 			}
 			catch(Exception exc)
 			{
+				LastStopReason = StopReason.ERROR;
 				SetRunState( RunState.NotRunning );
-				DataTypes.Blackboard.Instance.flagProgramRunning = false;
+				SetProgramRunningFlag(false);
 				string sss = ipoName + "Interpolator Error: " + exc.Message;
 				if(mExtTargetCallback != null) mExtTargetCallback(1, "IPO: Error");
 				log.ErrorFormat(sss);
@@ -455,8 +542,9 @@ namespace Programs
 				
                 if(playMode == ReplayMode.Step)
 				{
+					LastStopReason = StopReason.REPLAY_STEP;
 					SetRunState( RunState.Paused );
-					DataTypes.Blackboard.Instance.flagProgramRunning = false;
+					SetProgramRunningFlag(false);
 				}
 			}
 
@@ -489,6 +577,7 @@ namespace Programs
             {
                 //this was the last command of the main program -> repeat mode
                 nextPosNr = 0;
+                LastProgramDuration = DateTime.Now.Subtract(this.MyLastProgramStart);
                 stepsLastCompleteRun = stepsCurrentRun;
                 stepsCurrentRun = 0;
                 pgTime = 0;
@@ -497,9 +586,10 @@ namespace Programs
                 if (playMode != ReplayMode.Repeat)
                 {
                     // -2 ... interpolation done, end reached
+                    LastStopReason = StopReason.PROGRAM;
                     SetRunState(RunState.NotRunning);
-                    DataTypes.Blackboard.Instance.flagProgramRunning = false;
-                    DataTypes.ComCentral.Instance.StatusLED = DataTypes.LEDState.GreenBlinking;
+                    SetProgramRunningFlag(false);
+                    SetStatusLED(DataTypes.LEDState.GreenBlinking);
                     if (mExtTargetCallback != null) mExtTargetCallback(0, "IPO: Program done");
                     log.InfoFormat("{0}Program done (test)", ipoName);
 
@@ -515,7 +605,7 @@ namespace Programs
                     MyLastProgramStart = DateTime.Now;
 
 
-                    DataTypes.Blackboard.Instance.IncreaseSystemVariables(4, 1);
+                    CountProgramStart();
                     log.InfoFormat("{0}Program restart", ipoName);
                 }
             }
@@ -862,6 +952,9 @@ namespace Programs
 						{
 							Command newCmd = new CommandLinear();
 							newCmd.valid = false;
+							// Circ and its two reference Linears are stored on their own and linked
+							// at CircEnd, so they are valid although they take no generic link.
+							bool linkedElsewhere = false;
 
 							if(reader.Name == "Header")
 							{
@@ -887,6 +980,7 @@ namespace Programs
 										flagCircDefinition--;
 
 										newCmd.valid = false; //don't add the Linear command in the last step. ALso not valid for path gen										
+										linkedElsewhere = true;
 									}
 									else
 									{
@@ -1078,6 +1172,39 @@ namespace Programs
 								// block below, and CircEnd later takes the Circ's place in the
 								// chain.
 								newCmd.valid = false; //don't add the circ command in the last step
+								linkedElsewhere = true;
+							}
+							else if (reader.Name == "Circular")
+							{
+								newCmd = new CommandCircular(reader, silent);
+								newCmd.Memory = Kinematic.KinematicsManager.Instance.Robot(m_RobotNr).Memory;
+								newCmd.nrOfJoints = nrOfJoints;
+								if (newCmd.valid)
+								{
+									Program(pNr).AddCommand(newCmd);
+									if (newCmd.velMms > cartMaxVelocity)
+									{
+										newCmd.velMms = cartMaxVelocity;
+									}
+								}
+							}
+							else if (reader.Name == "SetVel")
+							{
+								newCmd = new CommandSetVelocity(reader, silent);
+								newCmd.nrOfJoints = nrOfJoints;
+								if (newCmd.valid) Program(pNr).AddCommand(newCmd);
+							}
+							else if (reader.Name == "MatrixDefinition")
+							{
+								newCmd = new CommandMatrixDefinition(reader, silent);
+								newCmd.Memory = Kinematic.KinematicsManager.Instance.Robot(m_RobotNr).Memory;
+								if (newCmd.valid) Program(pNr).AddCommand(newCmd);
+							}
+							else if (reader.Name == "MatrixQuery")
+							{
+								newCmd = new CommandMatrixQuery(reader, silent);
+								newCmd.Memory = Kinematic.KinematicsManager.Instance.Robot(m_RobotNr).Memory;
+								if (newCmd.valid) Program(pNr).AddCommand(newCmd);
 							}
                             else if (reader.Name == "CircEnd")
                             {
@@ -1440,7 +1567,7 @@ namespace Programs
 						}
 
                         
-						if(!newCmd.valid)
+						if(!newCmd.valid && !linkedElsewhere)
 						{
 							throw new Exception("Error loading program: unknown or invalid command '" + reader.Name + "'");
 						}
@@ -1469,6 +1596,7 @@ namespace Programs
 					for(int i = 0; i < Program(pNr).CountCommands; i++)
 					{
 						// Always copies nine velocity entries, regardless of nrOfJoints.
+						Program(pNr).Command(i).pIPO = this;
 						for(int j = 0; j < 9; j++)
 						{
 							Program(pNr).Command(i).jointMaxVelocities[j] = this.jointMaxVelocities[j];
@@ -1679,20 +1807,29 @@ namespace Programs
 
 				SetRunState( RunState.Running );
 
-			    DataTypes.Blackboard.Instance.IncreaseSystemVariables(4, 1);
-				DataTypes.Blackboard.Instance.flagProgramRunning = true;
-                DataTypes.ComCentral.Instance.StatusLED = DataTypes.LEDState.GreenSteady;    
+			    CountProgramStart();
+				SetProgramRunningFlag(true);
+                SetStatusLED(DataTypes.LEDState.GreenSteady);    
 
                 log.InfoFormat("{0}Program {1} started: {2}", ipoName, (ActiveProgram), Program(ActiveProgram).fileName);
 		}
 
 		public void StopInterpolation()
 		{
+			StopInterpolation(StopReason.USER);
+		}
+
+		/// <summary>
+		/// stops the run and records why
+		/// </summary>
+		public void StopInterpolation(StopReason reason)
+		{
+			LastStopReason = reason;
 			SetRunState( RunState.NotRunning );
 			ActiveProgram = 0;
 			nextPosNr = 0;
-			DataTypes.Blackboard.Instance.flagProgramRunning = false;
-            DataTypes.ComCentral.Instance.StatusLED = DataTypes.LEDState.GreenBlinking;	
+			SetProgramRunningFlag(false);
+            SetStatusLED(DataTypes.LEDState.GreenBlinking);	
 		}
 
 		public void ResumeInterpolation()
@@ -1700,8 +1837,8 @@ namespace Programs
 			if(RunState  == RunState.Paused) //resume
 			{
 				SetRunState( RunState.Running );
-				DataTypes.Blackboard.Instance.flagProgramRunning = true;
-                DataTypes.ComCentral.Instance.StatusLED = DataTypes.LEDState.GreenSteady;
+				SetProgramRunningFlag(true);
+                SetStatusLED(DataTypes.LEDState.GreenSteady);
             }
 			else
 			{
@@ -1711,11 +1848,20 @@ namespace Programs
 
 		public void PauseInterpolation()
 		{
+			PauseInterpolation(StopReason.USER);
+		}
+
+		/// <summary>
+		/// pauses the run and records why
+		/// </summary>
+		public void PauseInterpolation(StopReason reason)
+		{
 			if(RunState == RunState.Running)
 			{
+				LastStopReason = reason;
 				SetRunState( RunState.Paused );
-				DataTypes.Blackboard.Instance.flagProgramRunning = false;
-				DataTypes.ComCentral.Instance.StatusLED = DataTypes.LEDState.GreenBlinking;			
+				SetProgramRunningFlag(false);
+				SetStatusLED(DataTypes.LEDState.GreenBlinking);			
                 log.InfoFormat("Interpolator: Pause...");
 			}
 			else
@@ -1864,6 +2010,105 @@ namespace Programs
 		}
 
 
+
+		/// <summary>
+		/// Replaces the main program by one single command and runs it at once (Ipo3: single moves
+		/// requested over Modbus). A move while another one runs is refused.
+		/// </summary>
+		void RunSingleCommand(Command k)
+		{
+			if (RunState == RunState.Running)
+			{
+				log.ErrorFormat("{0}Single move refused, interpolator is running", ipoName);
+				return;
+			}
+			if (RunState == RunState.Paused)
+			{
+				StopInterpolation(StopReason.USER);
+			}
+			k.nrOfJoints = this.nrOfJoints;
+			k.Memory = Kinematic.KinematicsManager.Instance.Robot(m_RobotNr).Memory;
+			k.InitJointMaxVelocities(this.jointMaxVelocities, this.cartMaxVelocity);
+			k.pIPO = this;
+			k.Predecessor = 0;
+			k.Successor = -2;
+			Program(0).ClearCommands();
+			Program(0).AddCommand(k);
+			SetReplayMode(ReplayMode.Single);
+			nextPosNr = 0;
+			StartInterpolation(new DataTypes.RobotState(), ovr);
+		}
+
+		/// <summary>
+		/// pose from a position and Z-Y-X angles (A about z, B about y, C about x) in degree
+		/// </summary>
+		static DataTypes.RobotState PoseFromZYX(DataTypes.Vector3 pos, DataTypes.Vector3 zyx, DataTypes.Vector3 ext)
+		{
+			DataTypes.RobotState rs = new DataTypes.RobotState(pos.x, pos.y, pos.z, zyx.x, zyx.y, zyx.z);
+			rs.axis[6] = ext.x;
+			rs.axis[7] = ext.y;
+			rs.axis[8] = ext.z;
+			return rs;
+		}
+
+		/// <summary>
+		/// single linear move to an absolute pose, speed in mm/s
+		/// </summary>
+		public void MoveLinear(DataTypes.Vector3 pos, DataTypes.Vector3 zyx, DataTypes.Vector3 ext, double speed)
+		{
+			CommandLinear k = new CommandLinear(PoseFromZYX(pos, zyx, ext), speed);
+			k.booleanParser.SetExpression("false");
+			RunSingleCommand(k);
+		}
+
+		/// <summary>
+		/// single linear move relative to the current pose in base coordinates, speed in mm/s
+		/// </summary>
+		public void MoveRelativeBase(DataTypes.Vector3 pos, DataTypes.Vector3 zyx, DataTypes.Vector3 ext, double speed)
+		{
+			CommandRelative k = new CommandRelative(PoseFromZYX(pos, zyx, ext), speed);
+			k.moType = CommandRelative.RelMoType.CartBase;
+			k.booleanParser.SetExpression("false");
+			RunSingleCommand(k);
+		}
+
+		/// <summary>
+		/// single linear move relative to the current pose in tool coordinates, speed in mm/s
+		/// </summary>
+		public void MoveRelativeTool(DataTypes.Vector3 pos, DataTypes.Vector3 zyx, DataTypes.Vector3 ext, double speed)
+		{
+			CommandRelative k = new CommandRelative(PoseFromZYX(pos, zyx, ext), speed);
+			k.moType = CommandRelative.RelMoType.CartTool;
+			k.booleanParser.SetExpression("false");
+			RunSingleCommand(k);
+		}
+
+		/// <summary>
+		/// single joint move to absolute joint values, speed in percent
+		/// </summary>
+		public void MoveJoint(double[] joints, double speed)
+		{
+			DataTypes.RobotState rs = new DataTypes.RobotState();
+			for (int i = 0; i < joints.Length && i < rs.axis.Length; i++) rs.axis[i] = joints[i];
+			CommandJoint k = new CommandJoint(rs, speed);
+			k.booleanParser.SetExpression("false");
+			RunSingleCommand(k);
+		}
+
+		/// <summary>
+		/// single joint move by joint offsets, speed in percent
+		/// </summary>
+		public void MoveRelativeJoint(double[] joints, double speed)
+		{
+			DataTypes.RobotState rs = new DataTypes.RobotState();
+			for (int i = 0; i < joints.Length && i < rs.axis.Length; i++) rs.axis[i] = joints[i];
+			CommandRelative k = new CommandRelative(rs, 0);
+			k.moType = CommandRelative.RelMoType.Joint;
+			k.cmdType = CommandType.cmdTypeMotionJoint;
+			k.velPercent = speed;
+			k.booleanParser.SetExpression("false");
+			RunSingleCommand(k);
+		}
 
 		public void GetProgramDuration(ref int currentSec, ref int completeSec)
 		{

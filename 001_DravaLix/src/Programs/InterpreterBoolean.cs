@@ -29,6 +29,18 @@ namespace Programs
         ~InterpreterBoolean()
         {
         }
+
+        /// <summary>
+        /// Not stored as a command, so there is nothing to read or write.
+        /// </summary>
+        public override void ReadXML(System.Xml.XmlTextReader reader, bool silent)
+        {
+        }
+
+        public override bool WriteToXml(System.Xml.XmlTextWriter writer)
+        {
+            return false;
+        }
         /// <summary>
         /// Builds the user text from an expression in original numbering. The expression is split
         /// on single spaces and every integer word is raised by one, e.g. "3 == 5" becomes "4 ==

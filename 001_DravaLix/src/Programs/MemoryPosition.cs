@@ -4,10 +4,20 @@ namespace Programs
 {
     /// <summary>
     /// Named memory cell holding either a robot position or a number; Type records which one was
-    /// set last.
+    /// set last. A class, so lookups can answer null for a missing variable and a cell can be
+    /// changed and stored again.
     /// </summary>
-    public struct MemoryPosition
+    public class MemoryPosition
     {
+        /// <summary>
+        /// kind of value a new cell is created for
+        /// </summary>
+        public enum MemoryType
+        {
+            Number,
+            Position
+        }
+
         private string m_Name;
         private string m_Type;      // position, number
 
@@ -40,6 +50,37 @@ namespace Programs
         public string Type
         {
             get { return m_Type; }
+        }
+
+        /// <summary>
+        /// The number as exchanged with remote partners (Modbus, vision, remote controller); for a
+        /// cell of this memory it is the number itself.
+        /// </summary>
+        public double RemoteNumber
+        {
+            get { return Number; }
+            set { Number = value; }
+        }
+
+        /// <summary>
+        /// The position as exchanged with remote partners; for a cell of this memory it is the
+        /// position itself.
+        /// </summary>
+        public RobotState RemotePos
+        {
+            get { return Pos; }
+            set { Pos = value; }
+        }
+
+        /// <summary>
+        /// empty cell of the given kind: number 0 or a default position
+        /// </summary>
+        public MemoryPosition(string name, MemoryType type)
+        {
+            m_Name = name.ToLowerInvariant();
+            m_Number = 0.0;
+            m_Pos = new RobotState();
+            m_Type = (type == MemoryType.Number) ? "number" : "position";
         }
         public MemoryPosition(MemoryPosition other)
         {

@@ -96,8 +96,8 @@ namespace Programs
         {
             nrOfJoints = 9;
             flagPathAvailable = false;
-            // Queue sizes are fixed here from lookAhead; changing lookAhead afterwards does not
-            // resize them.
+            // Queue sizes start from lookAhead; SetFirstCmd resizes them when the interpolator has
+            // set another lookAhead since.
             setPoints = new Command[lookAhead];
             endTimes = new int[lookAhead];
             progNr = new int[lookAhead];
@@ -181,6 +181,13 @@ namespace Programs
             // Restarts the command queue with a single entry and clears any stored failure. The
             // path stays unavailable until ComputePath runs.
             flagPathAvailable = false;
+            if (setPoints.Length != lookAhead)
+            {
+                setPoints = new Command[lookAhead];
+                endTimes = new int[lookAhead];
+                this.progNr = new int[lookAhead];
+                this.successor = new int[lookAhead];
+            }
             setPoints[0] = cmd;
             this.progNr[0] = progNr;
             this.successor[0] = successor;
@@ -272,7 +279,7 @@ namespace Programs
                     int slicingReturn = -1;
 
                     //Interpolate according to movement type
-                    if (setPoints[i].cmdType == CmdType.JPTP)
+                    if (setPoints[i].cmdType == CommandType.cmdTypeMotionJoint)
                     {
                         // Interpoaltion in joint space, if command contains several Points calculate all
                         while (slicingReturn == -1)

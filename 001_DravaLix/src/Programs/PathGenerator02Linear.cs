@@ -42,11 +42,11 @@ namespace Programs
             flagPathAvailable = false;
             // The four buffers share one index: slot k of setPoints, endTimes, progNr and
             // successor describe the same queued command, and all hold at most
-            // PathGenerator.lookAhead entries.
-            setPoints = new Command[PathGenerator.lookAhead];
-            endTimes = new int[PathGenerator.lookAhead];
-            progNr = new int[PathGenerator.lookAhead];
-            successor = new int[PathGenerator.lookAhead];
+            // lookAhead entries.
+            setPoints = new Command[lookAhead];
+            endTimes = new int[lookAhead];
+            progNr = new int[lookAhead];
+            successor = new int[lookAhead];
 		}
 
         /// <summary>
@@ -209,6 +209,13 @@ namespace Programs
         public override void SetFirstCmd(Command cmd, RobotState startPos, int progNr, int successor)
         {
             flagPathAvailable = false;
+            if (setPoints.Length != lookAhead)
+            {
+                setPoints = new Command[lookAhead];
+                endTimes = new int[lookAhead];
+                this.progNr = new int[lookAhead];
+                this.successor = new int[lookAhead];
+            }
             // Overwriting slot 0 and resetting the count drops any commands still queued from an
             // earlier path.
             setPoints[0] = cmd;  // FIFO will cut off all other preceeding points 
@@ -234,7 +241,7 @@ namespace Programs
         {
             // Commands beyond lookAhead are dropped with only an error log; the caller is not
             // told.
-            if (nrOfSetPoints < PathGenerator.lookAhead)
+            if (nrOfSetPoints < lookAhead)
             {
                 setPoints[nrOfSetPoints] = cmd;
                 this.progNr[nrOfSetPoints] = progNr;
@@ -315,7 +322,7 @@ namespace Programs
                     while (res == -1)
                     {
                         res = setPoints[i].Interpolate(ts, 1, ref rs, ReplayMode.Single); 
-                        if (setPoints[i].cmdType == CmdType.TypeJ)
+                        if (setPoints[i].cmdType == CommandType.cmdTypeMotionJoint)
                         {
                             kin.SetJoints(rs.axis, true);
                             kin.GetPosition(ref rs.mat);

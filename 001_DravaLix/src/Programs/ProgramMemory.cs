@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using DataTypes;
 
 namespace Programs
 {
@@ -27,6 +28,42 @@ namespace Programs
         /// each pose change against it and ignores poses of other robots.
         /// </summary>
         int m_RobotNr = 0;
+
+        /// <summary>
+        /// Names of the system number variables for good and failed parts
+        /// </summary>
+        public const string SYSTEM_VARIABLE_PARTS_GOOD = "#partsgood";
+        public const string SYSTEM_VARIABLE_PARTS_BAD = "#partsfail";
+
+        /// <summary>
+        /// Which part of a stored cell is given: a number, the Cartesian pose (joints are computed
+        /// from it), the joints (the Cartesian pose is computed from them) or both as they are.
+        /// </summary>
+        public enum StoreContentType
+        {
+            Number,
+            PositionCartesian,
+            PositionJoint,
+            PositionBoth
+        }
+
+        /// <summary>
+        /// Kinematic used to convert between joint and Cartesian values when storing; may be null,
+        /// then positions are stored as given. Locked while in use.
+        /// </summary>
+        readonly Kinematic.RobotKinematic m_Kinematic = null;
+
+        /// <summary>
+        /// Matrix definitions stored by MatrixDefinition commands (names lower case)
+        /// </summary>
+        SortedList<string, MemoryMatrix> m_Matrices = new SortedList<string, MemoryMatrix>();
+
+        /// <summary>
+        /// number of Modbus exchange variables of each kind (mb_num_w1..16, mb_num_r1..16,
+        /// mb_pos_w1..16, mb_pos_r1..16)
+        /// </summary>
+        const int ModbusVariableCount = 16;
+        bool m_EnableModbusVariables = false;
         
         /// <summary>
         /// set up system variable #cycles and register event handler
@@ -77,7 +114,7 @@ namespace Programs
         {
             // Dictionary Add throws on a duplicate key, so this must not run again before the
             // matching Destroy has run.
-            m_NumberVariables.Add("#partsgood", new MemoryPosition("#partsgood", DataTypes.Blackboard.Instance.ProgramVariable_PartsGood));
+            m_NumberVariables.Add("#partsgood", new MemoryPosition(SYSTEM_VARIABLE_PARTS_GOOD, DataTypes.Blackboard.Instance.ProgramVariable_PartsGood));
             // register for changes
             DataTypes.Blackboard.Instance.ProgramVariableChanged_PartsGood += new DataTypes.ChangedHandler(OnProgramVariableChanged_PartsGood);
             if (VariableAdded != null)
@@ -88,7 +125,7 @@ namespace Programs
 
         void OnProgramVariableChanged_PartsGood()
         {
-            Store(new MemoryPosition("#partsgood", DataTypes.Blackboard.Instance.ProgramVariable_PartsGood));
+            Store(new MemoryPosition(SYSTEM_VARIABLE_PARTS_GOOD, DataTypes.Blackboard.Instance.ProgramVariable_PartsGood));
         }
 
         /// <summary>
@@ -141,9 +178,9 @@ namespace Programs
         void CreateSystemVariable_Position()
         {
             // GetPose fills the state passed by ref. Only this robot's pose is read, not that of
-            // others.
+            // others; a robot's pose lives in blackboard slot 2 * robot number.
             DataTypes.RobotState posi = new DataTypes.RobotState();
-            DataTypes.Blackboard.Instance.GetPose(m_RobotNr, ref posi);
+            DataTypes.Blackboard.Instance.GetPose(2 * m_RobotNr, ref posi);
 
             // store first time
             m_PositionVariables.Add("#position", new MemoryPosition("#position", posi));
@@ -164,7 +201,7 @@ namespace Programs
             if (robotNr == m_RobotNr)
             {
                 DataTypes.RobotState posi = new DataTypes.RobotState();
-                DataTypes.Blackboard.Instance.GetPose(m_RobotNr, ref posi);
+                DataTypes.Blackboard.Instance.GetPose(2 * m_RobotNr, ref posi);
                 Store(new MemoryPosition("#position", posi));
             }
         }
@@ -274,6 +311,182 @@ namespace Programs
         }
 
         /// <summary>
+        /// constructor with a kinematic for the joint/Cartesian conversion of stored positions
+        /// </summary>
+        public ProgramMemory(int robotNr, Kinematic.RobotKinematic kinematic)
+            : this(robotNr)
+        {
+            m_Kinematic = kinematic;
+        }
+
+        /// <summary>
+        /// When enabled, the Modbus exchange variables exist in memory (numbers 0 and default
+        /// positions when new); disabling removes them. They are created again after Clear.
+        /// </summary>
+        public bool EnableModbusVariables
+        {
+            get { return m_EnableModbusVariables; }
+            set
+            {
+                lock (this)
+                {
+                    m_EnableModbusVariables = value;
+                    if (value)
+                    {
+                        CreateModbusVariables();
+                    }
+                    else
+                    {
+                        DestroyModbusVariables();
+                    }
+                }
+            }
+        }
+
+        void CreateModbusVariables()
+        {
+            for (int i = 1; i <= ModbusVariableCount; i++)
+            {
+                foreach (string n in new string[] { "mb_num_w", "mb_num_r" })
+                {
+                    string name = n + i.ToString();
+                    if (!m_NumberVariables.ContainsKey(name) && !m_PositionVariables.ContainsKey(name))
+                        Store(new MemoryPosition(name, MemoryPosition.MemoryType.Number));
+                }
+                foreach (string n in new string[] { "mb_pos_w", "mb_pos_r" })
+                {
+                    string name = n + i.ToString();
+                    if (!m_NumberVariables.ContainsKey(name) && !m_PositionVariables.ContainsKey(name))
+                        Store(new MemoryPosition(name, MemoryPosition.MemoryType.Position));
+                }
+            }
+        }
+
+        void DestroyModbusVariables()
+        {
+            for (int i = 1; i <= ModbusVariableCount; i++)
+            {
+                foreach (string n in new string[] { "mb_num_w", "mb_num_r", "mb_pos_w", "mb_pos_r" })
+                {
+                    string name = n + i.ToString();
+                    if (m_NumberVariables.Remove(name) | m_PositionVariables.Remove(name))
+                    {
+                        if (VariableRemoved != null)
+                        {
+                            VariableRemoved(name);
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Stores a cell; for positions the missing part is computed with the kinematic: from the
+        /// Cartesian pose (A, B, C and the translation) the joints, or from the joints the pose.
+        /// </summary>
+        public void Store(MemoryPosition variable, StoreContentType content)
+        {
+            if (content == StoreContentType.Number)
+            {
+                if (variable.Type != "number")
+                {
+                    variable.Number = variable.Number;
+                }
+                Store(variable);
+                return;
+            }
+
+            RobotState pos = variable.Pos;
+            // A, B and C are the angles the writers set; the rotation of the matrix follows them.
+            if (content != StoreContentType.PositionJoint)
+            {
+                pos.mat.ABCToMatrix((float)pos.A, (float)pos.B, (float)pos.C);
+            }
+            if (m_Kinematic != null && content != StoreContentType.PositionBoth)
+            {
+                try
+                {
+                    lock (m_Kinematic)
+                    {
+                        if (content == StoreContentType.PositionJoint)
+                        {
+                            m_Kinematic.SetJoints(pos.axis, true);
+                            m_Kinematic.GetPosition(ref pos.mat);
+                            pos.mat.MatrixToABC(ref pos.A, ref pos.B, ref pos.C);
+                        }
+                        else
+                        {
+                            double[] joints = (double[])pos.axis.Clone();
+                            m_Kinematic.SetPosition(pos.mat, joints);
+                            m_Kinematic.GetJoints(ref joints);
+                            for (int i = 0; i < joints.Length && i < pos.axis.Length; i++)
+                            {
+                                pos.axis[i] = joints[i];
+                            }
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    m_Log.ErrorFormat("Variable {0}: could not convert position ({1}), stored as given", variable.Name, ex.Message);
+                }
+            }
+            // setting Pos marks the cell as a position
+            variable.Pos = pos;
+            Store(variable);
+        }
+
+        /// <summary>
+        /// the number cell of that name, or null
+        /// </summary>
+        public MemoryPosition GetNumberVariable(string variableName)
+        {
+            lock (this)
+            {
+                MemoryPosition mp;
+                if (m_NumberVariables.TryGetValue(variableName.ToLowerInvariant(), out mp)) return mp;
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// the position cell of that name, or null
+        /// </summary>
+        public MemoryPosition GetPositionVariable(string variableName)
+        {
+            lock (this)
+            {
+                MemoryPosition mp;
+                if (m_PositionVariables.TryGetValue(variableName.ToLowerInvariant(), out mp)) return mp;
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Stores a matrix definition; static ones (from the logic program) survive Clear.
+        /// </summary>
+        public void StoreMatrixDefinition(string name, MatrixDefinition definition, bool isStatic)
+        {
+            lock (this)
+            {
+                m_Matrices[name.ToLowerInvariant()] = new MemoryMatrix(definition, isStatic);
+            }
+        }
+
+        /// <summary>
+        /// the matrix definition of that name, or null
+        /// </summary>
+        public MatrixDefinition GetMatrixDefinition(string name)
+        {
+            lock (this)
+            {
+                MemoryMatrix m;
+                if (m_Matrices.TryGetValue(name.ToLowerInvariant(), out m)) return m.MatrixDefinition;
+                return null;
+            }
+        }
+
+        /// <summary>
         /// clears the memory
         /// </summary>
         public void Clear()
@@ -306,9 +519,17 @@ namespace Programs
                     }
                 }
 
+                // Matrices of the logic program stay, those of the motion program go.
+                foreach (var key in m_Matrices.Keys.ToArray())
+                {
+                    if (!m_Matrices[key].flagStatic) m_Matrices.Remove(key);
+                }
+
                 // System variables are recreated last, so after Clear exactly #position, #cycles,
-                // #partsgood and #partsfail remain, with VariableAdded raised for each.
+                // #partsgood and #partsfail remain, with VariableAdded raised for each, plus the
+                // Modbus variables while they are enabled.
                 CreateSystemVariables();
+                if (m_EnableModbusVariables) CreateModbusVariables();
             }
         }
 

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.IO;
 using System.Xml;
 using DravaLix;
 using DravaLix.PkgHardware.Camera;
@@ -127,6 +129,29 @@ namespace Programs
 			{
 				return false;
 			}
+		}
+
+		/// <summary>
+		/// Writes this command to the program file, then the successor chain; returns the number of
+		/// commands written.
+		/// </summary>
+		public override int WriteXML(List<Command> cmdList, StreamWriter sw)
+		{
+			int nrWritten = 0;
+			string line = "\t<Camera Nr=\"" + cmdNr.ToString() + "\"";
+			line += " CameraName=\"" + EscapeXml(CameraName) + "\"";
+			line += " CameraType=\"" + EscapeXml(CameraType) + "\"";
+			line += " VarTargetPos=\"" + EscapeXml(VariableTargetPosName) + "\"";
+			line += " VarModelClass=\"" + EscapeXml(VariableModelClassName) + "\"";
+			line += " Descr=\"" + Description + "\"";
+			if (flagDebugSuccessor)
+				line += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
+			line += "/>";
+			sw.WriteLine(line);
+			if (Successor > 0)
+				nrWritten = cmdList[Successor].WriteXML(cmdList, sw);
+			nrWritten++;
+			return nrWritten;
 		}
 	}
 }

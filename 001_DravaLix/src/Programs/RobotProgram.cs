@@ -36,6 +36,11 @@ namespace Programs
             m_Commands.Insert(position, cmd);
             if (CommandListChanged != null) { CommandListChanged(); }
         }
+        public void RemoveCommand(int position)
+        {
+            m_Commands.RemoveAt(position);
+            if (CommandListChanged != null) { CommandListChanged(); }
+        }
         public void ClearCommands()
         {
             m_Commands.Clear();

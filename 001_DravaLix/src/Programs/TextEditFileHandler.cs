@@ -995,7 +995,7 @@ namespace Programs {
                 string str1 = "Error in reading program: ";
                 str1 += Environment.NewLine;
                 str1 += e.Message;
-                MessageBox.Show(BELBEFEN.Form1.TopLevelWindow, str1, str);
+                MessageBox.Show(str1, str);
             }
 
             // add spaces in Cmd for better visibility. 
@@ -1065,7 +1065,7 @@ namespace Programs {
                     ostrm.Close();
                 }
                 string errorStr = "Cannot open tmp file to save program!";
-                MessageBox.Show(BELBEFEN.Form1.TopLevelWindow, errorStr);
+                MessageBox.Show(errorStr);
                 log.ErrorFormat("TextEdit: in writeProgram: {0}: {1}", errorStr, e.Message );
                 return;
             }
@@ -1150,7 +1150,7 @@ namespace Programs {
 
                 // show error/exception message
                 string errorStr = "Error in WriteProgram: " + Environment.NewLine + e.Message;
-                MessageBox.Show(BELBEFEN.Form1.TopLevelWindow,errorStr);
+                MessageBox.Show(errorStr);
                 log.ErrorFormat("TextEdit: {0}", errorStr);
             }
         }

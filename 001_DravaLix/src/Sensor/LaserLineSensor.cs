@@ -12,7 +12,6 @@ using OpenTK.Graphics.OpenGL;
 using System.Linq.Expressions;
 using Scene;
 using System.Drawing;
-using DataTypes.Geometry;
 using log4net;
 using System.Reflection;
 

@@ -115,7 +115,7 @@ namespace Visualization
                         {
                             // If there is no Graphics node, flagDetails keeps the value set by the
                             // base class.
-                            flagDetails = Boolean.Parse(reader.GetAttribute("detailed"));
+                            flagDetails = bool.Parse(reader.GetAttribute("detailed"));
                         }
                         else if (reader.Name == "Trail")
                         {

@@ -90,7 +90,7 @@ namespace Visualization
 
                         if (robotIni.Name == "Graphics")
                         {
-                            flagDetails = Boolean.Parse(robotIni.GetAttribute("detailed"));
+                            flagDetails = bool.Parse(robotIni.GetAttribute("detailed"));
                         }
 
                         if (robotIni.Name == "Trail")

@@ -116,7 +116,7 @@ namespace Visualization
                         {
                             // A missing or non-boolean value throws here and ends reading of the
                             // rest of the file.
-                            flagDetails = Boolean.Parse(reader.GetAttribute("detailed"));
+                            flagDetails = bool.Parse(reader.GetAttribute("detailed"));
                         }
                       else if (reader.Name == "Trail")
                         {

@@ -1,6 +1,5 @@
 using System.Windows.Media.Imaging;
 using DataTypes;
-using DataTypes.Geometry;
 using System.Reflection;
 using log4net;
 using System.Windows.Controls;

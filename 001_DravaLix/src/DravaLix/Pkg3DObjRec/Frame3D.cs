@@ -22,6 +22,12 @@ namespace DravaLix.Pkg3DObjRec
         const double grad2rad = Math.PI / 180.0;
         const double rad2grad = 180.0 / Math.PI;
 
+        /// <summary>
+        /// Fixed point grid of a frame (the camera's depth resolution); the algorithms loop over it.
+        /// </summary>
+        public const int framePointsWidth = 640;
+        public const int framePointsHeight = 480;
+
         public int sizex, sizey;
         private int nrOfPoints = 0;
         public DataTypes.Vector3[] points;

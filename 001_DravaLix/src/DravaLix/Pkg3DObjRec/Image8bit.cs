@@ -15,6 +15,19 @@ namespace DravaLix.Pkg3DObjRec
     {
         public static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
+        /// <summary>
+        /// Meaning of a matByte value: 0 background, 1 foreground after Binarize, then the marks
+        /// of faulty pixels, blobs and lines.
+        /// </summary>
+        public enum Usage : byte
+        {
+            NONE = 0,
+            RELEVANT = 1,
+            FAULT = 2,
+            BLOB = 3,
+            LINE = 4
+        }
+
         public byte[,] matByte; // <255
         public float[,] matFloat;
 

@@ -4,6 +4,7 @@ using log4net;
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net.Security;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
@@ -31,7 +32,7 @@ namespace DravaLix.PkgCloud
                 // connecting.
                 if(clientID != value)
                 {
-                    if(new ValidationRule_MqttClientID().Validate(value, CultureInfo.InvariantCulture).IsValid)
+                    if(IsValidClientId(value))
                         clientID = value;
                     else
                         clientID = "";
@@ -75,9 +76,33 @@ namespace DravaLix.PkgCloud
             }
         }
 
-        private readonly string brokerHostname = "mqtt.broker.example";
-        private readonly int brokerPort = 8883;
-        private readonly string brokerCACertificate = "ISRG_Root_X1.pem";
+        private string brokerHostname = "mqtt.broker.example";
+        private int brokerPort = 8883;
+        private string brokerCACertificate = "ISRG_Root_X1.pem";
+
+        /// <summary>
+        /// The broker and the file of the CA certificate that signed its TLS certificate. Tests point
+        /// them at a broker on this machine. Set them before the link is first started: the client
+        /// object is created once, at the first connect.
+        /// </summary>
+        public string BrokerHostname
+        {
+            get { return brokerHostname; }
+            set { brokerHostname = value; }
+        }
+
+        public int BrokerPort
+        {
+            get { return brokerPort; }
+            set { brokerPort = value; }
+        }
+
+        public string BrokerCACertificate
+        {
+            get { return brokerCACertificate; }
+            set { brokerCACertificate = value; }
+        }
+
         private string clientID = "";
         private string _robotName = "";
         private string _robotOwner = "";
@@ -244,8 +269,7 @@ namespace DravaLix.PkgCloud
                 X509Certificate caCert = null;
                 try
                 {
-                    caCert = new X509Certificate();
-                    caCert.Import(brokerCACertificate);
+                    caCert = new X509Certificate(brokerCACertificate);
                 }
                 catch(Exception ex)
                 {
@@ -285,7 +309,7 @@ namespace DravaLix.PkgCloud
                   EncryptedCredentials = "";
                   string msg = App.LoadString("MqttClient_PWDecryptionError");
                   log.Error(msg);
-                  MainWindow.ShowErrorMessage(msg, "Error");
+                  ShowErrorMessage(msg, "Error");
                }
 
                if(ClientId == null || ClientId.Length == 0)
@@ -342,6 +366,26 @@ namespace DravaLix.PkgCloud
             // This is reached after both success and a caught failure. Certificate or
             // client-creation exceptions skip it, leaving IsConnecting true.
             IsConnecting = false;
+        }
+
+        /// <summary>
+        /// Kept out of Connect, so that Connect names no WPF type and runs where WPF is missing;
+        /// only this error message needs the main window.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void ShowErrorMessage(string msg, string title)
+        {
+            MainWindow.ShowErrorMessage(msg, title);
+        }
+
+        /// <summary>
+        /// The rule of ValidationRule_MqttClientID (used by the configuration page): 1 to 23 ASCII
+        /// letters or digits. Checked here without the WPF validation types, so that the link runs
+        /// where WPF is missing.
+        /// </summary>
+        private static bool IsValidClientId(string id)
+        {
+            return id != null && id.Length > 0 && id.Length <= 23 && id.All(ch => ch < 128 && Char.IsLetterOrDigit(ch));
         }
 
         private void Disconnect()
@@ -711,7 +755,7 @@ namespace DravaLix.PkgCloud
                var currCmd = 0;
                var progId = 0; //not supported as program is run only in main prog
                // Commands are shown 1-based. An idle controller or a negative index shows "Cmd 0".
-               if(ctrl.RunState != Hardware.SWHWInterface.ControllerStates.IDLE && ctrl.ProgramRunningCurrentCmd >= 0)
+               if(ctrl.RunState != Programs.RunState.NotRunning && ctrl.ProgramRunningCurrentCmd >= 0)
                     currCmd = ctrl.ProgramRunningCurrentCmd + 1;
                StatusCurrentCommand = "Cmd " + currCmd.ToString() + " of " + ctrl.ProgramRunningNrOfCmds + " in Prog " + progId;
                StatusSubPrograms = "";
@@ -734,7 +778,7 @@ namespace DravaLix.PkgCloud
                  StatusProgramRunning = "none";
 
                var currCmd = 0;
-               if(robot.Ipo.RunState != Hardware.SWHWInterface.ControllerStates.IDLE && robot.CurrentCommand >= 0)
+               if(robot.Ipo.RunState != Programs.RunState.NotRunning && robot.CurrentCommand >= 0)
                  currCmd = robot.CurrentCommand + 1;
                StatusCurrentCommand = "Cmd " + currCmd.ToString() + " of " + robot.NumberOfCommands + " in Prog " + robot.Ipo.ActiveProgram;
                StatusSubPrograms = "";

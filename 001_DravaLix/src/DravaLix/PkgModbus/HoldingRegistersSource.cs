@@ -94,7 +94,7 @@ namespace DravaLix.PkgModbus
                 return new ushort[num];
             }
 
-            DravaLix.Kinematic.RobotMaster R = DravaLix.Kinematic.KinematicsManager.Instance.GetActiveRobot();
+            Kinematic.RobotMaster R = Kinematic.KinematicsManager.Instance.GetActiveRobot();
             // With no active robot there is nothing to read from, so zeros are returned.
             if (R == null)
             {
@@ -373,7 +373,7 @@ namespace DravaLix.PkgModbus
                 return;
             }
 
-            DravaLix.Kinematic.RobotMaster R = DravaLix.Kinematic.KinematicsManager.Instance.GetActiveRobot();
+            Kinematic.RobotMaster R = Kinematic.KinematicsManager.Instance.GetActiveRobot();
             if (R == null)
             {
                 return;

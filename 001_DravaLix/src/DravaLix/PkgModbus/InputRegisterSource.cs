@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Linq;
 
 using DataTypes;
-using HardwareInterface;
 using Kinematic;
 using System.Windows;
 
@@ -436,8 +435,10 @@ namespace DravaLix.PkgModbus
                         case 400:
                             StringToRegisters(robot.GetErrorMessage(), out ushort[] errorRegisters);
                             // The error text is copied in starting at 400. Reads from 400 to 431
-                            // all map to this case.
-                            Array.Copy(errorRegisters, 0, ModbusData.InputRegisters, 400, errorRegisters.Length);
+                            // all map to this case. The block holds 32 registers (64 characters):
+                            // it is cleared first and a longer text is cut.
+                            Array.Clear(ModbusData.InputRegisters, 400, 32);
+                            Array.Copy(errorRegisters, 0, ModbusData.InputRegisters, 400, Math.Min(errorRegisters.Length, 32));
                             break;
                     }
                 }

@@ -8,10 +8,8 @@ using System.Threading;
 using log4net;
 
 using NModbus;
-using NModbus.Utility;
 
 using Kinematic;
-using KinematicsPackage;
 
 
 namespace DravaLix.PkgModbus
@@ -166,11 +164,11 @@ namespace DravaLix.PkgModbus
     }
 
     /// <summary>
-    /// Being async void, this returns to the caller at the first await. Restart can therefore call
-    /// Start while the old task is still set, and then Start does nothing. Exceptions after the
-    /// await reach no caller.
+    /// Waits until the listening task has ended, so that Restart can start a new listener right
+    /// after it. Also called from inside a request (licence expiry): the listening task does not
+    /// wait for the connections, so this cannot block on itself.
     /// </summary>
-    private async void Stop()
+    private void Stop()
     {
       if (task != null)
       {
@@ -181,7 +179,7 @@ namespace DravaLix.PkgModbus
         {
           // Cancelling makes ListenAsync end with an exception, which is swallowed here so that
           // cleanup still runs.
-          await task;
+          task.Wait();
         }
         catch (Exception)
         {

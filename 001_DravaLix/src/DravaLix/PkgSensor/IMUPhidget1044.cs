@@ -100,8 +100,8 @@ namespace DravaLix.PkgSensor
         // Getter for yaw (in degrees)
         public double GetHeading()
         {
-            // Returns the smoothed yaw in degrees; yawOffset is not subtracted here.
-            return (yaw);
+            // Returns the smoothed yaw in degrees relative to the offset set by SetHeading.
+            return (yaw - yawOffset);
         }
 
         // Setter for yaw offset

@@ -41,9 +41,9 @@ namespace DravaLix.PkgSensor
 		        Lidar.offSetTransFront.y = float.Parse(reader.GetAttribute("Y"), System.Globalization.CultureInfo.InvariantCulture);
 		        Lidar.offSetTransFront.z = float.Parse(reader.GetAttribute("Z"), System.Globalization.CultureInfo.InvariantCulture);
                 Lidar.m_MinAngle = float.Parse(reader.GetAttribute("MinAngle"), System.Globalization.CultureInfo.InvariantCulture);
-                Lidar.m_MinAngle = Lidar.m_MinAngle * (float)(PI / 180.0f);
+                Lidar.m_MinAngle = Lidar.m_MinAngle * (float)(Math.PI / 180.0f);
                 Lidar.m_MaxAngle = float.Parse(reader.GetAttribute("MaxAngle"), System.Globalization.CultureInfo.InvariantCulture);
-                Lidar.m_MaxAngle = Lidar.m_MaxAngle * (float)(PI / 180.0f);
+                Lidar.m_MaxAngle = Lidar.m_MaxAngle * (float)(Math.PI / 180.0f);
                 Lidar.flagDirectionInverted = Boolean.Parse(reader.GetAttribute("DirInverted"));
             }
 	        catch (Exception ex)

@@ -149,7 +149,6 @@ namespace DravaLix.PkgSensor
 		/// <inheritdoc/>
 		protected override void Dispose(bool disposing)
 		{
-			base.Dispose(disposing);
 			if (!this.IsDisposed)
 			{
 				if (disposing)
@@ -159,6 +158,7 @@ namespace DravaLix.PkgSensor
 				T200_DisablePose(m_pHandle);
 				T200_DeallocateHandle(m_pHandle);
 			}
+			base.Dispose(disposing);
 		}
 
 		/// <inheritdoc/>

@@ -612,6 +612,11 @@ namespace DravaLix.PkgTextEdit
                 Result.ContainedCtrl = new EmptyCommandCtrl(command, requestRobotHardwareHandler, requestRobotMasterHandler);
                 Result.Text = "Circ";
             }
+            else if (command is Programs.CommandCircular)
+            {
+                Result.ContainedCtrl = new CommandCtrl_Circular(command as Programs.CommandCircular, requestRobotHardwareHandler, requestRobotMasterHandler);
+                Result.Text = "Circular";
+            }
             else if (command is Programs.CommandComment)
             {
                 Result.ContainedCtrl = new CommandCtrl_Comment(command as Programs.CommandComment, requestRobotHardwareHandler, requestRobotMasterHandler);
@@ -667,6 +672,16 @@ namespace DravaLix.PkgTextEdit
                 Result.ContainedCtrl = new CommandCtrl_Matrix(command as Programs.CommandMatrix, requestRobotHardwareHandler, requestRobotMasterHandler);
                 Result.Text = "Matrix";
             }
+            else if (command is Programs.CommandMatrixDefinition)
+            {
+                Result.ContainedCtrl = new CommandCtrl_MatrixDefinition(command as Programs.CommandMatrixDefinition, requestRobotHardwareHandler, requestRobotMasterHandler);
+                Result.Text = "Matrix Definition";
+            }
+            else if (command is Programs.CommandMatrixQuery)
+            {
+                Result.ContainedCtrl = new CommandCtrl_MatrixQuery(command as Programs.CommandMatrixQuery, requestRobotHardwareHandler, requestRobotMasterHandler);
+                Result.Text = "Matrix Query";
+            }
             else if (command is Programs.CommandPlugin)
             {
                 Result.ContainedCtrl = new CommandCtrl_Plugin(command as Programs.CommandPlugin, requestRobotHardwareHandler, requestRobotMasterHandler);
@@ -681,6 +696,11 @@ namespace DravaLix.PkgTextEdit
             {
                 Result.ContainedCtrl = new EmptyCommandCtrl(command, requestRobotHardwareHandler, requestRobotMasterHandler);
                 Result.Text = "Sensor";
+            }
+            else if (command is Programs.CommandSetVelocity)
+            {
+                Result.ContainedCtrl = new CommandCtrl_SetVelocity(command as Programs.CommandSetVelocity, requestRobotHardwareHandler, requestRobotMasterHandler);
+                Result.Text = "Set Velocity";
             }
             else if (command is Programs.CommandStoreData)
             {

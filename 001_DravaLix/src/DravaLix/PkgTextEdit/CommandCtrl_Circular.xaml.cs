@@ -400,13 +400,13 @@ namespace DravaLix.PkgTextEdit
                     this.SignalBeginEdit();
 
                     RobotState s = this.Robot.RobotState;
-                    Command.PosHelper.x = s.mat.X;
-                    Command.PosHelper.y = s.mat.Y;
-                    Command.PosHelper.z = s.mat.Z;
+                    Command.PosHelper.x = s.mat[0, 3];
+                    Command.PosHelper.y = s.mat[1, 3];
+                    Command.PosHelper.z = s.mat[2, 3];
 
-                    tbP2X.Value = s.mat.X;
-                    tbP2Y.Value = s.mat.Y;
-                    tbP2Z.Value = s.mat.Z;
+                    tbP2X.Value = s.mat[0, 3];
+                    tbP2Y.Value = s.mat[1, 3];
+                    tbP2Z.Value = s.mat[2, 3];
 
                     this.SignalCaptionChanged();
                     this.SignalEndEdit();
@@ -427,13 +427,13 @@ namespace DravaLix.PkgTextEdit
                     this.SignalBeginEdit();
 
                     RobotState s = this.Robot.RobotState;
-                    Command.PosEnd.x = s.mat.X;
-                    Command.PosEnd.y = s.mat.Y;
-                    Command.PosEnd.z = s.mat.Z;
+                    Command.PosEnd.x = s.mat[0, 3];
+                    Command.PosEnd.y = s.mat[1, 3];
+                    Command.PosEnd.z = s.mat[2, 3];
 
-                    tbP3X.Value = s.mat.X;
-                    tbP3Y.Value = s.mat.Y;
-                    tbP3Z.Value = s.mat.Z;
+                    tbP3X.Value = s.mat[0, 3];
+                    tbP3Y.Value = s.mat[1, 3];
+                    tbP3Z.Value = s.mat[2, 3];
 
                     this.SignalCaptionChanged();
                     this.SignalEndEdit();

@@ -147,7 +147,7 @@ namespace DravaLix.PkgTextEdit
                 MyCoordB.Value = MyCommand.targetPos.B;
                 MyCoordC.Value = MyCommand.targetPos.C;
 
-                var robot = RobotHardware;
+                var robot = Robot;
                 // Extra axes are copied only if the robot has them. Otherwise the stored axis
                 // values stay as they were.
                 if (robot.HasJoint(6))
@@ -209,7 +209,7 @@ namespace DravaLix.PkgTextEdit
                 MyAbortConditionGroupBox.IsEnabled = true;
                 MyAbortCondition.Text = MyCommand.abortCondition;
 
-                var robot = RobotHardware;
+                var robot = Robot;
 
                 // Coordinates are set before the limits are widened below.
                 MyCoordX.Value = MyCommand.targetPos.mat[0, 3];
@@ -356,7 +356,7 @@ namespace DravaLix.PkgTextEdit
                 }
                 else
                 {
-                    var robot = RobotHardware;
+                    var robot = Robot;
                     string TargetPos = "";
                     // Every entry, including the last, ends with ", ". For example: "X=100 mm,
                     // Y=-20 mm, Z=300 mm, A=0.0°, B=90.0°, C=180.0°, ". That whole string goes

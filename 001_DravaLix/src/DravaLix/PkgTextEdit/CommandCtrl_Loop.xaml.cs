@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Programs;
 using System.Windows;
 using System.Windows.Controls;
-using DravaLix.Action;
 
 
 namespace DravaLix.PkgTextEdit

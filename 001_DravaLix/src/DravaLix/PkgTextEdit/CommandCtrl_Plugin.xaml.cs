@@ -3,8 +3,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using Programs;
-using DravaLix.Action;
-using DravaLix.Dialogs;
 
 namespace DravaLix.PkgTextEdit
 {

@@ -252,7 +252,6 @@ namespace DravaLix.PkgTextEdit {
         /// that joint, and each gets its own unit, format and step. A missing axis shows "n/a".
         /// </summary>
         private void SetJoint() {
-            Robot robot = this.RobotHardware;
 
             // The axis captions come from the resource string "CommandCtrl_Relative_Axis", with
             // the axis number passed as the argument.
@@ -410,7 +409,6 @@ namespace DravaLix.PkgTextEdit {
                         throw new NotImplementedException();
                 }
 
-                Robot robot = this.RobotHardware;
 
                 // External axes E1 to E3 are shown in every mode, so they are handled here after
                 // the per-mode setup.
@@ -498,7 +496,6 @@ namespace DravaLix.PkgTextEdit {
                 if (MyCommand == null) return "";
                 string s = "(";
                 string joints = "";
-                Robot robot = this.RobotHardware;
                 // Every value is followed by ", ", and the trailing separator is kept in the text
                 // passed to the resource string.
                 switch (MyCommand.moType) {

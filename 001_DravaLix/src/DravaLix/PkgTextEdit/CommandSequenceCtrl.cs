@@ -1469,6 +1469,7 @@ namespace DravaLix.PkgTextEdit
                 CommandsDeleted(myOperation);
             }
             RefreshIndentation();
+            SignalModified();
         }
 
         /// <summary>

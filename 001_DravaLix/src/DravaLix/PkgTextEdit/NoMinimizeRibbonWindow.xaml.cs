@@ -51,7 +51,7 @@ namespace DravaLix.PkgTextEdit
             public override void OnApplyTemplate()
             {
                 base.OnApplyTemplate();
-                var button = GetTemplateChild("PART_Min") as Button;
+                var button = GetTemplateChild("PART_Min") as System.Windows.Controls.Button;
                 // This assumes the template contains PART_Min; if it does not, the cast yields
                 // null and this line throws.
                 button.IsEnabled = false;

@@ -1262,7 +1262,7 @@ namespace DravaLix.PkgTextEdit
         {
             ProgramTabItem tabItem = MyTabControl.SelectedItem as ProgramTabItem;
             Programs.CommandWait command = new Programs.CommandWait();
-            command.type = CommandWait.WaitType.Timeout;
+            command.type = 0; // time
             command.waitTime = 1000;
             command.expression = true.ToString();
             tabItem.InsertCommands(tabItem.CurrentCommand, command);
@@ -1279,7 +1279,7 @@ namespace DravaLix.PkgTextEdit
         {
             ProgramTabItem tabItem = MyTabControl.SelectedItem as ProgramTabItem;
             Programs.CommandWait command = new Programs.CommandWait();
-            command.type = CommandWait.WaitType.Condition;
+            command.type = 1; // condition
             command.waitTime = 1000;
             command.expression = true.ToString();
             tabItem.InsertCommands(tabItem.CurrentCommand, command);

@@ -318,7 +318,7 @@ namespace DravaLix.PkgTextEdit
         /// </summary>
         /// <param name="position">Position to insert at</param>
         /// <param name="commands">Commands to insert</param>
-        public void InsertCommands(uint position, Command[] commands)
+        public void InsertCommands(uint position, params Command[] commands)
         {
             MyProgramControl.InsertCommands(position, commands);
         }

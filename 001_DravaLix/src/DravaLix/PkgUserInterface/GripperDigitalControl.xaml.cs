@@ -68,7 +68,7 @@ namespace DravaLix.PkgUserInterface
             if (KinematicsManager.Instance.IsValidRobotNr(Blackboard.Instance.ActiveRobot) && 
                 KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface != null &&
                 KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.ToolLink != null &&
-                KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Kinematic.RobotMaster.RunStates.Stopped)
+                KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning)
             {
                 // An unconnected robot is treated as allowed, so the buttons can be used offline;
                 // a connected one additionally requires enabled motors.

@@ -67,7 +67,7 @@ namespace DravaLix.PkgUserInterface
             if (KinematicsManager.Instance.IsValidRobotNr(Blackboard.Instance.ActiveRobot) &&
                 KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface != null &&
                 KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.ToolLink != null &&
-                KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Kinematic.RobotMaster.RunStates.Stopped)
+                KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning)
             {
                 if (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected ||
                     KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled())

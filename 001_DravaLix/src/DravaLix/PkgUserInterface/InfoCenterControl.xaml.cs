@@ -1,7 +1,6 @@
 using System.Windows.Controls;
 using DataTypes;
 using OpenTK;
-using DravaLixModel;
 using System.Windows;
 using System;
 using DravaLix.PkgSensor;

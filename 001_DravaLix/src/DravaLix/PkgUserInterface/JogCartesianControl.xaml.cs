@@ -154,48 +154,48 @@ namespace DravaLix.PkgUserInterface
 			// matrix.
 			ValueX.Text = string.Format(App.LoadString("JogCartesianControlFormatMM"), pose.mat[0, 3]);
 			ValueX.SetResourceReference(TextBox.ForegroundProperty, "Fluent.Ribbon.Brushes.AccentBaseColorBrush");
-			// A button is enabled only while the robot is executing commands and, if it is
-			// connected, its motors are on. An unconnected robot is still jogged when it is
-			// executing commands. For example, connected with motors off gives disabled, and not
-			// connected while executing gives enabled.
-			MinusX.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Kinematic.RobotRunState.ExecutingCommands)
+			// A button is enabled only while no program runs (the robot takes jog commands) and,
+			// if it is connected, its motors are on. An unconnected robot is still jogged then.
+			// For example, connected with motors off gives disabled, and not connected without a
+			// running program gives enabled.
+			MinusX.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning)
 				&& (!Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).IsConnected || Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
-			PlusX.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Kinematic.RobotRunState.ExecutingCommands)
+			PlusX.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning)
 				&& (!Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).IsConnected || Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
 
 			ValueY.Text = string.Format(App.LoadString("JogCartesianControlFormatMM"), pose.mat[1, 3]);
 			ValueY.SetResourceReference(TextBox.ForegroundProperty, "Fluent.Ribbon.Brushes.AccentBaseColorBrush");
-			MinusY.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Kinematic.RobotRunState.ExecutingCommands)
+			MinusY.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning)
 												&& (!Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).IsConnected || Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
-			PlusY.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Kinematic.RobotRunState.ExecutingCommands)
+			PlusY.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning)
 												&& (!Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).IsConnected || Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
 
 			ValueZ.Text = string.Format(App.LoadString("JogCartesianControlFormatMM"), pose.mat[2, 3]);
 			ValueZ.SetResourceReference(TextBox.ForegroundProperty, "Fluent.Ribbon.Brushes.AccentBaseColorBrush");
-			MinusZ.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Kinematic.RobotRunState.ExecutingCommands)
+			MinusZ.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning)
 									&& (!Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).IsConnected || Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
-			PlusZ.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Kinematic.RobotRunState.ExecutingCommands)
+			PlusZ.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning)
 										&& (!Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).IsConnected || Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
 
 			ValueA.Text = string.Format(App.LoadString("JogCartesianControlFormatDeg"), pose.A);
 			ValueA.SetResourceReference(TextBox.ForegroundProperty, "Fluent.Ribbon.Brushes.AccentBaseColorBrush");
-			MinusA.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Kinematic.RobotRunState.ExecutingCommands)
+			MinusA.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning)
 												&& (!Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).IsConnected || Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
-			PlusA.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Kinematic.RobotRunState.ExecutingCommands)
+			PlusA.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning)
 												&& (!Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).IsConnected || Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
 
 			ValueB.Text = string.Format(App.LoadString("JogCartesianControlFormatDeg"), pose.B);
 			ValueB.SetResourceReference(TextBox.ForegroundProperty, "Fluent.Ribbon.Brushes.AccentBaseColorBrush");
-			MinusB.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Kinematic.RobotRunState.ExecutingCommands)
+			MinusB.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning)
 												&& (!Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).IsConnected || Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
-			PlusB.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Kinematic.RobotRunState.ExecutingCommands)
+			PlusB.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning)
 												&& (!Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).IsConnected || Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
 
 			ValueC.Text = string.Format(App.LoadString("JogCartesianControlFormatDeg"), pose.C);
 			ValueC.SetResourceReference(TextBox.ForegroundProperty, "Fluent.Ribbon.Brushes.AccentBaseColorBrush");
-			MinusC.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Kinematic.RobotRunState.ExecutingCommands)
+			MinusC.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning)
 									&& (!Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).IsConnected || Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
-			PlusC.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Kinematic.RobotRunState.ExecutingCommands)
+			PlusC.IsEnabled = (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning)
 									&& (!Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).IsConnected || Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
 		}
 

@@ -239,8 +239,8 @@ namespace DravaLix.PkgUserInterface
                     // applies only to a connected robot, so a disconnected one can still be jogged
                     // once stopped. Because || short-circuits, GetMotorEnabled is never called
                     // when IsConnected is false.
-                    MinusA1.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
-                    PlusA1.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    MinusA1.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    PlusA1.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
                 }
                 else
                 {
@@ -255,8 +255,8 @@ namespace DravaLix.PkgUserInterface
                 {
                     ValueA2.Text = String.Format(JogJointsControl.JointUnits(1), state.axis[1]);
                     ValueA2.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "Fluent.Ribbon.Brushes.AccentBaseColorBrush");
-                    MinusA2.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
-                    PlusA2.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    MinusA2.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    PlusA2.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
                 }
                 else
                 {
@@ -269,8 +269,8 @@ namespace DravaLix.PkgUserInterface
                 {
                     ValueA3.Text = String.Format(JogJointsControl.JointUnits(2), state.axis[2]);
                     ValueA3.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "Fluent.Ribbon.Brushes.AccentBaseColorBrush");
-                    MinusA3.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
-                    PlusA3.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    MinusA3.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    PlusA3.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
                 }
                 else
                 {
@@ -283,8 +283,8 @@ namespace DravaLix.PkgUserInterface
                 {
                     ValueA4.Text = String.Format(JogJointsControl.JointUnits(3), state.axis[3]);
                     ValueA4.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "Fluent.Ribbon.Brushes.AccentBaseColorBrush");
-                    MinusA4.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
-                    PlusA4.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    MinusA4.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    PlusA4.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
                 }
                 else
                 {
@@ -297,8 +297,8 @@ namespace DravaLix.PkgUserInterface
                 {
                     ValueA5.Text = String.Format(JogJointsControl.JointUnits(4), state.axis[4]);
                     ValueA5.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "Fluent.Ribbon.Brushes.AccentBaseColorBrush");
-                    MinusA5.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
-                    PlusA5.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    MinusA5.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    PlusA5.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
                 }
                 else
                 {
@@ -311,8 +311,8 @@ namespace DravaLix.PkgUserInterface
                 {
                     ValueA6.Text = String.Format(JogJointsControl.JointUnits(5), state.axis[5]);
                     ValueA6.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "Fluent.Ribbon.Brushes.AccentBaseColorBrush");
-                    MinusA6.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
-                    PlusA6.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    MinusA6.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    PlusA6.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
                 }
                 else
                 {
@@ -327,8 +327,8 @@ namespace DravaLix.PkgUserInterface
                     // nrOfAxis, so HasJoint is the only gate before state.axis[6] is read.
                     ValueE1.Text = String.Format(JogJointsControl.JointUnits(6), state.axis[6]);
                     ValueE1.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "Fluent.Ribbon.Brushes.AccentBaseColorBrush");
-                    MinusE1.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
-                    PlusE1.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    MinusE1.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    PlusE1.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
                 }
                 else
                 {
@@ -341,8 +341,8 @@ namespace DravaLix.PkgUserInterface
                 {
                     ValueE2.Text = String.Format(JogJointsControl.JointUnits(7), state.axis[7]);
                     ValueE2.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "Fluent.Ribbon.Brushes.AccentBaseColorBrush");
-                    MinusE2.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
-                    PlusE2.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    MinusE2.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    PlusE2.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
                 }
                 else
                 {
@@ -355,8 +355,8 @@ namespace DravaLix.PkgUserInterface
                 {
                     ValueE3.Text = String.Format(JogJointsControl.JointUnits(8), state.axis[8]);
                     ValueE3.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "Fluent.Ribbon.Brushes.AccentBaseColorBrush");
-                    MinusE3.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
-                    PlusE3.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RunStateEnum.Stopped && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    MinusE3.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
+                    PlusE3.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()); ;
                 }
                 else
                 {

@@ -166,7 +166,7 @@ namespace DravaLix.PkgUserInterface
 				// Jog only when the robot is stopped. A robot without a hardware connection needs
 				// nothing more; a connected one also needs its motors enabled. The ||
 				// short-circuits, so HardwareInterface is only touched when connected.
-				if( KinematicsManager.Instance.Robot( Blackboard.Instance.ActiveRobot).RunState == RunState.Stop &&
+				if( KinematicsManager.Instance.Robot( Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning &&
 					( !KinematicsManager.Instance.Robot( Blackboard.Instance.ActiveRobot).IsConnected || KinematicsManager.Instance.Robot( Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled()))
 				{
 					MinusX.IsEnabled = true;

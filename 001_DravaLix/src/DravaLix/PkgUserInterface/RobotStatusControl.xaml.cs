@@ -169,9 +169,10 @@ namespace DravaLix.PkgUserInterface
             {
                 double freq = 0.0;
                 double time = 0.0;
-                // GetFrequency returns both values through ref parameters. They start at 0.0 and
-                // are formatted with localised format strings.
-                Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).GetFrequency(ref freq, ref time);
+                // GetFrequency gives the main loop frequency (and the hardware's); the cycle time
+                // follows from it. Both are formatted with localised format strings.
+                Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).GetFrequency(out freq, out double hwFreq);
+                time = freq > 0 ? 1000.0 / freq : 0.0;
 
                 string cycleFeqString = String.Format(App.LoadString("RobotStatusCtrlCycleFreqFormat"), freq);
                 string cycleTimeString = String.Format(App.LoadString("RobotStatusCtrlCycleTimeFormat"), time);

@@ -51,7 +51,7 @@ namespace DravaLix.PkgUserInterface
 		private void UpdateHardwareConnection(bool connected)
 		{
 			RobotMaster rm = KinematicsManager.Instance.GetActiveRobot();
-			bool isCanV2 = rm != null && rm.HardwareInterfaceDirect is HardwareProtocolCANV2;
+			bool isCanV2 = rm != null && rm.HardwareInterfaceDirect is HardwareProtocolCAN;
 
 			gbModules.IsEnabled = connected;
 			// The modules group is shown only for a CANV2 hardware interface; otherwise it stays

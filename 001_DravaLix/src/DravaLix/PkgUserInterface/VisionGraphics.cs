@@ -12,13 +12,11 @@ using DravaLix;
 
 using log4net;
 
-using Intel.RealSense;
 using System.Windows.Media.Imaging;
 using Kinematic;
 
 using DravaLix.PkgSensor.Manager;
 using System.Drawing;
-using SharpDX;
 using System.Data.SqlTypes;
 
 namespace DravaLix.PkgUserInterface

@@ -132,29 +132,29 @@ namespace DravaLix.PkgUserInterface
             // A jog button is enabled only while the robot is stopped, and then either when no
             // hardware is connected or when the connected hardware reports its motors enabled. All
             // six buttons repeat this same test.
-            MinusX.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RobotRunState.Stopped
+            MinusX.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning
                                 && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected
                                      || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
-            PlusX.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RobotRunState.Stopped
+            PlusX.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning
                                 && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected
                                      || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
 
             ValueY.Text = string.Format(App.LoadString("JogPlatformControlFormatMM"), y / 1000f);
             ValueY.SetResourceReference(ForegroundProperty, "Fluent.Ribbon.Brushes.AccentBaseColorBrush");
-            MinusY.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RobotRunState.Stopped
+            MinusY.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning
                                 && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected
                                      || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
-            PlusY.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RobotRunState.Stopped
+            PlusY.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning
                                 && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected
                                      || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
 
             // Rotation is passed to the degree format unscaled, unlike X and Y.
             ValueRZ.Text = string.Format(App.LoadString("JogPlatformControlFormatDeg"), rz);
             ValueRZ.SetResourceReference(ForegroundProperty, "Fluent.Ribbon.Brushes.AccentBaseColorBrush");
-            MinusRZ.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RobotRunState.Stopped
+            MinusRZ.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning
                                 && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected
                                      || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
-            PlusRZ.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Robot.RobotRunState.Stopped
+            PlusRZ.IsEnabled = KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).RunState == Programs.RunState.NotRunning
                                 && (!KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).IsConnected
                                      || KinematicsManager.Instance.Robot(Blackboard.Instance.ActiveRobot).HardwareInterface.GetMotorEnabled());
         }

@@ -95,9 +95,9 @@ namespace Hardware.AmpParameter
 
             for (int i = 0; i < nrOfJoints; i++)
             {
-                // Joints are taken from index 0 of Protocol.joints, so nrOfJoints must not be
-                // larger than that list.
-                int canID = this.Protocol.joints[i].messageID;
+                // Joints are taken from index firstJoint of Protocol.joints, so firstJoint +
+                // nrOfJoints must not be larger than that list.
+                int canID = this.Protocol.joints[firstJoint + i].messageID;
 
                 HardwareProtocol.ModuleIdentifier id = new HardwareProtocol.ModuleIdentifier();
                 // A module that is not found is only flagged here. The set is still created with

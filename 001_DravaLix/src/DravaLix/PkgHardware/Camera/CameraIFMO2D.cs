@@ -4,7 +4,6 @@ using System.Xml;
 using System.Net.Sockets;
 using System.Timers;
 using System.Text;
-using Fluent;
 using DataTypes;
 using DravaLix;
 using System.Windows;
@@ -180,10 +179,13 @@ namespace DravaLix.PkgHardware.Camera
         private void ClientThread()
         {     
             mutex.WaitOne();
-            // A thread that gets the mutex after another run already set IsRunning returns here
-            // without releasing the mutex.
+            // A thread that gets the mutex after another run already set IsRunning releases it
+            // and returns.
             if (IsRunning)
+            {
+                mutex.ReleaseMutex();
                 return;
+            }
             IsRunning = true;
             while (Active && IsRunning)
             {

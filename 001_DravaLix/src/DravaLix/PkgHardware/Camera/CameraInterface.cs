@@ -1,7 +1,9 @@
 using System;
+using System.Drawing;
+using System.Reflection;
 using System.Xml;
 using DataTypes;
-using Fluent;
+using log4net;
 
 namespace DravaLix.PkgHardware.Camera
 {
@@ -17,7 +19,10 @@ namespace DravaLix.PkgHardware.Camera
             NOTCONNECTED,
             CONNECTED,
             ERROR,
+            UNKNOWN,
         }
+
+        public static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         public abstract string Type { get; }
         public abstract string TypeUI { get; }        
@@ -40,6 +45,31 @@ namespace DravaLix.PkgHardware.Camera
         protected void InvokeCameraChanged()
         {
             CameraChanged?.Invoke(this);
+        }
+
+        /// <summary>Settings of the camera changed (also raises CameraChanged).</summary>
+        public event CameraChangeEvent ConfigurationChanged;
+        /// <summary>Connection or run state of the camera changed (also raises CameraChanged).</summary>
+        public event CameraChangeEvent StatusChanged;
+        /// <summary>A new object result is available (also raises CameraChanged).</summary>
+        public event CameraChangeEvent ObjectInfoChanged;
+
+        protected void InvokeConfigurationChanged()
+        {
+            ConfigurationChanged?.Invoke(this);
+            InvokeCameraChanged();
+        }
+
+        protected void InvokeStatusChanged()
+        {
+            StatusChanged?.Invoke(this);
+            InvokeCameraChanged();
+        }
+
+        protected void InvokeObjectInfoChanged()
+        {
+            ObjectInfoChanged?.Invoke(this);
+            InvokeCameraChanged();
         }
 
         public string Name
@@ -85,6 +115,33 @@ namespace DravaLix.PkgHardware.Camera
                 InvokeCameraChanged();
             }
         }
+
+        /// <summary>
+        /// True for a camera of the remote controller.
+        /// </summary>
+        public bool IsRemote
+        {
+            get { return Remote; }
+        }
+
+        private bool _imageEnabled = false;
+        /// <summary>
+        /// Whether the driver provides Image.
+        /// </summary>
+        public bool ImageEnabled
+        {
+            get { return _imageEnabled; }
+            set
+            {
+                _imageEnabled = value;
+                InvokeConfigurationChanged();
+            }
+        }
+
+        /// <summary>
+        /// Latest camera image, null when there is none.
+        /// </summary>
+        public Bitmap Image { get; protected set; }
 
         protected Vector3 RemotePos = new Vector3();
         protected Vector3 RemoteOri = new Vector3();

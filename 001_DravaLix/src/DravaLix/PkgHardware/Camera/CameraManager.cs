@@ -235,6 +235,25 @@ namespace DravaLix.PkgHardware.Camera
 			return RemoteCameras.Count;
 		}
 
+		/// <summary>
+		/// Creates the camera a configuration node describes (attribute Type), or null for an
+		/// unknown type.
+		/// </summary>
+		public static CameraInterface Create(XmlNode node)
+		{
+			switch (node.Attributes?["Type"]?.Value)
+			{
+				case CameraIFMO2D.CameraType:
+					return new CameraIFMO2D(node);
+				case CameraUSB.CameraType:
+					return new CameraUSB(node);
+				case CameraSolutionBinPicking.CameraType:
+					return new CameraSolutionBinPicking(node);
+				default:
+					return null;
+			}
+		}
+
 		public void Read(XmlNode CamerasNode)
 		{
 			foreach (XmlNode node in CamerasNode.ChildNodes)
@@ -246,13 +265,11 @@ namespace DravaLix.PkgHardware.Camera
 					string CameraType = node.Attributes["Type"]?.Value;
 					if (CameraType != null)
 					{
-						switch (CameraType)
-						{
-							case "IFMO2D":
-								AddLocal(new CameraIFMO2D(node)); break;
-							default:
-								log.ErrorFormat("Camera controller: Could not read camera type {0}", CameraType); break;
-						}
+						CameraInterface camera = Create(node);
+						if (camera != null)
+							AddLocal(camera);
+						else
+							log.ErrorFormat("Camera controller: Could not read camera type {0}", CameraType);
 					}
 					else
 					{

@@ -7,7 +7,6 @@ using System.Drawing;
 using System.Text;
 
 using DataTypes;
-using Module;
 using System.Drawing.Imaging;
 
 namespace DravaLix.PkgHardware.Camera
@@ -321,11 +320,14 @@ namespace DravaLix.PkgHardware.Camera
         private void ClientThread()
         {
             // The mutex serialises client threads, so a thread started while another is still
-            // winding down waits here. The early return below leaves without releasing it.
+            // winding down waits here. The early return below releases it first.
             mutex.WaitOne();
 
             if (IsRunning)
+            {
+                mutex.ReleaseMutex();
                 return;
+            }
 
             IsRunning = true;
             while (Active && IsRunning)
@@ -468,7 +470,7 @@ namespace DravaLix.PkgHardware.Camera
             return false;
         }
 
-        public override int GetTargetPos(out Vector3 pos, out Vector3 oriEuler, out int modelClass)
+        public override int GetTargetPos(ref Vector3 pos, ref Vector3 oriEuler, ref int modelClass)
         {
             // Sources are chosen in priority order: remote values, then simulation when the camera
             // is inactive, then the last valid server result. A return of 1 means a target is

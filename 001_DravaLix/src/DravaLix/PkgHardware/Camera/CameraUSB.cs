@@ -178,7 +178,7 @@ namespace DravaLix.PkgHardware.Camera
 
         #region Private methods
 
-        public override int GetTargetPos(out Vector3 pos, out Vector3 oriEuler, out int modelClass)
+        public override int GetTargetPos(ref Vector3 pos, ref Vector3 oriEuler, ref int modelClass)
         {
             pos = new Vector3();
             oriEuler = new Vector3();

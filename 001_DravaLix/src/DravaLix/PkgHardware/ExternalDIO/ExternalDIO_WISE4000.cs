@@ -86,7 +86,7 @@ namespace DravaLix.PkgHardware.ExternalDIO
             return "Basic " + auth;
         }
 
-        private async void ClientThread()
+        private void ClientThread()
         {
             using (HttpClient httpClient = new HttpClient())
             {
@@ -106,10 +106,12 @@ namespace DravaLix.PkgHardware.ExternalDIO
                         Task<string> readTask = httpClient.GetStringAsync("http://" + address + "/di_value/slot_0");
                         Task<string> doTask = httpClient.GetStringAsync("http://" + address + "/do_value/slot_0");
 
-                        string result = await readTask;
+                        // Waited for synchronously, so the thread lives until Stop and Join
+                        // really waits for it.
+                        string result = readTask.GetAwaiter().GetResult();
                         ParseDIn(result);
 
-                        result = await doTask;
+                        result = doTask.GetAwaiter().GetResult();
                         ParseDOut(result);
 
                         //write values
@@ -169,7 +171,7 @@ namespace DravaLix.PkgHardware.ExternalDIO
             }
         }
 
-        private async void SendDOut(HttpClient client)
+        private void SendDOut(HttpClient client)
         {
             try
             {
@@ -182,7 +184,7 @@ namespace DravaLix.PkgHardware.ExternalDIO
 
                 using (ByteArrayContent content = new ByteArrayContent(Encoding.ASCII.GetBytes(word)))
             	{
-                    HttpResponseMessage response = await client.PostAsync("http://" + address + "/do_value/slot_0", content);
+                    HttpResponseMessage response = client.PostAsync("http://" + address + "/do_value/slot_0", content).GetAwaiter().GetResult();
                 }
             }
             catch (HttpRequestException)

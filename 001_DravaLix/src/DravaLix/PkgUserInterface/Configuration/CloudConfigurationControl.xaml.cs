@@ -7,9 +7,7 @@ using System.IO;
 using System;
 using DravaLix.PkgHardware.Camera;
 using Kinematic;
-using DravaLix.PkgUserInterface.Common;
 using System.CodeDom;
-using DravaLix.PkgDocuments;
 using Xceed.Wpf.Toolkit;
 
 namespace DravaLix.PkgUserInterface.Configuration

@@ -4,11 +4,8 @@ using System.Windows;
 using System;
 using DravaLix.PkgHardware.Camera;
 using Kinematic;
-using DravaLix.PkgUserInterface.Common;
 using System.CodeDom;
-using Renci.SshNet.Common;
 using Newtonsoft.Json.Linq;
-using DravaLix.PkgSharp;
 using System.Globalization;
 
 namespace DravaLix.PkgUserInterface.Configuration

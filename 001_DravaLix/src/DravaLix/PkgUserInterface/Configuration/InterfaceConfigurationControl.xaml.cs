@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.IO;
 using System.Reflection;
-using fenneto;
+using DravaLix.PkgCloud;
 using DataTypes;
 using Hardware;
 using Kinematic;
@@ -41,8 +41,6 @@ namespace DravaLix.PkgUserInterface.Configuration
       // Cloud events may arrive on other threads, so their handlers dispatch to the UI thread.
       CloudSingleton.Instance.ImageEnvironmentReceived += OnImageEnvironmentAvailable;
       CloudSingleton.Instance.ImageWorkareaReceived += OnImageWorkareaAvailable;
-      CloudSingleton.Instance.OnCameraEnvironmentEnabled += OnCameraEnvironmentEnabled;
-      CloudSingleton.Instance.OnCameraWorkareaEnabled += OnCameraWorkareaEnabled;
     }
 
     /**
@@ -138,11 +136,12 @@ namespace DravaLix.PkgUserInterface.Configuration
       if (Blackboard.Instance.ExpertMode)
       {
         cbCloudActive.IsChecked = CloudSingleton.Instance.MqttEnabled;
-        tbCloudClientId.Text = CloudSingleton.Instance.mqttClient.clientId;
-        tbCloudUser.Text = CloudSingleton.Instance.mqttClient.userId;
-        tbCloudPassword.Text = CloudSingleton.Instance.mqttClient.password;
-        tbCloudRobotName.Text = CloudSingleton.Instance.mqttClient.robotName;
-        tbCloudRobotOwner.Text = CloudSingleton.Instance.mqttClient.robotOwner;
+        tbCloudClientId.Text = CloudSingleton.Instance.Client.ClientId;
+        tbCloudUser.Text = CloudSingleton.Instance.Client.UserId;
+        // The stored password is not read back: the box starts empty and a typed one replaces it.
+        tbCloudPassword.Text = "";
+        tbCloudRobotName.Text = CloudSingleton.Instance.Client.RobotName;
+        tbCloudRobotOwner.Text = CloudSingleton.Instance.Client.RobotOwner;
         cbCloudCameraEnvironmentEnabled.IsChecked = CloudSingleton.Instance.CameraEnvironmentEnabled;
         tbCloudCameraEnvironmentNum.Text = (CloudSingleton.Instance.CameraEnvironmentId + 1).ToString();
         cbCloudCameraWorkareaEnabled.IsChecked = CloudSingleton.Instance.CameraWorkareaEnabled;
@@ -257,20 +256,20 @@ namespace DravaLix.PkgUserInterface.Configuration
           CloudSingleton.Instance.MqttEnabled = oldEnabled;
         }
         // Both sides now hold the state the user wants when the box is unchecked, so only an
-        // enable or a change of client ID, user or password marks the connection as changed.
+        // enable or a change of client ID, user or password (one was typed) marks the connection as changed.
         bool changed = (CloudSingleton.Instance.MqttEnabled != oldEnabled) ||
-            (CloudSingleton.Instance.mqttClient.clientId != tbCloudClientId.Text) ||
-            (CloudSingleton.Instance.mqttClient.userId != tbCloudUser.Text) ||
-            (CloudSingleton.Instance.mqttClient.password != tbCloudPassword.Text);
-        bool dataChanged = (CloudSingleton.Instance.mqttClient.robotName != tbCloudRobotName.Text) ||
-          (CloudSingleton.Instance.mqttClient.robotOwner != tbCloudRobotOwner.Text);
-        CloudSingleton.Instance.mqttClient.clientId = tbCloudClientId.Text;
-        CloudSingleton.Instance.mqttClient.userId = tbCloudUser.Text;
-        CloudSingleton.Instance.mqttClient.password = tbCloudPassword.Text;
-        CloudSingleton.Instance.mqttClient.robotName = tbCloudRobotName.Text;
-        CloudSingleton.Instance.mqttClient.robotOwner = tbCloudRobotOwner.Text;
+            (CloudSingleton.Instance.Client.ClientId != tbCloudClientId.Text) ||
+            (CloudSingleton.Instance.Client.UserId != tbCloudUser.Text) ||
+            (tbCloudPassword.Text.Length > 0);
+        CloudSingleton.Instance.Client.ClientId = tbCloudClientId.Text;
+        // The same user without a typed password keeps the stored credentials.
+        if ((CloudSingleton.Instance.Client.UserId != tbCloudUser.Text) || (tbCloudPassword.Text.Length > 0))
+          CloudSingleton.Instance.Client.SetCredentials(tbCloudUser.Text, tbCloudPassword.Text);
+        // Robot name and owner publish themselves when set, and again on every connect.
+        CloudSingleton.Instance.Client.RobotName = tbCloudRobotName.Text;
+        CloudSingleton.Instance.Client.RobotOwner = tbCloudRobotOwner.Text;
         bool camEnvEnabled = cbCloudCameraEnvironmentEnabled.IsChecked == true;
-        if (UInt32.TryParse(tbCloudCameraEnvironmentNum.Text, out uint camEnvId))
+        if (Int32.TryParse(tbCloudCameraEnvironmentNum.Text, out int camEnvId))
         {
           // Camera IDs are 0-based internally. Example: text "2" selects camera ID 1.
           CloudSingleton.Instance.CameraEnvironmentId = camEnvId - 1;
@@ -281,7 +280,7 @@ namespace DravaLix.PkgUserInterface.Configuration
         }
         CloudSingleton.Instance.CameraEnvironmentEnabled = camEnvEnabled;
         bool camWorkareaEnabled = cbCloudCameraWorkareaEnabled.IsChecked == true;
-        if (UInt32.TryParse(tbCloudCameraWorkareaNum.Text, out uint camWorkareaId))
+        if (Int32.TryParse(tbCloudCameraWorkareaNum.Text, out int camWorkareaId))
         {
           CloudSingleton.Instance.CameraWorkareaId = camWorkareaId - 1;
         }
@@ -302,10 +301,6 @@ namespace DravaLix.PkgUserInterface.Configuration
         {
           CloudSingleton.Instance.MqttEnabled = oldEnabled;
         }
-        // Robot name and owner are pushed on their own only when the connection settings stayed
-        // the same.
-        if (dataChanged && !changed)
-          CloudSingleton.Instance.mqttClient.SendBasicData();
       }
       // A parse failure is only logged. The remaining settings are still applied and the backstage
       // is closed.
@@ -324,22 +319,6 @@ namespace DravaLix.PkgUserInterface.Configuration
       // Applies the fields first so that the saved project holds the values shown.
       Apply();
       ProjectManager.Instance.SaveProject();
-    }
-
-    private void OnCameraEnvironmentEnabled(bool enabled)
-    {
-      if (!enabled)
-      {
-        ResetCamera1();
-      }     
-    }
-
-    private void OnCameraWorkareaEnabled(bool enabled)
-    {
-      if (!enabled)
-      {
-        ResetCamera2();
-      }     
     }
 
     private void ResetCamera1()

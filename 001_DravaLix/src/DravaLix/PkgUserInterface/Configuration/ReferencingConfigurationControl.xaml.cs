@@ -5,9 +5,7 @@ using System.Windows.Controls;
 using Kinematic;
 using DataTypes;
 using System.IO;
-using UICore;
 using Microsoft.Win32;
-using DravaLix.PkgWPFControl.ProjectVariables;
 using DravaLix.PkgTextEdit.Validation;
 using System.Windows.Navigation;
 

@@ -134,7 +134,7 @@ namespace DravaLix.PkgUserInterfaceNavigation.Mission
         /// </summary>
         private void ButtonCancel_Click(object sender, RoutedEventArgs e)
         {
-            NodeControl.Cancel();
+            NodeControl?.Cancel();
             Close();
         }
     }
