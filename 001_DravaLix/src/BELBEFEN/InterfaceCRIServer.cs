@@ -363,7 +363,8 @@ namespace BELBEFEN
                     break;
 
                 case "SYSTEM":
-                    // The answer is sent before the computer goes down or the program ends.
+                    // Handed on to the system at once; the computer or the program goes down
+                    // after the answer.
                     if (cmd == "Shutdown") return Act(App.ShutdownComputer);
                     if (cmd == "Reboot") return Act(RebootComputer);
                     if (cmd == "Restart") return Act(RestartProgram);
@@ -490,22 +491,192 @@ namespace BELBEFEN
             return "OK";
         }
 
+        /// <summary> The Programs folder of the data directory (full path, no trailing separator). </summary>
+        private static string ProgramsDirectory
+        {
+            get { return Path.GetFullPath(Path.Combine(Blackboard.Instance.DataDirectory, "Programs")).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar); }
+        }
+
+        /// <summary>
+        /// Full path of name relative to baseDir; a path leading out of the Programs folder of the
+        /// data directory is refused (the folder itself is allowed).
+        /// </summary>
+        private static string ProgramsPath(string baseDir, string name)
+        {
+            string programDir = ProgramsDirectory;
+            string fullName = Path.GetFullPath(Path.Combine(baseDir, name)).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            if (name.Contains(":") || !(fullName + Path.DirectorySeparatorChar).StartsWith(programDir + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                throw new ArgumentException("Path must be inside the Programs folder: " + name);
+            return fullName;
+        }
+
         /// <summary>
         /// Loads a program file of the Programs folder of the data directory as the main program;
         /// paths leading out of that folder are refused.
         /// </summary>
         private void LoadProgram(string name)
         {
-            string programDir = Path.Combine(Blackboard.Instance.DataDirectory, "Programs");
-            string fileName = Path.Combine(programDir, name);
-            string fullDir = Path.GetFullPath(programDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            if (name.Contains(":") || !Path.GetFullPath(fileName).StartsWith(fullDir, StringComparison.OrdinalIgnoreCase))
-                throw new ArgumentException("Program file must be inside the Programs folder: " + name);
+            string fileName = ProgramsPath(ProgramsDirectory, name);
             if (!File.Exists(fileName))
                 throw new FileNotFoundException("Program file does not exist: " + name);
             robot.Ipo.RemoveAllPrograms();
             double[] dummy = new double[6];
             robot.Ipo.ReadProgram(0, fileName, ref dummy, true);
+        }
+
+        /// <summary> Makes name (relative to the Programs folder, e.g. "sub/" or "sub/../") the folder of the program list. </summary>
+        private void EnterProgramDirectory(string name)
+        {
+            string dir = ProgramsPath(ProgramsDirectory, name);
+            if (!Directory.Exists(dir))
+                throw new DirectoryNotFoundException("Folder does not exist: " + name);
+            string relative = dir.Substring(ProgramsDirectory.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Replace('\\', '/');
+            programBrowseDir = relative.Length > 0 ? relative + "/" : "";
+        }
+
+        /// <summary>
+        /// The program list of the current folder, names relative to the Programs folder: the
+        /// parent ("../", below the top only), the folders (ending with "/"), then the files.
+        /// </summary>
+        private List<string> ListPrograms()
+        {
+            string dir = ProgramsPath(ProgramsDirectory, programBrowseDir);
+            List<string> entries = new List<string>();
+            if (programBrowseDir.Length > 0)
+                entries.Add(programBrowseDir + "../");
+            string[] dirs = Directory.GetDirectories(dir);
+            Array.Sort(dirs, StringComparer.OrdinalIgnoreCase);
+            foreach (string d in dirs)
+                entries.Add(programBrowseDir + Path.GetFileName(d) + "/");
+            string[] files = Directory.GetFiles(dir);
+            Array.Sort(files, StringComparer.OrdinalIgnoreCase);
+            foreach (string f in files)
+                entries.Add(programBrowseDir + Path.GetFileName(f));
+            return entries;
+        }
+
+        /// <summary> Deletes a file or a folder (with its content) inside the Programs folder, never the folder itself. </summary>
+        private static void DeleteProgramFile(string path)
+        {
+            if (path == ProgramsDirectory)
+                throw new ArgumentException("The Programs folder itself cannot be deleted");
+            if (Directory.Exists(path))
+                Directory.Delete(path, true);
+            else if (File.Exists(path))
+                File.Delete(path);
+            else
+                throw new FileNotFoundException("File does not exist: " + path.Substring(ProgramsDirectory.Length));
+        }
+
+        /// <summary>
+        /// The robot's state as key=value tokens (see the client's RequestStatus); lists are comma
+        /// separated.
+        /// </summary>
+        private string Status()
+        {
+            RobotState state = robot.RobotState;
+            double[] temperatures = new double[16], currents = new double[16];
+            for (int i = 0; i < 16; i++)
+            {
+                temperatures[i] = robot.GetTemperature(i);
+                currents[i] = robot.GetMotorCurrent(i);
+            }
+            bool[] referenced = robot.HardwareInterface.flagJointReferenced;
+            string[] refFlags = new string[referenced.Length];
+            for (int i = 0; i < referenced.Length; i++) refFlags[i] = Flag(referenced[i]);
+            Blackboard bb = Blackboard.Instance;
+            return Join("RunState=" + robot.RunState,
+                        "Enabled=" + Flag(robot.IsMotionEnabled),
+                        "Joints=" + Numbers(state.axis),
+                        "Ref=" + string.Join(",", refFlags),
+                        "Temp=" + Numbers(temperatures),
+                        "Current=" + Numbers(currents),
+                        "Gripper=" + Num(state.gripperState),
+                        "Error=" + Int(robot.GetErrorCode()),
+                        "ErrorText=" + robot.ErrorMessage,
+                        "ErrorShort=" + robot.ShortErrorMessage,
+                        "Cmd=" + Int(robot.CurrentCommand),
+                        "NrCmds=" + Int(robot.NumberOfCommands),
+                        "UpTimeComplete=" + Int(bb.UptimeComplete),
+                        "UpTimeEnabled=" + Int(bb.UptimeEnabled),
+                        "UpTimeMotion=" + Int(bb.UptimeMotion),
+                        "UpTimeLast=" + Int(bb.UptimeLast),
+                        "ProgramStarts=" + Int(bb.ProgramStarts),
+                        "TotalProgramStarts=" + Int(bb.TotalProgramStarts),
+                        "LastProgramDurationMs=" + Int((int)robot.Ipo.LastProgramDuration.TotalMilliseconds));
+        }
+
+        /// <summary>
+        /// Sets the DIN rail I/O modules (one CAN id per slot, 0 = none) as the project
+        /// configuration page does: Blackboard and the direct hardware interface.
+        /// </summary>
+        private void SetDIOModules(byte[] ids)
+        {
+            int count = 0;
+            while (count < ids.Length && ids[count] != 0) count++;
+            for (int i = 0; i < count && i < Blackboard.Instance.DINRailDigitalIOModuleCANIDs.Length; i++)
+                Blackboard.Instance.DINRailDigitalIOModuleCANIDs[i] = ids[i];
+            Blackboard.Instance.nrOfDINRailDigitalIOModules = count;
+            robot.HardwareInterfaceDirect.SetDIOModules(ids);
+        }
+
+        /// <summary> Sets the axis lengths of a gantry robot as the robot configuration page does. </summary>
+        private void SetGantryLength(float x, float y, float z)
+        {
+            if (robot.kinematic is Kinematic.RobotKinematicCartesian1Axis)
+            {
+                Kinematic.RobotKinematicCartesian1Axis kin = (Kinematic.RobotKinematicCartesian1Axis)robot.kinematic;
+                kin.m_LengthX0 = x;
+                kin.m_LengthY0 = y;
+                kin.m_LengthZ3 = z;
+            }
+            else if (robot.kinematic is Kinematic.RobotKinematicCartesian2AxisLine)
+            {
+                // no Y length
+                Kinematic.RobotKinematicCartesian2AxisLine kin = (Kinematic.RobotKinematicCartesian2AxisLine)robot.kinematic;
+                kin.m_LengthX0 = x;
+                kin.m_LengthZ2 = z;
+            }
+            else if (robot.kinematic is Kinematic.RobotKinematicCartesian2AxisPlane)
+            {
+                // no Z length
+                Kinematic.RobotKinematicCartesian2AxisPlane kin = (Kinematic.RobotKinematicCartesian2AxisPlane)robot.kinematic;
+                kin.m_LengthX0 = x;
+                kin.m_LengthY0 = y;
+            }
+            else if (robot.kinematic is Kinematic.RobotKinematicCartesian3Axis)
+            {
+                Kinematic.RobotKinematicCartesian3Axis kin = (Kinematic.RobotKinematicCartesian3Axis)robot.kinematic;
+                kin.m_LengthX0 = x;
+                kin.m_LengthY0 = y;
+                kin.m_LengthZ3 = z;
+            }
+        }
+
+        /// <summary> Reboots this computer, the way App.ShutdownComputer shuts it down. </summary>
+        private static void RebootComputer()
+        {
+            log.Info("CRI server: rebooting the computer");
+            Process.Start(new ProcessStartInfo("shutdown", "/r /t 0") { CreateNoWindow = true, UseShellExecute = false });
+        }
+
+        /// <summary>
+        /// Restarts this program: starts it anew and closes this one (its exit stops the robot's
+        /// main loop).
+        /// </summary>
+        private static void RestartProgram()
+        {
+            log.Info("CRI server: restarting the program");
+            Process.Start(new ProcessStartInfo(Assembly.GetEntryAssembly().Location) { UseShellExecute = false });
+            CloseApplication();
+        }
+
+        /// <summary> Kept out of the command methods, so that they name no WPF type and run where WPF is missing. </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void CloseApplication()
+        {
+            System.Windows.Application application = System.Windows.Application.Current;
+            application?.Dispatcher.BeginInvoke(new Action(() => application.Shutdown()));
         }
 
         #endregion
@@ -515,6 +686,24 @@ namespace BELBEFEN
         private static double ParseDouble(string s)
         {
             return double.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture);
+        }
+
+        private static string Int(int v)
+        {
+            return v.ToString(CultureInfo.InvariantCulture);
+        }
+
+        private static string Num(double v)
+        {
+            return v.ToString("R", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary> Comma separated numbers (invariant culture). </summary>
+        private static string Numbers(double[] values)
+        {
+            string[] parts = new string[values.Length];
+            for (int i = 0; i < values.Length; i++) parts[i] = Num(values[i]);
+            return string.Join(",", parts);
         }
 
         private static bool ParseFlag(string s)

@@ -31,12 +31,14 @@ namespace DataTypes
         public void Init()
         {
             // query the system configuration and make buttons visible or not
-            nrOfJoints = kinManagerLink.robots[0].kinematic.nrOfAxis;
-            // nrOfAxis includes the linear axis, so the joint buttons below compare against
-            // nrOfJoints - nrOfExternalJoints; with 7 axes and a linear axis, J1 to J6 are
-            // enabled.
-            if(kinManagerLink.robots[0].kinematic.flagLinearAxis) nrOfExternalJoints = 1;
-            else nrOfExternalJoints = 0;
+            // (the active robot; its external axes are the joints 6 to 8)
+            Kinematic.RobotMaster robot = kinManagerLink.GetActiveRobot();
+            nrOfExternalJoints = 0;
+            while (nrOfExternalJoints < 3 && robot.HasJoint(6 + nrOfExternalJoints)) nrOfExternalJoints++;
+            // nrOfAxis counts the robot axes only, so nrOfJoints adds the external axes and the
+            // joint buttons below compare against nrOfJoints - nrOfExternalJoints; with 6 axes
+            // and a linear axis, J1 to J6 and E1 are enabled.
+            nrOfJoints = robot.kinematic.nrOfAxis + nrOfExternalJoints;
             
             if (nrOfJoints - nrOfExternalJoints > 0) buttonReferencingA1.Enabled = true;
             else buttonReferencingA1.Enabled = false;
@@ -53,10 +55,8 @@ namespace DataTypes
 
             if (nrOfExternalJoints >= 1) buttonE1.Enabled = true;
             else buttonE1.Enabled = false;
-            // Only one external axis can be configured through flagLinearAxis, so E2 and E3 stay
-            // disabled.
-            buttonE2.Enabled = false;
-            buttonE3.Enabled = false;
+            buttonE2.Enabled = nrOfExternalJoints >= 2;
+            buttonE3.Enabled = nrOfExternalJoints >= 3;
 
             // activate timer
             timer1.Interval = 200;
@@ -78,9 +78,9 @@ namespace DataTypes
         /// </summary>
         private void timer1_Tick(object sender, EventArgs e)
         {
-            // Indexes 0 to 4 are read whatever nrOfJoints is, so this array must hold at least
-            // five entries.
-            bool[] referenced = kinManagerLink.robots[0].hwInterface.flagJointReferenced;
+            // The protocol's flags hold at least nine entries: joints 0 to 5, external axes 6 to 8.
+            Kinematic.RobotMaster robot = kinManagerLink.GetActiveRobot();
+            bool[] referenced = robot.HardwareInterface.flagJointReferenced;
             if (referenced[0] == true) labelJ1.Text = "Joint 1: Referenced";
             else labelJ1.Text =        "Joint 1: Not referenced";
             if (referenced[1] == true) labelJ2.Text = "Joint 2: Referenced";
@@ -91,17 +91,19 @@ namespace DataTypes
             else labelJ4.Text =        "Joint 4: Not referenced";
             if (referenced[4] == true) labelJ5.Text = "Joint 5: Referenced";
             else labelJ5.Text =        "Joint 5: Not referenced";
-            labelJ6.Text =             "Joint 6: Not referenced";
+            if (referenced[5] == true) labelJ6.Text = "Joint 6: Referenced";
+            else labelJ6.Text =        "Joint 6: Not referenced";
 
-            // The external axis flag follows the robot joints in the array: with nrOfAxis 5 and a
-            // linear axis, E1 is read from index 4.
-            if (nrOfExternalJoints >= 1 && referenced[nrOfJoints - nrOfExternalJoints]==true) labelE1.Text = "Joint E1: Referenced";
+            // The external axis flags follow at index 6 (external axis 0 is joint 6).
+            if (nrOfExternalJoints >= 1 && referenced[6]==true) labelE1.Text = "Joint E1: Referenced";
             else labelE1.Text = "Joint E1: Not referenced";
-            labelE2.Text = "Joint E2: Not referenced";
-            labelE3.Text = "Joint E3: Not referenced";
+            if (nrOfExternalJoints >= 2 && referenced[7]==true) labelE2.Text = "Joint E2: Referenced";
+            else labelE2.Text = "Joint E2: Not referenced";
+            if (nrOfExternalJoints >= 3 && referenced[8]==true) labelE3.Text = "Joint E3: Referenced";
+            else labelE3.Text = "Joint E3: Not referenced";
 
             // Request referencing information for remotely connected robot
-            if (kinManagerLink.robots[0].IsRemoteController()) ((HardwareProtocolCRIClient)kinManagerLink.robots[0].hwInterface).RequestRefInformation();
+            if (robot.IsRemoteController()) robot.HardwareInterfaceRemote.RequestRefInformation();
         }
 
         /// <summary>
@@ -110,7 +112,7 @@ namespace DataTypes
         private void buttonReferencingA1_Click(object sender, EventArgs e)
         {
             // Transmit to robot
-            kinManagerLink.robots[0].ReferenceSingleJoint(0);
+            kinManagerLink.GetActiveRobot().ReferenceSingleJoint(0);
         }
 
         /// <summary>
@@ -120,31 +122,31 @@ namespace DataTypes
         private void button3_Click(object sender, EventArgs e)
         {
             // Transmit to robot
-            kinManagerLink.robots[0].ReferenceSingleJoint(1);
+            kinManagerLink.GetActiveRobot().ReferenceSingleJoint(1);
         }
 
         private void button4_Click(object sender, EventArgs e)
         {
             // Transmit to robot
-            kinManagerLink.robots[0].ReferenceSingleJoint(2);
+            kinManagerLink.GetActiveRobot().ReferenceSingleJoint(2);
         }
 
         private void button5_Click(object sender, EventArgs e)
         {
             // Transmit to robot
-            kinManagerLink.robots[0].ReferenceSingleJoint(3);
+            kinManagerLink.GetActiveRobot().ReferenceSingleJoint(3);
         }
 
         private void button6_Click(object sender, EventArgs e)
         {
             // Transmit to robot
-            kinManagerLink.robots[0].ReferenceSingleJoint(4);
+            kinManagerLink.GetActiveRobot().ReferenceSingleJoint(4);
         }
 
         private void button7_Click(object sender, EventArgs e)
         {
             // Transmit to robot
-            kinManagerLink.robots[0].ReferenceSingleJoint(5);
+            kinManagerLink.GetActiveRobot().ReferenceSingleJoint(5);
         }
 
         /// <summary>
@@ -153,19 +155,19 @@ namespace DataTypes
         private void buttonE1_Click(object sender, EventArgs e)
         {
             // Transmit to robot
-            kinManagerLink.robots[0].ReferenceSingleExternalJoint(0);
+            kinManagerLink.GetActiveRobot().ReferenceSingleExternalJoint(0);
         }
 
         private void buttonE2_Click(object sender, EventArgs e)
         {
             // Transmit to robot
-            kinManagerLink.robots[0].ReferenceSingleExternalJoint(1);
+            kinManagerLink.GetActiveRobot().ReferenceSingleExternalJoint(1);
         }
 
         private void buttonE3_Click(object sender, EventArgs e)
         {
             // Transmit to robot
-            kinManagerLink.robots[0].ReferenceSingleExternalJoint(2);
+            kinManagerLink.GetActiveRobot().ReferenceSingleExternalJoint(2);
         }
 
         /// <summary>
@@ -175,12 +177,12 @@ namespace DataTypes
         {
             // Motion is stopped first, outside the try, so a failing reset or position read cannot
             // skip it.
-            if (kinManagerLink.robots[0].ipo.IsRunning()) kinManagerLink.robots[0].ipo.StopInterpolation();
+            if (kinManagerLink.GetActiveRobot().Ipo.IsRunning()) kinManagerLink.GetActiveRobot().Ipo.StopInterpolation();
             try
             {
                 // Exceptions from resetting or reading back the position are ignored.
-                kinManagerLink.robots[0].ResetError();
-                kinManagerLink.robots[0].ReadHWPosition();
+                kinManagerLink.GetActiveRobot().ResetError();
+                kinManagerLink.GetActiveRobot().ReadHWPosition();
             }
             catch (Exception)
             {
@@ -189,13 +191,13 @@ namespace DataTypes
 
         private void buttonEnable_Click(object sender, EventArgs e)
         {
-            kinManagerLink.robots[0].EnableMotor();
+            kinManagerLink.GetActiveRobot().EnableMotor();
         }
 
         private void button1_Click(object sender, EventArgs e)
         {
             // Transmit to robot
-            kinManagerLink.robots[0].ReferenceAllJoints();
+            kinManagerLink.GetActiveRobot().ReferenceAllJoints();
         }
 
     }

@@ -35,13 +35,14 @@ namespace Hardware
     ///       UpTimeLast (minutes), ProgramStarts, TotalProgramStarts, LastProgramDurationMs)
     ///   REF Get -> OK flag flag ... (0/1 per joint)
     ///   PROG List index -> OK index listLength name (relative to the Programs folder; a
-    ///       directory ends with "/")
+    ///       directory ends with "/", the parent of a sub folder is "sub/../"; an index outside
+    ///       the list -> ERROR), PROG Load "sub/" enters that folder of the list
     ///   FILE Put path base64, FILE Get path -> OK base64, FILE Delete path (paths relative to the
-    ///       data directory)
+    ///       data directory, inside its Programs folder)
     ///   CAMERA Clear, CAMERA Add xml, CAMERA List -> OK xml (a Cameras element)
     ///   CONFIG SetDIOModules id..., CONFIG SetGantryLength x y z,
     ///   CONFIG SetKinematicLimits n min0 max0 ..., CONFIG SetReferencingProgram file afterRefAll
-    ///   SYSTEM Shutdown
+    ///   SYSTEM Shutdown|Reboot|Restart (Reboot and Restart through RemoteServices)
     /// </summary>
     public class HardwareProtocolCRIClient : HardwareProtocol
     {
@@ -652,13 +653,18 @@ namespace Hardware
 
         /// <summary>
         /// Asks for the name of entry index of the controller's program list; the answer is read
-        /// with GetProgramName.
+        /// with GetProgramName. Without an entry (an empty list, or an error) no index and an
+        /// empty list are reported.
         /// </summary>
         public void RequestProgramName(int index)
         {
             string answer = Exchange("PROG List " + index.ToString(CultureInfo.InvariantCulture));
             if (!IsOK(answer))
+            {
+                lastProgramIndex = -1;
+                lastProgramListLength = 0;
                 return;
+            }
             List<string> parts = Tokens(answer);
             int idx, len;
             if (parts.Count >= 2 && int.TryParse(parts[0], out idx) && int.TryParse(parts[1], out len))

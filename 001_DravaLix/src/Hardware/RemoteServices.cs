@@ -12,9 +12,9 @@ namespace Hardware
     /// <summary>
     /// Services of a remote controller outside the running CRI session: reachability (ping) and
     /// the system operations (shutdown, reboot, restart of the control program). A system
-    /// operation opens its own short connection to the controller's CRI port and sends one text
-    /// line "SYSTEM Shutdown|Reboot|Restart"; the controller answers one line, "OK ..." on
-    /// success.
+    /// operation opens its own short connection to the controller's CRI port and sends the text
+    /// lines "CONTROL Request" (only the active session may act) and "SYSTEM Shutdown|Reboot|Restart";
+    /// the controller answers each with one line, "OK ..." on success.
     /// </summary>
     public class RemoteServices
     {
@@ -160,6 +160,17 @@ namespace Hardware
             return SystemCommand("Restart");
         }
 
+        /// <summary>
+        /// The next answer line; lines the controller sends on its own ("INFO ...") are skipped.
+        /// </summary>
+        private static string ReadAnswer(StreamReader reader)
+        {
+            string answer = reader.ReadLine();
+            while (answer != null && answer.StartsWith("INFO"))
+                answer = reader.ReadLine();
+            return answer;
+        }
+
         private bool SystemCommand(string op)
         {
             try
@@ -175,10 +186,12 @@ namespace Hardware
                     client.EndConnect(ar);
                     client.ReceiveTimeout = TimeoutMS;
                     NetworkStream stream = client.GetStream();
-                    byte[] line = Encoding.UTF8.GetBytes("SYSTEM " + op + "\n");
+                    byte[] line = Encoding.UTF8.GetBytes("CONTROL Request\nSYSTEM " + op + "\n");
                     stream.Write(line, 0, line.Length);
                     StreamReader reader = new StreamReader(stream, Encoding.UTF8);
-                    string answer = reader.ReadLine();
+                    string answer = ReadAnswer(reader);
+                    if (answer != null && answer.StartsWith("OK"))
+                        answer = ReadAnswer(reader);
                     log.InfoFormat("SYSTEM {0} on {1}: {2}", op, ipAddress, answer);
                     return answer != null && answer.StartsWith("OK");
                 }

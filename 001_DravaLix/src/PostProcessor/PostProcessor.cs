@@ -64,9 +64,10 @@ namespace PostProcessor
         {
             log.Info("Initializing PostProcessor..");
             string ppname = "ReisRSV";
-            // Only strLinear is cleared. The other templates are appended to, so calling Init
-            // again duplicates their text.
-            strLinear = "";
+            // InitString and the reads below append, so every template is cleared first and
+            // calling Init again does not duplicate their text.
+            strHeader = strFooter = strLinear = strRelative = strJoint = strDOut = "";
+            strWhileStart = strWhileEnd = strWait = strMoTypeLinear = strMoTypeJoint = strVelMms = strVelPer = "";
             string dirBase = @"..\..\Data\PostProcessors\";
             string fn;
             dirBase += (ppname + "/");
@@ -226,14 +227,17 @@ namespace PostProcessor
                         }
                         if (reader.Name == "Wait")
                         {
-                            // The wait template has no placeholder for waitTimeSec in the key list
-                            // of WriteLine, so the template text is written as is.
+                            // The wait template writes the time with the placeholder ??waitTimeSec??.
                             waitTimeSec = reader.GetAttribute("Seconds");
                             baseString = strWait;
                             WriteLine();
                         }
                     }
                 }
+
+                // The footer closes the program, after the last command.
+                baseString = strFooter;
+                WriteLine();
 
                 reader.Close();
                 outStream.Flush();
@@ -329,6 +333,10 @@ namespace PostProcessor
                     else if (sp[2] == "programName")
                     {
                         line += progName;
+                    }
+                    else if (sp[2] == "waitTimeSec")
+                    {
+                        line += waitTimeSec;
                     }
 
                     // Skips the leading text, the key and the four '?' around it. For "G1 X??x??

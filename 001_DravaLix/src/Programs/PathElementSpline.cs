@@ -107,7 +107,7 @@ namespace Programs
             this.velEnd = velEnd;
 
             // Four control points make the position curve cubic; orientation and extra axes below
-            // still use three points each.
+            // use the same four points.
             this.splinePos.AddStartPoint(splineStart.ToFloatArray());
             this.splinePos.AddStartPoint(spline1.ToFloatArray());
             this.splinePos.AddStartPoint(spline2.ToFloatArray());
@@ -115,14 +115,17 @@ namespace Programs
 
             this.splineOriX.AddStartPoint(oriXStart.ToFloatArray());
             this.splineOriX.AddStartPoint(oriX1.ToFloatArray());
+            this.splineOriX.AddStartPoint(oriX2.ToFloatArray());
             this.splineOriX.AddStartPoint(oriXEnd.ToFloatArray());
 
             this.splineOriZ.AddStartPoint(oriZStart.ToFloatArray());
             this.splineOriZ.AddStartPoint(oriZ1.ToFloatArray());
+            this.splineOriZ.AddStartPoint(oriZ2.ToFloatArray());
             this.splineOriZ.AddStartPoint(oriZEnd.ToFloatArray());
 
             this.splineExt.AddStartPoint(extStart.ToFloatArray());
             this.splineExt.AddStartPoint(ext1.ToFloatArray());
+            this.splineExt.AddStartPoint(ext2.ToFloatArray());
             this.splineExt.AddStartPoint(extEnd.ToFloatArray());
         }
 

@@ -382,6 +382,13 @@ namespace Programs {
                 str += "Nr=\"" + cmd.Nr.ToString() + "\" ";
                 str += "CntX=\"" + cmd.X.Split(' ')[1] + "\" ";
                 str += "CntY=\"" + cmd.Y.Split(' ')[1] + "\" ";
+                // the variable names the Matrix command needs to be read again
+                str += "VarPointA=\"" + cmd.Z.Split(' ')[1] + "\" ";
+                str += "VarPointB=\"" + cmd.A.Split(' ')[1] + "\" ";
+                str += "VarPointC=\"" + cmd.B.Split(' ')[1] + "\" ";
+                str += "VarTargetPos=\"" + cmd.C.Split(' ')[1] + "\" ";
+                str += "VarCntX=\"" + cmd.E1.Split(' ')[1] + "\" ";
+                str += "VarCntY=\"" + cmd.E2.Split(' ')[1] + "\" ";
                 str += "Vel=\"" + cmd.vel.Split(' ')[0] + "\" ";
                 str += "Descr=\"" + cmd.Description + "\"";
                 str += " />";
@@ -710,6 +717,12 @@ namespace Programs {
                             cmd.Cmd = "Matrix";
                             cmd.X = "RowsX " + lm.cntX.ToString();
                             cmd.Y = "ColsY " + lm.cntY.ToString();
+                            cmd.Z = "PointA " + lm.varPointA;
+                            cmd.A = "PointB " + lm.varPointB;
+                            cmd.B = "PointC " + lm.varPointC;
+                            cmd.C = "Target " + lm.varTargetPos;
+                            cmd.E1 = "CntX " + lm.varCntX;
+                            cmd.E2 = "CntY " + lm.varCntY;
                             cmd.vel = lm.velmms.ToString()+" mm/s";
 
                             // actual values
@@ -1685,13 +1698,22 @@ namespace Programs {
             if((strparts.Length != 2) || (strparts[0] != "ColsY") || !int.TryParse(strparts[1], out i)) {
                 wrongEntries.Add(3);
             }
+            // the variable names (columns Z to E2) are needed to write a Matrix that reads again
+            string[] varCells = { row.Z, row.A, row.B, row.C, row.E1, row.E2 };
+            string[] varKeys = { "PointA", "PointB", "PointC", "Target", "CntX", "CntY" };
+            for(int v = 0; v < varCells.Length; v++) {
+                strparts = varCells[v].Split(' ');
+                if((strparts.Length != 2) || (strparts[0] != varKeys[v]) || (strparts[1].Length == 0)) {
+                    wrongEntries.Add(4 + v);
+                }
+            }
 
             bool flagRes = true;
             if(wrongEntries.Count > 0) {
                 flagRes = false;
                 if(!flagErrorFound) {
                     flagErrorFound = true;
-                    syntaxHelpText = "Syntax Help Matrix Command:     31   |   Matrix   |   RowsX 3   |   ColsY 2   ";
+                    syntaxHelpText = "Syntax Help Matrix Command:     31   |   Matrix   |   RowsX 3   |   ColsY 2   |   PointA a   |   PointB b   |   PointC c   |   Target t   |   CntX i   |   CntY j   ";
                 }
             }
 

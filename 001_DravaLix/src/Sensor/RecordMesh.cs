@@ -150,7 +150,7 @@ namespace Sensor {
                 writer.WriteLine("COUNT 1 1 1");
                 string text = "WIDTH " + globalSize.ToString();
                 writer.WriteLine(text);
-                writer.WriteLine("HEIGTH 1");
+                writer.WriteLine("HEIGHT 1");
                 text = "POINTS " + globalSize.ToString();
                 writer.WriteLine(text);
                 writer.WriteLine("DATA ascii");
