@@ -49,12 +49,22 @@ namespace DravaLix
 
             Application application = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
             AddResources(application.Resources);
-            application.Exit += (sender, e) => KinematicsManager.Instance.StopMainLoop();
+            application.Exit += (sender, e) =>
+            {
+                BELBEFEN.CRIServerManager.Instance.Stop();
+                PkgModbus.ModbusManager.Reset();
+                PkgCloud.CloudSingleton.Instance.OnExit();
+                KinematicsManager.Instance.StopMainLoop();
+            };
 
             MainWindow.Instance.UpdateCulture();
             application.MainWindow = MainWindow.Instance;
             MainWindow.Instance.Show();
             MainWindow.Instance.InitializePoject();
+            // No setting of the program switches the PLC server or the remote-control server: both run
+            // once the project is open.
+            PkgModbus.ModbusManager.Server.Active = true;
+            BELBEFEN.CRIServerManager.Instance.Start();
             application.Run();
         }
 
