@@ -16,7 +16,7 @@ namespace BELBEFEN
     /// Singleton owning the TCP listener and the connected InterfaceCRIServer sessions.
     /// ServerInstances is also the lock object for the list.
     /// </summary>
-    internal class CRIServerManager
+    public class CRIServerManager
     {
         public static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private static CRIServerManager instance = null;

@@ -18,9 +18,11 @@ namespace BooleanLogicParser
 
             // Look if there is a syntax error
             bool lastWasVariable = false;
+            bool lastWasClosing = false;
             while (_tokens.MoveNext())
             {
-                if (_tokens.Current is ComparatorToken || _tokens.Current is ClosedParenthesisToken)
+                // Nested parentheses may close together: ")" after ")" is allowed.
+                if (_tokens.Current is ComparatorToken || (_tokens.Current is ClosedParenthesisToken && !lastWasClosing))
                 {
                     if (lastWasVariable)
                     {
@@ -37,6 +39,7 @@ namespace BooleanLogicParser
                 {
                     lastWasVariable = false;
                 }
+                lastWasClosing = _tokens.Current is ClosedParenthesisToken;
             }
 
             // Look if the parentheses are balanced
@@ -132,6 +135,17 @@ namespace BooleanLogicParser
             else if (_tokens.Current is ClosedParenthesisToken)
             {
                 throw new Exception(App.LoadString("Parser_UnexpectedClosingParenthesis"));
+            }
+            else if (_tokens.Current is NegationToken)
+            {
+                // Negation covers only the next operand here too, so the chain stays left to right.
+                _tokens.MoveNext();
+                return !ParseBoolean();
+            }
+            else if (_tokens.Current is OperandToken)
+            {
+                // Two operators in a row ("a & | b") would recurse without end.
+                throw new Exception(App.LoadString("Parser_MissingExpression"));
             }
             else
                 return Parse();

@@ -744,14 +744,6 @@ namespace DataTypes
         }
 
         /// <summary>
-        /// Minutes as hours and minutes, e.g. 125 gives "2:05".
-        /// </summary>
-        public string GetHourString(int minutes)
-        {
-            return string.Format("{0}:{1:00}", minutes / 60, minutes % 60);
-        }
-
-        /// <summary>
         /// Once a minute: total and since-start uptime, and the time with motors on and in motion.
         /// </summary>
         private void OnUptimeTimer(object state)

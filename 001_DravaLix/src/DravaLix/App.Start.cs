@@ -27,7 +27,9 @@ namespace DravaLix
             foreach (string folder in DataFolders)
                 Directory.CreateDirectory(Path.Combine(Blackboard.Instance.DataDirectory, folder));
 
-            log4net.Config.BasicConfigurator.Configure(log4net.LogManager.GetRepository(typeof(App).Assembly), new LogAppender());
+            log4net.Repository.ILoggerRepository repository = log4net.LogManager.GetRepository(typeof(App).Assembly);
+            if (!repository.Configured)
+                log4net.Config.BasicConfigurator.Configure(repository, new LogAppender());
 
             BELBEFENFrontendReader.ReadLanguage(out string _, out string language);
             try

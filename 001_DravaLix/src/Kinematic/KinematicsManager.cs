@@ -171,7 +171,17 @@ namespace Kinematic
                 // the robotNr passed with every forwarded event matches Robot(robotNr); removing
                 // single robots would break this mapping, which is why only Reset clears the whole
                 // list.
-                robot.Init(m_Robots.Count, name, type, fileName);
+                try
+                {
+                    robot.Init(m_Robots.Count, name, type, fileName);
+                }
+                catch (Exception ex)
+                {
+                    // e.g. a kinematic type or protocol the robot file names that does not exist
+                    m_Log.ErrorFormat("Could not add robot {0} from {1}: {2}", name, fileName, ex.Message);
+                    robot.Stop();
+                    return false;
+                }
 
                 m_Robots.Add(robot);
                 robot.OverrideChanged += Rm_OverrideChanged;

@@ -144,6 +144,9 @@ namespace Kinematic
 
         public Matrix44 TransformPlatformToRobot => Matrix44.inverse(TransformRobotToPlatform);
 
+        /// <summary>Platform pose in the world (m, rad), a copy.</summary>
+        public Pose LastPose => new Pose(m_LastPose);
+
         /// <summary>Pose (m, rad) to x, y in mm and rotation about z in degrees.</summary>
         public static void PoseToPosition2D(Pose pose, out float x, out float y, out float rz)
         {

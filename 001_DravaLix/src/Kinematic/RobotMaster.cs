@@ -28,7 +28,7 @@ namespace Kinematic
     /// (&lt;Kinematic Type&gt;) and the protocol (&lt;BusConfiguration Protocol&gt;, default CPRCAN);
     /// it may also hold &lt;Velocities JogCart JogOri JogJoint&gt;, &lt;MainLoop CycleTime&gt; (ms),
     /// &lt;ExternalAxis Number Name Type Kinematic ID GearScale Min Max VelMax Acc AccInc MotionMode&gt;,
-    /// &lt;PowerSensor Type="Phidget" Name ...&gt;, &lt;Platform Type="Differential" Path&gt;,
+    /// &lt;PowerSensor Type="Phidget" Name ...&gt;, &lt;Platform Type="Differential" Path Map&gt; (Map: a file in Data\Maps, e.g. Demo.map),
     /// &lt;Mission Name&gt;, &lt;ZeroTorqueMode Allowed&gt; and &lt;ReferencingProgram File RunAfterRefAll&gt;.
     /// </summary>
     public class RobotMaster
@@ -113,6 +113,9 @@ namespace Kinematic
         /// mission sequencer of the platform
         /// </summary>
         public Navigation.Sequencer Sequencer;
+
+        // localisation of the platform in its map (lidar, particle filter, occupancy grid)
+        private Navigation.NavigationMaster m_NavMaster;
 
         /// <summary>
         /// program variables
@@ -332,6 +335,7 @@ namespace Kinematic
             string protocol = "CPRCAN";
             string platformType = null;
             string platformPath = null;
+            string mapName = null;
             string mission = null;
 
             // first pass: the names of kinematic and protocol and the robot master's own settings
@@ -376,6 +380,7 @@ namespace Kinematic
                                 case "Platform":
                                     platformType = reader.GetAttribute("Type") ?? "Differential";
                                     platformPath = reader.GetAttribute("Path");
+                                    mapName = reader.GetAttribute("Map");
                                     break;
                                 case "Mission":
                                     mission = reader.GetAttribute("Name");
@@ -467,6 +472,10 @@ namespace Kinematic
                     double tempScale, tempZero;
                     platformKinematic.Init(name, platformType, platformPath, out cnt, out ids, out gearScales, out tempScale, out tempZero);
                     HardwareInterfaceDirect.InitPlatform(cnt, ids, true, gearScales, tempScale, tempZero);
+                    platformKinematic.cycleTimeMS = m_CycleTimeMS;
+                    DravaLix.PkgSensor.Manager.SensorManager.Instance.Init(this, platformPath);
+                    m_NavMaster = new Navigation.NavigationMaster();
+                    m_NavMaster.Init(this, platformPath, mapName);
                 }
                 catch (Exception ex)
                 {
@@ -575,6 +584,7 @@ namespace Kinematic
             {
                 m_MainLoopThread.Join(2000);
             }
+            m_NavMaster?.Shutdown();
             try
             {
                 if (GetHWConnection()) DisconnectFromHardware();
@@ -722,13 +732,23 @@ namespace Kinematic
                 if (platformKinematic.IsInitialized)
                 {
                     Sequencer.Update(platformKinematic);
-                    platformKinematic.ReplaySequence((float)(m_Override / 100.0), false);
+                    if (platformKinematic.ReplaySequence((float)(m_Override / 100.0), false))
+                        Sequencer.Trigger_TaskFinished(0, "");
+                    else if (Sequencer.IsRunning())
+                        platformKinematic.MovePlatform(platformKinematic.seqVelocities[0], platformKinematic.seqVelocities[1], platformKinematic.seqVelocities[2], false);
                     if (connected)
                     {
                         double[] pj = new double[4];
                         hw.GetJointsPlatform(ref pj);
                         platformKinematic.ReconstructMotionFromTics(pj);
                         Array.Copy(pj, cp.platformJoints, Math.Min(pj.Length, cp.platformJoints.Length));
+                    }
+                    cp.platformPosition = platformKinematic.LastPose;
+                    if (m_NavMaster != null)
+                    {
+                        m_NavMaster.SetRobotOdoPosition(cp.platformPosition);
+                        if (platformKinematic.flagRequestPosUpdate > 0)
+                            m_NavMaster.RequestUpdateToManualPose(true, cp.platformPosition, 30.0);
                     }
                 }
 

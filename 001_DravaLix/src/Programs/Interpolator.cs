@@ -475,7 +475,7 @@ namespace Programs
 				if(mExtTargetCallback != null) mExtTargetCallback(1, "IPO: Error");
 				log.ErrorFormat(sss);
 				if(!flagReallySilent)
-					DravaLix.MainWindow.ShowErrorMessage(sss, "Interpolation error");
+					ShowErrorMessage(sss, "Interpolation error");
 			}
 			return 0;
 		}
@@ -731,7 +731,7 @@ namespace Programs
 			catch (Exception exc)
 			{
 				ci.flagNowLoadingProgram = false;
-				DravaLix.MainWindow.ShowErrorMessage("Cannot Read Programs!\n(" + exc.Message + ")", "Read Error");
+				ShowErrorMessage("Cannot Read Programs!\n(" + exc.Message + ")", "Read Error");
 			}
 		}
 
@@ -827,7 +827,7 @@ namespace Programs
 
                                     // The user decides on a mismatch. Aborting returns pNr without
                                     // creating or changing a program slot.
-                                    if (DravaLix.MainWindow.AbortInconsistentProgramLoad(RName, ProgramName, RType, ProgramType, RGripperType, ProgramGripperType, fn))
+                                    if (AbortInconsistentProgramLoad(RName, ProgramName, RType, ProgramType, RGripperType, ProgramGripperType, fn))
                                     {
                                         //abort program load
                                         log.InfoFormat("");
@@ -1618,7 +1618,7 @@ namespace Programs
                 text += Environment.NewLine;
                 text += exc.Message;
 				if(!flagReallySilent)
-					DravaLix.MainWindow.ShowErrorMessage(text, title);
+					ShowErrorMessage(text, title);
 				log.ErrorFormat("{0}Error in reading program: {1}", ipoName, exc.Message);
 
 				// A failed load leaves only an empty program 0 and clears robot memory. It still
@@ -1631,6 +1631,22 @@ namespace Programs
 			return pNr;
 		}
 
+
+		/// <summary>
+		/// The main window's dialogs, kept out of the interpreter's methods so that they name no WPF
+		/// type and run where WPF is missing.
+		/// </summary>
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private static void ShowErrorMessage(string msg, string title)
+		{
+			DravaLix.MainWindow.ShowErrorMessage(msg, title);
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private static bool AbortInconsistentProgramLoad(string rName, string pName, string rType, string pType, string rGripper, string pGripper, string fn)
+		{
+			return DravaLix.MainWindow.AbortInconsistentProgramLoad(rName, pName, rType, pType, rGripper, pGripper, fn);
+		}
 
 		private void PrintStacks(string nm, Stack<int> preElem, Stack<int> prePort)
 		{
@@ -1793,7 +1809,7 @@ namespace Programs
             catch (Exception exc)
             {
                 if (!flagReallySilent)
-                    DravaLix.MainWindow.ShowErrorMessage("Could not init the program. See log error messages.", "Error");
+                    ShowErrorMessage("Could not init the program. See log error messages.", "Error");
                 log.ErrorFormat("Could not init the program ({0})", exc.Message);
                 return;
             }

@@ -9,6 +9,7 @@ using System.Xml;
 using log4net;
 
 using DataTypes;
+using DravaLix.PkgHardware.Camera;
 using Kinematic;
 using Programs;
 
@@ -28,6 +29,7 @@ namespace Scene
     ///     &lt;Output Nr="0" Name="..."/&gt; &lt;Input Nr="0" Name="..."/&gt;
     ///   &lt;/Robot&gt;
     ///   &lt;Object Name="..." File="Objects\table.stl" X Y Z A B C ColorR ColorG ColorB/&gt;
+    ///   &lt;Cameras&gt;...&lt;/Cameras&gt;                                          as CameraManager writes them
     /// &lt;/Project&gt;
     /// </code>
     /// Positions are in mm, angles in degrees; Tool is a file in Data\Tools, programs are relative to
@@ -339,6 +341,12 @@ namespace Scene
                     foreach (XmlElement signal in signals.GetElementsByTagName("Signal"))
                         GlobalSignalsSingleton.Instance.SetSignalName(int.Parse(signal.GetAttribute("Nr"), CultureInfo.InvariantCulture), signal.GetAttribute("Name"));
                 }
+
+                foreach (CameraInterface localCamera in new List<CameraInterface>(CameraManager.Instance.LocalEnumerator))
+                    CameraManager.Instance.RemoveLocal(localCamera);
+                XmlElement cameras = root["Cameras"];
+                if (cameras != null)
+                    CameraManager.Instance.Read(cameras);
             }
             catch (Exception ex)
             {
@@ -432,9 +440,8 @@ namespace Scene
 
             try
             {
-                string dataDir = Blackboard.Instance.DataDirectory + "\\Programs\\";
-                r.SetAttribute("Program", (robot.Ipo.CountPrograms > 0) ? robot.Ipo.Program(0).fileName.Replace(dataDir, "") : "");
-                r.SetAttribute("LogicProgram", (robot.Ipo2.CountPrograms > 0) ? robot.Ipo2.Program(0).fileName.Replace(dataDir, "") : "");
+                r.SetAttribute("Program", (robot.Ipo.CountPrograms > 0) ? ProjectProgramName(robot.Ipo.Program(0).fileName) : "");
+                r.SetAttribute("LogicProgram", (robot.Ipo2.CountPrograms > 0) ? ProjectProgramName(robot.Ipo2.Program(0).fileName) : "");
                 r.SetAttribute("Override", robot.GetOverride().ToString(CultureInfo.InvariantCulture));
                 r.SetAttribute("ReplayMode", robot.Ipo.GetReplayMode().ToString());
             }
@@ -525,6 +532,13 @@ namespace Scene
                     signals.AppendChild(signal);
                 }
                 root.AppendChild(signals);
+
+                StringWriter cameras = new StringWriter();
+                using (XmlTextWriter writer = new XmlTextWriter(cameras))
+                    CameraManager.Instance.Write(writer);
+                XmlDocument camerasDoc = new XmlDocument();
+                camerasDoc.LoadXml(cameras.ToString());
+                root.AppendChild(doc.ImportNode(camerasDoc.DocumentElement, true));
             }
             catch (Exception ex)
             {
@@ -560,6 +574,18 @@ namespace Scene
         {
             string last = type.Split('\\').Last();
             return Blackboard.Instance.DataDirectory + "\\Robots\\" + type + "\\" + last + ".xml";
+        }
+
+        /// <summary>
+        /// A loaded program as the project names it: relative to Data\Programs (the interpolator keeps
+        /// the full path), "" for the empty program the interpolator names "n/a".
+        /// </summary>
+        private static string ProjectProgramName(string fileName)
+        {
+            if (fileName == "n/a") return "";
+            string dir = Path.Combine(Blackboard.Instance.DataDirectory, "Programs") + Path.DirectorySeparatorChar;
+            string full = fileName.Replace('\\', Path.DirectorySeparatorChar);
+            return full.StartsWith(dir, StringComparison.OrdinalIgnoreCase) ? full.Substring(dir.Length) : fileName;
         }
 
         private static string ProgramPath(string program)

@@ -245,7 +245,8 @@ namespace Visualization
 
         /// <summary>
         /// Draws the attached tool in the current frame (the flange): moved and turned by the tool
-        /// offset of the tool file; the active model is shown while the gripper is closed.
+        /// offset of the tool file as ToolOffset.ToolInit turns the TCP (C about z, B about y, A about
+        /// x); the active model is shown while the gripper is closed.
         /// </summary>
         protected void DrawTool()
         {
@@ -253,9 +254,9 @@ namespace Visualization
 
             GL.PushMatrix();
             GL.Translate(toolTrans.x, toolTrans.z, -toolTrans.y);
-            GL.Rotate(toolOri.x, 0, 1, 0);
+            GL.Rotate(toolOri.z, 0, 1, 0);
             GL.Rotate(-toolOri.y, 0, 0, 1);
-            GL.Rotate(toolOri.z, 1, 0, 0);
+            GL.Rotate(toolOri.x, 1, 0, 0);
 
             CADModel model = toolCAD;
             if (toolCADActive != null && toolLink != null && toolLink.CurrentState > 50)

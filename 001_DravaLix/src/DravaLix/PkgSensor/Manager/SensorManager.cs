@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Xml;
 using DataTypes;
@@ -454,10 +455,21 @@ namespace DravaLix.PkgSensor.Manager
             flagRequestStopObjRec = true;
             m_ObjRecThread?.Join();
             m_ObjRecThread = null;
-            m_Camera3D?.Shutdown();
-            m_Camera3D = null;
+            if (m_Camera3D != null)
+                ShutdownCamera();
             flagUseRealSense = false;
             m_RealSenseError = "";
+        }
+
+        /// <summary>
+        /// Kept out of Disconnect: the camera classes hold their picture in a WPF type, so only
+        /// this method needs WPF, and Disconnect (and Init) run where WPF is missing.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ShutdownCamera()
+        {
+            m_Camera3D.Shutdown();
+            m_Camera3D = null;
         }
     }
 }

@@ -1,0 +1,276 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using DataTypes;
+using DravaLix.PkgHardware.Camera;
+using DravaLix.PkgHardware.ExternalDIO;
+using Hardware;
+using Kinematic;
+using Xunit;
+
+namespace DravaLix.Tests
+{
+    public class HardwareTests
+    {
+        /// <summary>
+        /// Writes Data/Robots/type/type.xml, a Slider on the given bus, and adds it as the program does.
+        /// </summary>
+        static RobotMaster AddRobot(string type, string bus)
+        {
+            TestEnvironment.Prepare();
+            string dir = Path.Combine(Blackboard.Instance.DataDirectory, "Robots", type);
+            Directory.CreateDirectory(dir);
+            string joints = string.Concat(Enumerable.Range(0, 4).Select(i => "<Joint" + i + " ID=\"" + (16 * i + 16) +
+                "\" Min=\"-1000\" Max=\"1000\" GearScale=\"1000\" GearZero=\"0\" GearPlay=\"0\" GearPlayInc=\"0\" CurrentScale=\"1\" CurrentZero=\"0\"/>"));
+            File.WriteAllText(Path.Combine(dir, type + ".xml"),
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?><Robot><Kinematic Type=\"Slider\"/>" + bus + "<Joints NrOfJoints=\"4\"/>" + joints + "</Robot>");
+            Assert.True(KinematicsManager.Instance.AddRobot(type, type));
+            return KinematicsManager.Instance.Robot(KinematicsManager.Instance.CountRobots - 1);
+        }
+
+        /// <summary>
+        /// The WISE-4000 as SensorManager.CreateExtDIO starts it (SensorManager itself names the WPF-typed Camera3D).
+        /// </summary>
+        static ExternalDIO_WISE4000 StartWise(string address)
+        {
+            TestEnvironment.Prepare();
+            var dio = new ExternalDIO_WISE4000(8, 16, address, "admin", "secret");
+            dio.Start();
+            return dio;
+        }
+
+        static CameraSolutionBinPicking BinPickingCamera(int port)
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml("<HwCamera Type=\"SolutionBinPicking\" Name=\"Bin\" Active=\"true\" IP=\"127.0.0.1\" Port=\"" + port + "\"/>");
+            return new CameraSolutionBinPicking(doc.DocumentElement);
+        }
+
+        static int ClosedPort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+                Thread.Sleep(50);
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public void EthMotionControlRobotSendsItsJointsOverUdpUntilTheSendFails()
+        {
+            var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 28040));
+            peer.Client.ReceiveTimeout = 3000;
+            try
+            {
+                RobotMaster robot = AddRobot("EthMotionTest", "<BusConfiguration Protocol=\"EthMotionControl\"/><RemoteConfiguration IP=\"127.0.0.1\" CycleTimeMS=\"20\"/>");
+                Assert.IsType<HardwareProtocolEthMotionControl>(robot.HardwareInterfaceDirect);
+                robot.ConnectToHardwareDirect();
+                Assert.True(robot.IsConnected);
+
+                IPEndPoint from = null;
+                string[] first = Encoding.ASCII.GetString(peer.Receive(ref from)).Split(' ');
+                string[] next = Encoding.ASCII.GetString(peer.Receive(ref from)).Split(' ');
+                Assert.Equal(new[] { "EthMCStart", "JointValues", "EthMCEND\n" }, new[] { next[0], next[2], next[7] });
+                Assert.Equal(int.Parse(first[1]) + 1, int.Parse(next[1]));
+                for (int i = 0; i < 4; i++)
+                    Assert.Equal(robot.RobotState.axis[i], double.Parse(next[3 + i], CultureInfo.InvariantCulture), 3);
+
+                // UDP refuses no connect; once nobody listens, the next send fails and the link counts as lost.
+                peer.Close();
+                WaitFor(() => !robot.IsConnected);
+            }
+            finally
+            {
+                peer.Close();
+                KinematicsManager.Instance.Reset();
+            }
+        }
+
+        [Fact]
+        public void BinPickingCameraRequestsAndMapsThePartPosition()
+        {
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            var requests = new List<string>();
+            var serverThread = new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        using (TcpClient c = server.AcceptTcpClient())
+                        {
+                            var buf = new byte[64];
+                            lock (requests)
+                                requests.Add(Encoding.ASCII.GetString(buf, 0, c.GetStream().Read(buf, 0, buf.Length)));
+                            byte[] answer = Encoding.ASCII.GetBytes("CRISTART 7 3 x 10 20 30 x 45 5 6\n");
+                            c.GetStream().Write(answer, 0, answer.Length);
+                        }
+                    }
+                }
+                catch (Exception) { }
+            });
+            serverThread.IsBackground = true;
+            serverThread.Start();
+            CameraSolutionBinPicking cam = BinPickingCamera(((IPEndPoint)server.LocalEndpoint).Port);
+            try
+            {
+                TestEnvironment.Prepare();
+                cam.Start();
+                Vector3 pos = new Vector3(), ori = new Vector3();
+                int modelClass = -1;
+                WaitFor(() => cam.GetTargetPos(ref pos, ref ori, ref modelClass) == 1);
+
+                lock (requests)
+                    Assert.Equal("REQUEST", requests[0]);
+                Assert.Equal(3, modelClass);
+                // camera frame: x = -X, y = Y, z = -Z, origin (300, 0, 400)
+                Assert.Equal(new double[] { 290, 20, 370, 5, 6, 45 }, new double[] { pos.x, pos.y, pos.z, ori.x, ori.y, ori.z });
+            }
+            finally
+            {
+                cam.Stop();
+                server.Stop();
+                serverThread.Join(3000);
+            }
+        }
+
+        [Fact]
+        public void Wise4000ReadsInputsAndWritesOutputsOverHttpUntilStopped()
+        {
+            int port = ClosedPort();
+            var http = new HttpListener();
+            http.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            http.Start();
+            var posts = new List<string>();
+            int count = 0;
+            var serverThread = new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext ctx = http.GetContext();
+                        Interlocked.Increment(ref count);
+                        string body = "";
+                        if (ctx.Request.Headers["Authorization"] != "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:secret")))
+                            ctx.Response.StatusCode = 401;
+                        else if (ctx.Request.HttpMethod == "POST")
+                            lock (posts)
+                                posts.Add(new StreamReader(ctx.Request.InputStream).ReadToEnd());
+                        else if (ctx.Request.Url.AbsolutePath == "/di_value/slot_0")
+                            body = "{\"DIVal\":[{\"Ch\":0,\"Val\":1},{\"Ch\":1,\"Val\":0},{\"Ch\":2,\"Val\":1},{\"Ch\":3,\"Val\":0}]}";
+                        else
+                            body = "{\"DOVal\":[{\"Ch\":0,\"Val\":0},{\"Ch\":1,\"Val\":1},{\"Ch\":2,\"Val\":0},{\"Ch\":3,\"Val\":0}]}";
+                        byte[] b = Encoding.ASCII.GetBytes(body);
+                        ctx.Response.OutputStream.Write(b, 0, b.Length);
+                        ctx.Response.Close();
+                    }
+                }
+                catch (Exception) { }
+            });
+            serverThread.IsBackground = true;
+            serverThread.Start();
+            ExternalDIO_WISE4000 dio = StartWise("127.0.0.1:" + port);
+            try
+            {
+                dio.SetDOut(8 + 2, true);
+                WaitFor(() => { lock (posts) return posts.Any(p => p.Contains("{\"Ch\":2,\"Val\":1}")); });
+                WaitFor(() => dio.GetStatus().StartsWith("Connected with"));
+
+                Assert.Equal(new[] { true, false, true, false }, Enumerable.Range(16, 4).Select(dio.GetDIn));
+                Assert.Equal(new[] { false, true, false, false }, Enumerable.Range(8, 4).Select(dio.GetDOut));
+
+                dio.Stop();
+                int after = count;
+                Thread.Sleep(600);
+                Assert.Equal(after, count);
+            }
+            finally
+            {
+                dio.Stop();
+                http.Close();
+                serverThread.Join(3000);
+            }
+        }
+
+        [Fact]
+        public void CanRobotWithoutPcanAdapterStaysUnconnectedAndDropsItsFrames()
+        {
+            TestEnvironment.Prepare();
+            // as at a program start: the robot's PCAN link becomes the shared link
+            HardwareInterface.instance = null;
+            try
+            {
+                Assert.True(KinematicsManager.Instance.AddRobot("Slider", "Slider"));
+                RobotMaster robot = KinematicsManager.Instance.Robot(KinematicsManager.Instance.CountRobots - 1);
+                HardwareProtocolCAN can = Assert.IsType<HardwareProtocolCAN>(robot.HardwareInterfaceDirect);
+
+                robot.ConnectToHardwareDirect();
+                Assert.False(robot.IsConnected);
+                Assert.Contains("Channel is not initialized", HardwareInterface.Instance.GetState());
+                Assert.EndsWith("not connected", can.GetError());
+
+                can.EnableMotor(true);
+                can.ResetError();
+                int a = 0, b = 0, c = 0, d = 0, e = 0;
+                Assert.False(can.GetWorkingHours(0, ref a, ref b, ref c, ref d, ref e));
+                Assert.False(can.GetConfiguration(0, ref a, ref b, ref c, ref d));
+                Assert.False(can.GetMotorEnabled());
+            }
+            finally
+            {
+                KinematicsManager.Instance.Reset();
+            }
+        }
+
+        [Fact]
+        public void RefusedTcpHttpAndMissingSerialPortLeaveTheLinksUnconnected()
+        {
+            int port = ClosedPort();
+            CameraSolutionBinPicking cam = BinPickingCamera(port);
+            ExternalDIO_WISE4000 dio = StartWise("127.0.0.1:" + port);
+            int statusChanges = 0;
+            cam.StatusChanged += c => Interlocked.Increment(ref statusChanges);
+            try
+            {
+                cam.Start();
+                RobotMaster robot = AddRobot("StepDirTest", "<BusConfiguration Protocol=\"Step/Dir\" Type=\"RS232\" ComPort=\"COM97\"/>");
+                Assert.Equal("Step/Dir", robot.HardwareInterfaceDirect.ProtocolName);
+                robot.ConnectToHardwareDirect();
+                Assert.False(robot.IsConnected);
+                Assert.EndsWith("not connected", robot.HardwareInterfaceDirect.GetError());
+
+                WaitFor(() => dio.GetStatus().Contains("Failed"));
+                Assert.StartsWith("Not connected with", dio.GetStatus());
+                // running, then the refused connect
+                WaitFor(() => statusChanges >= 2);
+                Vector3 pos = new Vector3(), ori = new Vector3();
+                int modelClass = 0;
+                Assert.Equal(0, cam.GetTargetPos(ref pos, ref ori, ref modelClass));
+                Assert.Equal(-1, modelClass);
+                Assert.False(cam.IsConnected);
+            }
+            finally
+            {
+                cam.Stop();
+                dio.Stop();
+                KinematicsManager.Instance.Reset();
+            }
+        }
+    }
+}

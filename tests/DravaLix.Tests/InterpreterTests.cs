@@ -1,0 +1,302 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using System.Xml.Linq;
+using DataTypes;
+using Kinematic;
+using Programs;
+using Xunit;
+
+namespace DravaLix.Tests
+{
+    public class InterpreterTests
+    {
+        const string EveryCommand = @"<Program>
+  <Joint AbortCondition=""false"" Nr=""0"" Source=""Numerical"" velPercent=""50"" acc=""40"" smooth=""20"" a1=""10"" a2=""20"" a3=""30"" a4=""40"" a5=""0"" a6=""0"" e1=""1"" e2=""2"" e3=""3"" Descr=""j""/>
+  <Linear AbortCondition=""din1 == true"" Nr=""1"" Source=""Numerical"" vel=""100"" acc=""40"" smooth=""0"" x=""200"" y=""-50"" z=""300"" a=""0"" b=""90"" c=""0"" e1=""0"" e2=""0"" e3=""0"" Descr=""l""/>
+  <Joint AbortCondition=""false"" Nr=""2"" Source=""Variable"" VariableName=""home"" velPercent=""30"" acc=""40"" smooth=""0"" Descr=""""/>
+  <Relative AbortCondition=""false"" Nr=""3"" acc=""40"" smooth=""0"" MoType=""joint"" velPercent=""25"" a1=""5"" a2=""0"" a3=""0"" a4=""0"" a5=""0"" a6=""0"" e1=""0"" e2=""0"" e3=""0"" Descr=""rj""/>
+  <Relative AbortCondition=""false"" Nr=""4"" acc=""40"" smooth=""0"" MoType=""carttool"" vel=""60"" x=""1"" y=""2"" z=""3"" Descr=""rt""/>
+  <Circular Nr=""5"" vel=""50"" acc=""40"" smooth=""0"" AbortCondition=""false"" Source=""Constant"" p1x=""10"" p1y=""20"" p1z=""30"" p2x=""40"" p2y=""50"" p2z=""60"" a=""0"" b=""90"" c=""0"" e1=""0"" e2=""0"" e3=""0"" useAngle=""True"" angle=""90"" Descr=""""/>
+  <Circ nr=""6"" vel=""70"" descr=""c"">
+    <Linear Nr=""1"" x=""100"" y=""0"" z=""200"" a=""0"" b=""90"" c=""0"" e1=""0"" e2=""0"" e3=""0"" vel=""70"" acc=""40"" smooth=""0"" Descr=""""/>
+    <Linear Nr=""1"" x=""0"" y=""100"" z=""200"" a=""0"" b=""90"" c=""0"" e1=""0"" e2=""0"" e3=""0"" vel=""70"" acc=""40"" smooth=""0"" Descr=""""/>
+    <CircEnd/>
+  </Circ>
+  <Output Nr=""7"" Channel=""DOut2"" State=""True"" Descr=""o""/>
+  <Output Nr=""8"" Channel=""GSig3"" State=""False"" Descr=""""/>
+  <Gripper Nr=""9"" Position=""50"" Descr=""""/>
+  <Wait Nr=""10"" Type=""Time"" Seconds=""0.5"" Descr=""w""/>
+  <Wait Nr=""11"" Type=""Conditional"" Condition=""n &lt; 3 &amp; din2 != true"" Descr=""""/>
+  <Comment Nr=""12"" Descr=""a comment""/>
+  <Camera Nr=""13"" CameraName=""cam"" CameraType=""IFMO2D"" VarTargetPos=""target"" VarModelClass=""cls"" Descr=""""/>
+  <Pause Nr=""14"" Descr=""""/>
+  <Stop Nr=""15"" Descr=""""/>
+  <Sensor Nr=""16"" State=""True"" Descr=""""/>
+  <Store Nr=""17"" Type=""number"" Value=""2.5"" Name=""n"" Descr=""""/>
+  <Store Nr=""18"" Type=""position"" Value=""1 2 3 4 5 6"" ValueJoints=""1 2 3 4 5 6 7 8 9"" Name=""home"" Descr=""""/>
+  <MathOperator Nr=""19"" Function=""add"" FirstOperand=""n"" SecondOperand=""1"" Descr=""""/>
+  <Action Nr=""20"" Function=""RecordPicture"" Descr=""""/>
+  <Sub Nr=""21"" File=""sub.xml"" Descr=""""/>
+  <Plugin Nr=""22"" PluginName=""p"" Type=""dataexchange"" VarNrOut=""a"" VarPosOut1=""b"" VarPosOut2=""c"" VarNrIn=""d"" VarPosIn1=""e"" VarPosIn2=""f"" Descr=""""/>
+  <ExMotion Nr=""23"" IP=""127.0.0.1"" Port=""5000"" Scale=""2"" Descr=""""/>
+  <SetVel Nr=""24"" Joint=""1"" Vel=""20"" Acc=""50"" Descr=""""/>
+  <Loop Nr=""25"" Mode=""Count"" Times=""3"" Descr=""""/>
+  <Loop Nr=""26"" Mode=""DIn"" Condition=""din1 == false"" Descr=""""/>
+  <EndLoop Nr=""27"" Descr=""""/>
+  <EndLoop Nr=""28"" Descr=""""/>
+  <Matrix Nr=""29"" CntX=""2"" CntY=""3"" VarPointA=""pa"" VarPointB=""pb"" VarPointC=""pc"" VarTargetPos=""pt"" VarCntX=""cx"" VarCntY=""cy"" Descr=""""/>
+  <MatrixEnd Nr=""30"" Descr=""""/>
+  <MatrixDefinition Nr=""31"" Name=""grid"" CntX=""2"" CntY=""2"" VarPointA=""pa"" VarPointB=""pb"" VarPointC=""pc"" Descr=""""/>
+  <MatrixQuery Nr=""32"" Name=""grid"" VarIndex=""i"" VarTargetPos=""pt"" VarCntX=""cx"" VarCntY=""cy"" Descr=""""/>
+  <If Nr=""33"" Condition=""n &gt;= 2"" Descr=""""/>
+  <Else Nr=""34"" Descr=""""/>
+  <EndIf Nr=""35"" Descr=""""/>
+</Program>";
+
+        static List<Command> Read(string xml)
+        {
+            var commands = new List<Command>();
+            using (var reader = new XmlTextReader(new StringReader(xml)))
+            {
+                reader.MoveToContent();
+                while (reader.Read())
+                {
+                    if (reader.NodeType == XmlNodeType.Element)
+                        commands.Add(Command.FromXML(reader));
+                }
+            }
+            return commands;
+        }
+
+        static string Write(List<Command> commands)
+        {
+            var sb = new StringBuilder();
+            using (var writer = new XmlTextWriter(new StringWriter(sb)))
+            {
+                writer.WriteStartElement("Program");
+                foreach (Command c in commands)
+                    Assert.True(c.WriteToXml(writer), c.GetType().Name);
+                writer.WriteEndElement();
+            }
+            return sb.ToString();
+        }
+
+        static void AssertSame(XElement expected, XElement actual)
+        {
+            Assert.Equal(expected.Name, actual.Name);
+            foreach (XAttribute a in expected.Attributes())
+            {
+                string value = (string)actual.Attribute(a.Name);
+                Assert.True(value != null, expected.Name + "." + a.Name + " missing");
+                double x, y;
+                bool same = value.Equals(a.Value, StringComparison.OrdinalIgnoreCase)
+                    || (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out x)
+                        && double.TryParse(a.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out y) && Math.Abs(x - y) < 1e-3);
+                Assert.True(same, expected.Name + "." + a.Name + ": " + a.Value + " became " + value);
+            }
+            List<XElement> e = expected.Elements().ToList(), f = actual.Elements().ToList();
+            Assert.Equal(e.Count, f.Count);
+            for (int i = 0; i < e.Count; i++)
+                AssertSame(e[i], f[i]);
+        }
+
+        static RobotMaster AddRobot(string type)
+        {
+            TestEnvironment.Prepare();
+            int nr = KinematicsManager.Instance.CountRobots;
+            Assert.True(KinematicsManager.Instance.AddRobot(type, type));
+            Blackboard.Instance.ActiveRobot = nr;
+            return KinematicsManager.Instance.Robot(nr);
+        }
+
+        static string WriteProgram(string body)
+        {
+            string file = Path.Combine(Blackboard.Instance.DataDirectory, "Programs", Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<Program>\n" + body + "\n</Program>\n");
+            return file;
+        }
+
+        static void RunToEnd(RobotMaster robot, string file)
+        {
+            robot.LoadProgram(file);
+            robot.StartProgram();
+            DateTime end = DateTime.Now.AddSeconds(20);
+            while (robot.Ipo.RunState != RunState.NotRunning && DateTime.Now < end)
+                System.Threading.Thread.Sleep(20);
+            Assert.Equal(StopReason.PROGRAM, robot.Ipo.LastStopReason);
+        }
+
+        static string F(double v)
+        {
+            return v.ToString(CultureInfo.InvariantCulture);
+        }
+
+        [Fact]
+        public void EveryCommandIsWrittenAndReadBackUnchanged()
+        {
+            AddRobot("Mover4");
+            try
+            {
+                List<Command> commands = Read(EveryCommand);
+                string written = Write(commands);
+                Assert.Equal(written, Write(Read(written)));
+
+                List<XElement> expected = XElement.Parse(EveryCommand).Elements().ToList();
+                List<XElement> actual = XElement.Parse(written).Elements().ToList();
+                Assert.Equal(expected.Count, actual.Count);
+                for (int i = 0; i < expected.Count; i++)
+                    AssertSame(expected[i], actual[i]);
+            }
+            finally
+            {
+                KinematicsManager.Instance.StopMainLoop();
+            }
+        }
+
+        [Fact]
+        public void JointLinearWaitOutputProgramMovesTheRobotAndSetsTheOutput()
+        {
+            RobotMaster robot = AddRobot("Cartesian");
+            try
+            {
+                RobotState start = robot.RobotState;
+                string abc = " a=\"" + F(start.A) + "\" b=\"" + F(start.B) + "\" c=\"" + F(start.C) + "\"";
+                string file = WriteProgram(
+                    "<Joint AbortCondition=\"\" Nr=\"0\" Source=\"Numerical\" velPercent=\"100\" acc=\"100\" smooth=\"0\" a1=\"40\" a2=\"20\" a3=\"10\" a4=\"0\" a5=\"0\" a6=\"0\" e1=\"0\" e2=\"0\" e3=\"0\" Descr=\"\"/>\n" +
+                    "<Linear AbortCondition=\"\" Nr=\"1\" Source=\"Numerical\" vel=\"100\" acc=\"100\" smooth=\"0\" x=\"80\" y=\"50\" z=\"30\"" + abc + " e1=\"0\" e2=\"0\" e3=\"0\" Descr=\"\"/>\n" +
+                    "<Wait Nr=\"2\" Type=\"Time\" Seconds=\"0.2\" Descr=\"\"/>\n" +
+                    "<Output Nr=\"3\" Channel=\"DOut2\" State=\"True\" Descr=\"\"/>");
+                robot.SetOverride(100);
+
+                RunToEnd(robot, file);
+
+                RobotState end = robot.RobotState;
+                Assert.Equal(new[] { 80.0, 50.0, 30.0 }, end.axis.Take(3).Select(v => Math.Round(v, 1)));
+                Vector3 t = end.mat.GetColumnVector(3);
+                Assert.Equal(80, t.x, 1);
+                Assert.Equal(50, t.y, 1);
+                Assert.Equal(30, t.z, 1);
+                Assert.True(end.digitalOut[1]);
+                Assert.False(end.digitalOut[0]);
+            }
+            finally
+            {
+                KinematicsManager.Instance.StopMainLoop();
+            }
+        }
+
+        [Fact]
+        public void LoopIfAndMatrixSteerTheProgram()
+        {
+            RobotMaster robot = AddRobot("Cartesian");
+            try
+            {
+                RobotState start = robot.RobotState;
+                string abc = " " + F(start.A) + " " + F(start.B) + " " + F(start.C) + "\" ValueJoints=\"";
+                string file = WriteProgram(@"
+<Store Nr=""0"" Type=""number"" Name=""n"" Value=""0"" Descr=""""/>
+<Store Nr=""1"" Type=""number"" Name=""m"" Value=""0"" Descr=""""/>
+<Store Nr=""2"" Type=""position"" Name=""pa"" Value=""10 10 10" + abc + @"10 10 10 0 0 0 0 0 0"" Descr=""""/>
+<Store Nr=""3"" Type=""position"" Name=""pb"" Value=""30 10 10" + abc + @"30 10 10 0 0 0 0 0 0"" Descr=""""/>
+<Store Nr=""4"" Type=""position"" Name=""pc"" Value=""10 40 10" + abc + @"10 40 10 0 0 0 0 0 0"" Descr=""""/>
+<Loop Nr=""5"" Mode=""Count"" Times=""3"" Descr=""""/>
+<MathOperator Nr=""6"" Function=""add"" FirstOperand=""n"" SecondOperand=""1"" Descr=""""/>
+<EndLoop Nr=""7"" Descr=""""/>
+<If Nr=""8"" Condition=""n == 3"" Descr=""""/>
+<Output Nr=""9"" Channel=""DOut1"" State=""True"" Descr=""""/>
+<Else Nr=""10"" Descr=""""/>
+<Output Nr=""11"" Channel=""DOut2"" State=""True"" Descr=""""/>
+<EndIf Nr=""12"" Descr=""""/>
+<If Nr=""13"" Condition=""n != 3"" Descr=""""/>
+<Output Nr=""14"" Channel=""DOut3"" State=""True"" Descr=""""/>
+<EndIf Nr=""15"" Descr=""""/>
+<Matrix Nr=""16"" CntX=""2"" CntY=""2"" VarPointA=""pa"" VarPointB=""pb"" VarPointC=""pc"" VarTargetPos=""pt"" VarCntX=""cx"" VarCntY=""cy"" Descr=""""/>
+<Linear AbortCondition=""false"" Nr=""17"" Source=""Variable"" VariableName=""pt"" vel=""200"" acc=""100"" smooth=""0"" Descr=""""/>
+<MathOperator Nr=""18"" Function=""add"" FirstOperand=""m"" SecondOperand=""1"" Descr=""""/>
+<MatrixEnd Nr=""19"" Descr=""""/>");
+                robot.SetOverride(100);
+
+                RunToEnd(robot, file);
+
+                Assert.Equal(3, robot.Memory.GetNumber("n"));
+                Assert.Equal(4, robot.Memory.GetNumber("m"));
+                Assert.Equal(1, robot.Memory.GetNumber("cx"));
+                Assert.Equal(1, robot.Memory.GetNumber("cy"));
+                RobotState end = robot.RobotState;
+                Assert.Equal(new[] { true, false, false }, end.digitalOut.Take(3));
+                Assert.Equal(new[] { 30.0, 40.0, 10.0 }, end.axis.Take(3).Select(v => Math.Round(v, 1)));
+            }
+            finally
+            {
+                KinematicsManager.Instance.StopMainLoop();
+            }
+        }
+
+        [Fact]
+        public void ProgramVariablesMeetTheSystemVariablesAndOnlyTheSystemVariablesOutliveARemove()
+        {
+            RobotMaster robot = AddRobot("Cartesian");
+            try
+            {
+                string file = WriteProgram(@"
+<Joint AbortCondition=""false"" Nr=""0"" Source=""Numerical"" velPercent=""100"" acc=""100"" smooth=""0"" a1=""40"" a2=""20"" a3=""10"" a4=""0"" a5=""0"" a6=""0"" e1=""0"" e2=""0"" e3=""0"" Descr=""""/>
+<Store Nr=""1"" Type=""number"" Name=""N"" Value=""2"" Descr=""""/>
+<MathOperator Nr=""2"" Function=""add"" FirstOperand=""n"" SecondOperand=""#cycles"" Descr=""""/>
+<Store Nr=""3"" Type=""position"" Name=""here"" Value=""current"" Descr=""""/>
+<MathOperator Nr=""4"" Function=""set"" FirstOperand=""here.y"" SecondOperand=""#position.x"" Descr=""""/>
+<Wait Nr=""5"" Type=""Conditional"" Condition=""#cycles &gt;= 1 &amp; n &gt; #cycles"" Descr=""""/>");
+                robot.SetOverride(100);
+
+                RunToEnd(robot, file);
+
+                double cycles = Blackboard.Instance.ProgramVariable_Cycles;
+                Assert.Equal(cycles, robot.Memory.GetNumber("#cycles"));
+                Assert.Equal(cycles + 2, robot.Memory.GetNumber("n"));
+                RobotState here = robot.Memory.GetPosition("here");
+                Assert.Equal(40, here.mat[0, 3], 1);
+                Assert.Equal(40, here.mat[1, 3], 1);
+                Assert.Equal(40, robot.Memory.GetPosition("#position").mat[0, 3], 1);
+
+                robot.Ipo.RemoveAllPrograms();
+                Assert.Null(robot.Memory.GetNumberVariable("n"));
+                Assert.Null(robot.Memory.GetPositionVariable("here"));
+                Assert.Equal(cycles, robot.Memory.GetNumber("#cycles"));
+                Assert.NotNull(robot.Memory.GetNumberVariable(ProgramMemory.SYSTEM_VARIABLE_PARTS_GOOD));
+                Assert.NotNull(robot.Memory.GetPositionVariable("#position"));
+            }
+            finally
+            {
+                KinematicsManager.Instance.StopMainLoop();
+            }
+        }
+
+        [Fact]
+        public void MalformedProgramIsRefusedAndLeavesNoProgram()
+        {
+            RobotMaster robot = AddRobot("Cartesian");
+            try
+            {
+                robot.Ipo.flagReallySilent = true;
+                string file = WriteProgram(@"
+<Loop Nr=""0"" Mode=""Count"" Times=""2"" Descr=""""/>
+<Wait Nr=""1"" Type=""Time"" Seconds=""0.1"" Descr=""""/>");
+
+                robot.LoadProgram(file);
+
+                Assert.False(robot.Ipo.IsProgramLoaded);
+                Assert.Equal("", robot.Ipo.MainProgramName);
+                robot.StartProgram();
+                Assert.Equal(RunState.NotRunning, robot.Ipo.RunState);
+            }
+            finally
+            {
+                KinematicsManager.Instance.StopMainLoop();
+            }
+        }
+    }
+}

@@ -1,0 +1,243 @@
+using System;
+using System.IO;
+using CollisionDetection;
+using DataTypes;
+using Kinematic;
+using Kinematic.Error;
+using Xunit;
+
+namespace DravaLix.Tests
+{
+    public class KinematicsTests
+    {
+        static RobotKinematic Load(string type)
+        {
+            TestEnvironment.Prepare();
+            RobotKinematic kin = RobotKinematic.Parse(type);
+            kin.Init(type, type, Path.Combine(Blackboard.Instance.DataDirectory, "Robots", type, type + ".xml"));
+            return kin;
+        }
+
+        static double[] Joints(RobotKinematic kin, int n)
+        {
+            double[] j = new double[n];
+            kin.GetJoints(ref j);
+            return j;
+        }
+
+        static Matrix44 Moved(Matrix44 pos, double x, double y, double z)
+        {
+            Matrix44 m = new Matrix44(pos);
+            m.SetColumnVector(3, new Vector3(x, y, z));
+            return m;
+        }
+
+        [Theory]
+        [InlineData("3AxisPlane", new double[] { 20, 60, 10 }, "out of reach")]
+        [InlineData("Cartesian", new double[] { 100, 200, 50 }, "EndSwitchMax")]
+        [InlineData("Mover3", new double[] { 30, 20, 40 }, "out of reach")]
+        [InlineData("Mover4", new double[] { 30, 20, 40, 15 }, "out of reach")]
+        [InlineData("Mover5", new double[] { 30, 20, 40, 15, 25 }, "out of reach")]
+        [InlineData("Palletizer", new double[] { 30, 20, 40, 15 }, "not a number")]
+        public void InverseKinematicsGivesBackTheJointsAndRefusesATargetOutOfReach(string type, double[] joints, string refusal)
+        {
+            RobotKinematic kin = Load(type);
+            double[] j9 = new double[9];
+            joints.CopyTo(j9, 0);
+
+            kin.SetJoints(j9, true);
+            Matrix44 pos = new Matrix44(kin.lastPos);
+            Array.Clear(kin.lastJoints, 0, kin.lastJoints.Length);
+            kin.SetPosition(pos, new double[9]);
+            double[] back = Joints(kin, joints.Length);
+            for (int i = 0; i < joints.Length; i++)
+                Assert.Equal(joints[i], back[i], 1);
+
+            Exception ex = Assert.ThrowsAny<Exception>(() => kin.SetPosition(Moved(pos, 3000, 100, 300), new double[9]));
+            Assert.Contains(refusal, ex.GetType().Name + " " + ex.Message);
+            back = Joints(kin, joints.Length);
+            for (int i = 0; i < joints.Length; i++)
+                Assert.Equal(joints[i], back[i], 1);
+            ComCentral.Instance.ResetErrorMessages();
+        }
+
+        [Fact]
+        public void VirtualBoxRefusesAMoveOutOfItButNotOneBackTowardsIt()
+        {
+            RobotKinematic kin = Load("Mover4");
+            kin.SetJoints(new double[] { 30, 20, 40, 15, 0, 0, 0, 0, 0 }, true);
+            Matrix44 pos = new Matrix44(kin.lastPos);
+            Vector3 t = pos.GetColumnVector(3);
+            kin.flagVirtualBoxActive = true;
+            try
+            {
+                kin.virtualBoxMax = new Vector3(t.x + 10, 10000, 10000);
+                Exception ex = Assert.ThrowsAny<Exception>(() => kin.SetPosition(Moved(pos, t.x + 30, t.y, t.z), new double[9]));
+                Assert.Equal(KinematicErrorHelper.VirtualBoxXPosUIString, ex.Message);
+                Assert.True(ComCentral.Instance.VirtualBoxHasError);
+                Assert.Equal(KinematicState.ErrVirtualBoxXPos, ComCentral.Instance.KinErrorHandler.KinematicErrorState);
+                Assert.Equal(t.x, kin.lastPos[0, 3], 2);
+
+                kin.virtualBoxMax = new Vector3(t.x - 30, 10000, 10000);
+                kin.SetPosition(Moved(pos, t.x - 10, t.y, t.z), new double[9]);
+                Assert.Equal(t.x - 10, kin.lastPos[0, 3], 2);
+            }
+            finally
+            {
+                ComCentral.Instance.ResetErrorMessages();
+            }
+        }
+
+        // As the first commit has them: LinearAxis and WireRobot have no inverse kinematics, RebelKid's
+        // always accepts, Slider has no limits.
+        [Fact]
+        public void LinearAxisWireRobotAndRebelKidHaveNoInverseKinematics()
+        {
+            // an unknown type is refused the way ProgramCtrl expects
+            Assert.Throws<ArgumentException>(() => RobotKinematic.Parse("NoSuchKinematic"));
+
+            // LinearAxis: the carriage is at y = joint; SetPosition is empty; the joint limit refuses
+            RobotKinematic lin = Load("LinearAxis");
+            lin.SetJoints(new double[] { 1200 }, true);
+            Assert.Equal(new Vector3(1100, 1200, 4200), lin.lastPos.GetColumnVector(3));
+            lin.SetPosition(Moved(lin.lastPos, 1100, 300, 4200), new double[9]);
+            Assert.Equal(1200, lin.lastJoints[0]);
+            Assert.Throws<EndSwitchMaxException>(() => lin.SetJoints(new double[] { 6000 }, true));
+            Assert.Equal(1200, lin.lastJoints[0]);
+
+            // WireRobot: joints are only stored, the pose only keeps its translation; no joint limit is checked
+            RobotKinematic wire = Load("WireRobot");
+            Matrix44 target = new Matrix44(new Vector3(100, 200, 3000), new Vector3(30, 0, 0));
+            wire.SetPosition(target, new double[9]);
+            Assert.Equal(new Vector3(100, 200, 3000), wire.lastPos.GetColumnVector(3));
+            Assert.Equal(new Vector3(1, -1, -1), new Vector3(wire.lastPos[0, 0], wire.lastPos[1, 1], wire.lastPos[2, 2]));
+            Assert.Equal(0, wire.lastJoints[0]);
+            wire.SetJoints(new double[] { 30000, 1, 2, 3, 4, 5, 6, 7 }, true);
+            Assert.Equal(30000, wire.lastJoints[0]);
+            Assert.Equal(new Vector3(100, 200, 3000), wire.lastPos.GetColumnVector(3));
+
+            // RebelKid: forward kinematics only; SetPosition accepts every target and changes nothing
+            RobotKinematic rebel = Load("RebelKid");
+            rebel.SetJoints(new double[] { 0, 90, 0, 0, 0, 0, 0, 0, 0 }, true);
+            Vector3 tcp = rebel.lastPos.GetColumnVector(3);
+            Assert.Equal(620, tcp.x, 2);
+            Assert.Equal(0, tcp.y, 2);
+            Assert.Equal(170, tcp.z, 2);
+            Assert.True(rebel.SetPosition(Moved(rebel.lastPos, 5000, 0, 0), new double[9], true));
+            Assert.Equal(620, rebel.lastPos[0, 3], 2);
+            Assert.Equal(90, rebel.lastJoints[1]);
+            Assert.Throws<EndSwitchMaxException>(() => rebel.SetJoints(new double[] { 0, 120, 0, 0, 0, 0, 0, 0, 0 }, true));
+            Assert.Equal(90, rebel.lastJoints[1]);
+        }
+
+        [Fact]
+        public void SliderTurnsItsWheelsByTheDistanceWithoutLimits()
+        {
+            RobotKinematic slider = Load("Slider");
+            double circumference = 6.282 * 52.5;
+            slider.SetPosition(Moved(slider.lastPos, circumference, 0, 160), new double[9]);
+            for (int i = 0; i < 4; i++)
+                Assert.Equal(-360, slider.lastJoints[i], 3);
+
+            // a y offset turns the platform (wheels 0, 3 against 1, 2); any distance is accepted
+            slider.SetJoints(new double[4], false);
+            slider.SetPosition(Moved(slider.lastPos, 0, 1e6, 160), new double[9]);
+            Assert.True(slider.lastJoints[0] < 0);
+            Assert.Equal(slider.lastJoints[0], slider.lastJoints[3], 3);
+            Assert.Equal(-slider.lastJoints[0], slider.lastJoints[1], 3);
+            Assert.Equal(-slider.lastJoints[0], slider.lastJoints[2], 3);
+        }
+        [Fact]
+        public void ToolFileOffsetMovesTheTcpAndInverseKinematicsTakesItOff()
+        {
+            string root = TestEnvironment.Prepare();
+            RobotKinematic kin = Load("Mover4");
+            double[] joints = { 30, 20, 40, 15, 0, 0, 0, 0, 0 };
+            kin.SetJoints(joints, true);
+            Matrix44 flange = new Matrix44(kin.lastPos);
+
+            // the tool file as ProjectManager.AttachTool reads it: ..\..\Data\Tools beside the executable
+            Directory.CreateDirectory(Path.Combine(root, "Data", "Tools"));
+            File.WriteAllText(Path.Combine(root, "Data", "Tools", "TestTool.xml"),
+                "<Tool><INTERFACE Protocol=\"Digital\" ChannelEnable=\"12\" ChannelOpenClose=\"11\"/><KINEMATIC Motion=\"digital\" MotionVel=\"2\"/>" +
+                "<OFFSET OffsetX=\"0\" OffsetY=\"0\" OffsetZ=\"100\" OffsetA=\"90\" OffsetB=\"0\" OffsetC=\"0\"/><CAD FileStandard=\"tool.obj\"/></Tool>");
+            string cwd = Environment.CurrentDirectory;
+            string fileStandard = "", fileActive = "";
+            Vector3 toolPos = new Vector3(), toolOri = new Vector3();
+            bool flip = false;
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(root, "bin", "Debug"));
+                Environment.CurrentDirectory = Path.Combine(root, "bin", "Debug");
+                kin.tool.GetToolInfo("TestTool.xml", ref fileStandard, ref fileActive, ref toolPos, ref toolOri, ref flip);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
+            Assert.Equal(11, kin.tool.chEnable);
+            Assert.Equal("..\\..\\Data\\Tools\\tool.obj", fileStandard);
+            kin.tool.ToolInit(toolPos, toolOri);
+            kin.toolAttached = true;
+
+            // TCP = flange moved 100 mm along its z axis; A turns about the flange x axis
+            kin.SetJoints(joints, true);
+            Vector3 expected = flange.GetColumnVector(3) + 100 * flange.GetColumnVector(2);
+            Vector3 tcp = kin.lastPos.GetColumnVector(3);
+            Assert.Equal(expected.x, tcp.x, 2);
+            Assert.Equal(expected.y, tcp.y, 2);
+            Assert.Equal(expected.z, tcp.z, 2);
+            Vector3 zAxis = kin.lastPos.GetColumnVector(2);
+            Vector3 flangeY = flange.GetColumnVector(1);
+            Assert.Equal(-flangeY.x, zAxis.x, 3);
+            Assert.Equal(-flangeY.y, zAxis.y, 3);
+            Assert.Equal(-flangeY.z, zAxis.z, 3);
+
+            Matrix44 tcpPose = new Matrix44(kin.lastPos);
+            Array.Clear(kin.lastJoints, 0, kin.lastJoints.Length);
+            kin.SetPosition(tcpPose, new double[9]);
+            for (int i = 0; i < 4; i++)
+                Assert.Equal(joints[i], kin.lastJoints[i], 1);
+        }
+        [Fact]
+        public void ObjMeshesLoadIntoTrianglesAndOverlappingObjectsCollide()
+        {
+            string root = TestEnvironment.Prepare();
+            string file = Path.Combine(root, "cube.obj");
+            File.WriteAllText(file, "# cube 100 mm\nv 0 0 0\nv 100 0 0\nv 100 100 0\nv 0 100 0\nv 0 0 100\nv 100 0 100\nv 100 100 100\nv 0 100 100\n" +
+                "f 1 4 3 2\nf 5 6 7 8\nf 1 2 6 5\nf 2/1 3/1 7/1 6/1\nf 3//1 4//1 8//1 7//1\nf -8 -4 -1 -5\n");
+            CollisionObjectStatic a = new CollisionObjectStatic("A", "StaticObject");
+            CollisionObjectStatic b = new CollisionObjectStatic("B", "StaticObject");
+            CollisionPrimitiveMesh meshA = (CollisionPrimitiveMesh)a.primitives[0];
+            CollisionPrimitiveMesh meshB = (CollisionPrimitiveMesh)b.primitives[0];
+            meshA.LoadFromFile(file);
+            meshB.LoadFromFile(file);
+            Assert.Equal(12, meshA.trisOriginal.Count);
+            Assert.Equal(new Vector3(50, 50, 50), meshA.bbox.e);
+            meshB.Resize(50);
+            Assert.Equal(new Vector3(25, 25, 25), meshB.bbox.e);
+
+            var collisions = new System.Collections.Generic.List<string>();
+            Log.EventAddedHandler handler = e => { if (e.RenderedMessage.StartsWith("Collision")) collisions.Add(e.RenderedMessage); };
+            Log.Instance.EventAdded += handler;
+            try
+            {
+                a.UpdatePosition(new Vector3(0, 0, 0), new Vector3());
+                b.UpdatePosition(new Vector3(80, 80, 80), new Vector3(45, 0, 0));
+                a.TestCollision(b);
+                Assert.NotEmpty(collisions);
+                Assert.All(collisions, m => Assert.StartsWith("Collision A - B", m));
+                Assert.True((DateTime.Now - meshB.hitTime).TotalMilliseconds < 500);
+
+                int hits = collisions.Count;
+                b.UpdatePosition(new Vector3(200, 0, 0), new Vector3(45, 0, 0));
+                a.TestCollision(b);
+                Assert.Equal(hits, collisions.Count);
+            }
+            finally
+            {
+                Log.Instance.EventAdded -= handler;
+            }
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using DataTypes;
+using Kinematic;
+using Xunit;
+
+namespace DravaLix.Tests
+{
+    public class RobotTests
+    {
+        [Fact]
+        public void JogInJointModeMovesTheJointThroughTheMainLoop()
+        {
+            TestEnvironment.Prepare();
+            int nr = KinematicsManager.Instance.CountRobots;
+            Assert.True(KinematicsManager.Instance.AddRobot("Cartesian", "Cartesian"));
+            RobotMaster robot = KinematicsManager.Instance.Robot(nr);
+            try
+            {
+                robot.SetMode(MotionType.Joint);
+                robot.SetOverride(100);
+                Blackboard.Instance.SetJogValuesJoint(new double[] { 0, 1, 0, 0, 0, 0, 0, 0, 0 });
+                System.Threading.Thread.Sleep(500);
+                Blackboard.Instance.SetJogValuesJoint(new double[9]);
+                System.Threading.Thread.Sleep(100);
+
+                RobotState state = robot.RobotState;
+                Assert.InRange(state.axis[1], 10, 100);
+                Assert.Equal(0, state.axis[0]);
+                Assert.Equal(state.axis[1], state.mat.GetColumnVector(3).y, 3);
+                RobotState pose = new RobotState();
+                Blackboard.Instance.GetPose(2 * nr, ref pose);
+                Assert.Equal(state.axis[1], pose.axis[1], 3);
+            }
+            finally
+            {
+                Blackboard.Instance.SetJogValuesJoint(new double[9]);
+                KinematicsManager.Instance.StopMainLoop();
+            }
+        }
+    }
+}
