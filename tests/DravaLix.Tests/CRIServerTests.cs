@@ -22,6 +22,7 @@ namespace DravaLix.Tests
         {
             TestEnvironment.Prepare();
             Assert.True(KinematicsManager.Instance.AddRobot("Robot", "Cartesian"));
+            Blackboard.Instance.ActiveRobot = 0;
             Blackboard.Instance.ExternalServerOverrideIPAddress = true;
             Blackboard.Instance.ExternalServerIP = IPAddress.Loopback;
             var started = new ManualResetEventSlim();

@@ -19,6 +19,7 @@ namespace DravaLix.Tests
         {
             TestEnvironment.Prepare();
             Assert.True(KinematicsManager.Instance.AddRobot("Robot", "Cartesian"));
+            Blackboard.Instance.ActiveRobot = 0;
             try
             {
                 ModbusManager.Server.IPAddress = IPAddress.Loopback;
@@ -148,6 +149,18 @@ namespace DravaLix.Tests
 
                 robot.Memory.Store(new Programs.MemoryPosition("mb_num_r1", 321.6), Programs.ProgramMemory.StoreContentType.Number);
                 Assert.Equal(new ushort[] { 322 }, ReadRegisters(stream, 4, 440, 1));
+            });
+        }
+
+        [Fact]
+        public void OverrideRegisterIsThePercentTheRobotHolds()
+        {
+            WithServer((robot, stream) =>
+            {
+                Assert.Equal(new byte[] { 6, 0, 187, 0, 40 }, Request(stream, 6, 0, 187, 0, 40));
+                Assert.Equal(40, robot.GetOverride(), 3);
+                robot.SetOverride(75);
+                Assert.Equal(new ushort[] { 75 }, ReadRegisters(stream, 3, 187, 1));
             });
         }
 

@@ -19,10 +19,5 @@ namespace DataTypes
         /// orientation is the bisectional between 2 normal vectors
         /// </summary>
         Bisectional,
-
-        /// <summary>
-        /// no orientation given: each point keeps the orientation of the pose before it
-        /// </summary>
-        NotProvided,
     }
 }

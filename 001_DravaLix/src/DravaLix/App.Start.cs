@@ -48,6 +48,7 @@ namespace DravaLix
         public static void Main()
         {
             Prepare(AppDomain.CurrentDomain.BaseDirectory);
+            StartUpLog.Instance.Write(nameof(App), "Data directory " + Blackboard.Instance.DataDirectory);
 
             Application application = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
             AddResources(application.Resources);
@@ -67,6 +68,7 @@ namespace DravaLix
             // once the project is open.
             PkgModbus.ModbusManager.Server.Active = true;
             BELBEFEN.CRIServerManager.Instance.Start();
+            StartUpLog.Instance.Close();
             application.Run();
         }
 

@@ -422,6 +422,8 @@ namespace Hardware
                 errorShort = s;
             ProgramRunningCurrentCmd = Int(kv, "Cmd", ProgramRunningCurrentCmd);
             ProgramRunningNrOfCmds = Int(kv, "NrCmds", ProgramRunningNrOfCmds);
+            string opInfoBefore = string.Join(" ", opInfoUpTimeComplete, opInfoUpTimeEnabled, opInfoUpTimeMotion, opInfoUpTimeLast,
+                opInfoProgramStarts, opInfoTotalProgramStarts, opInfoLastProgramDurationMs);
             opInfoUpTimeComplete = Int(kv, "UpTimeComplete", opInfoUpTimeComplete);
             opInfoUpTimeEnabled = Int(kv, "UpTimeEnabled", opInfoUpTimeEnabled);
             opInfoUpTimeMotion = Int(kv, "UpTimeMotion", opInfoUpTimeMotion);
@@ -429,6 +431,14 @@ namespace Hardware
             opInfoProgramStarts = Int(kv, "ProgramStarts", opInfoProgramStarts);
             opInfoTotalProgramStarts = Int(kv, "TotalProgramStarts", opInfoTotalProgramStarts);
             opInfoLastProgramDurationMs = Int(kv, "LastProgramDurationMs", opInfoLastProgramDurationMs);
+            if (opInfoBefore != string.Join(" ", opInfoUpTimeComplete, opInfoUpTimeEnabled, opInfoUpTimeMotion, opInfoUpTimeLast,
+                opInfoProgramStarts, opInfoTotalProgramStarts, opInfoLastProgramDurationMs))
+            {
+                // The statistics page follows the remote controller's operating information.
+                for (int nr = 0; nr < Kinematic.KinematicsManager.Instance.CountRobots; nr++)
+                    if (Kinematic.KinematicsManager.Instance.Robot(nr)?.HardwareInterfaceRemote == this)
+                        Kinematic.KinematicsManager.Instance.OnRemoteOperationInfoChanged(nr);
+            }
 
             answer = Exchange("PROG GetName");
             if (IsOK(answer))

@@ -592,7 +592,7 @@ namespace Kinematic
                 return;
 
             var st = new DataTypes.RobotState();
-            // The pose is reused for every point, so with NotProvided each point keeps the
+            // The pose is reused for every point, so with RobotOri each point keeps the
             // orientation of this starting pose, or the one set for the previous point.
             BlackboardNDT.Instance.GetPose(robotNr * 2, ref st);
 
@@ -629,7 +629,7 @@ namespace Kinematic
                     st.mat.SetColumnVector(3, selectedPos);
 
                     //calculate robot orientation
-                    if (ProgGenMode != DataTypes.ProgGenOri.NotProvided)
+                    if (ProgGenMode != DataTypes.ProgGenOri.RobotOri)
                     {
                         if (ProgGenMode == DataTypes.ProgGenOri.Normal)
                         {

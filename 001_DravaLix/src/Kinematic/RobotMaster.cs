@@ -1238,7 +1238,8 @@ namespace Kinematic
                     if (m_RunProgramAfterRefAll)
                     {
                         m_RunProgramAfterRefAll = false;
-                        string program = ReferencingProgram;
+                        // stored relative to the Programs folder, as the referencing page writes it
+                        string program = Path.Combine(Blackboard.Instance.DataDirectory, "Programs", ReferencingProgram);
                         ThreadPool.QueueUserWorkItem((o) =>
                         {
                             LoadProgram(program);

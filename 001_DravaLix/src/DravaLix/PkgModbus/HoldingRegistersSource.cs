@@ -287,8 +287,8 @@ namespace DravaLix.PkgModbus
                             i = (186 - firstAddress); // five more steps
                             break;
                         case 187:
-                            // The override is sent in percent: 0.75 becomes 75.
-                            ModbusData.HoldingRegisters[(int)regAdr] = (ushort)(R.GetOverride() * 100);
+                            // The override is sent in percent, as the robot holds it.
+                            ModbusData.HoldingRegisters[(int)regAdr] = (ushort)R.GetOverride();
                             break;
                         case 188:
                             ModbusData.HoldingRegisters[(int)regAdr] = FromMotionType(R.GetMode());
@@ -563,8 +563,8 @@ namespace DravaLix.PkgModbus
 
 
                         case 187:
-                            // The override is written in percent: 50 means 0.5.
-                            double newOverride = 0.01 * ModbusData.HoldingRegisters[(int)regAdr];
+                            // The override is written in percent, as the robot holds it.
+                            double newOverride = ModbusData.HoldingRegisters[(int)regAdr];
                             // Changes of 0.1 or less are ignored, which avoids saving the project
                             // on every repeated write of the same value.
                             if (Math.Abs(R.GetOverride() - newOverride) > 0.1)
