@@ -1,3 +1,4 @@
+// Stand-in for the gamepad device: no gamepad driver is available, so no gamepad is ever found.
 using System;
 using System.Reflection;
 using DataTypes;
