@@ -118,19 +118,13 @@ namespace Fluent
         public object LargeIcon { get { return GetValue(LargeIconProperty); } set { SetValue(LargeIconProperty, value); } }
     }
 
-    /// <summary>Ribbon toggle button with a header and a small and a large icon.</summary>
+    /// <summary>Ribbon toggle button with a header.</summary>
     public class ToggleButton : System.Windows.Controls.Primitives.ToggleButton
     {
         public static readonly DependencyProperty HeaderProperty =
             DependencyProperty.Register(nameof(Header), typeof(object), typeof(ToggleButton));
-        public static readonly DependencyProperty IconProperty =
-            DependencyProperty.Register(nameof(Icon), typeof(object), typeof(ToggleButton));
-        public static readonly DependencyProperty LargeIconProperty =
-            DependencyProperty.Register(nameof(LargeIcon), typeof(object), typeof(ToggleButton));
 
         public object Header { get { return GetValue(HeaderProperty); } set { SetValue(HeaderProperty, value); } }
-        public object Icon { get { return GetValue(IconProperty); } set { SetValue(IconProperty, value); } }
-        public object LargeIcon { get { return GetValue(LargeIconProperty); } set { SetValue(LargeIconProperty, value); } }
     }
 
     /// <summary>Ribbon button that opens a drop-down of further buttons.</summary>

@@ -8,42 +8,29 @@ namespace Intel.RealSense
 {
     public enum Stream
     {
-        Any = 0,
         Depth = 1,
-        Color = 2,
-        Infrared = 3
+        Color = 2
     }
 
     public enum Format
     {
-        Any = 0,
-        Z16 = 1,
         Rgb8 = 5
     }
 
     public class Config
     {
-        public void EnableStream(Stream stream, int width, int height, Format format = Format.Any, int framerate = 0)
+        public void EnableStream(Stream stream, int width, int height)
         {
         }
 
-        public void EnableStream(Stream stream, Format format, int framerate = 0)
+        public void EnableStream(Stream stream, Format format)
         {
         }
     }
 
-    public class PipelineProfile
+    public class Pipeline
     {
-    }
-
-    public class Pipeline : IDisposable
-    {
-        public PipelineProfile Start(Config cfg)
-        {
-            throw new Exception("No device connected");
-        }
-
-        public PipelineProfile Start()
+        public void Start(Config cfg)
         {
             throw new Exception("No device connected");
         }
@@ -52,21 +39,14 @@ namespace Intel.RealSense
         {
         }
 
-        public FrameSet WaitForFrames(uint timeout_ms = 5000)
+        public FrameSet WaitForFrames(uint timeout_ms)
         {
             throw new Exception("Frame didn't arrive within " + timeout_ms);
         }
-
-        public void Dispose()
-        {
-        }
     }
 
-    public class Frame : IDisposable
+    public class Frame
     {
-        public void Dispose()
-        {
-        }
     }
 
     public class VideoFrame : Frame
@@ -97,15 +77,11 @@ namespace Intel.RealSense
         }
     }
 
-    public class PointCloud : IDisposable
+    public class PointCloud
     {
         public Points Calculate(Frame original)
         {
             return new Points();
-        }
-
-        public void Dispose()
-        {
         }
     }
 

@@ -1,11 +1,10 @@
 // Small working stand-in for the M2Mqtt MQTT client (assembly M2Mqtt, namespace uPLibrary.Networking.M2Mqtt),
 // which no registry serves for net48 here. It carries only the members DravaLix uses and really speaks
-// MQTT 3.1.1 over TCP, or over TLS (SslStream) when secure is set: CONNECT with credentials, will and
-// keep-alive, PUBLISH with QoS 0 and 1 and retain, SUBSCRIBE, PINGREQ, DISCONNECT; received PUBLISH packets
+// MQTT 3.1.1 over TCP, or over TLS 1.2 (SslStream) when secure is set: CONNECT with credentials, will and
+// keep-alive, PUBLISH with QoS 0 and 1 and retain, PINGREQ, DISCONNECT; received PUBLISH packets
 // (QoS 0, 1, 2) are acknowledged and raised as MqttMsgPublishReceived; ConnectionClosed is raised when the
 // connection ends.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -20,10 +19,6 @@ namespace uPLibrary.Networking.M2Mqtt
     /// <summary>TLS versions a secure connection may use.</summary>
     public enum MqttSslProtocols
     {
-        None,
-        SSLv3,
-        TLSv1_0,
-        TLSv1_1,
         TLSv1_2
     }
 
@@ -38,15 +33,13 @@ namespace uPLibrary.Networking.M2Mqtt
         /// <summary>Raised for every PUBLISH the broker sends to this client.</summary>
         public event MqttMsgPublishEventHandler MqttMsgPublishReceived;
 
-        /// <summary>Time to wait for CONNACK and SUBACK, as the real library's default.</summary>
+        /// <summary>Time to wait for CONNACK, as the real library's default.</summary>
         private const int Timeout = 30000;
 
         private readonly string brokerHostName;
         private readonly int brokerPort;
         private readonly bool secure;
         private readonly X509Certificate caCert;
-        private readonly X509Certificate clientCert;
-        private readonly MqttSslProtocols sslProtocol;
         private readonly RemoteCertificateValidationCallback userCertificateValidationCallback;
 
         private readonly object sendLock = new object();
@@ -59,7 +52,6 @@ namespace uPLibrary.Networking.M2Mqtt
         private DateTime lastSent;
         private DateTime pingSent = DateTime.MaxValue;
         private ushort messageIdCounter;
-        private readonly Dictionary<ushort, ManualResetEvent> pendingSubscriptions = new Dictionary<ushort, ManualResetEvent>();
 
         public MqttClient(string brokerHostName, int brokerPort, bool secure, X509Certificate caCert, X509Certificate clientCert,
                           MqttSslProtocols sslProtocol, RemoteCertificateValidationCallback userCertificateValidationCallback)
@@ -68,14 +60,10 @@ namespace uPLibrary.Networking.M2Mqtt
             this.brokerPort = brokerPort;
             this.secure = secure;
             this.caCert = caCert;
-            this.clientCert = clientCert;
-            this.sslProtocol = sslProtocol;
             this.userCertificateValidationCallback = userCertificateValidationCallback;
         }
 
         public bool IsConnected { get; private set; }
-
-        public string ClientId { get; private set; }
 
         /// <summary>
         /// Opens the connection and sends CONNECT. Returns the return code of the broker's CONNACK
@@ -96,8 +84,7 @@ namespace uPLibrary.Networking.M2Mqtt
                 if (secure)
                 {
                     SslStream ssl = new SslStream(s, false, ValidateServerCertificate);
-                    X509CertificateCollection clientCerts = clientCert != null ? new X509CertificateCollection(new[] { clientCert }) : null;
-                    ssl.AuthenticateAsClient(brokerHostName, clientCerts, ToSslProtocols(sslProtocol), false);
+                    ssl.AuthenticateAsClient(brokerHostName, null, SslProtocols.Tls12, false);
                     s = ssl;
                 }
                 s.ReadTimeout = Timeout;
@@ -146,7 +133,6 @@ namespace uPLibrary.Networking.M2Mqtt
                 {
                     tcpClient = tcp;
                     stream = s;
-                    ClientId = clientId;
                     keepAlivePeriodMs = keepAlivePeriod * 1000;
                     lastSent = DateTime.Now;
                     pingSent = DateTime.MaxValue;
@@ -208,41 +194,6 @@ namespace uPLibrary.Networking.M2Mqtt
                 catch (Exception)
                 {
                     CloseConnection(true);
-                }
-            }
-            return messageId;
-        }
-
-        /// <summary>Subscribes to the topics with the given QoS levels and waits for the SUBACK.</summary>
-        public ushort Subscribe(string[] topics, byte[] qosLevels)
-        {
-            if (topics == null || qosLevels == null || topics.Length == 0 || topics.Length != qosLevels.Length)
-                throw new ArgumentException("Topics and QoS levels must be given in pairs");
-            ushort messageId = NextMessageId();
-            var body = new MemoryStream();
-            body.WriteByte((byte)(messageId >> 8));
-            body.WriteByte((byte)messageId);
-            for (int i = 0; i < topics.Length; i++)
-            {
-                WriteString(body, topics[i]);
-                body.WriteByte(qosLevels[i]);
-            }
-            var acked = new ManualResetEvent(false);
-            lock (pendingSubscriptions)
-            {
-                pendingSubscriptions[messageId] = acked;
-            }
-            try
-            {
-                Send(0x82, body.ToArray());
-                if (!acked.WaitOne(Timeout))
-                    throw new IOException("No SUBACK received from the broker");
-            }
-            finally
-            {
-                lock (pendingSubscriptions)
-                {
-                    pendingSubscriptions.Remove(messageId);
                 }
             }
             return messageId;
@@ -331,20 +282,10 @@ namespace uPLibrary.Networking.M2Mqtt
                         case 6: // PUBREL (QoS 2 receive)
                             if (packet.Body.Length >= 2) Send(0x70, new byte[] { packet.Body[0], packet.Body[1] });
                             break;
-                        case 9: // SUBACK
-                            if (packet.Body.Length >= 2)
-                            {
-                                ushort id = (ushort)((packet.Body[0] << 8) | packet.Body[1]);
-                                lock (pendingSubscriptions)
-                                {
-                                    if (pendingSubscriptions.TryGetValue(id, out ManualResetEvent acked)) acked.Set();
-                                }
-                            }
-                            break;
                         case 13: // PINGRESP
                             pingSent = DateTime.MaxValue;
                             break;
-                        default: // PUBACK, PUBREC, PUBCOMP, UNSUBACK: nothing to do
+                        default: // PUBACK: nothing to do
                             break;
                     }
                 }
@@ -359,11 +300,8 @@ namespace uPLibrary.Networking.M2Mqtt
         private void OnPublish(Packet packet)
         {
             byte qos = (byte)((packet.Header >> 1) & 0x03);
-            int pos = 0;
-            int topicLength = (packet.Body[0] << 8) | packet.Body[1];
-            pos += 2;
-            string topic = Encoding.UTF8.GetString(packet.Body, pos, topicLength);
-            pos += topicLength;
+            // the topic (length-prefixed) is skipped
+            int pos = 2 + ((packet.Body[0] << 8) | packet.Body[1]);
             byte idHigh = 0, idLow = 0;
             if (qos > 0)
             {
@@ -377,7 +315,7 @@ namespace uPLibrary.Networking.M2Mqtt
             if (qos == 1) Send(0x40, new byte[] { idHigh, idLow });      // PUBACK
             else if (qos == 2) Send(0x50, new byte[] { idHigh, idLow }); // PUBREC
 
-            MqttMsgPublishReceived?.Invoke(this, new MqttMsgPublishEventArgs(topic, message, (packet.Header & 0x08) != 0, qos, (packet.Header & 0x01) != 0));
+            MqttMsgPublishReceived?.Invoke(this, new MqttMsgPublishEventArgs(message));
         }
 
         private bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
@@ -411,18 +349,6 @@ namespace uPLibrary.Networking.M2Mqtt
             if (userCertificateValidationCallback != null)
                 return userCertificateValidationCallback(sender, certificate, chain, errors);
             return errors == SslPolicyErrors.None;
-        }
-
-        private static SslProtocols ToSslProtocols(MqttSslProtocols protocol)
-        {
-            switch (protocol)
-            {
-                case MqttSslProtocols.SSLv3: return SslProtocols.Ssl3;
-                case MqttSslProtocols.TLSv1_0: return SslProtocols.Tls;
-                case MqttSslProtocols.TLSv1_1: return SslProtocols.Tls11;
-                case MqttSslProtocols.TLSv1_2: return SslProtocols.Tls12;
-                default: return SslProtocols.None;
-            }
         }
 
         #endregion

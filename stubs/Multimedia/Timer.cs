@@ -1,6 +1,6 @@
 // Stands in for the Multimedia.Timer helper (a periodic/one-shot timer of millisecond resolution
 // over the Windows multimedia timer): a working replacement over System.Threading.Timer with the
-// members the program uses. Resolution is kept but has no effect here.
+// members the program uses (periodic mode only). Resolution is kept but has no effect here.
 using System;
 using System.Threading;
 
@@ -8,7 +8,6 @@ namespace Multimedia
 {
     public enum TimerMode
     {
-        OneShot,
         Periodic
     }
 
@@ -20,7 +19,7 @@ namespace Multimedia
         private int m_InTick;
 
         /// <summary>
-        /// Raised on a thread-pool thread at every period (once in OneShot mode). A tick that comes
+        /// Raised on a thread-pool thread at every period. A tick that comes
         /// while the previous one is still running is skipped.
         /// </summary>
         public event EventHandler Tick;
@@ -41,7 +40,7 @@ namespace Multimedia
                 {
                     m_Period = value;
                     if (m_Timer != null)
-                        m_Timer.Change(m_Period, Mode == TimerMode.Periodic ? m_Period : Timeout.Infinite);
+                        m_Timer.Change(m_Period, m_Period);
                 }
             }
         }
@@ -65,7 +64,7 @@ namespace Multimedia
             {
                 if (m_Timer != null)
                     return;
-                m_Timer = new System.Threading.Timer(OnTimer, null, m_Period, Mode == TimerMode.Periodic ? m_Period : Timeout.Infinite);
+                m_Timer = new System.Threading.Timer(OnTimer, null, m_Period, m_Period);
             }
         }
 
@@ -89,8 +88,6 @@ namespace Multimedia
                 return;
             try
             {
-                if (Mode == TimerMode.OneShot)
-                    Stop();
                 Tick?.Invoke(this, EventArgs.Empty);
             }
             finally

@@ -58,7 +58,7 @@ namespace NModbus
     {
         IModbusSlaveNetwork CreateSlaveNetwork(TcpListener tcpListener);
 
-        IModbusSlave CreateSlave(byte unitId, ISlaveDataStore dataStore = null);
+        IModbusSlave CreateSlave(byte unitId, ISlaveDataStore dataStore);
     }
 
     public class ModbusFactory : IModbusFactory
@@ -69,9 +69,9 @@ namespace NModbus
             return new ModbusTcpSlaveNetwork(tcpListener);
         }
 
-        public IModbusSlave CreateSlave(byte unitId, ISlaveDataStore dataStore = null)
+        public IModbusSlave CreateSlave(byte unitId, ISlaveDataStore dataStore)
         {
-            return new ModbusSlave(unitId, dataStore ?? new DefaultSlaveDataStore());
+            return new ModbusSlave(unitId, dataStore);
         }
     }
 
@@ -86,38 +86,6 @@ namespace NModbus
         public byte UnitId { get; }
 
         public ISlaveDataStore DataStore { get; }
-    }
-
-    /// <summary>Plain in-memory store used when CreateSlave is given none.</summary>
-    internal class DefaultSlaveDataStore : ISlaveDataStore
-    {
-        private class Table<T> : IPointSource<T>
-        {
-            private readonly T[] points = new T[65536];
-
-            public T[] ReadPoints(ushort startAddress, ushort numberOfPoints)
-            {
-                lock (points)
-                {
-                    T[] result = new T[numberOfPoints];
-                    Array.Copy(points, startAddress, result, 0, numberOfPoints);
-                    return result;
-                }
-            }
-
-            public void WritePoints(ushort startAddress, T[] values)
-            {
-                lock (points)
-                {
-                    Array.Copy(values, 0, points, startAddress, values.Length);
-                }
-            }
-        }
-
-        public IPointSource<bool> CoilDiscretes { get; } = new Table<bool>();
-        public IPointSource<bool> CoilInputs { get; } = new Table<bool>();
-        public IPointSource<ushort> HoldingRegisters { get; } = new Table<ushort>();
-        public IPointSource<ushort> InputRegisters { get; } = new Table<ushort>();
     }
 
     /// <summary>

@@ -9,22 +9,9 @@ namespace OpenTK
     /// <summary>Windows Forms control with an OpenGL context (stand-in: a plain user control).</summary>
     public class GLControl : UserControl
     {
-        readonly GraphicsMode m_Mode;
-
-        public GLControl() : this(GraphicsMode.Default) { }
-
-        public GLControl(GraphicsMode mode) : this(mode, 1, 0, GraphicsContextFlags.Default) { }
-
         public GLControl(GraphicsMode mode, int major, int minor, GraphicsContextFlags flags)
         {
-            m_Mode = mode;
         }
-
-        /// <summary>The graphics mode the control was created with.</summary>
-        public GraphicsMode GraphicsMode => m_Mode;
-
-        /// <summary>Vertical sync of the swap.</summary>
-        public bool VSync { get; set; }
 
         /// <summary>Makes the control's context current on the calling thread (no context here).</summary>
         public void MakeCurrent() { }

@@ -67,9 +67,7 @@ namespace Peak.Can.Basic
     /// </summary>
     public static class PCANBasic
     {
-        public const ushort PCAN_NONEBUS = 0x00;
         public const ushort PCAN_USBBUS1 = 0x51;
-        public const ushort PCAN_USBBUS2 = 0x52;
 
         public static TPCANStatus Initialize<THwType>(ushort Channel, TPCANBaudrate Btr0Btr1, THwType HwType, uint IOPort, ushort Interrupt)
         {

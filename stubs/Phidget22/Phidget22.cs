@@ -1,31 +1,19 @@
 // Stands in for Phidget22 (Phidgets Inc.'s .NET library Phidget22.NET.dll over the native phidget22
 // library): a plain "no device" stand-in. No Phidget is ever attached, so Open(timeout) fails with a
-// PhidgetException (ErrorCode.Timeout) after the timeout the way the real library does when the
-// device does not show up, and reading a value of a channel that is not attached fails with
-// ErrorCode.NotAttached. Only the members the program uses are here.
+// PhidgetException ("Timed Out") after the timeout the way the real library does when the device
+// does not show up, and reading a value of a channel that is not attached fails with "Device not
+// Attached". Only the members the program uses are here.
 using System;
 using System.Threading;
 using Phidget22.Events;
 
 namespace Phidget22
 {
-    public enum ErrorCode
-    {
-        Success = 0,
-        Timeout = 13,
-        NotAttached = 52
-    }
-
     public class PhidgetException : Exception
     {
-        public PhidgetException(ErrorCode code, string description) : base(description)
+        public PhidgetException(string description) : base(description)
         {
-            ErrorCode = code;
-            Description = description;
         }
-
-        public ErrorCode ErrorCode { get; private set; }
-        public string Description { get; private set; }
     }
 
     /// <summary>
@@ -35,34 +23,24 @@ namespace Phidget22
     {
         public int DeviceSerialNumber { get; set; } = -1;
         public int HubPort { get; set; } = -1;
-        public int Channel { get; set; } = -1;
-        public bool IsOpen { get; private set; }
-        public bool Attached { get { return false; } }
 
         /// <summary>
         /// Waits for the channel to attach; no device attaches here, so it times out.
         /// </summary>
         public void Open(int timeout)
         {
-            IsOpen = true;
             if (timeout > 0)
                 Thread.Sleep(Math.Min(timeout, 100));
-            throw new PhidgetException(ErrorCode.Timeout, "Timed Out");
-        }
-
-        public void Open()
-        {
-            IsOpen = true;
+            throw new PhidgetException("Timed Out");
         }
 
         public void Close()
         {
-            IsOpen = false;
         }
 
         protected static PhidgetException NotAttached()
         {
-            return new PhidgetException(ErrorCode.NotAttached, "Device not Attached");
+            return new PhidgetException("Device not Attached");
         }
     }
 
@@ -70,20 +48,16 @@ namespace Phidget22
     {
         public int DataInterval { get { throw NotAttached(); } set { throw NotAttached(); } }
         public double Voltage { get { throw NotAttached(); } }
-        public event VoltageInputVoltageChangeEventHandler VoltageChange { add { } remove { } }
     }
 
     public class CurrentInput : Phidget
     {
         public int DataInterval { get { throw NotAttached(); } set { throw NotAttached(); } }
         public double Current { get { throw NotAttached(); } }
-        public event CurrentInputCurrentChangeEventHandler CurrentChange { add { } remove { } }
     }
 
     public enum SpatialAlgorithm
     {
-        None = 0,
-        AHRS = 1,
         IMU = 2
     }
 
@@ -93,7 +67,6 @@ namespace Phidget22
         public SpatialAlgorithm Algorithm { get { throw NotAttached(); } set { throw NotAttached(); } }
         public double AlgorithmMagnetometerGain { get { throw NotAttached(); } set { throw NotAttached(); } }
         public event SpatialSpatialDataEventHandler SpatialData { add { } remove { } }
-        public event SpatialAlgorithmDataEventHandler AlgorithmData { add { } remove { } }
 
         public void ZeroGyroscope()
         {
@@ -109,32 +82,17 @@ namespace Phidget22
 
 namespace Phidget22.Events
 {
-    public delegate void VoltageInputVoltageChangeEventHandler(object sender, VoltageInputVoltageChangeEventArgs e);
-    public delegate void CurrentInputCurrentChangeEventHandler(object sender, CurrentInputCurrentChangeEventArgs e);
     public delegate void SpatialSpatialDataEventHandler(object sender, SpatialSpatialDataEventArgs e);
-    public delegate void SpatialAlgorithmDataEventHandler(object sender, SpatialAlgorithmDataEventArgs e);
-
-    public class VoltageInputVoltageChangeEventArgs : EventArgs
-    {
-        public double Voltage { get; set; }
-    }
-
-    public class CurrentInputCurrentChangeEventArgs : EventArgs
-    {
-        public double Current { get; set; }
-    }
 
     public class SpatialSpatialDataEventArgs : EventArgs
     {
         public double[] Acceleration { get; set; } = new double[3];
         public double[] AngularRate { get; set; } = new double[3];
-        public double[] MagneticField { get; set; } = new double[3];
         public double Timestamp { get; set; }
     }
 
     public class SpatialAlgorithmDataEventArgs : EventArgs
     {
         public double[] Quaternion { get; set; } = new double[4];
-        public double Timestamp { get; set; }
     }
 }

@@ -8,8 +8,6 @@ namespace PoKeysDevice_DLL
     /// </summary>
     public class sPoKeysPEinfo
     {
-        public byte nrOfAxes;
-        public byte maxPulseFrequency;
         public byte bufferDepth;
         public byte slotTiming;
     }
@@ -29,7 +27,6 @@ namespace PoKeysDevice_DLL
         public byte param2;
         public byte newMotionBufferEntries;
         public byte motionBufferEntriesAccepted;
-        public byte[] AxesState = new byte[8];
         public byte[] AxesConfig = new byte[8];
         public byte[] PositionSetup = new byte[8];
         public int[] CurrentPosition = new int[8];

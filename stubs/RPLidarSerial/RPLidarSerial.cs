@@ -1,9 +1,7 @@
 // Stands in for the RPLidarSerial library (the serial driver of Slamtec RPLidar scanners, of which
 // the program holds only PacketData.cs and Response_Mode_Count.cs): a plain "no device" stand-in.
 // No scanner is ever attached, so Connect fails the way opening a serial port that does not exist
-// fails (IOException), and every request to the device fails with a TimeoutException like a device
-// that does not answer. The response types parse the scanner's answer bytes as the protocol
-// defines them.
+// fails (IOException), and every request to the device fails as on a closed port.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,15 +19,10 @@ namespace RPLidarSerial
         public event DataHandler Data;
 
         private readonly string m_Port;
-        private readonly int m_BaudRate;
-        private readonly int m_Timeout;
-        private bool m_Connected = false;
 
         public RPLidarSerialDevice(string port, int baudRate, int timeout)
         {
             m_Port = port;
-            m_BaudRate = baudRate;
-            m_Timeout = timeout;
         }
 
         public void Connect()
@@ -39,7 +32,6 @@ namespace RPLidarSerial
 
         public void Disconnect()
         {
-            m_Connected = false;
         }
 
         public void Dispose()
@@ -86,11 +78,9 @@ namespace RPLidarSerial
         {
         }
 
-        private Exception NoAnswer()
+        private static Exception NoAnswer()
         {
-            if (!m_Connected)
-                return new InvalidOperationException("The port is closed.");
-            return new TimeoutException("RPLidar on " + m_Port + " did not answer within " + m_Timeout + " ms");
+            return new InvalidOperationException("The port is closed.");
         }
     }
 }
@@ -98,14 +88,10 @@ namespace RPLidarSerial
 namespace RPLidarSerial.RPLidar
 {
     /// <summary>
-    /// One measurement node (5 bytes): quality and start flag, angle (q6, degrees), distance (q2, mm).
+    /// One measurement node: angle and distance.
     /// </summary>
     public class Response_PointFormat
     {
-        public int Length { get { return 5; } }
-        public byte[] Raw { get; set; }
-        public bool StartFlag { get; set; }
-        public int Quality { get; set; }
         /// <summary>angle in degrees</summary>
         public float Angle { get; set; }
         public float AngleRadians { get { return (float)(Angle * Math.PI / 180.0); } }
@@ -114,54 +100,23 @@ namespace RPLidarSerial.RPLidar
         /// <summary>point in the scanner frame, mm</summary>
         public float X { get { return (float)(Distance * Math.Cos(AngleRadians)); } }
         public float Y { get { return (float)(Distance * Math.Sin(AngleRadians)); } }
-
-        public void parseData(byte[] data)
-        {
-            Raw = data;
-            StartFlag = (data[0] & 0x01) == 0x01;
-            Quality = data[0] >> 2;
-            Angle = ((data[1] >> 1) | (data[2] << 7)) / 64.0f;
-            Distance = (data[3] | (data[4] << 8)) / 4.0f;
-        }
     }
 
     /// <summary>
-    /// Device information (20 bytes): model, firmware minor/major, hardware, 16 byte serial number.
+    /// Device information: model, firmware version, serial number.
     /// </summary>
     public class Response_Information
     {
-        public int Length { get { return 20; } }
-        public byte[] Raw { get; set; }
         public int ModelID { get; set; }
         public string FirmwareVersion { get; set; }
-        public int HardwareVersion { get; set; }
         public string SerialNumber { get; set; }
-
-        public void parseData(byte[] data)
-        {
-            Raw = data;
-            ModelID = data[0];
-            FirmwareVersion = data[2] + "." + data[1].ToString("00");
-            HardwareVersion = data[3];
-            SerialNumber = BitConverter.ToString(data, 4, 16).Replace("-", "");
-        }
     }
 
     /// <summary>
-    /// Health (3 bytes): status (0 ok, 1 warning, 2 error) and error code.
+    /// Health: status (0 ok, 1 warning, 2 error).
     /// </summary>
     public class Response_Health
     {
-        public int Length { get { return 3; } }
-        public byte[] Raw { get; set; }
         public int Status { get; set; }
-        public int ErrorCode { get; set; }
-
-        public void parseData(byte[] data)
-        {
-            Raw = data;
-            Status = data[0];
-            ErrorCode = data[1] | (data[2] << 8);
-        }
     }
 }

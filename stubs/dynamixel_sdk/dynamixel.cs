@@ -9,9 +9,6 @@ namespace dynamixel_sdk
     public static class dynamixel
     {
         public const int COMM_SUCCESS = 0;
-        public const int COMM_PORT_BUSY = -1000;
-        public const int COMM_TX_FAIL = -1001;
-        public const int COMM_RX_FAIL = -1002;
         public const int COMM_NOT_AVAILABLE = -9000;
 
         private static readonly IntPtr notAvailableText = Marshal.StringToHGlobalAnsi("[TxRxResult] There is no port available!");
@@ -31,14 +28,11 @@ namespace dynamixel_sdk
         public static IntPtr getRxPacketError(int protocol_version, byte error) { return noErrorText; }
 
         public static byte read1ByteTxRx(int port_num, int protocol_version, byte id, ushort address) { return 0; }
-        public static ushort read2ByteTxRx(int port_num, int protocol_version, byte id, ushort address) { return 0; }
         public static uint read4ByteTxRx(int port_num, int protocol_version, byte id, ushort address) { return 0; }
 
         public static void write1ByteTxRx(int port_num, int protocol_version, byte id, ushort address, byte data) { }
         public static void write2ByteTxRx(int port_num, int protocol_version, byte id, ushort address, ushort data) { }
         public static void write4ByteTxRx(int port_num, int protocol_version, byte id, ushort address, uint data) { }
-        public static void write1ByteTxOnly(int port_num, int protocol_version, byte id, ushort address, byte data) { }
-        public static void write2ByteTxOnly(int port_num, int protocol_version, byte id, ushort address, ushort data) { }
         public static void write4ByteTxOnly(int port_num, int protocol_version, byte id, ushort address, uint data) { }
     }
 }

@@ -149,7 +149,7 @@ namespace BELBEFEN
                 if (addresses.Count == 0)
                 {
                     log.Error(App.LoadString("CRIServManNoIP"));
-                    ShowErrorMessage(App.LoadString("CRIServerErrorNoIP"), App.LoadString("CRIServerErrorTitle"));
+                    DataTypes.ComCentral.ShowErrorMessage(App.LoadString("CRIServerErrorNoIP"), App.LoadString("CRIServerErrorTitle"));
                     // Lets Start() be called again after this failure.
                     server.IsRunning = false;
                     return;
@@ -173,7 +173,7 @@ namespace BELBEFEN
                 catch (Exception ex)
                 {
                     log.Info(App.LoadString("CRIServManErrDetermineIP", ex.Message));
-                    ShowErrorMessage(App.LoadString("CRIServerErrorDetermineIP", ex.Message),
+                    DataTypes.ComCentral.ShowErrorMessage(App.LoadString("CRIServerErrorDetermineIP", ex.Message),
                         App.LoadString("CRIServerErrorTitle"));
                 }
             }
@@ -188,7 +188,7 @@ namespace BELBEFEN
             catch (Exception e)
             {
                 log.Error(App.LoadString("CRIServManCantStartServer", e.Message));
-                ShowErrorMessage(App.LoadString("CRIServerErrorStart", e.Message), App.LoadString("CRIServerErrorTitle"));
+                DataTypes.ComCentral.ShowErrorMessage(App.LoadString("CRIServerErrorStart", e.Message), App.LoadString("CRIServerErrorTitle"));
                 server.IsRunning = false;
                 return;
             }
@@ -256,16 +256,6 @@ namespace BELBEFEN
             // Listener subscribes on every start, so it must unsubscribe here to avoid duplicate
             // cloud notifications after a restart.
             CloudSingleton.Instance.Client.ConnectionStateChanged -= server.OnCloudConnectionChanged;
-        }
-
-        /// <summary>
-        /// Kept out of Listener, so that the listener names no WPF type and runs where WPF is
-        /// missing; only these error messages need the main window.
-        /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void ShowErrorMessage(string msg, string title)
-        {
-            MainWindow.ShowErrorMessage(msg, title);
         }
 
         /// <summary> Determines the local IP address of this device. </summary>

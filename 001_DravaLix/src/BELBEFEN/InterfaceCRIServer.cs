@@ -400,8 +400,6 @@ namespace BELBEFEN
                             robot.Memory.Store(mpos, Programs.ProgramMemory.StoreContentType.PositionCartesian);
                         });
                     }
-                    if (cmd == "GetVariableSingle" && t.Count == 3)
-                        return "OK " + robot.Memory.GetNumber(t[2]).ToString(CultureInfo.InvariantCulture);
                     break;
 
                 case "CLOUD":
@@ -468,12 +466,6 @@ namespace BELBEFEN
                             plc.flagAutoConnect = autoConnect;
                             Blackboard.Instance.plcInterfaceNr = plc;
                         });
-                    }
-                    if (cmd == "Get")
-                    {
-                        PLCInterfaceNumbers plc = Blackboard.Instance.plcInterfaceNr;
-                        return "OK " + Join(Flag(plc.flagActive), Flag(plc.flagAutoConnect), plc.InEnable.ToString(), plc.InRequestReference.ToString(),
-                                            plc.InPlay.ToString(), plc.OutNoError.ToString(), plc.OutProgrammRunning.ToString(), plc.OutRobotIsReferenced.ToString());
                     }
                     break;
             }

@@ -845,11 +845,6 @@ namespace DataTypes
         /// </summary>
         public bool flagSensorReadingsHaveChanged;
         public double sensorWidth, sensorNear, sensorHeight;
-        public Vector3 sensorRealsensePosition = new Vector3();
-        /// <summary>
-        /// Class of the model the RealSense found, -1 for none.
-        /// </summary>
-        public int sensorRealsenseModelClass = -1;
 
         /// <summary>
         /// Stores a copy of the first count points of readings (0: all).

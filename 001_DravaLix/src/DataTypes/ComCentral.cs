@@ -55,20 +55,7 @@ namespace DataTypes
         /// </summary>
         public class KinematicErrorHandler
         {
-            private Kinematic.KinematicState m_State = Kinematic.KinematicState.Normal;
-
-            public event ChangedHandler KinematicErrorStateChanged;
-
-            public Kinematic.KinematicState KinematicErrorState
-            {
-                get { return m_State; }
-                internal set
-                {
-                    if (m_State == value) return;
-                    m_State = value;
-                    KinematicErrorStateChanged?.Invoke();
-                }
-            }
+            public Kinematic.KinematicState KinematicErrorState { get; internal set; } = Kinematic.KinematicState.Normal;
         }
 
         public delegate void SceneBitmapRequestHandler(System.Drawing.Bitmap bmp);
@@ -202,8 +189,12 @@ namespace DataTypes
             }
         }
 
-        // Kept apart so that the methods above name no WPF type.
-        private static void ShowErrorMessage(string message, string title)
+        /// <summary>
+        /// The main window's error message. Kept apart so that its callers name no WPF type and run
+        /// where WPF is missing.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static void ShowErrorMessage(string message, string title)
         {
             DravaLix.MainWindow.ShowErrorMessage(message, title);
         }
@@ -263,7 +254,7 @@ namespace DataTypes
         /// </summary>
         public void UpdateProjectInStartupXMLFile(string projectFile)
         {
-            UpdateStartupXMLFile("Project", projectFile);
+            UpdateStartupXMLFile("StartUp", "Project", projectFile);
         }
 
         /// <summary>
@@ -272,15 +263,15 @@ namespace DataTypes
         /// </summary>
         public void UpdateStartScreenInStartupXMLFile(bool startScreen)
         {
-            UpdateStartupXMLFile("StartScreen", startScreen ? "true" : "false");
+            UpdateStartupXMLFile("StartUp", "StartScreen", startScreen ? "true" : "false");
         }
 
         /// <summary>
-        /// Sets one attribute of the first element whose name starts with "StartUp" (as
-        /// DravaLixControl reads it) in BELBEFENFrontend.xml, keeping everything else. A missing
-        /// file or element is created.
+        /// Sets one attribute of the first element whose name starts with element (as
+        /// DravaLixControl reads "StartUp") in BELBEFENFrontend.xml, keeping everything else. A
+        /// missing file or element is created.
         /// </summary>
-        private void UpdateStartupXMLFile(string attribute, string value)
+        internal void UpdateStartupXMLFile(string element, string attribute, string value)
         {
             string fileName = Path.Combine(Blackboard.Instance.RootDirectory, "BELBEFENFrontend.xml");
             lock (m_Lock)
@@ -303,7 +294,7 @@ namespace DataTypes
                     XmlElement startUp = null;
                     foreach (XmlNode node in doc.DocumentElement.GetElementsByTagName("*"))
                     {
-                        if (node.Name.StartsWith("StartUp"))
+                        if (node.Name.StartsWith(element))
                         {
                             startUp = (XmlElement)node;
                             break;
@@ -311,7 +302,7 @@ namespace DataTypes
                     }
                     if (startUp == null)
                     {
-                        startUp = doc.CreateElement("StartUp");
+                        startUp = doc.CreateElement(element);
                         doc.DocumentElement.PrependChild(startUp);
                     }
                     startUp.SetAttribute(attribute, value);

@@ -17,7 +17,6 @@ namespace DravaLix
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         const string FileName = "BELBEFENFrontend.xml";
-        const string RootElement = "BELBEFENFrontend";
         const string LanguageElement = "Language";
         const string LanguageAttribute = "Code";
 
@@ -57,25 +56,7 @@ namespace DravaLix
         /// </summary>
         public static void UpdateLanguage(string language)
         {
-            string file = FilePath;
-            try
-            {
-                XmlDocument doc = new XmlDocument();
-                doc.XmlResolver = null;
-                if (File.Exists(file))
-                    doc.Load(file);
-                if (doc.DocumentElement == null)
-                    doc.AppendChild(doc.CreateElement(RootElement));
-                XmlElement element = doc.DocumentElement[LanguageElement];
-                if (element == null)
-                    element = (XmlElement)doc.DocumentElement.AppendChild(doc.CreateElement(LanguageElement));
-                element.SetAttribute(LanguageAttribute, language);
-                doc.Save(file);
-            }
-            catch (Exception ex)
-            {
-                log.Error("Failed to write the language to " + file + ": " + ex.Message);
-            }
+            ComCentral.Instance.UpdateStartupXMLFile(LanguageElement, LanguageAttribute, language);
         }
     }
 }

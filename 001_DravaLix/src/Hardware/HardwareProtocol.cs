@@ -572,7 +572,6 @@ namespace Hardware
         /// </summary>
         public struct ModuleIdentifier
         {
-            public int CanId;
             public FirmwareVersionInfo FirmwareVersion;
         }
 
@@ -626,7 +625,6 @@ namespace Hardware
         public bool GetModule(int canId, out ModuleIdentifier id)
         {
             id = new ModuleIdentifier();
-            id.CanId = canId;
             id.FirmwareVersion.fw_patch = -1;
 
             HardwareInterface hw = HardwareInterface.Instance;

@@ -214,7 +214,7 @@ namespace Hardware
                     // only written to the log.
                     if(e is SocketException && ((SocketException)e).SocketErrorCode == SocketError.ConnectionRefused)
                     {
-                        ShowErrorMessage(App.LoadString("HardwareProtocolCRIClient_ConnectionRefused", IpAddress), App.LoadString("HardwareProtocolCRIClient_ErrorTitle"));
+                        DataTypes.ComCentral.ShowErrorMessage(App.LoadString("HardwareProtocolCRIClient_ConnectionRefused", IpAddress), App.LoadString("HardwareProtocolCRIClient_ErrorTitle"));
                     }
                     else
                     {
@@ -243,18 +243,8 @@ namespace Hardware
                 }
 
                 log.ErrorFormat(message);
-                ShowErrorMessage(message, App.LoadString("HardwareProtocolCRIClient_ConnErrorTitle"));
+                DataTypes.ComCentral.ShowErrorMessage(message, App.LoadString("HardwareProtocolCRIClient_ConnErrorTitle"));
             }
-        }
-
-        /// <summary>
-        /// Kept out of Connect, so that Connect names no WPF type and runs where WPF is missing;
-        /// only these error messages need the main window.
-        /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void ShowErrorMessage(string msg, string title)
-        {
-            MainWindow.ShowErrorMessage(msg, title);
         }
 
         public override void Disconnect(bool bJoin)

@@ -334,18 +334,8 @@ namespace Hardware
                 string message = "Could not connect to robot controller on IP " + this.ipAdress + " - control does not answer!";
                 log.ErrorFormat(message);
 
-                ShowErrorMessage(message, "Connection Error");
+                DataTypes.ComCentral.ShowErrorMessage(message, "Connection Error");
             }
-        }
-
-        /// <summary>
-        /// Kept out of Connect, so that Connect names no WPF type and runs where WPF is missing;
-        /// only these error messages need the main window.
-        /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void ShowErrorMessage(string msg, string title)
-        {
-            DravaLix.MainWindow.ShowErrorMessage(msg, title);
         }
 
         /// <summary>

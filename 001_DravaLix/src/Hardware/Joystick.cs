@@ -15,31 +15,20 @@ namespace Hardware
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        /// <summary>Number of buttons reported by GetEdgeButton (1-based).</summary>
-        const int NrOfButtons = 12;
+        /// <summary>Raised for every new reading of axes and buttons while connected (never, without a gamepad).</summary>
+        public event ChangedHandler PositionUpdated { add { } remove { } }
 
-        /// <summary>Raised for every new reading of axes and buttons while connected.</summary>
-        public event ChangedHandler PositionUpdated;
-
-        /// <summary>Raised when the connection state changes.</summary>
-        public event ChangedHandler ConnectedChanged;
+        /// <summary>Raised when the connection state changes (never, without a gamepad).</summary>
+        public event ChangedHandler ConnectedChanged { add { } remove { } }
 
         /// <summary>True while a gamepad is connected.</summary>
-        public bool Connected2Joystick { get; private set; }
-
-        /// <summary>True when InitJoystick found a gamepad.</summary>
-        bool m_DeviceFound;
-
-        readonly double[] m_ValuesCart = new double[6];
-        readonly double[] m_ValuesJoint = new double[9];
-        readonly bool[] m_EdgeButtons = new bool[NrOfButtons + 1];
+        public bool Connected2Joystick { get { return false; } }
 
         /// <summary>
         /// Looks for a gamepad. None can be found with this stand-in.
         /// </summary>
         public void InitJoystick()
         {
-            m_DeviceFound = false;
             log.Info("No gamepad found");
         }
 
@@ -49,12 +38,10 @@ namespace Hardware
         /// </summary>
         public void Connect()
         {
-            SetConnected(m_DeviceFound);
         }
 
         public void Disconnect()
         {
-            SetConnected(false);
         }
 
         public bool GetConnectionStatus()
@@ -67,7 +54,7 @@ namespace Hardware
         /// </summary>
         public void GetValuesCart(ref double[] values)
         {
-            Array.Copy(m_ValuesCart, values, Math.Min(values.Length, m_ValuesCart.Length));
+            Array.Clear(values, 0, values.Length);
         }
 
         /// <summary>
@@ -75,34 +62,15 @@ namespace Hardware
         /// </summary>
         public void GetValuesJoint(ref double[] values)
         {
-            Array.Copy(m_ValuesJoint, values, Math.Min(values.Length, m_ValuesJoint.Length));
+            Array.Clear(values, 0, values.Length);
         }
 
         /// <summary>
-        /// True once for each press of the button (1-based number); reading clears the edge.
+        /// True once for each press of the button (1-based number); no button is ever pressed here.
         /// </summary>
         public bool GetEdgeButton(int button)
         {
-            if (button < 1 || button > NrOfButtons)
-                return false;
-            bool edge = m_EdgeButtons[button];
-            m_EdgeButtons[button] = false;
-            return edge;
-        }
-
-        void SetConnected(bool connected)
-        {
-            if (Connected2Joystick != connected)
-            {
-                Connected2Joystick = connected;
-                ConnectedChanged?.Invoke();
-            }
-            if (!connected)
-            {
-                Array.Clear(m_ValuesCart, 0, m_ValuesCart.Length);
-                Array.Clear(m_ValuesJoint, 0, m_ValuesJoint.Length);
-                Array.Clear(m_EdgeButtons, 0, m_EdgeButtons.Length);
-            }
+            return false;
         }
     }
 }

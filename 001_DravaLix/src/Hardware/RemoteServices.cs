@@ -31,16 +31,9 @@ namespace Hardware
         public int TimeoutMS = 1000;
 
         private string ipAddress = "127.0.0.1";
-        private bool lastPingResult = false;
-        private DateTime lastPingTime = DateTime.MinValue;
 
         public RemoteServices()
         {
-        }
-
-        public string IPAddress
-        {
-            get { return ipAddress; }
         }
 
         public void SetIPAddress(string ip)
@@ -50,12 +43,10 @@ namespace Hardware
         }
 
         /// <summary>
-        /// Forgets the result of the last ping.
+        /// Nothing of an earlier ping is kept, so there is nothing to forget.
         /// </summary>
         public void ResetConnectionInfo()
         {
-            lastPingResult = false;
-            lastPingTime = DateTime.MinValue;
         }
 
         /// <summary>
@@ -87,8 +78,6 @@ namespace Hardware
                 log.DebugFormat("Ping {0}: {1}", ipAddress, ex.Message);
             }
 
-            lastPingResult = res;
-            lastPingTime = DateTime.Now;
             if (!res && logFailure)
                 log.ErrorFormat("Remote controller {0} does not answer", ipAddress);
             return res;

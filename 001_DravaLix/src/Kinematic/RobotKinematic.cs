@@ -132,8 +132,6 @@ namespace Kinematic
         public double[] offsetLinearAxis = new double[3];
         /// <summary>Direction of the linear axis about z in degrees: 0 = +y, 180 = -y, -90 = +x, 90 = -x.</summary>
         public double dirAngleLinAxis = 0.0;
-        /// <summary>Pose of the two-axis table (E2 tilts about x, E3 turns about z), set by ComputeTwoAxisTablePosition.</summary>
-        public Matrix44 twoAxisTablePosition = new Matrix44();
 
         public bool flagCartesianCompensation = false;
         public bool flagXToFront = false;
@@ -578,14 +576,12 @@ namespace Kinematic
             return offset;
         }
 
-        /// <summary>Pose of the two-axis table from E2 (tilt about x) and E3 (turn about z).</summary>
+        /// <summary>
+        /// Pose of the two-axis table (E2, E3). Nothing draws or checks the table and no robot file
+        /// sets flagTwoAxisTable, so there is nothing to compute.
+        /// </summary>
         protected void ComputeTwoAxisTablePosition()
         {
-            Matrix44 tilt = new Matrix44();
-            tilt.SetRotationDeg("x", lastJoints[7]);
-            Matrix44 turn = new Matrix44();
-            turn.SetRotationDeg("z", lastJoints[8]);
-            twoAxisTablePosition = turn * tilt;
         }
 
         #endregion

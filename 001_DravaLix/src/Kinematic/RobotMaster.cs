@@ -212,7 +212,6 @@ namespace Kinematic
         private int m_RefJoint = -1;
         private DateTime m_RefStart;
         private bool m_RunProgramAfterRefAll = false;
-        private readonly bool[] m_SimReferenced = new bool[RobotKinematic.MAX_AXIS];
 
         private volatile bool m_Ipo2AutoStart = false;
         private int m_Ipo2Starting = 0;
@@ -1201,7 +1200,6 @@ namespace Kinematic
             {
                 cp.axis[j] = 0;
                 ComputeForward(cp);
-                m_SimReferenced[j] = true;
                 done = true;
             }
             else if (hw.GetZeroContact(j))

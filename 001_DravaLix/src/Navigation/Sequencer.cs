@@ -769,22 +769,12 @@ namespace Navigation
                     log.ErrorFormat("Sequencer: Error in reading Mission data: {0}", ex.Message);
                     // Errors are reported to the user and not thrown. The caller sees only the
                     // number of nodes loaded before the error.
-                    ShowErrorMessage(string.Format("Sequencer: Error in reading Mission data: {0}", ex.Message), "Error");
+                    DataTypes.ComCentral.ShowErrorMessage(string.Format("Sequencer: Error in reading Mission data: {0}", ex.Message), "Error");
                 }
                 // MissionChanged fires even after a failed load.
                 MissionChanged?.Invoke();
                 return nodes.Count;
             }
-        }
-
-        /// <summary>
-        /// Kept out of LoadSequence, so that loading a mission names no WPF type and runs where
-        /// WPF is missing; only this error message needs the main window.
-        /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void ShowErrorMessage(string msg, string title)
-        {
-            DravaLix.MainWindow.ShowErrorMessage(msg, title);
         }
 
         /// <summary>

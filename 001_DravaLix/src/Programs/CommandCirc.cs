@@ -97,8 +97,8 @@ namespace Programs
         /// <returns></returns>
         public override Int32 Interpolate(TimeSpan dt, double ovr, ref DataTypes.RobotState cp, ReplayMode mode)
         {
-            // The current pose is captured as start on the first call only. The flag is never
-            // reset here, so a later run keeps the first start.
+            // The current pose is captured as start on the first call of each pass; Init and the
+            // arrival below set the flag again.
             if (flagFirstTime)
             {
                 if (auxPoint == null || endPoint == null)

@@ -475,7 +475,7 @@ namespace Programs
 				if(mExtTargetCallback != null) mExtTargetCallback(1, "IPO: Error");
 				log.ErrorFormat(sss);
 				if(!flagReallySilent)
-					ShowErrorMessage(sss, "Interpolation error");
+					DataTypes.ComCentral.ShowErrorMessage(sss, "Interpolation error");
 			}
 			return 0;
 		}
@@ -731,7 +731,7 @@ namespace Programs
 			catch (Exception exc)
 			{
 				ci.flagNowLoadingProgram = false;
-				ShowErrorMessage("Cannot Read Programs!\n(" + exc.Message + ")", "Read Error");
+				DataTypes.ComCentral.ShowErrorMessage("Cannot Read Programs!\n(" + exc.Message + ")", "Read Error");
 			}
 		}
 
@@ -1618,7 +1618,7 @@ namespace Programs
                 text += Environment.NewLine;
                 text += exc.Message;
 				if(!flagReallySilent)
-					ShowErrorMessage(text, title);
+					DataTypes.ComCentral.ShowErrorMessage(text, title);
 				log.ErrorFormat("{0}Error in reading program: {1}", ipoName, exc.Message);
 
 				// A failed load leaves only an empty program 0 and clears robot memory. It still
@@ -1631,17 +1631,10 @@ namespace Programs
 			return pNr;
 		}
 
-
 		/// <summary>
-		/// The main window's dialogs, kept out of the interpreter's methods so that they name no WPF
+		/// The main window's question, kept out of the interpreter's methods so that they name no WPF
 		/// type and run where WPF is missing.
 		/// </summary>
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		private static void ShowErrorMessage(string msg, string title)
-		{
-			DravaLix.MainWindow.ShowErrorMessage(msg, title);
-		}
-
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private static bool AbortInconsistentProgramLoad(string rName, string pName, string rType, string pType, string rGripper, string pGripper, string fn)
 		{
@@ -1809,7 +1802,7 @@ namespace Programs
             catch (Exception exc)
             {
                 if (!flagReallySilent)
-                    ShowErrorMessage("Could not init the program. See log error messages.", "Error");
+                    DataTypes.ComCentral.ShowErrorMessage("Could not init the program. See log error messages.", "Error");
                 log.ErrorFormat("Could not init the program ({0})", exc.Message);
                 return;
             }

@@ -38,7 +38,8 @@ namespace Programs
         }
         public void RemoveCommand(int position)
         {
-            m_Commands.RemoveAt(position);
+            // -1 removes the last command (Modbus "clear last command").
+            m_Commands.RemoveAt(position < 0 ? m_Commands.Count + position : position);
             if (CommandListChanged != null) { CommandListChanged(); }
         }
         public void ClearCommands()

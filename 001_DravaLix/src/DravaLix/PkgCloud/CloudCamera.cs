@@ -123,16 +123,9 @@ namespace DravaLix.PkgCloud
                     startFailedLogged = false;
                     log.InfoFormat("Cloud camera {0} started.", id);
                 }
-                catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException || ex is BadImageFormatException)
-                {
-                    // No native camera library: the camera delivers no pictures.
-                    camera = null;
-                    if (!startFailedLogged)
-                        log.WarnFormat("Cloud camera {0}: camera library not available, no pictures: {1}", id, ex.Message);
-                    startFailedLogged = true;
-                }
                 catch (Exception ex)
                 {
+                    // Also without the native camera library (DllNotFoundException): no pictures.
                     camera = null;
                     if (!startFailedLogged)
                         log.WarnFormat("Cloud camera {0} could not be started: {1}", id, ex.Message);

@@ -309,7 +309,7 @@ namespace DravaLix.PkgCloud
                   EncryptedCredentials = "";
                   string msg = App.LoadString("MqttClient_PWDecryptionError");
                   log.Error(msg);
-                  ShowErrorMessage(msg, "Error");
+                  DataTypes.ComCentral.ShowErrorMessage(msg, "Error");
                }
 
                if(ClientId == null || ClientId.Length == 0)
@@ -366,16 +366,6 @@ namespace DravaLix.PkgCloud
             // This is reached after both success and a caught failure. Certificate or
             // client-creation exceptions skip it, leaving IsConnecting true.
             IsConnecting = false;
-        }
-
-        /// <summary>
-        /// Kept out of Connect, so that Connect names no WPF type and runs where WPF is missing;
-        /// only this error message needs the main window.
-        /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void ShowErrorMessage(string msg, string title)
-        {
-            MainWindow.ShowErrorMessage(msg, title);
         }
 
         /// <summary>

@@ -27,12 +27,6 @@ namespace DravaLix.PkgSensor {
 			set;
 		}
 
-		/// <summary>
-		/// Default gain 1.
-		/// </summary>
-		public MadgwickAHRS(float samplePeriod)
-		  : this(samplePeriod, 1f) {
-		}
 		public MadgwickAHRS(float samplePeriod, float beta) {
 			this.SamplePeriod = samplePeriod;
 			this.Beta = beta;

@@ -70,11 +70,6 @@ namespace DravaLix.PkgUserInterface
             mapDispatcherTimer.Start();
         }
 
-        public void StopTimer()
-        {
-            mapDispatcherTimer.Stop();
-        }
-
         void mapDispatcherTimer_Tick(object sender, EventArgs e)
         {
             UpdateMapGraphics();
@@ -252,7 +247,6 @@ namespace DravaLix.PkgUserInterface
         bool flagMouseLeftPressed = false;
         bool flagMouseRightPressed = false;
         Point posOnRightClick;
-        Point posOnLeftClick;
         Point currentPoint;
         public void MyMapControl_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
@@ -266,7 +260,6 @@ namespace DravaLix.PkgUserInterface
                 }
             }
             flagMouseLeftPressed = true;
-            posOnLeftClick = e.GetPosition(m_Canvas);
             currentPoint = e.GetPosition(m_Canvas);
         }
         public void MyMapControl_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)

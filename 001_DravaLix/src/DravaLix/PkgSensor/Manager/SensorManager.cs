@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -16,15 +15,13 @@ namespace DravaLix.PkgSensor.Manager
     /// <summary>
     /// Creates and holds the sensors of the mobile platform from its file
     /// MobilePlatforms\&lt;path&gt;\&lt;path&gt;.xml under the data directory:
-    /// &lt;Lidar Type="None|Hokuyo|SICKS300|SICKS300Double|Slamtec|SlamtecDouble|Simulation" ...&gt;
+    /// &lt;Lidar Type="None|Hokuyo|SICKS300|SICKS300Double|Slamtec|SlamtecDouble" ...&gt;
     /// (the attributes each lidar class reads; Simulation="true" keeps any type on its simulation,
     /// which ray-casts the map and the occupancy grid instead of reading the device),
     /// &lt;IMU Type="Phidget1044" SerialNumber DriftCompensation YawOffset&gt;,
-    /// &lt;PowerSensor Type="Phidget" Name ...&gt; (added to the robot's power sensors),
     /// &lt;ExtDIO Type="WISE4000" DOutOffset DInOffset Address User Password&gt; and
-    /// &lt;RealSense Camera="RealSenseD415" Algorithm="Simple|Beer|Planes" Period Tracking&gt;
-    /// (3D object recognition on the camera's frames; Tracking="true" also allocates the tracking
-    /// engine). NavigationMaster locks on the instance while it reads the lidar, and so do the
+    /// &lt;RealSense Camera="RealSenseD415" Algorithm="Simple|Beer|Planes" Period&gt;
+    /// (3D object recognition on the camera's frames). NavigationMaster locks on the instance while it reads the lidar, and so do the
     /// methods here that replace or remove a sensor.
     /// </summary>
     public class SensorManager
@@ -43,7 +40,6 @@ namespace DravaLix.PkgSensor.Manager
         /// </summary>
         public Lidar m_Lidar = null;
         public IMUPhidget1044 m_IMUSensor = null;
-        public List<PowerSensor> m_PowerSensors = new List<PowerSensor>();
         public ExternalDIO_WISE4000 m_ExtDIO = null;
 
         /// <summary>
@@ -59,7 +55,6 @@ namespace DravaLix.PkgSensor.Manager
         private int m_ObjRecPeriod = 500;
         private Thread m_ObjRecThread = null;
         private bool flagRequestStopObjRec = false;
-        private string m_RealSenseError = "";
 
         private SensorManager()
         {
@@ -98,9 +93,6 @@ namespace DravaLix.PkgSensor.Manager
                                     break;
                                 case "IMU":
                                     CreateIMU(reader);
-                                    break;
-                                case "PowerSensor":
-                                    CreatePowerSensor(reader);
                                     break;
                                 case "ExtDIO":
                                     CreateExtDIO(reader);
@@ -142,10 +134,6 @@ namespace DravaLix.PkgSensor.Manager
                 case "none":
                     lidar = new LidarNone(reader);
                     break;
-                case "simulation":
-                    lidar = new LidarNone(reader);
-                    simulation = true;
-                    break;
                 case "hokuyo":
                     lidar = new LidarHokuyo(reader);
                     break;
@@ -184,18 +172,6 @@ namespace DravaLix.PkgSensor.Manager
             m_IMUSensor.Connect();
         }
 
-        private void CreatePowerSensor(XmlTextReader reader)
-        {
-            string type = reader.GetAttribute("Type") ?? "Phidget";
-            string name = reader.GetAttribute("Name") ?? "PowerSensor";
-            if (!type.ToLowerInvariant().StartsWith("phidget"))
-                throw new Exception("power sensor type \"" + type + "\" not known");
-            PowerSensor ps = new PhidgetPowerSensor(reader, name);
-            m_PowerSensors.Add(ps);
-            // The robot's list is the one the info center shows.
-            pRobotMaster?.PowerSensors.Add(ps);
-        }
-
         private void CreateExtDIO(XmlTextReader reader)
         {
             string type = reader.GetAttribute("Type") ?? "WISE4000";
@@ -218,28 +194,10 @@ namespace DravaLix.PkgSensor.Manager
             string period = reader.GetAttribute("Period");
             if (period != null)
                 m_ObjRecPeriod = Math.Max(10, int.Parse(period, CultureInfo.InvariantCulture));
-            string tracking = reader.GetAttribute("Tracking");
 
             objRecAlgo = ParseAlgorithm(algo);
             m_Camera3D = Camera3D.ParseType(camera);
             flagUseRealSense = true;
-
-            if (tracking != null && bool.Parse(tracking))
-            {
-                try
-                {
-                    // The engine is allocated once, on its first use; odometers and tag detectors
-                    // share its handle.
-                    IntPtr h = RealsenseEngine.Instance.Handle;
-                    log.InfoFormat("SensorManager: RealSense tracking engine allocated");
-                }
-                catch (Exception ex)
-                {
-                    Exception inner = ex.InnerException ?? ex;
-                    m_RealSenseError = "Tracking engine not available: " + inner.Message;
-                    log.ErrorFormat("SensorManager: {0}", m_RealSenseError);
-                }
-            }
 
             m_Camera3D.Connect();
 
@@ -344,7 +302,7 @@ namespace DravaLix.PkgSensor.Manager
                     else
                     {
                         connected = m_Camera3D.flagRunning;
-                        status = m_Camera3D.GetStatus() + (m_RealSenseError.Length > 0 ? Environment.NewLine + m_RealSenseError : "");
+                        status = m_Camera3D.GetStatus();
                     }
                     value = -1;
                     break;
@@ -445,20 +403,12 @@ namespace DravaLix.PkgSensor.Manager
             m_ExtDIO?.Stop();
             m_ExtDIO = null;
 
-            foreach (PowerSensor ps in m_PowerSensors)
-            {
-                pRobotMaster?.PowerSensors.Remove(ps);
-                ps.Dispose();
-            }
-            m_PowerSensors.Clear();
-
             flagRequestStopObjRec = true;
             m_ObjRecThread?.Join();
             m_ObjRecThread = null;
             if (m_Camera3D != null)
                 ShutdownCamera();
             flagUseRealSense = false;
-            m_RealSenseError = "";
         }
 
         /// <summary>

@@ -27,8 +27,8 @@ namespace DravaLix.PkgTextEdit.Validation
                     BooleanLogicParser.BooleanLogicParserFrontend parser = new BooleanLogicParser.BooleanLogicParserFrontend();
                     parser.SetExpression(ConditionStr);
 
-                    // Only whether evaluation throws matters.
-                    parser.Simulate();
+                    // The result is discarded; only whether evaluation throws matters.
+                    bool dummy = parser.Simulate();
                 }
                 catch (Exception e)
                 {
