@@ -727,6 +727,8 @@ namespace Kinematic
                     }
                 }
 
+                PLCInterface(cp, lastIn);
+
                 // mobile platform and its mission
                 if (platformKinematic.IsInitialized)
                 {
@@ -1246,6 +1248,82 @@ namespace Kinematic
                     }
                 }
             }
+        }
+
+        #endregion
+
+        #region PLC interface
+
+        /// <summary>
+        /// The PLC interface on the robot's digital I/O (Blackboard.plcInterfaceNr, -1 for a signal
+        /// not used): the rising edge of a configured input starts its action, the configured
+        /// outputs show the robot's state. A remote controller runs the interface on its own I/O.
+        /// The actions take the lock or wait for the commands' init, so they run outside the loop,
+        /// one after another.
+        /// </summary>
+        private void PLCInterface(RobotState cp, bool[] lastIn)
+        {
+            PLCInterfaceNumbers plc = Blackboard.Instance.plcInterfaceNr;
+            if (!plc.flagActive || IsRemoteController()) return;
+
+            List<Action> actions = new List<Action>();
+            if (PLCEdge(cp, lastIn, plc.InEnable))
+                actions.Add(() => { ResetError(); EnableMotor(); });
+            if (PLCEdge(cp, lastIn, plc.InRequestReference))
+            {
+                if (plc.RefSequence != null && plc.RefSequence.Length > 0)
+                    actions.Add(() => { foreach (int j in plc.RefSequence) ReferenceSingleJoint(j); });
+                else
+                    actions.Add(ReferenceAllJoints);
+            }
+            if (PLCEdge(cp, lastIn, plc.InPlay) || PLCEdge(cp, lastIn, plc.InAltStart))
+                actions.Add(StartProgram);
+            if (PLCEdge(cp, lastIn, plc.InPause))
+                actions.Add(() => PauseProgram(StopReason.USER));
+            if (PLCEdge(cp, lastIn, plc.InAltStop))
+                actions.Add(() => StopProgram(StopReason.USER));
+            if (PLCEdge(cp, lastIn, plc.InStartPlatformMission))
+                actions.Add(Sequencer.Start);
+            if (PLCEdge(cp, lastIn, plc.InAddJointCommand))
+                actions.Add(() => { if (Ipo.CountPrograms > 0) Ipo.AddJoint(RobotState); });
+            if (PLCEdge(cp, lastIn, plc.InAddLinearCommand))
+                actions.Add(() => { if (Ipo.CountPrograms > 0) Ipo.AddLin(RobotState); });
+            if (PLCEdge(cp, lastIn, plc.InShutdown))
+                actions.Add(DravaLix.App.ShutdownComputer);
+            if (actions.Count > 0)
+            {
+                ThreadPool.QueueUserWorkItem((o) =>
+                {
+                    try
+                    {
+                        foreach (Action a in actions) a();
+                    }
+                    catch (Exception ex)
+                    {
+                        m_Log.Error("Robot PLC interface: " + ex.Message);
+                    }
+                });
+            }
+
+            bool error = GetErrorCode() != 0 || m_ErrorMessage != "";
+            bool running = Ipo.RunState == RunState.Running;
+            PLCOut(cp, plc.OutNoError, !error);
+            PLCOut(cp, plc.OutError, error);
+            PLCOut(cp, plc.OutProgrammRunning, running);
+            PLCOut(cp, plc.OutProgramRunning, running);
+            PLCOut(cp, plc.OutProgramNotRunning, !running);
+            PLCOut(cp, plc.OutRobotIsReferenced, HardwareInterface.IsFullyReferenced);
+            PLCOut(cp, plc.OutPlatformMissionRunning, Sequencer.IsRunning());
+        }
+
+        private static bool PLCEdge(RobotState cp, bool[] lastIn, int channel)
+        {
+            return channel >= 0 && channel < cp.digitalIn.Length && cp.digitalIn[channel] && !lastIn[channel];
+        }
+
+        private static void PLCOut(RobotState cp, int channel, bool state)
+        {
+            if (channel >= 0 && channel < cp.digitalOut.Length) cp.digitalOut[channel] = state;
         }
 
         #endregion

@@ -169,8 +169,11 @@ namespace DravaLix.PkgUserInterface.Configuration
 					plcIfNr.OutPlatformMissionRunning = -1;
 				}
 
-				// A new object is assigned here rather than editing the existing one, so values
-				// not set in this method take the defaults of PLCInterfaceNumbers.
+				// The older OutProgrammRunning (sent to a remote controller) names the same output
+				// (a 0 left there would drive output 1), and the reference order, not set on this
+				// page, is kept.
+				plcIfNr.OutProgrammRunning = plcIfNr.OutProgramRunning;
+				plcIfNr.RefSequence = Blackboard.Instance.plcInterfaceNr.RefSequence;
 				Blackboard.Instance.plcInterfaceNr = plcIfNr;
 
 

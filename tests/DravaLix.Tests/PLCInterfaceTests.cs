@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using System.Threading;
+using DataTypes;
+using Kinematic;
+using Programs;
+using Xunit;
+
+namespace DravaLix.Tests
+{
+    public class PLCInterfaceTests
+    {
+        /// <summary>
+        /// Adds a Cartesian robot as the program does and activates the PLC interface with the given
+        /// mapping while body runs.
+        /// </summary>
+        static void WithPLC(PLCInterfaceNumbers plc, Action<RobotMaster, int> body)
+        {
+            TestEnvironment.Prepare();
+            int nr = KinematicsManager.Instance.CountRobots;
+            Assert.True(KinematicsManager.Instance.AddRobot("Cartesian", "Cartesian"));
+            PLCInterfaceNumbers before = Blackboard.Instance.plcInterfaceNr;
+            try
+            {
+                plc.flagActive = true;
+                Blackboard.Instance.plcInterfaceNr = plc;
+                body(KinematicsManager.Instance.Robot(nr), nr);
+            }
+            finally
+            {
+                Blackboard.Instance.plcInterfaceNr = before;
+                Blackboard.Instance.SetJogValuesJoint(new double[9]);
+                KinematicsManager.Instance.StopMainLoop();
+            }
+        }
+
+        static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+                Thread.Sleep(50);
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public void PlayInputEdgeStartsTheLoadedProgramAndTheRunningOutputsFollow()
+        {
+            PLCInterfaceNumbers plc = Blackboard.Instance.plcInterfaceNr;
+            plc.InPlay = 0;
+            plc.OutProgramRunning = 1;
+            plc.OutProgramNotRunning = 2;
+            WithPLC(plc, (robot, nr) =>
+            {
+                string file = Path.Combine(Blackboard.Instance.DataDirectory, "Programs", Guid.NewGuid().ToString("N") + ".xml");
+                File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<Program>\n" +
+                    "<Joint AbortCondition=\"\" Nr=\"0\" Source=\"Numerical\" velPercent=\"100\" acc=\"100\" smooth=\"0\" a1=\"40\" a2=\"0\" a3=\"0\" a4=\"0\" a5=\"0\" a6=\"0\" e1=\"0\" e2=\"0\" e3=\"0\" Descr=\"\"/>\n" +
+                    "<Wait Nr=\"1\" Type=\"Time\" Seconds=\"0.5\" Descr=\"\"/>\n</Program>\n");
+                robot.LoadProgram(file);
+                WaitFor(() => robot.GetOutputPortState(2));
+                Assert.False(robot.GetOutputPortState(1));
+
+                Blackboard.Instance.SetDIn(2 * nr, 0, true);
+                WaitFor(() => robot.GetOutputPortState(1));
+                Assert.False(robot.GetOutputPortState(2));
+                WaitFor(() => robot.RunState == RunState.NotRunning);
+                WaitFor(() => !robot.GetOutputPortState(1) && robot.GetOutputPortState(2));
+                Assert.Equal(40, robot.RobotState.axis[0], 1);
+            });
+        }
+
+        [Theory]
+        [InlineData(null)]
+        [InlineData(new[] { 1 })]
+        public void RequestReferenceInputReferencesTheJointsInTheirSequence(int[] sequence)
+        {
+            PLCInterfaceNumbers plc = Blackboard.Instance.plcInterfaceNr;
+            plc.InRequestReference = 3;
+            plc.RefSequence = sequence;
+            WithPLC(plc, (robot, nr) =>
+            {
+                robot.SetMode(MotionType.Joint);
+                robot.SetOverride(100);
+                Blackboard.Instance.SetJogValuesJoint(new double[] { 1, 1, 0, 0, 0, 0, 0, 0, 0 });
+                Thread.Sleep(300);
+                Blackboard.Instance.SetJogValuesJoint(new double[9]);
+                Assert.True(robot.RobotState.axis[0] > 5 && robot.RobotState.axis[1] > 5);
+
+                Blackboard.Instance.SetDIn(2 * nr, 3, true);
+                WaitFor(() => robot.RobotState.axis[1] == 0);
+                Thread.Sleep(200);
+                Assert.Equal(sequence == null, robot.RobotState.axis[0] == 0);
+            });
+        }
+    }
+}
