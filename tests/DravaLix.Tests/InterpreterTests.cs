@@ -276,6 +276,74 @@ namespace DravaLix.Tests
         }
 
         [Fact]
+        public void StepModeRunsJointStoreLinearToItsEndInThreeSteps()
+        {
+            RobotMaster robot = AddRobot("Cartesian");
+            try
+            {
+                RobotState start = robot.RobotState;
+                string abc = " a=\"" + F(start.A) + "\" b=\"" + F(start.B) + "\" c=\"" + F(start.C) + "\"";
+                string file = WriteProgram(
+                    "<Joint AbortCondition=\"\" Nr=\"0\" Source=\"Numerical\" velPercent=\"100\" acc=\"100\" smooth=\"0\" a1=\"40\" a2=\"20\" a3=\"10\" a4=\"0\" a5=\"0\" a6=\"0\" e1=\"0\" e2=\"0\" e3=\"0\" Descr=\"\"/>\n" +
+                    "<Store Nr=\"1\" Type=\"number\" Name=\"n\" Value=\"7\" Descr=\"\"/>\n" +
+                    "<Linear AbortCondition=\"\" Nr=\"2\" Source=\"Numerical\" vel=\"100\" acc=\"100\" smooth=\"0\" x=\"80\" y=\"50\" z=\"30\"" + abc + " e1=\"0\" e2=\"0\" e3=\"0\" Descr=\"\"/>");
+                robot.SetOverride(100);
+                robot.LoadProgram(file);
+                robot.Ipo.SetReplayMode(ReplayMode.Step);
+
+                var stops = new StopReason[3];
+                for (int step = 0; step < 3; step++)
+                {
+                    robot.StartProgram();
+                    DateTime end = DateTime.Now.AddSeconds(20);
+                    while (robot.Ipo.RunState == RunState.Running && DateTime.Now < end)
+                        System.Threading.Thread.Sleep(20);
+                    stops[step] = robot.Ipo.LastStopReason;
+                }
+
+                Assert.Equal(new[] { StopReason.REPLAY_STEP, StopReason.REPLAY_STEP, StopReason.PROGRAM }, stops);
+                Assert.Equal(RunState.NotRunning, robot.Ipo.RunState);
+                Assert.Equal(7, robot.Memory.GetNumber("n"));
+                Assert.Equal(new[] { 80.0, 50.0, 30.0 }, robot.RobotState.axis.Take(3).Select(v => Math.Round(v, 1)));
+            }
+            finally
+            {
+                KinematicsManager.Instance.StopMainLoop();
+            }
+        }
+
+        [Fact]
+        public void CameraProgramStoresTheCameraResultAndAMissingCameraEndsTheProgram()
+        {
+            string root = TestEnvironment.Prepare();
+            // the project's camera is not active: it answers with its simulated result
+            File.WriteAllText(Path.Combine(root, "Data", "Projects", "Vision.prj"), "<Project Name=\"Vision\"><Robot Name=\"Arm\" Type=\"Cartesian\" Override=\"100\"/>" +
+                "<Cameras><HwCamera Type=\"IFMO2D\" Name=\"cam\" Active=\"False\" SimX=\"400\" SimY=\"300\" SimA=\"30\" SimModelClass=\"2\"/></Cameras></Project>");
+            const string store = "<Store Nr=\"0\" Type=\"position\" Name=\"target\" Value=\"current\" Descr=\"\"/>\n";
+            try
+            {
+                Assert.True(Scene.ProjectManager.Instance.OpenProject("Vision.prj"));
+                Blackboard.Instance.ActiveRobot = 0;
+                RobotMaster robot = KinematicsManager.Instance.Robot(0);
+
+                RunToEnd(robot, WriteProgram(store + "<Camera Nr=\"1\" CameraName=\"cam\" CameraType=\"IFMO2D\" VarTargetPos=\"target\" VarModelClass=\"cls\" Descr=\"\"/>"));
+
+                // pixel (400, 300) is (320, 240) mm from the image centre, seen from (300, 0, 400) looking down 250 mm
+                RobotState target = robot.Memory.GetPosition("target");
+                Assert.Equal(new[] { -20.0, 240.0, 150.0 }, Enumerable.Range(0, 3).Select(i => Math.Round(target.mat[i, 3], 1)));
+                Assert.Equal(30, target.A, 3);
+                Assert.Equal(2, robot.Memory.GetNumber("cls"));
+
+                RunToEnd(robot, WriteProgram(store + "<Camera Nr=\"1\" CameraName=\"nocam\" CameraType=\"IFMO2D\" VarTargetPos=\"target\" VarModelClass=\"none\" Descr=\"\"/>"));
+                Assert.Null(robot.Memory.GetNumberVariable("none"));
+            }
+            finally
+            {
+                KinematicsManager.Instance.StopMainLoop();
+            }
+        }
+
+        [Fact]
         public void MalformedProgramIsRefusedAndLeavesNoProgram()
         {
             RobotMaster robot = AddRobot("Cartesian");

@@ -2,9 +2,11 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Xml.Linq;
 using DataTypes;
 using DravaLix.PkgModbus;
 using Kinematic;
+using Scene;
 using Xunit;
 
 namespace DravaLix.Tests
@@ -13,12 +15,16 @@ namespace DravaLix.Tests
     {
         /// <summary>
         /// Starts the program's Modbus server on a free loopback port with a Cartesian robot as the
-        /// active one, and a Modbus TCP client connected to it; stops both afterwards.
+        /// active one (the robot of project, when given), and a Modbus TCP client connected to it; stops
+        /// both afterwards.
         /// </summary>
-        static void WithServer(Action<RobotMaster, NetworkStream> body)
+        static void WithServer(Action<RobotMaster, NetworkStream> body, string project = null)
         {
             TestEnvironment.Prepare();
-            Assert.True(KinematicsManager.Instance.AddRobot("Robot", "Cartesian"));
+            if (project != null)
+                Assert.True(ProjectManager.Instance.OpenProject(project));
+            else
+                Assert.True(KinematicsManager.Instance.AddRobot("Robot", "Cartesian"));
             Blackboard.Instance.ActiveRobot = 0;
             try
             {
@@ -153,15 +159,18 @@ namespace DravaLix.Tests
         }
 
         [Fact]
-        public void OverrideRegisterIsThePercentTheRobotHolds()
+        public void OverrideRegisterIsThePercentTheRobotHoldsAndIsSavedWithTheProject()
         {
+            string project = Path.Combine(TestEnvironment.Prepare(), "Data", "Projects", "Plc.prj");
+            File.WriteAllText(project, "<Project Name=\"Plc\"><Robot Name=\"Robot\" Type=\"Cartesian\" Override=\"100\"/></Project>");
             WithServer((robot, stream) =>
             {
                 Assert.Equal(new byte[] { 6, 0, 187, 0, 40 }, Request(stream, 6, 0, 187, 0, 40));
                 Assert.Equal(40, robot.GetOverride(), 3);
+                Assert.Equal("40", (string)XElement.Load(project).Element("Robot").Attribute("Override"));
                 robot.SetOverride(75);
                 Assert.Equal(new ushort[] { 75 }, ReadRegisters(stream, 3, 187, 1));
-            });
+            }, project);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -6,6 +7,7 @@ using DataTypes;
 using DravaLix.PkgSensor;
 using DravaLix.PkgSensor.Manager;
 using Kinematic;
+using log4net.Core;
 using Navigation;
 using Xunit;
 
@@ -62,6 +64,30 @@ namespace DravaLix.Tests
                 Assert.Equal(0, map.LoadMap(name));
                 Assert.False(map.m_bInitialized, name);
                 Assert.Equal(map.maxScanLength, map.GetClosestWallDistance(new Vector3(), 0.0));
+            }
+        }
+
+        [Fact]
+        public void MalformedMissionIsRefusedWithItsErrorLogged()
+        {
+            TestEnvironment.Prepare();
+            File.WriteAllText(Path.Combine(Blackboard.Instance.DataDirectory, "Missions", "NoNumber.xml"), "<Mission><Info Name=\"Bad\"/>" +
+                "<MovePos x=\"0.5\" y=\"0.0\" vel=\"0.5\"/><MovePos x=\"one\" y=\"0.0\" vel=\"0.5\"/></Mission>");
+            var errors = new ConcurrentQueue<string>();
+            Log.EventAddedHandler collect = e => { if (e.Level == Level.Error) errors.Enqueue(e.RenderedMessage); };
+            Log.Instance.EventAdded += collect;
+            try
+            {
+                var sequencer = new Sequencer(null);
+                sequencer.Init("Differential", "NoNumber.xml");
+
+                Assert.Equal("", sequencer.FileName);
+                Assert.Equal(1, sequencer.CntStates);
+                Assert.Contains(errors, e => e.Contains("Error in reading Mission data"));
+            }
+            finally
+            {
+                Log.Instance.EventAdded -= collect;
             }
         }
 

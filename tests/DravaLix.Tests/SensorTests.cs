@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using DataTypes;
 using DravaLix.PkgSensor;
+using DravaLix.PkgSensor.Manager;
 using Xunit;
 
 namespace DravaLix.Tests
@@ -38,6 +39,28 @@ namespace DravaLix.Tests
             // points outside the search box do not count: none left, the target is not found
             var far = points.ConvertAll(p => new LidarPoint(p.Position + new Vector3(1.0, 0.0, 0.0)) { valid = true });
             Assert.Throws<Exception>(() => lte.SetScanPoints(far.ToArray(), new Pose(1.85, 0.0, 0.0), ref fit));
+        }
+
+        [Fact]
+        public void SensorStatusTellsTheSimulatedLidarAndTheMissingCamera()
+        {
+            TestEnvironment.Prepare();
+            SensorManager.Instance.Init(null, "Differential");
+            try
+            {
+                bool connected = false;
+                string status = "";
+                int value = 0;
+                SensorManager.Instance.GetSensorStatus("LidarFront", ref connected, ref status, ref value);
+                Assert.True(connected, status);
+                SensorManager.Instance.GetSensorStatus("RealSense", ref connected, ref status, ref value);
+                Assert.False(connected);
+                Assert.Equal("No RealSense configured", status);
+            }
+            finally
+            {
+                SensorManager.Instance.Disconnect();
+            }
         }
     }
 }

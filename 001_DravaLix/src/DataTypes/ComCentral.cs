@@ -180,7 +180,7 @@ namespace DataTypes
             log.Error(title + ": " + message);
             try
             {
-                ShowErrorMessage(message, title);
+                ShowErrorWindow(message, title);
             }
             catch (Exception ex)
             {
@@ -190,11 +190,28 @@ namespace DataTypes
         }
 
         /// <summary>
+        /// Shows the error in a message box of the main window; where the window can't be shown
+        /// (e.g. without WPF) the error goes to the log instead.
+        /// </summary>
+        public static void ShowErrorMessage(string message, string title)
+        {
+            try
+            {
+                ShowErrorWindow(message, title);
+            }
+            catch (Exception ex)
+            {
+                log.Error(title + ": " + message);
+                log.Debug("Error window not shown: " + ex.Message);
+            }
+        }
+
+        /// <summary>
         /// The main window's error message. Kept apart so that its callers name no WPF type and run
         /// where WPF is missing.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static void ShowErrorMessage(string message, string title)
+        private static void ShowErrorWindow(string message, string title)
         {
             DravaLix.MainWindow.ShowErrorMessage(message, title);
         }

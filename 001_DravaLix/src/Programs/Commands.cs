@@ -269,7 +269,7 @@ namespace Programs
 
             if (!connected) {
                 log.Error("ExtMotion not connected");
-                DravaLix.MainWindow.ShowErrorMessage("No connection to external motion generator. Aborting program.", "Error");
+                DataTypes.ComCentral.ShowErrorMessage("No connection to external motion generator. Aborting program.", "Error");
                 throw (new System.Exception("Connection to external motion generator missing. Program abort."));            
             }
 

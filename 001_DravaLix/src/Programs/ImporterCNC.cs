@@ -190,7 +190,7 @@ namespace Programs
             }
             ip.WriteProgram(fn);
 
-            DravaLix.MainWindow.ShowErrorMessage("CNC program \"\\Data\\Programs\\CNCimport.cnc\" with " + points.Count.ToString() + " written.", "Error");
+            DataTypes.ComCentral.ShowErrorMessage("CNC program \"\\Data\\Programs\\CNCimport.cnc\" with " + points.Count.ToString() + " written.", "Error");
 
             // Always returns 0; nrCmds is never incremented here.
             return nrCmds;

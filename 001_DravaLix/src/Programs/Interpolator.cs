@@ -458,8 +458,9 @@ namespace Programs
                 ctype = Program(ActiveProgram).Command(nextPosNr).cmdType;
                 // A new path is planned only when execution has moved to a motion command that the
                 // path generator was not yet prepared for. Planning on every call would restart
-                // pgTime at 0 and freeze the motion.
-                if (RunState != RunState.Paused && nextPosNr != lastCmdPathGen && ctype != CommandType.cmdTypeLogic)
+                // pgTime at 0 and freeze the motion. It is planned also when this call paused the
+                // run (Step mode), so that the next Play runs the next command, not the old path.
+                if (nextPosNr != lastCmdPathGen && ctype != CommandType.cmdTypeLogic)
                 {
                     PreparePath(cp);
                 }

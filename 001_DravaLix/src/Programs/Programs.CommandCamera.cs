@@ -52,7 +52,7 @@ namespace Programs
 			{
 				string msg = App.LoadString("CommandCamera_ErrNotFound", new string[] { CameraName });
 				log.Error(msg);
-				MainWindow.ShowErrorMessage(msg, @"Error");
+				DataTypes.ComCentral.ShowErrorMessage(msg, @"Error");
 				// -2 ends execution when the camera is missing or of another type.
 				return -2;
 			}
@@ -60,7 +60,7 @@ namespace Programs
 			{
 				string msg = App.LoadString("CommandCamera_ErrMismatch", new string[] { CameraName, CameraType, cam.Type });
 				log.Error(msg);
-				MainWindow.ShowErrorMessage(msg, @"Error");
+				DataTypes.ComCentral.ShowErrorMessage(msg, @"Error");
 				return -2;
 			}
 			

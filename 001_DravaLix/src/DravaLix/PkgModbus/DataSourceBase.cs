@@ -12,8 +12,12 @@ namespace DravaLix.PkgModbus
         public delegate void LicenseExpiredEvent();
         public event LicenseExpiredEvent LicenseExpired;
         
+        /// <summary>
+        /// Saves the open project, so that the changes written by the PLC are kept.
+        /// </summary>
         protected void SaveProject()
         {
+            Scene.ProjectManager.Instance.SaveProject();
         }
 
         /// <summary>

@@ -301,8 +301,7 @@ namespace DravaLix.PkgSensor.Manager
                     }
                     else
                     {
-                        connected = m_Camera3D.flagRunning;
-                        status = m_Camera3D.GetStatus();
+                        GetCameraStatus(ref connected, ref status);
                     }
                     value = -1;
                     break;
@@ -420,6 +419,16 @@ namespace DravaLix.PkgSensor.Manager
         {
             m_Camera3D.Shutdown();
             m_Camera3D = null;
+        }
+
+        /// <summary>
+        /// Kept out of GetSensorStatus for the same reason as ShutdownCamera.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void GetCameraStatus(ref bool connected, ref string status)
+        {
+            connected = m_Camera3D.flagRunning;
+            status = m_Camera3D.GetStatus();
         }
     }
 }
