@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using BELBEFEN;
 using DataTypes;
 using Hardware;
@@ -15,16 +16,17 @@ namespace DravaLix.Tests
     public class CRIServerTests
     {
         /// <summary>
-        /// Starts the program's CRI server on 127.0.0.1 (its port 3920) with a Cartesian robot as the
-        /// active one; stops both and waits until the listener is closed.
+        /// Starts the program's CRI server on 127.0.0.1 (its port 3920, the address from the settings file
+        /// read at the start) with a Cartesian robot as the active one; stops both and waits until the
+        /// listener is closed.
         /// </summary>
         static void WithServer(Action<RobotMaster> body)
         {
-            TestEnvironment.Prepare();
+            string root = TestEnvironment.Prepare();
+            TestEnvironment.WriteSetting(new XElement("CRIServer", new XAttribute("IPAddress", "127.0.0.1")));
+            App.Prepare(Path.Combine(root, "bin", "Debug"));
             Assert.True(KinematicsManager.Instance.AddRobot("Robot", "Cartesian"));
             Blackboard.Instance.ActiveRobot = 0;
-            Blackboard.Instance.ExternalServerOverrideIPAddress = true;
-            Blackboard.Instance.ExternalServerIP = IPAddress.Loopback;
             var started = new ManualResetEventSlim();
             var stopped = new ManualResetEventSlim();
             ChangedHandler onStarted = () => started.Set(), onStopped = () => stopped.Set();
@@ -121,21 +123,21 @@ namespace DravaLix.Tests
         }
 
         [Fact]
-        public void VariableSetThroughTheProgramsClientIsInTheRobotsMemory()
+        public void ServerListensOnTheSettingsAddressAndTheRemoteConnectSetsAVariable()
         {
             WithServer(robot =>
             {
-                var client = new HardwareProtocolCRIClient();
+                Assert.Equal(new IPEndPoint(IPAddress.Loopback, CRIServerManager.Port), CRIServerManager.Instance.ServerEndPoint);
                 try
                 {
-                    client.Connect();
-                    Assert.True(client.GetConnectionStatus());
-                    Assert.True(client.SendCommand("VAR SetVariableSingle height 12.5"));
+                    robot.ConnectToHardwareRemote();
+                    Assert.True(robot.IsRemoteController());
+                    Assert.True(robot.HardwareInterfaceRemote.SendCommand("VAR SetVariableSingle height 12.5"));
                     Assert.Equal(12.5, robot.Memory.GetNumber("height"));
                 }
                 finally
                 {
-                    client.Disconnect(true);
+                    robot.DisconnectFromHardware();
                 }
             });
         }

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Xml.Linq;
 using DataTypes;
 using DravaLix.PkgCloud;
 using Kinematic;
@@ -20,8 +21,8 @@ namespace DravaLix.Tests
         const string User = "owner", Password = "secret", Id = "tcloud1";
         const string Topic = "user/" + User + "/robot/" + Id;
 
-        // The link makes its client object once, at its first connect: every test's broker is reached through
-        // a relay on this one port.
+        // The link makes its client object once, at its first connect, with the broker the settings file names
+        // then: every test's broker is reached through a relay on this one port.
         static readonly int RelayPort = FreePort();
 
         [Fact]
@@ -106,17 +107,17 @@ namespace DravaLix.Tests
         }
 
         /// <summary>
-        /// Switches the link on as the Apply of the cloud page does, for a robot added as a project adds it.
+        /// Names the test's broker in the settings file and switches the link on as the Apply of the cloud page
+        /// does, for a robot added as a project adds it.
         /// </summary>
         static void Start(string password)
         {
             TestEnvironment.Prepare();
             Assert.True(KinematicsManager.Instance.AddRobot("Robot", "Cartesian"));
             Blackboard.Instance.ActiveRobot = 0;
+            TestEnvironment.WriteSetting(new XElement("CloudBroker", new XAttribute("Host", "localhost"), new XAttribute("Port", RelayPort),
+                                                      new XAttribute("CACertificate", Path.Combine(Broker.Dir, "ca.crt"))));
             MqttClient client = CloudSingleton.Instance.Client;
-            client.BrokerHostname = "localhost";
-            client.BrokerPort = RelayPort;
-            client.BrokerCACertificate = Path.Combine(Broker.Dir, "ca.crt");
             client.RobotName = "Arm 1";
             client.RobotOwner = "Lab";
             CloudSingleton.Instance.MqttEnabled = false;

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Xml.Linq;
 using Xunit;
 
 // The program's hubs (Blackboard, KinematicsManager, ...) are singletons: tests run one after another.
@@ -40,6 +41,18 @@ namespace DravaLix.Tests
             App.Prepare(Path.Combine(root, "bin", "Debug"));
             m_Root = root;
             return root;
+        }
+
+        /// <summary>
+        /// Puts element into the copy's BELBEFENFrontend.xml, in place of one of the same name.
+        /// </summary>
+        public static void WriteSetting(XElement element)
+        {
+            string file = Path.Combine(Prepare(), "BELBEFENFrontend.xml");
+            XDocument doc = XDocument.Load(file);
+            doc.Root.Element(element.Name)?.Remove();
+            doc.Root.Add(element);
+            doc.Save(file);
         }
 
         static void Copy(string from, string to)

@@ -126,11 +126,12 @@ namespace BELBEFEN
             
             // IP in settings?
             server.ServerIPAddress = IPAddress.None;
-            // The override is used only when enabled and set to a concrete address. None, Any,
-            // IPv6 wildcards and Broadcast fall through to auto-detection.
-            if (Blackboard.Instance.ExternalServerOverrideIPAddress && Blackboard.Instance.ExternalServerIP != IPAddress.None &&
-                Blackboard.Instance.ExternalServerIP != IPAddress.IPv6None && Blackboard.Instance.ExternalServerIP != IPAddress.Any &&
-                Blackboard.Instance.ExternalServerIP != IPAddress.IPv6Any && Blackboard.Instance.ExternalServerIP != IPAddress.Broadcast)
+            // The override (the start reads it from BELBEFENFrontend.xml) is used only when enabled and
+            // set to a concrete address. None, Any, IPv6 wildcards and Broadcast fall through to
+            // auto-detection; compared by value, since an address read from the file is a new object.
+            IPAddress serverIP = Blackboard.Instance.ExternalServerIP;
+            if (Blackboard.Instance.ExternalServerOverrideIPAddress && !IPAddress.None.Equals(serverIP) && !IPAddress.IPv6None.Equals(serverIP) &&
+                !IPAddress.Any.Equals(serverIP) && !IPAddress.IPv6Any.Equals(serverIP) && !IPAddress.Broadcast.Equals(serverIP))
             {
                 server.ServerIPAddress = Blackboard.Instance.ExternalServerIP;
                 log.Info(App.LoadString("CRIServManIP", server.ServerIPAddress.ToString()));

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Globalization;
 using System.IO;
+using System.Net;
 using System.Windows;
 using System.Windows.Media;
 using DataTypes;
@@ -18,7 +19,8 @@ namespace DravaLix
 
         /// <summary>
         /// The part of the start that needs no WPF: directories (the executable lies two folders below
-        /// the root, beside Data), log4net with the LogAppender, and the language of the string table.
+        /// the root, beside Data), log4net with the LogAppender, the language of the string table and the
+        /// address of the remote-control server.
         /// </summary>
         public static void Prepare(string executableDirectory)
         {
@@ -42,6 +44,10 @@ namespace DravaLix
                 Culture = CultureInfo.InvariantCulture;
             }
             CultureInfo.DefaultThreadCurrentUICulture = Culture;
+
+            // Without an address in the settings file the remote-control server chooses one itself.
+            Blackboard.Instance.ExternalServerIP = BELBEFENFrontendReader.ReadServerIPAddress();
+            Blackboard.Instance.ExternalServerOverrideIPAddress = !IPAddress.None.Equals(Blackboard.Instance.ExternalServerIP);
         }
 
         [STAThread]

@@ -76,32 +76,12 @@ namespace DravaLix.PkgCloud
             }
         }
 
+        // The broker and the file of the CA certificate that signed its TLS certificate: these unless the
+        // start-up settings file names others, read when the client object is created (once, at the
+        // first connect).
         private string brokerHostname = "mqtt.broker.example";
         private int brokerPort = 8883;
         private string brokerCACertificate = "ISRG_Root_X1.pem";
-
-        /// <summary>
-        /// The broker and the file of the CA certificate that signed its TLS certificate. Tests point
-        /// them at a broker on this machine. Set them before the link is first started: the client
-        /// object is created once, at the first connect.
-        /// </summary>
-        public string BrokerHostname
-        {
-            get { return brokerHostname; }
-            set { brokerHostname = value; }
-        }
-
-        public int BrokerPort
-        {
-            get { return brokerPort; }
-            set { brokerPort = value; }
-        }
-
-        public string BrokerCACertificate
-        {
-            get { return brokerCACertificate; }
-            set { brokerCACertificate = value; }
-        }
 
         private string clientID = "";
         private string _robotName = "";
@@ -266,6 +246,7 @@ namespace DravaLix.PkgCloud
             //import certificate
             if(client == null)
             {
+                BELBEFENFrontendReader.ReadBroker(ref brokerHostname, ref brokerPort, ref brokerCACertificate);
                 X509Certificate caCert = null;
                 try
                 {
