@@ -46,6 +46,71 @@ namespace DravaLix.Tests
             return dio;
         }
 
+        /// <summary>
+        /// A WISE-4000 on loopback: inputs 1 0 1 0, outputs 0 1 0 0; keeps the bodies posted to it.
+        /// </summary>
+        static Thread ServeWise(HttpListener http, int port, List<string> posts, Action onRequest)
+        {
+            http.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            http.Start();
+            var serverThread = new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext ctx = http.GetContext();
+                        onRequest();
+                        string body = "";
+                        if (ctx.Request.Headers["Authorization"] != "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:secret")))
+                            ctx.Response.StatusCode = 401;
+                        else if (ctx.Request.HttpMethod == "POST")
+                            lock (posts)
+                                posts.Add(new StreamReader(ctx.Request.InputStream).ReadToEnd());
+                        else if (ctx.Request.Url.AbsolutePath == "/di_value/slot_0")
+                            body = "{\"DIVal\":[{\"Ch\":0,\"Val\":1},{\"Ch\":1,\"Val\":0},{\"Ch\":2,\"Val\":1},{\"Ch\":3,\"Val\":0}]}";
+                        else
+                            body = "{\"DOVal\":[{\"Ch\":0,\"Val\":0},{\"Ch\":1,\"Val\":1},{\"Ch\":2,\"Val\":0},{\"Ch\":3,\"Val\":0}]}";
+                        byte[] b = Encoding.ASCII.GetBytes(body);
+                        ctx.Response.OutputStream.Write(b, 0, b.Length);
+                        ctx.Response.Close();
+                    }
+                }
+                catch (Exception) { }
+            });
+            serverThread.IsBackground = true;
+            serverThread.Start();
+            return serverThread;
+        }
+
+        /// <summary>
+        /// CAN joint modules behind the shared link: each answers a set point (command 4) on its ID + 1, with
+        /// error 4 (motor not enabled) and its held position until command 1/9 enables it; enabled it takes
+        /// the set point as its position.
+        /// </summary>
+        class FakeCanModules : HardwareInterface
+        {
+            bool m_Enabled;
+            readonly int[] m_Counts = new int[2048];
+
+            public override void Connect() { connected = true; }
+
+            public override void Disconnect() { connected = false; }
+
+            public override void WriteCAN(int id, byte[] data, int nrOfBytes, bool waitForAnswer)
+            {
+                if (data[0] == 1 && (data[1] == 9 || data[1] == 10))
+                    m_Enabled = data[1] == 9;
+                if (data[0] != 4)
+                    return;
+                if (m_Enabled)
+                    m_Counts[id] = data[2] * 256 + data[3];
+                lock (msgBuffer)
+                    msgBuffer[id + 1] = new CanMessage { id = id + 1, length = 8, time = DateTime.Now.Ticks,
+                        data = new byte[] { (byte)(m_Enabled ? 0 : 4), 127, (byte)(m_Counts[id] / 256), (byte)(m_Counts[id] % 256), 0, 0, 0, 0 } };
+            }
+        }
+
         static CameraSolutionBinPicking BinPickingCamera(int port)
         {
             var doc = new XmlDocument();
@@ -154,37 +219,9 @@ namespace DravaLix.Tests
         {
             int port = ClosedPort();
             var http = new HttpListener();
-            http.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            http.Start();
             var posts = new List<string>();
             int count = 0;
-            var serverThread = new Thread(() =>
-            {
-                try
-                {
-                    while (true)
-                    {
-                        HttpListenerContext ctx = http.GetContext();
-                        Interlocked.Increment(ref count);
-                        string body = "";
-                        if (ctx.Request.Headers["Authorization"] != "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:secret")))
-                            ctx.Response.StatusCode = 401;
-                        else if (ctx.Request.HttpMethod == "POST")
-                            lock (posts)
-                                posts.Add(new StreamReader(ctx.Request.InputStream).ReadToEnd());
-                        else if (ctx.Request.Url.AbsolutePath == "/di_value/slot_0")
-                            body = "{\"DIVal\":[{\"Ch\":0,\"Val\":1},{\"Ch\":1,\"Val\":0},{\"Ch\":2,\"Val\":1},{\"Ch\":3,\"Val\":0}]}";
-                        else
-                            body = "{\"DOVal\":[{\"Ch\":0,\"Val\":0},{\"Ch\":1,\"Val\":1},{\"Ch\":2,\"Val\":0},{\"Ch\":3,\"Val\":0}]}";
-                        byte[] b = Encoding.ASCII.GetBytes(body);
-                        ctx.Response.OutputStream.Write(b, 0, b.Length);
-                        ctx.Response.Close();
-                    }
-                }
-                catch (Exception) { }
-            });
-            serverThread.IsBackground = true;
-            serverThread.Start();
+            Thread serverThread = ServeWise(http, port, posts, () => Interlocked.Increment(ref count));
             ExternalDIO_WISE4000 dio = StartWise("127.0.0.1:" + port);
             try
             {
@@ -203,6 +240,67 @@ namespace DravaLix.Tests
             finally
             {
                 dio.Stop();
+                http.Close();
+                serverThread.Join(3000);
+            }
+        }
+
+        [Fact]
+        public void CanRobotIsEnabledAndFollowsAJointJog()
+        {
+            TestEnvironment.Prepare();
+            HardwareInterface.instance = new FakeCanModules();
+            try
+            {
+                Assert.True(KinematicsManager.Instance.AddRobot("Cartesian", "Cartesian"));
+                RobotMaster robot = KinematicsManager.Instance.Robot(KinematicsManager.Instance.CountRobots - 1);
+                robot.ConnectToHardwareDirect();
+                Assert.True(robot.IsConnected);
+                robot.EnableMotor();
+                WaitFor(() => robot.IsMotionEnabled);
+
+                robot.SetMode(MotionType.Joint);
+                robot.SetOverride(100);
+                Blackboard.Instance.SetJogValuesJoint(new double[] { 0, 1, 0, 0, 0, 0, 0, 0, 0 });
+                WaitFor(() => robot.RobotState.axis[1] > 5);
+                Blackboard.Instance.SetJogValuesJoint(new double[9]);
+                // the modules' answers follow the set points
+                double[] hw = new double[3];
+                WaitFor(() => { robot.HardwareInterface.GetJoints(ref hw); return Math.Abs(hw[1] - robot.RobotState.axis[1]) < 0.02; });
+                Assert.Equal(0, hw[0]);
+            }
+            finally
+            {
+                Blackboard.Instance.SetJogValuesJoint(new double[9]);
+                KinematicsManager.Instance.Reset();
+                HardwareInterface.instance = null;
+            }
+        }
+
+        [Fact]
+        public void Wise4000InputsReachTheRobotAndItsOutputsReachTheModule()
+        {
+            string data = Path.Combine(TestEnvironment.Prepare(), "Data");
+            int port = ClosedPort();
+            Directory.CreateDirectory(Path.Combine(data, "MobilePlatforms", "DioPlatform"));
+            File.WriteAllText(Path.Combine(data, "MobilePlatforms", "DioPlatform", "DioPlatform.xml"),
+                File.ReadAllText(Path.Combine(data, "MobilePlatforms", "Differential", "Differential.xml")).Replace("</MobilePlatform>",
+                "<ExtDIO Type=\"WISE4000\" DOutOffset=\"8\" DInOffset=\"16\" Address=\"127.0.0.1:" + port + "\" User=\"admin\" Password=\"secret\"/></MobilePlatform>"));
+            var http = new HttpListener();
+            var posts = new List<string>();
+            Thread serverThread = ServeWise(http, port, posts, () => { });
+            try
+            {
+                RobotMaster robot = AddRobot("DioTest", "<Platform Type=\"Differential\" Path=\"DioPlatform\" Map=\"Demo.map\"/>");
+                WaitFor(() => robot.GetInputPortState(16) && robot.GetInputPortState(18));
+                Assert.False(robot.GetInputPortState(17));
+
+                robot.SetDOut(9, true);
+                WaitFor(() => { lock (posts) return posts.Any(p => p.Contains("{\"Ch\":1,\"Val\":1}")); });
+            }
+            finally
+            {
+                KinematicsManager.Instance.Reset();
                 http.Close();
                 serverThread.Join(3000);
             }

@@ -1,5 +1,8 @@
+using System.Collections.Generic;
+using System.IO;
 using DataTypes;
 using Kinematic;
+using Scene;
 using Xunit;
 
 namespace DravaLix.Tests
@@ -33,6 +36,28 @@ namespace DravaLix.Tests
             finally
             {
                 Blackboard.Instance.SetJogValuesJoint(new double[9]);
+                KinematicsManager.Instance.StopMainLoop();
+            }
+        }
+
+        [Fact]
+        public void ToolAttachedAtProjectOpenIsTheToolLinkOfTheRobotsProtocol()
+        {
+            string file = Path.Combine(TestEnvironment.Prepare(), "Data", "Projects", "Tool.prj");
+            File.WriteAllText(file, "<Project Name=\"Tool\"><Robot Name=\"Arm\" Type=\"Cartesian\" Tool=\"gripper.xml\"/></Project>");
+            var changed = new List<int>();
+            RobotChangedHandler onChanged = nr => changed.Add(nr);
+            KinematicsManager.Instance.ToolLinkChanged += onChanged;
+            try
+            {
+                Assert.True(ProjectManager.Instance.OpenProject(file));
+                RobotMaster robot = KinematicsManager.Instance.Robot(0);
+                Assert.Same(robot.kinematic.tool, robot.HardwareInterface.ToolLink);
+                Assert.Contains(0, changed);
+            }
+            finally
+            {
+                KinematicsManager.Instance.ToolLinkChanged -= onChanged;
                 KinematicsManager.Instance.StopMainLoop();
             }
         }

@@ -223,8 +223,9 @@ namespace Hardware
         }
 
         /// <summary>
-        /// Reads joint message IDs from the XML file. If the file cannot be read, joints keeps its
-        /// previous value (possibly null) and the error is only logged.
+        /// Reads the controller address (RemoteConfiguration IP) and the joint message IDs from the
+        /// XML file. If the file cannot be read, joints keeps its previous value (possibly null) and
+        /// the error is only logged.
         /// </summary>
         public override void Init(string name, string type, string path)
         {
@@ -244,6 +245,12 @@ namespace Hardware
                             if (reader.Name == "INFO")
                             {
                                 string protocolName = reader.GetAttribute("NAME");
+                            }
+
+                            // the controller's address, as the other network protocols read it
+                            if (reader.Name == "RemoteConfiguration" && reader.GetAttribute("IP") != null)
+                            {
+                                SetIPAddress(reader.GetAttribute("IP"));
                             }
 
                             if (reader.Name == "Joints")

@@ -663,6 +663,7 @@ namespace Kinematic
                     ReadInputs(hw, cp);
                 else
                     Array.Copy(blackboardPose.digitalIn, cp.digitalIn, Math.Min(blackboardPose.digitalIn.Length, cp.digitalIn.Length));
+                ReadExternalInputs(cp);
 
                 bool motorEnabled = connected && hw.GetMotorEnabled();
                 if (motorEnabled != m_MotionEnabled)
@@ -751,13 +752,12 @@ namespace Kinematic
                     }
                 }
 
-                // outputs to the hardware
+                // outputs to the hardware. The set point goes every cycle, while the motors are off
+                // too (then it is the followed hardware position): the CAN modules report their
+                // enable state, position and errors only in the answers to it.
                 if (connected && !m_UseRemote)
                 {
-                    if (motorEnabled && !m_ZeroTorqueEnabled)
-                    {
-                        hw.SetJoints(cp);
-                    }
+                    hw.SetJoints(cp);
                     for (int ch = 0; ch < cp.digitalOut.Length; ch++)
                     {
                         if (cp.digitalOut[ch] != m_SentOutputs[ch])
@@ -767,6 +767,7 @@ namespace Kinematic
                         }
                     }
                 }
+                WriteExternalOutputs(cp);
 
                 if (connected)
                 {
@@ -1008,6 +1009,42 @@ namespace Kinematic
                 {
                     cp.digitalIn[m * ChannelsPerModule + b] = ((din >> b) & 1) != 0;
                 }
+            }
+        }
+
+        /// <summary>
+        /// the external digital I/O module of the robot's platform (SensorManager creates it from the
+        /// platform file); null without one and while a remote controller drives the robot
+        /// </summary>
+        private DravaLix.PkgHardware.ExternalDIO.ExternalDIO GetExternalDIO()
+        {
+            if (!platformKinematic.IsInitialized || m_UseRemote) return null;
+            return DravaLix.PkgSensor.Manager.SensorManager.Instance.m_ExtDIO;
+        }
+
+        /// <summary>
+        /// the robot's inputs from the module's DInOffset on are the module's inputs
+        /// </summary>
+        private void ReadExternalInputs(RobotState cp)
+        {
+            var dio = GetExternalDIO();
+            if (dio == null) return;
+            for (int ch = Math.Max(0, dio.DInOffset); ch < dio.DInOffset + dio.DInCount && ch < cp.digitalIn.Length; ch++)
+            {
+                cp.digitalIn[ch] = dio.GetDIn(ch);
+            }
+        }
+
+        /// <summary>
+        /// the robot's outputs from the module's DOutOffset on go to the module
+        /// </summary>
+        private void WriteExternalOutputs(RobotState cp)
+        {
+            var dio = GetExternalDIO();
+            if (dio == null) return;
+            for (int ch = Math.Max(0, dio.DOutOffset); ch < dio.DOutOffset + dio.DOutCount && ch < cp.digitalOut.Length; ch++)
+            {
+                dio.SetDOut(ch, cp.digitalOut[ch]);
             }
         }
 
@@ -1300,6 +1337,7 @@ namespace Kinematic
                     HardwareInterfaceRemote = new Hardware.HardwareProtocolCRIClient();
                     HardwareInterfaceRemote.rk = kinematic;
                     HardwareInterfaceRemote.Init(m_Name, m_Type, RobotConfigFileName);
+                    HardwareInterfaceRemote.ToolLink = HardwareInterfaceDirect.ToolLink;
                 }
                 m_UseRemote = true;
                 HardwareInterfaceRemote.Connect();
@@ -1590,6 +1628,17 @@ namespace Kinematic
         public DravaLix.PkgHardware.ExternalAxis GetExternalAxis(int index)
         {
             return (index >= 0 && index < m_ExternalAxes.Count) ? m_ExternalAxes[index] : null;
+        }
+
+        /// <summary>
+        /// the kinematic's tool is attached (project open, tool change): the protocols drive it as
+        /// their ToolLink, where the gripper pages find it
+        /// </summary>
+        public void AttachTool()
+        {
+            HardwareInterfaceDirect.ToolLink = kinematic.tool;
+            if (HardwareInterfaceRemote != null) HardwareInterfaceRemote.ToolLink = kinematic.tool;
+            ToolLinkChanged?.Invoke(m_RobotNr);
         }
 
         #endregion

@@ -261,6 +261,7 @@ namespace Scene
                 Vector3 toolPos = new Vector3(), toolOri = new Vector3();
                 bool flipToolMesh = false;
                 robot.kinematic.tool.GetToolInfo(tool, ref fileStandard, ref fileActive, ref toolPos, ref toolOri, ref flipToolMesh);
+                robot.AttachTool();
                 if (robot.HardwareInterface != null) robot.HardwareInterface.InitTool();
                 SceneManager.Instance.AttachToolToRobot(robotNr, "", toolPos, toolOri, fileActive, fileStandard);
                 SceneManager.Instance.sceneElements[robotNr * 2].vis.FlipMeshesTool(flipToolMesh);

@@ -704,6 +704,7 @@ namespace DravaLix.PkgUserInterface.Configuration
                             robot.kinematic.tool.GetToolInfo(newToolTypeFile, ref name, ref fileName, ref toolPos, ref toolOri, ref flipToolMesh);
 
                             // update hardware tool
+                            robot.AttachTool();
                             robot.HardwareInterface.InitTool();
 
                             // update visual
