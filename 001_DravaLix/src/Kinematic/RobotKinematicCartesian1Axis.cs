@@ -384,7 +384,7 @@ namespace Kinematic
                     + "Using standard values.";
                 log.ErrorFormat("Could not read robot ini file - Line {0} - using standard values ({1})", step, e.Message);
                 // Shows a dialog, so this path needs the UI to be available.
-                DravaLix.MainWindow.ShowErrorMessage(message, "Error in Ini File");
+                DataTypes.ComCentral.ShowErrorMessage(message, "Error in Ini File");
 
                 this.minMaxValues[0, 0] = 0;
                 this.minMaxValues[0, 1] = 1000;

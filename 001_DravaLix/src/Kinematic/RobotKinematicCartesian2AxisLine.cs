@@ -286,7 +286,7 @@ namespace Kinematic
                     "Line: " + step + Environment.NewLine +
                     "Using standard values.";
                 log.ErrorFormat("Could not read robot ini file - Line {0} - using standard values ({1})", step, e.Message);
-                DravaLix.MainWindow.ShowErrorMessage(str, "Error in Ini File");
+                DataTypes.ComCentral.ShowErrorMessage(str, "Error in Ini File");
 
                 // Fallback limits after any read failure. Values read before the failure are kept,
                 // so the settings can be a mix of file and default values.

@@ -310,7 +310,7 @@ namespace Kinematic
                                  "Line: " + line + Environment.NewLine + "Using standard values.";
                 log.ErrorFormat("Could not read robot ini file - Line {0} - using standard values ({1})", line, e.Message);
 
-                MainWindow.ShowErrorMessage(sMsgBox, "Error in Ini File");
+                DataTypes.ComCentral.ShowErrorMessage(sMsgBox, "Error in Ini File");
 
                 minMaxValues[0, 0] = 0;
                 minMaxValues[0, 1] = 1000;

@@ -418,7 +418,7 @@ namespace Kinematic
                     "Using standard values.";
                 log.ErrorFormat("Could not read robot ini file - Line {0} - using standard values ({1})", m_lastLine, e.Message);
 
-                DravaLix.MainWindow.ShowErrorMessage(message, "Error in Ini File");
+                DataTypes.ComCentral.ShowErrorMessage(message, "Error in Ini File");
 
                 // Fallback limits: A1 from 0 to 1000, A2 from 0 to 400, A3 from 0 to 2000. The
                 // fourth axis, the speeds and the accelerations are not reset.

@@ -241,7 +241,7 @@ namespace Kinematic
 
                 log.ErrorFormat("Could not read robot ini file - Line {0} - using standard values ({1})", line, exc.Message);
 
-                MainWindow.ShowErrorMessage(msg, "Error in Ini File");
+                DataTypes.ComCentral.ShowErrorMessage(msg, "Error in Ini File");
                 lz0 = 20;
                 lx1 = 50;
                 lx2 = 140;

@@ -140,7 +140,7 @@ namespace Kinematic
             {
                 string errorText = DravaLix.App.LoadString("RobotKinematic_ErrorInIniFileLong", ini_category);
                 log.ErrorFormat("Could not read robot ini file - Line {0} - using standard values ({1})", ini_category, ex.Message);
-                DravaLix.MainWindow.ShowErrorMessage(errorText, DravaLix.App.LoadString("RobotKinematic_ErrorInIniFile"));
+                DataTypes.ComCentral.ShowErrorMessage(errorText, DravaLix.App.LoadString("RobotKinematic_ErrorInIniFile"));
                 // After a read error the pose falls back to identity orientation at z = 300.
                 // Geometry fields read before the failure keep their new values; the rest keep the
                 // defaults from the field initialisers.

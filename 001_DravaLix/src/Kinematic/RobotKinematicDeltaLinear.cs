@@ -247,7 +247,7 @@ namespace Kinematic
                 // Parameters may therefore be a mix of file values and defaults.
                 String message = "Could not read robot ini file!" + Environment.NewLine + "Line: " + ReadData + Environment.NewLine + "Using standard values.";
                 log.ErrorFormat("Could not read DeltaLinear robot ini file for robot kinematic - Line {0} - using standard values ({1})", ReadData, grr.Message);
-                DravaLix.MainWindow.ShowErrorMessage(message, "Error in Ini File");
+                DataTypes.ComCentral.ShowErrorMessage(message, "Error in Ini File");
 
                 // Set default Initialization if failed
                 lastPos = new Matrix44();

@@ -321,7 +321,7 @@ namespace Kinematic
 			{
 				string str = DravaLix.App.LoadString("RobotKinematic_ErrorInIniFileLong", sectionName);
 				log.ErrorFormat("Could not read robot ini file - Line {0} - using standard values ({1})",sectionName, e.Message);
-                DravaLix.MainWindow.ShowErrorMessage(str, DravaLix.App.LoadString("RobotKinematic_ErrorInIniFile"));
+                DataTypes.ComCentral.ShowErrorMessage(str, DravaLix.App.LoadString("RobotKinematic_ErrorInIniFile"));
                 // Defaults in the file's units: A1 0..1000, A2 0..400, A3 0..2000.
                 minMaxValues[0, 0] = 0;
 				minMaxValues[0, 1] = 1000;

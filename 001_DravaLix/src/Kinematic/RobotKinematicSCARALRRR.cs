@@ -142,7 +142,7 @@ namespace Kinematic
 				"Line: " + error_string + System.Environment.NewLine +
 				"Using standard values.";
 				log.ErrorFormat("Could not read kinematic SCARA-LRRR ini file - Line {0} - using standard values ({1})", error_string, e.Message);
-				MainWindow.ShowErrorMessage(mb_error, "Error in Ini File");
+				DataTypes.ComCentral.ShowErrorMessage(mb_error, "Error in Ini File");
 				minMaxValues[0, 0] = 0;
 				minMaxValues[0, 1] = 1000;
 

@@ -144,7 +144,7 @@ namespace Kinematic
                     "Using standard values.";
 
                 log.ErrorFormat("Could not read kinematic SCARA-LRRR ini file - Line {0} - using standard values ({1})", line, ex.Message);
-                DravaLix.MainWindow.ShowErrorMessage(failMessageKin, "Error in Ini File");
+                DataTypes.ComCentral.ShowErrorMessage(failMessageKin, "Error in Ini File");
                 // standard values robot properties
                 minMaxValues[0, 0] = 0;
                 minMaxValues[0, 1] = 1000;

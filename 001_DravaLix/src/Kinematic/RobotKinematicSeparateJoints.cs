@@ -147,7 +147,7 @@ namespace Kinematic
             {
                 string robotError1 = App.LoadString("RobotKinematic_ErrorInIniFileLong", tag);
                 log.ErrorFormat("Could not read robot ini file - Line {0} - using standard values ({1})", tag, e.Message);
-                MainWindow.ShowErrorMessage(robotError1, App.LoadString("RobotKinematic_ErrorInIniFile"));
+                DataTypes.ComCentral.ShowErrorMessage(robotError1, App.LoadString("RobotKinematic_ErrorInIniFile"));
                 // The fallback sets limits only for the first three axes. The other axes keep
                 // their current values.
                 minMaxValues[0,0] = 0;

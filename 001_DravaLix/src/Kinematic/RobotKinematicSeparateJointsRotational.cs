@@ -135,7 +135,7 @@ namespace Kinematic
             {
                 string imfs = DravaLix.App.LoadString("RobotKinematic_ErrorInIniFileLong", new object[] { lineNr });
                 log.ErrorFormat("Could not read robot ini file - Line {0} - using standard values ({1})", lineNr, e.Message);
-                MainWindow.ShowErrorMessage(imfs, DravaLix.App.LoadString("RobotKinematic_ErrorInIniFile"));
+                DataTypes.ComCentral.ShowErrorMessage(imfs, DravaLix.App.LoadString("RobotKinematic_ErrorInIniFile"));
                 minMaxValues[0, 0] = 0;
                 minMaxValues[0, 1] = 1000;
                 minMaxValues[1, 0] = 0;

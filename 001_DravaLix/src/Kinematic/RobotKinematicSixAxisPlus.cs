@@ -322,7 +322,7 @@ public class RobotKinematicSixAxisPlus : RobotKinematic {
 				"Line: " + line + Environment.NewLine +
 				"Using standard values.";
 			log.ErrorFormat("Could not read robot ini file - Line {0} - using standard values ({1})", line, mex.Message);
-			MainWindow.ShowErrorMessage(exMessage, "Error in Ini File");
+			DataTypes.ComCentral.ShowErrorMessage(exMessage, "Error in Ini File");
 
 			lz0 = 510.0f;
 			lx1 = 350.0f;
