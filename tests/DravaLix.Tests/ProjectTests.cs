@@ -133,6 +133,31 @@ namespace DravaLix.Tests
         }
 
         [Fact]
+        public void ProjectWithABadNumberOpensFalseAndLogsIt()
+        {
+            string root = TestEnvironment.Prepare();
+            string file = Path.Combine(root, "Data", "Projects", "BadNumber.prj");
+            File.WriteAllText(file, "<Project Name=\"BadNumber\"><Robot Name=\"Bad\" Type=\"Mover4\" X=\"abc\"/><Robot Name=\"Good\" Type=\"Mover4\"/>" +
+                "<Object Name=\"Box\" File=\"box.obj\" Y=\"1.5.0\"/></Project>");
+            var errors = new System.Collections.Generic.List<string>();
+            Log.EventAddedHandler collect = e => { if (e.Level == log4net.Core.Level.Error) errors.Add(e.RenderedMessage); };
+            Log.Instance.EventAdded += collect;
+            try
+            {
+                Assert.False(ProjectManager.Instance.OpenProject(file));
+                Assert.Equal(1, KinematicsManager.Instance.CountRobots);
+                Assert.Equal("Good", KinematicsManager.Instance.Robot(0).kinematic.RobotName);
+                Assert.Contains(errors, m => m.StartsWith("Bad placement of robot Bad"));
+                Assert.Contains(errors, m => m.StartsWith("Bad placement or color of object Box"));
+            }
+            finally
+            {
+                Log.Instance.EventAdded -= collect;
+                KinematicsManager.Instance.StopMainLoop();
+            }
+        }
+
+        [Fact]
         public void ObjAndStlFilesReadIntoMeshesAndOtherFilesAreRefused()
         {
             string dir = Path.Combine(TestEnvironment.Prepare(), "meshes");

@@ -105,7 +105,7 @@ namespace Scene
         /// KinematicsManager and the scene, with its placement, tool, programs, override, replay
         /// mode, port names and virtual box; then the objects of the cell and the project-wide
         /// settings are loaded and ProjectLoaded is raised. Returns false if the file cannot be
-        /// read or a robot could not be added.
+        /// read, a robot could not be added or a robot or object has a bad number.
         /// </summary>
         public bool OpenProject(string file)
         {
@@ -151,7 +151,7 @@ namespace Scene
             // objects of the cell
             foreach (XmlElement objectElement in root.GetElementsByTagName("Object"))
             {
-                OpenObject(objectElement);
+                if (!OpenObject(objectElement)) ok = false;
             }
 
             OpenSettings(root);
@@ -172,6 +172,18 @@ namespace Scene
                 return false;
             }
 
+            Vector3 pos, ori;
+            try
+            {
+                pos = ReadVector(element, "X", "Y", "Z");
+                ori = ReadVector(element, "A", "B", "C");
+            }
+            catch (FormatException ex)
+            {
+                log.ErrorFormat("Bad placement of robot {0}: {1}", name, ex.Message);
+                return false;
+            }
+
             int robotNr = KinematicsManager.Instance.CountRobots;
             if (!KinematicsManager.Instance.AddRobot(name, type))
             {
@@ -181,8 +193,6 @@ namespace Scene
             m_Robots.Add(new ProjectRobot { name = name, type = type });
             RobotMaster robot = KinematicsManager.Instance.Robot(robotNr);
 
-            Vector3 pos = ReadVector(element, "X", "Y", "Z");
-            Vector3 ori = ReadVector(element, "A", "B", "C");
             SceneManager.Instance.AddRobot(robotNr, robot, name, type, RobotFile(type), pos, ori);
 
             // tool
@@ -274,13 +284,22 @@ namespace Scene
             }
         }
 
-        private void OpenObject(XmlElement element)
+        private bool OpenObject(XmlElement element)
         {
             string name = element.GetAttribute("Name");
             string file = element.GetAttribute("File");
             string fullPath = Path.IsPathRooted(file) ? file : Path.Combine(Blackboard.Instance.DataDirectory, file.Replace('\\', Path.DirectorySeparatorChar));
-            Vector3 color = element.HasAttribute("ColorR") ? ReadVector(element, "ColorR", "ColorG", "ColorB") : new Vector3(0.6, 0.6, 0.6);
-            SceneManager.Instance.AddStaticObject(name, file, fullPath, ReadVector(element, "X", "Y", "Z"), ReadVector(element, "A", "B", "C"), color);
+            try
+            {
+                Vector3 color = element.HasAttribute("ColorR") ? ReadVector(element, "ColorR", "ColorG", "ColorB") : new Vector3(0.6, 0.6, 0.6);
+                SceneManager.Instance.AddStaticObject(name, file, fullPath, ReadVector(element, "X", "Y", "Z"), ReadVector(element, "A", "B", "C"), color);
+            }
+            catch (FormatException ex)
+            {
+                log.ErrorFormat("Bad placement or color of object {0}: {1}", name, ex.Message);
+                return false;
+            }
+            return true;
         }
 
         /// <summary>
