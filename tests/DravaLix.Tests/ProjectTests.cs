@@ -158,6 +158,38 @@ namespace DravaLix.Tests
         }
 
         [Fact]
+        public void RobotPlacedAtX2000CollidesWithTheBoxBesideItAndNotWithOneAtTheOrigin()
+        {
+            string root = TestEnvironment.Prepare();
+            string robots = Path.Combine(root, "Data", "Robots");
+            Directory.CreateDirectory(Path.Combine(robots, "Gantry"));
+            File.Copy(Path.Combine(robots, "Cartesian", "Cartesian.xml"), Path.Combine(robots, "Gantry", "Gantry.xml"), true);
+            for (int i = 0; i < 4; i++)
+                File.WriteAllText(Path.Combine(robots, "Gantry", "Joint" + i + ".obj"), Cube);
+            File.WriteAllText(Path.Combine(root, "Data", "box.obj"), Cube);
+            File.WriteAllText(Path.Combine(root, "Data", "Projects", "Gantry.prj"), "<Project Name=\"Gantry\"><Robot Name=\"G\" Type=\"Gantry\" X=\"2000\"/>" +
+                "<Object Name=\"AtOrigin\" File=\"box.obj\"/><Object Name=\"Beside\" File=\"box.obj\" X=\"2050\"/></Project>");
+            var collisions = new System.Collections.Generic.List<string>();
+            Log.EventAddedHandler handler = e => { if (e.RenderedMessage.StartsWith("Collision G_")) collisions.Add(e.RenderedMessage); };
+            Log.Instance.EventAdded += handler;
+            try
+            {
+                Assert.True(ProjectManager.Instance.OpenProject("Gantry.prj"));
+                var elements = SceneManager.Instance.sceneElements;
+                elements[0].coll.TestCollision(elements[2].coll);
+                Assert.Empty(collisions);
+                elements[0].coll.TestCollision(elements[3].coll);
+                Assert.NotEmpty(collisions);
+                Assert.All(collisions, m => Assert.Contains("- Beside", m));
+            }
+            finally
+            {
+                Log.Instance.EventAdded -= handler;
+                KinematicsManager.Instance.StopMainLoop();
+            }
+        }
+
+        [Fact]
         public void ObjAndStlFilesReadIntoMeshesAndOtherFilesAreRefused()
         {
             string dir = Path.Combine(TestEnvironment.Prepare(), "meshes");

@@ -21,7 +21,6 @@ namespace CollisionDetection
 		{
 			name=nm;
 			type=ty;
-			offset=new Matrix44();
 			position=new RobotState();
 
 			CollisionPrimitive prim;
@@ -197,7 +196,7 @@ namespace CollisionDetection
 		public override void SetPosition(RobotState p)
 		{
 			position=new RobotState(p);
-			Matrix44 m1=new Matrix44(offset);
+			Matrix44 m1=new Matrix44(offsetPos,offsetOri);
 			Matrix44 m2=new Matrix44();
 		
 			float d1,d2,d3;
