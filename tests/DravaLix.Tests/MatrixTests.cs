@@ -21,5 +21,21 @@ namespace DravaLix.Tests
                 for (int j = 0; j < 4; j++)
                     Assert.Equal(i == j ? 1.0 : 0.0, product[i, j], 4);
         }
+
+        [Fact]
+        public void GlobalPoseIsTheLocalPoseMovedByThePlacement()
+        {
+            TestEnvironment.Prepare();
+            Blackboard.Instance.SetPose(20, new RobotState(1000, 0, 500, 0, 0, 0));
+            Blackboard.Instance.SetOffset(20, new Vector3(2000, 0, 0), new Vector3(90, 0, 0));
+            RobotState global = new RobotState();
+            Blackboard.Instance.GetPoseGlobal(20, ref global);
+            Vector3 t = global.mat.GetColumnVector(3);
+            Assert.Equal(2000, t.x, 2);
+            Assert.Equal(1000, t.y, 2);
+            Assert.Equal(500, t.z, 2);
+            Assert.Equal(90, global.A, 3);
+            Assert.Equal(1, global.mat[3, 3]);
+        }
     }
 }

@@ -385,7 +385,7 @@ namespace DataTypes
             GetPose(nr, ref local);
             Vector3 pos = new Vector3(), ori = new Vector3();
             GetOffset(nr, ref pos, ref ori);
-            local.mat = new Matrix44(pos, ori) * local.mat;
+            local.mat = local.mat * new Matrix44(pos, ori);
             local.mat.MatrixToABC(ref local.A, ref local.B, ref local.C);
             state = local;
         }

@@ -94,9 +94,11 @@ namespace DataTypes
         /// <param name="abc"></param>
         public Matrix44(Vector3 xyz, Vector3 abc)
         {
-            // The upper 3x3 is built from A, B, C in degrees, and xyz goes into column 3.
+            // The upper 3x3 is built from A, B, C in degrees, xyz goes into column 3 and the
+            // bottom row is 0, 0, 0, 1.
             this.SetRotationABCDeg(abc);
             this.SetColumnVector(3, xyz);
+            mat[15] = 1;
         }
 
         /// <summary>
