@@ -32,14 +32,29 @@ namespace DravaLix.Tests
             return m;
         }
 
+        // Every robot type of Data\Robots with an inverse kinematics; the target far out is
+        // (3000, -100, 300); Mover3 and Delta2Linear refuse it without a kinematic error. Delta:
+        // joints 0 give (0, 0, 112.46); Palletizer: joint 4 at -120.
         [Theory]
-        [InlineData("3AxisPlane", new double[] { 20, 60, 10 }, "out of reach")]
-        [InlineData("Cartesian", new double[] { 100, 200, 50 }, "EndSwitchMax")]
-        [InlineData("Mover3", new double[] { 30, 20, 40 }, "out of reach")]
-        [InlineData("Mover4", new double[] { 30, 20, 40, 15 }, "out of reach")]
-        [InlineData("Mover5", new double[] { 30, 20, 40, 15, 25 }, "out of reach")]
-        [InlineData("Palletizer", new double[] { 30, 20, 40, 15 }, "not a number")]
-        public void InverseKinematicsGivesBackTheJointsAndRefusesATargetOutOfReach(string type, double[] joints, string refusal)
+        [InlineData("3AxisPlane", new double[] { 20, 60, 10 }, "out of reach", KinematicState.ErrOutOfReach)]
+        [InlineData("Cartesian", new double[] { 100, 200, 50 }, "EndSwitchMax", KinematicState.ErrJointLimitMax)]
+        [InlineData("Cartesian1Axis", new double[] { 300 }, "EndSwitchMax", KinematicState.ErrJointLimitMax)]
+        [InlineData("Cartesian2AxisLine", new double[] { 300, 100 }, "EndSwitchMax", KinematicState.ErrJointLimitMax)]
+        [InlineData("Cartesian2AxisPlane", new double[] { 300, 100 }, "EndSwitchMax", KinematicState.ErrJointLimitMax)]
+        [InlineData("Cartesian3Axis", new double[] { 300, 100, 50 }, "EndSwitchMax", KinematicState.ErrJointLimitMax)]
+        [InlineData("Delta", new double[] { 0, 0, 0 }, "Out of Reach", KinematicState.ErrGeneral)]
+        [InlineData("Delta2Linear", new double[] { 100, 120 }, "Y motion is not allowed", KinematicState.Normal)]
+        [InlineData("DeltaLinear", new double[] { 100, 150, 120 }, "Out of Reach", KinematicState.ErrOutOfReach)]
+        [InlineData("LinearAxis", new double[] { 1200 }, "EndSwitchMin", KinematicState.ErrJointLimitMin)]
+        [InlineData("Mover3", new double[] { 30, 20, 40 }, "out of reach", KinematicState.Normal)]
+        [InlineData("Mover4", new double[] { 30, 20, 40, 15 }, "out of reach", KinematicState.ErrOutOfReach)]
+        [InlineData("Mover5", new double[] { 30, 20, 40, 15, 25 }, "out of reach", KinematicState.ErrOutOfReach)]
+        [InlineData("Palletizer", new double[] { -90, 20, 40, -120 }, "not a number", KinematicState.ErrJointNAN)]
+        [InlineData("Parallel2Axis", new double[] { 300, 100, 50 }, "EndSwitchMax", KinematicState.ErrJointLimitMax)]
+        [InlineData("SCARALRRR", new double[] { 100, 30, 40 }, "Out of Range", KinematicState.ErrOutOfReach)]
+        [InlineData("SCARARRR", new double[] { 20, 30, 40 }, "out of reach", KinematicState.ErrOutOfReach)]
+        [InlineData("StandardSixAxisPlus", new double[] { 10, 20, 30, 40, 50, 60 }, "out of reach", KinematicState.ErrOutOfReach)]
+        public void InverseKinematicsGivesBackTheJointsAndRefusesATargetOutOfReach(string type, double[] joints, string refusal, KinematicState state)
         {
             RobotKinematic kin = Load(type);
             double[] j9 = new double[9];
@@ -53,12 +68,19 @@ namespace DravaLix.Tests
             for (int i = 0; i < joints.Length; i++)
                 Assert.Equal(joints[i], back[i], 1);
 
-            Exception ex = Assert.ThrowsAny<Exception>(() => kin.SetPosition(Moved(pos, 3000, 100, 300), new double[9]));
-            Assert.Contains(refusal, ex.GetType().Name + " " + ex.Message);
-            back = Joints(kin, joints.Length);
-            for (int i = 0; i < joints.Length; i++)
-                Assert.Equal(joints[i], back[i], 1);
-            ComCentral.Instance.ResetErrorMessages();
+            try
+            {
+                Exception ex = Assert.ThrowsAny<Exception>(() => kin.SetPosition(Moved(pos, 3000, -100, 300), new double[9]));
+                Assert.Contains(refusal, ex.GetType().Name + " " + ex.Message);
+                Assert.Equal(state, ComCentral.Instance.KinErrorHandler.KinematicErrorState);
+                back = Joints(kin, joints.Length);
+                for (int i = 0; i < joints.Length; i++)
+                    Assert.Equal(joints[i], back[i], 1);
+            }
+            finally
+            {
+                ComCentral.Instance.ResetErrorMessages();
+            }
         }
 
         [Fact]
@@ -88,22 +110,13 @@ namespace DravaLix.Tests
             }
         }
 
-        // As the first commit has them: LinearAxis and WireRobot have no inverse kinematics, RebelKid's
-        // always accepts, Slider has no limits.
+        // As the first commit has them: WireRobot has no inverse kinematics, RebelKid's always
+        // accepts, Slider has no limits.
         [Fact]
-        public void LinearAxisWireRobotAndRebelKidHaveNoInverseKinematics()
+        public void WireRobotAndRebelKidHaveNoInverseKinematics()
         {
             // an unknown type is refused the way ProgramCtrl expects
             Assert.Throws<ArgumentException>(() => RobotKinematic.Parse("NoSuchKinematic"));
-
-            // LinearAxis: the carriage is at y = joint; SetPosition is empty; the joint limit refuses
-            RobotKinematic lin = Load("LinearAxis");
-            lin.SetJoints(new double[] { 1200 }, true);
-            Assert.Equal(new Vector3(1100, 1200, 4200), lin.lastPos.GetColumnVector(3));
-            lin.SetPosition(Moved(lin.lastPos, 1100, 300, 4200), new double[9]);
-            Assert.Equal(1200, lin.lastJoints[0]);
-            Assert.Throws<EndSwitchMaxException>(() => lin.SetJoints(new double[] { 6000 }, true));
-            Assert.Equal(1200, lin.lastJoints[0]);
 
             // WireRobot: joints are only stored, the pose only keeps its translation; no joint limit is checked
             RobotKinematic wire = Load("WireRobot");

@@ -437,9 +437,9 @@ namespace Kinematic
                     break;
                 }
 
-                // The centre point is part of the grid, so best_fitness never rises; equality
-                // means the centre stayed best and the step is refined.
-                if (last_fitness - best_fitness >= 0)
+                // The centre point is part of the grid, so best_fitness never rises; when it did
+                // not fall, the centre stayed best and the step is refined.
+                if (last_fitness - best_fitness <= 0)
                 {
                     delta1 /= 2;
                     delta2 /= 2;

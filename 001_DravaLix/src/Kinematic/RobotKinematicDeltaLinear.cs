@@ -757,7 +757,7 @@ namespace Kinematic
             if (reach > lengthJoint)
             {
                 string message = "Out of Reach J" + (i + 1).ToString();
-                ComCentral.Instance.SetKinematicError(message, 23);
+                ComCentral.Instance.SetKinematicError(message, 22);
                 throw new Exception("Kinematic error: Out of Reach!");
             }
 
@@ -778,7 +778,7 @@ namespace Kinematic
             else
             {
                 string message = "Out of Reach J" + (i + 1).ToString();
-                ComCentral.Instance.SetKinematicError(message, 23);
+                ComCentral.Instance.SetKinematicError(message, 22);
                 throw new Exception("Kinematic error: Out of Reach!");
             }
 

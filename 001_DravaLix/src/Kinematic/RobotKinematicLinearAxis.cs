@@ -135,6 +135,15 @@ namespace Kinematic
         /// <param name="joints">last joint values</param>
         public override void SetPosition(Matrix44 pos, Double[] joints)
         {
+            double[] j = new double[1];
+            InverseKin(pos, ref j);
+
+            // A target outside the joint limits is refused; joints and pose stay unchanged.
+            ComputeJointVel(lastJoints, j);
+            CheckJoints(j);
+
+            lastJoints[0] = j[0];
+            ForwardKin(j, ref lastPos);
         }
 
         /// <summary>
@@ -156,6 +165,8 @@ namespace Kinematic
 
         private void InverseKin(Matrix44 pos, ref double[] joints)
         {
+            // The carriage travels along y; x and z are fixed by the frame.
+            joints[0] = pos[1, 3];
         }
 
         /// <summary>

@@ -586,7 +586,7 @@ namespace Kinematic
             // check possible reach
             if (s > lz2 + lz3 - EpsilonEllbow)
             {
-                DataTypes.ComCentral.Instance.SetKinematicError("Out of reach!",23);
+                DataTypes.ComCentral.Instance.SetKinematicError("Out of reach!",22);
                 throw new Exception("Kinematic error: out of reach");
             }
             // compute angles via cosine law

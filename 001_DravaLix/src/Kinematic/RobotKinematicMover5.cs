@@ -645,7 +645,7 @@ namespace Kinematic
             // the solver from working close to the fully stretched elbow.
             if (L > lz2 + lz3 - EpsilonEllbow)
             {
-                DataTypes.ComCentral.Instance.SetKinematicError("Out of reach!", 23);
+                DataTypes.ComCentral.Instance.SetKinematicError("Out of reach!", 22);
                 throw new Exception("Kinematic error: out of reach");
             }
 

@@ -375,6 +375,11 @@ namespace Kinematic
             // after subtracting joint 0. Example: a world yaw of 90 with joint 0 at 30 gives joint
             // 3 = 60.
             jointsA1toA3[3] = jointA4 * rad2deg - jointsA1toA3[0];
+            // Brought into (-180, 180] before the limit check: 240 becomes -120.
+            if (jointsA1toA3[3] > 180.0)
+                jointsA1toA3[3] -= 360.0;
+            else if (jointsA1toA3[3] <= -180.0)
+                jointsA1toA3[3] += 360.0;
 
             for (int i = 0; i < nrOfAxis; i++)
             {
