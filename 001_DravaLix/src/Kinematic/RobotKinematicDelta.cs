@@ -241,7 +241,7 @@ namespace Kinematic
 
                 log.ErrorFormat("Could not read robot ini file - Line {0} - using standard values ({1})", line, exc.Message);
 
-                MainWindow.ShowErrorMessage(msg, "Error in Ini File");
+                DataTypes.ComCentral.ShowErrorMessage(msg, "Error in Ini File");
                 lz0 = 20;
                 lx1 = 50;
                 lx2 = 140;
@@ -437,9 +437,9 @@ namespace Kinematic
                     break;
                 }
 
-                // The centre point is part of the grid, so best_fitness never rises; equality
-                // means the centre stayed best and the step is refined.
-                if (last_fitness - best_fitness >= 0)
+                // The centre point is part of the grid, so best_fitness never rises; when it did
+                // not fall, the centre stayed best and the step is refined.
+                if (last_fitness - best_fitness <= 0)
                 {
                     delta1 /= 2;
                     delta2 /= 2;
