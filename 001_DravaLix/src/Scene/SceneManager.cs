@@ -608,7 +608,7 @@ namespace Scene
         {
             SceneElement element = sceneElements[i];
             GetOffset(i, out Vector3 pos, out Vector3 ori);
-            Matrix44 robotToWorld = Placement(pos, ori);
+            Matrix44 robotToWorld = new Matrix44(pos, ori);
             Matrix44 worldToRobot = Matrix44.inverse(robotToWorld);
 
             if (element.robotNr >= 0)
@@ -719,18 +719,7 @@ namespace Scene
             int nr = Blackboard.Instance.ActiveRobot;
             if (!KinematicsManager.Instance.IsValidRobotNr(nr) || 2 * nr >= sceneElements.Count) return null;
             GetOffset(2 * nr, out Vector3 pos, out Vector3 ori);
-            return Placement(pos, ori) * KinematicsManager.Instance.Robot(nr).RobotState.mat;
-        }
-
-        /// <summary>
-        /// Homogeneous matrix of a placement (mm, A/B/C in degrees), bottom row 0 0 0 1.
-        /// </summary>
-        private static Matrix44 Placement(Vector3 pos, Vector3 ori)
-        {
-            Matrix44 m = new Matrix44();
-            m.SetRotationABCDeg(ori);
-            m.SetColumnVector(3, pos);
-            return m;
+            return KinematicsManager.Instance.Robot(nr).RobotState.mat * new Matrix44(pos, ori);
         }
 
         private void DrawTcpFrame()
