@@ -127,13 +127,6 @@ namespace DravaLix.Tests
             return port;
         }
 
-        static void WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++)
-                Thread.Sleep(50);
-            Assert.True(condition());
-        }
-
         [Fact]
         public void EthMotionControlRobotSendsItsJointsOverUdpUntilTheSendFails()
         {
@@ -156,7 +149,7 @@ namespace DravaLix.Tests
 
                 // UDP refuses no connect; once nobody listens, the next send fails and the link counts as lost.
                 peer.Close();
-                WaitFor(() => !robot.IsConnected);
+                TestEnvironment.WaitFor(() => !robot.IsConnected);
             }
             finally
             {
@@ -198,7 +191,7 @@ namespace DravaLix.Tests
                 cam.Start();
                 Vector3 pos = new Vector3(), ori = new Vector3();
                 int modelClass = -1;
-                WaitFor(() => cam.GetTargetPos(ref pos, ref ori, ref modelClass) == 1);
+                TestEnvironment.WaitFor(() => cam.GetTargetPos(ref pos, ref ori, ref modelClass) == 1);
 
                 lock (requests)
                     Assert.Equal("REQUEST", requests[0]);
@@ -226,8 +219,8 @@ namespace DravaLix.Tests
             try
             {
                 dio.SetDOut(8 + 2, true);
-                WaitFor(() => { lock (posts) return posts.Any(p => p.Contains("{\"Ch\":2,\"Val\":1}")); });
-                WaitFor(() => dio.GetStatus().StartsWith("Connected with"));
+                TestEnvironment.WaitFor(() => { lock (posts) return posts.Any(p => p.Contains("{\"Ch\":2,\"Val\":1}")); });
+                TestEnvironment.WaitFor(() => dio.GetStatus().StartsWith("Connected with"));
 
                 Assert.Equal(new[] { true, false, true, false }, Enumerable.Range(16, 4).Select(dio.GetDIn));
                 Assert.Equal(new[] { false, true, false, false }, Enumerable.Range(8, 4).Select(dio.GetDOut));
@@ -257,16 +250,16 @@ namespace DravaLix.Tests
                 robot.ConnectToHardwareDirect();
                 Assert.True(robot.IsConnected);
                 robot.EnableMotor();
-                WaitFor(() => robot.IsMotionEnabled);
+                TestEnvironment.WaitFor(() => robot.IsMotionEnabled);
 
                 robot.SetMode(MotionType.Joint);
                 robot.SetOverride(100);
                 Blackboard.Instance.SetJogValuesJoint(new double[] { 0, 1, 0, 0, 0, 0, 0, 0, 0 });
-                WaitFor(() => robot.RobotState.axis[1] > 5);
+                TestEnvironment.WaitFor(() => robot.RobotState.axis[1] > 5);
                 Blackboard.Instance.SetJogValuesJoint(new double[9]);
                 // the modules' answers follow the set points
                 double[] hw = new double[3];
-                WaitFor(() => { robot.HardwareInterface.GetJoints(ref hw); return Math.Abs(hw[1] - robot.RobotState.axis[1]) < 0.02; });
+                TestEnvironment.WaitFor(() => { robot.HardwareInterface.GetJoints(ref hw); return Math.Abs(hw[1] - robot.RobotState.axis[1]) < 0.02; });
                 Assert.Equal(0, hw[0]);
             }
             finally
@@ -292,11 +285,11 @@ namespace DravaLix.Tests
             try
             {
                 RobotMaster robot = AddRobot("DioTest", "<Platform Type=\"Differential\" Path=\"DioPlatform\" Map=\"Demo.map\"/>");
-                WaitFor(() => robot.GetInputPortState(16) && robot.GetInputPortState(18));
+                TestEnvironment.WaitFor(() => robot.GetInputPortState(16) && robot.GetInputPortState(18));
                 Assert.False(robot.GetInputPortState(17));
 
                 robot.SetDOut(9, true);
-                WaitFor(() => { lock (posts) return posts.Any(p => p.Contains("{\"Ch\":1,\"Val\":1}")); });
+                TestEnvironment.WaitFor(() => { lock (posts) return posts.Any(p => p.Contains("{\"Ch\":1,\"Val\":1}")); });
             }
             finally
             {
@@ -353,10 +346,10 @@ namespace DravaLix.Tests
                 Assert.False(robot.IsConnected);
                 Assert.EndsWith("not connected", robot.HardwareInterfaceDirect.GetError());
 
-                WaitFor(() => dio.GetStatus().Contains("Failed"));
+                TestEnvironment.WaitFor(() => dio.GetStatus().Contains("Failed"));
                 Assert.StartsWith("Not connected with", dio.GetStatus());
                 // running, then the refused connect
-                WaitFor(() => statusChanges >= 2);
+                TestEnvironment.WaitFor(() => statusChanges >= 2);
                 Vector3 pos = new Vector3(), ori = new Vector3();
                 int modelClass = 0;
                 Assert.Equal(0, cam.GetTargetPos(ref pos, ref ori, ref modelClass));

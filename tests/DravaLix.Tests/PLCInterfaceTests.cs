@@ -34,13 +34,6 @@ namespace DravaLix.Tests
             }
         }
 
-        static void WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++)
-                Thread.Sleep(50);
-            Assert.True(condition());
-        }
-
         [Fact]
         public void PlayInputEdgeStartsTheLoadedProgramAndTheRunningOutputsFollow()
         {
@@ -55,14 +48,14 @@ namespace DravaLix.Tests
                     "<Joint AbortCondition=\"\" Nr=\"0\" Source=\"Numerical\" velPercent=\"100\" acc=\"100\" smooth=\"0\" a1=\"40\" a2=\"0\" a3=\"0\" a4=\"0\" a5=\"0\" a6=\"0\" e1=\"0\" e2=\"0\" e3=\"0\" Descr=\"\"/>\n" +
                     "<Wait Nr=\"1\" Type=\"Time\" Seconds=\"0.5\" Descr=\"\"/>\n</Program>\n");
                 robot.LoadProgram(file);
-                WaitFor(() => robot.GetOutputPortState(2));
+                TestEnvironment.WaitFor(() => robot.GetOutputPortState(2));
                 Assert.False(robot.GetOutputPortState(1));
 
                 Blackboard.Instance.SetDIn(2 * nr, 0, true);
-                WaitFor(() => robot.GetOutputPortState(1));
+                TestEnvironment.WaitFor(() => robot.GetOutputPortState(1));
                 Assert.False(robot.GetOutputPortState(2));
-                WaitFor(() => robot.RunState == RunState.NotRunning);
-                WaitFor(() => !robot.GetOutputPortState(1) && robot.GetOutputPortState(2));
+                TestEnvironment.WaitFor(() => robot.RunState == RunState.NotRunning);
+                TestEnvironment.WaitFor(() => !robot.GetOutputPortState(1) && robot.GetOutputPortState(2));
                 Assert.Equal(40, robot.RobotState.axis[0], 1);
             });
         }
@@ -85,7 +78,7 @@ namespace DravaLix.Tests
                 Assert.True(robot.RobotState.axis[0] > 5 && robot.RobotState.axis[1] > 5);
 
                 Blackboard.Instance.SetDIn(2 * nr, 3, true);
-                WaitFor(() => robot.RobotState.axis[1] == 0);
+                TestEnvironment.WaitFor(() => robot.RobotState.axis[1] == 0);
                 Thread.Sleep(200);
                 Assert.Equal(sequence == null, robot.RobotState.axis[0] == 0);
             });

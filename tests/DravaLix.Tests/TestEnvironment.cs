@@ -55,6 +55,16 @@ namespace DravaLix.Tests
             doc.Save(file);
         }
 
+        /// <summary>
+        /// Waits up to five seconds for condition, then asserts it.
+        /// </summary>
+        public static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+                System.Threading.Thread.Sleep(50);
+            Assert.True(condition());
+        }
+
         static void Copy(string from, string to)
         {
             Directory.CreateDirectory(to);
