@@ -73,12 +73,11 @@ namespace DravaLix.Tests
                 robot.SetMode(MotionType.Joint);
                 robot.SetOverride(100);
                 Blackboard.Instance.SetJogValuesJoint(new double[] { 1, 1, 0, 0, 0, 0, 0, 0, 0 });
-                Thread.Sleep(300);
+                TestEnvironment.WaitFor(() => robot.RobotState.axis[0] > 5 && robot.RobotState.axis[1] > 5);
                 Blackboard.Instance.SetJogValuesJoint(new double[9]);
-                Assert.True(robot.RobotState.axis[0] > 5 && robot.RobotState.axis[1] > 5);
 
                 Blackboard.Instance.SetDIn(2 * nr, 3, true);
-                TestEnvironment.WaitFor(() => robot.RobotState.axis[1] == 0);
+                TestEnvironment.WaitFor(() => robot.RobotState.axis[1] == 0 && (sequence != null || robot.RobotState.axis[0] == 0));
                 Thread.Sleep(200);
                 Assert.Equal(sequence == null, robot.RobotState.axis[0] == 0);
             });
