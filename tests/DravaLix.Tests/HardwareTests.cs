@@ -86,12 +86,15 @@ namespace DravaLix.Tests
         /// <summary>
         /// CAN joint modules behind the shared link: each answers a set point (command 4) on its ID + 1, with
         /// error 4 (motor not enabled) and its held position until command 1/9 enables it; enabled it takes
-        /// the set point as its position.
+        /// the set point as its position. Managed counts the module commands (1/x) by ID and x; DIn is the
+        /// input byte of the answers (8: zero contact).
         /// </summary>
-        class FakeCanModules : HardwareInterface
+        internal class FakeCanModules : HardwareInterface
         {
             bool m_Enabled;
             readonly int[] m_Counts = new int[2048];
+            public readonly int[,] Managed = new int[2048, 64];
+            public byte DIn;
 
             public override void Connect() { connected = true; }
 
@@ -99,6 +102,9 @@ namespace DravaLix.Tests
 
             public override void WriteCAN(int id, byte[] data, int nrOfBytes, bool waitForAnswer)
             {
+                if (data[0] == 1)
+                    lock (Managed)
+                        Managed[id, data[1]]++;
                 if (data[0] == 1 && (data[1] == 9 || data[1] == 10))
                     m_Enabled = data[1] == 9;
                 if (data[0] != 4)
@@ -107,7 +113,7 @@ namespace DravaLix.Tests
                     m_Counts[id] = data[2] * 256 + data[3];
                 lock (msgBuffer)
                     msgBuffer[id + 1] = new CanMessage { id = id + 1, length = 8, time = DateTime.Now.Ticks,
-                        data = new byte[] { (byte)(m_Enabled ? 0 : 4), 127, (byte)(m_Counts[id] / 256), (byte)(m_Counts[id] % 256), 0, 0, 0, 0 } };
+                        data = new byte[] { (byte)(m_Enabled ? 0 : 4), 127, (byte)(m_Counts[id] / 256), (byte)(m_Counts[id] % 256), 0, 0, 0, DIn } };
             }
         }
 
@@ -238,17 +244,78 @@ namespace DravaLix.Tests
             }
         }
 
-        [Fact]
-        public void CanRobotIsEnabledAndFollowsAJointJog()
+        /// <summary>
+        /// The Cartesian robot (CAN modules 16, 32, 48) connected to fake modules while body runs.
+        /// </summary>
+        internal static void WithCanRobot(Action<RobotMaster, FakeCanModules> body)
         {
             TestEnvironment.Prepare();
-            HardwareInterface.instance = new FakeCanModules();
+            var modules = new FakeCanModules();
+            HardwareInterface.instance = modules;
             try
             {
                 Assert.True(KinematicsManager.Instance.AddRobot("Cartesian", "Cartesian"));
                 RobotMaster robot = KinematicsManager.Instance.Robot(KinematicsManager.Instance.CountRobots - 1);
                 robot.ConnectToHardwareDirect();
                 Assert.True(robot.IsConnected);
+                body(robot, modules);
+            }
+            finally
+            {
+                Blackboard.Instance.SetJogValuesJoint(new double[9]);
+                KinematicsManager.Instance.Reset();
+                HardwareInterface.instance = null;
+            }
+        }
+
+        [Fact]
+        public void CanRobotResetAndEnableFromAnotherThreadReachEveryModuleWhileTheCycleSendsSetPoints()
+        {
+            WithCanRobot((robot, modules) =>
+            {
+                for (int i = 0; i < 20; i++)
+                {
+                    robot.ResetError();
+                    robot.EnableMotor();
+                }
+                lock (modules.Managed)
+                    foreach (int id in new[] { 16, 32, 48 })
+                        Assert.Equal(new[] { 20, 20 }, new[] { modules.Managed[id, 6], modules.Managed[id, 9] });
+            });
+        }
+
+        [Fact]
+        public void CanRobotSendsAnOutputSetBeforeEnableOnceEnabled()
+        {
+            WithCanRobot((robot, modules) =>
+            {
+                robot.SetDOut(1, true);
+                Thread.Sleep(200);
+                robot.EnableMotor();
+                TestEnvironment.WaitFor(() => { lock (modules.Managed) return modules.Managed[16, 33] > 0; });
+            });
+        }
+
+        [Fact]
+        public void CanRobotCountsAsFullyReferencedAfterReferencingAtTheZeroContacts()
+        {
+            WithCanRobot((robot, modules) =>
+            {
+                robot.EnableMotor();
+                TestEnvironment.WaitFor(() => robot.IsMotionEnabled);
+                Assert.False(robot.HardwareInterface.IsFullyReferenced);
+                modules.DIn = 8;
+                TestEnvironment.WaitFor(() => robot.HardwareInterface.GetZeroContact(2));
+                robot.ReferenceAllJoints();
+                TestEnvironment.WaitFor(() => robot.HardwareInterface.IsFullyReferenced);
+            });
+        }
+
+        [Fact]
+        public void CanRobotIsEnabledAndFollowsAJointJog()
+        {
+            WithCanRobot((robot, modules) =>
+            {
                 robot.EnableMotor();
                 TestEnvironment.WaitFor(() => robot.IsMotionEnabled);
 
@@ -261,13 +328,7 @@ namespace DravaLix.Tests
                 double[] hw = new double[3];
                 TestEnvironment.WaitFor(() => { robot.HardwareInterface.GetJoints(ref hw); return Math.Abs(hw[1] - robot.RobotState.axis[1]) < 0.02; });
                 Assert.Equal(0, hw[0]);
-            }
-            finally
-            {
-                Blackboard.Instance.SetJogValuesJoint(new double[9]);
-                KinematicsManager.Instance.Reset();
-                HardwareInterface.instance = null;
-            }
+            });
         }
 
         [Fact]

@@ -60,6 +60,40 @@ namespace DravaLix.Tests
             });
         }
 
+        [Fact]
+        public void ErrorOutputsShowTheModulesErrorsAndAJointLimitUntilResetNotTheProtocolsStatusText()
+        {
+            PLCInterfaceNumbers before = Blackboard.Instance.plcInterfaceNr;
+            PLCInterfaceNumbers plc = before;
+            plc.flagActive = true;
+            plc.OutNoError = 4;
+            plc.OutError = 5;
+            Blackboard.Instance.plcInterfaceNr = plc;
+            try
+            {
+                HardwareTests.WithCanRobot((robot, modules) =>
+                {
+                    // not enabled, the modules report error 4
+                    TestEnvironment.WaitFor(() => robot.GetOutputPortState(5));
+                    robot.EnableMotor();
+                    TestEnvironment.WaitFor(() => robot.GetOutputPortState(4));
+                    Assert.False(robot.GetOutputPortState(5));
+
+                    robot.SetMode(MotionType.Joint);
+                    robot.SetOverride(100);
+                    Blackboard.Instance.SetJogValuesJoint(new double[] { -1, 0, 0, 0, 0, 0, 0, 0, 0 });
+                    TestEnvironment.WaitFor(() => robot.GetOutputPortState(5) && !robot.GetOutputPortState(4));
+                    Blackboard.Instance.SetJogValuesJoint(new double[9]);
+                    robot.ResetError();
+                    TestEnvironment.WaitFor(() => robot.GetOutputPortState(4) && !robot.GetOutputPortState(5));
+                });
+            }
+            finally
+            {
+                Blackboard.Instance.plcInterfaceNr = before;
+            }
+        }
+
         [Theory]
         [InlineData(null)]
         [InlineData(new[] { 1 })]

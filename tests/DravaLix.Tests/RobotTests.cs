@@ -41,6 +41,36 @@ namespace DravaLix.Tests
         }
 
         [Fact]
+        public void AttachedToolFollowsThePagesOpenAndAGripperCommandAndADigitalToolSwitchesItsOutputs()
+        {
+            TestEnvironment.Prepare();
+            int nr = KinematicsManager.Instance.CountRobots;
+            Assert.True(KinematicsManager.Instance.AddRobot("Cartesian", "Cartesian"));
+            RobotMaster robot = KinematicsManager.Instance.Robot(nr);
+            try
+            {
+                robot.AttachTool();
+                ToolOffset tool = robot.HardwareInterface.ToolLink;
+                Assert.Equal("digital", tool.Protocol);
+                // the gripper page's Open
+                tool.DesiredState = 100;
+                TestEnvironment.WaitFor(() => tool.CurrentState == 100);
+                Assert.True(robot.GetOutputPortState(tool.chEnable) && robot.GetOutputPortState(tool.chOpen));
+
+                string file = Path.Combine(Blackboard.Instance.DataDirectory, "Programs", "GripperClose.xml");
+                File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<Program>\n<Gripper Nr=\"0\" Position=\"0\" Descr=\"\"/>\n</Program>\n");
+                robot.LoadProgram(file);
+                robot.StartProgram();
+                TestEnvironment.WaitFor(() => tool.CurrentState == 0);
+                Assert.False(robot.GetOutputPortState(tool.chEnable) || robot.GetOutputPortState(tool.chOpen));
+            }
+            finally
+            {
+                KinematicsManager.Instance.StopMainLoop();
+            }
+        }
+
+        [Fact]
         public void ToolAttachedAtProjectOpenIsTheToolLinkOfTheRobotsProtocol()
         {
             string file = Path.Combine(TestEnvironment.Prepare(), "Data", "Projects", "Tool.prj");

@@ -198,6 +198,8 @@ namespace Kinematic
         private double m_SupplyVoltage = 0;
         private string m_ErrorMessage = "";
         private string m_ShortErrorMessage = "";
+        // an error of the robot itself (SetError) until ResetError; the hardware's status text is none
+        private bool m_RobotError = false;
         private bool m_MotionEnabled = false;
         private bool m_ReferencingMandatory = false;
         private bool m_FullyReferenced = false;
@@ -666,6 +668,7 @@ namespace Kinematic
                 ReadExternalInputs(cp);
 
                 bool motorEnabled = connected && hw.GetMotorEnabled();
+                bool wasEnabled = m_MotionEnabled;
                 if (motorEnabled != m_MotionEnabled)
                 {
                     m_MotionEnabled = motorEnabled;
@@ -730,6 +733,27 @@ namespace Kinematic
 
                 PLCInterface(cp, lastIn);
 
+                // the attached tool follows its desired state, the robot's gripper state: a Gripper
+                // command sets the one, the gripper pages the other. A digital tool switches its
+                // outputs, on while open.
+                ToolOffset tool = hw?.ToolLink;
+                if (tool != null)
+                {
+                    if (cp.gripperState != lastGripper) tool.DesiredState = cp.gripperState;
+                    else cp.gripperState = tool.DesiredState;
+                    double toolState = tool.CurrentState;
+                    tool.updateState();
+                    if (tool.CurrentState != toolState)
+                    {
+                        Pending(CurrentGripperStateChanged);
+                        if (tool.Protocol == "digital")
+                        {
+                            PLCOut(cp, tool.chEnable, tool.DesiredState > 50);
+                            PLCOut(cp, tool.chOpen, tool.DesiredState > 50);
+                        }
+                    }
+                }
+
                 // mobile platform and its mission
                 if (platformKinematic.IsInitialized)
                 {
@@ -760,6 +784,9 @@ namespace Kinematic
                 if (connected && !m_UseRemote)
                 {
                     hw.SetJoints(cp);
+                    // the protocol takes no output before the motors are enabled: those on go again
+                    if (motorEnabled && !wasEnabled)
+                        for (int ch = 0; ch < m_SentOutputs.Length; ch++) if (cp.digitalOut[ch]) m_SentOutputs[ch] = false;
                     for (int ch = 0; ch < cp.digitalOut.Length; ch++)
                     {
                         if (cp.digitalOut[ch] != m_SentOutputs[ch])
@@ -1118,6 +1145,7 @@ namespace Kinematic
 
         private void SetError(string message, string shortMessage)
         {
+            m_RobotError = true;
             if (message != m_ErrorMessage)
             {
                 m_Log.Error(message);
@@ -1245,6 +1273,7 @@ namespace Kinematic
             {
                 hw.SetToZeroPos(j);
                 hw.SetCalibrationFlag(j);
+                hw.joints[j].flagReferenced = true;
                 ReadHWJoints(hw, cp);
                 done = true;
             }
@@ -1322,9 +1351,9 @@ namespace Kinematic
             if (PLCEdge(cp, lastIn, plc.InStartPlatformMission))
                 actions.Add(Sequencer.Start);
             if (PLCEdge(cp, lastIn, plc.InAddJointCommand))
-                actions.Add(() => { if (Ipo.CountPrograms > 0) Ipo.AddJoint(RobotState); });
+                actions.Add(() => { if (Ipo.IsProgramLoaded) Ipo.AddJoint(RobotState); });
             if (PLCEdge(cp, lastIn, plc.InAddLinearCommand))
-                actions.Add(() => { if (Ipo.CountPrograms > 0) Ipo.AddLin(RobotState); });
+                actions.Add(() => { if (Ipo.IsProgramLoaded) Ipo.AddLin(RobotState); });
             if (PLCEdge(cp, lastIn, plc.InShutdown))
                 actions.Add(DravaLix.App.ShutdownComputer);
             if (actions.Count > 0)
@@ -1342,7 +1371,7 @@ namespace Kinematic
                 });
             }
 
-            bool error = GetErrorCode() != 0 || m_ErrorMessage != "";
+            bool error = GetErrorCode() != 0 || m_RobotError;
             bool running = Ipo.RunState == RunState.Running;
             PLCOut(cp, plc.OutNoError, !error);
             PLCOut(cp, plc.OutError, error);
@@ -1490,25 +1519,27 @@ namespace Kinematic
         {
             if (!GetHWConnection()) return;
             ReadHWPosition();
-            HardwareInterface.EnableMotor(true);
+            // the hardware is used by one thread at a time: the cycle holds the lock while it calls it
+            lock (m_Lock) HardwareInterface.EnableMotor(true);
             MotionEnabledChanged?.Invoke(m_RobotNr);
         }
 
         public void DisableMotor()
         {
             if (!GetHWConnection()) return;
-            HardwareInterface.EnableMotor(false);
+            lock (m_Lock) HardwareInterface.EnableMotor(false);
             MotionEnabledChanged?.Invoke(m_RobotNr);
         }
 
         public void ResetError()
         {
-            if (GetHWConnection())
-            {
-                HardwareInterface.ResetError();
-            }
             lock (m_Lock)
             {
+                if (GetHWConnection())
+                {
+                    HardwareInterface.ResetError();
+                }
+                m_RobotError = false;
                 m_ErrorMessage = "";
                 m_ShortErrorMessage = "";
             }
@@ -1524,7 +1555,7 @@ namespace Kinematic
             {
                 for (int j = 0; j < HardwareInterface.nrOfJoints; j++)
                 {
-                    HardwareInterface.SetToZeroPos(j);
+                    lock (m_Lock) HardwareInterface.SetToZeroPos(j);
                 }
             }
             else
