@@ -344,6 +344,49 @@ namespace DravaLix.Tests
         }
 
         [Fact]
+        public void ExternalMotionEndsOnDoneAndTheProgramRunsOn()
+        {
+            RobotMaster robot = AddRobot("Cartesian");
+            var generator = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            generator.Start();
+            try
+            {
+                int port = ((System.Net.IPEndPoint)generator.LocalEndpoint).Port;
+                string request = null;
+                var answer = new System.Threading.Thread(() =>
+                {
+                    try
+                    {
+                        // reads the robot's position, then answers Done and a newline
+                        using (var client = generator.AcceptTcpClient())
+                        {
+                            var stream = client.GetStream();
+                            request = new StreamReader(stream).ReadLine();
+                            byte[] done = Encoding.ASCII.GetBytes("Done\n");
+                            stream.Write(done, 0, done.Length);
+                        }
+                    }
+                    catch (Exception) { }
+                });
+                answer.Start();
+                string file = WriteProgram(
+                    "<ExMotion Nr=\"0\" IP=\"127.0.0.1\" Port=\"" + port + "\" Scale=\"2\" Descr=\"\"/>\n" +
+                    "<Store Nr=\"1\" Type=\"number\" Name=\"n\" Value=\"7\" Descr=\"\"/>");
+                robot.SetOverride(100);
+
+                RunToEnd(robot, file);
+
+                Assert.StartsWith("Pos ", request);
+                Assert.Equal(7, robot.Memory.GetNumber("n"));
+            }
+            finally
+            {
+                generator.Stop();
+                KinematicsManager.Instance.StopMainLoop();
+            }
+        }
+
+        [Fact]
         public void MalformedProgramIsRefusedAndLeavesNoProgram()
         {
             RobotMaster robot = AddRobot("Cartesian");

@@ -34,7 +34,8 @@ namespace DravaLix.Tests
 
         // Every robot type of Data\Robots with an inverse kinematics; the target far out is
         // (3000, -100, 300); Mover3 and Delta2Linear refuse it without a kinematic error. Delta:
-        // joints 0 give (0, 0, 112.46); Palletizer: joint 4 at -120.
+        // joints 0 give (0, 0, 112.46); Palletizer: joint 4 at -120; SCARARRR: tool angle 130, which
+        // the inverse finds as -230 before wrapping.
         [Theory]
         [InlineData("3AxisPlane", new double[] { 20, 60, 10 }, "out of reach", KinematicState.ErrOutOfReach)]
         [InlineData("Cartesian", new double[] { 100, 200, 50 }, "EndSwitchMax", KinematicState.ErrJointLimitMax)]
@@ -52,7 +53,7 @@ namespace DravaLix.Tests
         [InlineData("Palletizer", new double[] { -90, 20, 40, -120 }, "not a number", KinematicState.ErrJointNAN)]
         [InlineData("Parallel2Axis", new double[] { 300, 100, 50 }, "EndSwitchMax", KinematicState.ErrJointLimitMax)]
         [InlineData("SCARALRRR", new double[] { 100, 30, 40 }, "Out of Range", KinematicState.ErrOutOfReach)]
-        [InlineData("SCARARRR", new double[] { 20, 30, 40 }, "out of reach", KinematicState.ErrOutOfReach)]
+        [InlineData("SCARARRR", new double[] { 20, 40, 130 }, "out of reach", KinematicState.ErrOutOfReach)]
         [InlineData("StandardSixAxisPlus", new double[] { 10, 20, 30, 40, 50, 60 }, "out of reach", KinematicState.ErrOutOfReach)]
         public void InverseKinematicsGivesBackTheJointsAndRefusesATargetOutOfReach(string type, double[] joints, string refusal, KinematicState state)
         {
@@ -81,6 +82,26 @@ namespace DravaLix.Tests
             {
                 ComCentral.Instance.ResetErrorMessages();
             }
+        }
+
+        // As the Robot configuration page does: it shows the lengths Init read, stores the edited
+        // ones in the kinematic, WriteToFile saves them, and the reload's Init reads them again.
+        [Fact]
+        public void GantryLengthsOfTheRobotPageSurviveWriteAndReopen()
+        {
+            string file = Path.Combine(TestEnvironment.Prepare(), "GantryPage.xml");
+            File.Copy(Path.Combine(Blackboard.Instance.DataDirectory, "Robots", "Cartesian3Axis", "Cartesian3Axis.xml"), file, true);
+            var kin = new RobotKinematicCartesian3Axis();
+            kin.Init("Cartesian3Axis", "Cartesian3Axis", file);
+            Assert.Equal(new float[] { 1000, 400, 200 }, new[] { kin.m_LengthX0, kin.m_LengthY0, kin.m_LengthZ3 });
+
+            kin.m_LengthX0 = 1200;
+            kin.m_LengthY0 = 500;
+            kin.m_LengthZ3 = 250;
+            kin.WriteToFile(file);
+            var reopened = new RobotKinematicCartesian3Axis();
+            reopened.Init("Cartesian3Axis", "Cartesian3Axis", file);
+            Assert.Equal(new float[] { 1200, 500, 250 }, new[] { reopened.m_LengthX0, reopened.m_LengthY0, reopened.m_LengthZ3 });
         }
 
         [Fact]

@@ -202,7 +202,7 @@ namespace Kinematic
 
                 log.ErrorFormat("Could not read robot ini file - Line {0} - using standard values ({1})",lastLine,e.Message);
 
-                System.Windows.Forms.MessageBox.Show(ErrorStr, "Error in Ini File");
+                DataTypes.ComCentral.ShowErrorMessage(ErrorStr, "Error in Ini File");
 
                 // Fallback only touches lengths and the first three limits; values read before the
                 // failure stay in place.

@@ -396,10 +396,13 @@ namespace Kinematic
 
             joints[0] = angle[1];
             joints[1] = angle[2];
-            // The tool orientation is what remains after both arm angles. It is wrapped so values
-            // of 180 or more fall into -180..180.
+            // The tool orientation is what remains after both arm angles, brought into
+            // (-180, 180] before the limit check: -229.4 becomes 130.6.
             ydegreesTCP = ydegreesTCP - angle[1] - angle[2];
-            if (ydegreesTCP >= 180) ydegreesTCP -= 360;
+            if (ydegreesTCP > 180.0)
+                ydegreesTCP -= 360.0;
+            else if (ydegreesTCP <= -180.0)
+                ydegreesTCP += 360.0;
             joints[2] = ydegreesTCP;
 
             return true;

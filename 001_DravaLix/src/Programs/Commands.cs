@@ -135,11 +135,11 @@ namespace Programs
                             Byte[] headerData = new byte[1];
                             while (true)
                             {
+                                int read = context.stream.Read(headerData, 0, 1);
+                                if (read <= 0) throw new System.IO.IOException("Connection closed by external motion generator");
                                 // Reads one byte at a time until a newline ends a non-empty reply.
                                 // That newline is not stored.
                                 if (bytes > 0 && headerData[0] == '\n') break;
-                                int read = context.stream.Read(headerData, 0, 1);
-                                if (read <= 0) throw new System.IO.IOException("Connection closed by external motion generator");
                                 // Bytes below '0' (whitespace, CR, LF and other control bytes) are
                                 // skipped before the first stored byte, so a leftover line end
                                 // from the previous reply does not produce an empty message.
