@@ -736,7 +736,7 @@ namespace Kinematic
                 // the attached tool follows its desired state, the robot's gripper state: a Gripper
                 // command sets the one, the gripper pages the other. A digital tool switches its
                 // outputs, on while open.
-                ToolOffset tool = hw?.ToolLink;
+                ToolOffset tool = hw.ToolLink;
                 if (tool != null)
                 {
                     if (cp.gripperState != lastGripper) tool.DesiredState = cp.gripperState;
