@@ -297,17 +297,54 @@ namespace DravaLix.Tests
         }
 
         [Fact]
-        public void CanRobotCountsAsFullyReferencedAfterReferencingAtTheZeroContacts()
+        public void CanRobotCountsAsFullyReferencedAfterReferencingAtTheZeroContactsWhichAreTheJointsZero()
         {
             WithCanRobot((robot, modules) =>
             {
                 robot.EnableMotor();
                 TestEnvironment.WaitFor(() => robot.IsMotionEnabled);
+                robot.SetMode(MotionType.Joint);
+                robot.SetOverride(100);
+                Blackboard.Instance.SetJogValuesJoint(new double[] { 0, 1, 0, 0, 0, 0, 0, 0, 0 });
+                TestEnvironment.WaitFor(() => robot.RobotState.axis[1] > 5);
+                Blackboard.Instance.SetJogValuesJoint(new double[9]);
                 Assert.False(robot.HardwareInterface.IsFullyReferenced);
                 modules.DIn = 8;
                 TestEnvironment.WaitFor(() => robot.HardwareInterface.GetZeroContact(2));
                 robot.ReferenceAllJoints();
                 TestEnvironment.WaitFor(() => robot.HardwareInterface.IsFullyReferenced);
+                Thread.Sleep(200);
+                Assert.Equal(0, robot.RobotState.axis[1]);
+            });
+        }
+
+        [Fact]
+        public void CanRobotFailsReferencingAtOnceWhenTheKinematicRefusesTheStepAtTheMinimum()
+        {
+            WithCanRobot((robot, modules) =>
+            {
+                robot.EnableMotor();
+                TestEnvironment.WaitFor(() => robot.IsMotionEnabled);
+                robot.kinematic.minMaxValues[0, 0] = -0.05;
+                robot.ReferenceSingleJoint(0);
+                TestEnvironment.WaitFor(() => robot.ErrorMessage == "Referencing joint 1 failed: no zero contact");
+            });
+        }
+
+        [Fact]
+        public void CanRobotSendsAnOutputThatIsOnAgainAfterResetOnAnEnabledRobot()
+        {
+            WithCanRobot((robot, modules) =>
+            {
+                robot.EnableMotor();
+                TestEnvironment.WaitFor(() => robot.IsMotionEnabled);
+                robot.SetDOut(1, true);
+                TestEnvironment.WaitFor(() => { lock (modules.Managed) return modules.Managed[16, 33] > 0; });
+                Thread.Sleep(200);
+                int sent;
+                lock (modules.Managed) sent = modules.Managed[16, 33];
+                robot.ResetError();
+                TestEnvironment.WaitFor(() => { lock (modules.Managed) return modules.Managed[16, 33] > sent; });
             });
         }
 

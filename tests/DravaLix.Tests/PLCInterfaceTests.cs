@@ -61,7 +61,7 @@ namespace DravaLix.Tests
         }
 
         [Fact]
-        public void ErrorOutputsShowTheModulesErrorsAndAJointLimitUntilResetNotTheProtocolsStatusText()
+        public void ErrorOutputsAndTextShowTheModulesErrorsAndAJointLimitUntilResetNotTheProtocolsStatusText()
         {
             PLCInterfaceNumbers before = Blackboard.Instance.plcInterfaceNr;
             PLCInterfaceNumbers plc = before;
@@ -84,14 +84,31 @@ namespace DravaLix.Tests
                     Blackboard.Instance.SetJogValuesJoint(new double[] { -1, 0, 0, 0, 0, 0, 0, 0, 0 });
                     TestEnvironment.WaitFor(() => robot.GetOutputPortState(5) && !robot.GetOutputPortState(4));
                     Blackboard.Instance.SetJogValuesJoint(new double[9]);
+                    // the limit's text stands until Reset
+                    Thread.Sleep(100);
+                    Assert.StartsWith("Kinematic: ", robot.ErrorMessage);
                     robot.ResetError();
                     TestEnvironment.WaitFor(() => robot.GetOutputPortState(4) && !robot.GetOutputPortState(5));
+                    Assert.DoesNotContain("Kinematic", robot.ErrorMessage);
                 });
             }
             finally
             {
                 Blackboard.Instance.plcInterfaceNr = before;
             }
+        }
+
+        [Fact]
+        public void AddJointInputTeachesTheFirstCommandOfAnEmptyProgram()
+        {
+            PLCInterfaceNumbers plc = Blackboard.Instance.plcInterfaceNr;
+            plc.InAddJointCommand = 6;
+            WithPLC(plc, (robot, nr) =>
+            {
+                Assert.Equal(0, robot.Ipo.Program(0).CountCommands);
+                Blackboard.Instance.SetDIn(2 * nr, 6, true);
+                TestEnvironment.WaitFor(() => robot.Ipo.Program(0).CountCommands == 1);
+            });
         }
 
         [Theory]

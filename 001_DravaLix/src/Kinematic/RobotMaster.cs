@@ -786,7 +786,7 @@ namespace Kinematic
                     hw.SetJoints(cp);
                     // the protocol takes no output before the motors are enabled: those on go again
                     if (motorEnabled && !wasEnabled)
-                        for (int ch = 0; ch < m_SentOutputs.Length; ch++) if (cp.digitalOut[ch]) m_SentOutputs[ch] = false;
+                        ResendOutputs();
                     for (int ch = 0; ch < cp.digitalOut.Length; ch++)
                     {
                         if (cp.digitalOut[ch] != m_SentOutputs[ch])
@@ -1095,7 +1095,8 @@ namespace Kinematic
             Array.Copy(codes, m_State.errorStateJoints, Math.Min(codes.Length, m_State.errorStateJoints.Length));
             string err = hw.GetError() ?? "";
             string errShort = hw.GetErrorShort() ?? "";
-            if (err != m_ErrorMessage || errShort != m_ShortErrorMessage)
+            // the robot's own error keeps its text until ResetError
+            if (!m_RobotError && (err != m_ErrorMessage || errShort != m_ShortErrorMessage))
             {
                 m_ErrorMessage = err;
                 m_ShortErrorMessage = errShort;
@@ -1235,6 +1236,19 @@ namespace Kinematic
         }
 
         /// <summary>
+        /// one step of the joint towards its minimum; false, with the joints as before, when the
+        /// kinematic refuses it (the joint's minimum), which ends the referencing without contact
+        /// </summary>
+        private bool ReferencingMove(RobotState cp, int j, int dt)
+        {
+            double[] before = (double[])cp.axis.Clone();
+            cp.axis[j] -= 0.1 * kinematic.jointMaxVelocities[j] * dt / 1000.0;
+            if (ComputeForward(cp)) return true;
+            Array.Copy(before, cp.axis, cp.axis.Length);
+            return false;
+        }
+
+        /// <summary>
         /// cancels all referencing still to do
         /// </summary>
         public void ResetReferencingInProgress()
@@ -1274,24 +1288,17 @@ namespace Kinematic
                 hw.SetToZeroPos(j);
                 hw.SetCalibrationFlag(j);
                 hw.joints[j].flagReferenced = true;
-                ReadHWJoints(hw, cp);
+                // the module answers the new offset later: the set point is the new zero at once
+                cp.axis[j] = 0;
+                ComputeForward(cp);
                 done = true;
             }
-            else if ((DateTime.Now - m_RefStart).TotalSeconds > 60 || cp.axis[j] <= kinematic.minMaxValues[j, 0])
+            else if ((DateTime.Now - m_RefStart).TotalSeconds > 60 || cp.axis[j] <= kinematic.minMaxValues[j, 0] || !ReferencingMove(cp, j, dt))
             {
                 SetError(string.Format(CultureInfo.InvariantCulture, "Referencing joint {0} failed: no zero contact", j + 1), "Referencing failed");
                 m_RefQueue.Clear();
                 m_RunProgramAfterRefAll = false;
                 done = true;
-            }
-            else
-            {
-                double[] before = (double[])cp.axis.Clone();
-                cp.axis[j] -= 0.1 * kinematic.jointMaxVelocities[j] * dt / 1000.0;
-                if (!ComputeForward(cp))
-                {
-                    Array.Copy(before, cp.axis, cp.axis.Length);
-                }
             }
 
             if (done)
@@ -1351,9 +1358,9 @@ namespace Kinematic
             if (PLCEdge(cp, lastIn, plc.InStartPlatformMission))
                 actions.Add(Sequencer.Start);
             if (PLCEdge(cp, lastIn, plc.InAddJointCommand))
-                actions.Add(() => { if (Ipo.IsProgramLoaded) Ipo.AddJoint(RobotState); });
+                actions.Add(() => { if (Ipo.CountPrograms > 0) Ipo.AddJoint(RobotState); });
             if (PLCEdge(cp, lastIn, plc.InAddLinearCommand))
-                actions.Add(() => { if (Ipo.IsProgramLoaded) Ipo.AddLin(RobotState); });
+                actions.Add(() => { if (Ipo.CountPrograms > 0) Ipo.AddLin(RobotState); });
             if (PLCEdge(cp, lastIn, plc.InShutdown))
                 actions.Add(DravaLix.App.ShutdownComputer);
             if (actions.Count > 0)
@@ -1520,7 +1527,11 @@ namespace Kinematic
             if (!GetHWConnection()) return;
             ReadHWPosition();
             // the hardware is used by one thread at a time: the cycle holds the lock while it calls it
-            lock (m_Lock) HardwareInterface.EnableMotor(true);
+            lock (m_Lock)
+            {
+                HardwareInterface.EnableMotor(true);
+                ResendOutputs();
+            }
             MotionEnabledChanged?.Invoke(m_RobotNr);
         }
 
@@ -1538,12 +1549,21 @@ namespace Kinematic
                 if (GetHWConnection())
                 {
                     HardwareInterface.ResetError();
+                    ResendOutputs();
                 }
                 m_RobotError = false;
                 m_ErrorMessage = "";
                 m_ShortErrorMessage = "";
             }
             ErrorMessageChanged?.Invoke(m_RobotNr);
+        }
+
+        /// <summary>
+        /// the protocol clears the module outputs on Reset and Enable: those on go again in the next cycle
+        /// </summary>
+        private void ResendOutputs()
+        {
+            for (int ch = 0; ch < m_SentOutputs.Length; ch++) if (m_State.digitalOut[ch]) m_SentOutputs[ch] = false;
         }
 
         /// <summary>
