@@ -386,6 +386,49 @@ namespace DravaLix.Tests
             }
         }
 
+        // Play twice without reloading: the second run talks to the generator again, and while
+        // it is silent the robot stands still.
+        [Fact]
+        public void ExternalMotionRunTwiceStandsStillWhileTheGeneratorIsSilent()
+        {
+            RobotMaster robot = AddRobot("Cartesian");
+            var generator = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            generator.Start();
+            try
+            {
+                int port = ((System.Net.IPEndPoint)generator.LocalEndpoint).Port;
+                robot.LoadProgram(WriteProgram("<ExMotion Nr=\"0\" IP=\"127.0.0.1\" Port=\"" + port + "\" Scale=\"20\" Descr=\"\"/>"));
+                robot.SetOverride(100);
+                for (int run = 0; run < 2; run++)
+                {
+                    robot.StartProgram();
+                    using (var client = generator.AcceptTcpClient())
+                    {
+                        var stream = client.GetStream();
+                        stream.ReadTimeout = 5000;
+                        var reader = new StreamReader(stream);
+                        Assert.StartsWith("Pos ", reader.ReadLine());
+                        float x = robot.RobotState.mat[0, 3];
+                        System.Threading.Thread.Sleep(600);
+                        Assert.Equal(x, robot.RobotState.mat[0, 3], 1);
+                        // full speed along +x, then Done
+                        byte[] dir = Encoding.ASCII.GetBytes("Dir 100 0 0 0 0 0 closed 0\n");
+                        stream.Write(dir, 0, dir.Length);
+                        reader.ReadLine();
+                        byte[] done = Encoding.ASCII.GetBytes("Done\n");
+                        stream.Write(done, 0, done.Length);
+                        TestEnvironment.WaitFor(() => robot.Ipo.RunState == RunState.NotRunning);
+                    }
+                    Assert.Equal(StopReason.PROGRAM, robot.Ipo.LastStopReason);
+                }
+            }
+            finally
+            {
+                generator.Stop();
+                KinematicsManager.Instance.StopMainLoop();
+            }
+        }
+
         [Fact]
         public void MalformedProgramIsRefusedAndLeavesNoProgram()
         {

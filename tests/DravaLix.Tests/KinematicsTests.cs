@@ -35,7 +35,8 @@ namespace DravaLix.Tests
         // Every robot type of Data\Robots with an inverse kinematics; the target far out is
         // (3000, -100, 300); Mover3 and Delta2Linear refuse it without a kinematic error. Delta:
         // joints 0 give (0, 0, 112.46); Palletizer: joint 4 at -120; SCARARRR: tool angle 130, which
-        // the inverse finds as -230 before wrapping.
+        // the inverse finds as -230 before wrapping, and first joints -150 and 145, found as 210
+        // and -215.
         [Theory]
         [InlineData("3AxisPlane", new double[] { 20, 60, 10 }, "out of reach", KinematicState.ErrOutOfReach)]
         [InlineData("Cartesian", new double[] { 100, 200, 50 }, "EndSwitchMax", KinematicState.ErrJointLimitMax)]
@@ -54,6 +55,8 @@ namespace DravaLix.Tests
         [InlineData("Parallel2Axis", new double[] { 300, 100, 50 }, "EndSwitchMax", KinematicState.ErrJointLimitMax)]
         [InlineData("SCARALRRR", new double[] { 100, 30, 40 }, "Out of Range", KinematicState.ErrOutOfReach)]
         [InlineData("SCARARRR", new double[] { 20, 40, 130 }, "out of reach", KinematicState.ErrOutOfReach)]
+        [InlineData("SCARARRR", new double[] { -150, -100, 30 }, "out of reach", KinematicState.ErrOutOfReach)]
+        [InlineData("SCARARRR", new double[] { 145, 100, -60 }, "out of reach", KinematicState.ErrOutOfReach)]
         [InlineData("StandardSixAxisPlus", new double[] { 10, 20, 30, 40, 50, 60 }, "out of reach", KinematicState.ErrOutOfReach)]
         public void InverseKinematicsGivesBackTheJointsAndRefusesATargetOutOfReach(string type, double[] joints, string refusal, KinematicState state)
         {
@@ -102,6 +105,39 @@ namespace DravaLix.Tests
             var reopened = new RobotKinematicCartesian3Axis();
             reopened.Init("Cartesian3Axis", "Cartesian3Axis", file);
             Assert.Equal(new float[] { 1200, 500, 250 }, new[] { reopened.m_LengthX0, reopened.m_LengthY0, reopened.m_LengthZ3 });
+        }
+
+        // As the program opens a Cartesian2AxisLine robot (a copy under its own type) with its
+        // drawing, the Robot configuration page's WriteToFile saves an edited length. A drawing
+        // that stops reading with an error leaves the file open until a garbage collection.
+        [Fact]
+        public void Cartesian2AxisLineOpenedWithItsDrawingSavesAnEditedLength()
+        {
+            string root = TestEnvironment.Prepare();
+            string file = Path.Combine(root, "Data", "Robots", "GantryLine", "GantryLine.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.Copy(Path.Combine(root, "Data", "Robots", "Cartesian2AxisLine", "Cartesian2AxisLine.xml"), file, true);
+            File.WriteAllText(Path.Combine(root, "Data", "Projects", "GantryLine.prj"), "<Project Name=\"GantryLine\"><Robot Name=\"G\" Type=\"GantryLine\"/></Project>");
+            var errors = new System.Collections.Generic.List<string>();
+            Log.EventAddedHandler collect = e => { if (e.RenderedMessage.StartsWith("Visualization")) errors.Add(e.RenderedMessage); };
+            Log.Instance.EventAdded += collect;
+            try
+            {
+                Assert.True(Scene.ProjectManager.Instance.OpenProject("GantryLine.prj"));
+                Assert.Empty(errors);
+                RobotMaster robot = KinematicsManager.Instance.Robot(0);
+                ((RobotKinematicCartesian2AxisLine)robot.kinematic).m_LengthX0 = 1200;
+                robot.kinematic.WriteToFile(robot.RobotConfigFileName);
+
+                var reopened = new RobotKinematicCartesian2AxisLine();
+                reopened.Init("G", "GantryLine", file);
+                Assert.Equal(1200, reopened.m_LengthX0);
+            }
+            finally
+            {
+                Log.Instance.EventAdded -= collect;
+                KinematicsManager.Instance.StopMainLoop();
+            }
         }
 
         [Fact]

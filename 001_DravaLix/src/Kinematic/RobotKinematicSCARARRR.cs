@@ -394,6 +394,11 @@ namespace Kinematic
                 angle[2] *= -1;
             }
 
+            // The first joint is brought into (-180, 180] before the limit check: 210 becomes -150.
+            if (angle[1] > 180.0)
+                angle[1] -= 360.0;
+            else if (angle[1] <= -180.0)
+                angle[1] += 360.0;
             joints[0] = angle[1];
             joints[1] = angle[2];
             // The tool orientation is what remains after both arm angles, brought into

@@ -62,7 +62,7 @@ namespace Programs
                     string msg = "Successfull connection with " + serverAdr;
                     log.Info(msg);
                 }
-                if (commThread == null)
+                if (commThread == null || !commThread.IsAlive)
                 {
                     toQuit = false;
                     commThread = new System.Threading.Thread(commLoop);
@@ -155,7 +155,8 @@ namespace Programs
                         // Read motion command
                         string[] words = System.Text.Encoding.ASCII.GetString(data, 0, bytes).Split(' ');
                         // A reply of "Done" ends the external motion. The connection is closed
-                        // under the lock so Interpolate sees done and connected change together.
+                        // under the lock so Interpolate sees done and connected change together,
+                        // and the loop ends before the copy below could undo the zeroed motion.
                         if (words[0].Equals("Done"))
                         {
                             lock (context)
@@ -163,6 +164,7 @@ namespace Programs
                                 context.done = true;
                                 context.CloseConnection();
                             }
+                            break;
                         }
                         else
                         {
