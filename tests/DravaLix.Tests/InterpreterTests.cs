@@ -343,8 +343,10 @@ namespace DravaLix.Tests
             }
         }
 
+        // Done ends the external motion and the program runs on. Played twice without reloading:
+        // the second run talks to the generator again, and while it is silent the robot stands still.
         [Fact]
-        public void ExternalMotionEndsOnDoneAndTheProgramRunsOn()
+        public void ExternalMotionEndsOnDoneAndRunTwiceStandsStillWhileTheGeneratorIsSilent()
         {
             RobotMaster robot = AddRobot("Cartesian");
             var generator = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
@@ -352,52 +354,8 @@ namespace DravaLix.Tests
             try
             {
                 int port = ((System.Net.IPEndPoint)generator.LocalEndpoint).Port;
-                string request = null;
-                var answer = new System.Threading.Thread(() =>
-                {
-                    try
-                    {
-                        // reads the robot's position, then answers Done and a newline
-                        using (var client = generator.AcceptTcpClient())
-                        {
-                            var stream = client.GetStream();
-                            request = new StreamReader(stream).ReadLine();
-                            byte[] done = Encoding.ASCII.GetBytes("Done\n");
-                            stream.Write(done, 0, done.Length);
-                        }
-                    }
-                    catch (Exception) { }
-                });
-                answer.Start();
-                string file = WriteProgram(
-                    "<ExMotion Nr=\"0\" IP=\"127.0.0.1\" Port=\"" + port + "\" Scale=\"2\" Descr=\"\"/>\n" +
-                    "<Store Nr=\"1\" Type=\"number\" Name=\"n\" Value=\"7\" Descr=\"\"/>");
-                robot.SetOverride(100);
-
-                RunToEnd(robot, file);
-
-                Assert.StartsWith("Pos ", request);
-                Assert.Equal(7, robot.Memory.GetNumber("n"));
-            }
-            finally
-            {
-                generator.Stop();
-                KinematicsManager.Instance.StopMainLoop();
-            }
-        }
-
-        // Play twice without reloading: the second run talks to the generator again, and while
-        // it is silent the robot stands still.
-        [Fact]
-        public void ExternalMotionRunTwiceStandsStillWhileTheGeneratorIsSilent()
-        {
-            RobotMaster robot = AddRobot("Cartesian");
-            var generator = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            generator.Start();
-            try
-            {
-                int port = ((System.Net.IPEndPoint)generator.LocalEndpoint).Port;
-                robot.LoadProgram(WriteProgram("<ExMotion Nr=\"0\" IP=\"127.0.0.1\" Port=\"" + port + "\" Scale=\"20\" Descr=\"\"/>"));
+                robot.LoadProgram(WriteProgram("<ExMotion Nr=\"0\" IP=\"127.0.0.1\" Port=\"" + port + "\" Scale=\"20\" Descr=\"\"/>\n" +
+                    "<Store Nr=\"1\" Type=\"number\" Name=\"n\" Value=\"7\" Descr=\"\"/>"));
                 robot.SetOverride(100);
                 for (int run = 0; run < 2; run++)
                 {
@@ -421,6 +379,7 @@ namespace DravaLix.Tests
                     }
                     Assert.Equal(StopReason.PROGRAM, robot.Ipo.LastStopReason);
                 }
+                Assert.Equal(7, robot.Memory.GetNumber("n"));
             }
             finally
             {
