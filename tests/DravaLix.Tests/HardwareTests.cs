@@ -268,6 +268,20 @@ namespace DravaLix.Tests
             }
         }
 
+        /// <summary>
+        /// enables the motors and jogs the second joint beyond 5 mm
+        /// </summary>
+        static void EnableAndJogSecondJoint(RobotMaster robot)
+        {
+            robot.EnableMotor();
+            TestEnvironment.WaitFor(() => robot.IsMotionEnabled);
+            robot.SetMode(MotionType.Joint);
+            robot.SetOverride(100);
+            Blackboard.Instance.SetJogValuesJoint(new double[] { 0, 1, 0, 0, 0, 0, 0, 0, 0 });
+            TestEnvironment.WaitFor(() => robot.RobotState.axis[1] > 5);
+            Blackboard.Instance.SetJogValuesJoint(new double[9]);
+        }
+
         [Fact]
         public void CanRobotResetAndEnableFromAnotherThreadReachEveryModuleWhileTheCycleSendsSetPoints()
         {
@@ -301,13 +315,7 @@ namespace DravaLix.Tests
         {
             WithCanRobot((robot, modules) =>
             {
-                robot.EnableMotor();
-                TestEnvironment.WaitFor(() => robot.IsMotionEnabled);
-                robot.SetMode(MotionType.Joint);
-                robot.SetOverride(100);
-                Blackboard.Instance.SetJogValuesJoint(new double[] { 0, 1, 0, 0, 0, 0, 0, 0, 0 });
-                TestEnvironment.WaitFor(() => robot.RobotState.axis[1] > 5);
-                Blackboard.Instance.SetJogValuesJoint(new double[9]);
+                EnableAndJogSecondJoint(robot);
                 Assert.False(robot.HardwareInterface.IsFullyReferenced);
                 modules.DIn = 8;
                 TestEnvironment.WaitFor(() => robot.HardwareInterface.GetZeroContact(2));
@@ -353,14 +361,7 @@ namespace DravaLix.Tests
         {
             WithCanRobot((robot, modules) =>
             {
-                robot.EnableMotor();
-                TestEnvironment.WaitFor(() => robot.IsMotionEnabled);
-
-                robot.SetMode(MotionType.Joint);
-                robot.SetOverride(100);
-                Blackboard.Instance.SetJogValuesJoint(new double[] { 0, 1, 0, 0, 0, 0, 0, 0, 0 });
-                TestEnvironment.WaitFor(() => robot.RobotState.axis[1] > 5);
-                Blackboard.Instance.SetJogValuesJoint(new double[9]);
+                EnableAndJogSecondJoint(robot);
                 // the modules' answers follow the set points
                 double[] hw = new double[3];
                 TestEnvironment.WaitFor(() => { robot.HardwareInterface.GetJoints(ref hw); return Math.Abs(hw[1] - robot.RobotState.axis[1]) < 0.02; });
