@@ -87,7 +87,8 @@ namespace DravaLix.Tests
         /// CAN joint modules behind the shared link: each answers a set point (command 4) on its ID + 1, with
         /// error 4 (motor not enabled) and its held position until command 1/9 enables it; enabled it takes
         /// the set point as its position. Managed counts the module commands (1/x) by ID and x; DIn is the
-        /// input byte of the answers (8: zero contact).
+        /// input byte of the answers (8: zero contact); AfterOffset keeps the set points (counts) a module
+        /// was sent after its set-offset frame (1/8).
         /// </summary>
         internal class FakeCanModules : HardwareInterface
         {
@@ -95,6 +96,7 @@ namespace DravaLix.Tests
             readonly int[] m_Counts = new int[2048];
             public readonly int[,] Managed = new int[2048, 64];
             public byte DIn;
+            public readonly List<int> AfterOffset = new List<int>();
 
             public override void Connect() { connected = true; }
 
@@ -109,6 +111,9 @@ namespace DravaLix.Tests
                     m_Enabled = data[1] == 9;
                 if (data[0] != 4)
                     return;
+                lock (Managed)
+                    if (Managed[id, 8] > 0)
+                        AfterOffset.Add(data[2] * 256 + data[3]);
                 if (m_Enabled)
                     m_Counts[id] = data[2] * 256 + data[3];
                 lock (msgBuffer)
@@ -323,6 +328,8 @@ namespace DravaLix.Tests
                 TestEnvironment.WaitFor(() => robot.HardwareInterface.IsFullyReferenced);
                 Thread.Sleep(200);
                 Assert.Equal(0, robot.RobotState.axis[1]);
+                lock (modules.Managed)
+                    Assert.All(modules.AfterOffset, counts => Assert.Equal(0, counts));
             });
         }
 

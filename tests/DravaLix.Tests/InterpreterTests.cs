@@ -343,43 +343,63 @@ namespace DravaLix.Tests
             }
         }
 
-        // Done ends the external motion and the program runs on. Played twice without reloading:
-        // the second run talks to the generator again, and while it is silent the robot stands still.
+        // A Joint move to (40, 20, 10), then the external motion, whose generator answers each request at once:
+        // Dir along +x twice, then Done. Played twice and then in Repeat, each run's first request carries
+        // the pose where the command starts, and each run ends on its Done and runs on.
         [Fact]
-        public void ExternalMotionEndsOnDoneAndRunTwiceStandsStillWhileTheGeneratorIsSilent()
+        public void ExternalMotionStartsAtItsOwnPoseEndsOnDoneAndRunsAgainAndInRepeat()
         {
             RobotMaster robot = AddRobot("Cartesian");
             var generator = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             generator.Start();
+            var firstRequests = new List<string>();
+            new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                        using (var client = generator.AcceptTcpClient())
+                        {
+                            var stream = client.GetStream();
+                            var reader = new StreamReader(stream);
+                            string first = reader.ReadLine();
+                            foreach (string reply in new[] { "Dir 100 0 0 0 0 0 closed 0", "Dir 100 0 0 0 0 0 closed 0", "Done" })
+                            {
+                                byte[] b = Encoding.ASCII.GetBytes(reply + "\n");
+                                stream.Write(b, 0, b.Length);
+                                reader.ReadLine();
+                            }
+                            // the robot has closed the connection after Done
+                            lock (firstRequests) firstRequests.Add(first);
+                        }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
             try
             {
                 int port = ((System.Net.IPEndPoint)generator.LocalEndpoint).Port;
-                robot.LoadProgram(WriteProgram("<ExMotion Nr=\"0\" IP=\"127.0.0.1\" Port=\"" + port + "\" Scale=\"20\" Descr=\"\"/>\n" +
-                    "<Store Nr=\"1\" Type=\"number\" Name=\"n\" Value=\"7\" Descr=\"\"/>"));
+                robot.LoadProgram(WriteProgram(
+                    "<Joint AbortCondition=\"\" Nr=\"0\" Source=\"Numerical\" velPercent=\"100\" acc=\"100\" smooth=\"0\" a1=\"40\" a2=\"20\" a3=\"10\" a4=\"0\" a5=\"0\" a6=\"0\" e1=\"0\" e2=\"0\" e3=\"0\" Descr=\"\"/>\n" +
+                    "<ExMotion Nr=\"1\" IP=\"127.0.0.1\" Port=\"" + port + "\" Scale=\"20\" Descr=\"\"/>\n" +
+                    "<Store Nr=\"2\" Type=\"number\" Name=\"n\" Value=\"7\" Descr=\"\"/>"));
                 robot.SetOverride(100);
-                for (int run = 0; run < 2; run++)
+                for (int run = 1; run <= 2; run++)
                 {
                     robot.StartProgram();
-                    using (var client = generator.AcceptTcpClient())
-                    {
-                        var stream = client.GetStream();
-                        stream.ReadTimeout = 5000;
-                        var reader = new StreamReader(stream);
-                        Assert.StartsWith("Pos ", reader.ReadLine());
-                        float x = robot.RobotState.mat[0, 3];
-                        System.Threading.Thread.Sleep(600);
-                        Assert.Equal(x, robot.RobotState.mat[0, 3], 1);
-                        // full speed along +x, then Done
-                        byte[] dir = Encoding.ASCII.GetBytes("Dir 100 0 0 0 0 0 closed 0\n");
-                        stream.Write(dir, 0, dir.Length);
-                        reader.ReadLine();
-                        byte[] done = Encoding.ASCII.GetBytes("Done\n");
-                        stream.Write(done, 0, done.Length);
-                        TestEnvironment.WaitFor(() => robot.Ipo.RunState == RunState.NotRunning);
-                    }
+                    TestEnvironment.WaitFor(() => { lock (firstRequests) return firstRequests.Count == run; });
+                    TestEnvironment.WaitFor(() => robot.Ipo.RunState == RunState.NotRunning);
                     Assert.Equal(StopReason.PROGRAM, robot.Ipo.LastStopReason);
+                    Assert.True(robot.RobotState.mat[0, 3] > 41);
                 }
                 Assert.Equal(7, robot.Memory.GetNumber("n"));
+
+                robot.Ipo.SetReplayMode(ReplayMode.Repeat);
+                robot.StartProgram();
+                TestEnvironment.WaitFor(() => { lock (firstRequests) return firstRequests.Count == 4; });
+                Assert.Equal(RunState.Running, robot.Ipo.RunState);
+                robot.StopProgram(StopReason.USER);
+                lock (firstRequests)
+                    Assert.All(firstRequests, request => Assert.StartsWith("Pos 40 20 10 ", request));
             }
             finally
             {

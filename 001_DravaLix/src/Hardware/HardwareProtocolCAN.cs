@@ -1093,6 +1093,7 @@ namespace Hardware
             HardwareInterface.Instance.WriteCAN(id, data, length, false);
             waitMS(1);
             HardwareInterface.Instance.WriteCAN(id, data, length, false);
+            inputFilter[joint].ResetFilterToValue(0);
 
             log.InfoFormat(App.LoadString("HardwareProtocolCAN_SetZero"), joint);
         }

@@ -261,14 +261,16 @@ namespace Programs
             if (mode == ReplayMode.Fast) return Successor;
 
             // done is reset before returning so that the next run of this command waits for a new
-            // "Done".
+            // "Done". That run (Repeat's next pass or a loop's) finds no pose and connects again.
             if (done)
             {
                 done = false;
+                lastPos = null;
                 log.InfoFormat("External Motion is done. Proceeding with program");
                 return Successor;
             }
 
+            if (!connected && lastPos == null) Initialize();
             if (!connected) {
                 log.Error("ExtMotion not connected");
                 DataTypes.ComCentral.ShowErrorMessage("No connection to external motion generator. Aborting program.", "Error");
