@@ -347,19 +347,28 @@ namespace DravaLix.Tests
         }
 
         [Fact]
-        public void CanRobotSendsAnOutputThatIsOnAgainAfterResetOnAnEnabledRobot()
+        public void CanRobotSendsAnOutputThatIsOnAgainAfterResetAndAfterAReconnectWithItsModulesStillEnabledAndThenPublishesAJog()
         {
             WithCanRobot((robot, modules) =>
             {
                 robot.EnableMotor();
                 TestEnvironment.WaitFor(() => robot.IsMotionEnabled);
                 robot.SetDOut(1, true);
-                TestEnvironment.WaitFor(() => { lock (modules.Managed) return modules.Managed[16, 33] > 0; });
-                Thread.Sleep(200);
-                int sent;
-                lock (modules.Managed) sent = modules.Managed[16, 33];
-                robot.ResetError();
+                int sent = 0;
+                foreach (Action again in new Action[] { robot.ResetError, () => { robot.DisconnectFromHardware(); Thread.Sleep(200); robot.ConnectToHardwareDirect(); } })
+                {
+                    TestEnvironment.WaitFor(() => { lock (modules.Managed) return modules.Managed[16, 33] > sent; });
+                    Thread.Sleep(200);
+                    lock (modules.Managed) sent = modules.Managed[16, 33];
+                    again();
+                }
                 TestEnvironment.WaitFor(() => { lock (modules.Managed) return modules.Managed[16, 33] > sent; });
+                robot.SetMode(MotionType.Joint);
+                robot.SetOverride(100);
+                Blackboard.Instance.SetJogValuesJoint(new double[] { 0, 1, 0, 0, 0, 0, 0, 0, 0 });
+                RobotState pose = new RobotState();
+                int nr = KinematicsManager.Instance.CountRobots - 1;
+                TestEnvironment.WaitFor(() => { Blackboard.Instance.GetPose(2 * nr, ref pose); return pose.axis[1] > 5; });
             });
         }
 

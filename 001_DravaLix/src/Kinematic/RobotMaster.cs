@@ -787,7 +787,8 @@ namespace Kinematic
                     // the protocol takes no output before the motors are enabled: those on go again
                     if (motorEnabled && !wasEnabled)
                         ResendOutputs();
-                    for (int ch = 0; ch < cp.digitalOut.Length; ch++)
+                    // outputs go only to the modules whose inputs are read
+                    for (int ch = 0; ch < Math.Min(hw.nrOfJoints, cp.digitalIn.Length / ChannelsPerModule) * ChannelsPerModule; ch++)
                     {
                         if (cp.digitalOut[ch] != m_SentOutputs[ch])
                         {
