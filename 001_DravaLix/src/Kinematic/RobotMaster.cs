@@ -787,8 +787,7 @@ namespace Kinematic
                     // the protocol takes no output before the motors are enabled: those on go again
                     if (motorEnabled && !wasEnabled)
                         ResendOutputs();
-                    // outputs go only to the modules whose inputs are read
-                    for (int ch = 0; ch < Math.Min(hw.nrOfJoints, cp.digitalIn.Length / ChannelsPerModule) * ChannelsPerModule; ch++)
+                    for (int ch = 0; ch < IOModules(hw, cp) * ChannelsPerModule; ch++)
                     {
                         if (cp.digitalOut[ch] != m_SentOutputs[ch])
                         {
@@ -1028,9 +1027,17 @@ namespace Kinematic
             ComputeForward(cp);
         }
 
+        /// <summary>
+        /// the modules whose inputs are read and whose outputs are written
+        /// </summary>
+        private static int IOModules(Hardware.HardwareProtocol hw, RobotState cp)
+        {
+            return Math.Min(hw.nrOfJoints, cp.digitalIn.Length / ChannelsPerModule);
+        }
+
         private void ReadInputs(Hardware.HardwareProtocol hw, RobotState cp)
         {
-            int modules = Math.Min(hw.nrOfJoints, cp.digitalIn.Length / ChannelsPerModule);
+            int modules = IOModules(hw, cp);
             for (int m = 0; m < modules; m++)
             {
                 int din = 0;
