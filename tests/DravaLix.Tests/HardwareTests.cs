@@ -250,16 +250,16 @@ namespace DravaLix.Tests
         }
 
         /// <summary>
-        /// The Cartesian robot (CAN modules 16, 32, 48) connected to fake modules while body runs.
+        /// The Cartesian robot (CAN modules 16, 32, 48), added or opened by open, connected to fake modules while body runs.
         /// </summary>
-        internal static void WithCanRobot(Action<RobotMaster, FakeCanModules> body)
+        internal static void WithCanRobot(Action<RobotMaster, FakeCanModules> body, Func<bool> open = null)
         {
             TestEnvironment.Prepare();
             var modules = new FakeCanModules();
             HardwareInterface.instance = modules;
             try
             {
-                Assert.True(KinematicsManager.Instance.AddRobot("Cartesian", "Cartesian"));
+                Assert.True(open != null ? open() : KinematicsManager.Instance.AddRobot("Cartesian", "Cartesian"));
                 RobotMaster robot = KinematicsManager.Instance.Robot(KinematicsManager.Instance.CountRobots - 1);
                 robot.ConnectToHardwareDirect();
                 Assert.True(robot.IsConnected);
@@ -370,6 +370,24 @@ namespace DravaLix.Tests
                 int nr = KinematicsManager.Instance.CountRobots - 1;
                 TestEnvironment.WaitFor(() => { Blackboard.Instance.GetPose(2 * nr, ref pose); return pose.axis[1] > 5; });
             });
+        }
+
+        [Fact]
+        public void DinRailModuleOfAnOpenedProjectReachesTheRobotsInputsAndOutputs()
+        {
+            string projects = Path.Combine(TestEnvironment.Prepare(), "Data", "Projects");
+            File.WriteAllText(Path.Combine(projects, "Rail.prj"),
+                File.ReadAllText(Path.Combine(projects, "Demo.prj")).Replace("DINRailModules=\"0\"", "DINRailModules=\"1\""));
+            WithCanRobot((robot, modules) =>
+            {
+                robot.EnableMotor();
+                TestEnvironment.WaitFor(() => robot.IsMotionEnabled);
+                modules.DIn = 0x05;
+                TestEnvironment.WaitFor(() => robot.GetInputPortState(20) && robot.GetInputPortState(22));
+                Assert.False(robot.GetInputPortState(21));
+                robot.SetDOut(20, true);
+                TestEnvironment.WaitFor(() => { lock (modules.Managed) return modules.Managed[0x70, 32] > 0; });
+            }, () => Scene.ProjectManager.Instance.OpenProject("Rail.prj"));
         }
 
         [Fact]

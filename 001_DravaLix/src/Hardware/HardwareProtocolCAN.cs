@@ -1342,6 +1342,15 @@ namespace Hardware
         }
 
         /// <summary>
+        /// Sets output which of DIN rail module moduleNr, whose slot follows the joints and gripper
+        /// joints, as SetIO does for a joint module.
+        /// </summary>
+        public override void SetRailIO(int moduleNr, int which, bool state)
+        {
+            SetIO(nrOfJoints + nrOfGripperJoints + moduleNr, which, state);
+        }
+
+        /// <summary>
         /// This reads tuning values from a text file and writes them to every joint. Each line has
         /// the form "joint name value", separated by spaces, and lines starting with ';' are
         /// comments. Values are parsed with the invariant culture.

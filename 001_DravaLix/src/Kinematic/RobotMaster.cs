@@ -89,6 +89,13 @@ namespace Kinematic
         /// </summary>
         private const int ChannelsPerModule = 4;
 
+        /// <summary>
+        /// DIN rail I/O module k of the protocol has the channels 20 + 10k + b, b = 0..6
+        /// </summary>
+        private const int RailFirstChannel = 20;
+        private const int RailChannelStep = 10;
+        private const int RailChannelsPerModule = 7;
+
         #endregion
 
         #region robot parts
@@ -787,13 +794,18 @@ namespace Kinematic
                     // the protocol takes no output before the motors are enabled: those on go again
                     if (motorEnabled && !wasEnabled)
                         ResendOutputs();
-                    for (int ch = 0; ch < IOModules(hw, cp) * ChannelsPerModule; ch++)
+                    // a channel goes to its rail module where one has it, else to its joint module
+                    for (int ch = 0; ch < cp.digitalOut.Length; ch++)
                     {
-                        if (cp.digitalOut[ch] != m_SentOutputs[ch])
-                        {
+                        if (cp.digitalOut[ch] == m_SentOutputs[ch]) continue;
+                        int rail = RailModule(hw, cp, ch);
+                        if (rail >= 0)
+                            hw.SetRailIO(rail, (ch - RailFirstChannel) % RailChannelStep, cp.digitalOut[ch]);
+                        else if (ch < IOModules(hw, cp) * ChannelsPerModule)
                             hw.SetIO(ch / ChannelsPerModule, ch % ChannelsPerModule, cp.digitalOut[ch]);
-                            m_SentOutputs[ch] = cp.digitalOut[ch];
-                        }
+                        else
+                            continue;
+                        m_SentOutputs[ch] = cp.digitalOut[ch];
                     }
                 }
                 WriteExternalOutputs(cp);
@@ -1047,6 +1059,31 @@ namespace Kinematic
                     cp.digitalIn[m * ChannelsPerModule + b] = ((din >> b) & 1) != 0;
                 }
             }
+            for (int k = 0; k < RailModules(hw, cp); k++)
+            {
+                string status = "";
+                bool[] dIn = new bool[RailChannelsPerModule];
+                hw.GetRailDIOStatus(k, ref status, ref dIn);
+                Array.Copy(dIn, 0, cp.digitalIn, RailFirstChannel + k * RailChannelStep, RailChannelsPerModule);
+            }
+        }
+
+        /// <summary>
+        /// the DIN rail modules whose channels the robot has
+        /// </summary>
+        private static int RailModules(Hardware.HardwareProtocol hw, RobotState cp)
+        {
+            return Math.Min(hw.nrOfDIOModules, (cp.digitalIn.Length - RailFirstChannel) / RailChannelStep);
+        }
+
+        /// <summary>
+        /// the DIN rail module that has channel ch; -1 for none
+        /// </summary>
+        private static int RailModule(Hardware.HardwareProtocol hw, RobotState cp, int ch)
+        {
+            int k = (ch - RailFirstChannel) / RailChannelStep;
+            bool onRail = ch >= RailFirstChannel && k < RailModules(hw, cp) && (ch - RailFirstChannel) % RailChannelStep < RailChannelsPerModule;
+            return onRail ? k : -1;
         }
 
         /// <summary>

@@ -330,8 +330,12 @@ namespace Scene
                     Blackboard.Instance.nrOfDINRailDigitalIOModules = modules;
                     // CAN IDs of the modules as the project page sets them
                     byte[] ids = { 0x70, 0x80, 0x90 };
+                    byte[] slots = new byte[ids.Length];
                     for (int i = 0; i < modules && i < ids.Length; i++)
-                        Blackboard.Instance.DINRailDigitalIOModuleCANIDs[i] = ids[i];
+                        Blackboard.Instance.DINRailDigitalIOModuleCANIDs[i] = slots[i] = ids[i];
+                    // robot 0, the active robot once the project is open, talks to them as after the page's Apply
+                    if (KinematicsManager.Instance.IsValidRobotNr(0))
+                        KinematicsManager.Instance.Robot(0).HardwareInterfaceDirect.SetDIOModules(slots);
                     Blackboard.Instance.InteractionElementButtonGripper = ReadBool(io, "ButtonGripper", false);
                 }
 
