@@ -28,6 +28,9 @@ namespace BELBEFEN
         /// <summary> List of established connections. </summary>
         private readonly List<InterfaceCRIServer> ServerInstances = new List<InterfaceCRIServer>();
 
+        /// <summary> The most recently started listener thread. </summary>
+        private volatile Thread listenerThread = null;
+
         /// <summary> IPv4 Address of this server. </summary>
         public IPAddress ServerIPAddress { get; private set; } = IPAddress.None;
 
@@ -74,8 +77,11 @@ namespace BELBEFEN
                 // false.
                 IsRunning = true;
                 // Background thread, so an idle listener does not keep the process alive.
-                Thread t = new Thread(Listener) {Name = "CRIServerManager", IsBackground = true};
-                t.Start(this);
+                // A previous listener that has not yet noticed Stop() is waited for, so the port is free.
+                Thread previous = listenerThread;
+                Thread t = new Thread(() => { previous?.Join(); Listener(this); }) {Name = "CRIServerManager", IsBackground = true};
+                listenerThread = t;
+                t.Start();
             }
             else
             {
@@ -200,7 +206,7 @@ namespace BELBEFEN
             log.InfoFormat(App.LoadString("CRIServManWaitClient"), server.ServerIPAddress, Port);
 
             // main loop, wait for new client connections
-            while (server.IsRunning)
+            while (server.IsRunning && server.listenerThread == Thread.CurrentThread)
             {
                 TcpClient client = null;
                 // Pending() is polled instead of blocking in AcceptTcpClient, so the loop can
@@ -241,7 +247,8 @@ namespace BELBEFEN
 
             try
             {
-                server.IsRunning = false;
+                if (server.listenerThread == Thread.CurrentThread)
+                    server.IsRunning = false;
                 // Clients are disconnected before the listener stops, and Stopped is raised only
                 // after both.
                 server.DisconnectAllClients();
@@ -287,12 +294,12 @@ namespace BELBEFEN
             {
                 // Only the first client becomes active when none is active. Later clients join
                 // inactive until RequestActivate is called.
-                bool active = GetActiveClient() != null;
                 InterfaceCRIServer srv = new InterfaceCRIServer(client);
                 srv.Disconnected  += OnClientDisconnected;
-                srv.IsActive = !active;
                 lock (ServerInstances)
                 {
+                    bool active = GetActiveClient() != null;
+                    srv.IsActive = !active;
                     // Connect runs before Add, so only connected servers are listed. If Connect
                     // throws, the client is not added, and the listener's catch closes the
                     // TcpClient.
@@ -305,6 +312,7 @@ namespace BELBEFEN
             else
             {
                 log.Error(App.LoadString("CRIServManCouldntCreateNoRobot"));
+                client.Close();
             }
         }
 
