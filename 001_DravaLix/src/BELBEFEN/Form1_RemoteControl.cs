@@ -483,6 +483,10 @@ namespace BELBEFEN
 
         private void buttonSGMAblauf_Click(object sender, EventArgs e)
         {
+            if (activeRobot >= kinMngr.robots.Count)
+            {
+                return;
+            }
             minimizeTextEditWindow();
             SGM_Sequence wnd = new SGM_Sequence();
             wnd.Init(kinMngr.robots[activeRobot].fsm);
