@@ -147,8 +147,10 @@ namespace BooleanLogicParser
                 // Two operators in a row ("a & | b") would recurse without end.
                 throw new Exception(App.LoadString("Parser_MissingExpression"));
             }
-            else
+            else if (_tokens.Current == null)
                 return Parse();
+            else
+                throw new Exception(App.LoadString("Parser_SyntaxError"));
         }
     }
 }
