@@ -65,9 +65,9 @@ namespace CollisionDetection
 					if(r.NodeType==XmlNodeType.Element)
 						if(r.Name=="Kinematic")
 					{			
-						cartOffset.x=float.Parse(r.GetAttribute("xOffset"));
-						cartOffset.y=float.Parse(r.GetAttribute("yOffset"));
-						cartOffset.z=float.Parse(r.GetAttribute("zOffset"));
+						cartOffset.x=float.Parse(r.GetAttribute("xOffset"), System.Globalization.CultureInfo.InvariantCulture);
+						cartOffset.y=float.Parse(r.GetAttribute("yOffset"), System.Globalization.CultureInfo.InvariantCulture);
+						cartOffset.z=float.Parse(r.GetAttribute("zOffset"), System.Globalization.CultureInfo.InvariantCulture);
 						
 						for(int i=0;i<4;i++)
 						{
