@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using DataTypes;
 using System.Xml;
@@ -346,19 +347,22 @@ namespace CollisionDetection
 				}
 				
 				// Every robot primitive, including the tool, is tested against each primitive of
-				// the other object. Each hit posts its own message.
+				// the other object, with variable joints their meshes too. Each hit posts its own
+				// message.
+				List<CollisionPrimitive> selfPrimitives = m_bVariableJoints ? PrimitivesWithMeshes(m_VariableJoint0, m_VariableJoint1, m_VariableJoint3) : primitives;
+
 				for (int i = 0; i < colPrimitivesMax; i++)
 				{
                     //Test Robot primitives only
-                    for (int j = 0; j < primitives.Count; j++)
+                    for (int j = 0; j < selfPrimitives.Count; j++)
                     {
-						if (!selfCheck && primitives[j].TestCollision(co.primitives[i]) > 0)
+						if (!selfCheck && selfPrimitives[j].TestCollision(co.primitives[i]) > 0)
 						{
-						    primitives[j].flagCollisionOccured = true;
+						    selfPrimitives[j].flagCollisionOccured = true;
 							CollisionMessage collmsg = new CollisionMessage();
 
 							collmsg.collTime = DateTime.Now;
-							collmsg.partnerOne = primitives[j].name;
+							collmsg.partnerOne = selfPrimitives[j].name;
 							collmsg.partnerTwo = co.primitives[i].name;
 							DataTypes.Blackboard.Instance.AddCollisionMessage(collmsg);
 						}
@@ -549,7 +553,7 @@ namespace CollisionDetection
 				Matrix44 boxPosition7 = new Matrix44(); // middle
 				boxPosition7.SetTranslation(-m_OffsetX0 + m_LengthX0, -m_OffsetY0 + 0.5f * m_LengthY0, m_OffsetZ0);
 				boxDimension = new Matrix44();
-				boxDimension[0, 0] = m_LengthX0;
+				boxDimension[1, 1] = m_LengthY0;
 				boxPosition7 = boxDimension * boxPosition7;
 				m_VariableJoint0[7].SetPosition(boxPosition7 * matBase);
 
