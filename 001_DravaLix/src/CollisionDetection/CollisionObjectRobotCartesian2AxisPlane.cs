@@ -238,18 +238,21 @@ namespace CollisionDetection
                     bRobotArm = true;
                 }
 
+                // With variable joints, their meshes are tested too.
+                List<CollisionPrimitive> selfPrimitives = m_bVariableJoints ? PrimitivesWithMeshes(m_VariableJoint0, m_VariableJoint1) : primitives;
+
                 for (int j = 0; j < count; j++)
                 {
-                    for (int i = 0; i < this.primitives.Count; i++)
+                    for (int i = 0; i < selfPrimitives.Count; i++)
                     {
                         // select the object under test
-                        if (bRobotArm == false && primitives[i].TestCollision(co.primitives[j]) > 0)
+                        if (bRobotArm == false && selfPrimitives[i].TestCollision(co.primitives[j]) > 0)
                         {
-                            primitives[i].flagCollisionOccured = true;
+                            selfPrimitives[i].flagCollisionOccured = true;
 
                             CollisionMessage msg = new CollisionMessage();
                             msg.collTime = DateTime.Now;
-                            msg.partnerOne = primitives[i].name;
+                            msg.partnerOne = selfPrimitives[i].name;
                             msg.partnerTwo = co.primitives[j].name;
                             Blackboard.Instance.AddCollisionMessage(msg);
                         }
@@ -397,7 +400,7 @@ namespace CollisionDetection
                 Matrix44 m0_7 = new Matrix44();
                 m0_7.SetTranslation(m_LengthX0, 0.5f * m_LengthY0, 0.0f);
                 Matrix44 s0_7 = new Matrix44();
-                s0_7[0, 0] = m_LengthX0;
+                s0_7[1, 1] = m_LengthY0;
                 m_VariableJoint0[7].SetPosition(s0_7 * m0_7 * robMat);
 
                 Matrix44 m0_8 = new Matrix44();
@@ -686,18 +689,21 @@ namespace CollisionDetection
                     bRobotArm = true;
                 }
 
+                // With variable joints, their meshes are tested too.
+                List<CollisionPrimitive> selfPrimitives = m_bVariableJoints ? PrimitivesWithMeshes(m_VariableJoint0, m_VariableJoint2) : primitives;
+
                 for (int j = 0; j < count; j++)
                 {
-                    for (int i = 0; i < this.primitives.Count; i++)
+                    for (int i = 0; i < selfPrimitives.Count; i++)
                     {
                         // select the object under test
-                        if (bRobotArm == false && primitives[i].TestCollision(co.primitives[j]) > 0)
+                        if (bRobotArm == false && selfPrimitives[i].TestCollision(co.primitives[j]) > 0)
                         {
-                            primitives[i].flagCollisionOccured = true;
+                            selfPrimitives[i].flagCollisionOccured = true;
 
                             CollisionMessage msg = new CollisionMessage();
                             msg.collTime = DateTime.Now;
-                            msg.partnerOne = primitives[i].name;
+                            msg.partnerOne = selfPrimitives[i].name;
                             msg.partnerTwo = co.primitives[j].name;
                             Blackboard.Instance.AddCollisionMessage(msg);
                         }
