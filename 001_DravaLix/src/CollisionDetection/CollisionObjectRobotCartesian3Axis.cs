@@ -274,20 +274,22 @@ namespace CollisionDetection
                     sameCO = true;
                 }
 
+                List<CollisionPrimitive> selfPrimitives = m_bVariableJoints ? PrimitivesWithMeshes(m_VariableJoint0, m_VariableJoint1, m_VariableJoint3) : primitives;
+
                 for (int coPrimitiveIndex = 0; coPrimitiveIndex < maxCOPrimitive; ++coPrimitiveIndex)
                 {
-                    for (int selfCollPrimitiveIndex = 0; selfCollPrimitiveIndex < primitives.Count; ++selfCollPrimitiveIndex)
+                    for (int selfCollPrimitiveIndex = 0; selfCollPrimitiveIndex < selfPrimitives.Count; ++selfCollPrimitiveIndex)
                     {
                         // Hits are reported through the Blackboard and the primitive flag only;
                         // the method returns 0 in every case, hit or not.
-                        if (!sameCO && (primitives[selfCollPrimitiveIndex].TestCollision(co.primitives[coPrimitiveIndex]) > 0))
+                        if (!sameCO && (selfPrimitives[selfCollPrimitiveIndex].TestCollision(co.primitives[coPrimitiveIndex]) > 0))
                         {
                             // The flag is only ever set, never cleared here.
-                            primitives[selfCollPrimitiveIndex].flagCollisionOccured = true;
+                            selfPrimitives[selfCollPrimitiveIndex].flagCollisionOccured = true;
                             CollisionMessage collMessage = new CollisionMessage()
                             {
                                 collTime = DateTime.Now,
-                                partnerOne = primitives[selfCollPrimitiveIndex].name,
+                                partnerOne = selfPrimitives[selfCollPrimitiveIndex].name,
                                 partnerTwo = co.primitives[coPrimitiveIndex].name,
                             };
 
@@ -473,7 +475,7 @@ namespace CollisionDetection
                 Matrix44 axTestBackMid = new Matrix44();
                 axTestBackMid.SetTranslation(m_LengthX0, .5f * m_LengthY0, 0);
                 Matrix44 boxBackMid = new Matrix44();
-                boxBackMid[0, 0] = m_LengthX0;
+                boxBackMid[1, 1] = m_LengthY0;
                 m_VariableJoint0[7].SetPosition(boxBackMid * axTestBackMid * trafo);
             }
             else
