@@ -113,7 +113,8 @@ namespace CollisionDetection
 
 
                 // Must run after the dimensions are parsed, because the rail geometry is derived
-                // from them. If parsing fails, it is skipped and the rails stay unset.
+                // from them. If parsing fails, it is skipped here and the rails are built in the
+                // catch from the dimensions held at that point.
                 PrepareKinematic();
 
                 string[] splitfn = fn.Split(new char[] { '\\' });
@@ -141,6 +142,7 @@ namespace CollisionDetection
                 log.Error(DravaLix.App.LoadString("RobotCollisionObject_NoIniFile", new string[] { "CollisionObjectRobotDeltaLinear" }));
 
                 log.ErrorFormat(exc.Message);
+                PrepareKinematic();
             }
             base.Init(fn);
 
@@ -267,15 +269,16 @@ namespace CollisionDetection
             ((CollisionPrimitiveMesh)primitives[1]).SetPosition(lmat);
 
             transMat[2].SetColumnVector(3, linAxisCurrent[1]);
-            lmat = transMat[2] * mat2;
-            // SetRotationDeg is applied after the base transform is combined. The 120 and 240
-            // degree turns therefore set the rotation of the combined matrix itself.
-            lmat.SetRotationDeg("z", 120);
+            // The 120 and 240 degree turns are applied in the mover frame, so the base
+            // orientation is kept in the combined matrix.
+            Matrix44 rotZ = new Matrix44();
+            rotZ.SetRotationDeg("z", 120);
+            lmat = rotZ * transMat[2] * mat2;
             ((CollisionPrimitiveMesh)primitives[2]).SetPosition(lmat);
 
             transMat[3].SetColumnVector(3, linAxisCurrent[2]);
-            lmat = transMat[3] * mat2;
-            lmat.SetRotationDeg("z", 240);
+            rotZ.SetRotationDeg("z", 240);
+            lmat = rotZ * transMat[3] * mat2;
             ((CollisionPrimitiveMesh)primitives[3]).SetPosition(lmat);
 
 
