@@ -59,19 +59,19 @@ namespace CollisionDetection
         }
 
         /// <summary>
-        /// Every pair of primitives is tested, and the per-pair results are dropped. The method
-        /// always returns 0.
+        /// Every pair of primitives is tested. Returns the number of colliding pairs.
         /// </summary>
         public override int TestCollision(CollisionObject co)
         {
+            int hits = 0;
             for (int i = 0; i < this.primitives.Count; i++)
             {
                 for (int j = 0; j < co.primitives.Count; j++)
                 {
-                    this.primitives[i].TestCollision(co.primitives[j]);
+                    hits += this.primitives[i].TestCollision(co.primitives[j]);
                 }
             }
-            return 0;
+            return hits;
         }
         /// <summary>
         /// Returns 1 if the segment hits any primitive. intsectp keeps whatever the last tested
