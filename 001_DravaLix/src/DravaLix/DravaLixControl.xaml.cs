@@ -390,7 +390,7 @@ namespace DravaLix
                             // StartsWith matches any element whose name begins with StartUp.
                             if (reader.Name.StartsWith("StartUp"))
                             {
-                                project = reader.GetAttribute("Project");
+                                project = reader.GetAttribute("Project") ?? "";
                                 string StartScreen = reader.GetAttribute("StartScreen");
                                 if (StartScreen != null)
                                 {
