@@ -122,11 +122,11 @@ namespace DravaLix
         {
             get
             {
-                // The lock only covers handing out the reference; callers enumerate the live list
-                // unlocked while other threads may still add to it.
+                // A copy is taken under the lock, so callers enumerate a snapshot while other
+                // threads may still add to the live list.
                 lock (this)
                 {
-                    return m_Events;
+                    return new List<LoggingEvent>(m_Events);
                 }
             }
         }
