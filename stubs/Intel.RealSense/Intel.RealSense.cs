@@ -45,8 +45,11 @@ namespace Intel.RealSense
         }
     }
 
-    public class Frame
+    public class Frame : IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 
     public class VideoFrame : Frame

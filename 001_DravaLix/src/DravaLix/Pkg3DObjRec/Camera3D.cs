@@ -158,6 +158,7 @@ namespace DravaLix.Pkg3DObjRec
         public override void Connect()
         {
             // setup timer thread
+            flagStopThread = false;
             cameraThread = new Thread(RSReadThread);
             // All connecting and reading happen on this thread, so Connect returns at once.
             // Success shows up only through flagRunning and GetStatus.
@@ -206,13 +207,19 @@ namespace DravaLix.Pkg3DObjRec
                 realSensePipe.Start(cfg);
                                 
                 log.DebugFormat("RealSense device connected!");                                
-                // This is cleared after a successful connect, so a Shutdown called during
-                // connection setup is overwritten.
-                flagStopThread = false;
+                // This is cleared in Connect, so a Shutdown called during connection setup
+                // stops the pipeline here.
+                if (flagStopThread)
+                {
+                    realSensePipe.Stop();
+                    return;
+                }
             }
             catch (Exception e)
             {
                 flagStopThread = true;
+                // A pipeline that did not start must not be stopped by Shutdown.
+                realSensePipe = null;
 
                 log.DebugFormat("");
                 log.DebugFormat("REALSENSE ERROR: could not connect! {0}", e.Message);
@@ -252,6 +259,9 @@ namespace DravaLix.Pkg3DObjRec
                     // MUCH FASTER!
                     Intel.RealSense.Math.Vertex[] xyz = new Intel.RealSense.Math.Vertex[rsPoints.Count];                    
                     rsPoints.CopyVertices(xyz);                        
+                    rsPoints.Dispose();
+                    depth.Dispose();
+                    f.Dispose();
 
 
                     // ignore this frame at the moment, still busy!!                    
