@@ -586,7 +586,7 @@ namespace DravaLix.Pkg3DObjRec
 
             for (int i = 0; i < this.nrOfPoints; i++)
             {
-                avpoints[i] = new DataTypes.Vector3();
+                avpoints[i] = new DataTypes.Vector3(this.points[i]);
                 if (this.usage[i] == Usage.fresh)
                 {
                     DataTypes.Vector3 temp = new DataTypes.Vector3((float)0.0, (float)0.0, (float)0.0);
@@ -625,8 +625,8 @@ namespace DravaLix.Pkg3DObjRec
                     {
                         temp /= (float)cnt;
                     }
-                    // Only fresh points get an average. Every other point is left at the zero
-                    // vector in avpoints, and that zero vector is copied back.
+                    // Only fresh points get an average. Every other point keeps a copy of its own
+                    // coordinates in avpoints, and that copy is written back.
                     avpoints[i] = temp;
                 }
             }
