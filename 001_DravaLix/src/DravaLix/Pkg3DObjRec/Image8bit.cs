@@ -91,8 +91,8 @@ namespace DravaLix.Pkg3DObjRec
                         {
                             iv = ix + k - dist;
                             iw = iy + l - dist;
-                            // Negative samples are skipped. The result is then scaled by (1 +
-                            // mask) to offset the weight that was lost.
+                            // Negative samples are skipped. The result is then divided by (1 -
+                            // mask) to restore the weight that was lost; cells with no valid sample stay negative.
                             if (this.matFloat[iv, iw] >= 0)
                             {
                                 val = this.matFloat[iv, iw];
@@ -104,7 +104,7 @@ namespace DravaLix.Pkg3DObjRec
                             }
                         }
                     }
-                    filterdMat[ix, iy] = (1+mask)  * sum;
+                    filterdMat[ix, iy] = mask < 0.99f ? sum / (1 - mask) : -1;
                 }
             }
 
@@ -225,9 +225,9 @@ namespace DravaLix.Pkg3DObjRec
                 {
                     if (this.matByte[i, j] == 1)
                     {
-                        // Labels start at 2 so they cannot clash with foreground 1. They are cast
-                        // to byte, so after 254 blobs they wrap around to 0 and 1.
-                        FloodFill(1, (byte)(2 + counter), i, j);
+                        // Labels start at 2 so they cannot clash with foreground 1. They cycle
+                        // through 2..255, so after 254 blobs labels are reused but never 0 or 1.
+                        FloodFill(1, (byte)(2 + counter % 254), i, j);
                         counter++;
                     }
                 }
