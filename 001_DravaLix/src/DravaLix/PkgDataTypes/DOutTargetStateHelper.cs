@@ -21,9 +21,9 @@ namespace DravaLix.PkgDataTypes
 
         public static DOutTargetState FromUInt(uint value)
         {
-            // Only the two low bits are used, so 3 and any higher bits end up as NO_CHANGE. For
-            // example 5 gives 1, which is TRUE.
-            switch (value & 3)
+            // Only 0 and 1 map to FALSE and TRUE; 2, 3 and any higher value end up as NO_CHANGE. For
+            // example 5 gives NO_CHANGE.
+            switch (value)
             {
                 case 0: return DOutTargetState.FALSE;
                 case 1: return DOutTargetState.TRUE;
