@@ -207,7 +207,7 @@ namespace DravaLix.PkgHardware.Camera
                 {
                     Thread.Sleep(200);
                 }
-                while (Active && IsRunning && (client.Connected || !ClientAsyncResult.IsCompleted));
+                while (Active && IsRunning && (client?.Connected == true || !ClientAsyncResult.IsCompleted));
                 if (client != null)
                 {
                     client.Close();
@@ -323,6 +323,8 @@ namespace DravaLix.PkgHardware.Camera
                     }
                     else
                     {
+                        ValidResult = false;
+                        result = -3;
                         log.Error(logPrefix + "Could not parse message, invalid format: " + data);
                     }
                 }
@@ -617,6 +619,7 @@ namespace DravaLix.PkgHardware.Camera
                 SimA = SimA,
                 SimModelClass = SimModelClass,
             };
+            o.CreateTransferMatrix();
             return o;
         }
     }
