@@ -71,7 +71,7 @@ namespace DravaLix.PkgHardware.Camera
 				InterfaceWasRemote = isRemote;
 				if (isRemote)
 				{
-					((Hardware.HardwareProtocolCRIClient)KinematicsManager.Instance.Robot(robotNr).HardwareInterface).RequestCameras();
+					((Hardware.HardwareProtocolCRIClient)KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).HardwareInterface).RequestCameras();
 					// Switching to remote stops the local cameras; switching back starts them
 					// again.
 					StopAll();
@@ -131,6 +131,7 @@ namespace DravaLix.PkgHardware.Camera
 
 				if (existingCamera != null)
 				{
+					existingCamera.Stop();
 					LocalCameras.Remove(existingCamera);
 				}
 
