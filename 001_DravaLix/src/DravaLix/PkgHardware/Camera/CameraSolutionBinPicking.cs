@@ -444,7 +444,7 @@ namespace DravaLix.PkgHardware.Camera
             }
             catch (Exception)
             {
-
+                ValidResult = false;
             }
         }
 
@@ -720,9 +720,9 @@ namespace DravaLix.PkgHardware.Camera
         /** Make a copy of a camera. */
         public override object Clone()
         {
-            // The copy is built through the name constructor, which does not build TransferMat,
-            // and ImageEnabled is not copied here.
-            return new CameraSolutionBinPicking(Name)
+            // The copy is built through the name constructor, which does not build TransferMat, so
+            // it is built here from the copied geometry. ImageEnabled is not copied.
+            CameraSolutionBinPicking copy = new CameraSolutionBinPicking(Name)
             {
                 Description = Description,
                 Active = Active,
@@ -738,6 +738,8 @@ namespace DravaLix.PkgHardware.Camera
                 SimA = SimA,
                 SimModelClass = SimModelClass
             };
+            copy.CreateTransferMatrix();
+            return copy;
         }
         #endregion
 
