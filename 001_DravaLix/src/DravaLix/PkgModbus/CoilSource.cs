@@ -318,8 +318,9 @@ namespace DravaLix.PkgModbus
 								if ((filename == "n/a") && (robot.Ipo.Program(0).CountCommands > 0))
 								{
 									filename = Path.Combine(Path.Combine(Blackboard.Instance.DataDirectory, "Programs"), "autoGen.xml");
-									robot.Ipo.WriteProgram(filename);
 								}
+								if (filename != "n/a")
+									robot.Ipo.WriteProgram(filename);
 								break;
 							case 141:	// CLEAR LAST COMMAND
 								if (!ModbusData.CoilRisingEdge(regAddress, newRegisters, firstAddress))
