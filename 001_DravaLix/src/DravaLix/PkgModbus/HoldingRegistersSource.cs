@@ -178,25 +178,25 @@ namespace DravaLix.PkgModbus
                         int registerOffs = 456 + (0x10 * blockIdx); // 16 registers per block
 
                         // Values are scaled by 10 and cast to ushort, so 12.34 becomes 123;
-                        // negative values rely on the cast wrapping to two's complement, which
+                        // negative values go through Lower16 to two's complement, which
                         // WritePoints reverses with a (short) cast.
-                        ModbusData.HoldingRegisters[registerOffs] = (ushort)(10 * robPos.axis[(int)axis.X]);
-                        ModbusData.HoldingRegisters[registerOffs + 1] = (ushort)(10 * robPos.axis[(int)axis.Y]);
-                        ModbusData.HoldingRegisters[registerOffs + 2] = (ushort)(10 * robPos.axis[(int)axis.Z]);
-                        ModbusData.HoldingRegisters[registerOffs + 3] = (ushort)(10 * robPos.axis[(int)axis.A4]);
-                        ModbusData.HoldingRegisters[registerOffs + 4] = (ushort)(10 * robPos.axis[(int)axis.A5]);
-                        ModbusData.HoldingRegisters[registerOffs + 5] = (ushort)(10 * robPos.axis[(int)axis.A6]);
-                        ModbusData.HoldingRegisters[registerOffs + 6] = (ushort)(10 * robPos.axis[(int)axis.E1]);
-                        ModbusData.HoldingRegisters[registerOffs + 7] = (ushort)(10 * robPos.axis[(int)axis.E2]);
-                        ModbusData.HoldingRegisters[registerOffs + 8] = (ushort)(10 * robPos.axis[(int)axis.E3]);
+                        ModbusData.HoldingRegisters[registerOffs] = Lower16(10 * robPos.axis[(int)axis.X]);
+                        ModbusData.HoldingRegisters[registerOffs + 1] = Lower16(10 * robPos.axis[(int)axis.Y]);
+                        ModbusData.HoldingRegisters[registerOffs + 2] = Lower16(10 * robPos.axis[(int)axis.Z]);
+                        ModbusData.HoldingRegisters[registerOffs + 3] = Lower16(10 * robPos.axis[(int)axis.A4]);
+                        ModbusData.HoldingRegisters[registerOffs + 4] = Lower16(10 * robPos.axis[(int)axis.A5]);
+                        ModbusData.HoldingRegisters[registerOffs + 5] = Lower16(10 * robPos.axis[(int)axis.A6]);
+                        ModbusData.HoldingRegisters[registerOffs + 6] = Lower16(10 * robPos.axis[(int)axis.E1]);
+                        ModbusData.HoldingRegisters[registerOffs + 7] = Lower16(10 * robPos.axis[(int)axis.E2]);
+                        ModbusData.HoldingRegisters[registerOffs + 8] = Lower16(10 * robPos.axis[(int)axis.E3]);
 
-                        ModbusData.HoldingRegisters[registerOffs + 9] = (ushort)(10 * robPos.mat[0, 3]); // X
-                        ModbusData.HoldingRegisters[registerOffs + 10] = (ushort)(10 * robPos.mat[1, 3]); // Y
-                        ModbusData.HoldingRegisters[registerOffs + 11] = (ushort)(10 * robPos.mat[2, 3]); // Z
+                        ModbusData.HoldingRegisters[registerOffs + 9] = Lower16(10 * robPos.mat[0, 3]); // X
+                        ModbusData.HoldingRegisters[registerOffs + 10] = Lower16(10 * robPos.mat[1, 3]); // Y
+                        ModbusData.HoldingRegisters[registerOffs + 11] = Lower16(10 * robPos.mat[2, 3]); // Z
 
-                        ModbusData.HoldingRegisters[registerOffs + 12] = (ushort)(10 * robPos.A);
-                        ModbusData.HoldingRegisters[registerOffs + 13] = (ushort)(10 * robPos.B);
-                        ModbusData.HoldingRegisters[registerOffs + 14] = (ushort)(10 * robPos.C);
+                        ModbusData.HoldingRegisters[registerOffs + 12] = Lower16(10 * robPos.A);
+                        ModbusData.HoldingRegisters[registerOffs + 13] = Lower16(10 * robPos.B);
+                        ModbusData.HoldingRegisters[registerOffs + 14] = Lower16(10 * robPos.C);
                         // Word 15 is the conversion selector on write; on read it is always 0.
                         ModbusData.HoldingRegisters[registerOffs + 15] = 0; // Configuration is all 0 for robots without external axis and since we need 16 registers here for the block
                         continue;
