@@ -115,25 +115,25 @@ namespace DravaLix.PkgModbus
                         int reg = 456 + 16 * idx;
 
                         // Base axes
-                        ModbusData.InputRegisters[reg++] = (ushort)(state.axis[0] * 10);
-                        ModbusData.InputRegisters[reg++] = (ushort)(state.axis[1] * 10);
-                        ModbusData.InputRegisters[reg++] = (ushort)(state.axis[2] * 10);
-                        ModbusData.InputRegisters[reg++] = (ushort)(state.axis[3] * 10);
-                        ModbusData.InputRegisters[reg++] = (ushort)(state.axis[4] * 10);
-                        ModbusData.InputRegisters[reg++] = (ushort)(state.axis[5] * 10);
+                        ModbusData.InputRegisters[reg++] = Lower16(state.axis[0] * 10);
+                        ModbusData.InputRegisters[reg++] = Lower16(state.axis[1] * 10);
+                        ModbusData.InputRegisters[reg++] = Lower16(state.axis[2] * 10);
+                        ModbusData.InputRegisters[reg++] = Lower16(state.axis[3] * 10);
+                        ModbusData.InputRegisters[reg++] = Lower16(state.axis[4] * 10);
+                        ModbusData.InputRegisters[reg++] = Lower16(state.axis[5] * 10);
 
                         // Platform axes 
-                        ModbusData.InputRegisters[reg++] = (ushort)(state.axis[6] * 10);
-                        ModbusData.InputRegisters[reg++] = (ushort)(state.axis[7] * 10);
-                        ModbusData.InputRegisters[reg++] = (ushort)(state.axis[8] * 10);
+                        ModbusData.InputRegisters[reg++] = Lower16(state.axis[6] * 10);
+                        ModbusData.InputRegisters[reg++] = Lower16(state.axis[7] * 10);
+                        ModbusData.InputRegisters[reg++] = Lower16(state.axis[8] * 10);
 
                         // TCP
-                        ModbusData.InputRegisters[reg++] = (ushort)(state.mat[0, 3] * 10);
-                        ModbusData.InputRegisters[reg++] = (ushort)(state.mat[1, 3] * 10);
-                        ModbusData.InputRegisters[reg++] = (ushort)(state.mat[2, 3] * 10);
-                        ModbusData.InputRegisters[reg++] = (ushort)(state.A * 10);
-                        ModbusData.InputRegisters[reg++] = (ushort)(state.B * 10);
-                        ModbusData.InputRegisters[reg++] = (ushort)(state.C * 10);
+                        ModbusData.InputRegisters[reg++] = Lower16(state.mat[0, 3] * 10);
+                        ModbusData.InputRegisters[reg++] = Lower16(state.mat[1, 3] * 10);
+                        ModbusData.InputRegisters[reg++] = Lower16(state.mat[2, 3] * 10);
+                        ModbusData.InputRegisters[reg++] = Lower16(state.A * 10);
+                        ModbusData.InputRegisters[reg++] = Lower16(state.B * 10);
+                        ModbusData.InputRegisters[reg++] = Lower16(state.C * 10);
 
                         // gripper
                         ModbusData.InputRegisters[reg] = 0;
