@@ -64,16 +64,16 @@ namespace DravaLix.PkgSensor
 
             // Draw textured square
             DataTypes.Vector3 p0 =
-                DataTypes.Vector3.ToOpenGL(DataTypes.Matrix44.Translation(new DataTypes.Vector3(-0.5f * tagBorder * TagSize,  0.5f * tagBorder * TagSize, 0)) * Pose * DataTypes.Vector3.Zero);
+                DataTypes.Vector3.ToOpenGL(transformWorldToRobot * Pose * DataTypes.Matrix44.Translation(new DataTypes.Vector3(-0.5f * tagBorder * TagSize,  0.5f * tagBorder * TagSize, 0)) * DataTypes.Vector3.Zero);
             // Corners run p0 top-left, p1 top-right, p2 bottom-right, p3 bottom-left in the tag's
             // own plane at z = 0, each offset applied before Pose so it follows the tag's
             // orientation.
             DataTypes.Vector3 p1 =
-                DataTypes.Vector3.ToOpenGL(DataTypes.Matrix44.Translation(new DataTypes.Vector3( 0.5f * tagBorder * TagSize,  0.5f * tagBorder * TagSize, 0)) * Pose * DataTypes.Vector3.Zero);
+                DataTypes.Vector3.ToOpenGL(transformWorldToRobot * Pose * DataTypes.Matrix44.Translation(new DataTypes.Vector3( 0.5f * tagBorder * TagSize,  0.5f * tagBorder * TagSize, 0)) * DataTypes.Vector3.Zero);
             DataTypes.Vector3 p2 =
-                DataTypes.Vector3.ToOpenGL(DataTypes.Matrix44.Translation(new DataTypes.Vector3( 0.5f * tagBorder * TagSize, -0.5f * tagBorder * TagSize, 0)) * Pose * DataTypes.Vector3.Zero);
+                DataTypes.Vector3.ToOpenGL(transformWorldToRobot * Pose * DataTypes.Matrix44.Translation(new DataTypes.Vector3( 0.5f * tagBorder * TagSize, -0.5f * tagBorder * TagSize, 0)) * DataTypes.Vector3.Zero);
             DataTypes.Vector3 p3 =
-                DataTypes.Vector3.ToOpenGL(DataTypes.Matrix44.Translation(new DataTypes.Vector3(-0.5f * tagBorder * TagSize, -0.5f * tagBorder * TagSize, 0)) * Pose * DataTypes.Vector3.Zero);
+                DataTypes.Vector3.ToOpenGL(transformWorldToRobot * Pose * DataTypes.Matrix44.Translation(new DataTypes.Vector3(-0.5f * tagBorder * TagSize, -0.5f * tagBorder * TagSize, 0)) * DataTypes.Vector3.Zero);
 
             // d0 runs along the top edge and d1 down the right edge; their cross product d2 is the
             // face normal used for lighting. A zero-size tag makes both edges zero length and the
@@ -216,7 +216,7 @@ namespace DravaLix.PkgSensor
         protected abstract IEnumerable<AprilTag> DetectTags();
 
         /// <summary>
-        /// Runs on a thread-pool thread per timer tick, so several runs can overlap; the mutex
+        /// Runs on a thread-pool thread per timer tick; a run that would overlap one in progress is skipped. The mutex
         /// serialises only the update of the tag table, not detection itself.
         /// </summary>
         private void DetectionThread(object state)
@@ -295,7 +295,18 @@ namespace DravaLix.PkgSensor
 
         private void OnTimer_Tick(object sender, System.EventArgs e)
         {
-            ThreadPool.QueueUserWorkItem(DetectionThread);
+            ThreadPool.QueueUserWorkItem(state =>
+            {
+                if (!Monitor.TryEnter(m_DetectionLock)) return;
+                try
+                {
+                    DetectionThread(state);
+                }
+                finally
+                {
+                    Monitor.Exit(m_DetectionLock);
+                }
+            });
         }
 
         public event DataTypes.ChangedHandler TagsDetected;
@@ -388,6 +399,7 @@ namespace DravaLix.PkgSensor
         private readonly AprilTagFamily m_Family;
 
         private readonly Multimedia.Timer m_Timer = new Multimedia.Timer();
+        private readonly object m_DetectionLock = new object();
         /// <summary>
         /// A freshly generated name keeps this named system mutex distinct from any other
         /// detector's.
