@@ -23,6 +23,7 @@ namespace Phidget22
     {
         public int DeviceSerialNumber { get; set; } = -1;
         public int HubPort { get; set; } = -1;
+        public bool Attached { get { return false; } }
 
         /// <summary>
         /// Waits for the channel to attach; no device attaches here, so it times out.

@@ -121,6 +121,7 @@ namespace DravaLix.PkgSensor
             {
                 qw = qz = qy = qx = 0;
                 roll = pitch = yaw = 0;
+                yawUnwrapped = 0;
 
                 filterOri[0] = new FilterAverage(filterSize);
                 filterOri[1] = new FilterAverage(filterSize);
@@ -164,7 +165,7 @@ namespace DravaLix.PkgSensor
         /// </summary>
         public void SetToZero(double initialValue)
         {
-            if (spatial0 != null)
+            if (spatial0 != null && spatial0.Attached)
             {
                 spatial0.ZeroGyroscope();
                 spatial0.ZeroAlgorithm();
@@ -260,7 +261,8 @@ namespace DravaLix.PkgSensor
 
             roll = filterOri[0].GetNewAverage(yrp[0]);
             pitch = filterOri[1].GetNewAverage(yrp[1]);
-            yaw = filterOri[2].GetNewAverage(yrp[2]);
+            yawUnwrapped = filterOri[2].GetNewAverage(yawUnwrapped + Math.IEEERemainder(yrp[2] - yawUnwrapped, 360));
+            yaw = Math.IEEERemainder(yawUnwrapped, 360);
 
             if (flagOutput)
             {
@@ -296,6 +298,7 @@ namespace DravaLix.PkgSensor
 
 
         private static double qx = 0, qy = 0, qz = 0, qw = 0, yaw, pitch, roll;
+        private static double yawUnwrapped = 0;
         #endregion EventHandler
     }
 }
