@@ -337,6 +337,16 @@ namespace DravaLix.PkgSensor
 				m_Points[i].SetDistAndComputePos(0);
 				m_Points[i].valid = false;
 			}
+			for(int i = 0; i < m_PointsFront.Length; i++)
+			{
+				m_PointsFront[i].SetDistAndComputePos(0);
+				m_PointsFront[i].valid = false;
+			}
+			for(int i = 0; i < m_PointsBack.Length; i++)
+			{
+				m_PointsBack[i].SetDistAndComputePos(0);
+				m_PointsBack[i].valid = false;
+			}
 			// Raising the flag makes consumers pick up the emptied scan.
 			flagNewScanAvailable = true;
 			ReduceScanPointsSimulation();
