@@ -211,20 +211,21 @@ namespace DravaLix.PkgSensor
                m_Mutex.ReleaseMutex();
            }
 
-           // Angles here are in degrees. Example: Resolution 1024 gives 0.3515625° per step, and
-           // first step 44 with center 384 gives a minimum angle of about -119.5°.
+           // The resolution here is in degrees; the shared min/max angles are stored in radians.
+           // Example: Resolution 1024 gives 0.3515625° per step, and first step 44 with center
+           // 384 gives a minimum angle of about -119.5°.
            m_AngularResolution = 360.0 / m_Resolution;
            
-           Lidar.m_MinAngle = this.m_AngularResolution * (this.m_FirstStep - this.m_CenterStep);
-           Lidar.m_MaxAngle = this.m_AngularResolution * (this.m_LastStep - this.m_CenterStep);
+           Lidar.m_MinAngle = (Math.PI / 180.0) * this.m_AngularResolution * (this.m_FirstStep - this.m_CenterStep);
+           Lidar.m_MaxAngle = (Math.PI / 180.0) * this.m_AngularResolution * (this.m_LastStep - this.m_CenterStep);
 
         //Debug-Output
         m_Log.Info(this.Name + ": Model=" + m_Model);
         m_Log.Info(this.Name + ": Min. distance=" + m_MinDistance.ToString() + " mm");
         m_Log.Info(this.Name + ": Max. distance=" + m_MaxDistance.ToString() + " mm");
         m_Log.Info(this.Name + ": Resolution=" + m_AngularResolution.ToString() + "°");
-        m_Log.Info(this.Name + ": Min. Angle=" + Lidar.m_MinAngle.ToString() + "°");
-        m_Log.Info(this.Name + ": Max. Angle=" + Lidar.m_MaxAngle.ToString() + "°");
+        m_Log.Info(this.Name + ": Min. Angle=" + Lidar.m_MinAngle.ToString() + " rad");
+        m_Log.Info(this.Name + ": Max. Angle=" + Lidar.m_MaxAngle.ToString() + " rad");
        }
 
        private void SCIP2()
