@@ -179,6 +179,8 @@ namespace DravaLix.PkgSensor
                     if(Lidar.flagDirectionInverted)
                         idxOrdered = nrOfDataPoints - i - 1;
 
+					Lidar.m_Points[idxOrdered].valid = false;
+
 					//Distance available
 					if (distvalue_m > 0)
 					{
@@ -241,6 +243,14 @@ namespace DravaLix.PkgSensor
 			Dispose();
 		}
 
+		//Reads exactly count bytes; a read timeout throws as with ReadByte
+		private void ReadExact(byte[] buffer, int count)
+		{
+			int read = 0;
+			while (read < count)
+				read += this.m_S300Port.Read(buffer, read, count - read);
+		}
+
 		//ScanThread - is started after connect
 		private void ScanThread()
 		{
@@ -284,7 +294,7 @@ namespace DravaLix.PkgSensor
 						readBuff = new byte[16];
 						// 16 header bytes follow. Bytes 2 and 3 give the payload size in 16-bit
 						// words, big-endian: 0x01, 0x6C means 364 words, or 728 bytes.
-						this.m_S300Port.Read(readBuff, 0, 16);
+						ReadExact(readBuff, 16);
 
 						int dataSizeInWord = 256 * readBuff[3 - 1] + readBuff[3];
 
@@ -294,7 +304,7 @@ namespace DravaLix.PkgSensor
 							//Read Payload / without CRC - No Idea where they are...
 							syncData = new byte[2 * dataSizeInWord];
 							// The first two payload bytes identify the telegram type.
-							this.m_S300Port.Read(syncData, 0, 2 * dataSizeInWord);
+							ReadExact(syncData, 2 * dataSizeInWord);
 
 							if (!((syncData[0] == (byte)0xaa) && (syncData[1] == (byte)0xaa)))
 							{
