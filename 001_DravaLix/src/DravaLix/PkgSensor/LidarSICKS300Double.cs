@@ -421,7 +421,7 @@ namespace DravaLix.PkgSensor
                         dataArray = new byte[16];
 
                         //read the rest of the telegram
-                        m_S300PortFront.Read(dataArray, 0, 16);
+                        ReadExact(m_S300PortFront, dataArray, 16);
 
                         //convert the 3rd and 4th byte to an integer to generate told datagramLength
                         datagramLength = (256 * dataArray[2] + dataArray[3]);
@@ -434,7 +434,7 @@ namespace DravaLix.PkgSensor
                             byte disturbByte = (byte)(dataArray[14] & 0x01);        // read bit 13, disturbed yes/no
 
                             dist1Array = new byte[2 * datagramLength];
-                            m_S300PortFront.Read(dist1Array, 0, 2 * datagramLength);
+                            ReadExact(m_S300PortFront, dist1Array, 2 * datagramLength);
 
                             //check if range values or other useful stuff (AAAA = 170 in int)
                             if (dist1Array[0] != 0xAA || dist1Array[1] != 0xAA)
@@ -525,7 +525,7 @@ namespace DravaLix.PkgSensor
                         dataArray = new byte[16];
 
                         //read the rest of the telegram
-                        m_S300PortBack.Read(dataArray, 0, 16);
+                        ReadExact(m_S300PortBack, dataArray, 16);
 
                         //convert the 3rd and 4th byte to an integer to generate told datagramLength
                         datagramLength = (256 * dataArray[2] + dataArray[3]);
@@ -538,7 +538,7 @@ namespace DravaLix.PkgSensor
                             byte disturbByte = (byte)(dataArray[14] & 0x01);        // read bit 13, disturbed yes/no
 
                             dist1Array = new byte[2 * datagramLength];
-                            m_S300PortBack.Read(dist1Array, 0, 2 * datagramLength);
+                            ReadExact(m_S300PortBack, dist1Array, 2 * datagramLength);
 
                             //check if range values or other useful stuff (AAAA = 170 in int)
                             if (dist1Array[0] != 0xAA || dist1Array[1] != 0xAA)
@@ -584,6 +584,15 @@ namespace DravaLix.PkgSensor
         public int BaudRate
         {
             get { return m_BaudRate; }
+        }
+
+        private static void ReadExact(SerialPort port, byte[] buffer, int count)
+        {
+            int offset = 0;
+            while (offset < count)
+            {
+                offset += port.Read(buffer, offset, count - offset);
+            }
         }
 
         /// <summary>
