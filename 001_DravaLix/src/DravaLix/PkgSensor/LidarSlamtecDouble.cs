@@ -198,8 +198,12 @@ namespace DravaLix.PkgSensor
             {
                 lastErrorMsg = ex.Message;
                 log.InfoFormat($"RPLidar Exception in Init: " + ex.Message);
-                // When either scanner fails, the thread ends here and neither device is stopped or
-                // disposed. flagConnected stays false.
+                // When either scanner fails, both devices are released and the thread ends here.
+                // flagConnected stays false.
+                ReleaseDevice(m_LidarFront);
+                ReleaseDevice(m_LidarBack);
+                m_LidarFront = null;
+                m_LidarBack = null;
                 return;
             }
 
@@ -249,6 +253,11 @@ namespace DravaLix.PkgSensor
             m_LidarFront.Dispose();
             m_LidarBack.Dispose();
             log.InfoFormat($"RPLidar: Leaving handling thread...");
+        }
+        private static void ReleaseDevice(RPLidarSerial.RPLidarSerialDevice device)
+        {
+            try { device.Disconnect(); } catch (Exception) { }
+            try { device.Dispose(); } catch (Exception) { }
         }
         /// <summary>
         /// Starts each unit only as needed; it waits 3 s for the motors to reach speed before scans
@@ -335,8 +344,8 @@ namespace DravaLix.PkgSensor
 
         }
         /// <summary>
-        /// Guarded by a different mutex than the front handler. ReduceScanPoints can therefore read
-        /// the back buffer while this handler is rewriting it.
+        /// Guarded by a different mutex than the front handler. ReduceScanPoints takes this mutex
+        /// too before it reads the back buffer.
         /// </summary>
         private static void RPLidarBack_Data(System.Collections.Generic.List<RPLidarSerial.RPLidar.Response_PointFormat> Frames)
         {
@@ -401,11 +410,19 @@ namespace DravaLix.PkgSensor
                     cntValid++;
             }
             int offsetBack = m_PointsFront.Length;
-            for (int i = 0; i < m_PointsBack.Length; i++)
+            m_Mutex2.WaitOne();
+            try
             {
-                m_Points[offsetBack + i] = new LidarPoint(m_PointsBack[i]);
-                if (m_Points[offsetBack + i].valid)
-                    cntValid++;
+                for (int i = 0; i < m_PointsBack.Length; i++)
+                {
+                    m_Points[offsetBack + i] = new LidarPoint(m_PointsBack[i]);
+                    if (m_Points[offsetBack + i].valid)
+                        cntValid++;
+                }
+            }
+            finally
+            {
+                m_Mutex2.ReleaseMutex();
             }
             for (int i = 0; i < m_PointsReduced.Length; i++)
             {
