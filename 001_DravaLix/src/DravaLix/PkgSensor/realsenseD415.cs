@@ -57,6 +57,7 @@ namespace DravaLix.PkgSensor{
         }
 
         public void Connect(){
+            flagStopThread = false;
             cameraThread = new Thread(RSReadThread);
             cameraThread.Start();           
         }
@@ -68,7 +69,10 @@ namespace DravaLix.PkgSensor{
         public void Shutdown(){
             flagStopThread = true;
             Thread.Sleep(200);           
-            realSensePipe.Stop();
+            if (flagRunning){
+                realSensePipe.Stop();
+                flagRunning = false;
+            }
         }
 
         public BitmapSource GetBMP(){
@@ -81,8 +85,10 @@ namespace DravaLix.PkgSensor{
             int pHeight = this.height; 
             int rawStride = (pWidth * format.BitsPerPixel + 7) / 8;
             rawImage = new byte[rawStride * pHeight];
+            m_Mutex.WaitOne();
             UInt16[] depthValues = new UInt16[depth.Width * depth.Height];
             depth.CopyTo(depthValues);
+            m_Mutex.ReleaseMutex();
             for (int y = 0; y < 480; y++){
                 for (int x = 0; x < 640; x++){
                     int  depthValue = depthValues[y * 640 + x];
@@ -112,9 +118,12 @@ namespace DravaLix.PkgSensor{
                 realSensePipe.Start(cfg);                
 
                 log.DebugFormat("RealSense device connected!");
-                // The loop below only runs if the pipeline started; on failure the flag stays true
-                // and the thread ends.
-                flagStopThread = false;
+                flagRunning = true;
+                // The flag is cleared in Connect, so a Shutdown called during connection setup
+                // stops the pipeline here; on failure the flag stays true and the thread ends.
+                if (flagStopThread){
+                    Shutdown();
+                }
             }catch(Exception e){
                 flagStopThread = true;
                 log.DebugFormat("");
@@ -125,12 +134,17 @@ namespace DravaLix.PkgSensor{
             while (!flagStopThread){
                 try{
                     FrameSet frameset = realSensePipe.WaitForFrames(5000);
+                    DepthFrame previousDepth = depth;
                     depth = frameset.DepthFrame;                                        
                     ushort[] depthValues = new UInt16[depth.Width * depth.Height];
                     depth.CopyTo(depthValues);
                     // rs is replaced by Update3DGraphics on another thread, so the joint angles
                     // are read only while the mutex is held.
+                    frameset.Dispose();
                     m_Mutex.WaitOne();
+                    if (previousDepth != null){
+                        previousDepth.Dispose();
+                    }
                     ForwardKinRobotArm(rs.axis, ref positionSensor);
                     m_Mutex.ReleaseMutex();
                     
