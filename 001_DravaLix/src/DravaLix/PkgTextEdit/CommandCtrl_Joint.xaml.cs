@@ -166,7 +166,7 @@ namespace DravaLix.PkgTextEdit
         {
             get
             {
-                return (MyCommand.coordSource != "Variable");
+                return (MyCommand != null && MyCommand.coordSource != "Variable");
             }
         }
 
@@ -439,9 +439,9 @@ namespace DravaLix.PkgTextEdit
                 // Math.Round rounds halves to even, so 2.5 becomes 2 and 3.5 becomes 4. Stored
                 // fractional percentages are shown as whole numbers.
                 MyAcceleration.Value = (int)Math.Round((double)MyCommand.accelerationPercent);
-                // velPercent is rounded to an integer before it reaches a DoubleUpDown, so the
-                // displayed velocity never has decimals after a reload.
-                MyVelocity.Value = (int)Math.Round(MyCommand.velPercent);
+                // velPercent is passed to the DoubleUpDown unrounded, so its fraction survives a
+                // reload.
+                MyVelocity.Value = MyCommand.velPercent;
                 MySmoothing.Value = (int)Math.Round(MyCommand.smoothness);
 
                 // description
