@@ -120,7 +120,7 @@ namespace DravaLix.PkgTextEdit
         /// Touch-up is offered for any source other than "Variable", including "Numerical" and any
         /// unrecognised value.
         /// </summary>
-        public override bool CanTouchUp => MyCommand.coordSource != "Variable";
+        public override bool CanTouchUp => MyCommand != null && MyCommand.coordSource != "Variable";
         public override void TouchUpCommand()
         {
             if (MyCommand.coordSource != "Variable")

@@ -40,7 +40,7 @@ namespace DravaLix.PkgTextEdit
             {
                 // Touch-up is offered only for a fixed pose; a "current position" step takes its
                 // pose at run time, and a number has no pose.
-                return (MyCommand.varType == "position") && !MyCommand.InitializeWithCurrentPosition;
+                return MyCommand != null && (MyCommand.varType == "position") && !MyCommand.InitializeWithCurrentPosition;
             }
         }
         public override void TouchUpCommand()
