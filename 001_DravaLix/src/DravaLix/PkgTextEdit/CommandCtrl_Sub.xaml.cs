@@ -102,7 +102,7 @@ namespace DravaLix.PkgTextEdit
                 string fn = Path.GetFullPath(dlg.FileName).Substring(Path.Combine(DataTypes.Blackboard.Instance.DataDirectory, "Programs").Length + 1);
                 // Set before the text box so the TextChanged handler writes the same value back
                 // and reports one edit episode.
-                MyCommand.fileName = fn;
+                if (MyCommand != null) MyCommand.fileName = fn;
                 MyFilename.Text = fn;
             }
             // Unsubscribed after the dialog closes so the handler does not hold this control.
