@@ -424,7 +424,8 @@ namespace DravaLix.PkgTextEdit
                     ret = LoadFromStream(fs, fileName);
                     fs.Close();
                 }
-                MyFileName = fileName;
+                if (ret)
+                    MyFileName = fileName;
             }
             catch (System.Exception ex)
             {
@@ -534,6 +535,7 @@ namespace DravaLix.PkgTextEdit
                             //Read Hardware Parameters from program file
                             if (rdr.Name == "Header")
                             {
+                                string prevName = MyRobotName, prevType = MyRobotType, prevTypeSimple = MyRobotTypeSimple, prevGripper = MyGripperType, prevSoftware = MySoftware;
                                 //First read the current information about the robot
                                 DataTypes.Blackboard.Instance.GetNameAndType(DataTypes.Blackboard.Instance.ActiveRobot, ref MyRobotName, ref MyRobotType, ref MyRobotTypeSimple);
                                 MyGripperType = null;
@@ -589,7 +591,14 @@ namespace DravaLix.PkgTextEdit
                                 if (robotNameSimpleType != MyRobotTypeSimple || robotNameName != MyRobotName || robotgrippername != MyGripperType)
                                 {
                                     if (MainWindow.AbortInconsistentProgramLoad(robotNameName, MyRobotName, robotNameSimpleType, MyRobotTypeSimple, robotgrippername, MyGripperType, fn))
+                                    {
+                                        MyRobotName = prevName;
+                                        MyRobotType = prevType;
+                                        MyRobotTypeSimple = prevTypeSimple;
+                                        MyGripperType = prevGripper;
+                                        MySoftware = prevSoftware;
                                         return false;
+                                    }
                                 }
                                 MyRobotName = robotNameName;
                                 MyRobotTypeSimple = robotNameSimpleType;
