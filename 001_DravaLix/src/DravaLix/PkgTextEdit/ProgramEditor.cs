@@ -530,7 +530,7 @@ namespace DravaLix.PkgTextEdit
         private void Dlg_FileOk(object sender, System.ComponentModel.CancelEventArgs e)
         {
             var dialog = sender as Microsoft.Win32.FileDialog;
-            Uri defaultDir = new Uri(Path.Combine(Blackboard.Instance.DataDirectory, "Programs"));
+            Uri defaultDir = new Uri(Path.Combine(Blackboard.Instance.DataDirectory, "Programs") + Path.DirectorySeparatorChar);
             if (defaultDir.IsBaseOf(new Uri(dialog.FileName)))
                 e.Cancel = false;
             else
