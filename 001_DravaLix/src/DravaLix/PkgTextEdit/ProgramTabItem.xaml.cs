@@ -192,9 +192,9 @@ namespace DravaLix.PkgTextEdit
                 string progDir = System.IO.Path.Combine(DataTypes.Blackboard.Instance.DataDirectory, "Programs");
                 string myPath = System.IO.Path.GetDirectoryName(myDir);
                 string rel = "";
-                // Only lengths are compared here, so a longer directory is taken to start with
-                // progDir. The +1 skips the separator after it, so D\Programs\Sub leaves Sub.
-                if (myPath.Length > progDir.Length)
+                // Only a directory below progDir gets a relative name. The +1 skips the
+                // separator after it, so D\Programs\Sub leaves Sub.
+                if (myPath.Length > progDir.Length && myPath.StartsWith(progDir + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     rel = System.IO.Path.Combine(myPath.Substring(progDir.Length + 1), System.IO.Path.GetFileNameWithoutExtension(MyProgramControl.FileName));
                 }
@@ -295,13 +295,13 @@ namespace DravaLix.PkgTextEdit
             if (MyProgramControl.SaveToFile(fileName))
             {
                 if (RequestToolStripUpdate != null) RequestToolStripUpdate(App.LoadString("ProgramTabSaved", fileName));
+                MyProgramControl.IsModified = false;
             }
             else
             {
                 if (RequestToolStripUpdate != null) RequestToolStripUpdate(App.LoadString("ProgramTabErrorSaving", fileName));
             }
-            // As after loading, the flag is cleared whether or not the save succeeded.
-            MyProgramControl.IsModified = false;
+            // The flag is cleared only when the save succeeded.
             UpdateFileName();
         }
 

@@ -38,8 +38,10 @@ namespace DravaLix.PkgUserInterface
                         System.IO.Path.GetDirectoryName(fileName),
                         System.IO.Path.GetFileNameWithoutExtension(fileName));
                 // Cut the Programs folder prefix plus its separator, so the label above reads
-                // "sub/Weld".
-                FilenameLabel.Text = fileName.Substring(ipoFolder.Length + 1);
+                // "sub/Weld"; a program outside that folder shows only its name.
+                FilenameLabel.Text = fileName.StartsWith(ipoFolder + System.IO.Path.DirectorySeparatorChar, System.StringComparison.OrdinalIgnoreCase)
+                    ? fileName.Substring(ipoFolder.Length + 1)
+                    : System.IO.Path.GetFileName(fileName);
             }
         }
 
