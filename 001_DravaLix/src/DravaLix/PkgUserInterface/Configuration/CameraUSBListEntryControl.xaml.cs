@@ -72,7 +72,7 @@ namespace DravaLix.PkgUserInterface.Configuration
             {
                 Camera.Name = TbName.Text.Replace(" ", "");
                 Camera.Description = TbDescription.Text;
-                Camera.Active = true;
+                Camera.Active = CbEnabled.IsChecked == true;
                 Camera.ImageEnabled = true;
                 // An empty device field stores 0; the control itself does not allow values below
                 // 0.
