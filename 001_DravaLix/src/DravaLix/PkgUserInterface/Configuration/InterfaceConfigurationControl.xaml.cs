@@ -224,20 +224,14 @@ namespace DravaLix.PkgUserInterface.Configuration
       {
         Blackboard.Instance.plcInterfaceNr.flagActive = cbPlcIfActive.IsChecked == true;
         Blackboard.Instance.plcInterfaceNr.flagAutoConnect = cbPlcIfAutoConnect.IsChecked == true;
-        // Each number is shown 1-based and stored 0-based. A field is only decremented while every
-        // parse so far has succeeded. Example: text "4" is stored as 3.
-        b &= Int32.TryParse(tbPlcIfInEnableNumber.Text, out Blackboard.Instance.plcInterfaceNr.InEnable);
-        if (b) Blackboard.Instance.plcInterfaceNr.InEnable--;
-        b &= Int32.TryParse(tbPlcIfInRequestReferenceNumber.Text, out Blackboard.Instance.plcInterfaceNr.InRequestReference);
-        if (b) Blackboard.Instance.plcInterfaceNr.InRequestReference--;
-        b &= Int32.TryParse(tbPlcIfInPlayNumber.Text, out Blackboard.Instance.plcInterfaceNr.InPlay);
-        if (b) Blackboard.Instance.plcInterfaceNr.InPlay--;
-        b &= Int32.TryParse(tbPlcIfOutNoFaultNumber.Text, out Blackboard.Instance.plcInterfaceNr.OutNoError);
-        if (b) Blackboard.Instance.plcInterfaceNr.OutNoError--;
-        b &= Int32.TryParse(tbPlcIfOutProgramRunningNumber.Text, out Blackboard.Instance.plcInterfaceNr.OutProgrammRunning);
-        if (b) Blackboard.Instance.plcInterfaceNr.OutProgrammRunning--;
-        b &= Int32.TryParse(tbPlcIfOutRobotIsReferencedNumber.Text, out Blackboard.Instance.plcInterfaceNr.OutRobotIsReferenced);
-        if (b) Blackboard.Instance.plcInterfaceNr.OutRobotIsReferenced--;
+        // Each number is shown 1-based and stored 0-based. A field is only updated when its own
+        // parse succeeded. Example: text "4" is stored as 3.
+        b &= ParsePlcNumber(tbPlcIfInEnableNumber.Text, ref Blackboard.Instance.plcInterfaceNr.InEnable);
+        b &= ParsePlcNumber(tbPlcIfInRequestReferenceNumber.Text, ref Blackboard.Instance.plcInterfaceNr.InRequestReference);
+        b &= ParsePlcNumber(tbPlcIfInPlayNumber.Text, ref Blackboard.Instance.plcInterfaceNr.InPlay);
+        b &= ParsePlcNumber(tbPlcIfOutNoFaultNumber.Text, ref Blackboard.Instance.plcInterfaceNr.OutNoError);
+        b &= ParsePlcNumber(tbPlcIfOutProgramRunningNumber.Text, ref Blackboard.Instance.plcInterfaceNr.OutProgrammRunning);
+        b &= ParsePlcNumber(tbPlcIfOutRobotIsReferencedNumber.Text, ref Blackboard.Instance.plcInterfaceNr.OutRobotIsReferenced);
 
         // thcri is set only for a CRI client with protocol version 16 or higher.
         if (thcri is HardwareProtocolCRIClient)
@@ -307,6 +301,14 @@ namespace DravaLix.PkgUserInterface.Configuration
       if (!b) log.Error("Configuration: Interface: Could not parse number value(s)");
       DravaLixControl.BackstageOpen(false);
       MainWindow.SetInformationStatus(App.LoadString("InterfaceConfigurationControl_DirectIFUpdated"));
+    }
+
+    private static bool ParsePlcNumber(string text, ref int field)
+    {
+      if (!Int32.TryParse(text, out int value))
+        return false;
+      field = value - 1;
+      return true;
     }
 
     public void Apply(object sender, RoutedEventArgs e)
