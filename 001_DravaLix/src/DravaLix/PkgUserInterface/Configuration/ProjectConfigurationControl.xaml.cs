@@ -439,6 +439,8 @@ namespace DravaLix.PkgUserInterface.Configuration
                 cntSigNames++;
             }
             // update textboxes and labels
+            GSigLabels.Clear();
+            GSigTextBoxes.Clear();
             for (int i = 0; i < maxChannelCount; i++)
             {
                 // Create label
@@ -457,6 +459,7 @@ namespace DravaLix.PkgUserInterface.Configuration
             }
             // adapt gui
             tbGSigCnt.Value = cntSigNames;
+            UpdateGSig();
             #endregion
 
             ioInitilized = true;
@@ -621,12 +624,12 @@ namespace DravaLix.PkgUserInterface.Configuration
                     // a full path typed in the box is not shortened back.
                     string newIpoFilename = dataDir + textBoxProgramFile;
                     // update if new
-                    if ((robot.Ipo.CountPrograms == 0 && textBoxProgramFile.Length > 0) || newIpoFilename != robot.Ipo.Program(0).fileName)
+                    if ((robot.Ipo.CountPrograms == 0) ? textBoxProgramFile.Length > 0 : newIpoFilename != robot.Ipo.Program(0).fileName)
                     {
-                        // The file name is written to the current first program before all
+                        // The file name is written to the current first program, if any, before all
                         // programs are removed, and the new file is loaded only for a non-empty
                         // name.
-                        robot.Ipo.Program(0).fileName = newIpoFilename;
+                        if (robot.Ipo.CountPrograms > 0) robot.Ipo.Program(0).fileName = newIpoFilename;
                         robot.Ipo.RemoveAllPrograms();
                         if (textBoxProgramFile.Length > 0) robot.LoadProgram(newIpoFilename);
                         // update TestRun (SceneBlocks) as well
@@ -638,11 +641,11 @@ namespace DravaLix.PkgUserInterface.Configuration
                     if (textBoxProgramFileLogic == "n/a") textBoxProgramFileLogic = "";
                     string newIpoFilenameLogic = dataDir + textBoxProgramFileLogic;
                     // update if new
-                    if ((robot.Ipo2.CountPrograms == 0 && textBoxProgramFileLogic.Length > 0) || newIpoFilenameLogic != robot.Ipo2.Program(0).fileName)
+                    if ((robot.Ipo2.CountPrograms == 0) ? textBoxProgramFileLogic.Length > 0 : newIpoFilenameLogic != robot.Ipo2.Program(0).fileName)
                     {
                         // Same order as for the motion program: set the name, remove everything,
                         // then load only when a name was given.
-                        robot.Ipo2.Program(0).fileName = newIpoFilenameLogic;
+                        if (robot.Ipo2.CountPrograms > 0) robot.Ipo2.Program(0).fileName = newIpoFilenameLogic;
                         robot.Ipo2.RemoveAllPrograms();
                         if (textBoxProgramFileLogic.Length > 0) robot.LoadLogicProgram(newIpoFilenameLogic);
                     }
@@ -967,20 +970,27 @@ namespace DravaLix.PkgUserInterface.Configuration
                     // parse box boundaries, check if valid since it only contains numbers
 
                     // use bitwise & to invoke both parse functions!
+                    float xMax, yMax, zMax, xMin, yMin, zMin;
                     if (!(valid &
-                        float.TryParse(tbVBoxXMax.Text, out robot.kinematic.virtualBoxMax.x) &
-                        float.TryParse(tbVBoxYMax.Text, out robot.kinematic.virtualBoxMax.y) &
-                        float.TryParse(tbVBoxZMax.Text, out robot.kinematic.virtualBoxMax.z) &
-                        float.TryParse(tbVBoxXMin.Text, out robot.kinematic.virtualBoxMin.x) &
-                        float.TryParse(tbVBoxYMin.Text, out robot.kinematic.virtualBoxMin.y) &
-                        float.TryParse(tbVBoxZMin.Text, out robot.kinematic.virtualBoxMin.z)))
+                        float.TryParse(tbVBoxXMax.Text, out xMax) &
+                        float.TryParse(tbVBoxYMax.Text, out yMax) &
+                        float.TryParse(tbVBoxZMax.Text, out zMax) &
+                        float.TryParse(tbVBoxXMin.Text, out xMin) &
+                        float.TryParse(tbVBoxYMin.Text, out yMin) &
+                        float.TryParse(tbVBoxZMin.Text, out zMin)))
                     {
-                        // By this point the flag and every parsable bound are already stored on
-                        // the robot; only the error is logged.
+                        // By this point the flag is already stored on the robot; only the
+                        // error is logged.
                         log.Error("Configuration: VirtualBox: Could not parse number(s)");
                         return;
 
                     }
+                    robot.kinematic.virtualBoxMax.x = xMax;
+                    robot.kinematic.virtualBoxMax.y = yMax;
+                    robot.kinematic.virtualBoxMax.z = zMax;
+                    robot.kinematic.virtualBoxMin.x = xMin;
+                    robot.kinematic.virtualBoxMin.y = yMin;
+                    robot.kinematic.virtualBoxMin.z = zMin;
 
                 }
                 else
