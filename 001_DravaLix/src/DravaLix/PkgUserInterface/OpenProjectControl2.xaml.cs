@@ -113,10 +113,13 @@ namespace DravaLix.PkgUserInterface
         }
         void InvokeRefreshFolder()
         {
-            // Assumes the current folder lies under DataDirectory; the extra 1 skips the
+            // A current folder under DataDirectory is shown relative to it; the extra 1 skips the
             // separator. With DataDirectory "C:\Data" and folder "C:\Data\Projects\A" the text
-            // shown is "Projects\A". A shorter path makes Substring throw.
-            MyCurrentFolder.Text = m_CurrentFolder.Substring(DataTypes.Blackboard.Instance.DataDirectory.Length + 1);
+            // shown is "Projects\A". Any other path is shown in full.
+            string dataDirectory = DataTypes.Blackboard.Instance.DataDirectory;
+            MyCurrentFolder.Text = m_CurrentFolder.StartsWith(dataDirectory + System.IO.Path.DirectorySeparatorChar, System.StringComparison.OrdinalIgnoreCase)
+                ? m_CurrentFolder.Substring(dataDirectory.Length + 1)
+                : m_CurrentFolder;
 
             // Compared against the full path because CurrentFolder always stores GetFullPath
             // output; at the Projects root the parent column and the up button are turned off, so
