@@ -113,21 +113,21 @@ namespace DravaLix.PkgUserInterface
             }
         }
 
-        static string JointUnits(int joint)
+        string JointUnits(int joint)
         {
             if (joint < 0)
                 throw new ArgumentOutOfRangeException();
             if (joint >= 9)
                 throw new ArgumentOutOfRangeException();
 
-            // Main joints 0–5 must exist on the active robot; indexes 6–8 are not checked against
+            // Main joints 0–5 must exist on this control's robot; indexes 6–8 are not checked against
             // the axis count.
-            if (joint < 6 && joint >= Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).kinematic.nrOfAxis)
+            if (joint < 6 && joint >= Kinematic.KinematicsManager.Instance.Robot(m_RobotNr).kinematic.nrOfAxis)
                 throw new ArgumentException();
 
             // Unit and precision follow the joint type: angular joints show two decimals in
             // degrees, linear ones one decimal in mm, e.g. 12.3456 shows as "12.35°" or "12.3 mm".
-            switch (Kinematic.KinematicsManager.Instance.Robot(DataTypes.Blackboard.Instance.ActiveRobot).kinematic.GetJointType(joint))
+            switch (Kinematic.KinematicsManager.Instance.Robot(m_RobotNr).kinematic.GetJointType(joint))
             {
                 case Kinematic.JointType.Angular:
                     return "{0:F2}°";
@@ -165,8 +165,8 @@ namespace DravaLix.PkgUserInterface
                     if (Kinematic.KinematicsManager.Instance.Robot(m_RobotNr).HasJoint(0))
                     {
                         BorderA1.Visibility = Visibility.Visible;
-                        // JointUnits reads the ActiveRobot from the blackboard, not m_RobotNr, so
-                        // the units come from that robot.
+                        // JointUnits reads m_RobotNr, so the units come from this control's
+                        // robot.
                         ValueA1.Text = string.Format(JointUnits(0), state.axis[0]);
                     }
                     else
