@@ -143,6 +143,9 @@ namespace DravaLix.PkgUserInterface
                 ButtonOpenDirectory.Visibility = Visibility.Collapsed;
                 ButtonDownloadProgram.IsEnabled = true;
                 ButtonDelete.IsEnabled = true;
+                foreach (TextBlock selectedItem in items)
+                    if (selectedItem.Text.EndsWith("../"))
+                        ButtonDelete.IsEnabled = false;
             }
         }
         private void SelectProgram()
