@@ -38,16 +38,16 @@ namespace DravaLix.PkgUserInterfaceNavigation.Mission
 			if (ButtonApproach.IsChecked ?? true)
 			{
 				Node.type = Navigation.SeqType.Approach;
-				// The cast throws if the distance field is empty, because Value is a nullable
+				// An empty distance field keeps the stored value, because Value is a nullable
 				// double.
-				Node.trans.x = (float)EntryDistance.Value;
+				Node.trans.x = (float)(EntryDistance.Value ?? Node.trans.x);
 			}
 			else
 			{
 				Node.type = Navigation.SeqType.BackOut;
-				Node.trans.x = (float)-EntryDistance.Value;
+				Node.trans.x = (float)-(EntryDistance.Value ?? -Node.trans.x);
 			}
-			Node.speed = (float)EntrySpeed.Value;
+			Node.speed = (float)(EntrySpeed.Value ?? Node.speed);
 		}
 
 		public void Cancel()

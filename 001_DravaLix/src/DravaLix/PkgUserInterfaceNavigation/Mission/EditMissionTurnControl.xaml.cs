@@ -39,16 +39,16 @@ namespace DravaLix.PkgUserInterfaceNavigation.Mission
             if (ButtonLeft.IsChecked ?? true)
             {
                 Node.type = SeqType.TurnLeft;
-                // The nullable Value gives null when the box is empty, and the float cast then
-                // throws.
-                Node.rot = (float)(EntryAngle.Value * Math.PI / 180);
+                // The nullable Value gives null when the box is empty, and the stored angle is
+                // then kept.
+                Node.rot = (float)((EntryAngle.Value ?? Node.rot * 180 / Math.PI) * Math.PI / 180);
             }
             else
             {
                 Node.type = SeqType.TurnRight;
-                Node.rot = (float)(-EntryAngle.Value * Math.PI / 180);
+                Node.rot = (float)(-(EntryAngle.Value ?? -Node.rot * 180 / Math.PI) * Math.PI / 180);
             }
-            Node.speed = (float)EntrySpeed.Value;
+            Node.speed = (float)(EntrySpeed.Value ?? Node.speed);
         }
 
         public void Cancel()

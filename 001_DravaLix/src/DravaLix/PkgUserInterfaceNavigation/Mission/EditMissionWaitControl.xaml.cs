@@ -24,8 +24,8 @@ namespace DravaLix.PkgUserInterfaceNavigation.Mission
 
         public void Save()
         {
-            // Throws if the box is empty, since the nullable Value is cast directly to float.
-            Node.waitTime = (float)EntryDuration.Value;
+            // An empty box keeps the stored duration, since Value is a nullable double.
+            Node.waitTime = (float)(EntryDuration.Value ?? Node.waitTime);
         }
 
         public void Cancel()
