@@ -1,5 +1,6 @@
 using Phidget22;
 using System;
+using System.Globalization;
 using System.Reflection;
 using System.Xml;
 using log4net;
@@ -85,17 +86,17 @@ namespace ForceControl
                         string type0 = reader.GetAttribute("Type");
 
                         // A missing attribute makes Parse throw. Values parsed before it stay, and
-                        // the rest keep their defaults. Double.Parse reads numbers in the current
+                        // the rest keep their defaults. Double.Parse reads numbers in the invariant
                         // culture.
                         deviceID = Int32.Parse(reader.GetAttribute("DeviceSN"));
 
-                        scaleZero[0] = Double.Parse(reader.GetAttribute("Ch0Zero"));
-                        scaleZero[1] = Double.Parse(reader.GetAttribute("Ch1Zero"));
-                        scaleZero[2] = Double.Parse(reader.GetAttribute("Ch2Zero"));
+                        scaleZero[0] = Double.Parse(reader.GetAttribute("Ch0Zero"), CultureInfo.InvariantCulture);
+                        scaleZero[1] = Double.Parse(reader.GetAttribute("Ch1Zero"), CultureInfo.InvariantCulture);
+                        scaleZero[2] = Double.Parse(reader.GetAttribute("Ch2Zero"), CultureInfo.InvariantCulture);
 
-                        scale[0] = Double.Parse(reader.GetAttribute("Ch0Scale"));
-                        scale[1] = Double.Parse(reader.GetAttribute("Ch1Scale"));
-                        scale[2] = Double.Parse(reader.GetAttribute("Ch2Scale"));
+                        scale[0] = Double.Parse(reader.GetAttribute("Ch0Scale"), CultureInfo.InvariantCulture);
+                        scale[1] = Double.Parse(reader.GetAttribute("Ch1Scale"), CultureInfo.InvariantCulture);
+                        scale[2] = Double.Parse(reader.GetAttribute("Ch2Scale"), CultureInfo.InvariantCulture);
                     }
                 }
                       
