@@ -40,7 +40,7 @@ namespace ForceControl
                 + (velocities[1] + velocities[2]) * (velocities[1] + velocities[2]) * System.Math.Cos(positions[1] + positions[2]) * System.Math.Cos(positions[1] + positions[2])
                 + t2DT2 * sin12
                 + 2 * velocities[1] * (velocities[1] + velocities[2]) * System.Math.Sin(positions[1]) * System.Math.Sin(positions[1] + positions[2])
-                + (velocities[1] + velocities[2]) * (velocities[1] + velocities[2]) * System.Math.Sin(positions[1] + positions[2]));
+                + (velocities[1] + velocities[2]) * (velocities[1] + velocities[2]) * System.Math.Sin(positions[1] + positions[2]) * System.Math.Sin(positions[1] + positions[2]));
             return T;
         }
 
