@@ -139,6 +139,7 @@ namespace Hardware
                 m_ReadLoopThread.Join();
                 m_ReadLoopThread = null;
             }
+            Disconnect();
             // Falls back to COM6 when the name does not start with "COM" or its suffix is not a
             // number, e.g. "COM16" gives 16 but "COMx" gives 6.
             int comPortNr = 6;
@@ -222,9 +223,9 @@ namespace Hardware
                     // Gathers bytes into one chunk while more keep arriving within the 5 ms
                     // pauses, stopping before the 256-byte buffer would overflow; a message may be
                     // split across callbacks.
-                    while(obj.port.BytesToRead >0 && (nrOfBytes + obj.port.BytesToRead) < 256)
+                    while(obj.port.BytesToRead >0 && nrOfBytes < 256)
                     {
-                        nr = obj.port.BytesToRead;
+                        nr = Math.Min(obj.port.BytesToRead, 256 - nrOfBytes);
                         int ret = obj.port.Read(data, nrOfBytes, nr);
                         nrOfBytes += ret;
                         Thread.Sleep(5);
