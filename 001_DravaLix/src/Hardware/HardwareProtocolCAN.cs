@@ -62,9 +62,6 @@ namespace Hardware
 
         private bool flagDOutInPosCmd;
 
-        // gear play management
-        private double gearPlayExtremum;
-
         /// <summary>
         /// Constructor of a special protocol handling driver.
         /// </summary>
@@ -528,14 +525,12 @@ namespace Hardware
                 status2 += " DEAD";
             }
 
-            // A zero code is the only case that re-enables motion through flagAllMotorsEnabled.
-            // SetJoints calls this method per module, so a module with no error sets the flag even
-            // while another module has one.
+            // A zero code is reported as no error. Motion is re-enabled only where the error bits
+            // of all modules are checked together (GetError and SetJoints).
             if (status.Equals(""))
             {
                 status = "no error";
                 status2 = "No Error";
-                flagAllMotorsEnabled = true;
             }
 
             longStatus = status;
@@ -694,24 +689,23 @@ namespace Hardware
                         // toggle the compensation.
                         double hysterese = 0.1;
 
-                        // gearPlayExtremum is one field shared by all joints, while the direction
-                        // is kept per joint.
+                        // The extremum and the direction are both kept per joint.
                         bool dir = joints[i].GearPlayDirection;
 
-                        if (dir == false && continousUsedValue > gearPlayExtremum + hysterese)
+                        if (dir == false && continousUsedValue > joints[i].gearPlayExtremum + hysterese)
                         {
                             joints[i].GearPlayDirection = true;
                         }
-                        else if (dir == true && continousUsedValue < gearPlayExtremum - hysterese)
+                        else if (dir == true && continousUsedValue < joints[i].gearPlayExtremum - hysterese)
                         {
                             joints[i].GearPlayDirection = false;
                         }
 
                         if (joints[i].GearPlayDirection) // just increasing value
                         {
-                            if (continousUsedValue > gearPlayExtremum)
+                            if (continousUsedValue > joints[i].gearPlayExtremum)
                             {
-                                gearPlayExtremum = continousUsedValue;
+                                joints[i].gearPlayExtremum = continousUsedValue;
                             }
                             // The offset ramps toward +GearPlay by GearPlayInc each cycle instead
                             // of jumping. With GearPlay 2 and GearPlayInc 0.5, it takes 4 cycles
@@ -724,9 +718,9 @@ namespace Hardware
                         }
                         else // just decreasing value
                         {
-                            if (continousUsedValue < gearPlayExtremum)
+                            if (continousUsedValue < joints[i].gearPlayExtremum)
                             {
-                                gearPlayExtremum = continousUsedValue;
+                                joints[i].gearPlayExtremum = continousUsedValue;
                             }
                             // When moving in the decreasing direction, the offset ramps down to
                             // -GearPlay in the same way.
@@ -894,6 +888,16 @@ namespace Hardware
                             joints[i].errorCode = 512; // module dead
                             joints[i].motorEnabled = 0;
                         }
+                    }
+                }
+
+                // Motion and outputs are allowed again only when no module reports an error.
+                flagAllMotorsEnabled = true;
+                for (int i = 0; i < nrOfAllModules; i++)
+                {
+                    if (joints[i].errorCode != 0)
+                    {
+                        flagAllMotorsEnabled = false;
                     }
                 }
 
@@ -1359,10 +1363,10 @@ namespace Hardware
         {
             StreamReader sr;
             String line = "";
-            // There are 4 joints and 12 parameters. Column order: PosP, PosI, PosD, PosAWU, VelP,
-            // VelI, VelD, VelAWU, MaxLag, MaxLagVel, MissedCom, Current. Parameters not in the
-            // file stay 0.
-            double[,] data = new double[4, 12];
+            // There is one row per joint (at least 4) and 12 parameters. Column order: PosP, PosI,
+            // PosD, PosAWU, VelP, VelI, VelD, VelAWU, MaxLag, MaxLagVel, MissedCom, Current.
+            // Parameters not in the file stay 0.
+            double[,] data = new double[Math.Max(4, nrOfJoints), 12];
             var splits = new string[3];
             int jn = 0;
             double val = 0.0;
@@ -1373,8 +1377,8 @@ namespace Hardware
                 line = sr.ReadLine();
                 while (line != null)
                 {
-                    // An empty line throws here. That, any bad number, or a joint index above 3
-                    // ends in the catch, and nothing is sent.
+                    // An empty line throws here. That, any bad number, or a joint index outside
+                    // the table ends in the catch, and nothing is sent.
                     if (line[0] == ';') // comment
                     {
                         line = sr.ReadLine();
@@ -1690,8 +1694,8 @@ namespace Hardware
                         return;
                     }
                     ivalue = (int)(value);
-                    data[2] = (byte)(ivalue / 256);
-                    data[3] = (byte)(ivalue % 256);
+                    data[2] = (byte)((ivalue >> 8) & 0xFF);
+                    data[3] = (byte)(ivalue & 0xFF);
                     s = App.LoadString("HardwareProtocolCAN_ParameterSet9") + ivalue;
                     break;
             }
