@@ -100,7 +100,7 @@ namespace Hardware {
             // enabled state.
             if ((ec & 0x08) == 0x8)
                 status = "fault";
-            else if ((ec & 0x20) == 0)
+            else if ((ec & 0x6f) == 0x07)
                 status = "quick_stop_active";
             else if ((ec & 0x40) == 0x40)
                 status = "switch_on_disabled";
