@@ -271,8 +271,8 @@ namespace Hardware
             }
             if (name == "control_startHoming")
             {
-                // Sets only bit 4. In homing mode this bit starts the homing run.
-                byte[] sdo = { 0x2b, 0x40, 0x60, 0x00, 0x10, 0x00 };
+                // Sets bit 4 and keeps enable bits 0..3. In homing mode bit 4 starts the homing run.
+                byte[] sdo = { 0x2b, 0x40, 0x60, 0x00, 0x1F, 0x00 };
                 HardwareInterface.Instance.WriteCAN(commandId, sdo, 6, false);
                 return;
             }
@@ -511,13 +511,13 @@ namespace Hardware
         /// <summary>
         /// The statusword is matched on bits 0..3, 5 and 6 (mask 0x6F): 0x21 is ready to switch on,
         /// 0x23 switched on, 0x27 operation enabled. The second check runs afterwards and overrides
-        /// the first, so the fault bit 3 always wins. After that come quick stop (bit 5 clear) and
-        /// switch-on disabled (bit 6).
+        /// the first, so the fault bit 3 always wins. After that come switch-on disabled (bit 6) and
+        /// quick stop (0x07).
         /// </summary>
         private string ParseStatusWord(ref JointData joint, uint ec)
         {
-            // Stays "start_up" only when no pattern matches and bit 5 is set, bit 3 is clear and
-            // bit 6 is clear.
+            // Stays "start_up" when no pattern matches and bits 3 and 6 are clear, e.g. not ready
+            // to switch on.
             string status = "start_up";
 
             if ((ec & 0x6f) == 33)
@@ -537,13 +537,13 @@ namespace Hardware
             {
                 status = "fault";
             }
-            else if ((ec & 32) == 0)
-            {
-                status = "quick_stop_active";
-            }
             else if ((ec & 64) == 64)
             {
                 status = "switch_on_disabled";
+            }
+            else if ((ec & 0x6f) == 7)
+            {
+                status = "quick_stop_active";
             }
 
             joint.status = status;
