@@ -161,6 +161,7 @@ namespace Hardware
             catch (Exception ex)
             {
                 log.ErrorFormat("Error in CANopen adress: {0}", ex.Message);
+                return;
             }
 
 
@@ -278,8 +279,8 @@ namespace Hardware
                             }
                             try
                             {
-                                maxStepsizeDeg = Double.Parse(reader.GetAttribute("MaxDeltaDeg"));
-                                maxTemperature = Double.Parse(reader.GetAttribute("MaxTemperature"));
+                                maxStepsizeDeg = Double.Parse(reader.GetAttribute("MaxDeltaDeg"), System.Globalization.CultureInfo.InvariantCulture);
+                                maxTemperature = Double.Parse(reader.GetAttribute("MaxTemperature"), System.Globalization.CultureInfo.InvariantCulture);
                                 flagRequireCommutationSearchSuccessGripper = Boolean.Parse(reader.GetAttribute("CalibrationGripperRequired"));
                                 flagRequireCommutationSearchSuccessArm = Boolean.Parse(reader.GetAttribute("CalibrationArmRequired"));
                             }
@@ -300,10 +301,10 @@ namespace Hardware
                                 joints[i].messageID = (byte)Int32.Parse(id);
                                 idToArrayMapping[joints[i].messageID] = i;
 
-                                joints[i].Min = double.Parse(reader.GetAttribute("Min"));
-                                joints[i].Max = double.Parse(reader.GetAttribute("Max"));
-                                joints[i].GearScale = double.Parse(reader.GetAttribute("GearScale"));
-                                joints[i].GearZero = double.Parse(reader.GetAttribute("GearZero"));
+                                joints[i].Min = double.Parse(reader.GetAttribute("Min"), System.Globalization.CultureInfo.InvariantCulture);
+                                joints[i].Max = double.Parse(reader.GetAttribute("Max"), System.Globalization.CultureInfo.InvariantCulture);
+                                joints[i].GearScale = double.Parse(reader.GetAttribute("GearScale"), System.Globalization.CultureInfo.InvariantCulture);
+                                joints[i].GearZero = double.Parse(reader.GetAttribute("GearZero"), System.Globalization.CultureInfo.InvariantCulture);
                                 joints[i].SetPointPosition = 0.0;
                                 joints[i].motorEnabled = 0;
                                 joints[i].flagPositionLoaded = false;
@@ -312,8 +313,8 @@ namespace Hardware
 
                                 try
                                 {
-                                    joints[i].CurrentScale = double.Parse(reader.GetAttribute("CurrentScale"));
-                                    joints[i].CurrentZero = double.Parse(reader.GetAttribute("CurrentZero"));
+                                    joints[i].CurrentScale = double.Parse(reader.GetAttribute("CurrentScale"), System.Globalization.CultureInfo.InvariantCulture);
+                                    joints[i].CurrentZero = double.Parse(reader.GetAttribute("CurrentZero"), System.Globalization.CultureInfo.InvariantCulture);
                                 }
                                 catch (Exception)
                                 {
@@ -344,6 +345,7 @@ namespace Hardware
                 jointFilter[0] = new FilterAverage(50);
 
                 joints[0].messageID = 7; // Node-Id for joint 1
+                idToArrayMapping[joints[0].messageID] = 0;
                 joints[0].Min = -130000;
                 joints[0].Max = 130000;
                 joints[0].GearScale = 1.0;
@@ -540,7 +542,7 @@ namespace Hardware
                 System.Threading.Thread.Sleep(5);
             }
 
-            log.InfoFormat("Preparing Schunk Modules: timeout {0}, gripper max current {1} mA", timeOutCnt, toolLink.maxCurrentmA);
+            log.InfoFormat("Preparing Schunk Modules: timeout {0}, gripper max current {1} mA", timeOutCnt, (toolLink != null) ? toolLink.maxCurrentmA.ToString() : "-");
         }
 
         /// <summary>
@@ -707,7 +709,14 @@ namespace Hardware
                         int cnt = 0, cntmax = 7;
                         while (stateAct != targetState)
                         {
-                            IncreaseStatus(joint);
+                            if ((stateAct == "switched_on") || (stateAct == "operation_enabled"))
+                            {
+                                sdo.SendSDO(joint, "control_2_prepareswitchon");
+                                System.Threading.Thread.Sleep(20);
+                                sdo.SendSDO(joint, "get_statusword");
+                            }
+                            else
+                                IncreaseStatus(joint);
                             System.Threading.Thread.Sleep(10);
                             stateAct = joints[i].status;
                             cnt++;
