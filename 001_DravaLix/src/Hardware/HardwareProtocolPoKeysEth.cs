@@ -537,6 +537,12 @@ namespace Hardware
         /// <param name="enable">true to enable</param>
         public override void EnableMotor(bool enable)
         {
+            if (!enable)
+            {
+                StopMotion();
+                return;
+            }
+
             m_PEstat.PulseEngineStateSetup = (byte) 2; //PULSE ENGINE ON
             MyDevice.PEv2_SetState(ref m_PEstat);
 
