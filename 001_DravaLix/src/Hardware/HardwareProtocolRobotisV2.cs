@@ -230,6 +230,7 @@ namespace Hardware
 			{
 				log.InfoFormat("Dynamixel: Failed to change the baudrate!");
 				flagConnected = false;
+				dynamixel.closePort(port_num);
 				return;
 			}
 
@@ -254,6 +255,7 @@ namespace Hardware
 					// Torque OFF, change operating mode, set extra control parameters, Torque ON
 					if (dxl_opMode != 3)
 					{
+						dxl_torque_on_off = TORQUE_DISABLE;
 						dynamixel.write1ByteTxRx(port_num, PROTOCOL_VERSION, joints[i].messageID, ADDR_PRO_TORQUE_ENABLE, TORQUE_DISABLE);
 						Thread.Sleep(10);
 						dynamixel.write1ByteTxRx(port_num, PROTOCOL_VERSION, joints[i].messageID, ADDR_PRO_OPERATINGMODE, 3);
@@ -278,6 +280,7 @@ namespace Hardware
 					// set operating mode, Torque ON
 					if (dxl_opMode != 1)
 					{
+						dxl_torque_on_off = TORQUE_DISABLE;
 						dynamixel.write1ByteTxRx(port_num, PROTOCOL_VERSION, joints[i].messageID, ADDR_PRO_TORQUE_ENABLE, TORQUE_DISABLE);
 						Thread.Sleep(10);
 						dynamixel.write1ByteTxRx(port_num, PROTOCOL_VERSION, joints[i].messageID, ADDR_PRO_OPERATINGMODE, 1);
@@ -290,6 +293,7 @@ namespace Hardware
 					// written when the mode had to change.
 					if (dxl_opMode != 5)
 					{
+						dxl_torque_on_off = TORQUE_DISABLE;
 						dynamixel.write1ByteTxRx(port_num, PROTOCOL_VERSION, joints[i].messageID, ADDR_PRO_TORQUE_ENABLE, TORQUE_DISABLE);
 						Thread.Sleep(10);
 						dynamixel.write1ByteTxRx(port_num, PROTOCOL_VERSION, joints[i].messageID, ADDR_PRO_OPERATINGMODE, 5);
@@ -299,8 +303,8 @@ namespace Hardware
 					}
 				}
 
-				// Torque was read before any mode change, so a motor that started enabled and had
-				// its torque switched off for a mode change is not re-enabled here.
+				// Torque was read before any mode change; a motor that had its torque switched off
+				// for a mode change is treated as disabled and re-enabled here.
 				if (dxl_torque_on_off != TORQUE_ENABLE)
 				{
 					dynamixel.write1ByteTxRx(port_num, PROTOCOL_VERSION, joints[i].messageID, ADDR_PRO_TORQUE_ENABLE, TORQUE_ENABLE);
@@ -337,6 +341,7 @@ namespace Hardware
 				// One failed joint disconnects the whole bus even though other joints reported
 				// success.
 				Disconnect(true);
+				dynamixel.closePort(port_num);
 			}
 			Thread.Sleep(10);
 		}
@@ -344,7 +349,7 @@ namespace Hardware
 		public override void Disconnect(bool bJoin)
 		{
 			// The port is only closed if the connection had been marked as up; after a failed
-			// connect flagConnected is already false, so the port stays open.
+			// connect flagConnected is already false, so Connect closes the port itself.
 			bool flag = flagConnected;
 			flagConnected = false;
 			flagEnabled = false;
@@ -517,6 +522,10 @@ namespace Hardware
 			if (readIndex >= nrOfJoints) readIndex = 0;
 			Thread.Sleep(1);
 			int temp = (int)dynamixel.read4ByteTxRx(port_num, PROTOCOL_VERSION, joints[nr].messageID, ADDR_PRO_PRESENT_POSITION);
+			if (dynamixel.getLastTxRxResult(port_num, PROTOCOL_VERSION) != COMM_SUCCESS || dynamixel.getLastRxPacketError(port_num, PROTOCOL_VERSION) != 0)
+			{
+				return;
+			}
 
 			// Inverse of the set-point conversion; a GearScale of zero gives an infinite or NaN
 			// position.
