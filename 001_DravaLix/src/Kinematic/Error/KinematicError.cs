@@ -72,7 +72,6 @@ namespace Kinematic.Error
         private static string motionNotAllowedUIString;
         private static string jointVelMaxUIString;
         private static string jointVelMaxLongUIString;
-        private static string rolloverUIString;
         private static string endSwitchMinUIString;
         private static string endSwitchMaxUIString;
         private static string deltaLinkateLimitUIString;
@@ -299,13 +298,12 @@ namespace Kinematic.Error
             return string.Format(jointVelMaxLongUIString ?? (jointVelMaxLongUIString = App.LoadString("RobotMasterKinErrJointVelMaxLong")), jointNum + 1, velLast.ToString("0.#"), velMax.ToString("0.#"), unit);
         }
         /// <summary>
-        /// The maximum value and the unit are built into the cached text on the first call only.
-        /// Later calls with a different maximum or unit still get the first values, and only the
-        /// joint number changes.
+        /// The maximum value and the unit are built into the text on every call, so each call
+        /// shows its own maximum, unit and joint number.
         /// </summary>
         public static string GetRolloverUIString(int jointNum, double maxValue, string unit)
         {
-            return string.Format(rolloverUIString ?? (rolloverUIString = App.LoadString("RobotMasterKinErrRollover", maxValue.ToString("0.#"), unit)), jointNum + 1);
+            return string.Format(App.LoadString("RobotMasterKinErrRollover", maxValue.ToString("0.#"), unit), jointNum + 1);
         }
 
         public static string GetEndSwitchMinUIString(int jointNum)
