@@ -668,14 +668,16 @@ namespace Kinematic
                 // creating a Differenz vector of the way the wheels have rolled in 3dimensional space
                 Vector3 odoTrans = new Vector3(odoRotZ, 0, 0);
                 // rotating the difference vector over the odo angle using the quaternonen
-                odoTrans.RotateZRad(m_LastPoseReconstructed.HeadingRad + odoForward / 2);
+                odoTrans.RotateZRad(m_LastPoseReconstructed.HeadingRad + odoForward * deg2rad / 2);
                 float odoPos = odoTrans.Magnitude();
                    
-                // Steps longer than 250 mm are rejected as corrupt. Returning here also leaves
-                // lastHWPosition unchanged, so the next call measures from the same older reading.
+                // Steps longer than 250 mm are rejected as corrupt. lastHWPosition is still
+                // updated, so the next call measures from the current reading.
                 if (odoPos > 250) // max: 250 mm
                 {
                     log.ErrorFormat("*********** ERROR - corrupted odometry values, cannot move by {0}m in one step! *************************", (odoPos / 1000.0).ToString("0.00"));
+                    lastHWPosition[0] = currHWPosition[0];
+                    lastHWPosition[1] = currHWPosition[1];
                     return;
                 }
                 else
