@@ -515,7 +515,7 @@ namespace Kinematic
 			// arguments below inside [-1, 1] and keeps away from the stretched-elbow singularity;
 			// with lz2=250, lz3=300 and the default 30, the wrist may be at most 520 from the J1
 			// pivot.
-			if (vwDist > lz2 + lz3 - EpsilonEllbow)
+			if (vwDist > lz2 + lz3 - EpsilonEllbow || vwDist < Math.Abs(lz2 - lz3))
 			{
 				ComCentral.Instance.SetKinematicError("Out of reach!", (int)KinematicErrors.AlertOutOfReach);
 				throw new System.Exception("Kinematic error: out of reach");
