@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 
 using DataTypes;
@@ -88,24 +89,24 @@ namespace Kinematic
                             {
                                 lastLine = "Kinematic";
 
-                                // float.Parse uses the current culture, so the decimal separator
-                                // in the file must match the machine settings.
-                                this.lx = float.Parse(myXmlTextReader.GetAttribute("lx"));
-                                this.ly = float.Parse(myXmlTextReader.GetAttribute("ly"));
-                                this.lz = float.Parse(myXmlTextReader.GetAttribute("lz"));
+                                // Values are parsed with the invariant culture, so the file uses
+                                // a dot as decimal separator on every machine.
+                                this.lx = float.Parse(myXmlTextReader.GetAttribute("lx"), CultureInfo.InvariantCulture);
+                                this.ly = float.Parse(myXmlTextReader.GetAttribute("ly"), CultureInfo.InvariantCulture);
+                                this.lz = float.Parse(myXmlTextReader.GetAttribute("lz"), CultureInfo.InvariantCulture);
 
-                                this.offset.x = float.Parse(myXmlTextReader.GetAttribute("xOffset"));
-                                this.offset.y = float.Parse(myXmlTextReader.GetAttribute("yOffset"));
-                                this.offset.z = float.Parse(myXmlTextReader.GetAttribute("zOffset"));
+                                this.offset.x = float.Parse(myXmlTextReader.GetAttribute("xOffset"), CultureInfo.InvariantCulture);
+                                this.offset.y = float.Parse(myXmlTextReader.GetAttribute("yOffset"), CultureInfo.InvariantCulture);
+                                this.offset.z = float.Parse(myXmlTextReader.GetAttribute("zOffset"), CultureInfo.InvariantCulture);
 
                                 // Directions:
                                 string[] sep = {" "};
                                 string[] attribs = myXmlTextReader.GetAttribute("dirA1").Split(sep, StringSplitOptions.None);
-                                this.dirA1 = new Vector3(Convert.ToDouble(attribs[0]), Convert.ToDouble(attribs[1]), Convert.ToDouble(attribs[2]));
+                                this.dirA1 = new Vector3(Convert.ToDouble(attribs[0], CultureInfo.InvariantCulture), Convert.ToDouble(attribs[1], CultureInfo.InvariantCulture), Convert.ToDouble(attribs[2], CultureInfo.InvariantCulture));
                                 attribs = myXmlTextReader.GetAttribute("dirA2").Split(sep, StringSplitOptions.None);
-                                this.dirA2 = new Vector3(Convert.ToDouble(attribs[0]), Convert.ToDouble(attribs[1]), Convert.ToDouble(attribs[2]));
+                                this.dirA2 = new Vector3(Convert.ToDouble(attribs[0], CultureInfo.InvariantCulture), Convert.ToDouble(attribs[1], CultureInfo.InvariantCulture), Convert.ToDouble(attribs[2], CultureInfo.InvariantCulture));
                                 attribs = myXmlTextReader.GetAttribute("dirA3").Split(sep, StringSplitOptions.None);
-                                this.dirA3 = new Vector3(Convert.ToDouble(attribs[0]), Convert.ToDouble(attribs[1]), Convert.ToDouble(attribs[2]));
+                                this.dirA3 = new Vector3(Convert.ToDouble(attribs[0], CultureInfo.InvariantCulture), Convert.ToDouble(attribs[1], CultureInfo.InvariantCulture), Convert.ToDouble(attribs[2], CultureInfo.InvariantCulture));
                                 // Built here only, so SetPosition uses the identity-free default
                                 // matrices when no Kinematic element is read.
                                 this.dirMatrix = new Matrix44(dirA1, dirA2, dirA3, new Vector3(0.0f, 0.0f, 0.0f));
@@ -134,21 +135,21 @@ namespace Kinematic
                             {
                                 lastLine = "SoftwareMinMax";
 
-                                this.minMaxValues[0, 0] = float.Parse(myXmlTextReader.GetAttribute("A1Min"));
-                                this.minMaxValues[0, 1] = float.Parse(myXmlTextReader.GetAttribute("A1Max"));
+                                this.minMaxValues[0, 0] = float.Parse(myXmlTextReader.GetAttribute("A1Min"), CultureInfo.InvariantCulture);
+                                this.minMaxValues[0, 1] = float.Parse(myXmlTextReader.GetAttribute("A1Max"), CultureInfo.InvariantCulture);
 
-                                this.minMaxValues[1, 0] = float.Parse(myXmlTextReader.GetAttribute("A2Min"));
-                                this.minMaxValues[1, 1] = float.Parse(myXmlTextReader.GetAttribute("A2Max"));
+                                this.minMaxValues[1, 0] = float.Parse(myXmlTextReader.GetAttribute("A2Min"), CultureInfo.InvariantCulture);
+                                this.minMaxValues[1, 1] = float.Parse(myXmlTextReader.GetAttribute("A2Max"), CultureInfo.InvariantCulture);
 
-                                this.minMaxValues[2, 0] = float.Parse(myXmlTextReader.GetAttribute("A3Min"));
-                                this.minMaxValues[2, 1] = float.Parse(myXmlTextReader.GetAttribute("A3Max"));
+                                this.minMaxValues[2, 0] = float.Parse(myXmlTextReader.GetAttribute("A3Min"), CultureInfo.InvariantCulture);
+                                this.minMaxValues[2, 1] = float.Parse(myXmlTextReader.GetAttribute("A3Max"), CultureInfo.InvariantCulture);
 
                                 // Relies on the Kinematic element appearing before this one in the
                                 // file, since flagFourthAxis is only set there.
                                 if (flagFourthAxis)
                                 {
-                                    this.minMaxValues[3, 0] = float.Parse(myXmlTextReader.GetAttribute("A4Min"));
-                                    this.minMaxValues[3, 1] = float.Parse(myXmlTextReader.GetAttribute("A4Max"));
+                                    this.minMaxValues[3, 0] = float.Parse(myXmlTextReader.GetAttribute("A4Min"), CultureInfo.InvariantCulture);
+                                    this.minMaxValues[3, 1] = float.Parse(myXmlTextReader.GetAttribute("A4Max"), CultureInfo.InvariantCulture);
                                 }
                             }
 
@@ -156,33 +157,33 @@ namespace Kinematic
                             {
                                 lastLine = "JointVelocities";
 
-                                this.jointMaxVelocities[0] = float.Parse(myXmlTextReader.GetAttribute("A1"));
-                                this.jointMaxVelocities[1] = float.Parse(myXmlTextReader.GetAttribute("A2"));
-                                this.jointMaxVelocities[2] = float.Parse(myXmlTextReader.GetAttribute("A3"));
+                                this.jointMaxVelocities[0] = float.Parse(myXmlTextReader.GetAttribute("A1"), CultureInfo.InvariantCulture);
+                                this.jointMaxVelocities[1] = float.Parse(myXmlTextReader.GetAttribute("A2"), CultureInfo.InvariantCulture);
+                                this.jointMaxVelocities[2] = float.Parse(myXmlTextReader.GetAttribute("A3"), CultureInfo.InvariantCulture);
                                 if (flagFourthAxis)
-                                    this.jointMaxVelocities[3] = float.Parse(myXmlTextReader.GetAttribute("A4"));
+                                    this.jointMaxVelocities[3] = float.Parse(myXmlTextReader.GetAttribute("A4"), CultureInfo.InvariantCulture);
                             }
                             else if (myXmlTextReader.Name == "JointAccelerations")
                             {
                                 // jointMaxAccelerations is allocated by RobotKinematic with nine entries.
-                                this.jointMaxAccelerations[0] = float.Parse(myXmlTextReader.GetAttribute("A1"));
-                                this.jointMaxAccelerations[1] = float.Parse(myXmlTextReader.GetAttribute("A2"));
-                                this.jointMaxAccelerations[2] = float.Parse(myXmlTextReader.GetAttribute("A3"));
+                                this.jointMaxAccelerations[0] = float.Parse(myXmlTextReader.GetAttribute("A1"), CultureInfo.InvariantCulture);
+                                this.jointMaxAccelerations[1] = float.Parse(myXmlTextReader.GetAttribute("A2"), CultureInfo.InvariantCulture);
+                                this.jointMaxAccelerations[2] = float.Parse(myXmlTextReader.GetAttribute("A3"), CultureInfo.InvariantCulture);
                                 if (flagFourthAxis)
                                 {
-                                    this.jointMaxAccelerations[3] = float.Parse(myXmlTextReader.GetAttribute("A4"));
+                                    this.jointMaxAccelerations[3] = float.Parse(myXmlTextReader.GetAttribute("A4"), CultureInfo.InvariantCulture);
                                 }
                             }
                             else if (myXmlTextReader.Name == "VirtualBox")
                             {
                                 lastLine = "VirtualBox";
                                 this.flagVirtualBoxActive = bool.Parse(myXmlTextReader.GetAttribute("active"));
-                                this.virtualBoxMin.x = float.Parse(myXmlTextReader.GetAttribute("xMin"));
-                                this.virtualBoxMax.x = float.Parse(myXmlTextReader.GetAttribute("xMax"));
-                                this.virtualBoxMin.y = float.Parse(myXmlTextReader.GetAttribute("yMin"));
-                                this.virtualBoxMax.y = float.Parse(myXmlTextReader.GetAttribute("yMax"));
-                                this.virtualBoxMin.z = float.Parse(myXmlTextReader.GetAttribute("zMin"));
-                                this.virtualBoxMax.z = float.Parse(myXmlTextReader.GetAttribute("zMax"));
+                                this.virtualBoxMin.x = float.Parse(myXmlTextReader.GetAttribute("xMin"), CultureInfo.InvariantCulture);
+                                this.virtualBoxMax.x = float.Parse(myXmlTextReader.GetAttribute("xMax"), CultureInfo.InvariantCulture);
+                                this.virtualBoxMin.y = float.Parse(myXmlTextReader.GetAttribute("yMin"), CultureInfo.InvariantCulture);
+                                this.virtualBoxMax.y = float.Parse(myXmlTextReader.GetAttribute("yMax"), CultureInfo.InvariantCulture);
+                                this.virtualBoxMin.z = float.Parse(myXmlTextReader.GetAttribute("zMin"), CultureInfo.InvariantCulture);
+                                this.virtualBoxMax.z = float.Parse(myXmlTextReader.GetAttribute("zMax"), CultureInfo.InvariantCulture);
                             }
                             break;
                         case XmlNodeType.EndElement: //Display the end of the element.
