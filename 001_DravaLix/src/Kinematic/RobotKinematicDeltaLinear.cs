@@ -761,8 +761,8 @@ namespace Kinematic
                 throw new Exception("Kinematic error: Out of Reach!");
             }
 
-            double alpha = Vector3.Cos(nJoint, nDir);
-            double theta1 = Math.PI - (Math.Acos(alpha));
+            double alpha = Vector3.Dot(nJoint, nDir);
+            double theta1 = Math.Acos(alpha);
             // Asin returns only the acute angle, so this picks the carriage solution nearer the
             // axis end.
             double theta2 = Math.Asin(Math.Sin(theta1) * 1 / currentLen * (reach));
@@ -808,7 +808,7 @@ namespace Kinematic
                 linAxisCurrent[i] = linAxisStart[i] + joints[i] * linAxisDirection[i];
 
                 // check ball joint angle to exclude rotations above 90\deg
-                Vector3 armDir = new Vector3(linAxisCurrent[i] - pos + tcpOffsets[i]);
+                Vector3 armDir = new Vector3(linAxisCurrent[i] - pos - tcpOffsets[i]);
                 Vector3.Normalize(ref armDir);
                 Vector3 jointDir = new Vector3(jointOffsets[i]);
                 Vector3.Normalize(ref jointDir);
