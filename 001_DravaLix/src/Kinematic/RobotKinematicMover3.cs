@@ -166,7 +166,8 @@ namespace Kinematic
 
         /// <summary>
         /// Applies UI joint values directly, with no manufacturer transform, and updates lastPos.
-        /// The sign of joint 3 selects the elbow branch that the next inverse computation will use.
+        /// Whether joint 3 is at least -90 degrees selects the elbow branch that the next inverse
+        /// computation will use.
         /// </summary>
         public override void SetJoints(double[] j, bool flagCheckJoints)
         {
@@ -200,7 +201,7 @@ namespace Kinematic
             lastPos = new_pos;
 
             // storeage for the current robot configuration
-            if (j[2] >= 0)
+            if (j[2] >= -90.0)
             {
                 // Keeps inverse kinematics on the same elbow branch as the current pose, so a jog
                 // does not flip the arm.
@@ -401,7 +402,7 @@ namespace Kinematic
             double l4 = lz3;
 
             // check possible reach
-            if (s > lz2 + lz3)
+            if (s > lz2 + lz3 || s < Math.Abs(lz3 - lz2))
             {
                 throw new Exception("Kinematic error: out of reach");
             }

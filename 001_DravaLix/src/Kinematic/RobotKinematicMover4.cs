@@ -584,7 +584,7 @@ namespace Kinematic
             double l4 = lz3;
 
             // check possible reach
-            if (s > lz2 + lz3 - EpsilonEllbow)
+            if (s > lz2 + lz3 - EpsilonEllbow || s < Math.Abs(lz3 - lz2))
             {
                 DataTypes.ComCentral.Instance.SetKinematicError("Out of reach!",22);
                 throw new Exception("Kinematic error: out of reach");
