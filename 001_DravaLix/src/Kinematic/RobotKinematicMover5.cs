@@ -586,6 +586,7 @@ namespace Kinematic
             Vector3 nz_old = new Vector3();
             nz_old = rot * v1;
             Vector3 nx_old = Vector3.Cross(pos.GetColumnVector(1), nz_old);
+            Vector3.Normalize(ref nx_old);
             Vector3 ny_old = Vector3.Cross(nz_old, nx_old);
             pos.SetColumnVector(0, nx_old);
             pos.SetColumnVector(1, ny_old);
@@ -643,7 +644,7 @@ namespace Kinematic
             // exceeds lz2 + lz3 - EpsilonEllbow is rejected. This keeps L below the sum of the two
             // links, so the Acos arguments below stay in range near full stretch. It also stops
             // the solver from working close to the fully stretched elbow.
-            if (L > lz2 + lz3 - EpsilonEllbow)
+            if (L > lz2 + lz3 - EpsilonEllbow || L < Math.Abs(lz3 - lz2))
             {
                 DataTypes.ComCentral.Instance.SetKinematicError("Out of reach!", 22);
                 throw new Exception("Kinematic error: out of reach");
