@@ -355,6 +355,7 @@ namespace Kinematic
             // Chain is composed right-to-left from base to flange: each later transform multiplies
             // on the left, and the tool transform is applied last, so the tool frame sits outside
             // the whole arm chain.
+            wristPoint = new Vector3((mat34 * mat23 * mat12 * mat01).GetColumnVector(3));
             result = (tool.mat * (mat56 * mat45 * mat34 * mat23 * mat12 * mat01));
         }
 
