@@ -126,11 +126,11 @@ public class RobotKinematicSixAxisPlus : RobotKinematic {
 			double gear = 1.3;
 			// Inverse of AdaptJointsToMotors: sum and difference of the two motors undo the
 			// coupling. Example with gear 1.3, j5 = 10 and j6 = 2: motors are 12.6 and 7.4, and
-			// this gives back 10 and -(20/2)/1.3.
-			double j5 = (m[4] - m[5]) / 2.0;
-			double j6 = (m[5] + m[4]) / 2.0;
+			// this gives back 10 and (5.2/2)/1.3 = 2.
+			double j5 = (m[4] + m[5]) / 2.0;
+			double j6 = (m[4] - m[5]) / 2.0;
 			m[4] = j5;
-			m[5] = -j6 / gear;
+			m[5] = j6 / gear;
 			}
 	}
 
@@ -890,11 +890,11 @@ public class RobotKinematicSixAxisPlus : RobotKinematic {
 		e2 = e3 = 0.0;
 
 		e2 = Vector3.Cos(targetMat.GetColumnVector(2), m.GetColumnVector(2));
-		e2 = Math.Acos(e2);
+		e2 = Math.Acos(Math.Max(-1.0, Math.Min(1.0, e2)));
 		e2 = e2 * 180.0 / Math.PI;
 
 		e3 = Vector3.Cos(targetMat.GetColumnVector(0), m.GetColumnVector(0));
-		e3 = Math.Acos(e3);
+		e3 = Math.Acos(Math.Max(-1.0, Math.Min(1.0, e3)));
 		e3 = e3 * 180.0 / Math.PI;
 
 		double esum = Math.Sqrt(e1 * e1 + e2 * e2 + e3 * e3);
@@ -1047,6 +1047,11 @@ public class RobotKinematicSixAxisPlus : RobotKinematic {
 				}
 			}
 
+			// No candidate gave a finite error: every wrist point lay beyond the arm's reach.
+			if (minAbsError >= 99999) {
+				ComCentral.Instance.SetKinematicError("Out of reach!", (int)ErrorIdent.OutOfReach);
+				throw new Exception("Kinematic error: out of reach");
+			}
 			// Recompute once with the best A6 and branch flags so the member wrist vectors and
 			// flags match the returned joints.
 			for (int i = 0; i < 6; i++) {
