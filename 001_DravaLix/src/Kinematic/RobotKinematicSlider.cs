@@ -80,6 +80,10 @@ namespace Kinematic
 			double rxLast = 0;
 			double rzLast = 0;
 			lastPos.MatrixToABC(ref rzLast, ref rxLast, ref ryLast);
+			for (int i = 0; i < 3; i++)
+				for (int j = 0; j < 4; j++)
+					if (i != 2 || j != 3)
+						lastPos[i, j] = pos[i, j];
 			double dry = pz - rzLast;
 			dry += 0.3 * dx;
 
