@@ -295,8 +295,9 @@ namespace Navigation
                 weight += weights[angle] * weights[angle] * weights[angle];  // amplify and exaggerate the result
             }
 
-            // With zero measurements rayCount is 0 and this divides by zero.
-            weight /= rayCount;
+            // With zero measurements rayCount is 0 and the weight stays 0, then takes the floor below.
+            if (rayCount > 0)
+                weight /= rayCount;
 
             // remove wrong particles
             if(weight < 0.000001)
@@ -363,13 +364,19 @@ namespace Navigation
         public void InitializeParticles()
         {
             for(int i = 0; i < nrOfParticles; i++)
+            {
                 particles[i] = CreateRandomPose();
+                particlesInternal[i] = new DataTypes.Pose(particles[i]);
+            }
         }
 
         public void InitializeParticlesOnRobotPosition(DataTypes.Pose p)
         {
             for(int i = 0; i < nrOfParticles; i++)
+            {
                 particles[i] = new DataTypes.Pose(p);
+                particlesInternal[i] = new DataTypes.Pose(p);
+            }
         }
 
         /// <summary>
