@@ -201,9 +201,8 @@ namespace Navigation
         }
 
         /// <summary>
-        /// Every segment, including target walls, is written as WallPolySolid, so virtual walls
-        /// come back solid and target walls are loaded both as walls and again through their Target
-        /// entry.
+        /// Map walls are written as WallPolySolid or WallPolyVirtual by type; target walls are not
+        /// written, since they are loaded again through their Target entry.
         /// </summary>
         public void WriteMap(string fn)
         {
@@ -225,9 +224,9 @@ namespace Navigation
                 sw.WriteLine("   <MapInfo HeadingOffset=\"" + rot.ToString("0.000", invC) + "\"/>");
 
 
-                for(int n = 0; n < nrOfWallSegments; n++)
+                for(int n = 0; n < nrOfWallSegmentsMapOnly; n++)
                 {
-                    sw.WriteLine("   <WallPolySolid sx=\"" + wallSegments[n].start.x.ToString("0.000", invC) + "\" sy=\"" + wallSegments[n].start.y.ToString("0.000", invC)
+                    sw.WriteLine("   <" + (wallSegments[n].type == 0 ? "WallPolyVirtual" : "WallPolySolid") + " sx=\"" + wallSegments[n].start.x.ToString("0.000", invC) + "\" sy=\"" + wallSegments[n].start.y.ToString("0.000", invC)
                         + "\" ex=\"" + wallSegments[n].end.x.ToString("0.000", invC) + "\" ey=\"" + wallSegments[n].end.y.ToString("0.000", invC) + "\"/>");
                 }
                 for(int n = 0; n < targetPositions.Count; n++)
