@@ -33,16 +33,18 @@ namespace Navigation
             double v2 = u.vel * u.vel;
             double omega2 = u.omega * u.omega;
 
-            // Noise variance grows with squared speed and squared turn rate. With omegaSample near
-            // zero, x and y divide by zero.
+            // Noise variance grows with squared speed and squared turn rate. The arc below stays
+            // finite as omegaSample approaches zero.
             double velSample = u.vel + Sampler.Sample(alpha1 * v2 + alpha2 * omega2);
             double omegaSample = u.omega + Sampler.Sample(alpha3 * v2 + alpha4 * omega2);
             double gammaSample = Sampler.Sample(alpha5 * v2 + alpha6 * omega2);
 
             double oldTheta = pos.HeadingRad;
 
-            double x = pos.Position.x - (velSample / omegaSample) * Math.Sin(oldTheta) + (velSample / omegaSample) * Math.Sin(oldTheta + omegaSample * deltaT);
-            double y = pos.Position.y + (velSample / omegaSample) * Math.Cos(oldTheta) - (velSample / omegaSample) * Math.Cos(oldTheta + omegaSample * deltaT);
+            double halfTurn = omegaSample * deltaT / 2.0;
+            double sinc = (halfTurn == 0.0) ? 1.0 : Math.Sin(halfTurn) / halfTurn;
+            double x = pos.Position.x + velSample * deltaT * sinc * Math.Cos(oldTheta + halfTurn);
+            double y = pos.Position.y + velSample * deltaT * sinc * Math.Sin(oldTheta + halfTurn);
             double theta = pos.HeadingRad + omegaSample * deltaT + gammaSample * deltaT;
             return new DataTypes.Pose(x, y, theta);
         }
@@ -96,7 +98,7 @@ namespace Navigation
         public static double angle_diffDeg(double a, double b)
         {
 
-            return angle_diffRad(a * deg2rad, b * deg2rad);
+            return rad2deg * angle_diffRad(a * deg2rad, b * deg2rad);
         }
 
         /// <summary>
