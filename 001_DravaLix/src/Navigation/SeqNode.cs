@@ -129,7 +129,7 @@ namespace Navigation
                 startend.HeadingRad = rot;
                 return;
             }
-            else if (type == SeqType.Approach)
+            else if (type == SeqType.Approach || type == SeqType.BackOut)
             {
                 // Approach drives trans.x metres along the current heading. For example, with
                 // heading pi/2 and trans.x 0.5, the unit x vector turns to (0,1), so y grows by
@@ -140,9 +140,14 @@ namespace Navigation
                 startend.y = startend.y + (v.y * trans.x);
                 return;
             }
+            else if (type == SeqType.TurnLeft || type == SeqType.TurnRight)
+            {
+                // rot is the signed change of heading in radian.
+                startend.HeadingRad = startend.HeadingRad + rot;
+                return;
+            }
 
-            // BackOut, turns, Precision and RobotArmCommand fall through here and do not change
-            // the pose. The end pose after a turn therefore keeps the old heading.
+            // Precision and RobotArmCommand fall through here and do not change the pose.
             return;
         }
 
@@ -187,6 +192,10 @@ namespace Navigation
                             return false;
                         }
                     }
+                    else
+                    {
+                        return false;
+                    }
                     break;
 
                 // MovePosOri: x y ori speed 
@@ -214,6 +223,10 @@ namespace Navigation
                             return false;
                         }
                     }
+                    else
+                    {
+                        return false;
+                    }
                     break;
                 // Wait: waittime 
                 case "Wait":
@@ -225,6 +238,10 @@ namespace Navigation
                         {
                             return false;
                         }
+                    }
+                    else
+                    {
+                        return false;
                     }
                     break;
                 // Approach: dx vel
@@ -254,6 +271,10 @@ namespace Navigation
                             type = SeqType.BackOut;
                         }
                     }
+                    else
+                    {
+                        return false;
+                    }
                     break;
                 // Precision: dx dy rdot speed
                 case "Precision":
@@ -280,6 +301,10 @@ namespace Navigation
                             return false;
                         }
                     }
+                    else
+                    {
+                        return false;
+                    }
                     break;
                 // RobotArmCommand: Name
                 case "RobotArmCommand":
@@ -289,6 +314,10 @@ namespace Navigation
                     {
                         type = SeqType.RobotArmCommand;
                         name = parts[1];
+                    }
+                    else
+                    {
+                        return false;
                     }
                     break;
                 // TurnLeft/Right: omega speed
@@ -316,6 +345,10 @@ namespace Navigation
                         {
                             type = SeqType.TurnRight;
                         }
+                    }
+                    else
+                    {
+                        return false;
                     }
                     break;
                 default:
@@ -345,33 +378,33 @@ namespace Navigation
         /// </returns>
         public string ToCRIString()
         {
-            // Numbers use "0.000" with the current culture, unlike ToString, which uses the
-            // invariant culture. A comma culture then gives text that FromCRIString cannot parse
-            // back.
+            // Numbers use "0.000" with the invariant culture, like ToString, so FromCRIString can
+            // parse them back on every machine locale.
+            var c = CultureInfo.InvariantCulture;
             string s = "unknown";
             switch (type)
             {
                 case SeqType.MovePos:
                     // MovePos writes three values. FromCRIString expects five tokens for MovePos,
                     // so this output does not round-trip directly.
-                    s = string.Format("MovePos {0} {1} {2}", trans.x.ToString("0.000"), trans.y.ToString("0.000"), speed.ToString("0.000"));
+                    s = string.Format("MovePos {0} {1} {2}", trans.x.ToString("0.000", c), trans.y.ToString("0.000", c), speed.ToString("0.000", c));
                     break;
                 case SeqType.MovePosOri:
-                    s = string.Format("MovePosOri {0} {1} {2} {3}", trans.x.ToString("0.000"), trans.y.ToString("0.000"), rot.ToString("0.000"), speed.ToString("0.000"));
+                    s = string.Format("MovePosOri {0} {1} {2} {3}", trans.x.ToString("0.000", c), trans.y.ToString("0.000", c), rot.ToString("0.000", c), speed.ToString("0.000", c));
                     break;
                 case SeqType.Wait:
                     // Wait writes a single value, while FromCRIString requires three tokens for
                     // Wait.
-                    s = string.Format("Wait {0}", waitTime.ToString("0.000"));
+                    s = string.Format("Wait {0}", waitTime.ToString("0.000", c));
                     break;
                 case SeqType.Approach:
                 case SeqType.BackOut:
                     // BackOut is written as Approach with a negative dx. When parsed back, the
                     // sign sets the type to BackOut again.
-                    s = string.Format("Approach {0} {1}", trans.x.ToString("0.000"), speed.ToString("0.000"));
+                    s = string.Format("Approach {0} {1}", trans.x.ToString("0.000", c), speed.ToString("0.000", c));
                     break;
                 case SeqType.Precision:
-                    s = string.Format("Precision {0} {1} {2} {3}", trans.x.ToString("0.000"), trans.y.ToString("0.000"), rot.ToString("0.000"), speed.ToString("0.000"));
+                    s = string.Format("Precision {0} {1} {2} {3}", trans.x.ToString("0.000", c), trans.y.ToString("0.000", c), rot.ToString("0.000", c), speed.ToString("0.000", c));
                     break;
                 case SeqType.RobotArmCommand:
                     // The full stored name is written, which may include the Programs path prefix.
@@ -380,7 +413,7 @@ namespace Navigation
                 case SeqType.TurnLeft:
                 case SeqType.TurnRight:
                     // The angle is written in radians, keeping its sign.
-                    s = string.Format("Turn {0} {1}", rot.ToString("0.000"), speed.ToString("0.000"));
+                    s = string.Format("Turn {0} {1}", rot.ToString("0.000", c), speed.ToString("0.000", c));
                     break;
             }
 
