@@ -353,9 +353,10 @@ namespace Navigation
                         waitCnt = 0;
                         // In Repeat mode the index goes back to 0 while flagRunning stays true.
                         // With a one-command mission CurrentState is already 0, so no change event
-                        // fires. PreviousState is also 0 then, so Update does not send that
-                        // command again.
+                        // fires. PreviousState is cleared so that Update sends the first command
+                        // again.
                         CurrentState = 0;
+                        PreviousState = -1;
                     }
                     else
                     {
@@ -491,8 +492,8 @@ namespace Navigation
                 throw new ArgumentException("Sequencer: No sequence loaded");
             }
 
-            // An index equal to Count passes this check.
-            if (CurrentState > nodes.Count)
+            // An index equal to or above Count fails this check.
+            if (CurrentState >= nodes.Count)
             {
                 Stop();
                 throw new ArgumentOutOfRangeException("Sequencer: Requested argument out of range");
