@@ -123,8 +123,8 @@ namespace PkgHardware
                                     // Cast to byte keeps only the low 8 bits, so an ID above 255
                                     // wraps and may collide with another joint.
                                     joints[i].messageID = (byte)int.Parse(ID);
-                                    joints[i].GearScale = double.Parse(r.GetAttribute("GearScale"));
-                                    joints[i].GearZero = double.Parse(r.GetAttribute("GearZero"));
+                                    joints[i].GearScale = double.Parse(r.GetAttribute("GearScale"), System.Globalization.CultureInfo.InvariantCulture);
+                                    joints[i].GearZero = double.Parse(r.GetAttribute("GearZero"), System.Globalization.CultureInfo.InvariantCulture);
                                     joints[i].SetPointPosition = 0;
                                     joints[i].motorEnabled = 0;
 
@@ -156,10 +156,10 @@ namespace PkgHardware
             {
                 log.ErrorFormat("Could not read robot ini file for {0} protocol - using standard values ({1})", ProtocolName, ex.Message);
 
-                // Fallback sets a single joint; this array has no spare slots, so a later InitTool
-                // with a bus gripper would index past its end.
+                // Fallback sets a single joint; the array keeps the same spare slots as a loaded
+                // configuration so a later InitTool can place a bus gripper.
                 this.nrOfJoints = 1;
-                joints = new JointData[nrOfJoints];
+                joints = new JointData[nrOfJoints + 1 + 5];
                 gearRatio = new float[nrOfJoints];
                 gearZero = new int[nrOfJoints];
                 joints[0].messageID = 1;
@@ -324,7 +324,7 @@ namespace PkgHardware
 
         public override void SetToZeroPos(int joint) 
         { 
-            SendMessage("#" + joint.ToString() + "O0");
+            SendMessage("#" + joints[joint].messageID.ToString() + "O0");
         }
 
 
