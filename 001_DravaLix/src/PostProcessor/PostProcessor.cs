@@ -133,6 +133,9 @@ namespace PostProcessor
         {
             log.InfoFormat("convert from {0} to {1}", fnp, fnt);
             cnt = 0;
+            moType = Kinematic.MotionType.Replay;
+            velmms = null;
+            velpercent = null;
             try
             {
                 outStream = new StreamWriter(fnt);
@@ -149,7 +152,7 @@ namespace PostProcessor
                 while (reader.Read())
                 {
                     // cnt counts template writes, header included, and is checked before each XML
-                    // node is read. The exception goes to the catch below, which only logs it.
+                    // node is read. The exception goes to the catch below, which logs and rethrows it.
                     if (cnt > maxLenght)
                     {
                         throw new Exception("error: more than command lines than supported");
@@ -159,9 +162,8 @@ namespace PostProcessor
                         if (reader.Name == "Linear")
                         {
 
-                            // moType survives across Process calls. A second conversion whose
-                            // first move has the same type as the last move of the previous one
-                            // gets no move-type line.
+                            // moType is reset at the start of each Process call, so the first
+                            // move of every conversion gets a move-type line.
                             if (moType != Kinematic.MotionType.CartBase)
                             {
                                 // move type has changed
@@ -171,8 +173,8 @@ namespace PostProcessor
                             }
                             string vel = reader.GetAttribute("vel");
 
-                            // velmms also carries over between calls and starts as "0.0". A first
-                            // Linear whose vel equals the stored value gets no speed line.
+                            // velmms is reset at the start of each Process call, so the first
+                            // Linear with a vel value gets a speed line.
                             if (vel != velmms)
                             {
                                 // The speed line is written before the move so the controller has
@@ -247,6 +249,7 @@ namespace PostProcessor
             catch (Exception ex)
             {
                 log.ErrorFormat("Could not export file: {0}", ex.Message);
+                throw new Exception("Could not export file. See log for details.", ex);
             }
         }
 
