@@ -31,15 +31,19 @@ namespace Programs
         public MementoTE Memento
         {
             get {
-                if (index >= 2)
+                if (cntBack > 1)
                 {
+                    cntBack--;
+                    cntForth++;
+                    if (cntForth >= 9) cntForth = 9;
                     index--;
+                    if (index < 0) index = 9;
                 }
                 else
                 {
                     throw new Exception("currently no undo possible");
                 }
-                return _memento[index - 1];
+                return _memento[index == 0 ? 9 : index - 1];
             }
 
             set {
