@@ -134,9 +134,8 @@ namespace Programs
         public override Int32 WriteXML(List<Command> cmdList, StreamWriter sw)
         {
             Int32 cnt = 0;
-            // Values are put into the text unescaped, so quotes or angle brackets in Function or
-            // Descr give malformed XML.
-            string tmp = "\t<Action Nr=\"" + cmdNr.ToString() + "\" Function=\"" + function + "\" Descr=\"" + Description + "\" />";
+            // Values are escaped before they are put into the text.
+            string tmp = "\t<Action Nr=\"" + cmdNr.ToString() + "\" Function=\"" + EscapeXml(function) + "\" Descr=\"" + EscapeXml(Description) + "\" />";
             sw.WriteLine(tmp);
 
             // recursive call at the end
