@@ -140,9 +140,9 @@ namespace Programs
         {
             Int32 Counter = 0;
 
-            // The description is put into the text unescaped, so quotes in it break the XML
-            // written.
-            string tmp = "\t<Comment Nr=\"" + cmdNr.ToString() + "\" Descr=\"" + Description + "\" />";
+            // The description is escaped before it is put into the text, so the XML
+            // written stays well-formed.
+            string tmp = "\t<Comment Nr=\"" + cmdNr.ToString() + "\" Descr=\"" + EscapeXml(Description) + "\" />";
             sw.WriteLine(tmp);
 
             // recursive call at the end
