@@ -202,7 +202,7 @@ namespace Programs
 
             // State is written as True or False, which Boolean.Parse reads back.
             string tmp = "\t<Output Nr=\"" + cmdNr.ToString() + "\" Channel=\"" + tmp2 + "\" State=\"" + state.ToString()
-                + "\" Descr=\"" + Description + "\"";
+                + "\" Descr=\"" + EscapeXml(Description) + "\"";
             if (flagDebugSuccessor)
             {
                 tmp = tmp + " Successor=\"" + @Successor.ToString() + " " + Successor2.ToString() + " " +
