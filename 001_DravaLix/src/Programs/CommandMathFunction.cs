@@ -18,7 +18,7 @@ namespace Programs
         public string firstOperandString;
         public string secondOperandString;
 
-        public string function = "Add";
+        public string function = "add";
 
         public CommandMathFunction() : base()    // constructor
         {
@@ -260,9 +260,9 @@ namespace Programs
             //  [<Descr>] description text
 
             string s = "\t<MathOperator Nr=\"" + cmdNr.ToString() + "\" Function=\"" + function + "\"";
-            s += " FirstOperand=\"" + firstOperandString + "\"";
-            s += " SecondOperand=\"" + secondOperandString + "\"";
-            s += " Descr=\"" + Description + "\"";
+            s += " FirstOperand=\"" + EscapeXml(firstOperandString) + "\"";
+            s += " SecondOperand=\"" + EscapeXml(secondOperandString) + "\"";
+            s += " Descr=\"" + EscapeXml(Description) + "\"";
             s += " />";
             sw.WriteLine(s);
 
