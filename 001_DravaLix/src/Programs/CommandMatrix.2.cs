@@ -82,8 +82,8 @@ namespace Programs
       def.DirOriAC = new Vector3(pointC.A - pointA.A, pointC.B - pointA.B, pointC.C - pointA.C);
       // With CntX points along A to B, cell i sits at i/(CntX-1) of the way. Example: CntX 5 gives
       // StepX 0.25, so index 4 lands exactly on B.
-      def.StepX = 1.0 / (def.CntX - 1);
-      def.StepY = 1.0 / (def.CntY - 1);
+      def.StepX = def.CntX > 1 ? 1.0 / (def.CntX - 1) : 0.0;
+      def.StepY = def.CntY > 1 ? 1.0 / (def.CntY - 1) : 0.0;
       Memory.StoreMatrixDefinition(MatrixName, def, pIPO.Type == Interpolator.IpoType.Logic);
       return Successor;
     }
@@ -145,8 +145,8 @@ namespace Programs
     /// </summary>
     public override int WriteXML(List<Command> cmdList, StreamWriter sw)
     {
-      string line = "\t<MatrixDefinition Nr=\"" + cmdNr.ToString() + "\" Name=\"" + MatrixName + "\" CntX=\"" + CntX.ToString() + "\" CntY=\"" + CntY.ToString() + 
-        "\" VarPointA=\"" + varPointA + "\" VarPointB=\"" + varPointB + "\" VarPointC=\"" + varPointC + "\" Descr=\"" + Description + "\"";
+      string line = "\t<MatrixDefinition Nr=\"" + cmdNr.ToString() + "\" Name=\"" + EscapeXml(MatrixName) + "\" CntX=\"" + CntX.ToString() + "\" CntY=\"" + CntY.ToString() + 
+        "\" VarPointA=\"" + EscapeXml(varPointA) + "\" VarPointB=\"" + EscapeXml(varPointB) + "\" VarPointC=\"" + EscapeXml(varPointC) + "\" Descr=\"" + EscapeXml(Description) + "\"";
       if (flagDebugSuccessor)
       {
         line += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " "
@@ -283,7 +283,7 @@ namespace Programs
 
     public override int WriteXML(List<Command> cmdList, StreamWriter sw)
     {
-      string line = "\t<MatrixQuery Nr=\"" + cmdNr.ToString() + "\" Name=\"" + MatrixName + "\" VarIndex=\"" + varIndex + "\" VarTargetPos=\"" + varTargetPos + "\" VarCntX=\"" + varCntX + "\" VarCntY=\"" + varCntY + "\" Descr=\"" + Description + "\"";
+      string line = "\t<MatrixQuery Nr=\"" + cmdNr.ToString() + "\" Name=\"" + EscapeXml(MatrixName) + "\" VarIndex=\"" + EscapeXml(varIndex) + "\" VarTargetPos=\"" + EscapeXml(varTargetPos) + "\" VarCntX=\"" + EscapeXml(varCntX) + "\" VarCntY=\"" + EscapeXml(varCntY) + "\" Descr=\"" + EscapeXml(Description) + "\"";
       if (flagDebugSuccessor)
       {
         line += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " "
