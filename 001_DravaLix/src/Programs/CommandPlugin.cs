@@ -304,27 +304,27 @@ namespace Programs
             //  [<Descr>] description text
 
             string s = "\t<Plugin Nr=\"" + cmdNr.ToString() + "\"";
-            s += " Type=\"" + pluginType + "\"";
-            s += " PluginName=\"" + pluginName + "\"";
+            s += " Type=\"" + EscapeXml(pluginType) + "\"";
+            s += " PluginName=\"" + EscapeXml(pluginName) + "\"";
             if (pluginType == "targetpos")
             {
-                s += " VarTargetPos=\"" + this.variablePosName + "\"";
-                s += " VarModelClass=\"" + this.variableModelClassName + "\"";
+                s += " VarTargetPos=\"" + EscapeXml(this.variablePosName) + "\"";
+                s += " VarModelClass=\"" + EscapeXml(this.variableModelClassName) + "\"";
             }
             else if (pluginType == "dataexchange")
             {
-                s += " VarNrOut=\"" + this.varNrOut + "\"";
-                s += " VarPosOut1=\"" + this.varPosOut1 + "\"";
-                s += " VarPosOut2=\"" + this.varPosOut2 + "\"";
-                s += " VarNrIn=\"" + this.varNrIn + "\"";
-                s += " VarPosIn1=\"" + this.varPosIn1 + "\"";
-                s += " VarPosIn2=\"" + this.varPosIn2 + "\"";
+                s += " VarNrOut=\"" + EscapeXml(this.varNrOut) + "\"";
+                s += " VarPosOut1=\"" + EscapeXml(this.varPosOut1) + "\"";
+                s += " VarPosOut2=\"" + EscapeXml(this.varPosOut2) + "\"";
+                s += " VarNrIn=\"" + EscapeXml(this.varNrIn) + "\"";
+                s += " VarPosIn1=\"" + EscapeXml(this.varPosIn1) + "\"";
+                s += " VarPosIn2=\"" + EscapeXml(this.varPosIn2) + "\"";
             }
             else
             {
                 log.ErrorFormat("ERROR - cannot write Plugin command!");
             }
-            s += " Descr=\"" + Description + "\"";
+            s += " Descr=\"" + EscapeXml(Description) + "\"";
             if (flagDebugSuccessor == true)
             {
                 s += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
