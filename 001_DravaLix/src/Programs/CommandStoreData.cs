@@ -195,7 +195,7 @@ namespace Programs
 				tmpString = InitialValuePos.x.ToString(CultureInfo.InvariantCulture) + " " + InitialValuePos.y.ToString(CultureInfo.InvariantCulture) + " " + InitialValuePos.z.ToString(CultureInfo.InvariantCulture) +
 				" " + InitialValueOri.x.ToString(CultureInfo.InvariantCulture) + " " + InitialValueOri.y.ToString(CultureInfo.InvariantCulture) + " " + InitialValueOri.z.ToString(CultureInfo.InvariantCulture) ;
 			else if (varType == "number")
-				tmpString = this.InitialValueNumber.ToString();
+				tmpString = this.InitialValueNumber.ToString(CultureInfo.InvariantCulture);
 			return tmpString;
 		}
 		//---------------------------------------------------------------------
@@ -217,7 +217,7 @@ namespace Programs
 					// that have the flag unset.
 					if (!this.InitializeWithCurrentPosition)
 						text = text + " ValueJoints=\"" + GetStringInitialValueJoints() + "\"";
-					text = text + " Descr=\"" + Description + "\"";
+					text = text + " Descr=\"" + EscapeXml(Description) + "\"";
 					if (flagDebugSuccessor)
 						text = text + " Successor=\"" + this.Successor.ToString () + " " + this.Successor2.ToString() + " " + this.Successor3.ToString() + "\"";
 					text = text + "/>";
