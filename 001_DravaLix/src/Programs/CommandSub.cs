@@ -94,9 +94,9 @@ namespace Programs
 
             string ind = "\t";
             string s = ind;
-            // Attribute values are concatenated without XML escaping, so quotes or angle brackets
-            // in fileName or Description end up in the output as they are.
-            s = s + "<Sub Nr=\"" + cmdNr.ToString() + "\" File=\"" + fileName + "\" Descr=\"" + Description + "\"";
+            // Attribute values are XML-escaped, so quotes or angle brackets in fileName or
+            // Description are written as entities.
+            s = s + "<Sub Nr=\"" + cmdNr.ToString() + "\" File=\"" + EscapeXml(fileName) + "\" Descr=\"" + EscapeXml(Description) + "\"";
             if (flagDebugSuccessor)
             {
                 s = s + " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
