@@ -52,6 +52,8 @@ namespace Programs
                 progAccel[i]=acc[i];
             }
 
+            this.time = time;
+            this.diffTime = diffTime;
             this.originalProgNr = progNr;
             this.successor = nextProgNr;
         }
@@ -68,6 +70,10 @@ namespace Programs
                 joints[i] = (float)j[i];
                 progAccel[i] = acc[i];
             }
+            maxAccel = -1;
+            jointWithMaxAccel = -1;
+            this.time = time;
+            this.diffTime = diffTime;
             this.originalProgNr = progNr;
             this.successor = nextProgNr;
         }
