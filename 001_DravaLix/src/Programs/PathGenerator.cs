@@ -666,6 +666,9 @@ namespace Programs
                         i++;
                     }
                 } 
+                // The first source sample is appended as is, so the limited path starts exactly
+                // at the start pose.
+                this.path3.Add(path2[0]);
              }
             catch (Exception e)
             {
