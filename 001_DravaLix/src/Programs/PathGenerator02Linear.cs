@@ -461,14 +461,16 @@ namespace Programs
                 // only 1/a1 of the gap is closed, and the ratio is capped at 10 so at least a
                 // tenth is closed. Example: v1 200, t 20 gives a1 1.33 and vz rises by 150.
                 float a1 = (v1 * t) / maxAcc;        // Abbreemsung [s]
+                if (a1 <= 1)
+                    vz = path[i].progVel;
 
                 // Reduce velocity until its acceleration is smaller than forward
                 if (a1 > 1)  // Adjust by factor of a1 more than one
                 {
                     
 
-                    // Points with a1 at or below 1 keep their programmed speed and do not advance
-                    // vz.
+                    // Points with a1 at or below 1 keep their programmed speed, and vz follows
+                    // it.
                     if (a1 > 10.0)
                         a1 = 10.0f;
 
@@ -502,6 +504,8 @@ namespace Programs
                 v1 = path[i].progVel - vz;   // diff in velocity [mm/s]
                 t = 1000 * ((float)(path[i+1].time - path[i].time) / 1000.0f);
                 float a1 = (v1 * t) / maxAcc;        // Abbremsung [s]
+                if (a1 <= 1)
+                    vz = path[i].progVel;
                 // Reduce velocity until its acceleration is smaller than forward
                 if (a1 > 1)  // Adjust by factor of a1 more than one
                 {
@@ -591,6 +595,8 @@ namespace Programs
                         smoothfactor = c;
                     if (smoothfactor > path.Count - c - 1)
                         smoothfactor = path.Count - c - 1;
+                    if (smoothfactor == 0)
+                        continue;
                     int l = c - smoothfactor;
                     int r = c + smoothfactor;
                     // Initialize Bezier curve. Convert Quaternions into Eulercurve -> convert back
@@ -607,8 +613,8 @@ namespace Programs
                     float[] smoothpoint3 = new float[4] {path[r].rs.mat[0, 3], path[r].rs.mat[1, 3], path[r].rs.mat[2, 3], path[r].progVel};
                     bez.AddStartPoint(smoothpoint3);
                     // Points l through r, 2 * smoothfactor + 1 of them, are replaced in place; tt
-                    // runs from 0 to 1 so the end points stay on the original path. With
-                    // smoothfactor 0, count is 1 and tt divides by zero.
+                    // runs from 0 to 1 so the end points stay on the original path. A corner
+                    // with smoothfactor 0 is skipped above.
                     int count = 2 * smoothfactor + 1; // New points between end and start corner
                     if (flagDebugOutput)
                     {
