@@ -609,15 +609,18 @@ namespace Programs
         /// </summary>
         public double GetNumber(string variableName)
         {
+            lock (this)
+            {
             // check if exists in numbers
             if (!m_NumberVariables.ContainsKey(variableName.ToLowerInvariant()))
             {
                 m_Log.ErrorFormat("A number variable named {0} does not exist!", variableName);
                 throw new Exception("Number variable " + variableName + " not defined.");
             }
-            // The lookup is not locked, so a concurrent Store can change the lists between the
+            // The lookup holds the same lock as Store, so the lists cannot change between the
             // check and the read.
             return m_NumberVariables[variableName.ToLowerInvariant()].Number;
+            }
         }
 
         /// <summary>
@@ -626,6 +629,8 @@ namespace Programs
         /// </summary>
         public string GetVariableType(string variableName)
         {
+            lock (this)
+            {
             // check if exists in numbers
             if (m_NumberVariables.ContainsKey(variableName.ToLowerInvariant()))
             {
@@ -637,6 +642,7 @@ namespace Programs
             }
             m_Log.ErrorFormat("A variable named {0} does not exist!", variableName);
             throw new Exception("Variable " + variableName + " not defined.");
+            }
         }
 
         /// <summary>
@@ -644,6 +650,8 @@ namespace Programs
         /// </summary>
         public DataTypes.RobotState GetPosition(string variableName)
         {
+            lock (this)
+            {
             // check if exists in positions
             if (!m_PositionVariables.ContainsKey(variableName.ToLowerInvariant()))
             {
@@ -651,6 +659,7 @@ namespace Programs
                 throw new Exception("Position variable " + variableName + " not defined.");
             }
             return m_PositionVariables[variableName.ToLowerInvariant()].Pos;
+            }
         }
     }
 }
