@@ -98,7 +98,7 @@ namespace Programs
 			int nrWritten = 0;
 
 			string line = "\t<Pause Nr=\"" + cmdNr.ToString() + "\"";
-			line += " Descr=\"" + Description + "\"";
+			line += " Descr=\"" + EscapeXml(Description) + "\"";
 			if (flagDebugSuccessor)
 				line += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
 			line += "/>";
