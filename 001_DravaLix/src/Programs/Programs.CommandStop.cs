@@ -95,9 +95,8 @@ namespace Programs
 		{
 			int nrWritten = 0;
 			string line = "\t<Stop Nr=\"" + cmdNr.ToString() + "\"";
-			// Description is written unescaped, so quotes or angle brackets in it yield invalid
-			// XML.
-			line += " Descr=\"" + Description + "\"";
+			// Description is escaped so quotes or angle brackets in it keep the XML valid.
+			line += " Descr=\"" + EscapeXml(Description) + "\"";
 			if (flagDebugSuccessor)
 				line += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
 			line += "/>";
