@@ -145,6 +145,9 @@ namespace Scene
             // we don't change the orientation, so rotations stay identical
             // (point - other point1) in world coords, not inside the coord system
 
+            if (Array.IndexOf(virtualPoints, null) >= 0 || Array.IndexOf(realPoints, null) >= 0)
+                return;
+
             // first matrix: virtual points
             DataTypes.Vector3 v1 = new DataTypes.Vector3(virtualPoints[1] - virtualPoints[0]);
             DataTypes.Vector3 v2 = new DataTypes.Vector3(virtualPoints[2] - virtualPoints[0]);
