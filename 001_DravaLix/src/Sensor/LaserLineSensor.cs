@@ -164,9 +164,8 @@ namespace Sensor
           string s = "BELBEFENLaserSensor: now connected with " + ipAdress;
           log.Info( s );
         }
-        // The reader thread is created only once, even if Connect is called again after a
-        // reconnect.
-        if (commThread == null)
+        // A reader thread is created when none exists yet or the previous one has exited.
+        if (commThread == null || !commThread.IsAlive)
         {
           toQuit = false;
           commThread = new Thread( new ParameterizedThreadStart( commLoop ) );
@@ -429,7 +428,7 @@ namespace Sensor
       // Both points are in profile coordinates (x across the fan, z above sensorMinZ). With target
       // (80,120) and a seam centre at (83,124) the distance is exactly 5, which is not below
       // finishDist, so the target output stays off.
-      if (Math.Sqrt((target.X - fittedSeamCenter.X) * (target.X - fittedSeamCenter.X) + (target.Y - fittedSeamCenter.Y) * (target.Y - fittedSeamCenter.Y)) < finishDist)
+      if (flagSeamFound && Math.Sqrt((target.X - fittedSeamCenter.X) * (target.X - fittedSeamCenter.X) + (target.Y - fittedSeamCenter.Y) * (target.Y - fittedSeamCenter.Y)) < finishDist)
       {
         flagSeamInCenter = true;
         GlobalSignalsSingleton.instance.SetSignal( DOutTargetReached, true, 89 );
