@@ -49,6 +49,10 @@ namespace Visualization
                 return;
             }
             flagDisplayListsInited = 1;
+            if (dlists != 0)
+            {
+                GL.DeleteLists(dlists, nrOfDisplayLists);
+            }
             nrOfDisplayLists = patches.Count;
             dlists = 0;
             // Draw calls these lists as dlists + i, so the ids must stay contiguous in patch
@@ -81,6 +85,7 @@ namespace Visualization
         {
             flagUseDisplayLists = DataTypes.Blackboard.Instance.flagGraphicsUseDisplayLists;
             nrOfTriangles = 0;
+            flagDisplayListsInited = 0;
             // Only the text after the last dot counts, and only all-lowercase or all-uppercase
             // extensions are accepted. For example "part.Stl" is rejected.
             string[] ar = filename.Split(new char[] { '.' });
