@@ -275,8 +275,8 @@ namespace Visualization
                         DataTypes.Vector3 p1 = new DataTypes.Vector3(p[i].Verts[ii].Pos);
                         DataTypes.Vector3 p2 = new DataTypes.Vector3(p[i].Verts[(ii + 1) % 3].Pos);
                         // A triangle alone in its patch has no j to test, so found_boundary stays
-                        // false and none of its edges count as border edges.
-                        bool found_boundary = false;
+                        // true and all of its edges count as border edges.
+                        bool found_boundary = true;
 
                         // For each edge, project it on all the other polygons
                         // in the same patch. If it overlaps with any of the
@@ -592,15 +592,30 @@ namespace Visualization
             }
 
             // Parallel segments count as overlapping when their closest points are at most 0.5
-            // units apart.
+            // units apart and they share more than 0.5 units of length.
             double d = CollisionDetection.LineSegment.Distance(ls1, ls2);
             Epsilon = 0.5;
             if (d > Epsilon)
             {
                 return false;
             }
+            double t1 = ProjectOnDirection(l1s, d1, l2s);
+            double t2 = ProjectOnDirection(l1s, d1, l2e);
+            double overlap = Math.Min(DataTypes.Vector3.Magnitude(d1), Math.Max(t1, t2)) - Math.Max(0.0, Math.Min(t1, t2));
+            if (overlap <= Epsilon)
+            {
+                return false;
+            }
 
             return true;
+        }
+
+        private static double ProjectOnDirection(DataTypes.Vector3 origin, DataTypes.Vector3 dir, DataTypes.Vector3 pt)
+        {
+            DataTypes.Vector3 v = pt - origin;
+            double len = DataTypes.Vector3.Magnitude(v);
+            if (len == 0.0) return 0.0;
+            return DataTypes.Vector3.Cos(dir, v) * len;
         }
 
         public class IndexPoly
@@ -629,8 +644,8 @@ namespace Visualization
         public bool Parallel(POLYGON p1, POLYGON p2)
         {
             bool flag = false;
-            // The threshold is 15 degrees in radians, about 0.26, but it is compared with 1 − cos.
-            // That lets normals differ by about 42 degrees, since cos(42°) ≈ 0.74. Normals come
+            // The threshold is 15 degrees in radians, compared through its cosine with the cosine
+            // between the normals. Normals come
             // from vertex winding, so flipped winding fails the test.
             double dMaxDiffAngle = 15.0 * Math.PI / 180.0;
             DataTypes.Vector3 n1 = DataTypes.Vector3.Cross(p1.Verts[1].Pos - p1.Verts[0].Pos,
@@ -639,7 +654,7 @@ namespace Visualization
                 p2.Verts[2].Pos - p2.Verts[0].Pos);
 
             double dAngle = DataTypes.Vector3.Cos(n1, n2);
-            if (Math.Abs(1.0 - dAngle) < dMaxDiffAngle)
+            if (dAngle > Math.Cos(dMaxDiffAngle))
                 flag = true;
             return flag;
         }
