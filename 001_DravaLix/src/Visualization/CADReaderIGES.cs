@@ -30,7 +30,7 @@ namespace Visualization
         public override int ReadFile(string filename, int partNr, 
             ref double[] boundingBox)
         {
-            StreamReader sr;
+            StreamReader sr = null;
             string str = "", str2 = "";
             double[,] BB = new double[3, 2];
             // Starts as an empty box with min above max. It is never grown, so callers always get
@@ -81,6 +81,11 @@ namespace Visualization
                 // The message says .obj even though this reader reads IGES, and the original
                 // exception is only logged.
                 throw new Exception("Could not load .obj CAD file (" + filename + ")");
+            }
+            finally
+            {
+                if (sr != null)
+                    sr.Dispose();
             }
             boundingBox[0] = BB[0, 0];
             boundingBox[1] = BB[0, 1];
