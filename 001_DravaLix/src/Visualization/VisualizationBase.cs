@@ -177,6 +177,24 @@ namespace Visualization
             }
         }
 
+        /// <summary>
+        /// Depth of the model-view matrix stack, taken before drawing so that PopMatrixTo can pop
+        /// what a failed drawing left pushed.
+        /// </summary>
+        protected static int ModelviewStackDepth()
+        {
+            GL.GetInteger(GetPName.ModelviewStackDepth, out int depth);
+            return depth;
+        }
+
+        protected static void PopMatrixTo(int depth)
+        {
+            for (int current = ModelviewStackDepth(); current > depth; current--)
+            {
+                GL.PopMatrix();
+            }
+        }
+
         protected float ReadFloatAttribute(XmlTextReader reader, string attribute)
         {
             return float.Parse(reader.GetAttribute(attribute), CultureInfo.InvariantCulture);

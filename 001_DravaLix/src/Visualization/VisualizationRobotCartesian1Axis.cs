@@ -336,6 +336,7 @@ namespace Visualization
         /// </summary>
         public override void UpdateGraphics(bool bDrawTrail, Matrix44 worldToRobot, Matrix44 robotToWorld)
         {
+            int stackDepth = ModelviewStackDepth();
             try
             {
                 if (flagDetails)
@@ -345,6 +346,7 @@ namespace Visualization
             }
             catch (Exception)
             {
+                PopMatrixTo(stackDepth);
             }
 
             base.UpdateGraphics(bDrawTrail, worldToRobot, robotToWorld);

@@ -306,6 +306,7 @@ namespace Visualization
         /// <param name="worldToRobot">The inverse robot pose matrix.</param>
         public override void UpdateGraphics(bool bDrawTrail, Matrix44 worldToRobot, Matrix44 robotToWorld)
         {
+            int stackDepth = ModelviewStackDepth();
             try
             {
                 // Any drawing exception is swallowed, so the base call below, including the trail,
@@ -320,7 +321,9 @@ namespace Visualization
                 }
             }
             catch (Exception)
-            { }
+            {
+                PopMatrixTo(stackDepth);
+            }
 
             base.UpdateGraphics(bDrawTrail, worldToRobot, robotToWorld);
         }

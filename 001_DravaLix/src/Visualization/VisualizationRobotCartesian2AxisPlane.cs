@@ -251,6 +251,7 @@ namespace Visualization
         }
         public override void UpdateGraphics(bool bDrawTrail, DataTypes.Matrix44 worldToRobot, DataTypes.Matrix44 robotToWorld)
         {
+            int stackDepth = ModelviewStackDepth();
             try
             {
                 if (flagDetails)
@@ -258,7 +259,10 @@ namespace Visualization
                 else
                     UpdateGraphicsCubes();
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                PopMatrixTo(stackDepth);
+            }
             base.UpdateGraphics(bDrawTrail, worldToRobot, robotToWorld);
         }
         /// <summary>

@@ -330,11 +330,12 @@ namespace Visualization
 
 
         /// <summary>
-        /// Any exception from drawing the robot itself is swallowed so the base class still draws
-        /// the trail and tool state every frame.
+        /// Any exception from drawing the robot itself is logged and caught so the base class still
+        /// draws the trail and tool state every frame.
         /// </summary>
         public override void UpdateGraphics(bool bDrawTrail, Matrix44 worldToRobot, Matrix44 robotToWorld)
         {
+            int stackDepth = ModelviewStackDepth();
             try
             {
                 if (flagDetails)
@@ -342,8 +343,11 @@ namespace Visualization
                 else
                     UpdateGraphicsCubes();
             }
-            catch (Exception)
-            { }
+            catch (Exception ex)
+            {
+                log.Error("VisualizationRobotCartesian: drawing failed: " + ex.Message);
+                PopMatrixTo(stackDepth);
+            }
             base.UpdateGraphics(bDrawTrail, worldToRobot, robotToWorld);
         }
 

@@ -219,6 +219,7 @@ namespace Visualization
 
         public override void UpdateGraphics(bool bDrawTrail, Matrix44 worldToRobot, Matrix44 robotToWorld)
         {
+            int stackDepth = ModelviewStackDepth();
             try
             {
                 // Ik
@@ -242,6 +243,7 @@ namespace Visualization
             catch (Exception e)
             {
                 log.Error(e.Message);
+                PopMatrixTo(stackDepth);
             }
 
             // Runs even after a drawing error, so the base drawing such as the trail still

@@ -133,6 +133,7 @@ namespace Visualization
 
 		public override void UpdateGraphics(bool bDrawTrail, Matrix44 worldToRobot, Matrix44 robotToWorld)
 		{
+			int stackDepth = ModelviewStackDepth();
 			try
 			{
 				// draw stuff
@@ -149,6 +150,7 @@ namespace Visualization
 			catch (Exception e)
 			{
 				log.Error(e.Message);
+				PopMatrixTo(stackDepth);
 			}
             base.UpdateGraphics(bDrawTrail, worldToRobot, robotToWorld);
 		}
