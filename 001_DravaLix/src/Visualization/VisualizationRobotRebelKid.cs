@@ -137,6 +137,7 @@ namespace Visualization
 
 		public override void UpdateGraphics(bool bDrawTrail, Matrix44 worldToRobot, Matrix44 robotToWorld)
 		{
+			int stackDepth = ModelviewStackDepth();
 			try
 			{
 				// draw stuff
@@ -153,6 +154,7 @@ namespace Visualization
 			catch (Exception e)
 			{
 				log.Error(e.Message);
+				PopMatrixTo(stackDepth);
 			}
             base.UpdateGraphics(bDrawTrail, worldToRobot, robotToWorld);
 		}
@@ -221,7 +223,7 @@ namespace Visualization
 		}
 
 		/// <summary>
-		/// In box mode the chain starts from the current matrix without push or pop, and the joint
+		/// In box mode the chain starts from the current matrix, which is saved and restored, and the joint
 		/// rotations differ from the detailed mode: joint 1 gets an extra 180°, and the z rotations
 		/// are not negated.
 		/// </summary>
@@ -233,6 +235,7 @@ namespace Visualization
 
 			Vector3 col = new Vector3(0.4f, 0.4f, 0.4f);
 			float dx = 80;
+			GL.PushMatrix();
 			Cube(dx * 1.5f, lz0, col);
 			GL.Translate(0f, lz0, 0);
 			GL.Rotate(180 + (float)position.axis[0], 0, 1, 0);
@@ -246,9 +249,10 @@ namespace Visualization
 			GL.Translate(0f, lz3, 0);
 			GL.Rotate((float)position.axis[3], 0, 0, 1);
 			Cube(0.83f * dx, lz4, col);
-			// Resets the modelview matrix, so the marker is placed in absolute coordinates and any
-			// camera transform set earlier is discarded.
-			GL.LoadIdentity();
+			// Restores the modelview matrix saved before the chain, so the marker is placed in
+			// absolute coordinates under the camera transform set earlier.
+			GL.PopMatrix();
+			GL.PushMatrix();
 			// The marker box at the tool point turns red while digital output 0 is on.
 			if (position.digitalOut[0])
 			{
@@ -258,6 +262,7 @@ namespace Visualization
 			// half of the 10-unit marker height.
 			GL.Translate(x, z - 5, y);
 			Cube(10, 10, col);
+			GL.PopMatrix();
 			GL.Color3(0.4, 0.4, 0.4);
 		}
 	}
