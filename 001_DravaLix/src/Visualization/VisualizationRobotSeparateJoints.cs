@@ -244,6 +244,7 @@ namespace Visualization
 
         public override void UpdateGraphics(bool bDrawTrail, DataTypes.Matrix44 worldToRobot, DataTypes.Matrix44 robotToWorld)
         {
+            int stackDepth = ModelviewStackDepth();
             try
             {
                 // Errors here are swallowed so that the base call, which draws the trail, still
@@ -252,7 +253,8 @@ namespace Visualization
             }
             catch (Exception)
             {
-                // empty, ignore any errors that might occur during OpenGL draw call
+                // ignore any errors that might occur during OpenGL draw call, but pop what it pushed
+                PopMatrixTo(stackDepth);
             }
 
             base.UpdateGraphics(bDrawTrail, worldToRobot, robotToWorld);
@@ -281,6 +283,10 @@ namespace Visualization
                 if (this.m_VariableJoint0[0] != null)
                 {
                     this.m_VariableJoint0[0].Draw(color, colorOutlines, mode);
+                }
+                else if (jointsCAD[0] != null)
+                {
+                    jointsCAD[0].Draw(color, colorOutlines, mode);
                 }
                 GL.PopMatrix();
 
