@@ -166,12 +166,13 @@ namespace Visualization {
 
         public override void UpdateGraphics(bool bDrawTrail, DataTypes.Matrix44 worldToRobot, DataTypes.Matrix44 robotToWorld) {
             //render robot
+            int stackDepth = ModelviewStackDepth();
             try {
                 // Failures are swallowed so base.UpdateGraphics still runs.
                 UpdateGraphicsCAD(color,colorOutlines);
             }
             catch (Exception) {
-
+                PopMatrixTo(stackDepth);
             }
             base.UpdateGraphics(bDrawTrail, worldToRobot, robotToWorld);
         }
@@ -202,7 +203,8 @@ namespace Visualization {
                 GL.Color3(0.4f, 0.4f, 0.4f);
                 GL.PushMatrix();
                 // m_VariableJoint0 is filled only in variable mode, so otherwise these rail pieces
-                // are not drawn.
+                // are not drawn and the fixed rail in jointsCAD[0] is drawn instead.
+                if (jointsCAD[0] != null) jointsCAD[0].Draw(color, colorOutlines, visMode);
                 if (m_VariableJoint0[0] != null) m_VariableJoint0[0].Draw(color, colorOutlines, visMode);
                 GL.PopMatrix();
                 GL.PushMatrix();
