@@ -117,6 +117,7 @@ namespace Visualization {
 
         private void UpdateGraphicsCAD(float[] color, float[] colorOutlines) {
             GL.PushMatrix();
+            try {
             // Robot y maps to GL -z and robot z to GL y.
             GL.Translate(offsetTrans.x, offsetTrans.z, -offsetTrans.y);
             GL.Rotate(offsetOri.x, new OpenTK.Vector3d(0, 1, 0));
@@ -127,8 +128,12 @@ namespace Visualization {
                 VizMode visMode = VizMode.Smooth;
                 GL.Color3(0.4f, 0.4f, 0.4f);
                 GL.PushMatrix();
-                jointsCAD[0].Draw(color, colorOutlines, visMode);
-                GL.PopMatrix();
+                try {
+                    jointsCAD[0].Draw(color, colorOutlines, visMode);
+                }
+                finally {
+                    GL.PopMatrix();
+                }
 
                 visMode = Visualization(i + 1);
                 
@@ -137,13 +142,20 @@ namespace Visualization {
                 // GL.Rotate takes degrees. Turning about GL y rotates the part about the robot's
                 // vertical axis.
                 GL.Rotate(position.axis[i], 0, 1, 0);
-                jointsCAD[1].Draw(color, colorOutlines, visMode);
-                GL.PopMatrix();
+                try {
+                    jointsCAD[1].Draw(color, colorOutlines, visMode);
+                }
+                finally {
+                    GL.PopMatrix();
+                }
                 // This accumulates outside any push: joint i sits at GL z = -200 * i by default,
                 // e.g. -400 for the third joint.
                 GL.Translate(0, 0, -m_distJoints);
             }
-            GL.PopMatrix();
+            }
+            finally {
+                GL.PopMatrix();
+            }
         }  
 
     }
