@@ -280,6 +280,8 @@ namespace ZenriVan
             int ret = -1;
 
             var pp = plugin as ICPRogPluginCmd2;
+            if (pp == null)
+                throw new Exception("Plugin " + pluginName + " has no data exchange");
             ret = pp.GetDataExchange(out1, out2, out3,
                                 ref in1, ref in2, ref in3);
 
