@@ -107,7 +107,7 @@ namespace fenneto
         private void CreateClient()
         {
             // The client is created once and reused across reconnects. A certificate import
-            // failure is logged and then thrown out of Connect.
+            // failure is logged and leaves the client unset.
             if (client == null)
             {
                 // support older systems where certificates are not included in Operating System by default -> import Let's Encrypt Root Certificate!
@@ -120,7 +120,7 @@ namespace fenneto
                 catch (Exception ex)
                 {
                     log.Error(App.LoadString("MqttClient_CertifacteImportError", ex.Message));
-                    throw ex;
+                    return;
                 }
                 try
                 {
