@@ -224,7 +224,7 @@ namespace Programs
             {
                 writtenFlag = true;
                 tmp = "\t<Circ nr=\"" + cmdNr.ToString() + "\" vel=\"" + velmms.ToString("0.#", CultureInfo.InvariantCulture)
-                + "\" descr=\"" + Description + "\"";
+                + "\" descr=\"" + EscapeXml(Description) + "\"";
                 if (flagDebugSuccessor)
                 {
                     tmp = tmp + " Successor=\"" + @Successor.ToString() + " " + Successor2.ToString() + " " +

@@ -420,11 +420,11 @@ namespace Programs
 
     /// <summary>
     /// Writes this command and then, recursively, its successor chain; returns the number of lines
-    /// written. Numbers use the current culture here.
+    /// written. Numbers use the current culture here, which WriteProgram sets to the invariant one.
     /// </summary>
     public override int WriteXML(List<Command> cmdList, StreamWriter sw)
     {
-      string str = "\t<Circular Nr=\"" + this.cmdNr.ToString() + "\"  vel=\"" + this.velMms.ToString("0.#") + "\" acc=\"" + this.accelerationPercent.ToString("0.#") + "\" smooth=\"" + this.smoothness.ToString("0.#") + "\" AbortCondition=\"" + EscapeXml(this.AbortCondition) + "\" Descr=\"" + this.Description + "\"";
+      string str = "\t<Circular Nr=\"" + this.cmdNr.ToString() + "\"  vel=\"" + this.velMms.ToString("0.#") + "\" acc=\"" + this.accelerationPercent.ToString("0.#") + "\" smooth=\"" + this.smoothness.ToString("0.#") + "\" AbortCondition=\"" + EscapeXml(this.AbortCondition) + "\" Descr=\"" + EscapeXml(this.Description) + "\"";
       if (FromVariable)
       {
         str += " Source=\"Variable\" VariableHelperName=\"" + VariableHelperName + "\" VariableEndName=\"" + VariableEndName + "\"";

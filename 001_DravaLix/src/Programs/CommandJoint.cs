@@ -465,11 +465,11 @@ namespace Programs
             //Depending on the coordSource the writting is seperated
             if (coordSource == "Variable")
             {
-                // Numbers use "0.#"/"0.##" with the current culture, so on a comma-decimal locale
-                // the values do not parse back with InvariantCulture in ReadXML. Text values are
-                // not XML-escaped.
+                // Numbers use "0.#"/"0.##" with the current culture, which WriteProgram sets to the
+                // invariant one that ReadXML parses. Of the text values only the condition and the
+                // description are XML-escaped.
                 wStream += " Source=\"" + coordSource + "\" VariableName=\"" + varName + "\" velPercent=\"" + velPercent.ToString("0.#") +
-                                    "\" acc=\"" + accelerationPercent.ToString("0.#") + "\" smooth=\"" + smoothness.ToString("0.#") + "\" AbortCondition=\"" + EscapeXml(abortCondition) + "\" Descr=\"" + Description + "\"";
+                                    "\" acc=\"" + accelerationPercent.ToString("0.#") + "\" smooth=\"" + smoothness.ToString("0.#") + "\" AbortCondition=\"" + EscapeXml(abortCondition) + "\" Descr=\"" + EscapeXml(Description) + "\"";
                 if (flagDebugSuccessor)
                 {
                     wStream += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
@@ -498,7 +498,7 @@ namespace Programs
                                     "\" acc=\"" + accelerationPercent.ToString("0.#") +
                                     "\" smooth=\"" + smoothness.ToString("0.#") +
                                     "\" AbortCondition=\"" + EscapeXml(abortCondition) +
-                                    "\" Descr=\"" + Description;
+                                    "\" Descr=\"" + EscapeXml(Description);
                 if (flagDebugSuccessor)
                 {
                     wStream += "\" Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString();

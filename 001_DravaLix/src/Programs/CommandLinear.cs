@@ -397,10 +397,10 @@ namespace Programs
             //Depending on the coordSource the writting is seperated
             if (coordSource == "Variable")
             {
-                // Numbers use the current culture and text is not escaped, unlike WriteToXml.
+                // Numbers use the current culture (invariant under WriteProgram) and only the condition and description are escaped.
                 wStream += " Source=\"" + coordSource + "\" VariableName=\"" + varName + "\" vel=\"" + velMms.ToString("0.#") +
                                     "\" acc=\"" + accelerationPercent.ToString("0.#") + "\" smooth=\"" + smoothness.ToString("0.#") +
-                                    "\" AbortCondition=\"" + EscapeXml(abortCondition) + "\" Descr=\"" + Description + "\"";
+                                    "\" AbortCondition=\"" + EscapeXml(abortCondition) + "\" Descr=\"" + EscapeXml(Description) + "\"";
                 if (flagDebugSuccessor)
                 {
                     wStream += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
@@ -427,7 +427,7 @@ namespace Programs
                            " acc=\"" + accelerationPercent.ToString("0.#") + "\"" +
                            " smooth=\"" + smoothness.ToString("0.#") + "\"" +
                            " AbortCondition=\"" + EscapeXml(abortCondition) + "\"" +
-                           " Descr=\"" + Description + "\"";
+                           " Descr=\"" + EscapeXml(Description) + "\"";
                 if (flagDebugSuccessor)
                 {
                     wStream += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";

@@ -209,7 +209,7 @@ namespace Programs
 					s = "<Loop Nr=\"";
 					s += cmdNr.ToString() + "\"";
 					s += " Mode=\"Count\" Times=\"" + loopCnt.ToString() + "\"";
-					s += " Descr=\"" + Description + "\"";
+					s += " Descr=\"" + EscapeXml(Description) + "\"";
 					if (flagDebugSuccessor == true)
 					{
 						s += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
@@ -223,7 +223,7 @@ namespace Programs
 					s += cmdNr.ToString() + "\"";
 					s += " Mode=\"DIn\"";
 					s += " Condition=\"" + EscapeXml(this.expression) + "\"";
-					s += " Descr=\"" + Description + "\"";
+					s += " Descr=\"" + EscapeXml(Description) + "\"";
 					if (flagDebugSuccessor == true)
 					{
 						s += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";

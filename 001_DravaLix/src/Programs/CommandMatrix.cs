@@ -273,7 +273,7 @@ namespace Programs
                 s += " VarTargetPos=\"" + this.varTargetPos + "\"";
                 s += " VarCntX=\"" + this.varCntX + "\"";
                 s += " VarCntY=\"" + this.varCntY + "\"";
-                s += " Descr=\"" + Description + "\"";
+                s += " Descr=\"" + EscapeXml(Description) + "\"";
                 if (flagDebugSuccessor == true)
                 {
                     s += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";

@@ -437,7 +437,7 @@ namespace Programs
 							"\" vel=\"" + this.velMms.ToString("0.#") +
 							"\" acc=\"" + this.accelerationPercent.ToString("0.#") + "\" smooth=\"" + this.smoothness.ToString("0.#") +
 							"\" AbortCondition=\"" + EscapeXml(this.abortCondition) +
-							"\" Descr=\"" + Description + "\"";
+							"\" Descr=\"" + EscapeXml(Description) + "\"";
 					if (flagDebugSuccessor)
 						text = text + " Successor=\"" + this.Successor.ToString() + " " + this.Successor2.ToString() + " " + this.Successor3.ToString() + "\"";
 					text = text + "/>";
@@ -451,7 +451,7 @@ namespace Programs
 							"\" vel=\"" + this.velMms.ToString("0.#") +
 							"\" acc=\"" + this.accelerationPercent.ToString("0.#") + "\" smooth=\"" + this.smoothness.ToString("0.#") +
 							"\" AbortCondition=\"" + EscapeXml(this.abortCondition) +
-							"\" Descr=\"" + Description + "\"";
+							"\" Descr=\"" + EscapeXml(Description) + "\"";
 					if (flagDebugSuccessor)
 						text = text + " Successor=\"" + this.Successor.ToString() + " " + this.Successor2.ToString() + " " + this.Successor3.ToString() + "\"";
 					text = text + "/>";
@@ -479,7 +479,7 @@ namespace Programs
 					text = text + "\" velPercent=\"" + this.velPercent.ToString("0.#", CultureInfo.InvariantCulture) +
 							"\" acc=\"" + this.accelerationPercent.ToString("0.#") + "\" smooth=\"" + this.smoothness.ToString("0.#") +
 							"\" AbortCondition=\"" + EscapeXml(this.abortCondition) +
-							"\" Descr=\"" + Description + "\"";
+							"\" Descr=\"" + EscapeXml(Description) + "\"";
 
 					if (flagDebugSuccessor)
 						text = text + " Successor=\"" + this.Successor.ToString() + " " + this.Successor2.ToString() + " " + this.Successor3.ToString() + "\"";

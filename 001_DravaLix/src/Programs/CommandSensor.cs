@@ -86,7 +86,7 @@ namespace Programs
 			int size = 0;
 			string text = "\t<Sensor Nr=\"" + this.cmdNr.ToString() +
 					"\" State=\"" + state.ToString() +
-					"\" Descr=\"" + Description +
+					"\" Descr=\"" + EscapeXml(Description) +
 					"\" />";
 			sw.WriteLine(text);
 

@@ -135,7 +135,7 @@ namespace Programs
                 " Joint=\"" + joint.ToString(CultureInfo.InvariantCulture) + "\"" +
                 " Vel=\"" + velSetPoint.ToString(CultureInfo.InvariantCulture) + "\"" +
                 " Acc=\"" + accelerationPercent.ToString(CultureInfo.InvariantCulture) + "\"" +
-                " Descr=\"" + Description + "\"";
+                " Descr=\"" + EscapeXml(Description) + "\"";
             if (flagDebugSuccessor)
                 line += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
             line += "/>";

@@ -174,16 +174,16 @@ namespace Programs
             if (type == 0)
             {
                 s = s + " Type=\"Time\"";
-                // Unlike WriteToXml this uses the current culture, so the decimal separator can
-                // differ from the invariant format that ReadXML parses.
+                // Unlike WriteToXml this uses the current culture, which WriteProgram sets to the
+                // invariant format that ReadXML parses.
                 s = s + " Seconds=\"" + ((double)waitTime / 1000.0).ToString() + "\"";
-                s = s + " Descr=\"" + Description + "\"";
+                s = s + " Descr=\"" + EscapeXml(Description) + "\"";
             }
             else if (type == 1)
             {
                 s = s + " Type=\"Conditional\"";
                 s = s + " Condition=\"" + EscapeXml(expression) + "\"";
-                s = s + " Descr=\"" + Description + "\"";
+                s = s + " Descr=\"" + EscapeXml(Description) + "\"";
             }
 
             if (flagDebugSuccessor)

@@ -380,9 +380,9 @@ namespace Programs
         public override int WriteXML(List<Command> cmdList, System.IO.StreamWriter sw)
         {
             int cnt = 0;
-            // Values are written with the current culture and without escaping, unlike WriteToXml,
-            // which uses the invariant culture.
-            string s = "\t<ExMotion Nr=\"" + cmdNr.ToString() + "\" IP=\"" + serverAdr + "\" Port=\"" + port.ToString() + "\" Scale=\"" + scale.ToString() + "\" Descr=\"" + Description + "\" />";
+            // Values are written with the current culture, which WriteProgram sets to the invariant
+            // one, and only the description is escaped.
+            string s = "\t<ExMotion Nr=\"" + cmdNr.ToString() + "\" IP=\"" + serverAdr + "\" Port=\"" + port.ToString() + "\" Scale=\"" + scale.ToString() + "\" Descr=\"" + EscapeXml(Description) + "\" />";
 
             sw.WriteLine(s);
             // Writes the rest of the chain recursively and returns how many commands were written,
@@ -473,7 +473,7 @@ namespace Programs
             log.InfoFormat("- {0}: Gripper", cmdNr);
             int cnt = 0;
 
-            string s = "\t<Gripper Nr=\"" + cmdNr.ToString() + "\" Position=\"" + targetPos.ToString() + "\" Descr=\"" + Description + "\"";
+            string s = "\t<Gripper Nr=\"" + cmdNr.ToString() + "\" Position=\"" + targetPos.ToString() + "\" Descr=\"" + EscapeXml(Description) + "\"";
             if (flagDebugSuccessor) s += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
             s += "/>";
             sw.WriteLine(s);
@@ -603,7 +603,7 @@ namespace Programs
             if (!writtenFlag)
             {
                 writtenFlag = true;
-                s = "<If Nr=\"" + cmdNr.ToString() + "\" Condition=\"" + EscapeXml(expression) + "\" Descr=\"" + Description + "\"";
+                s = "<If Nr=\"" + cmdNr.ToString() + "\" Condition=\"" + EscapeXml(expression) + "\" Descr=\"" + EscapeXml(Description) + "\"";
                 if (flagDebugSuccessor) s = s + " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
                 s += "/>";
                 sw.WriteLine(s);

@@ -1678,6 +1678,9 @@ namespace Programs
 				ProgramListChanged();
 			}
 
+			// The commands write their numbers with the current culture and ReadXML parses them with
+			// the invariant one, so the program is written under the invariant culture.
+			System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
 			try
 			{
                 if (Program(pNr).CountCommands == 0 && !bForce)
@@ -1687,6 +1690,7 @@ namespace Programs
 				}
                 log.InfoFormat("Writing program {0} with {1} commands", Program(pNr).fileName, Program(pNr).CountCommands);
 
+                System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
                 StreamWriter programmFile = new StreamWriter(Program(pNr).fileName);
 				// Write header
 				string Line = "<?xml version=\"1.0\" encoding=\"utf-8\"?>";
@@ -1730,6 +1734,7 @@ namespace Programs
 			{
 				log.ErrorFormat("could not write program: {0}", exc.Message);
 			}
+			System.Threading.Thread.CurrentThread.CurrentCulture = culture;
 
 		}/* WriteProgram */
 

@@ -143,7 +143,7 @@ namespace Programs
 			line += " CameraType=\"" + EscapeXml(CameraType) + "\"";
 			line += " VarTargetPos=\"" + EscapeXml(VariableTargetPosName) + "\"";
 			line += " VarModelClass=\"" + EscapeXml(VariableModelClassName) + "\"";
-			line += " Descr=\"" + Description + "\"";
+			line += " Descr=\"" + EscapeXml(Description) + "\"";
 			if (flagDebugSuccessor)
 				line += " Successor=\"" + Successor.ToString() + " " + Successor2.ToString() + " " + Successor3.ToString() + "\"";
 			line += "/>";
