@@ -87,6 +87,24 @@ namespace DravaLix.Tests
             }
         }
 
+        // A Cartesian2AxisPlane file with its second axis along z, as the class default has it.
+        [Fact]
+        public void Cartesian2AxisPlaneWithItsSecondAxisAlongZGivesBackItsJoints()
+        {
+            string file = Path.Combine(TestEnvironment.Prepare(), "Cartesian2AxisPlaneXZ.xml");
+            File.WriteAllText(file, File.ReadAllText(Path.Combine(Blackboard.Instance.DataDirectory, "Robots", "Cartesian2AxisPlane", "Cartesian2AxisPlane.xml"))
+                .Replace("dirA2=\"0 1 0\"", "dirA2=\"0 0 1\""));
+            var kin = new RobotKinematicCartesian2AxisPlane();
+            kin.Init("Cartesian2AxisPlane", "Cartesian2AxisPlane", file);
+            kin.SetJoints(new double[] { 300, 100, 0, 0, 0, 0, 0, 0, 0 }, true);
+            Assert.Equal(100, kin.lastPos[2, 3], 2);
+            Matrix44 pos = new Matrix44(kin.lastPos);
+            Array.Clear(kin.lastJoints, 0, kin.lastJoints.Length);
+            kin.SetPosition(pos, new double[9]);
+            Assert.Equal(300, kin.lastJoints[0], 1);
+            Assert.Equal(100, kin.lastJoints[1], 1);
+        }
+
         // As the Robot configuration page does: it shows the lengths Init read, stores the edited
         // ones in the kinematic, WriteToFile saves them, and the reload's Init reads them again.
         [Fact]
@@ -216,6 +234,33 @@ namespace DravaLix.Tests
             Assert.Equal(slider.lastJoints[0], slider.lastJoints[3], 3);
             Assert.Equal(-slider.lastJoints[0], slider.lastJoints[1], 3);
             Assert.Equal(-slider.lastJoints[0], slider.lastJoints[2], 3);
+        }
+        // Odometry of the differential platform (wheel radius 100, width 500, tics in degrees of a
+        // wheel's turn); the first two readings only take the start.
+        [Fact]
+        public void DifferentialOdometryTurnsAStepByHalfItsHeadingChange()
+        {
+            var platform = new PlatformKinDifferential();
+            platform.ReconstructMotionFromTics(new double[4]);
+            platform.ReconstructMotionFromTics(new double[4]);
+            // 17.45 mm while turning by 4 degrees: the step is turned by 2 degrees
+            platform.ReconstructMotionFromTics(new double[] { -20, 0, 0, 0 });
+            Assert.Equal(4, platform.LastPose.HeadingDeg, 3);
+            Assert.Equal(-0.01744, platform.LastPose.x, 4);
+            Assert.Equal(-0.00061, platform.LastPose.y, 4);
+        }
+
+        [Fact]
+        public void DifferentialOdometryGoesOnAfterARejectedJump()
+        {
+            var platform = new PlatformKinDifferential();
+            platform.ReconstructMotionFromTics(new double[4]);
+            platform.ReconstructMotionFromTics(new double[4]);
+            // a jump of 1745 mm is rejected; the next step of 17.45 mm counts
+            platform.ReconstructMotionFromTics(new double[] { 1000, -1000, 0, 0 });
+            Assert.Equal(0, platform.LastPose.x);
+            platform.ReconstructMotionFromTics(new double[] { 1010, -1010, 0, 0 });
+            Assert.Equal(0.0175, platform.LastPose.x, 4);
         }
         [Fact]
         public void ToolFileOffsetMovesTheTcpAndInverseKinematicsTakesItOff()
