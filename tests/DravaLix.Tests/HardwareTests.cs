@@ -88,7 +88,8 @@ namespace DravaLix.Tests
         /// error 4 (motor not enabled) and its held position until command 1/9 enables it; enabled it takes
         /// the set point as its position. Managed counts the module commands (1/x) by ID and x; DIn is the
         /// input byte of the answers (8: zero contact); AfterOffset keeps the set points (counts) a module
-        /// was sent after its set-offset frame (1/8).
+        /// was sent after its set-offset frame (1/8). The module with the ID Faulty answers error 16 (position
+        /// lag) while enabled.
         /// </summary>
         internal class FakeCanModules : HardwareInterface
         {
@@ -96,6 +97,7 @@ namespace DravaLix.Tests
             readonly int[] m_Counts = new int[2048];
             public readonly int[,] Managed = new int[2048, 64];
             public byte DIn;
+            public int Faulty = -1;
             public readonly List<int> AfterOffset = new List<int>();
 
             public override void Connect() { connected = true; }
@@ -118,7 +120,7 @@ namespace DravaLix.Tests
                     m_Counts[id] = data[2] * 256 + data[3];
                 lock (msgBuffer)
                     msgBuffer[id + 1] = new CanMessage { id = id + 1, length = 8, time = DateTime.Now.Ticks,
-                        data = new byte[] { (byte)(m_Enabled ? 0 : 4), 127, (byte)(m_Counts[id] / 256), (byte)(m_Counts[id] % 256), 0, 0, 0, DIn } };
+                        data = new byte[] { (byte)(!m_Enabled ? 4 : id == Faulty ? 16 : 0), 127, (byte)(m_Counts[id] / 256), (byte)(m_Counts[id] % 256), 0, 0, 0, DIn } };
             }
         }
 
@@ -373,6 +375,22 @@ namespace DravaLix.Tests
         }
 
         [Fact]
+        public void CanRobotHoldsBackAnOutputWhileItsFirstModuleReportsAnErrorAndSendsItOnceAllAreFine()
+        {
+            WithCanRobot((robot, modules) =>
+            {
+                modules.Faulty = 16;
+                robot.EnableMotor();
+                TestEnvironment.WaitFor(() => robot.ErrorMessage.Contains("position lag"));
+                robot.SetDOut(1, true);
+                Thread.Sleep(300);
+                lock (modules.Managed) Assert.Equal(0, modules.Managed[16, 33]);
+                modules.Faulty = -1;
+                TestEnvironment.WaitFor(() => { lock (modules.Managed) return modules.Managed[16, 33] > 0; });
+            });
+        }
+
+        [Fact]
         public void DinRailModuleOfAnOpenedProjectReachesTheRobotsInputsAndOutputs()
         {
             string projects = Path.Combine(TestEnvironment.Prepare(), "Data", "Projects");
@@ -455,6 +473,24 @@ namespace DravaLix.Tests
                 Assert.False(can.GetWorkingHours(0, ref a, ref b, ref c, ref d, ref e));
                 Assert.False(can.GetConfiguration(0, ref a, ref b, ref c, ref d));
                 Assert.False(can.GetMotorEnabled());
+            }
+            finally
+            {
+                KinematicsManager.Instance.Reset();
+            }
+        }
+
+        [Fact]
+        public void PoKeysRobotCountsItsMotorsAsOffOnceTheyAreSwitchedOff()
+        {
+            try
+            {
+                RobotMaster robot = AddRobot("PoKeysTest", "<BusConfiguration Protocol=\"PoKeysEth\" IP=\"127.0.0.1\" CycleTimeMS=\"20\"/>");
+                HardwareProtocolPoKeysEth pokeys = Assert.IsType<HardwareProtocolPoKeysEth>(robot.HardwareInterfaceDirect);
+                pokeys.EnableMotor(true);
+                Assert.True(pokeys.GetMotorEnabled());
+                pokeys.EnableMotor(false);
+                Assert.False(pokeys.GetMotorEnabled());
             }
             finally
             {
