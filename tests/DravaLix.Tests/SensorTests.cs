@@ -1,6 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Xml;
 using DataTypes;
+using DravaLix.PkgHardware.Camera;
 using DravaLix.PkgSensor;
 using DravaLix.PkgSensor.Manager;
 using Xunit;
@@ -60,6 +66,88 @@ namespace DravaLix.Tests
             finally
             {
                 SensorManager.Instance.Disconnect();
+            }
+        }
+
+        static XmlElement CameraNode(TcpListener server)
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml("<HwCamera Name=\"Cam\" Active=\"true\" IP=\"127.0.0.1\" Port=\"" + ((IPEndPoint)server.LocalEndpoint).Port + "\"/>");
+            return doc.DocumentElement;
+        }
+
+        [Fact]
+        public void BinPickingCameraDropsItsTargetWhenTheServerAnswersAShortLine()
+        {
+            TestEnvironment.Prepare();
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            string answer = "CRISTART 7 3 x 10 20 30 x 45 5 6\n";
+            var serverThread = new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        using (TcpClient c = server.AcceptTcpClient())
+                        {
+                            c.GetStream().Read(new byte[64], 0, 64);
+                            byte[] line = Encoding.ASCII.GetBytes(answer);
+                            c.GetStream().Write(line, 0, line.Length);
+                        }
+                    }
+                }
+                catch (Exception) { }
+            });
+            serverThread.IsBackground = true;
+            serverThread.Start();
+            var cam = new CameraSolutionBinPicking(CameraNode(server));
+            try
+            {
+                cam.Start();
+                Vector3 pos = new Vector3(), ori = new Vector3();
+                int modelClass = -1;
+                TestEnvironment.WaitFor(() => cam.GetTargetPos(ref pos, ref ori, ref modelClass) == 1);
+                // a line with too few fields leaves no target, not the last one
+                answer = "CRISTART 7 3\n";
+                TestEnvironment.WaitFor(() => cam.GetTargetPos(ref pos, ref ori, ref modelClass) == 0);
+            }
+            finally
+            {
+                cam.Stop();
+                server.Stop();
+                serverThread.Join(3000);
+            }
+        }
+
+        [Fact]
+        public void IfmCameraDropsItsTargetWhenAPassMessageComesCutShort()
+        {
+            TestEnvironment.Prepare();
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            var cam = new CameraIFMO2D(CameraNode(server));
+            TcpClient peer = null;
+            try
+            {
+                cam.Start();
+                TestEnvironment.WaitFor(() => server.Pending());
+                peer = server.AcceptTcpClient();
+                Vector3 pos = new Vector3(), ori = new Vector3();
+                int modelClass = -1;
+                byte[] pass = Encoding.ASCII.GetBytes("000startPASS#1#1#2#400#300#45.0#");
+                peer.GetStream().Write(pass, 0, pass.Length);
+                TestEnvironment.WaitFor(() => cam.GetTargetPos(ref pos, ref ori, ref modelClass) == 1);
+                // the first piece of a message split across two reads
+                byte[] piece = Encoding.ASCII.GetBytes("000startPASS#1#1");
+                peer.GetStream().Write(piece, 0, piece.Length);
+                TestEnvironment.WaitFor(() => cam.GetTargetPos(ref pos, ref ori, ref modelClass) == 0);
+            }
+            finally
+            {
+                cam.Stop();
+                peer?.Close();
+                server.Stop();
             }
         }
     }
