@@ -159,6 +159,67 @@ namespace DravaLix.Tests
         }
 
         [Fact]
+        public void ProgramSavedByTheInterpreterReadsBackDescriptionsWithQuotesAndAmpersands()
+        {
+            KinematicsManager.Instance.Reset();
+            RobotMaster robot = AddRobot("Cartesian");
+            try
+            {
+                const string descr = " Descr=\"say &quot;a &amp; b&quot; &lt;here&gt;\"/>\n";
+                string file = WriteProgram(
+                    "<Comment Nr=\"0\"" + descr +
+                    "<Output Nr=\"1\" Channel=\"DOut2\" State=\"True\"" + descr +
+                    "<MathOperator Nr=\"2\" Function=\"add\" FirstOperand=\"n\" SecondOperand=\"1\"" + descr +
+                    "<Action Nr=\"3\" Function=\"RecordPicture\"" + descr +
+                    "<MatrixDefinition Nr=\"4\" Name=\"grid\" CntX=\"2\" CntY=\"2\" VarPointA=\"pa\" VarPointB=\"pb\" VarPointC=\"pc\"" + descr +
+                    "<Pause Nr=\"5\"" + descr +
+                    "<Stop Nr=\"6\"" + descr);
+                robot.LoadProgram(file);
+                robot.Ipo.WriteProgram(0, file);
+
+                robot.LoadProgram(file);
+
+                RobotProgram program = robot.Ipo.Program(0);
+                Assert.Equal(7, program.CountCommands);
+                for (int i = 0; i < 7; i++)
+                    Assert.Equal("say \"a & b\" <here>", program.Command(i).Description);
+            }
+            finally
+            {
+                KinematicsManager.Instance.Reset();
+            }
+        }
+
+        [Fact]
+        public void ProgramSavedByTheInterpreterUnderADecimalCommaKeepsItsNumbers()
+        {
+            KinematicsManager.Instance.Reset();
+            RobotMaster robot = AddRobot("Cartesian");
+            CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                string file = WriteProgram(
+                    "<Store Nr=\"0\" Type=\"number\" Name=\"n\" Value=\"2.5\" Descr=\"\"/>\n" +
+                    "<Wait Nr=\"1\" Type=\"Time\" Seconds=\"0.25\" Descr=\"\"/>");
+                robot.LoadProgram(file);
+                System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                robot.Ipo.WriteProgram(0, file);
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+
+                robot.LoadProgram(file);
+
+                RobotProgram program = robot.Ipo.Program(0);
+                Assert.Equal(2.5, Assert.IsType<CommandStoreData>(program.Command(0)).InitialValueNumber);
+                Assert.Equal(250, Assert.IsType<CommandWait>(program.Command(1)).waitTime);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                KinematicsManager.Instance.Reset();
+            }
+        }
+
+        [Fact]
         public void JointLinearWaitOutputProgramMovesTheRobotAndSetsTheOutput()
         {
             RobotMaster robot = AddRobot("Cartesian");
@@ -230,6 +291,34 @@ namespace DravaLix.Tests
                 RobotState end = robot.RobotState;
                 Assert.Equal(new[] { true, false, false }, end.digitalOut.Take(3));
                 Assert.Equal(new[] { 30.0, 40.0, 10.0 }, end.axis.Take(3).Select(v => Math.Round(v, 1)));
+            }
+            finally
+            {
+                KinematicsManager.Instance.StopMainLoop();
+            }
+        }
+
+        [Fact]
+        public void MatrixOfOneRowGivesItsPointsOnThatRow()
+        {
+            RobotMaster robot = AddRobot("Cartesian");
+            try
+            {
+                RobotState start = robot.RobotState;
+                string abc = " " + F(start.A) + " " + F(start.B) + " " + F(start.C) + "\" ValueJoints=\"";
+                string file = WriteProgram(@"
+<Store Nr=""0"" Type=""position"" Name=""pa"" Value=""10 10 10" + abc + @"10 10 10 0 0 0 0 0 0"" Descr=""""/>
+<Store Nr=""1"" Type=""position"" Name=""pb"" Value=""30 10 10" + abc + @"30 10 10 0 0 0 0 0 0"" Descr=""""/>
+<Store Nr=""2"" Type=""position"" Name=""pc"" Value=""10 40 10" + abc + @"10 40 10 0 0 0 0 0 0"" Descr=""""/>
+<Store Nr=""3"" Type=""number"" Name=""i"" Value=""2"" Descr=""""/>
+<MatrixDefinition Nr=""4"" Name=""row"" CntX=""3"" CntY=""1"" VarPointA=""pa"" VarPointB=""pb"" VarPointC=""pc"" Descr=""""/>
+<MatrixQuery Nr=""5"" Name=""row"" VarIndex=""i"" VarTargetPos=""pt"" VarCntX=""cx"" VarCntY=""cy"" Descr=""""/>");
+
+                RunToEnd(robot, file);
+
+                RobotState pt = robot.Memory.GetPosition("pt");
+                Assert.Equal(new[] { 30.0, 10.0, 10.0 }, Enumerable.Range(0, 3).Select(i => Math.Round(pt.mat[i, 3], 1)));
+                Assert.Equal(start.A, pt.A, 3);
             }
             finally
             {
