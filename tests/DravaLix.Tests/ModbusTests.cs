@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Xml.Linq;
@@ -171,6 +172,21 @@ namespace DravaLix.Tests
                 robot.SetOverride(75);
                 Assert.Equal(new ushort[] { 75 }, ReadRegisters(stream, 3, 187, 1));
             }, project);
+        }
+
+        [Fact]
+        public void SaveProgramCoilWritesTheTaughtCommandIntoTheLoadedProgramsFile()
+        {
+            WithServer((robot, stream) =>
+            {
+                string file = Path.Combine(Blackboard.Instance.DataDirectory, "Programs", Guid.NewGuid().ToString("N") + ".xml");
+                File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<Program>\n" +
+                    "<Joint AbortCondition=\"\" Nr=\"0\" Source=\"Numerical\" velPercent=\"100\" acc=\"100\" smooth=\"0\" a1=\"40\" a2=\"0\" a3=\"0\" a4=\"0\" a5=\"0\" a6=\"0\" e1=\"0\" e2=\"0\" e3=\"0\" Descr=\"\"/>\n</Program>\n");
+                robot.LoadProgram(file);
+                Assert.Equal(new byte[] { 5, 0, 142, 0xFF, 0 }, WriteCoil(stream, 142, 0xFF00));
+                Assert.Equal(new byte[] { 5, 0, 140, 0xFF, 0 }, WriteCoil(stream, 140, 0xFF00));
+                Assert.Equal(2, XElement.Load(file).Elements("Joint").Count());
+            });
         }
 
         [Fact]

@@ -68,6 +68,24 @@ namespace DravaLix.Tests
         }
 
         [Fact]
+        public void MapWithAVirtualWallAndATargetIsSavedAndLoadedBackUnchanged()
+        {
+            TestEnvironment.Prepare();
+            string maps = Path.Combine(Blackboard.Instance.DataDirectory, "Maps");
+            File.WriteAllText(Path.Combine(maps, "Dock.map"), "<NavigationMapPolygon><WallPolySolid sx=\"0\" sy=\"0\" ex=\"0.5\" ey=\"0\"/></NavigationMapPolygon>");
+            File.WriteAllText(Path.Combine(maps, "Hall.map"), "<NavigationMapPolygon><WallPolySolid sx=\"-5\" sy=\"-3\" ex=\"5\" ey=\"-3\"/>" +
+                "<WallPolyVirtual sx=\"0\" sy=\"-3\" ex=\"0\" ey=\"3\"/><Target Name=\"Dock.map\" x=\"2\" y=\"1\" heading=\"90\"/></NavigationMapPolygon>");
+            var map = new Map();
+            Assert.Equal(3, map.LoadMap("Hall.map"));
+            map.WriteMap(Path.Combine(maps, "HallSaved.map"));
+
+            var back = new Map();
+            Assert.Equal(3, back.LoadMap("HallSaved.map"));
+            for (int i = 0; i < 3; i++)
+                Assert.Equal(map.wallSegments[i].type, back.wallSegments[i].type);
+        }
+
+        [Fact]
         public void MalformedMissionIsRefusedWithItsErrorLogged()
         {
             TestEnvironment.Prepare();
@@ -89,6 +107,22 @@ namespace DravaLix.Tests
             {
                 Log.Instance.EventAdded -= collect;
             }
+        }
+
+        [Fact]
+        public void RepeatedMissionOfOneCommandIssuesItAgainOnceItIsFinished()
+        {
+            TestEnvironment.Prepare();
+            var platform = new PlatformKinDifferential();
+            platform.Init("Mobile", "Differential", "Differential", out _, out _, out _, out _, out _);
+            var sequencer = new Sequencer(null);
+            sequencer.AddWaypoint(new SeqNode(SeqType.Wait, 0.0f, 0.0f, 0.0f, 0.0f, 0.1f));
+            sequencer.Replay = ReplayMode.Repeat;
+            sequencer.Start();
+
+            Assert.Equal(0, sequencer.Update(platform));
+            sequencer.Trigger_TaskFinished(0, "");
+            Assert.Equal(0, sequencer.Update(platform));
         }
 
         [Fact]
