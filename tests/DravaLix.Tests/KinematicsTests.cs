@@ -36,7 +36,8 @@ namespace DravaLix.Tests
         // (3000, -100, 300); Mover3 and Delta2Linear refuse it without a kinematic error. Delta:
         // joints 0 give (0, 0, 112.46); Palletizer: joint 4 at -120; SCARARRR: tool angle 130, which
         // the inverse finds as -230 before wrapping, and first joints -150 and 145, found as 210
-        // and -215.
+        // and -215. DeltaLinear 10, 180, 200: the arm of axis 1 meets its axis end at an acute
+        // angle; Mover3: joint 3 at -10 is still elbow up.
         [Theory]
         [InlineData("3AxisPlane", new double[] { 20, 60, 10 }, "out of reach", KinematicState.ErrOutOfReach)]
         [InlineData("Cartesian", new double[] { 100, 200, 50 }, "EndSwitchMax", KinematicState.ErrJointLimitMax)]
@@ -47,8 +48,10 @@ namespace DravaLix.Tests
         [InlineData("Delta", new double[] { 0, 0, 0 }, "Out of Reach", KinematicState.ErrGeneral)]
         [InlineData("Delta2Linear", new double[] { 100, 120 }, "Y motion is not allowed", KinematicState.Normal)]
         [InlineData("DeltaLinear", new double[] { 100, 150, 120 }, "Out of Reach", KinematicState.ErrOutOfReach)]
+        [InlineData("DeltaLinear", new double[] { 10, 180, 200 }, "Out of Reach", KinematicState.ErrOutOfReach)]
         [InlineData("LinearAxis", new double[] { 1200 }, "EndSwitchMin", KinematicState.ErrJointLimitMin)]
         [InlineData("Mover3", new double[] { 30, 20, 40 }, "out of reach", KinematicState.Normal)]
+        [InlineData("Mover3", new double[] { 30, 20, -10 }, "out of reach", KinematicState.Normal)]
         [InlineData("Mover4", new double[] { 30, 20, 40, 15 }, "out of reach", KinematicState.ErrOutOfReach)]
         [InlineData("Mover5", new double[] { 30, 20, 40, 15, 25 }, "out of reach", KinematicState.ErrOutOfReach)]
         [InlineData("Palletizer", new double[] { -90, 20, 40, -120 }, "not a number", KinematicState.ErrJointNAN)]
@@ -229,7 +232,7 @@ namespace DravaLix.Tests
 
             // a y offset turns the platform (wheels 0, 3 against 1, 2); any distance is accepted
             slider.SetJoints(new double[4], false);
-            slider.SetPosition(Moved(slider.lastPos, 0, 1e6, 160), new double[9]);
+            slider.SetPosition(Moved(slider.lastPos, circumference, 1e6, 160), new double[9]);
             Assert.True(slider.lastJoints[0] < 0);
             Assert.Equal(slider.lastJoints[0], slider.lastJoints[3], 3);
             Assert.Equal(-slider.lastJoints[0], slider.lastJoints[1], 3);
