@@ -159,10 +159,11 @@ namespace DravaLix.Tests
         }
 
         [Fact]
-        public void ProgramSavedByTheInterpreterReadsBackDescriptionsWithQuotesAndAmpersands()
+        public void ProgramSavedByTheInterpreterUnderADecimalCommaReadsBackItsDescriptionsAndNumbers()
         {
             KinematicsManager.Instance.Reset();
             RobotMaster robot = AddRobot("Cartesian");
+            CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
             try
             {
                 const string descr = " Descr=\"say &quot;a &amp; b&quot; &lt;here&gt;\"/>\n";
@@ -173,34 +174,9 @@ namespace DravaLix.Tests
                     "<Action Nr=\"3\" Function=\"RecordPicture\"" + descr +
                     "<MatrixDefinition Nr=\"4\" Name=\"grid\" CntX=\"2\" CntY=\"2\" VarPointA=\"pa\" VarPointB=\"pb\" VarPointC=\"pc\"" + descr +
                     "<Pause Nr=\"5\"" + descr +
-                    "<Stop Nr=\"6\"" + descr);
-                robot.LoadProgram(file);
-                robot.Ipo.WriteProgram(0, file);
-
-                robot.LoadProgram(file);
-
-                RobotProgram program = robot.Ipo.Program(0);
-                Assert.Equal(7, program.CountCommands);
-                for (int i = 0; i < 7; i++)
-                    Assert.Equal("say \"a & b\" <here>", program.Command(i).Description);
-            }
-            finally
-            {
-                KinematicsManager.Instance.Reset();
-            }
-        }
-
-        [Fact]
-        public void ProgramSavedByTheInterpreterUnderADecimalCommaKeepsItsNumbers()
-        {
-            KinematicsManager.Instance.Reset();
-            RobotMaster robot = AddRobot("Cartesian");
-            CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
-            try
-            {
-                string file = WriteProgram(
-                    "<Store Nr=\"0\" Type=\"number\" Name=\"n\" Value=\"2.5\" Descr=\"\"/>\n" +
-                    "<Wait Nr=\"1\" Type=\"Time\" Seconds=\"0.25\" Descr=\"\"/>");
+                    "<Stop Nr=\"6\"" + descr +
+                    "<Store Nr=\"7\" Type=\"number\" Name=\"n\" Value=\"2.5\"" + descr +
+                    "<Wait Nr=\"8\" Type=\"Time\" Seconds=\"0.25\"" + descr);
                 robot.LoadProgram(file);
                 System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
                 robot.Ipo.WriteProgram(0, file);
@@ -209,8 +185,11 @@ namespace DravaLix.Tests
                 robot.LoadProgram(file);
 
                 RobotProgram program = robot.Ipo.Program(0);
-                Assert.Equal(2.5, Assert.IsType<CommandStoreData>(program.Command(0)).InitialValueNumber);
-                Assert.Equal(250, Assert.IsType<CommandWait>(program.Command(1)).waitTime);
+                Assert.Equal(9, program.CountCommands);
+                for (int i = 0; i < 9; i++)
+                    Assert.Equal("say \"a & b\" <here>", program.Command(i).Description);
+                Assert.Equal(2.5, Assert.IsType<CommandStoreData>(program.Command(7)).InitialValueNumber);
+                Assert.Equal(250, Assert.IsType<CommandWait>(program.Command(8)).waitTime);
             }
             finally
             {
