@@ -23,7 +23,7 @@ namespace fenneto
     {
 		Mutex m_Mutex = new Mutex(false);
 		IntPtr m_UnmanagedInstance;
-		IntPtr m_HandleBuffer;
+		IntPtr m_GCHandle;
 		Bitmap m_CapturedFrame = null;
 		byte[] m_Buffer = new byte[0];
 		ReceiveImageCallback m_ReceiveImageCallback;
@@ -58,7 +58,7 @@ namespace fenneto
 		
 		private void Callback_OnFrameGrabbed_Raw(IntPtr clientData, uint width, uint height, IntPtr pBuffer, uint length)
 		{
-			// clientData is the m_HandleBuffer passed to Camera_ctr: a GCHandle of the owning
+			// clientData is the m_GCHandle passed to Camera_ctr: a GCHandle of the owning
 			// Camera, read back to find it.
 			Camera cameraInstance = (Camera)GCHandle.FromIntPtr(clientData).Target;
 			cameraInstance?.OnFrameGrabbed_Raw(width, height, pBuffer, length);
@@ -151,7 +151,7 @@ namespace fenneto
 			// A weak GCHandle of this Camera gives native code a fixed pointer to hand back on each
 			// callback (a struct holding a class reference cannot be marshalled), without keeping
 			// the Camera alive.
-			m_HandleBuffer = GCHandle.ToIntPtr(GCHandle.Alloc(this, GCHandleType.Weak));
+			m_GCHandle = GCHandle.ToIntPtr(GCHandle.Alloc(this, GCHandleType.Weak));
 
 			m_Client = client;
 			m_ReceiveImageCallback = receiveImageCallback;
@@ -161,7 +161,7 @@ namespace fenneto
 			// delivered.
 			m_PInvoke_Camera_OnFrameGrabbed_Compressed = (m_ReceiveStreamCallback == null) ? null : new PInvoke_Camera_OnFrameGrabbed_Compressed(Callback_OnFrameGrabbed_Compressed);
 			m_PInvoke_Camera_OnFrameGrabbed_Raw = (m_ReceiveImageCallback == null) ? null : new PInvoke_Camera_OnFrameGrabbed_Raw(Callback_OnFrameGrabbed_Raw);
-			m_UnmanagedInstance = Camera_ctr(cameraIndex, captureIntervalMilliseconds, m_HandleBuffer, m_PInvoke_Camera_OnFrameGrabbed_Raw, m_PInvoke_Camera_OnFrameGrabbed_Compressed, (int) compressionType, compressionQuality);
+			m_UnmanagedInstance = Camera_ctr(cameraIndex, captureIntervalMilliseconds, m_GCHandle, m_PInvoke_Camera_OnFrameGrabbed_Raw, m_PInvoke_Camera_OnFrameGrabbed_Compressed, (int) compressionType, compressionQuality);
         }
 		public void Start()
 		{
@@ -180,14 +180,14 @@ namespace fenneto
         {
             if (!disposedValue)
             {
-                // The native instance was given m_HandleBuffer and the callback pointers, so it is
-                // destroyed before that buffer is freed; it runs on the finalizer path too because
+                // The native instance was given m_GCHandle and the callback pointers, so it is
+                // destroyed before that handle is freed; it runs on the finalizer path too because
                 // both are unmanaged.
                 // Without the native library (DllNotFoundException in the constructor) there is no
                 // native instance to destroy.
                 if (m_UnmanagedInstance != IntPtr.Zero)
                     Camera_dtr(m_UnmanagedInstance);
-                GCHandle.FromIntPtr(m_HandleBuffer).Free();
+                GCHandle.FromIntPtr(m_GCHandle).Free();
 				
                 if (disposing)
                 {
