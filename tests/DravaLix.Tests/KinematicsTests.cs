@@ -188,8 +188,7 @@ namespace DravaLix.Tests
             }
         }
 
-        // As the first commit has them: WireRobot has no inverse kinematics, RebelKid's always
-        // accepts, Slider has no limits.
+        // WireRobot has no inverse kinematics, RebelKid's always accepts, Slider has no limits.
         [Fact]
         public void WireRobotAndRebelKidHaveNoInverseKinematics()
         {
