@@ -42,7 +42,7 @@ namespace DravaLix.PkgTextEdit
             // back. The other handlers do not check this flag and still fire during the load.
             IsUpdating = true;
 
-            MyVelocity.Value = (Double)Command.velMms;
+            MyVelocity.Value = Command.velMms;
             MyAcceleration.Value = (int)Math.Round(Command.accelerationPercent);
             MySmoothing.Value = (int)Math.Round(Command.smoothness);
 
@@ -117,7 +117,7 @@ namespace DravaLix.PkgTextEdit
                 tE3Unit.Visibility = System.Windows.Visibility.Collapsed;
             }
 
-            tbAngle.Value = (Double)Command.Angle;
+            tbAngle.Value = Command.Angle;
             tbAngle.IsEnabled = Command.UseAngle;
             // Only the angle radio button is set. Both buttons share the GroupName "EndAt", so
             // checking one unchecks the other. When UseAngle is false, the end-point button keeps
@@ -211,7 +211,7 @@ namespace DravaLix.PkgTextEdit
             {
                 this.SignalBeginEdit();
 
-                Command.Angle = (double) (tbAngle.Value ?? 0.0);
+                Command.Angle = tbAngle.Value ?? 0.0;
 
                 this.SignalCaptionChanged();
                 this.SignalEndEdit();
