@@ -201,20 +201,20 @@ namespace DravaLix.PkgTextEdit
                 var r = RobotHardware;
 
                 // update display
-                if (Robot.HasJoint(0)) MyJoint1.Value = (double)MyCommand.targetPos.axis[0];
+                if (Robot.HasJoint(0)) MyJoint1.Value = MyCommand.targetPos.axis[0];
                 // Each spinner assignment raises its ValueChanged handler, which writes the same
                 // value back into targetPos and signals an edit for each joint present. Joints the
                 // robot lacks keep their previous value in targetPos.
-                if (Robot.HasJoint(1)) MyJoint2.Value = (double)MyCommand.targetPos.axis[1];
-                if (Robot.HasJoint(2)) MyJoint3.Value = (double)MyCommand.targetPos.axis[2];
-                if (Robot.HasJoint(3)) MyJoint4.Value = (double)MyCommand.targetPos.axis[3];
-                if (Robot.HasJoint(4)) MyJoint5.Value = (double)MyCommand.targetPos.axis[4];
-                if (Robot.HasJoint(5)) MyJoint6.Value = (double)MyCommand.targetPos.axis[5];
+                if (Robot.HasJoint(1)) MyJoint2.Value = MyCommand.targetPos.axis[1];
+                if (Robot.HasJoint(2)) MyJoint3.Value = MyCommand.targetPos.axis[2];
+                if (Robot.HasJoint(3)) MyJoint4.Value = MyCommand.targetPos.axis[3];
+                if (Robot.HasJoint(4)) MyJoint5.Value = MyCommand.targetPos.axis[4];
+                if (Robot.HasJoint(5)) MyJoint6.Value = MyCommand.targetPos.axis[5];
 
                 // External axes E1 to E3 map to axis indices 6 to 8.
-                if (Robot.HasJoint(6)) MyJoint7.Value = (double)MyCommand.targetPos.axis[6];
-                if (Robot.HasJoint(7)) MyJoint8.Value = (double)MyCommand.targetPos.axis[7];
-                if (Robot.HasJoint(8)) MyJoint9.Value = (double)MyCommand.targetPos.axis[8];
+                if (Robot.HasJoint(6)) MyJoint7.Value = MyCommand.targetPos.axis[6];
+                if (Robot.HasJoint(7)) MyJoint8.Value = MyCommand.targetPos.axis[7];
+                if (Robot.HasJoint(8)) MyJoint9.Value = MyCommand.targetPos.axis[8];
             }
         }
 
@@ -244,7 +244,7 @@ namespace DravaLix.PkgTextEdit
                     MyJointNa1.Visibility = System.Windows.Visibility.Hidden;
                     // The value is assigned before the format, increment and limits, so the
                     // display takes on the new format only after the value is already set.
-                    MyJoint1.Value = (double)MyCommand.targetPos.axis[0];
+                    MyJoint1.Value = MyCommand.targetPos.axis[0];
                     MyUnits1.Text = JointUnits(0);
                     MyJoint1.FormatString = JointFormatString(0);
                     MyJoint1.Increment = JointIncrement(0);
@@ -265,7 +265,7 @@ namespace DravaLix.PkgTextEdit
                     MyJoint2.Visibility = System.Windows.Visibility.Visible;
                     MyUnits2.Visibility = System.Windows.Visibility.Visible;
                     MyJointNa2.Visibility = System.Windows.Visibility.Hidden;
-                    MyJoint2.Value = (double)MyCommand.targetPos.axis[1];
+                    MyJoint2.Value = MyCommand.targetPos.axis[1];
                     MyUnits2.Text = JointUnits(1);
                     MyJoint2.FormatString = JointFormatString(1);
                     MyJoint2.Increment = JointIncrement(1);
@@ -284,7 +284,7 @@ namespace DravaLix.PkgTextEdit
                     MyJoint3.Visibility = System.Windows.Visibility.Visible;
                     MyUnits3.Visibility = System.Windows.Visibility.Visible;
                     MyJointNa3.Visibility = System.Windows.Visibility.Hidden;
-                    MyJoint3.Value = (double)MyCommand.targetPos.axis[2];
+                    MyJoint3.Value = MyCommand.targetPos.axis[2];
                     MyUnits3.Text = JointUnits(2);
                     MyJoint3.FormatString = JointFormatString(2);
                     MyJoint3.Increment = JointIncrement(2);
@@ -303,7 +303,7 @@ namespace DravaLix.PkgTextEdit
                     MyJoint4.Visibility = System.Windows.Visibility.Visible;
                     MyUnits4.Visibility = System.Windows.Visibility.Visible;
                     MyJointNa4.Visibility = System.Windows.Visibility.Hidden;
-                    MyJoint4.Value = (double)MyCommand.targetPos.axis[3];
+                    MyJoint4.Value = MyCommand.targetPos.axis[3];
                     MyUnits4.Text = JointUnits(3);
                     MyJoint4.FormatString = JointFormatString(3);
                     MyJoint4.Increment = JointIncrement(3);
@@ -322,7 +322,7 @@ namespace DravaLix.PkgTextEdit
                     MyJoint5.Visibility = System.Windows.Visibility.Visible;
                     MyUnits5.Visibility = System.Windows.Visibility.Visible;
                     MyJointNa5.Visibility = System.Windows.Visibility.Hidden;
-                    MyJoint5.Value = (double)MyCommand.targetPos.axis[4];
+                    MyJoint5.Value = MyCommand.targetPos.axis[4];
                     MyUnits5.Text = JointUnits(4);
                     MyJoint5.FormatString = JointFormatString(4);
                     MyJoint5.Increment = JointIncrement(4);
@@ -341,7 +341,7 @@ namespace DravaLix.PkgTextEdit
                     MyJoint6.Visibility = System.Windows.Visibility.Visible;
                     MyUnits6.Visibility = System.Windows.Visibility.Visible;
                     MyJointNa6.Visibility = System.Windows.Visibility.Hidden;
-                    MyJoint6.Value = (double)MyCommand.targetPos.axis[5];
+                    MyJoint6.Value = MyCommand.targetPos.axis[5];
                     MyUnits6.Text = JointUnits(5);
                     MyJoint6.FormatString = JointFormatString(5);
                     MyJoint6.Increment = JointIncrement(5);
@@ -360,7 +360,7 @@ namespace DravaLix.PkgTextEdit
                     MyJoint7.Visibility = System.Windows.Visibility.Visible;
                     MyUnits7.Visibility = System.Windows.Visibility.Visible;
                     MyJointNa7.Visibility = System.Windows.Visibility.Hidden;
-                    MyJoint7.Value = (double)MyCommand.targetPos.axis[6];
+                    MyJoint7.Value = MyCommand.targetPos.axis[6];
                     MyUnits7.Text = JointUnits(6);
                     MyJoint7.FormatString = JointFormatString(6);
                     MyJoint7.Increment = JointIncrement(6);
@@ -379,7 +379,7 @@ namespace DravaLix.PkgTextEdit
                     MyJoint8.Visibility = System.Windows.Visibility.Visible;
                     MyUnits8.Visibility = System.Windows.Visibility.Visible;
                     MyJointNa8.Visibility = System.Windows.Visibility.Hidden;
-                    MyJoint8.Value = (double)MyCommand.targetPos.axis[7];
+                    MyJoint8.Value = MyCommand.targetPos.axis[7];
                     MyUnits8.Text = JointUnits(7);
                     MyJoint8.FormatString = JointFormatString(7);
                     MyJoint8.Increment = JointIncrement(7);
@@ -398,7 +398,7 @@ namespace DravaLix.PkgTextEdit
                     MyJoint9.Visibility = System.Windows.Visibility.Visible;
                     MyUnits9.Visibility = System.Windows.Visibility.Visible;
                     MyJointNa9.Visibility = System.Windows.Visibility.Hidden;
-                    MyJoint9.Value = (double)MyCommand.targetPos.axis[8];
+                    MyJoint9.Value = MyCommand.targetPos.axis[8];
                     MyUnits9.Text = JointUnits(8);
                     MyJoint9.FormatString = JointFormatString(8);
                     MyJoint9.Increment = JointIncrement(8);
