@@ -94,9 +94,9 @@ namespace DravaLix.PkgTextEdit
                 }
                 // The Cartesian position comes from the fourth column of the pose matrix, i.e. its
                 // translation part, rows 0..2 for X, Y, Z.
-                MyCommand.InitialValuePos.x = (float)robot.mat[0, 3];
-                MyCommand.InitialValuePos.y = (float)robot.mat[1, 3];
-                MyCommand.InitialValuePos.z = (float)robot.mat[2, 3];
+                MyCommand.InitialValuePos.x = robot.mat[0, 3];
+                MyCommand.InitialValuePos.y = robot.mat[1, 3];
+                MyCommand.InitialValuePos.z = robot.mat[2, 3];
                 // Orientation is stored in InitialValueOri with x, y, z holding A, B, C in that
                 // order; the caption and the A/B/C controls rely on that mapping.
                 MyCommand.InitialValueOri.x = (float)robot.A;
