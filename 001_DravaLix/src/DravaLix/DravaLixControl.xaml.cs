@@ -1633,12 +1633,12 @@ namespace DravaLix
         /// </summary>
         private void NavigationReset_Clicked(object sender, RoutedEventArgs e)
         {
-            var dummy1 = new Vector3(Blackboard.Instance.CameraPositionInitial);
-            var dummy2 = new Vector3(Blackboard.Instance.CameraRotationInitial);
+            var initialPosition = new Vector3(Blackboard.Instance.CameraPositionInitial);
+            var initialRotation = new Vector3(Blackboard.Instance.CameraRotationInitial);
 
-            SceneManager.Instance.graphics.CamTrans = new Vector3(dummy1);
-            SceneManager.Instance.graphics.CamRotX = dummy2.x;
-            SceneManager.Instance.graphics.CamRotY = dummy2.y;
+            SceneManager.Instance.graphics.CamTrans = new Vector3(initialPosition);
+            SceneManager.Instance.graphics.CamRotX = initialRotation.x;
+            SceneManager.Instance.graphics.CamRotY = initialRotation.y;
 
             m_SceneControl.Refresh();
         }
