@@ -51,12 +51,12 @@ namespace DravaLix.PkgUserInterface
 		private void UpdateHardwareConnection(bool connected)
 		{
 			RobotMaster rm = KinematicsManager.Instance.GetActiveRobot();
-			bool isCanV2 = rm != null && rm.HardwareInterfaceDirect is HardwareProtocolCAN;
+			bool isCan = rm != null && rm.HardwareInterfaceDirect is HardwareProtocolCAN;
 
 			gbModules.IsEnabled = connected;
-			// The modules group is shown only for a CANV2 hardware interface; otherwise it stays
+			// The modules group is shown only for a CAN hardware interface; otherwise it stays
 			// hidden even when connected.
-			gbModules.Visibility = isCanV2 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+			gbModules.Visibility = isCan ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
 		}
 
 		private void IsVisibleChangedHandler(object sender, System.Windows.DependencyPropertyChangedEventArgs e) {
