@@ -216,8 +216,8 @@ namespace DravaLix.PkgSensor
            // 384 gives a minimum angle of about -119.5°.
            m_AngularResolution = 360.0 / m_Resolution;
            
-           Lidar.m_MinAngle = (Math.PI / 180.0) * this.m_AngularResolution * (this.m_FirstStep - this.m_CenterStep);
-           Lidar.m_MaxAngle = (Math.PI / 180.0) * this.m_AngularResolution * (this.m_LastStep - this.m_CenterStep);
+           Lidar.m_MinAngle = grad2rad * this.m_AngularResolution * (this.m_FirstStep - this.m_CenterStep);
+           Lidar.m_MaxAngle = grad2rad * this.m_AngularResolution * (this.m_LastStep - this.m_CenterStep);
 
         //Debug-Output
         m_Log.Info(this.Name + ": Model=" + m_Model);

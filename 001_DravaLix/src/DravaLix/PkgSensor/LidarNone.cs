@@ -40,9 +40,9 @@ namespace DravaLix.PkgSensor
 
                 Lidar.m_MinAngle = float.Parse(reader.GetAttribute("MinAngle"), System.Globalization.CultureInfo.InvariantCulture);
                 // Configured angles are converted from degrees to radians.
-                Lidar.m_MinAngle = Lidar.m_MinAngle * (Math.PI / 180.0f);
+                Lidar.m_MinAngle = Lidar.m_MinAngle * grad2rad;
                 Lidar.m_MaxAngle = float.Parse(reader.GetAttribute("MaxAngle"), System.Globalization.CultureInfo.InvariantCulture);
-                Lidar.m_MaxAngle = Lidar.m_MaxAngle * (Math.PI / 180.0f);
+                Lidar.m_MaxAngle = Lidar.m_MaxAngle * grad2rad;
             }
             catch (Exception ex)
             {
