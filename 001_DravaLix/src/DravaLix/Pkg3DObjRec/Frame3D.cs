@@ -55,8 +55,8 @@ namespace DravaLix.Pkg3DObjRec
 
         public Frame3D()
         {
-            sizex = 640;
-            sizey = 480;
+            sizex = framePointsWidth;
+            sizey = framePointsHeight;
             // Every per-point array is sized once from 640 x 480 = 307200. Nothing here resizes
             // them, so a scan of any other size must not change sizex or sizey without
             // reallocating.
