@@ -247,7 +247,7 @@ namespace DravaLix.Pkg3DObjRec
                     // This waits up to 5000 ms. A timeout throws, the empty catch swallows it, and
                     // the loop simply tries again.
                     FrameSet f = realSensePipe.WaitForFrames(5000);
-                    depth = (DepthFrame)f.DepthFrame;
+                    depth = f.DepthFrame;
                     
                     ushort[] srcData = new ushort[depth.Width * depth.Height];
                     depth.CopyTo(srcData);

@@ -53,7 +53,7 @@ namespace DravaLix.PkgSensor
         public void Draw(DataTypes.Matrix44 transformWorldToRobot)
         {
             // Draw the pose axes of the tag
-            Scene.SceneGraphics.DrawPose((float)0.5f * (float)TagSize, transformWorldToRobot * Pose);
+            Scene.SceneGraphics.DrawPose(0.5f * (float)TagSize, transformWorldToRobot * Pose);
 
             // Get the tag texture
             float tagBorder;
