@@ -124,7 +124,7 @@ namespace BooleanLogicParser
             // expression evaluates; without an active robot there is no kinematic to hand on.
             ProgramMemory mem = (Memory != null) ? Memory : new ProgramMemory(0, rm?.kinematicSimulation);
             return GetCurrentResult(mem, new bool[Kinematic.RobotMaster.InputPortCount],
-                new bool[100], new RobotState(), true);
+                new bool[GlobalSignalsSingleton.ChannelCount], new RobotState(), true);
         }
 
         public override void ReadXML(XmlTextReader reader, bool silent)
