@@ -133,7 +133,7 @@ namespace Programs
 
 		void CountProgramStart()
 		{
-			if (Type == IpoType.Motion) DataTypes.Blackboard.Instance.IncreaseSystemVariables(4, 1);
+			if (Type == IpoType.Motion) DataTypes.Blackboard.Instance.IncreaseSystemVariables((int)DataTypes.Blackboard.SystemVarIdx.PROGRAM_START_CNT, 1);
 		}
 
 		public int CountPrograms
