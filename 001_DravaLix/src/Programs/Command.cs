@@ -109,7 +109,7 @@ namespace Programs
         /// </summary>
         public ProgramMemory Memory = null;
 
-        public double[] jointMaxVelocities = new double[9]; // max velocity of joints  [mm/s]
+        public double[] jointMaxVelocities = new double[NRAxis]; // max velocity of joints  [mm/s]
 
         public float accelerationPercent = 50;    // acceleration in % of maximum acceleration
         public float smoothness = 50;             // only for ptp moves
@@ -355,7 +355,7 @@ namespace Programs
         {
             // A fresh 9-slot array is created each time. Slots past jmaxv's length stay 0, and an
             // input longer than 9 throws IndexOutOfRange.
-            jointMaxVelocities = new double[9];
+            jointMaxVelocities = new double[NRAxis];
             var n = jmaxv.Length;
             for (int i = 0; i < n; i++)
             {

@@ -94,7 +94,7 @@ namespace Programs
             targetPos = new RobotState();
             // All nine axes are copied, so the command does not share the caller's array and later
             // edits to p do not move the target.
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < NRAxis; i++)
             {
                 targetPos.axis[i] = p.axis[i];
             }
@@ -126,7 +126,7 @@ namespace Programs
 
             // Per-axis limits in units per second; the step size in Interpolate is the velocity
             // share times these values.
-            jointMaxVelocities = new double[9];
+            jointMaxVelocities = new double[NRAxis];
             jointMaxVelocities[0] = 90;
             jointMaxVelocities[1] = 90;
             jointMaxVelocities[2] = 90;
@@ -172,7 +172,7 @@ namespace Programs
         /// </summary>
         public override int Interpolate(TimeSpan dt, double ovr, ref RobotState cp, ReplayMode mode)
         {
-            double[] axisStep = new double[9];
+            double[] axisStep = new double[NRAxis];
             double timeDominant = 0;
 
             //Only at first iteration
@@ -222,7 +222,7 @@ namespace Programs
                 wayPoints.Add(cp.mat.GetColumnVector(3));
             }
 
-            for (int ax = 0; ax < 9; ax++)
+            for (int ax = 0; ax < NRAxis; ax++)
             {
                 // Time in seconds this axis needs at its own maximum velocity. Example: 45 degrees
                 // left at 90 deg/s gives 0.5 s.
@@ -240,7 +240,7 @@ namespace Programs
             // below is never reached.
             if (timeDominant < oldVelMms)
             {
-                for (int ax = 0; ax < 9; ax++)
+                for (int ax = 0; ax < NRAxis; ax++)
                 {
                     cp.axis[ax] = targetPos.axis[ax];
                 }
@@ -256,7 +256,7 @@ namespace Programs
             }
             else
             {
-                for (int ax = 0; ax < 9; ax++)
+                for (int ax = 0; ax < NRAxis; ax++)
                 {
                     // Dividing by timeDominant gives the dominant axis a magnitude of 1.
                     // Multiplying by the cycle time and the axis maximum then turns that into this
@@ -279,7 +279,7 @@ namespace Programs
         {
             double b = 0;
             double max = 0;
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < NRAxis; i++)
             {
                 b = newV[i] - oldV[i];
 

@@ -39,8 +39,8 @@ namespace Programs
         /// Nine joint values, six robot axes and three external axes, matching the e1 to e3
         /// elements used by the math command.
         /// </summary>
-        double[] dirJointAB = new double[9];
-        double[] dirJointAC = new double[9];
+        double[] dirJointAB = new double[NRAxis];
+        double[] dirJointAC = new double[NRAxis];
         double stepX;
         double stepY;
 
@@ -102,7 +102,7 @@ namespace Programs
                 // ±180 degrees.
                 dirOriAB = new Vector3(rsB.A - rsA.A, rsB.B - rsA.B, rsB.C - rsA.C);
                 dirOriAC = new Vector3(rsC.A - rsA.A, rsC.B - rsA.B, rsC.C - rsA.C);
-                for (int i = 0; i < 9; i++)
+                for (int i = 0; i < NRAxis; i++)
                 {
                     dirJointAB[i] = rsB.axis[i] - rsA.axis[i];
                     dirJointAC[i] = rsC.axis[i] - rsA.axis[i];
@@ -134,7 +134,7 @@ namespace Programs
             rs.B = rsA.B + currentX * stepX * dirOriAB.y + currentY * stepY * dirOriAC.y;
             rs.C = rsA.C + currentX * stepX * dirOriAB.z + currentY * stepY * dirOriAC.z;
 
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < NRAxis; i++)
             {
                 rs.axis[i] = rsA.axis[i] + currentX * stepX * dirJointAB[i] + currentY * stepY * dirJointAC[i];
             }

@@ -115,7 +115,7 @@ namespace Programs
                 useData[3] = (float)rs.A;
                 useData[4] = (float)rs.B;
                 useData[5] = (float)rs.C;
-                for (int i = 0; i < 9; i++)
+                for (int i = 0; i < NRAxis; i++)
                     useData[6 + i] = (float)rs.axis[i];
 
                 rs = GetVariablePosition(varPosOut2);
@@ -125,7 +125,7 @@ namespace Programs
                 asyncData[3] = (float)rs.A;
                 asyncData[4] = (float)rs.B;
                 asyncData[5] = (float)rs.C;
-                for (int i = 0; i < 9; i++)
+                for (int i = 0; i < NRAxis; i++)
                     asyncData[6 + i] = (float)rs.axis[i];
 
                 // Starts at 3 and is passed by ref, so it stays 3 unless the plugin changes it.
@@ -146,7 +146,7 @@ namespace Programs
                 rsIn.B = posIn1[4];
                 rsIn.C = posIn1[5];
                 rsIn.mat.ABCToMatrix((float)posIn1[3], (float)posIn1[4], (float)posIn1[5]);
-                for (int i = 0; i < 9; i++)
+                for (int i = 0; i < NRAxis; i++)
                     rsIn.axis[i] = posIn1[6 + i];
                 StoreVariableInProgramMemory(new MemoryPosition(this.varPosIn1, rsIn));
 
@@ -158,7 +158,7 @@ namespace Programs
                 rsIn2.B = posIn2[4];
                 rsIn2.C = posIn2[5];
                 rsIn2.mat.ABCToMatrix((float)posIn2[3], (float)posIn2[4], (float)posIn2[5]);
-                for (int i = 0; i < 9; i++)
+                for (int i = 0; i < NRAxis; i++)
                     rsIn2.axis[i] = posIn2[6 + i];
                 StoreVariableInProgramMemory(new MemoryPosition(this.varPosIn2, rsIn2));
             }
