@@ -647,19 +647,19 @@ namespace CollisionDetection
 		public override void UpdateGraphics(bool vizAlwaysOn)
 		{
 			//Visualize always, otherwise on collision 
-			bool viz = (bool)vizAlwaysOn;
+			bool viz = vizAlwaysOn;
 
 			if (m_bVariableJoints)
 			{
-				((CollisionPrimitiveMesh)(m_VariableJoint0)[0]).UpdateGraphics(viz);
-				((CollisionPrimitiveMesh)(m_VariableJoint0)[1]).UpdateGraphics(viz);
-				((CollisionPrimitiveMesh)(m_VariableJoint0)[2]).UpdateGraphics(viz);
-				((CollisionPrimitiveMesh)(m_VariableJoint0)[3]).UpdateGraphics(viz);
-				((CollisionPrimitiveMesh)(m_VariableJoint0)[4]).UpdateGraphics(viz);
-				((CollisionPrimitiveMesh)(m_VariableJoint0)[5]).UpdateGraphics(viz);
-				((CollisionPrimitiveMesh)(m_VariableJoint0)[6]).UpdateGraphics(viz);
-				((CollisionPrimitiveMesh)(m_VariableJoint0)[7]).UpdateGraphics(viz);
-				((CollisionPrimitiveMesh)(m_VariableJoint0)[8]).UpdateGraphics(viz);
+				m_VariableJoint0[0].UpdateGraphics(viz);
+				m_VariableJoint0[1].UpdateGraphics(viz);
+				m_VariableJoint0[2].UpdateGraphics(viz);
+				m_VariableJoint0[3].UpdateGraphics(viz);
+				m_VariableJoint0[4].UpdateGraphics(viz);
+				m_VariableJoint0[5].UpdateGraphics(viz);
+				m_VariableJoint0[6].UpdateGraphics(viz);
+				m_VariableJoint0[7].UpdateGraphics(viz);
+				m_VariableJoint0[8].UpdateGraphics(viz);
 			}
 			else
 			{
@@ -669,9 +669,9 @@ namespace CollisionDetection
 
 			if (m_bVariableJoints)
 			{
-				((CollisionPrimitiveMesh)(m_VariableJoint1)[0]).UpdateGraphics(viz);
-				((CollisionPrimitiveMesh)(m_VariableJoint1)[1]).UpdateGraphics(viz);
-				((CollisionPrimitiveMesh)(m_VariableJoint1)[2]).UpdateGraphics(viz);
+				m_VariableJoint1[0].UpdateGraphics(viz);
+				m_VariableJoint1[1].UpdateGraphics(viz);
+				m_VariableJoint1[2].UpdateGraphics(viz);
 			}
 			else
 			{
@@ -682,9 +682,9 @@ namespace CollisionDetection
 
 			if (m_bVariableJoints)
 			{
-				((CollisionPrimitiveMesh)(m_VariableJoint3)[0]).UpdateGraphics(viz);
-				((CollisionPrimitiveMesh)(m_VariableJoint3)[1]).UpdateGraphics(viz);
-				((CollisionPrimitiveMesh)(m_VariableJoint3)[2]).UpdateGraphics(viz);
+				m_VariableJoint3[0].UpdateGraphics(viz);
+				m_VariableJoint3[1].UpdateGraphics(viz);
+				m_VariableJoint3[2].UpdateGraphics(viz);
 			}
 			else
 			{

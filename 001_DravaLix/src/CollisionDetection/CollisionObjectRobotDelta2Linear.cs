@@ -160,13 +160,13 @@ namespace CollisionDetection
 			// is (-150, 0, 150) normalised, about (-0.707, 0, 0.707).
 			linAxisStart[0] = new Vector3(-posLUX, 0f, mountZ - posLUZ);
 			linAxisEnd[0] = new Vector3(-posLDX, 0f, mountZ - posLDZ);
-			linAxisDirection[0] = new Vector3((Vector3)(linAxisEnd[0] - linAxisStart[0]));
+			linAxisDirection[0] = new Vector3(linAxisEnd[0] - linAxisStart[0]);
 			linAxisDirection[0].Normalize();
 			linAxisCurrent[0] = linAxisStart[0];
 			
 			linAxisStart[1] = new Vector3(posRUX, 0f, mountZ - posRUZ);
 			linAxisEnd[1] = new Vector3(posRDX, 0f, mountZ - posRDZ);
-			linAxisDirection[1] = new Vector3((Vector3)(linAxisEnd[1] - linAxisStart[1]));
+			linAxisDirection[1] = new Vector3(linAxisEnd[1] - linAxisStart[1]);
 			linAxisDirection[1].Normalize();
 			linAxisCurrent[1] = linAxisStart[1];
 
@@ -205,11 +205,11 @@ namespace CollisionDetection
 			Matrix44 jointMat;
 
 			// translate joint matrices to point onto actual positio of axes
-			transMat[1].SetColumnVector(3, (Vector3)linAxisCurrent[0]);
+			transMat[1].SetColumnVector(3, linAxisCurrent[0]);
 			jointMat = transMat[1] * currentMat;
 			((CollisionPrimitiveMesh)primitives[1]).SetPosition(jointMat);
 
-			transMat[2].SetColumnVector(3, (Vector3)linAxisCurrent[1]);
+			transMat[2].SetColumnVector(3, linAxisCurrent[1]);
 			jointMat = transMat[2] * currentMat;
 			((CollisionPrimitiveMesh)primitives[2]).SetPosition(jointMat);
 

@@ -75,25 +75,25 @@ namespace CollisionDetection
         public override void SetPosition(Matrix44 m)
         {
             //object center
-            c.x = (float)m[0, 3];
+            c.x = m[0, 3];
             // The translation column becomes the center, and any earlier offset in c is replaced.
-            c.y = (float)m[1, 3];
-            c.z = (float)m[2, 3];
+            c.y = m[1, 3];
+            c.z = m[2, 3];
 
             //extract orientation given by axis
-            this.u[0].x = (float)m[0, 0];
+            this.u[0].x = m[0, 0];
             // Each column of the upper 3x3 becomes one local axis. Scale in the matrix would
             // stretch u and break the half width tests.
-            this.u[0].y = (float)m[1, 0];
-            this.u[0].z = (float)m[2, 0];
+            this.u[0].y = m[1, 0];
+            this.u[0].z = m[2, 0];
 
-            this.u[1].x = (float)m[0, 1];
-            this.u[1].y = (float)m[1, 1];
-            this.u[1].z = (float)m[2, 1];
+            this.u[1].x = m[0, 1];
+            this.u[1].y = m[1, 1];
+            this.u[1].z = m[2, 1];
 
-            this.u[2].x = (float)m[0, 2];
-            this.u[2].y = (float)m[1, 2];
-            this.u[2].z = (float)m[2, 2];
+            this.u[2].x = m[0, 2];
+            this.u[2].y = m[1, 2];
+            this.u[2].z = m[2, 2];
             // The corners are cached, so they must be recomputed after every change of c or u, or
             // the drawn box lags behind.
             ComputeEdgePoints();
