@@ -121,7 +121,7 @@ namespace DataTypes
         public float this[int i, int j]
         {
             get { return this.mat[4 * i + j]; }
-            set { this.mat[4 * i + j] = (float)value; }
+            set { this.mat[4 * i + j] = value; }
         }
 
         /// <summary>
@@ -872,7 +872,7 @@ namespace DataTypes
             {
                 for (int j = 0; j < 4; j++)
                 {
-                    opengl[4 * i + j] = (float)this[j, i];
+                    opengl[4 * i + j] = this[j, i];
                 }
             }
             // Element 15 is forced to 1 whatever this[3,3] holds.
