@@ -325,7 +325,7 @@ namespace Hardware
             for (int i = 0; i < ids.Length && i < 5; i++)
             {
                 joints[arrayPos + i].typeOfJoint = JointTypes.digitalInOut;
-                joints[arrayPos + i].messageID = (byte)ids[i];
+                joints[arrayPos + i].messageID = ids[i];
                 idToArrayMapping[ids[i]] = arrayPos + i;
                 if (ids[i] == 0)
                 {

@@ -344,7 +344,7 @@ namespace Hardware
             {
                 // Negative targets survive packing as two's complement. For example, -1 becomes FF
                 // FF FF FF.
-                Int32 word = (Int32)value;
+                Int32 word = value;
                 byte low = (byte)(word);
                 byte high = (byte)(word >> 8);
                 byte highx = (byte)(word >> 16);

@@ -126,19 +126,19 @@ namespace Hardware
                     // are 0x180, 0x580, 0x080 and 0x700 plus the node ID. For example, 0x187 is a
                     // PDO from node 7.
                     messageType = CANopenMessageType.PDOREC;
-                    canid = (int)(id - 0x180);
+                    canid = id - 0x180;
                     arrayid = idToArrayMapping[canid];
                 }
                 else if ((id >= 0x581) && (id <= 0x5FF))
                 {
                     messageType = CANopenMessageType.SDOREC;
-                    canid = (int)(id - 0x580);
+                    canid = id - 0x580;
                     arrayid = idToArrayMapping[canid];
                 }
                 else if ((id >= 0x81) && (id <= 0xFF))
                 {
                     messageType = CANopenMessageType.ERROR;
-                    canid = (int)(id - 0x80);
+                    canid = id - 0x80;
                     arrayid = idToArrayMapping[canid];
                 }
                 else if ((id >= 0x701) && (id <= 0x77F))
@@ -147,7 +147,7 @@ namespace Hardware
                     // Heartbeats are accepted for any node, mapped or not. Only the ALIVE case,
                     // which does not use arrayid, handles them.
                     flagToolIsConnected = true;
-                    canid = (int)(id - 0x700);
+                    canid = id - 0x700;
                 }
                 else
                     return;
@@ -1180,7 +1180,7 @@ namespace Hardware
             if (!GetMotorEnabled()) return;
             int index = nrOfJoints + nrOfGripperJoints + moduleNr;
             // The error is reported only after the commutation check has finished (counter at 0).
-            int status = (int)joints[index].errorCode;//OK
+            int status = joints[index].errorCode;//OK
 
             if (status != 0 && flagSchunkCommutationTested == 0) DataTypes.ComCentral.instance.SetErrorRailDIONotActive();
 

@@ -42,7 +42,7 @@ namespace Hardware
 				parent.serverStream.Write(outStream, 0, outStream.Length);
 				parent.serverStream.Flush();
 				var inStream = new byte[10025];
-				parent.serverStream.Read(inStream, 0, (int)parent.clientSocket.ReceiveBufferSize);
+				parent.serverStream.Read(inStream, 0, parent.clientSocket.ReceiveBufferSize);
 				string returndata = System.Text.Encoding.ASCII.GetString(inStream);
 				XmlReader xmlReader = XmlReader.Create(new StringReader(System.Text.Encoding.ASCII.GetString(inStream)));
 				parent.serverStream.Flush();

@@ -676,7 +676,7 @@ namespace Hardware.AmpParameter
                 if ((flags & 0x01) > 0) { refStraight = true; } else { refStraight = false; }       //straight referencing?
 
                 // The stored value is the raw 4-bit index (0 to 15), not a step count.
-                int mikrostepIdx = (int)((flags >> 8) & 0x0F);
+                int mikrostepIdx = (flags >> 8) & 0x0F;
                 microstepping = mikrostepIdx;
             }
             else
