@@ -677,7 +677,7 @@ namespace Kinematic
             if (flagFourthAxis)
             {
                 Matrix44 r4 = new Matrix44();
-                r4.SetRotationDeg("z", (double)joints[3]);
+                r4.SetRotationDeg("z", joints[3]);
                 // rotate tcp 
                 pm = r4 * pm;
             }

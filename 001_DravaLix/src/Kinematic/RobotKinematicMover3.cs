@@ -325,7 +325,7 @@ namespace Kinematic
 
             // The wrist angle is coupled to joint 3. For example, j3 = 0 gives -45 degrees and j3
             // = 90 gives -90 degrees.
-            mat45.SetRotationDeg("y", (-1 * ((double)joints[2] / 2)) - 45);
+            mat45.SetRotationDeg("y", (-1 * (joints[2] / 2)) - 45);
             mat45.SetTranslation(0, 0, 0);
             mat45[3, 3] = (float)1;
 

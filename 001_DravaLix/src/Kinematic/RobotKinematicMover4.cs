@@ -426,15 +426,15 @@ namespace Kinematic
             Matrix44 mat34 = new Matrix44();
             Matrix44 mat45 = new Matrix44();
 
-            mat12.SetRotationDeg("z", (double)joints[0]);
+            mat12.SetRotationDeg("z", joints[0]);
             mat12.SetTranslation(0, 0, (double)lz0);
             mat12[3, 3] = (float)1;
 
-            mat23.SetRotationDeg("y", (double)joints[1]);
+            mat23.SetRotationDeg("y", joints[1]);
             mat23.SetTranslation(0, 0, lz1);
             mat23[3, 3] = (float)1;
 
-            mat34.SetRotationDeg("y", (double)joints[2]);
+            mat34.SetRotationDeg("y", joints[2]);
             mat34.SetTranslation(0, 0, lz2);
             mat34[3, 3] = (float)1;
 

@@ -75,10 +75,10 @@ namespace Kinematic
 								// catch; InvariantCulture keeps '.' as the decimal separator on
 								// every locale.
 								hbase = float.Parse(reader.GetAttribute("hbase"), System.Globalization.CultureInfo.InvariantCulture);
-								distx1 = (float)float.Parse(reader.GetAttribute("distx1"), System.Globalization.CultureInfo.InvariantCulture);
-								radius1 = (float)float.Parse(reader.GetAttribute("radius1"), System.Globalization.CultureInfo.InvariantCulture);
-								radius2 = (float)float.Parse(reader.GetAttribute("radius2"), System.Globalization.CultureInfo.InvariantCulture);
-								radius3 = (float)float.Parse(reader.GetAttribute("radius3"), System.Globalization.CultureInfo.InvariantCulture);
+								distx1 = float.Parse(reader.GetAttribute("distx1"), System.Globalization.CultureInfo.InvariantCulture);
+								radius1 = float.Parse(reader.GetAttribute("radius1"), System.Globalization.CultureInfo.InvariantCulture);
+								radius2 = float.Parse(reader.GetAttribute("radius2"), System.Globalization.CultureInfo.InvariantCulture);
+								radius3 = float.Parse(reader.GetAttribute("radius3"), System.Globalization.CultureInfo.InvariantCulture);
 								// bool.Parse accepts only "true" or "false", case-insensitive.
 								flagFourthAxis = bool.Parse(reader.GetAttribute("FourthAxis"));
 								if (flagFourthAxis)
@@ -213,7 +213,7 @@ namespace Kinematic
 			if (flagFourthAxis)
 			{
 				T21.SetTranslation((double)radius2, 0, 0);
-				T21.SetRotationDeg("z", (double)joints[3]);
+				T21.SetRotationDeg("z", joints[3]);
 				T21[3, 3] = 1;
 				T32.SetTranslation((double)radius3, 0, 0);
 				T32.SetRotationDeg("y", 90);

@@ -200,7 +200,7 @@ namespace Kinematic
 		{
 			// The orientation vector is passed in reversed order (z, y, x). Keep this order in
 			// step with how offsetOri is filled in GetToolInfo.
-			mat.ABCToMatrix((float)offsetOri.z, (float)offsetOri.y, (float)offsetOri.x);
+			mat.ABCToMatrix(offsetOri.z, offsetOri.y, offsetOri.x);
 			mat.SetColumnVector(3, offsetTrans);
 			matInv = Matrix44.inverse(mat);
 			log.InfoFormat("Tool loaded: X: {0} Y: {1} Z: {2} A: {3} B: {4} C: {5}", offsetTrans.x, offsetTrans.y, offsetTrans.z, offsetOri.x, offsetOri.y, offsetOri.z);
