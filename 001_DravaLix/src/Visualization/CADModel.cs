@@ -64,9 +64,9 @@ namespace Visualization
             {
                 GL.NewList(dlists + i, ListMode.Compile);
                 float[] mcolor = new float[3];
-                mcolor[0] = (float)patches[i].color.x;
-                mcolor[1] = (float)patches[i].color.y;
-                mcolor[2] = (float)patches[i].color.z;
+                mcolor[0] = patches[i].color.x;
+                mcolor[1] = patches[i].color.y;
+                mcolor[2] = patches[i].color.z;
                 DrawMesh(i, mcolor, colorOutlines, vMode);
                 GL.EndList();
             }
@@ -197,9 +197,9 @@ namespace Visualization
                 for (i = 0; i < patches.Count; i++)
                 {
                     float[] mcolor = new float[3];
-                    mcolor[0] = (float)patches[i].color.x;
-                    mcolor[1] = (float)patches[i].color.y;
-                    mcolor[2] = (float)patches[i].color.z;
+                    mcolor[0] = patches[i].color.x;
+                    mcolor[1] = patches[i].color.y;
+                    mcolor[2] = patches[i].color.z;
                     DrawMesh(i, mcolor, colorOutlines, vMode);
 
                 }
@@ -338,21 +338,21 @@ namespace Visualization
                         }
                     }
                     //draw faces
-                    n1x = -(float)patches[patchNr].polys[i].Verts[0].Nor.x;
-                    n1y = -(float)patches[patchNr].polys[i].Verts[0].Nor.y;
-                    n1z = (float)patches[patchNr].polys[i].Verts[0].Nor.z;
+                    n1x = -patches[patchNr].polys[i].Verts[0].Nor.x;
+                    n1y = -patches[patchNr].polys[i].Verts[0].Nor.y;
+                    n1z = patches[patchNr].polys[i].Verts[0].Nor.z;
                     val1x = scale * patches[patchNr].polys[i].Verts[0].Pos.x;
                     val1y = scale * patches[patchNr].polys[i].Verts[0].Pos.y;
                     val1z = scale * patches[patchNr].polys[i].Verts[0].Pos.z;
-                    n2x = -(float)patches[patchNr].polys[i].Verts[1].Nor.x;
-                    n2y = -(float)patches[patchNr].polys[i].Verts[1].Nor.y;
-                    n2z = (float)patches[patchNr].polys[i].Verts[1].Nor.z;
+                    n2x = -patches[patchNr].polys[i].Verts[1].Nor.x;
+                    n2y = -patches[patchNr].polys[i].Verts[1].Nor.y;
+                    n2z = patches[patchNr].polys[i].Verts[1].Nor.z;
                     val2x = scale * patches[patchNr].polys[i].Verts[1].Pos.x;
                     val2y = scale * patches[patchNr].polys[i].Verts[1].Pos.y;
                     val2z = scale * patches[patchNr].polys[i].Verts[1].Pos.z;
-                    n3x = -(float)patches[patchNr].polys[i].Verts[2].Nor.x;
-                    n3y = -(float)patches[patchNr].polys[i].Verts[2].Nor.y;
-                    n3z = (float)patches[patchNr].polys[i].Verts[2].Nor.z;
+                    n3x = -patches[patchNr].polys[i].Verts[2].Nor.x;
+                    n3y = -patches[patchNr].polys[i].Verts[2].Nor.y;
+                    n3z = patches[patchNr].polys[i].Verts[2].Nor.z;
                     val3x = scale * patches[patchNr].polys[i].Verts[2].Pos.x;
                     val3y = scale * patches[patchNr].polys[i].Verts[2].Pos.y;
                     val3z = scale * patches[patchNr].polys[i].Verts[2].Pos.z;

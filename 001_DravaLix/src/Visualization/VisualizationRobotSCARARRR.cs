@@ -177,24 +177,24 @@ namespace Visualization
             GL.Translate(0.0f, this.hbase, 0);
 
             mode = Visualization(1);
-            GL.Translate((float)this.distx1, 0.0f, 0.0f);
+            GL.Translate(this.distx1, 0.0f, 0.0f);
 			GL.Rotate((float)this.position.axis[0], 0, 1, 0.0f);
 			if (jointsCAD[1] != null)
 				jointsCAD[1].Draw(color, colorOutlines, mode);
 
 			mode = Visualization(2);
-			GL.Translate((float)this.radius1, (float)this.h1, 0);
+			GL.Translate(this.radius1, this.h1, 0);
 			GL.Rotate((float)this.position.axis[1], 0, 1, 0);
 			if (jointsCAD[2] != null)
 				jointsCAD[2].Draw(color, colorOutlines, mode);
 
 			mode = Visualization(3);
-			GL.Translate((float)this.radius2, (float)this.h2, 0.0f);
+			GL.Translate(this.radius2, this.h2, 0.0f);
 			GL.Rotate((float)this.position.axis[2], 0, 1, 0);
 			if (jointsCAD[3] != null)
 				jointsCAD[3].Draw(color, colorOutlines, mode);
             // Moves to the tool point and turns a quarter turn about GL z before drawing the tool.
-            GL.Translate((float)this.radius3, (float)this.h3, 0.0f);
+            GL.Translate(this.radius3, this.h3, 0.0f);
             GL.Rotate(-90, 0, 0, 1);
             DrawTool();
             GL.PopMatrix();
