@@ -280,8 +280,7 @@ namespace Kinematic
         {
             get
             {
-                string n = Ipo.Program(Ipo.ActiveProgram).programName;
-                return n ?? "";
+                return Ipo.Program(Ipo.ActiveProgram).programName ?? "";
             }
         }
 
