@@ -845,16 +845,16 @@ namespace Kinematic
             }
 
             // The pose goes to the Blackboard when it changed, and once a second anyway.
-            m_CyclesSincePose += dt;
-            if (changed || m_CyclesSincePose >= 1000)
+            m_MsSincePose += dt;
+            if (changed || m_MsSincePose >= 1000)
             {
-                m_CyclesSincePose = 0;
+                m_MsSincePose = 0;
                 Blackboard.Instance.SetPose(2 * m_RobotNr, RobotState);
             }
         }
 
         // ms since the pose was last stored on the Blackboard
-        private int m_CyclesSincePose = 0;
+        private int m_MsSincePose = 0;
 
         /// <summary>
         /// runs one step of an interpolator; joints or pose it changed are completed by the
