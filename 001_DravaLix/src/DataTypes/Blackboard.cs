@@ -575,7 +575,7 @@ namespace DataTypes
 
         #region Jog values
         private double[] m_JogValuesCart = new double[6];
-        private double[] m_JogValuesJoint = new double[9];
+        private double[] m_JogValuesJoint = new double[Kinematic.RobotKinematic.MAX_AXIS];
         private double[] m_JogValuesFTSensor = new double[6];
 
         /// <summary>

@@ -185,7 +185,7 @@ namespace Hardware
             get
             {
                 int n = joints == null ? 0 : joints.Length;
-                bool[] res = new bool[Math.Max(9, n)];
+                bool[] res = new bool[Math.Max(Kinematic.RobotKinematic.MAX_AXIS, n)];
                 for (int i = 0; i < res.Length; i++)
                     res[i] = flagReferenced || (i < n && joints[i].flagReferenced);
                 return res;

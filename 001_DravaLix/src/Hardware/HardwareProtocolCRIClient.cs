@@ -90,7 +90,7 @@ namespace Hardware
 
         // state mirrored from the controller
         private bool motorEnabled = false;
-        private double[] jointValues = new double[9];
+        private double[] jointValues = new double[Kinematic.RobotKinematic.MAX_AXIS];
         private double gripperValue = 0;
         private double[] temperatures = new double[0];
         private double[] currents = new double[0];

@@ -900,7 +900,7 @@ namespace Kinematic
             {
                 case MotionType.Joint:
                     {
-                        double[] jog = new double[9];
+                        double[] jog = new double[RobotKinematic.MAX_AXIS];
                         Blackboard.Instance.GetJogValuesJoint(ref jog);
                         double[] before = (double[])cp.axis.Clone();
                         bool any = false;
