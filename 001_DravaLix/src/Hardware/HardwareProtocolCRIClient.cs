@@ -328,7 +328,7 @@ namespace Hardware
             return t.Count > 0 ? t[0] : "";
         }
 
-        private static string Q(string s)
+        private static string Quote(string s)
         {
             return BELBEFEN.InterfaceCRIServer.Quote(s ?? "");
         }
@@ -607,7 +607,7 @@ namespace Hardware
             try
             {
                 byte[] content = File.ReadAllBytes(LocalPath(src));
-                bool ok = IsOK(Exchange("FILE Put " + Q(dst.Replace('\\', '/')) + " " + Convert.ToBase64String(content)));
+                bool ok = IsOK(Exchange("FILE Put " + Quote(dst.Replace('\\', '/')) + " " + Convert.ToBase64String(content)));
                 if (!ok)
                     log.ErrorFormat("Could not send {0} to the remote controller", src);
                 return ok;
@@ -626,7 +626,7 @@ namespace Hardware
         public bool DownloadProgramFileFromRemoteController(string name, bool overwrite)
         {
             string remote = "Programs/" + name.Replace('\\', '/');
-            string answer = Exchange("FILE Get " + Q(remote));
+            string answer = Exchange("FILE Get " + Quote(remote));
             if (!IsOK(answer))
             {
                 log.ErrorFormat("Could not fetch {0} from the remote controller", remote);
@@ -650,7 +650,7 @@ namespace Hardware
 
         public bool DeleteFileFromRemoteSystem(string name)
         {
-            return IsOK(Exchange("FILE Delete " + Q("Programs/" + name.Replace('\\', '/'))));
+            return IsOK(Exchange("FILE Delete " + Quote("Programs/" + name.Replace('\\', '/'))));
         }
 
         /// <summary>
@@ -658,7 +658,7 @@ namespace Hardware
         /// </summary>
         public bool LoadCurrentProgramIntoRemoteController(string name)
         {
-            return IsOK(Exchange("PROG Load " + Q(name.Replace('\\', '/'))));
+            return IsOK(Exchange("PROG Load " + Quote(name.Replace('\\', '/'))));
         }
 
         /// <summary>
@@ -697,7 +697,7 @@ namespace Hardware
 
         public bool SetReferencingProgram(string file, bool afterRefAll)
         {
-            return IsOK(Exchange("CONFIG SetReferencingProgram " + Q(file) + " " + Flag(afterRefAll)));
+            return IsOK(Exchange("CONFIG SetReferencingProgram " + Quote(file) + " " + Flag(afterRefAll)));
         }
 
         #endregion
@@ -800,7 +800,7 @@ namespace Hardware
                 {
                     camera.Write(w);
                 }
-                ok &= IsOK(Exchange("CAMERA Add " + Q(sb.ToString())));
+                ok &= IsOK(Exchange("CAMERA Add " + Quote(sb.ToString())));
             }
             return ok;
         }
@@ -823,7 +823,7 @@ namespace Hardware
 
         public bool SendCloudConnection(bool active, string clientId, string user, string password)
         {
-            bool ok = IsOK(Exchange("CLOUD SetConnection " + Flag(active) + " " + Q(clientId) + " " + Q(user) + " " + Q(password)));
+            bool ok = IsOK(Exchange("CLOUD SetConnection " + Flag(active) + " " + Quote(clientId) + " " + Quote(user) + " " + Quote(password)));
             RequestCloudConfiguration();
             return ok;
         }
@@ -837,7 +837,7 @@ namespace Hardware
 
         public bool SendCloudInfo(string robotName, string robotOwner, string cameraEnvironmentName, string cameraWorkareaName)
         {
-            bool ok = IsOK(Exchange("CLOUD SetInfo " + Q(robotName) + " " + Q(robotOwner) + " " + Q(cameraEnvironmentName) + " " + Q(cameraWorkareaName)));
+            bool ok = IsOK(Exchange("CLOUD SetInfo " + Quote(robotName) + " " + Quote(robotOwner) + " " + Quote(cameraEnvironmentName) + " " + Quote(cameraWorkareaName)));
             RequestCloudConfiguration();
             return ok;
         }
