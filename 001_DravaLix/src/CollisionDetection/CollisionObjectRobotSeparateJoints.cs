@@ -174,13 +174,13 @@ namespace CollisionDetection
         {
             position = new RobotState(p);
             Matrix44 offset = new Matrix44(this.offsetPos, this.offsetOri);
-            // Note the sign pattern: X and Z are negated and Y is not. Line 689 uses the opposite
-            // signs, so the offsets cancel.
+            // Note the sign pattern: X and Z are negated and Y is not. The joint translation below
+            // uses the opposite signs, so the offsets cancel.
             offset = (new Matrix44() { [0, 3] = -this.m_OffsetX0, [1, 3] = this.m_OffsetY0, [2, 3] = -this.m_OffsetZ0 }) * offset;
 
             for (int i = 0; i < this.nrOfJoints; ++i) 
             {
-                // Moves each joint along X by its axis value, plus the offset that line 685
+                // Moves each joint along X by its axis value, plus the offset that the matrix above
                 // removes.
                 this.transMat[i].SetTranslation(this.m_OffsetX0 + (float)p.axis[i], -this.m_OffsetY0, this.m_OffsetZ0);
                 var finalOffset = this.transMat[i] * offset;
