@@ -23,7 +23,7 @@ namespace Hardware
         /// <summary>
         /// CRI port of the remote controller.
         /// </summary>
-        public int Port = 3920;
+        public int Port = HardwareProtocolCRIClient.Port;
 
         /// <summary>
         /// Timeout of a ping and of a system operation, in ms.
