@@ -34,7 +34,7 @@ namespace DravaLix.Tests
         {
             if (m_Root != null)
                 return m_Root;
-            string shipped = Path.Combine(RepoRoot, "001_DravaLix");
+            string shipped = Path.Combine(RepoRoot, "DravaLix");
             string root = Path.Combine(Path.GetTempPath(), "DravaLixTests-" + Guid.NewGuid().ToString("N"));
             Copy(Path.Combine(shipped, "Data"), Path.Combine(root, "Data"));
             File.Copy(Path.Combine(shipped, "BELBEFENFrontend.xml"), Path.Combine(root, "BELBEFENFrontend.xml"));
