@@ -611,15 +611,15 @@ namespace Programs
         {
             lock (this)
             {
-            // check if exists in numbers
-            if (!m_NumberVariables.ContainsKey(variableName.ToLowerInvariant()))
-            {
-                m_Log.ErrorFormat("A number variable named {0} does not exist!", variableName);
-                throw new Exception("Number variable " + variableName + " not defined.");
-            }
-            // The lookup holds the same lock as Store, so the lists cannot change between the
-            // check and the read.
-            return m_NumberVariables[variableName.ToLowerInvariant()].Number;
+                // check if exists in numbers
+                if (!m_NumberVariables.ContainsKey(variableName.ToLowerInvariant()))
+                {
+                    m_Log.ErrorFormat("A number variable named {0} does not exist!", variableName);
+                    throw new Exception("Number variable " + variableName + " not defined.");
+                }
+                // The lookup holds the same lock as Store, so the lists cannot change between the
+                // check and the read.
+                return m_NumberVariables[variableName.ToLowerInvariant()].Number;
             }
         }
 
@@ -631,17 +631,17 @@ namespace Programs
         {
             lock (this)
             {
-            // check if exists in numbers
-            if (m_NumberVariables.ContainsKey(variableName.ToLowerInvariant()))
-            {
-                return "number";
-            }
-            if (m_PositionVariables.ContainsKey(variableName.ToLowerInvariant()))
-            {
-                return "position";
-            }
-            m_Log.ErrorFormat("A variable named {0} does not exist!", variableName);
-            throw new Exception("Variable " + variableName + " not defined.");
+                // check if exists in numbers
+                if (m_NumberVariables.ContainsKey(variableName.ToLowerInvariant()))
+                {
+                    return "number";
+                }
+                if (m_PositionVariables.ContainsKey(variableName.ToLowerInvariant()))
+                {
+                    return "position";
+                }
+                m_Log.ErrorFormat("A variable named {0} does not exist!", variableName);
+                throw new Exception("Variable " + variableName + " not defined.");
             }
         }
 
@@ -652,13 +652,13 @@ namespace Programs
         {
             lock (this)
             {
-            // check if exists in positions
-            if (!m_PositionVariables.ContainsKey(variableName.ToLowerInvariant()))
-            {
-                m_Log.ErrorFormat("A position variable named {0} does not exist!", variableName);
-                throw new Exception("Position variable " + variableName + " not defined.");
-            }
-            return m_PositionVariables[variableName.ToLowerInvariant()].Pos;
+                // check if exists in positions
+                if (!m_PositionVariables.ContainsKey(variableName.ToLowerInvariant()))
+                {
+                    m_Log.ErrorFormat("A position variable named {0} does not exist!", variableName);
+                    throw new Exception("Position variable " + variableName + " not defined.");
+                }
+                return m_PositionVariables[variableName.ToLowerInvariant()].Pos;
             }
         }
     }
