@@ -404,8 +404,8 @@ namespace Hardware
             int status = 0;
 
             // flagAllMotorsEnabled is cleared on every call and set again only when every module
-            // reports no error. SetJoints, SetVelocity and SetIO all use it as a gate, so this
-            // method has to be polled for motion to be allowed.
+            // reports no error. SetJoints, SetVelocity and SetIO all use it as a gate; SetJoints
+            // sets it the same way after each read of the modules.
             flagAllMotorsEnabled = false;
 
             if (HardwareInterface.Instance != null && HardwareInterface.instance.connected)

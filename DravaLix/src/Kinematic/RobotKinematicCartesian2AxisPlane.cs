@@ -209,9 +209,7 @@ namespace Kinematic
                                 // cross product. Element [3,3] is set to 1 so the matrix is
                                 // a proper homogeneous transform that can be inverted for
                                 // SetPosition.
-                                dirMatrix                    = new Matrix44(dirA1, dirA2, new Vector3(dirA1.y * dirA2.z - dirA1.z * dirA2.y,
-                                                                                          dirA1.z * dirA2.x - dirA1.x * dirA2.z,
-                                                                                          dirA1.x * dirA2.y - dirA1.y * dirA2.x), new Vector3(0, 0, 0));
+                                dirMatrix                    = new Matrix44(dirA1, dirA2, Vector3.Cross(dirA1, dirA2), new Vector3(0, 0, 0));
                                 dirMatrix[3, 3]              = 1;
 
                                 // The inverse is recomputed only here, so it stays in step with

@@ -407,7 +407,7 @@ namespace Kinematic
                 // the point lies behind the start along the rail direction, so it matches
                 // SetJoints, where start + j * direction gives the carriage position.
                 lEnd0 = (intsec - linAxisStart[0]).Magnitude();
-                if ((intsec.x - linAxisStart[0].x) * linAxisDirection[0].x + (intsec.z - linAxisStart[0].z) * linAxisDirection[0].z < 0.0f) lEnd0 *= -1.0f;
+                if (Vector3.Dot(intsec - linAxisStart[0], linAxisDirection[0]) < 0.0f) lEnd0 *= -1.0f;
             }
 
             float lEnd1;
@@ -421,7 +421,7 @@ namespace Kinematic
             else
             {
                 lEnd1 = (intsec - linAxisStart[1]).Magnitude();
-                if ((intsec.x - linAxisStart[1].x) * linAxisDirection[1].x + (intsec.z - linAxisStart[1].z) * linAxisDirection[1].z < 0.0f) lEnd1 *= -1.0f;
+                if (Vector3.Dot(intsec - linAxisStart[1], linAxisDirection[1]) < 0.0f) lEnd1 *= -1.0f;
             }
 
             joints[0] = lEnd0;

@@ -397,7 +397,8 @@ namespace Programs
             //Depending on the coordSource the writting is seperated
             if (coordSource == "Variable")
             {
-                // Numbers use the current culture (invariant under WriteProgram) and only the condition and description are escaped.
+                // Numbers use the current culture (invariant under WriteProgram) and only the
+                // condition and description are escaped.
                 wStream += " Source=\"" + coordSource + "\" VariableName=\"" + varName + "\" vel=\"" + velMms.ToString("0.#") +
                                     "\" acc=\"" + accelerationPercent.ToString("0.#") + "\" smooth=\"" + smoothness.ToString("0.#") +
                                     "\" AbortCondition=\"" + EscapeXml(abortCondition) + "\" Descr=\"" + EscapeXml(Description) + "\"";

@@ -599,23 +599,16 @@ namespace Visualization
             {
                 return false;
             }
-            double t1 = ProjectOnDirection(l1s, d1, l2s);
-            double t2 = ProjectOnDirection(l1s, d1, l2e);
-            double overlap = Math.Min(DataTypes.Vector3.Magnitude(d1), Math.Max(t1, t2)) - Math.Max(0.0, Math.Min(t1, t2));
+            double len1 = DataTypes.Vector3.Magnitude(d1);
+            double t1 = DataTypes.Vector3.Dot(l2s - l1s, d1) / len1;
+            double t2 = DataTypes.Vector3.Dot(l2e - l1s, d1) / len1;
+            double overlap = Math.Min(len1, Math.Max(t1, t2)) - Math.Max(0.0, Math.Min(t1, t2));
             if (overlap <= Epsilon)
             {
                 return false;
             }
 
             return true;
-        }
-
-        private static double ProjectOnDirection(DataTypes.Vector3 origin, DataTypes.Vector3 dir, DataTypes.Vector3 pt)
-        {
-            DataTypes.Vector3 v = pt - origin;
-            double len = DataTypes.Vector3.Magnitude(v);
-            if (len == 0.0) return 0.0;
-            return DataTypes.Vector3.Cos(dir, v) * len;
         }
 
         public class IndexPoly
@@ -645,8 +638,8 @@ namespace Visualization
         {
             bool flag = false;
             // The threshold is 15 degrees in radians, compared through its cosine with the cosine
-            // between the normals. Normals come
-            // from vertex winding, so flipped winding fails the test.
+            // between the normals. Normals come from vertex winding, so flipped winding fails the
+            // test.
             double dMaxDiffAngle = 15.0 * Math.PI / 180.0;
             DataTypes.Vector3 n1 = DataTypes.Vector3.Cross(p1.Verts[1].Pos - p1.Verts[0].Pos,
                 p1.Verts[2].Pos - p1.Verts[0].Pos);

@@ -223,8 +223,8 @@ namespace Visualization
 		}
 
 		/// <summary>
-		/// In box mode the chain starts from the current matrix, which is saved and restored, and the joint
-		/// rotations differ from the detailed mode: joint 1 gets an extra 180°, and the z rotations
+		/// In box mode the chain starts from the current matrix, which is saved and restored, and the
+		/// joint rotations differ from the detailed mode: joint 1 gets an extra 180°, and the z rotations
 		/// are not negated.
 		/// </summary>
 		private void UpdateGraphicsCubes()

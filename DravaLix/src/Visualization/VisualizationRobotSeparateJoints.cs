@@ -253,7 +253,8 @@ namespace Visualization
             }
             catch (Exception)
             {
-                // ignore any errors that might occur during OpenGL draw call, but pop what it pushed
+                // ignore any errors that might occur during OpenGL draw call, but pop what it
+                // pushed
                 PopMatrixTo(stackDepth);
             }
 

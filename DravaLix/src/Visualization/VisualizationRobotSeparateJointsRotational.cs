@@ -104,20 +104,20 @@ namespace Visualization {
 
         public override void UpdateGraphics(bool bDrawTrail, DataTypes.Matrix44 worldToRobot, DataTypes.Matrix44 robotToWorld) {
             //render robot
+            int stackDepth = ModelviewStackDepth();
             try {
                 // Calling Draw on a mesh that failed to load throws. The exception is swallowed
                 // here so base.UpdateGraphics still runs.
                 UpdateGraphicsCAD(color,colorOutlines);
             }
             catch (Exception) {
-
+                PopMatrixTo(stackDepth);
             }
             base.UpdateGraphics(bDrawTrail, worldToRobot, robotToWorld);
         }
 
         private void UpdateGraphicsCAD(float[] color, float[] colorOutlines) {
             GL.PushMatrix();
-            try {
             // Robot y maps to GL -z and robot z to GL y.
             GL.Translate(offsetTrans.x, offsetTrans.z, -offsetTrans.y);
             GL.Rotate(offsetOri.x, new OpenTK.Vector3d(0, 1, 0));
@@ -128,12 +128,8 @@ namespace Visualization {
                 VizMode visMode = VizMode.Smooth;
                 GL.Color3(0.4f, 0.4f, 0.4f);
                 GL.PushMatrix();
-                try {
-                    jointsCAD[0].Draw(color, colorOutlines, visMode);
-                }
-                finally {
-                    GL.PopMatrix();
-                }
+                jointsCAD[0].Draw(color, colorOutlines, visMode);
+                GL.PopMatrix();
 
                 visMode = Visualization(i + 1);
                 
@@ -142,20 +138,13 @@ namespace Visualization {
                 // GL.Rotate takes degrees. Turning about GL y rotates the part about the robot's
                 // vertical axis.
                 GL.Rotate(position.axis[i], 0, 1, 0);
-                try {
-                    jointsCAD[1].Draw(color, colorOutlines, visMode);
-                }
-                finally {
-                    GL.PopMatrix();
-                }
+                jointsCAD[1].Draw(color, colorOutlines, visMode);
+                GL.PopMatrix();
                 // This accumulates outside any push: joint i sits at GL z = -200 * i by default,
                 // e.g. -400 for the third joint.
                 GL.Translate(0, 0, -m_distJoints);
             }
-            }
-            finally {
-                GL.PopMatrix();
-            }
+            GL.PopMatrix();
         }  
 
     }

@@ -92,7 +92,8 @@ namespace DravaLix.Pkg3DObjRec
                             iv = ix + k - dist;
                             iw = iy + l - dist;
                             // Negative samples are skipped. The result is then divided by (1 -
-                            // mask) to restore the weight that was lost; cells with no valid sample stay negative.
+                            // mask) to restore the weight that was lost; cells with no valid
+                            // sample stay negative.
                             if (this.matFloat[iv, iw] >= 0)
                             {
                                 val = this.matFloat[iv, iw];

@@ -216,8 +216,8 @@ namespace DravaLix.PkgSensor
         protected abstract IEnumerable<AprilTag> DetectTags();
 
         /// <summary>
-        /// Runs on a thread-pool thread per timer tick; a run that would overlap one in progress is skipped. The mutex
-        /// serialises only the update of the tag table, not detection itself.
+        /// Runs on a thread-pool thread per timer tick; a run that would overlap one in progress is
+        /// skipped. The mutex serialises only the update of the tag table, not detection itself.
         /// </summary>
         private void DetectionThread(object state)
         {

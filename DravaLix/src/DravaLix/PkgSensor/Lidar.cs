@@ -94,6 +94,16 @@ namespace DravaLix.PkgSensor
 		public static LidarPoint[] m_PointsBack = new LidarPoint[0];
 		protected const double grad2rad = Math.PI / 180;
 		protected const double rad2grad = 180 / Math.PI;
+
+		/// <summary>
+		/// Reads exactly count bytes from a serial scanner; a read timeout throws, as with ReadByte.
+		/// </summary>
+		protected static void ReadExact(System.IO.Ports.SerialPort port, byte[] buffer, int count)
+		{
+			int read = 0;
+			while (read < count)
+				read += port.Read(buffer, read, count - read);
+		}
 		public static LidarPoint[] m_PointsReduced = new LidarPoint[0];
 		private static int m_NrOfScanPoints = 0;
 		private static int m_NrOfScanPointsPerSensor = 0;

@@ -243,14 +243,6 @@ namespace DravaLix.PkgSensor
 			Dispose();
 		}
 
-		//Reads exactly count bytes; a read timeout throws as with ReadByte
-		private void ReadExact(byte[] buffer, int count)
-		{
-			int read = 0;
-			while (read < count)
-				read += this.m_S300Port.Read(buffer, read, count - read);
-		}
-
 		//ScanThread - is started after connect
 		private void ScanThread()
 		{
@@ -294,7 +286,7 @@ namespace DravaLix.PkgSensor
 						readBuff = new byte[16];
 						// 16 header bytes follow. Bytes 2 and 3 give the payload size in 16-bit
 						// words, big-endian: 0x01, 0x6C means 364 words, or 728 bytes.
-						ReadExact(readBuff, 16);
+						ReadExact(this.m_S300Port, readBuff, 16);
 
 						int dataSizeInWord = 256 * readBuff[3 - 1] + readBuff[3];
 
@@ -304,7 +296,7 @@ namespace DravaLix.PkgSensor
 							//Read Payload / without CRC - No Idea where they are...
 							syncData = new byte[2 * dataSizeInWord];
 							// The first two payload bytes identify the telegram type.
-							ReadExact(syncData, 2 * dataSizeInWord);
+							ReadExact(this.m_S300Port, syncData, 2 * dataSizeInWord);
 
 							if (!((syncData[0] == (byte)0xaa) && (syncData[1] == (byte)0xaa)))
 							{

@@ -586,15 +586,6 @@ namespace DravaLix.PkgSensor
             get { return m_BaudRate; }
         }
 
-        private static void ReadExact(SerialPort port, byte[] buffer, int count)
-        {
-            int offset = 0;
-            while (offset < count)
-            {
-                offset += port.Read(buffer, offset, count - offset);
-            }
-        }
-
         /// <summary>
         /// Order matters: the stop flag is raised first, then the threads are joined, then the
         /// ports are closed. Each thread can take up to the 200 ms read timeout to notice the flag.
