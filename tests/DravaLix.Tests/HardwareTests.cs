@@ -498,6 +498,41 @@ namespace DravaLix.Tests
             }
         }
 
+        // A robot file the protocol cannot read leaves one joint; a bus gripper, attached as
+        // ProjectManager.AttachTool does it, still takes the slot after that joint.
+        [Theory]
+        [InlineData("Smart")]
+        [InlineData("Lynxmotion")]
+        public void ProtocolWithAnUnreadableRobotFileTakesABusGripperAfterItsOneJoint(string protocol)
+        {
+            string root = TestEnvironment.Prepare();
+            Directory.CreateDirectory(Path.Combine(root, "Data", "Tools"));
+            File.WriteAllText(Path.Combine(root, "Data", "Tools", "BusGripper.xml"),
+                "<Tool><INTERFACE Protocol=\"Bus\" BusID=\"40\" GearScale=\"1\" GearZero=\"0\"/></Tool>");
+            var tool = new ToolOffset();
+            string cwd = Environment.CurrentDirectory, fileStandard = "", fileActive = "";
+            Vector3 toolPos = new Vector3(), toolOri = new Vector3();
+            bool flip = false;
+            HardwareInterface shared = HardwareInterface.instance;
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(root, "bin", "Debug"));
+                Environment.CurrentDirectory = Path.Combine(root, "bin", "Debug");
+                tool.GetToolInfo("BusGripper.xml", ref fileStandard, ref fileActive, ref toolPos, ref toolOri, ref flip);
+
+                HardwareProtocol hw = HardwareProtocol.Parse(protocol);
+                hw.Init("Fallback", "Slider", Path.Combine(root, "NoSuchRobot.xml"));
+                hw.ToolLink = tool;
+                hw.InitTool();
+                Assert.Equal(40, hw.joints[1].messageID);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+                HardwareInterface.instance = shared;
+            }
+        }
+
         [Fact]
         public void RefusedTcpHttpAndMissingSerialPortLeaveTheLinksUnconnected()
         {

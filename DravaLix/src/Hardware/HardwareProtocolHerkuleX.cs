@@ -374,28 +374,33 @@ namespace Hardware
         /// <summary>
         /// Blocks streaming in SetJoints while it owns the port for a request/reply pair. Reads a
         /// 13-byte reply and combines bytes 9 (low) and 10 (high) into a 16-bit value. Example:
-        /// 0x64, 0x02 gives 612. A missing reply throws TimeoutException after the 2 s ReadTimeout
-        /// and leaves flagStopTransmittsion true.
+        /// 0x64, 0x02 gives 612. A missing reply throws TimeoutException after the 2 s ReadTimeout;
+        /// streaming is released either way.
         /// </summary>
         private int GetPosition(int nr)
         {
             flagStopTransmittsion = true;
+            try
+            {
+                byte[] cmd = { 0xFF, 0xFF, 0x09, 0xFD, 0x04, 0xC6, 0x38, 0x3C, 0x02 };
+                cmd[3] = joints[nr].messageID;
+                GenCheckSum(ref cmd);
+                port.Write(cmd, 0, 9);
+                waitMS(50);
 
-            byte[] cmd = { 0xFF, 0xFF, 0x09, 0xFD, 0x04, 0xC6, 0x38, 0x3C, 0x02 };
-            cmd[3] = joints[nr].messageID;
-            GenCheckSum(ref cmd);
-            port.Write(cmd, 0, 9);
-            waitMS(50);
-
-            byte[] data = new byte[13];
-            port.Read(data, 0, 13);
-            // Drops any extra bytes so the next reply starts aligned at byte 0.
-            port.DiscardInBuffer();
-            int pos = data[9] + 256 * data[10];
-            int idd = data[3];
-            waitMS(10);
-            flagStopTransmittsion = false;
-            return pos;
+                byte[] data = new byte[13];
+                port.Read(data, 0, 13);
+                // Drops any extra bytes so the next reply starts aligned at byte 0.
+                port.DiscardInBuffer();
+                int pos = data[9] + 256 * data[10];
+                int idd = data[3];
+                waitMS(10);
+                return pos;
+            }
+            finally
+            {
+                flagStopTransmittsion = false;
+            }
         }
 
         /// <summary>

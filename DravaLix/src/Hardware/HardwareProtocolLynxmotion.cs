@@ -136,9 +136,9 @@ namespace Hardware
 
                 //standard
                 cycleTime = (int)queryInterval;
-                // Fallback of one joint; this array has no spare slot for a gripper.
+                // Fallback of one joint, with the same spare slots as a read file.
                 nrOfJoints = 1;
-                joints = new JointData[nrOfJoints];
+                joints = new JointData[nrOfJoints + 1 + 5];
                 gearRatio = new float[nrOfJoints];
                 gearZero = new int[nrOfJoints];
 

@@ -416,10 +416,8 @@ namespace Hardware
 					}
 					else if (joints[i].Mode == JointMode.Velocity)
 					{
-						// Velocity arm joints take targets from velSetPoint starting at index 6,
-						// offset by the joint's position relative to the gripper slots.
-						int nr = i - nrOfJoints - nrOfGripperJoints;
-						joints[i].SetPointVelocity = rs.velSetPoint[6 + nr];
+						// velSetPoint is indexed by axis, so an arm joint takes its own entry.
+						joints[i].SetPointVelocity = rs.velSetPoint[i];
 						DynamixelSetVelocity(i);
 						Thread.Sleep(1);
 					}

@@ -110,7 +110,7 @@ namespace Hardware
 				cycleTime = 100;
 
 				nrOfJoints = 1;
-				joints = new JointData[nrOfJoints];
+				joints = new JointData[nrOfJoints + 1 + 5];
 				gearRatio = new float[nrOfJoints];
 				gearZero = new int[nrOfJoints];
 
