@@ -90,6 +90,23 @@ namespace DravaLix.Tests
             }
         }
 
+        // With FourthAxis="true" the gantries turn the tool about z on joint 3: the jog pages and
+        // the editor show that joint in degrees, the others in mm.
+        [Theory]
+        [InlineData("Cartesian1Axis")]
+        [InlineData("Cartesian3Axis")]
+        [InlineData("DeltaLinear")]
+        public void FourthAxisIsARotationAndTheOthersTravel(string type)
+        {
+            string file = Path.Combine(TestEnvironment.Prepare(), type + "FourthAxis.xml");
+            File.WriteAllText(file, File.ReadAllText(Path.Combine(Blackboard.Instance.DataDirectory, "Robots", type, type + ".xml"))
+                .Replace(" FourthAxis=\"false\"", "").Replace("<Kinematic Type=\"" + type + "\"", "<Kinematic Type=\"" + type + "\" FourthAxis=\"true\""));
+            RobotKinematic kin = RobotKinematic.Parse(type);
+            kin.Init(type, type, file);
+            Assert.Equal(JointType.Angular, kin.GetJointType(3));
+            Assert.Equal(JointType.Linear, kin.GetJointType(0));
+        }
+
         // A Cartesian2AxisPlane file with its second axis along z, as the class default has it.
         [Fact]
         public void Cartesian2AxisPlaneWithItsSecondAxisAlongZGivesBackItsJoints()

@@ -516,9 +516,8 @@ namespace Kinematic
             {
                 if (!flagFourthAxis) throw new System.ArgumentException();
 
-                // The shown code returns Linear for every accepted index, including the fourth
-                // axis.
-                return JointType.Linear;
+                // The fourth axis is a rotation.
+                return JointType.Angular;
             }
             else
             {

@@ -587,7 +587,11 @@ namespace Kinematic
                 throw new ArgumentException();
             }
 
-            // Every accepted index, including the rotary fourth axis, is reported as Linear.
+            // The fourth axis is the rotation about the tool axis; every other index is linear.
+            if (joint == 3)
+            {
+                return JointType.Angular;
+            }
             return JointType.Linear;
         }
     }

@@ -834,8 +834,7 @@ namespace Kinematic
         public override JointType GetJointType(int joint)
         {
             // Valid indices are 0..8. Brand indices 0..5 must also be below nrOfAxis, while 6..8
-            // are always accepted. Every joint is reported as linear, including the rotary fourth
-            // axis.
+            // are always accepted. Every joint is reported as linear except the rotary fourth axis.
             if (joint < 0)
             {
                 throw new ArgumentOutOfRangeException();
@@ -847,6 +846,10 @@ namespace Kinematic
             if (joint < 6 && joint >= nrOfAxis)
             {
                 throw new ArgumentException();
+            }
+            if (joint == 3)
+            {
+                return JointType.Angular;
             }
 
             return JointType.Linear;
