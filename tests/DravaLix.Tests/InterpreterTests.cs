@@ -476,6 +476,63 @@ namespace DravaLix.Tests
             }
         }
 
+        // An arc of -90 degrees from (10, 0, 0) over the helper (0, 10, 0), its external axis the
+        // slowest part (100 mm at 5 mm/s): the arc runs against the helper to (0, -10, 0) and the
+        // axis arrives with it.
+        [Fact]
+        public void CircularOfANegativeAngleWithASlowExternalAxisEndsOnItsTarget()
+        {
+            var circular = new CommandCircular(new RobotState(-10, 0, 0), 100) { UseAngle = true, Angle = -90, PosHelper = new Vector3(0, 10, 0), ExtTarget = new Vector3(100, 0, 0), Successor = 1 };
+            circular.InitJointMaxVelocities(new double[] { 0, 0, 0, 0, 0, 0, 5, 0, 0 }, 1000);
+            var cp = new RobotState(10, 0, 0);
+            int next = -1;
+            for (int tick = 0; tick < 1000 && next == -1; tick++)
+                next = circular.Interpolate(TimeSpan.FromMilliseconds(20), 1, ref cp, ReplayMode.Single);
+
+            Assert.Equal(1, next);
+            Assert.Equal(0, cp.mat[0, 3], 1);
+            Assert.Equal(-10, cp.mat[1, 3], 1);
+            Assert.Equal(100, cp.axis[6], 1);
+        }
+
+        // A linear move that only turns the tool by 90 degrees while its external axis travels 30 mm:
+        // the axis moves in even steps from the first cycle on.
+        [Fact]
+        public void LinearTurnInPlaceMovesItsExternalAxisInEvenSteps()
+        {
+            var target = new RobotState(100, 0, 200, 90, 0, 0);
+            target.axis[6] = 30;
+            var linear = new CommandLinear(target, 100) { Successor = 1 };
+            var cp = new RobotState(100, 0, 200);
+
+            Assert.Equal(-1, linear.Interpolate(TimeSpan.FromMilliseconds(20), 1, ref cp, ReplayMode.Single));
+            Assert.Equal(0.6, cp.axis[6], 3);
+            int next = -1;
+            for (int tick = 0; tick < 1000 && next == -1; tick++)
+            {
+                next = linear.Interpolate(TimeSpan.FromMilliseconds(20), 1, ref cp, ReplayMode.Single);
+                Assert.False(double.IsNaN(cp.axis[6]));
+            }
+            Assert.Equal(1, next);
+            Assert.Equal(30, cp.axis[6], 3);
+        }
+
+        // A program stopped during a timed wait and started again, which runs Init on every command,
+        // waits the whole time again.
+        [Fact]
+        public void TimedWaitStartsAfreshWhenTheProgramIsStartedAgain()
+        {
+            var wait = new CommandWait(300) { Successor = 1 };
+            var cp = new RobotState();
+            Assert.Equal(-1, wait.Interpolate(TimeSpan.FromMilliseconds(20), 1, ref cp, ReplayMode.Single));
+            System.Threading.Thread.Sleep(400);
+
+            wait.Init(ReplayMode.Single);
+            Assert.Equal(-1, wait.Interpolate(TimeSpan.FromMilliseconds(20), 1, ref cp, ReplayMode.Single));
+            System.Threading.Thread.Sleep(400);
+            Assert.Equal(1, wait.Interpolate(TimeSpan.FromMilliseconds(20), 1, ref cp, ReplayMode.Single));
+        }
+
         [Fact]
         public void MalformedProgramIsRefusedAndLeavesNoProgram()
         {

@@ -232,25 +232,26 @@ namespace Programs
         else if (stepCountOri >= stepCountExt)
         {
           // Orientation is the slowest, so it moves at velDegree and the arc step is shrunk to
-          // finish in stepCountOri ticks.
+          // finish in stepCountOri ticks. The step is a size; the direction comes from the target
+          // angle's sign below.
           StepOri = velDegree * dt.TotalMilliseconds / 1000;
-          StepAnglePosition = Parameters.TargetAngle / stepCountOri;
+          StepAnglePosition = Math.Abs(Parameters.TargetAngle) / stepCountOri;
           StepExtAxes = delta / stepCountOri;
         }
         else
         {
-          // External axes are slowest; arc and orientation steps are rescaled to stepCountExt
-          // ticks, and an axis with no usable max velocity gets no step.
+          // External axes are slowest; arc, orientation and external axis steps are rescaled to
+          // stepCountExt ticks, and an axis with no usable max velocity gets no step.
           StepExtAxes = ExtTarget - ExtStart;
           for (int i = 0; i < 3; i++)
           {
             if (jointMaxVelocities[6 + i] > 0.0001)
             {
-              StepExtAxes[i] = StepExtAxes[i] / (float)(jointMaxVelocities[6 + i] * dt.TotalMilliseconds / 1000);
+              StepExtAxes[i] = StepExtAxes[i] / (float)stepCountExt;
             }
             else StepExtAxes[i] = 0;
           }
-          StepAnglePosition = Parameters.TargetAngle / stepCountExt;
+          StepAnglePosition = Math.Abs(Parameters.TargetAngle) / stepCountExt;
           StepOri = OriAngle / stepCountExt;
         }
 

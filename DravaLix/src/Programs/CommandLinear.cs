@@ -146,8 +146,8 @@ namespace Programs
                 // Compares translation time with rotation time; the longer one runs at full speed
                 // and the other is slowed to match. Example: 100 mm at 50 mm/s (2 s) against 30
                 // degrees at 30 deg/s (1 s) gives translation at full speed and rotation at 15
-                // degrees per second. A zero distance and a zero angle give 0/0 here and in the
-                // step count.
+                // degrees per second. A zero distance and a zero angle give 0/0 here and a step
+                // count of 0.
                 if (distance2 / velMms > angle / velDegree)
                 {
                     //time to travel to targetPosition is bigger than time to turn to targetPosition
@@ -172,9 +172,9 @@ namespace Programs
                 flagFirstStep = false;
                 lastOvr = ovr;
 
-                // Number of cycles the translation needs; the extra axes are split evenly over it
-                // so they arrive with the tool point.
-                double stepCount = distance2 / stepTrans;
+                // Number of cycles the motion needs; the extra axes are split evenly over it so
+                // they arrive with the tool point. A pure rotation counts the rotation's cycles.
+                double stepCount = distance2 > 0 ? distance2 / stepTrans : angle / stepOri;
 
                 stepJoints[0] = (targetPos.axis[6] - cp.axis[6]) / stepCount;
                 stepJoints[1] = (targetPos.axis[7] - cp.axis[7]) / stepCount;

@@ -55,9 +55,9 @@ namespace Programs
         }
         public override void Init(ReplayMode mode)
         {
-            // Only currentPeriod is reset here; startTime is cleared only when a timed wait
-            // finishes.
+            // A wait left running by a stopped program starts afresh.
             currentPeriod = 0;
+            startTime = DateTime.MinValue;
         }
         public override int Interpolate(TimeSpan dt, double ovr, ref RobotState cp, ReplayMode mode)
         {

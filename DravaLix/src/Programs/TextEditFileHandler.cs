@@ -544,8 +544,9 @@ namespace Programs {
                 flagProgamChanged = false;
                 return;
             }
+            XmlTextReader reader = null;
             try {
-                XmlTextReader reader = new XmlTextReader(filename);
+                reader = new XmlTextReader(filename);
                 // Setting XmlResolver to null stops the reader from resolving external entities or
                 // DTDs referenced by the program file.
                 reader.XmlResolver = null;
@@ -1009,6 +1010,10 @@ namespace Programs {
                 str1 += Environment.NewLine;
                 str1 += e.Message;
                 MessageBox.Show(str1, str);
+            }
+            finally {
+                if(reader != null)
+                    reader.Close();
             }
 
             // add spaces in Cmd for better visibility. 
