@@ -108,6 +108,14 @@ namespace DravaLix.Tests
         }
 
         [Fact]
+        public void NamesSortInNaturalOrderWithAPrefixFirst()
+        {
+            var names = new List<string> { "Prog10", "Prog2", "Prog", "Prog1" };
+            names.Sort(new DravaLix.PkgDataTypes.AlphanumericComparer());
+            Assert.Equal(new[] { "Prog", "Prog1", "Prog2", "Prog10" }, names);
+        }
+
+        [Fact]
         public void RingBufferHandsOutEntriesOldestFirstAcrossTheWrap()
         {
             var buf = new RingBuffer(2, 3);

@@ -123,13 +123,10 @@ namespace DravaLix.Pkg3DObjRec
 
             // return number of targets!
             cnt = 1;
-            // types and positions are plain value parameters, so replacing them with new arrays is
-            // not seen by the caller. Only cnt reaches the caller.
-            types = new int[1];
+            // The caller's arrays are filled in place; they hold at least one element.
             types[0] = 1;
 
             // copy in points
-            positions = new DataTypes.Matrix44[1];
             positions[0] = new DataTypes.Matrix44();     // result in robot KS
             // Only column 3, the translation, is set. The rest of the matrix is whatever a new
             // Matrix44 holds by default.
@@ -325,11 +322,9 @@ namespace DravaLix.Pkg3DObjRec
 
             // return number of targets!
             cnt = 1;
-            types = new int[1];
             types[0] = 1;
 
             // copy in points
-            positions = new DataTypes.Matrix44[1];
             positions[0] = new DataTypes.Matrix44();     // result in robot KS
             positions[0].SetColumnVector(3, detectionResult);
         }
@@ -685,11 +680,9 @@ namespace DravaLix.Pkg3DObjRec
 
             // return number of targets!
             cnt = 1;
-            types = new int[1];
             types[0] = 1;
 
             // copy in points
-            positions = new DataTypes.Matrix44[1];
             positions[0] = new DataTypes.Matrix44();     // result in robot KS
             positions[0].SetColumnVector(3, detectionResult);
         }

@@ -62,12 +62,11 @@ namespace DravaLix.PkgDataTypes
                     return isAscending ? returnVal : -returnVal;
                 }
             }
-            // When all shared parts match, the shorter part list sorts after the longer one. That
-            // is the reverse of the usual prefix-first order.
+            // When all shared parts match, the shorter part list sorts first, as a prefix does.
             if (arr2.Length > arr1.Length)
-                returnVal = 1;
-            else if (arr1.Length > arr2.Length)
                 returnVal = -1;
+            else if (arr1.Length > arr2.Length)
+                returnVal = 1;
             else
                 returnVal = 0;
 

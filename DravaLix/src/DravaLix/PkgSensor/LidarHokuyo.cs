@@ -369,6 +369,8 @@ namespace DravaLix.PkgSensor
 							try
 							{
 								points.CopyTo(Lidar.m_Points, 0);
+								Lidar.lastDataSet = DateTime.Now;
+								Lidar.flagNewScanAvailable = true;
 							}
 							finally
 							{
