@@ -158,6 +158,36 @@ namespace DravaLix.Tests
             }
         }
 
+        // Joint, linear and relative joint moves of a robot with an extra axis keep its target
+        // when the program is saved and loaded again.
+        [Fact]
+        public void ExtraAxisTargetsOfASevenJointRobotSurviveSavingTheProgram()
+        {
+            KinematicsManager.Instance.Reset();
+            RobotMaster robot = AddRobot("Cartesian");
+            try
+            {
+                string file = WriteProgram(
+                    "<Joint AbortCondition=\"\" Nr=\"0\" Source=\"Numerical\" velPercent=\"50\" acc=\"40\" smooth=\"0\" a1=\"10\" a2=\"20\" a3=\"30\" a4=\"0\" a5=\"0\" a6=\"0\" e1=\"5\" e2=\"0\" e3=\"0\" Descr=\"\"/>\n" +
+                    "<Linear AbortCondition=\"\" Nr=\"1\" Source=\"Numerical\" vel=\"100\" acc=\"40\" smooth=\"0\" x=\"200\" y=\"50\" z=\"30\" a=\"0\" b=\"0\" c=\"0\" e1=\"6\" e2=\"0\" e3=\"0\" Descr=\"\"/>\n" +
+                    "<Relative AbortCondition=\"\" Nr=\"2\" acc=\"40\" smooth=\"0\" MoType=\"joint\" velPercent=\"25\" a1=\"5\" a2=\"0\" a3=\"0\" a4=\"0\" a5=\"0\" a6=\"0\" e1=\"7\" e2=\"0\" e3=\"0\" Descr=\"\"/>");
+                robot.LoadProgram(file);
+                for (int i = 0; i < 3; i++)
+                    robot.Ipo.Program(0).Command(i).nrOfJoints = 7;
+                robot.Ipo.WriteProgram(0, file);
+
+                robot.LoadProgram(file);
+                RobotProgram program = robot.Ipo.Program(0);
+                Assert.Equal(5, Assert.IsType<CommandJoint>(program.Command(0)).targetPos.axis[6]);
+                Assert.Equal(6, Assert.IsType<CommandLinear>(program.Command(1)).targetPos.axis[6]);
+                Assert.Equal(7, Assert.IsType<CommandRelative>(program.Command(2)).deltaPos.axis[6]);
+            }
+            finally
+            {
+                KinematicsManager.Instance.Reset();
+            }
+        }
+
         [Fact]
         public void ProgramSavedByTheInterpreterUnderADecimalCommaReadsBackItsDescriptionsAndNumbers()
         {
@@ -477,13 +507,13 @@ namespace DravaLix.Tests
         }
 
         // An arc of -90 degrees from (10, 0, 0) over the helper (0, 10, 0), its external axis the
-        // slowest part (100 mm at 5 mm/s): the arc runs against the helper to (0, -10, 0) and the
+        // slowest part (100 mm at 50 mm/s): the arc runs against the helper to (0, -10, 0) and the
         // axis arrives with it.
         [Fact]
         public void CircularOfANegativeAngleWithASlowExternalAxisEndsOnItsTarget()
         {
             var circular = new CommandCircular(new RobotState(-10, 0, 0), 100) { UseAngle = true, Angle = -90, PosHelper = new Vector3(0, 10, 0), ExtTarget = new Vector3(100, 0, 0), Successor = 1 };
-            circular.InitJointMaxVelocities(new double[] { 0, 0, 0, 0, 0, 0, 5, 0, 0 }, 1000);
+            circular.InitJointMaxVelocities(new double[] { 0, 0, 0, 0, 0, 0, 50, 0, 0 }, 1000);
             var cp = new RobotState(10, 0, 0);
             int next = -1;
             for (int tick = 0; tick < 1000 && next == -1; tick++)
@@ -493,6 +523,25 @@ namespace DravaLix.Tests
             Assert.Equal(0, cp.mat[0, 3], 1);
             Assert.Equal(-10, cp.mat[1, 3], 1);
             Assert.Equal(100, cp.axis[6], 1);
+        }
+
+        // A short fast arc that turns the tool by 144 degrees: the turn at 90 degrees per second
+        // sets the pace, 80 cycles of 20 ms, and the arc ends with the tool on its target.
+        [Fact]
+        public void CircularWithASlowTurnEndsWithTheToolTurnedToItsTarget()
+        {
+            var circular = new CommandCircular(new RobotState(-10, 0, 0, 144, 0, 0), 1000) { UseAngle = true, Angle = 90, PosHelper = new Vector3(0, 10, 0), Successor = 1 };
+            circular.InitJointMaxVelocities(new double[9], 1000);
+            var cp = new RobotState(10, 0, 0);
+            int next = -1, ticks = 0;
+            for (; ticks < 1000 && next == -1; ticks++)
+                next = circular.Interpolate(TimeSpan.FromMilliseconds(20), 1, ref cp, ReplayMode.Single);
+
+            Assert.Equal(1, next);
+            Assert.Equal(80, ticks);
+            double a, b, c;
+            cp.mat.GetABCDeg(out a, out b, out c);
+            Assert.Equal(144, a, 1);
         }
 
         // A linear move that only turns the tool by 90 degrees while its external axis travels 30 mm:

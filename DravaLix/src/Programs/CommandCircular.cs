@@ -208,7 +208,7 @@ namespace Programs
         // OriAxis and OriAngle describe the remaining rotation; each tick rotates by StepOri about
         // this fixed axis.
         OriAxis = new Vector3(); double OriAngle = 0; tmp.GetAxisAngle(ref OriAxis, ref OriAngle);
-        double stepCountOri = OriAngle / velDegree;
+        double stepCountOri = OriAngle / (velDegree * dt.TotalMilliseconds / 1000);
 
         double stepCountExt = 0;
         // A zero max velocity is skipped so it neither divides by zero nor limits the step count.
@@ -217,7 +217,7 @@ namespace Programs
         {
           if (Math.Abs(jointMaxVelocities[6 + i]) > 0)
           {
-            double stepCount = Math.Abs(delta[i] / jointMaxVelocities[6 + i]);
+            double stepCount = Math.Abs(delta[i] / (jointMaxVelocities[6 + i] * dt.TotalMilliseconds / 1000));
             if (stepCount > stepCountExt) stepCountExt = stepCount;
           }
         }

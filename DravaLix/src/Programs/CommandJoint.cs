@@ -479,19 +479,12 @@ namespace Programs
             else
             {
                 wStream += " a1=\"" + targetPos.axis[0].ToString("0.##") + "\" a2=\"" + targetPos.axis[1].ToString("0.##") + "\" a3=\"" + targetPos.axis[2].ToString("0.##") + "\" a4=\"" + targetPos.axis[3].ToString("0.##") + "\" a5=\"" + targetPos.axis[4].ToString("0.##") + "\" a6=\"" + targetPos.axis[5].ToString("0.##") + "\"";
-                // The extra axes are written only as far as the robot has joints; ReadXML needs
-                // all three e1..e3, so any missing one makes the reader fall back to zeros for all
-                // of them.
+                // The extra axes are written for a robot that has them, all three together, as
+                // ReadXML reads e1..e3 only as a set.
                 if (nrOfJoints >= 7)
                 {
                     wStream += " e1=\"" + targetPos.axis[6].ToString("0.##") + "\"";
-                }
-                if (nrOfJoints >= 8)
-                {
                     wStream += " e2=\"" + targetPos.axis[7].ToString("0.##") + "\"";
-                }
-                if (nrOfJoints >= 9)
-                {
                     wStream += " e3=\"" + targetPos.axis[8].ToString("0.##") + "\"";
                 }
                 wStream += " velPercent=\"" + velPercent.ToString("0.#") +

@@ -411,17 +411,11 @@ namespace Programs
             else
             {
                 wStream += " x=\"" + targetPos.mat[0, 3].ToString("0.##") + "\" y=\"" + targetPos.mat[1, 3].ToString("0.##") + "\" z=\"" + targetPos.mat[2, 3].ToString("0.##") + "\" a=\"" + targetPos.A.ToString("0.##") + "\" b=\"" + targetPos.B.ToString("0.##") + "\" c=\"" + targetPos.C.ToString("0.##") + "\"";
-                // Omitting any extra axis makes ReadXML zero all three on reload.
+                // All three extra axes go together, as ReadXML reads them only as a set.
                 if (nrOfJoints >= 7)
                 {
                     wStream += " e1=\"" + targetPos.axis[6].ToString("0.##") + "\"";
-                }
-                if (nrOfJoints >= 8)
-                {
                     wStream += " e2=\"" + targetPos.axis[7].ToString("0.##") + "\"";
-                }
-                if (nrOfJoints >= 9)
-                {
                     wStream += " e3=\"" + targetPos.axis[8].ToString("0.##") + "\"";
                 }
                 wStream += " vel=\"" + velMms.ToString("0.#") + "\"" +

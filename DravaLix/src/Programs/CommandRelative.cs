@@ -466,14 +466,12 @@ namespace Programs
 							"\" a5=\"" + this.deltaPos.axis[4].ToString("0.##") +
 							"\" a6=\"" + this.deltaPos.axis[5].ToString("0.##");
 
-					// External axes are written only for robots that have them. ReadXML then
-					// zeroes all three if any one is absent.
+					// External axes are written only for robots that have them, all three
+					// together, as ReadXML reads them only as a set.
 					if (this.nrOfJoints >= 7)
-						text = text + "\" e1=\"" + this.deltaPos.axis[6].ToString("0.##");
-					if (this.nrOfJoints >= 8)
-						text = text + "\" e2=\"" + this.deltaPos.axis[7].ToString("0.##");
-					if (this.nrOfJoints >= 9)
-						text = text + "\" e3=\"" + this.deltaPos.axis[8].ToString("0.##");
+						text = text + "\" e1=\"" + this.deltaPos.axis[6].ToString("0.##") +
+							"\" e2=\"" + this.deltaPos.axis[7].ToString("0.##") +
+							"\" e3=\"" + this.deltaPos.axis[8].ToString("0.##");
 
 					// Joint mode writes the joint speed as velPercent, which ReadXML reads for it.
 					text = text + "\" velPercent=\"" + this.velPercent.ToString("0.#", CultureInfo.InvariantCulture) +

@@ -25,12 +25,11 @@ namespace Programs
         public JointSet(int nrOfJ)
         {
             // The joint count is fixed at 9 whatever nrOfJ says, so every array has 9 entries.
-            // progAccel stays null with this constructor, and the copy constructor reads it, so
-            // assign it before copying.
             nrOfJoints = 9;
             joints = new float[nrOfJoints];
             jointVelocities = new float[nrOfJoints];
             jointAccelerations = new float[nrOfJoints];
+            progAccel = new float[nrOfJoints];
             maxAccel =-1;
             jointWithMaxAccel = -1;
         }

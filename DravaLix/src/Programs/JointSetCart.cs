@@ -31,12 +31,12 @@ namespace Programs
         /// <param name="nrOfJ"></param>
         public JointSetCart(int nrOfJ)
         {
-            // Fixed at 9 joints whatever nrOfJ says. progAccel stays null with this constructor,
-            // and the copy constructor reads it, so assign it before copying.
+            // Fixed at 9 joints whatever nrOfJ says.
             nrOfJoints = 9;
             joints = new float[nrOfJoints];
             jointVelocities = new float[nrOfJoints];
             jointAccelerations = new float[nrOfJoints];
+            progAccel = new float[nrOfJoints];
             maxAccel = -1;
             jointWithMaxAccel = -1;
             rs = new RobotState();

@@ -1158,10 +1158,8 @@ namespace Programs {
                 flagProgamChanged = false;
             }
             catch(Exception e) {
-                // After the explicit Close above, calling Flush again on a closed writer throws
-                // from inside this catch. This cleanup only works for errors raised before the tmp
-                // file was closed.
-                if(ostrm != null) {
+                // A writer closed above has no BaseStream left and is not flushed again.
+                if(ostrm != null && ostrm.BaseStream != null) {
                     ostrm.Flush();
                     ostrm.Close();
                 }
