@@ -533,6 +533,69 @@ namespace DravaLix.Tests
             }
         }
 
+        /// <summary>
+        /// The serial line of the servo controllers: keeps the last command line written to it.
+        /// </summary>
+        class SerialLine : HardwareInterface
+        {
+            public string Sent = "";
+
+            public override void WriteCAN(int id, byte[] data, int nrOfBytes, bool waitForAnswer)
+            {
+                Sent = Encoding.ASCII.GetString(data, 0, nrOfBytes);
+            }
+        }
+
+        // A file written with decimal points, read on a decimal-comma machine: the joint goes out on
+        // the channel of its ID with the pulse of its gear, 1500 + 10 * 1.5.
+        [Fact]
+        public void LynxmotionSendsEachJointOnTheChannelOfItsId()
+        {
+            string file = Path.Combine(TestEnvironment.Prepare(), "Lynx.xml");
+            File.WriteAllText(file, "<Robot><BusConfiguration Type=\"None\"/><Joints NrOfJoints=\"1\"/><Joint0 ID=\"3\" GearScale=\"1.5\" GearZero=\"0\"/></Robot>");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            HardwareInterface shared = HardwareInterface.instance;
+            var line = new SerialLine { connected = true };
+            try
+            {
+                var hw = new HardwareProtocolLynxmotion();
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                hw.Init("Lynx", "Slider", file);
+                Thread.CurrentThread.CurrentCulture = culture;
+                HardwareInterface.instance = line;
+                var rs = new RobotState();
+                rs.axis[0] = 10;
+                hw.SetJoints(rs);
+                Assert.StartsWith("#3P1515#", line.Sent);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                HardwareInterface.instance = shared;
+            }
+        }
+
+        // The controller on loopback accepts the link and closes it again: the driver reports it lost.
+        [Fact]
+        public void HaddingtonDynamicsReportsTheLinkLostWhenTheControllerClosesIt()
+        {
+            var controller = new TcpListener(IPAddress.Loopback, 50000);
+            controller.Start();
+            try
+            {
+                RobotMaster robot = AddRobot("HaddingtonTest", "<BusConfiguration Protocol=\"HaddingtonDynamics\"/><RemoteConfiguration IP=\"127.0.0.1\"/>");
+                robot.ConnectToHardwareDirect();
+                Assert.True(robot.IsConnected);
+                controller.AcceptTcpClient().Close();
+                TestEnvironment.WaitFor(() => !robot.IsConnected);
+            }
+            finally
+            {
+                controller.Stop();
+                KinematicsManager.Instance.Reset();
+            }
+        }
+
         [Fact]
         public void RefusedTcpHttpAndMissingSerialPortLeaveTheLinksUnconnected()
         {

@@ -157,7 +157,8 @@ namespace Hardware
                 protocol.serverStream = protocol.clientSocket.GetStream();
 
                 // The short read timeout makes Read throw every 50 ms when idle. The inner catch
-                // swallows that, so the loop rechecks flagStopRequest regularly.
+                // swallows that, so the loop rechecks flagStopRequest regularly; a closed or
+                // broken link ends the loop.
                 protocol.serverStream.ReadTimeout = 50;
 
                 log.InfoFormat("Interface: connected to {0}", protocol.ipAdress);
@@ -180,6 +181,7 @@ namespace Hardware
                         // n bytes read rather than stale data.
                         inStream = new byte[2048];
                         int n = protocol.serverStream.Read(inStream, 0, 2048);
+                        if (n == 0) break;
 
                         // Decodes all 2048 bytes, not just n, so readData carries trailing NUL
                         // characters after the received text.
@@ -190,6 +192,7 @@ namespace Hardware
                     }
                     catch (Exception ex)
                     {
+                        if (!protocol.clientSocket.Connected) break;
                     }
                 }
             }

@@ -3,6 +3,7 @@ namespace Hardware
     using DataTypes;
     using log4net;
     using System;
+    using System.Globalization;
     using System.IO.Ports;
     using System.Reflection;
     using System.Xml;
@@ -106,10 +107,8 @@ namespace Hardware
                                     joints[cnt].typeOfJoint = JointTypes.servoDrive;
                                     string s = reader.GetAttribute("ID");
                                     joints[cnt].messageID = (byte)(int.Parse(s));
-                                    // No culture given, so the machine locale decides the decimal
-                                    // separator in the file.
-                                    joints[cnt].GearScale = double.Parse(reader.GetAttribute("GearScale"));
-                                    joints[cnt].GearZero = double.Parse(reader.GetAttribute("GearZero"));
+                                    joints[cnt].GearScale = double.Parse(reader.GetAttribute("GearScale"), CultureInfo.InvariantCulture);
+                                    joints[cnt].GearZero = double.Parse(reader.GetAttribute("GearZero"), CultureInfo.InvariantCulture);
                                     joints[cnt].SetPointPosition = 0.0;
                                     joints[cnt].motorEnabled = 0;
                                 }
@@ -293,10 +292,9 @@ namespace Hardware
                 {
                     joints[i].Position = rs.axis[i];
                     // Servo pulse value = 1500 + (angle + GearZero) * GearScale. Example: angle
-                    // 10, zero 0, scale 3 gives 1530, sent as "#0P1530". Channel numbers are the
-                    // loop index, not messageID.
+                    // 10, zero 0, scale 3 gives 1530, sent to a joint of ID 0 as "#0P1530".
                     pos = (int)(1500 + (rs.axis[i] + joints[i].GearZero) * joints[i].GearScale);
-                    cmd = cmd + "#" + i.ToString() + "P" + pos.ToString();
+                    cmd = cmd + "#" + joints[i].messageID.ToString() + "P" + pos.ToString();
                 }
 
                 // gripper             
