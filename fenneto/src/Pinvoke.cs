@@ -124,7 +124,7 @@ namespace fenneto
 
 					System.Drawing.Imaging.BitmapData bitmapRetData;
 					bitmapRetData = m_CapturedFrame.LockBits(new Rectangle(0, 0, m_CapturedFrame.Width, m_CapturedFrame.Height),
-												ImageLockMode.ReadOnly | ImageLockMode.UserInputBuffer,
+												ImageLockMode.WriteOnly | ImageLockMode.UserInputBuffer,
 												System.Drawing.Imaging.PixelFormat.Format24bppRgb,
 												bitmapData);
 					m_CapturedFrame.UnlockBits(bitmapRetData);

@@ -80,9 +80,10 @@ namespace Kinematic
             string sSerial = "";
             try
             {
-                // Each section is optional; a missing one leaves the defaults set above, but a
-                // section missing one of its required attributes makes float.Parse throw, and
-                // everything falls to the catch block.
+                // A missing velocity, acceleration, manufacturer or singularity section keeps the
+                // values set before. Kinematic and SoftwareMinMax must be there, as only the catch
+                // block sets theirs; a section missing one of its required attributes makes
+                // float.Parse throw, and everything falls to the catch block.
                 using (XmlTextReader reader = new XmlTextReader(path))
                 {
                     reader.MoveToContent();

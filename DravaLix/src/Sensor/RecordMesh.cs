@@ -82,27 +82,31 @@ namespace Sensor {
                 //get the format
                 string filename = saveFileDialog.FileName;
                 // The text after the last dot picks the writer. The match is case-sensitive, and
-                // any other extension writes nothing while the label still reports the write.
+                // the label reports the write only when a writer wrote the file.
                 string[] filenameFormat = filename.Split(new char[] { '.' });
                 string fileFormat = filenameFormat[filenameFormat.Length - 1];
+                bool written = false;
                 if (fileFormat == "pcd") {
-                    WriteDataPCD(filename);
+                    written = WriteDataPCD(filename);
                 } else if (fileFormat == "ply") {
-                    WriteDataPLY(filename);
+                    written = WriteDataPLY(filename);
                 }
-                label1.Text += Environment.NewLine + "Program written";
+                if (written) {
+                    label1.Text += Environment.NewLine + "Program written";
+                }
             }
         }
 
         /// <summary>
         /// Writes ASCII PLY. The vertex count in the header must match the number of lines that
-        /// follow. An empty cloud returns before the file is created.
+        /// follow. An empty cloud returns before the file is created. True when the file was
+        /// written.
         /// </summary>
-        void WriteDataPLY(string filename) {
+        bool WriteDataPLY(string filename) {
             try {
                 int globalSize = globalList.Count();
                 if (globalSize == 0) {
-                    return;
+                    return false;
                 }
 
                 StreamWriter writer = new StreamWriter(filename);
@@ -125,20 +129,22 @@ namespace Sensor {
                 }
                 writer.Flush();
                 writer.Close();
+                return true;
             } catch (Exception e) {
                 log.ErrorFormat("Could not write mesh file: {0}", e.Message);
+                return false;
             }
         }
 
         /// <summary>
         /// Writes ASCII PCD as one unorganized row: WIDTH is the point count and the height is 1,
-        /// so POINTS equals WIDTH. An empty cloud creates no file.
+        /// so POINTS equals WIDTH. An empty cloud creates no file. True when the file was written.
         /// </summary>
-        void WriteDataPCD(string filename) {
+        bool WriteDataPCD(string filename) {
             try {
                 int globalSize = globalList.Count();
                 if (globalSize == 0) {
-                    return;
+                    return false;
                 }
 
                 StreamWriter writer = new StreamWriter(filename);
@@ -173,8 +179,10 @@ namespace Sensor {
                 }
                 writer.Flush();
                 writer.Close();
+                return true;
             } catch (Exception e) {
                 log.ErrorFormat("Could not write mesh file: {0}", e.Message);
+                return false;
             }
         }
     }

@@ -461,8 +461,8 @@ namespace DravaLix.PkgTextEdit
         }
 
         /// <summary>
-        /// Steps are reinserted at their recorded positions in the order the DeleteOperation
-        /// recorded them. No CommandsDeleted or CommandsInserted event is raised.
+        /// Steps are reinserted at their recorded positions, the lowest first, so each lands where
+        /// it stood. No CommandsDeleted or CommandsInserted event is raised.
         /// </summary>
         public void UndoDeleteOperation(DeleteOperation deletion)
         {
@@ -476,7 +476,7 @@ namespace DravaLix.PkgTextEdit
                     buf.Add(Command.FromXML(reader));
                 }
             }
-            for (int i = 0; i < deletion.CountElements; i++)
+            foreach (int i in Enumerable.Range(0, deletion.CountElements).OrderBy(k => deletion.Number(k)))
             {
                 InsertCommand(deletion.Number(i), buf[i], false);
             }
