@@ -583,6 +583,27 @@ namespace DravaLix.Tests
         }
 
         [Fact]
+        public void UnfinishedJointMoveByVariableTakesTheVariableAfreshWhenTheProgramIsStartedAgain()
+        {
+            var memory = new ProgramMemory(0);
+            var home = new RobotState();
+            home.axis[0] = 40;
+            memory.Store(new MemoryPosition("home", home));
+            var joint = (CommandJoint)Read("<Program><Joint AbortCondition=\"\" Nr=\"0\" Source=\"Variable\" VariableName=\"home\" " +
+                "velPercent=\"100\" acc=\"100\" smooth=\"0\" Descr=\"\"/></Program>")[0];
+            joint.Memory = memory;
+            joint.Successor = 1;
+            var cp = new RobotState();
+            Assert.Equal(-1, joint.Interpolate(TimeSpan.FromMilliseconds(20), 1, ref cp, ReplayMode.Single));
+
+            home.axis[0] = -40;
+            memory.Store(new MemoryPosition("home", home));
+            joint.Init(ReplayMode.Single);
+            for (int i = 0; i < 1000 && joint.Interpolate(TimeSpan.FromMilliseconds(20), 1, ref cp, ReplayMode.Single) == -1; i++) { }
+            Assert.Equal(-40, cp.axis[0], 6);
+        }
+
+        [Fact]
         public void MalformedProgramIsRefusedAndLeavesNoProgram()
         {
             RobotMaster robot = AddRobot("Cartesian");

@@ -56,9 +56,11 @@ namespace DravaLix.Tests
                 "<Target Name=\"T.map\" x=\"0\" y=\"0\" heading=\"0\"/><WallPolySolid sx=\"0\" sy=\"0\" ex=\"1\" ey=\"0\"/></NavigationMapPolygon>");
             File.WriteAllText(Path.Combine(maps, "NoNumber.map"), "<NavigationMapPolygon>" +
                 "<WallPolySolid sx=\"0\" sy=\"0\" ex=\"1\" ey=\"0\"/><WallPolySolid sx=\"one\" sy=\"0\" ex=\"1\" ey=\"1\"/></NavigationMapPolygon>");
+            File.WriteAllText(Path.Combine(maps, "MissingTarget.map"), "<NavigationMapPolygon>" +
+                "<WallPolySolid sx=\"0\" sy=\"0\" ex=\"1\" ey=\"0\"/><Target Name=\"Absent.map\" x=\"0\" y=\"0\" heading=\"0\"/></NavigationMapPolygon>");
 
             var map = new Map();
-            foreach (string name in new[] { "WallAfterTarget.map", "NoNumber.map" })
+            foreach (string name in new[] { "WallAfterTarget.map", "NoNumber.map", "MissingTarget.map" })
             {
                 Assert.Equal(8, map.LoadMap("Demo.map"));
                 Assert.Equal(0, map.LoadMap(name));

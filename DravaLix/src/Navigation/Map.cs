@@ -197,6 +197,7 @@ namespace Navigation
             catch(Exception ex)
             {
                 log.ErrorFormat("Map: Error in reading target data: {0}", ex.Message);
+                throw;
             }
         }
 

@@ -149,6 +149,7 @@ namespace Programs
         /// </summary>
         public override void Init(ReplayMode mode)
         {
+            flagFirstTime = true;
         }
 
         public override int InterpolateLogic(TimeSpan dt, double ovr, ref RobotState cp, ReplayMode mode)

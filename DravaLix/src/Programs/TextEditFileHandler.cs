@@ -147,7 +147,7 @@ namespace Programs {
                 str += "Nr=\"" + cmd.Nr.ToString() + "\" ";
                 str += "Channel=\"" + cmd.X + "\" ";
                 str += "State=\"" + cmd.Y + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // Gripper
@@ -157,7 +157,7 @@ namespace Programs {
                 // The position is the word after "Pos ". A cell without a space throws
                 // IndexOutOfRange, and that is reported as a parse error for the row.
                 str += "Position=\"" + cmd.X.Split(' ')[1] + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // Wait
@@ -168,7 +168,7 @@ namespace Programs {
                 // Unlike Gripper, Wait takes the first word, because the unit comes after the
                 // number, as in "2.5 s".
                 str += "Seconds=\"" + cmd.X.Split(' ')[0] + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // Wait
@@ -176,18 +176,18 @@ namespace Programs {
                 str = "<Wait ";
                 str += "Nr=\"" + cmd.Nr.ToString() + "\" ";
                 str += " Type=\"Conditional\" ";
-                // Conditions may contain comparison operators, so at least "<" is escaped here.
-                // Descr, Comment and other free text are concatenated as they are.
+                // Conditions may contain comparison operators, so they are escaped here, as are
+                // Descr and Comment.
                 str += "Condition=\"" + ReplaceXMLEscapeChar(cmd.X)  + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // Comment
             else if(cmd.Cmd == "Comment") {
                 str = "<Comment ";
                 str += "Nr=\"" + cmd.Nr.ToString() + "\" ";
-                str += "Comment=\"" + cmd.X + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Comment=\"" + ReplaceXMLEscapeChar(cmd.X) + "\" ";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // defPosVariable
@@ -197,7 +197,7 @@ namespace Programs {
                 str += "Type=\"position\" ";
                 str += "Name=\"" + cmd.X + "\" ";
                 str += "Value=\"" + cmd.Y + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // defNumberVariable
@@ -207,7 +207,7 @@ namespace Programs {
                 str += "Type=\"number\" ";
                 str += "Name=\"" + cmd.X + "\" ";
                 str += "Value=\"" + cmd.Y + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // VariableAdd
@@ -217,7 +217,7 @@ namespace Programs {
                 str += "Function=\"Add\" ";
                 str += "FirstOperand=\"" + cmd.X + "\" ";
                 str += "SecondOperand=\"" + cmd.Y + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // VariableSubtract
@@ -227,7 +227,7 @@ namespace Programs {
                 str += "Function=\"Subtract\" ";
                 str += "FirstOperand=\"" + cmd.X + "\" ";
                 str += "SecondOperand=\"" + cmd.Y + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // VariableSet
@@ -237,7 +237,7 @@ namespace Programs {
                 str += "Function=\"Set\" ";
                 str += "FirstOperand=\"" + cmd.X + "\" ";
                 str += "SecondOperand=\"" + cmd.Y + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             return str;
@@ -268,7 +268,7 @@ namespace Programs {
                 str += "acc=\"" + cmd.acc.Split(' ')[0] + "\" ";
                 str += "smooth=\"" + cmd.smooth.Split(' ')[0] + "\" ";
                 str += "AbortCondition=\"" + ReplaceXMLEscapeChar(cmd.condition) + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // LinearMotion
@@ -281,7 +281,7 @@ namespace Programs {
                 str += "acc=\"" + cmd.acc.Split(' ')[0] + "\" ";
                 str += "smooth=\"" + cmd.smooth.Split(' ')[0] + "\" ";
                 str += "AbortCondition=\"" + ReplaceXMLEscapeChar(cmd.condition) + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // JointMotionVariable
@@ -294,7 +294,7 @@ namespace Programs {
                 str += "acc=\"" + cmd.acc.Split(' ')[0] + "\" ";
                 str += "smooth=\"" + cmd.smooth.Split(' ')[0] + "\" ";
                 str += "AbortCondition=\"" + ReplaceXMLEscapeChar(cmd.condition) + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // JointMotion
@@ -314,7 +314,7 @@ namespace Programs {
                 str += "acc=\"" + cmd.acc.Split(' ')[0] + "\" ";
                 str += "smooth=\"" + cmd.smooth.Split(' ')[0] + "\" ";
                 str += "AbortCondition=\"" + ReplaceXMLEscapeChar(cmd.condition) + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // COS Base
@@ -334,7 +334,7 @@ namespace Programs {
                 str += "acc=\"" + cmd.acc.Split(' ')[0] + "\" ";
                 str += "smooth=\"" + cmd.smooth.Split(' ')[0] + "\" ";
                 str += "AbortCondition=\"" + ReplaceXMLEscapeChar(cmd.condition) + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // COS Tool
@@ -352,7 +352,7 @@ namespace Programs {
                 str += "acc=\"" + cmd.acc.Split(' ')[0] + "\" ";
                 str += "smooth=\"" + cmd.smooth.Split(' ')[0] + "\" ";
                 str += "AbortCondition=\"" + ReplaceXMLEscapeChar(cmd.condition) + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // COS Joint
@@ -373,7 +373,7 @@ namespace Programs {
                 str += "acc=\"" + cmd.acc.Split(' ')[0] + "\" ";
                 str += "smooth=\"" + cmd.smooth.Split(' ')[0] + "\" ";
                 str += "AbortCondition=\"" + ReplaceXMLEscapeChar(cmd.condition) + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // Matrix
@@ -390,7 +390,7 @@ namespace Programs {
                 str += "VarCntX=\"" + cmd.E1.Split(' ')[1] + "\" ";
                 str += "VarCntY=\"" + cmd.E2.Split(' ')[1] + "\" ";
                 str += "Vel=\"" + cmd.vel.Split(' ')[0] + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // MatrixEnd
@@ -416,7 +416,7 @@ namespace Programs {
                 // throws FormatException, which is reported for this row.
                 count = int.Parse(words[1]);
                 str += "Times=\"" + count.ToString() + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // Loop conditional
@@ -427,7 +427,7 @@ namespace Programs {
                 string expr = cmd.X;
                 expr = expr.TrimStart(' ');
                 str += "Condition=\"" + ReplaceXMLEscapeChar(expr) + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // EndLoop
@@ -439,7 +439,7 @@ namespace Programs {
                 str = "<Action ";
                 str += "Nr=\"" + cmd.Nr.ToString() + "\" ";
                 str += "Function=\"" + cmd.X + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // Command External
@@ -449,7 +449,7 @@ namespace Programs {
                 str += "IP=\"" + cmd.X.Split(' ')[1] + "\" ";
                 str += "Port=\"" + cmd.Y.Split(' ')[1] + "\" ";
                 str += "Scale=\"" + cmd.Z.Split(' ')[1] + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // Sensor
@@ -457,7 +457,7 @@ namespace Programs {
                 str = "<Sensor ";
                 str += "Nr=\"" + cmd.Nr.ToString() + "\" ";
                 str += "State=\"" + cmd.X + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // Sub
@@ -465,7 +465,7 @@ namespace Programs {
                 str = "<Sub ";
                 str += "Nr=\"" + cmd.Nr.ToString() + "\" ";
                 str += "File=\"" + cmd.X + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // Plugin
@@ -476,7 +476,7 @@ namespace Programs {
                 str += "PluginName=\"" + cmd.X + "\" ";
                 str += "VarTargetPos=\"" + cmd.Y + "\" ";
                 str += "VarModelClass=\"" + cmd.Z + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // Plugin
@@ -491,7 +491,7 @@ namespace Programs {
                 str += "VarNrIn=\"" + cmd.B + "\" ";
                 str += "VarPosIn1=\"" + cmd.C + "\" ";
                 str += "VarPosIn2=\"" + cmd.E1 + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // If
@@ -501,7 +501,7 @@ namespace Programs {
                 str = "<If ";
                 str += "Nr=\"" + cmd.Nr.ToString() + "\" ";
                 str += "Condition=\"" + ReplaceXMLEscapeChar(expr) + "\" ";
-                str += "Descr=\"" + cmd.Description + "\"";
+                str += "Descr=\"" + ReplaceXMLEscapeChar(cmd.Description) + "\"";
                 str += " />";
             }
             // Else
@@ -1760,13 +1760,11 @@ namespace Programs {
             return flag;
         }
         /// <summary>
-        /// Only "&lt;" is escaped, since that character breaks an attribute value most often in
-        /// conditions. "&amp;" and quotes pass through unchanged and can still produce malformed
-        /// XML.
+        /// Escapes the XML special characters, so conditions and descriptions stay valid
+        /// attribute values; an empty cell gives an empty value.
         /// </summary>
         private string ReplaceXMLEscapeChar( string txt ) {
-            txt = txt.Replace( "<", "&lt;");
-            return txt;
+            return Command.EscapeXml(txt);
         }
     }
 }

@@ -3,6 +3,7 @@ namespace Sensor {
     using System;
     using System.Collections.Generic;
     using System.Drawing;
+    using System.Globalization;
     using System.Linq;
     using System.Windows.Forms;
     using System.IO;
@@ -121,10 +122,10 @@ namespace Sensor {
                 writer.WriteLine("end_header");
                 //end header
                 for (int i = 0; i < globalSize; i++) {
-                    // Up to two decimals, in the current culture's number format.
-                    text = globalList[i].x.ToString("0.##") + " " +
-                        globalList[i].y.ToString("0.##") + " " +
-                        globalList[i].z.ToString("0.##");
+                    // Up to two decimals, with a point as the decimal separator.
+                    text = globalList[i].x.ToString("0.##", CultureInfo.InvariantCulture) + " " +
+                        globalList[i].y.ToString("0.##", CultureInfo.InvariantCulture) + " " +
+                        globalList[i].z.ToString("0.##", CultureInfo.InvariantCulture);
                     writer.WriteLine(text);
                 }
                 writer.Flush();
@@ -172,9 +173,9 @@ namespace Sensor {
                     y = scale * globalList[i].y;
                     z = scale * globalList[i].z;
                     // Five decimals keep detail below one unit after the division.
-                    text = x.ToString("0.#####") + " " +
-                    y.ToString("0.#####") + " " +
-                    z.ToString("0.#####");
+                    text = x.ToString("0.#####", CultureInfo.InvariantCulture) + " " +
+                    y.ToString("0.#####", CultureInfo.InvariantCulture) + " " +
+                    z.ToString("0.#####", CultureInfo.InvariantCulture);
                     writer.WriteLine(text);
                 }
                 writer.Flush();
